@@ -1,0 +1,40 @@
+using Unity.Entities;
+using Unity.Mathematics;
+using Unity.Transforms;
+
+namespace Rentanix.DotsCity.Core
+{
+    public static class BakerExtension
+    {
+        public static Entity CreateAdditionalEntityWithBakerRef(this IBaker baker, UnityEngine.GameObject sourceObject, TransformUsageFlags transformUsageFlags = TransformUsageFlags.ManualOverride, bool addTransform = true)
+        {
+            var additionalEntity = baker.CreateAdditionalEntity(transformUsageFlags, false);
+            // This BakerEntityRef on the source entity lets GetEntity redirect to the additional
+            // entity.
+            baker.AddComponent(baker.GetEntity(sourceObject, transformUsageFlags), new BakerEntityRef()
+            {
+                LinkedEntity = additionalEntity,
+            });
+
+            // ManualOverride, the default, bakes no transform components, so both come from the
+            // source object's world pose.
+            if (addTransform)
+            {
+                baker.AddComponent(additionalEntity, typeof(LocalToWorld));
+                baker.AddComponent(additionalEntity, LocalTransform.FromPositionRotation(sourceObject.transform.position, sourceObject.transform.rotation));
+            }
+
+            return additionalEntity;
+        }
+
+        public static Entity GetEntity(EntityManager entityManager, Entity entity)
+        {
+            if (entityManager.HasComponent<BakerEntityRef>(entity))
+            {
+                return entityManager.GetComponentData<BakerEntityRef>(entity).LinkedEntity;
+            }
+
+            return entity;
+        }
+    }
+}

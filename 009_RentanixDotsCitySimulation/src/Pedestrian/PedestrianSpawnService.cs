@@ -1,0 +1,33 @@
+using Rentanix.DotsCity.Core;
+using Rentanix.Extensions;
+using Unity.Entities;
+
+namespace Rentanix.DotsCity.Simulation.Pedestrian
+{
+    public class PedestrianSpawnService : SingletonMonoBehaviour<PedestrianSpawnService>
+    {
+        private EntityQuery eventQueueQuery;
+
+        private EntityManager EntityManager
+        {
+            get
+            {
+                return World.DefaultGameObjectInjectionWorld.EntityManager;
+            }
+        }
+
+        private void Start()
+        {
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianSpawnQueueSystem, StructuralSystemGroup>(true);
+
+            eventQueueQuery = EntityManager.CreateEntityQuery(ComponentType.ReadOnly<PedestrianSpawnQueueSystem.Singleton>());
+        }
+
+        public void Spawn(Entity nodeEntity, int skinIndex = -1)
+        {
+            // Only enqueues; the pedestrian appears after the system's next update. Needs Start to
+            // have run first.
+            eventQueueQuery.GetSingleton<PedestrianSpawnQueueSystem.Singleton>().AddSpawnEvent(nodeEntity, skinIndex);
+        }
+    }
+}

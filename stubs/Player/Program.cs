@@ -1,5 +1,7 @@
-// Stand-in for the Unity player: builds the scene a Unity scene would hold and runs the player loop.
+// Stand-in for the Unity player: creates the default world, builds the scene a Unity scene would
+// hold, runs the player loop frame by frame and prints what a person would see.
 using System;
+using System.Globalization;
 
 namespace DotsCity.Player
 {
@@ -7,8 +9,51 @@ namespace DotsCity.Player
     {
         public static int Main(string[] args)
         {
-            Console.WriteLine("DotsCity player");
+            var options = PlayerOptions.Parse(args);
+            if (options == null)
+            {
+                Console.Error.WriteLine(PlayerOptions.Usage);
+                return 2;
+            }
+
+            using var player = new CityPlayer(Console.Out);
+            player.Start(options);
+            player.Run(options.Frames, options.FrameTime);
             return 0;
+        }
+    }
+
+    public sealed class PlayerOptions
+    {
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS]";
+
+        public int Frames { get; private set; } = 300;
+        public float FrameTime { get; private set; } = 1f / 60f;
+
+        public static PlayerOptions Parse(string[] args)
+        {
+            var options = new PlayerOptions();
+
+            for (int i = 0; i < args.Length; i++)
+            {
+                string value = i + 1 < args.Length ? args[i + 1] : null;
+
+                switch (args[i])
+                {
+                    case "--frames" when int.TryParse(value, out var frames) && frames >= 0:
+                        options.Frames = frames;
+                        i++;
+                        break;
+                    case "--frame-time" when float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var frameTime) && frameTime > 0:
+                        options.FrameTime = frameTime;
+                        i++;
+                        break;
+                    default:
+                        return null;
+                }
+            }
+
+            return options;
         }
     }
 }

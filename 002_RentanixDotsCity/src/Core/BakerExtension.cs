@@ -27,7 +27,7 @@ namespace Rentanix.DotsCity.Core
             return additionalEntity;
         }
 
-        public static Entity GetEntity(EntityManager entityManager, Entity entity)
+        public static Entity GetEntity(this EntityManager entityManager, Entity entity)
         {
             if (entityManager.HasComponent<BakerEntityRef>(entity))
             {

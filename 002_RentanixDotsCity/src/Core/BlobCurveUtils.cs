@@ -20,8 +20,8 @@ namespace Rentanix.DotsCity.Core
 
             for (int i = 0; i < stepCount; i++)
             {
-                // Samples cover 0 up to (stepCount-1)/stepCount, never 1.
-                spawnChanceStepSize[i] = animationCurve.Evaluate((float)i / stepCount);
+                // Samples cover 0 to 1, the range Evaluate maps onto the array.
+                spawnChanceStepSize[i] = animationCurve.Evaluate((float)i / math.max(stepCount - 1, 1));
             }
 
             return spawnChanceStepSize;

@@ -55,8 +55,12 @@ namespace Unity.Entities
 
     internal sealed unsafe class BlobMemory
     {
+        /// <summary>The blobs alive now, by their root, with the blocks each one owns.</summary>
+        internal static readonly Dictionary<IntPtr, BlobMemory> Live = new Dictionary<IntPtr, BlobMemory>();
+
         public readonly List<IntPtr> Blocks = new List<IntPtr>();
         public byte* Root;
+        public bool HandedOver;
 
         public byte* Allocate(int size)
         {
@@ -67,6 +71,7 @@ namespace Unity.Entities
 
         public void Free()
         {
+            lock (Live) Live.Remove((IntPtr)Root);
             foreach (var block in Blocks) NativeMemory.Free((void*)block);
             Blocks.Clear();
             Root = null;
@@ -96,43 +101,58 @@ namespace Unity.Entities
             return new BlobBuilderArray<T>(data, length);
         }
 
-        /// <summary>Hands the built memory to the new reference; the builder starts empty again.</summary>
+        /// <summary>Hands the built memory over to the new reference, which frees it when disposed.</summary>
         public BlobAssetReference<T> CreateBlobAssetReference<T>(Allocator allocator) where T : struct
         {
-            var reference = new BlobAssetReference<T>(memory);
-            memory = new BlobMemory();
-            return reference;
+            memory.HandedOver = true;
+            return new BlobAssetReference<T>(memory);
         }
 
-        public void Dispose() => memory?.Free();
+        public void Dispose()
+        {
+            if (memory != null && !memory.HandedOver) memory.Free();
+        }
     }
 
+    /// <summary>A blob's root pointer, unmanaged like Unity's, so components holding one stay unmanaged.</summary>
     public unsafe struct BlobAssetReference<T> : IEquatable<BlobAssetReference<T>> where T : struct
     {
-        private BlobMemory memory;
+        private byte* root;
 
         internal BlobAssetReference(BlobMemory memory)
         {
-            this.memory = memory;
+            root = memory.Root;
+            lock (BlobMemory.Live) BlobMemory.Live[(IntPtr)root] = memory;
         }
 
         public static BlobAssetReference<T> Null => default;
 
-        public bool IsCreated => memory != null && memory.Root != null;
+        public bool IsCreated
+        {
+            get
+            {
+                lock (BlobMemory.Live) return root != null && BlobMemory.Live.ContainsKey((IntPtr)root);
+            }
+        }
 
         public ref T Value
         {
             get
             {
                 if (!IsCreated) throw new InvalidOperationException("The BlobAssetReference is null.");
-                return ref Unsafe.AsRef<T>(memory.Root);
+                return ref Unsafe.AsRef<T>(root);
             }
         }
 
-        public void Dispose() => memory?.Free();
+        public void Dispose()
+        {
+            BlobMemory memory;
+            lock (BlobMemory.Live) BlobMemory.Live.TryGetValue((IntPtr)root, out memory);
+            memory?.Free();
+        }
 
-        public bool Equals(BlobAssetReference<T> other) => memory == other.memory;
+        public bool Equals(BlobAssetReference<T> other) => root == other.root;
         public override bool Equals(object obj) => obj is BlobAssetReference<T> other && Equals(other);
-        public override int GetHashCode() => memory?.GetHashCode() ?? 0;
+        public override int GetHashCode() => ((IntPtr)root).GetHashCode();
     }
 }

@@ -168,7 +168,7 @@ namespace Unity.Entities
         }
 
         public NativeArray<T> ToComponentDataArray<T>(Allocator allocator) where T : struct, IComponentData =>
-            ToNative(Data.Entities().Select(e => new EntityManager(Data.Store).GetComponentData<T>(e)).ToList(), allocator);
+            ToNative(Data.Entities().Select(new EntityManager(Data.Store).GetComponentData<T>).ToList(), allocator);
 
         private static NativeArray<T> ToNative<T>(List<T> items, Allocator allocator) where T : struct
         {

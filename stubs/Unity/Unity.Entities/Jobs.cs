@@ -47,7 +47,7 @@ namespace Unity.Entities
 
                 if (low == 0 && high == 0) continue;
 
-                job.Execute(new ArchetypeChunk(chunk), index++, !AllSet(chunk.Count, low, high), new v128(low, high));
+                job.Execute(new ArchetypeChunk(chunk), index++, !AllSet(chunk.Count, low, high), new v128 { ULong0 = low, ULong1 = high });
             }
 
             return default;

@@ -38,6 +38,12 @@ namespace Unity.Mathematics
             return new quaternion(s, 0f, 0f, c);
         }
 
+        public static quaternion RotateY(float angle)
+        {
+            math.sincos(0.5f * angle, out float s, out float c);
+            return new quaternion(0f, s, 0f, c);
+        }
+
         /// <summary>Forward and up must be normalized and not parallel.</summary>
         public static quaternion LookRotation(float3 forward, float3 up)
         {

@@ -1,0 +1,14 @@
+using Unity.Entities;
+
+namespace Rentanix.DotsCity.Core
+{
+    public struct CullSystemConfig
+    {
+        public bool HasCull;
+    }
+
+    public struct CullSystemConfigReference : IComponentData
+    {
+        public BlobAssetReference<CullSystemConfig> Config;
+    }
+}

@@ -1,0 +1,9 @@
+using Unity.Entities;
+
+namespace Rentanix.DotsCity.Core
+{
+    public interface IRuntimeEntityComponentSetProvider
+    {
+        ComponentType[] GetComponentSet();
+    }
+}

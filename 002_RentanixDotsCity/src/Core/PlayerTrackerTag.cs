@@ -1,0 +1,6 @@
+using Unity.Entities;
+
+namespace Rentanix.DotsCity.Core
+{
+    public struct PlayerTrackerTag : IComponentData { }
+}

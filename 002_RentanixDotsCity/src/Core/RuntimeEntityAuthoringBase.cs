@@ -1,0 +1,43 @@
+using System.Linq;
+using Unity.Entities;
+using UnityEngine;
+
+namespace Rentanix.DotsCity.Core
+{
+    /// <summary>
+    /// Gives a scene object an entity of its own, with the components that the object's
+    /// IRuntimeEntityComponentSetProviders ask for, set up by its IRuntimeInitEntitys.
+    /// </summary>
+    public abstract class RuntimeEntityAuthoringBase : MonoBehaviour
+    {
+        public Entity Entity { get; private set; }
+
+        public EntityManager EntityManager => World.DefaultGameObjectInjectionWorld.EntityManager;
+
+        protected void InitEntity(bool recreate)
+        {
+            var entityManager = EntityManager;
+
+            if (entityManager.Exists(Entity))
+            {
+                if (!recreate)
+                {
+                    return;
+                }
+
+                entityManager.DestroyEntity(Entity);
+            }
+
+            var types = GetComponents<IRuntimeEntityComponentSetProvider>()
+                .SelectMany(provider => provider.GetComponentSet())
+                .ToArray();
+
+            Entity = entityManager.CreateEntity(types);
+
+            foreach (var initEntity in GetComponents<IRuntimeInitEntity>())
+            {
+                initEntity.Initialize(entityManager, gameObject, Entity);
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Rentanix.DotsCity.Core
+{
+    public enum WorldSimulationType
+    {
+        DOTS,
+    }
+}

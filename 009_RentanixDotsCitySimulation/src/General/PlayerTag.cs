@@ -1,0 +1,6 @@
+using Unity.Entities;
+
+namespace Rentanix.DotsCity.Simulation.General
+{
+    public struct PlayerTag : IComponentData { }
+}

@@ -1,0 +1,111 @@
+// Stand-in for the Unity player: the scene of the city and the player loop that runs it.
+using System;
+using System.IO;
+using System.Linq;
+using Rentanix.DotsCity.Core;
+using Rentanix.DotsCity.Core.Bootstrap;
+using Rentanix.DotsCity.Core.Settings;
+using Unity.Entities;
+using UnityEngine;
+
+namespace DotsCity.Player
+{
+    /// <summary>
+    /// Does the host's part: the default world, the scene objects with the values a scene gives
+    /// them, and the frames. Every class in the scene is the project's own.
+    /// </summary>
+    public sealed class CityPlayer : IDisposable
+    {
+        private readonly TextWriter output;
+
+        public CityPlayer(TextWriter output)
+        {
+            this.output = output;
+        }
+
+        public World World { get; private set; }
+
+        public void Start(PlayerOptions options)
+        {
+            PlayerLoopHost.Reset();
+            World = DefaultWorldInitialization.Initialize("Default World");
+            SceneBootstrapBase.OnEntityLoaded += OnEntityLoaded;
+
+            var camera = new GameObject("Main Camera") { tag = "MainCamera" };
+            camera.AddComponent<Camera>();
+            camera.transform.position = new Vector3(0, 30, -40);
+            camera.transform.rotation = Quaternion.Euler(35, 0, 0);
+
+            var settings = ScriptableObject.CreateInstance<GeneralSettingDataCore>();
+            AddInactive<CitySettingsInitializerBase<GeneralSettingDataCore>>("City Settings", initializer => initializer.Settings = settings);
+            AddInactive<CullSystemConfigAuthoring>("Cull Config", config => config.HasCull = true);
+            AddInactive<SceneBootstrapBase>("Bootstrap", null);
+
+            PrintGroups();
+        }
+
+        /// <summary>A scene object: added inactive, given its serialized values, then activated, as loading a scene does.</summary>
+        private static T AddInactive<T>(string name, Action<T> setup) where T : Component
+        {
+            var gameObject = new GameObject(name);
+            gameObject.SetActive(false);
+            var component = gameObject.AddComponent<T>();
+            setup?.Invoke(component);
+            gameObject.SetActive(true);
+            return component;
+        }
+
+        private void OnEntityLoaded()
+        {
+            output.WriteLine($"[frame {Time.frameCount}] city entities loaded; bootstrap initialized the scene");
+        }
+
+        public void Run(int frames, float frameTime)
+        {
+            for (int i = 0; i < frames; i++)
+            {
+                PlayerLoopHost.RunFrame(frameTime);
+
+                if (i == frames - 1 || (i + 1) % 60 == 0)
+                {
+                    PrintFrame();
+                }
+            }
+        }
+
+        private void PrintGroups()
+        {
+            output.WriteLine("System groups of the default world:");
+            foreach (var root in new ComponentSystemGroup[] { World.GetExistingSystemManaged<InitializationSystemGroup>(), World.GetExistingSystemManaged<SimulationSystemGroup>(), World.GetExistingSystemManaged<PresentationSystemGroup>() })
+            {
+                PrintGroup(root, 1);
+            }
+        }
+
+        private void PrintGroup(ComponentSystemGroup group, int depth)
+        {
+            output.WriteLine(new string(' ', depth * 2) + group.GetType().Name);
+            foreach (var child in group.Systems)
+            {
+                if (World.Systems.FirstOrDefault(s => s.SystemHandle == child) is ComponentSystemGroup childGroup)
+                {
+                    PrintGroup(childGroup, depth + 1);
+                }
+            }
+        }
+
+        private void PrintFrame()
+        {
+            var entityManager = World.EntityManager;
+            int entities = entityManager.CreateEntityQuery(new EntityQueryBuilder(Unity.Collections.Allocator.Temp).WithOptions(EntityQueryOptions.IncludePrefab)).CalculateEntityCount();
+            output.WriteLine($"[frame {Time.frameCount}] t={Time.time:0.00}s entities={entities}");
+        }
+
+        public void Dispose()
+        {
+            SceneBootstrapBase.OnEntityLoaded -= OnEntityLoaded;
+            World?.Dispose();
+            PlayerLoopHost.Reset();
+        }
+    }
+}

@@ -1,0 +1,43 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Rentanix.DotsCity;
+using Unity.Entities;
+using Unity.Transforms;
+using Xunit;
+
+namespace DotsCity.Tests.Core
+{
+    public class SystemGroupLayoutTests
+    {
+        private static List<Type> Children<TGroup>(World world) where TGroup : ComponentSystemGroup =>
+            world.GetExistingSystemManaged<TGroup>().Systems
+                .Select(handle => world.Systems.FirstOrDefault(s => s.SystemHandle == handle)?.GetType())
+                .Where(type => type != null)
+                .ToList();
+
+        private static void InOrder(List<Type> children, params Type[] expected)
+        {
+            var indices = expected.Select(children.IndexOf).ToArray();
+            Assert.DoesNotContain(-1, indices);
+            Assert.Equal(indices.OrderBy(i => i), indices);
+        }
+
+        [Fact]
+        public void DefaultWorldHoldsTheGroupsInAttributeOrder()
+        {
+            using var city = new CityWorld();
+            var world = city.World;
+
+            InOrder(Children<InitializationSystemGroup>(world), typeof(InitGroup), typeof(BeginInitializationEntityCommandBufferSystem), typeof(LateInitGroup), typeof(EndInitializationEntityCommandBufferSystem), typeof(BeforePhysXFixedStepGroup));
+            InOrder(Children<InitGroup>(world), typeof(BeforeDestroyGroup), typeof(DestroyGroup), typeof(DummyGroup));
+            InOrder(Children<SimulationSystemGroup>(world), typeof(BeginSimulationGroup), typeof(BeginSimulationEntityCommandBufferSystem), typeof(EarlySimulationGroup), typeof(FixedStepSimulationSystemGroup), typeof(BeforeTransformGroup), typeof(TransformSystemGroup), typeof(SimulationGroup), typeof(LateSimulationSystemGroup), typeof(EndSimulationEntityCommandBufferSystem));
+            InOrder(Children<StructuralSystemGroup>(world), typeof(MainThreadEventGroup), typeof(MainThreadEventPlaybackGroup), typeof(CleanupGroup));
+            InOrder(Children<EarlySimulationGroup>(world), typeof(PreEarlyJobGroup), typeof(EarlyJobGroup));
+            Assert.Contains(typeof(CullSimulationGroup), Children<PreEarlyJobGroup>(world));
+            Assert.Contains(typeof(FixedStepGroup), Children<FixedStepSimulationSystemGroup>(world));
+            Assert.Contains(typeof(LateEventGroup), Children<LateSimulationGroup>(world));
+            InOrder(Children<PresentationSystemGroup>(world), typeof(BeginPresentationGroup), typeof(BeginPresentationEntityCommandBufferSystem));
+        }
+    }
+}

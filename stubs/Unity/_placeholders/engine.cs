@@ -1,0 +1,7 @@
+// Placeholder for types owned by other helpers (never merged).
+namespace Unity.Jobs
+{
+    public struct JobHandle
+    {
+    }
+}

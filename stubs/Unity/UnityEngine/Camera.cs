@@ -1,18 +1,28 @@
 // Stand-in for UnityEngine.Camera (Unity engine): view and projection math; nothing is rendered.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
     public class Camera : Behaviour
     {
+        private static readonly List<Camera> s_cameras = new List<Camera>();
         private float? _aspect;
+
+        // Also reached by clones made by Instantiate.
+        internal override void Register()
+        {
+            base.Register();
+            s_cameras.Add(this);
+        }
 
         // The first enabled camera on an active object tagged "MainCamera", as Unity.
         public static Camera main
         {
             get
             {
-                foreach (var obj in PlayerLoopHost.objects.Values)
+                foreach (var camera in s_cameras)
                 {
-                    if (obj is Camera camera && camera.isActiveAndEnabled && camera.CompareTag("MainCamera"))
+                    if (camera.isActiveAndEnabled && camera.CompareTag("MainCamera"))
                     {
                         return camera;
                     }
@@ -41,6 +51,12 @@ namespace UnityEngine
 
         // The camera looks down +z in the world; view space looks down -z, so z is flipped.
         public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * transform.worldToLocalMatrix;
+
+        internal override void DestroyNow()
+        {
+            s_cameras.Remove(this);
+            base.DestroyNow();
+        }
 
         public Ray ScreenPointToRay(Vector3 pos)
         {

@@ -19,7 +19,7 @@ namespace UnityEngine
             Register();
         }
 
-        private void Register()
+        internal virtual void Register()
         {
             id = ++s_nextId;
             PlayerLoopHost.objects.Add(id, this);

@@ -38,6 +38,7 @@ namespace UnityEngine
             Time.frameCount++;
 
             Initialization?.Invoke();
+            RunStarts();
 
             float fixedDelta = Time.fixedDeltaTime;
             while (fixedDelta > 0f && Time.fixedTimeAsDouble + fixedDelta <= Time.timeAsDouble + 1e-6)
@@ -72,8 +73,9 @@ namespace UnityEngine
             }
         }
 
-        // Start runs once, before the first FixedUpdate, Update or LateUpdate of an enabled behaviour;
-        // behaviours created inside Start get theirs in the same pass.
+        // Start runs once, before the first FixedUpdate, Update or LateUpdate of an enabled behaviour: after
+        // Initialization, and again before each fixed round, Update and LateUpdate for behaviours created since.
+        // Behaviours created inside Start get theirs in the same pass.
         private static void RunStarts()
         {
             bool any = true;

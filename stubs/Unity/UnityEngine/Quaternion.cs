@@ -71,7 +71,7 @@ namespace UnityEngine
         private static float Wrap(float degrees)
         {
             degrees %= 360f;
-            return degrees < 0f ? degrees + 360f : degrees;
+            return degrees < 0f ? degrees + 360f : degrees + 0f;
         }
 
         public static Quaternion AngleAxis(float angle, Vector3 axis)

@@ -1,0 +1,18 @@
+// Stand-in for UnityEngine.Animator (Unity engine): keeps the state each layer was told to play; nothing is animated.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Animator : Behaviour
+    {
+        private readonly Dictionary<int, string> _states = new Dictionary<int, string>();
+
+        public AnimatorCullingMode cullingMode { get; set; }
+
+        // A layer of -1 means the base layer, as Unity.
+        public void Play(string stateName, int layer = -1) => _states[layer < 0 ? 0 : layer] = stateName;
+
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) =>
+            new AnimatorStateInfo(_states.TryGetValue(layerIndex, out var name) ? name : null);
+    }
+}

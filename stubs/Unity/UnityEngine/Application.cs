@@ -10,8 +10,6 @@ namespace UnityEngine
 
         public static event Action quitting;
 
-        public static bool isPlaying => true;
-
         // A real folder that survives between runs, as the player's.
         public static string persistentDataPath
         {

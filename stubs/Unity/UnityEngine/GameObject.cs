@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine.GameObject (Unity engine): just what this project calls.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -21,14 +20,6 @@ namespace UnityEngine
             components.Add(transform);
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var type in components)
-            {
-                AddComponent(type);
-            }
-        }
-
         // A bare copy of another object's state, for Instantiate.
         internal GameObject(string name, GameObject source) : this(name)
         {
@@ -38,7 +29,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
         public bool activeSelf => _activeSelf;
@@ -104,41 +94,14 @@ namespace UnityEngine
             return component != null;
         }
 
-        public T[] GetComponents<T>()
-        {
-            var list = new List<T>();
-            Collect(list, false, true);
-            return list.ToArray();
-        }
-
-        public T GetComponentInChildren<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            Collect(list, true, includeInactive);
-            return list.Count > 0 ? list[0] : default;
-        }
-
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var list = new List<T>();
-            Collect(list, true, includeInactive);
+            Collect(list, includeInactive);
             return list.ToArray();
         }
 
-        public T GetComponentInParent<T>(bool includeInactive = false)
-        {
-            for (Transform t = transform; t != null; t = t.parent)
-            {
-                if ((includeInactive || t.gameObject.activeInHierarchy) && t.gameObject.GetComponent<T>() is T found && found != null)
-                {
-                    return found;
-                }
-            }
-
-            return default;
-        }
-
-        private void Collect<T>(List<T> list, bool children, bool includeInactive)
+        private void Collect<T>(List<T> list, bool includeInactive)
         {
             if (!includeInactive && !activeInHierarchy)
             {
@@ -153,12 +116,9 @@ namespace UnityEngine
                 }
             }
 
-            if (children)
+            foreach (Transform child in transform)
             {
-                foreach (Transform child in transform)
-                {
-                    child.gameObject.Collect(list, true, includeInactive);
-                }
+                child.gameObject.Collect(list, includeInactive);
             }
         }
 

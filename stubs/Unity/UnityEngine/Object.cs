@@ -102,49 +102,24 @@ namespace UnityEngine
         {
         }
 
+        // The first match on an active object (or on any object with includeInactive), as Unity.
         public static T FindObjectOfType<T>(bool includeInactive = false) where T : Object
         {
-            foreach (var found in Find<T>(includeInactive))
+            foreach (var obj in PlayerLoopHost.objects.Values)
             {
-                return found;
+                GameObject go = obj as GameObject ?? (obj as Component)?._gameObject;
+                if (obj is T match && !obj.destroyed && (go == null || includeInactive || go.activeInHierarchy))
+                {
+                    return match;
+                }
             }
 
             return null;
         }
 
-        public static T[] FindObjectsOfType<T>(bool includeInactive = false) where T : Object =>
-            new List<T>(Find<T>(includeInactive)).ToArray();
-
-        private static IEnumerable<T> Find<T>(bool includeInactive) where T : Object
-        {
-            foreach (var obj in new List<Object>(PlayerLoopHost.objects.Values))
-            {
-                if (obj is not T match || obj.destroyed)
-                {
-                    continue;
-                }
-
-                GameObject go = obj as GameObject ?? (obj as Component)?._gameObject;
-                if (go == null || includeInactive || go.activeInHierarchy)
-                {
-                    yield return match;
-                }
-            }
-        }
-
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-            Instantiate(original, position, rotation, null);
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            var clone = Instantiate(original, parent, false);
-            (clone as GameObject ?? (clone as Component)?.gameObject)?.transform.SetPositionAndRotation(position, rotation);
-            return clone;
-        }
 
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
         {

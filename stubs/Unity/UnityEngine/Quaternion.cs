@@ -42,45 +42,6 @@ namespace UnityEngine
                 cy * cx * cz + sy * sx * sz);
         }
 
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                float m12 = 2f * (y * z - w * x);
-                float ex, ey, ez;
-                if (MathF.Abs(m12) < 0.99999f)
-                {
-                    ex = MathF.Asin(-m12);
-                    ey = MathF.Atan2(2f * (x * z + w * y), 1f - 2f * (x * x + y * y));
-                    ez = MathF.Atan2(2f * (x * y + w * z), 1f - 2f * (x * x + z * z));
-                }
-                else
-                {
-                    ex = m12 < 0f ? MathF.PI * 0.5f : -MathF.PI * 0.5f;
-                    ey = MathF.Atan2(-2f * (x * z - w * y), 1f - 2f * (y * y + z * z));
-                    ez = 0f;
-                }
-
-                return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
-            }
-            set => this = Euler(value);
-        }
-
-        private static float Wrap(float degrees)
-        {
-            degrees %= 360f;
-            return degrees < 0f ? degrees + 360f : degrees + 0f;
-        }
-
-        public static Quaternion AngleAxis(float angle, Vector3 axis)
-        {
-            axis = axis.normalized;
-            float half = angle * Mathf.Deg2Rad * 0.5f, s = MathF.Sin(half);
-            return new Quaternion(axis.x * s, axis.y * s, axis.z * s, MathF.Cos(half));
-        }
-
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
@@ -142,37 +103,6 @@ namespace UnityEngine
         {
             float n = Dot(q, q);
             return n < Mathf.Epsilon ? identity : new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
-        }
-
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            float cos = Dot(a, b);
-            if (cos < 0f)
-            {
-                b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-                cos = -cos;
-            }
-
-            if (cos > 0.9995f)
-            {
-                return Lerp(a, b, t);
-            }
-
-            float angle = MathF.Acos(cos), sin = MathF.Sin(angle);
-            float wa = MathF.Sin((1f - t) * angle) / sin, wb = MathF.Sin(t * angle) / sin;
-            return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
-        }
-
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            float sign = Dot(a, b) < 0f ? -1f : 1f;
-            return new Quaternion(
-                a.x + (b.x * sign - a.x) * t,
-                a.y + (b.y * sign - a.y) * t,
-                a.z + (b.z * sign - a.z) * t,
-                a.w + (b.w * sign - a.w) * t).normalized;
         }
 
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(

@@ -5,7 +5,14 @@ namespace UnityEngine
 {
     public class Animator : Behaviour
     {
-        private readonly Dictionary<int, string> _states = new Dictionary<int, string>();
+        private Dictionary<int, string> _states = new Dictionary<int, string>();
+
+        internal override Object Clone()
+        {
+            var copy = (Animator)base.Clone();
+            copy._states = new Dictionary<int, string>(_states);
+            return copy;
+        }
 
         public AnimatorCullingMode cullingMode { get; set; }
 

@@ -21,6 +21,13 @@ namespace UnityEngine
             set => Array.Resize(ref _positions, value);
         }
 
+        internal override Object Clone()
+        {
+            var copy = (LineRenderer)base.Clone();
+            copy._positions = (Vector3[])_positions.Clone();
+            return copy;
+        }
+
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
 
         public void SetPositions(Vector3[] positions)

@@ -12,9 +12,11 @@ namespace UnityEngine
 
         internal Messages messages => _messages ??= Messages.For(GetType());
 
-        internal void ResetLifecycle()
+        internal override Object Clone()
         {
-            awoken = live = started = false;
+            var copy = (MonoBehaviour)base.Clone();
+            copy.awoken = copy.live = copy.started = false;
+            return copy;
         }
 
         // Awake once the object is active in the hierarchy, then OnEnable when the behaviour is enabled.

@@ -86,6 +86,15 @@ namespace UnityEngine
             obj?.DestroyNow();
         }
 
+        // A member-wise copy with its own identity; engine types copy the state they must not share.
+        internal virtual Object Clone()
+        {
+            var copy = (Object)MemberwiseClone();
+            copy.Register();
+            copy.destroyPending = false;
+            return copy;
+        }
+
         internal virtual void DestroyNow()
         {
             MarkDestroyed();
@@ -131,9 +140,7 @@ namespace UnityEngine
             GameObject source = original as GameObject ?? (original as Component)?._gameObject;
             if (source == null)
             {
-                var copy = (T)original.MemberwiseClone();
-                copy.Register();
-                copy.destroyPending = false;
+                var copy = (T)original.Clone();
                 copy._name = original._name + "(Clone)";
                 (copy as ScriptableObject)?.Created();
                 return copy;
@@ -150,19 +157,15 @@ namespace UnityEngine
                 }
             }
 
-            Transform rootTransform = root.transform;
+            // The clone keeps the original's world pose, or its local pose under the new parent.
+            if (parent == null || instantiateInWorldSpace)
+            {
+                root.transform.SetPositionAndRotation(source.transform.position, source.transform.rotation);
+            }
+
             if (parent != null)
             {
-                rootTransform.SetParent(parent, instantiateInWorldSpace);
-                if (!instantiateInWorldSpace)
-                {
-                    rootTransform.SetLocal(source.transform.localPosition, source.transform.localRotation, source.transform.localScale);
-                }
-            }
-            else
-            {
-                rootTransform.SetPositionAndRotation(source.transform.position, source.transform.rotation);
-                rootTransform.localScale = source.transform.localScale;
+                root.transform.SetParent(parent, instantiateInWorldSpace);
             }
 
             if (root.activeInHierarchy)
@@ -186,11 +189,8 @@ namespace UnityEngine
                     continue;
                 }
 
-                var copy = (Component)component.MemberwiseClone();
-                copy.Register();
-                copy.destroyPending = false;
+                var copy = (Component)component.Clone();
                 copy._gameObject = go;
-                (copy as MonoBehaviour)?.ResetLifecycle();
                 go.components.Add(copy);
                 map[component] = copy;
             }

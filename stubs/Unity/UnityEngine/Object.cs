@@ -106,11 +106,6 @@ namespace UnityEngine
             PlayerLoopHost.objects.Remove(id);
         }
 
-        // Unity keeps such objects across scene loads; the stand-in never unloads a scene, so nothing changes.
-        public static void DontDestroyOnLoad(Object target)
-        {
-        }
-
         // The first match on an active object (or on any object with includeInactive), as Unity.
         public static T FindObjectOfType<T>(bool includeInactive = false) where T : Object
         {

@@ -1,0 +1,8 @@
+// Stand-in for UnityEngine.UIElements (Unity engine): just what this project calls.
+namespace UnityEngine.UIElements
+{
+    public interface ITextEdition
+    {
+        string placeholder { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for UnityEngine.UIElements (Unity engine): just what this project calls.
+namespace UnityEngine.UIElements
+{
+    public sealed class PointerUpEvent : PointerEventBase<PointerUpEvent>
+    {
+    }
+}

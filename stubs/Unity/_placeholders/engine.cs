@@ -1,7 +1,0 @@
-// Placeholder for types owned by other helpers (never merged).
-namespace Unity.Jobs
-{
-    public struct JobHandle
-    {
-    }
-}

@@ -22,7 +22,7 @@ namespace Rentanix.DotsCity.Core
         /// </summary>
         public void OnInspectorValueUpdated()
         {
-            if (!Application.isPlaying || World.DefaultGameObjectInjectionWorld == null)
+            if (World.DefaultGameObjectInjectionWorld == null)
             {
                 return;
             }

@@ -32,6 +32,8 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
         public bool activeSelf => _activeSelf;
+        public GameObject gameObject => this;
+
         public bool activeInHierarchy => _activeSelf && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public bool CompareTag(string tag) => this.tag == tag;
@@ -92,6 +94,20 @@ namespace UnityEngine
         {
             component = GetComponent<T>();
             return component != null;
+        }
+
+        public T[] GetComponents<T>()
+        {
+            var list = new List<T>();
+            foreach (var component in components)
+            {
+                if (component is T match)
+                {
+                    list.Add(match);
+                }
+            }
+
+            return list.ToArray();
         }
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)

@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 
 namespace UnityEngine
@@ -107,18 +108,21 @@ namespace UnityEngine
         }
 
         // The first match on an active object (or on any object with includeInactive), as Unity.
-        public static T FindObjectOfType<T>(bool includeInactive = false) where T : Object
+        public static T FindObjectOfType<T>(bool includeInactive = false) where T : Object => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
+
+        public static T[] FindObjectsOfType<T>(bool includeInactive = false) where T : Object
         {
+            var found = new List<T>();
             foreach (var obj in PlayerLoopHost.objects.Values)
             {
                 GameObject go = obj as GameObject ?? (obj as Component)?._gameObject;
                 if (obj is T match && !obj.destroyed && (go == null || includeInactive || go.activeInHierarchy))
                 {
-                    return match;
+                    found.Add(match);
                 }
             }
 
-            return null;
+            return found.ToArray();
         }
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);

@@ -16,7 +16,7 @@ namespace DotsCity.Tests.Core
         [Fact]
         public void BlobCurveIsBuiltFromAnAnimationCurveAndEvaluatedClampedAtBothEnds()
         {
-            var samples = BlobCurveUtils.GenerateCurveArray(AnimationCurve.Linear(0, 0, 1, 10), 11);
+            var samples = BlobCurveUtils.GenerateCurveArray(new AnimationCurve(new Keyframe(0, 0, 10, 10), new Keyframe(1, 10, 10, 10)), 11);
             using var builder = new BlobBuilder(Allocator.Temp);
             ref var root = ref builder.ConstructRoot<Curve>();
             var values = builder.Allocate(ref root.Values, samples.Length);

@@ -10,15 +10,21 @@ namespace DotsCity.Tests.Core
 {
     public class SystemGroupLayoutTests
     {
-        private static List<Type> Children<TGroup>(World world) where TGroup : ComponentSystemGroup =>
-            world.GetExistingSystemManaged<TGroup>().Systems
-                .Select(handle => world.Systems.FirstOrDefault(s => s.SystemHandle == handle)?.GetType())
-                .Where(type => type != null)
-                .ToList();
+        private static List<Type> Children<TGroup>(World world) where TGroup : ComponentSystemGroup
+        {
+            var children = new List<Type>();
+            foreach (SystemHandle handle in world.GetExistingSystemManaged<TGroup>().Systems)
+            {
+                var system = world.Systems.FirstOrDefault(candidate => candidate.SystemHandle == handle);
+                if (system != null) children.Add(system.GetType());
+            }
+
+            return children;
+        }
 
         private static void InOrder(List<Type> children, params Type[] expected)
         {
-            var indices = expected.Select(children.IndexOf).ToArray();
+            var indices = expected.Select(type => children.IndexOf(type)).ToArray();
             Assert.DoesNotContain(-1, indices);
             Assert.Equal(indices.OrderBy(i => i), indices);
         }

@@ -22,7 +22,7 @@ namespace DotsCity.Tests.Core
         {
             using var city = new CityWorld();
             var manager = city.EntityManager;
-            var linked = Moving(manager, new float3(10, 0, 5), quaternion.RotateY(math.PI / 2));
+            var linked = Moving(manager, new float3(10, 0, 5), quaternion.RotateY((float)System.Math.PI / 2));
             var tracker = Moving(manager, float3.zero, quaternion.identity, typeof(PooledEventTag));
             manager.SetComponentEnabled<PooledEventTag>(tracker, false);
             manager.AddComponentData(tracker, new EntityTrackerComponent { LinkedEntity = linked, HasOffset = true, Offset = new float3(0, 0, 1) });

@@ -13,6 +13,15 @@ namespace Rentanix.DotsCity.Core
 
         public bool HasCull { get => hasCull; set => hasCull = value; }
 
+        private class CullSystemConfigAuthoringBaker : Baker<CullSystemConfigAuthoring>
+        {
+            public override void Bake(CullSystemConfigAuthoring authoring)
+            {
+                var entity = CreateAdditionalEntity(TransformUsageFlags.None);
+                AddComponent(entity, authoring.CreateConfig(this));
+            }
+        }
+
         public override CullSystemConfigReference CreateConfig(BlobAssetReference<CullSystemConfig> blobRef)
         {
             return new CullSystemConfigReference { Config = blobRef };

@@ -62,6 +62,7 @@ namespace Unity.Entities
         public readonly Dictionary<GameObject, Entity> Primary = new Dictionary<GameObject, Entity>();
         public readonly Dictionary<GameObject, TransformUsageFlags> Usage = new Dictionary<GameObject, TransformUsageFlags>();
         public readonly List<Entity> BakingOnly = new List<Entity>();
+        public readonly List<(Entity entity, GameObject owner, TransformUsageFlags flags)> Additional = new List<(Entity, GameObject, TransformUsageFlags)>();
         public Func<GameObject, Entity> Resolve;
 
         public Entity GetEntity(GameObject gameObject, TransformUsageFlags flags)
@@ -75,6 +76,7 @@ namespace Unity.Entities
         {
             var entity = World.EntityManager.CreateEntity();
             if (bakingOnly) BakingOnly.Add(entity);
+            Additional.Add((entity, owner, flags));
             return entity;
         }
     }

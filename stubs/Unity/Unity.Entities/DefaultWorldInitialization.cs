@@ -20,6 +20,15 @@ namespace Unity.Entities
 
         public static IReadOnlyList<Type> GetAllSystems(WorldSystemFilterFlags filter)
         {
+            return LoadedTypes()
+                .Where(t => IsSystemType(t) && !t.IsDefined(typeof(DisableAutoCreationAttribute), false) && (Filter(t) & filter) != 0)
+                .OrderBy(t => t.FullName, StringComparer.Ordinal)
+                .ToList();
+        }
+
+        /// <summary>The types of this assembly and of every loaded assembly that uses it.</summary>
+        internal static IEnumerable<Type> LoadedTypes()
+        {
             return AppDomain.CurrentDomain.GetAssemblies()
                 .Where(a => a == typeof(World).Assembly || a.GetReferencedAssemblies().Any(r => r.Name == typeof(World).Assembly.GetName().Name))
                 .SelectMany(a =>
@@ -32,10 +41,7 @@ namespace Unity.Entities
                     {
                         return e.Types.Where(t => t != null).ToArray();
                     }
-                })
-                .Where(t => IsSystemType(t) && !t.IsDefined(typeof(DisableAutoCreationAttribute), false) && (Filter(t) & filter) != 0)
-                .OrderBy(t => t.FullName, StringComparer.Ordinal)
-                .ToList();
+                });
         }
 
         internal static bool IsSystemType(Type type) =>

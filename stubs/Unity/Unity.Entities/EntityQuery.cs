@@ -211,6 +211,13 @@ namespace Unity.Entities
 
         public void CompleteDependency() { }
 
+        /// <summary>The Transforms the query's entities hold as components, in query order.</summary>
+        public UnityEngine.Jobs.TransformAccessArray GetTransformAccessArray()
+        {
+            var manager = new EntityManager(Data.Store);
+            return new UnityEngine.Jobs.TransformAccessArray(Data.Entities().Select(manager.GetComponentObject<UnityEngine.Transform>).ToArray());
+        }
+
         public void Dispose() { }
     }
 }

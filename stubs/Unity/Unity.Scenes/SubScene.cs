@@ -1,10 +1,43 @@
 // Stand-in for Unity.Scenes (Unity engine): just what this project calls.
+using Unity.Entities;
 using UnityEngine;
 
 namespace Unity.Scenes
 {
-    /// <summary>The scene object that holds a sub-scene's baked entities.</summary>
+    /// <summary>
+    /// The scene object that holds a sub-scene. Its authoring objects live under Content, which
+    /// stays inactive as a sub-scene's objects are not live at run time; when enabled, the
+    /// content is baked and its entities loaded into the default world.
+    /// </summary>
     public class SubScene : MonoBehaviour
     {
+        private Transform content;
+
+        public Transform Content
+        {
+            get
+            {
+                if (content == null)
+                {
+                    var holder = new GameObject(name + " (content)");
+                    holder.SetActive(false);
+                    holder.transform.SetParent(transform, false);
+                    content = holder.transform;
+                }
+
+                return content;
+            }
+        }
+
+        public bool IsLoaded { get; private set; }
+
+        private void OnEnable()
+        {
+            if (!IsLoaded && World.DefaultGameObjectInjectionWorld != null)
+            {
+                BakingWorld.Bake(Content.gameObject, World.DefaultGameObjectInjectionWorld);
+                IsLoaded = true;
+            }
+        }
     }
 }

@@ -31,7 +31,7 @@ namespace UnityEngine
             {
                 messages = new Messages();
                 // Private methods count too, also those declared by a base class.
-                for (Type t = type; t != null && t.Assembly != typeof(Messages).Assembly; t = t.BaseType)
+                for (Type t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
                 {
                     foreach (Message message in Enum.GetValues(typeof(Message)))
                     {

@@ -136,6 +136,16 @@ namespace UnityEngine
 
         public Transform GetChild(int index) => _children[index];
 
+        public bool IsChildOf(Transform parent)
+        {
+            for (var t = this; t != null; t = t._parent)
+            {
+                if (t == parent) return true;
+            }
+
+            return false;
+        }
+
         public Transform Find(string n)
         {
             Transform current = this;

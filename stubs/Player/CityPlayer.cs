@@ -6,6 +6,7 @@ using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Core.Bootstrap;
 using Rentanix.DotsCity.Core.Settings;
 using Unity.Entities;
+using Unity.Scenes;
 using UnityEngine;
 
 namespace DotsCity.Player
@@ -38,10 +39,18 @@ namespace DotsCity.Player
 
             var settings = ScriptableObject.CreateInstance<GeneralSettingDataCore>();
             AddInactive<CitySettingsInitializerBase<GeneralSettingDataCore>>("City Settings", initializer => initializer.Settings = settings);
-            AddInactive<CullSystemConfigAuthoring>("Cull Config", config => config.HasCull = true);
+            AddInactive<SubScene>("EntitySubScene", subScene => BuildSubScene(subScene.Content));
             AddInactive<SceneBootstrapBase>("Bootstrap", null);
 
             PrintGroups();
+        }
+
+        /// <summary>The authoring objects of the city's sub-scene, baked into the world when it loads.</summary>
+        private static void BuildSubScene(Transform content)
+        {
+            var cullConfig = new GameObject("Cull Config");
+            cullConfig.transform.SetParent(content, false);
+            cullConfig.AddComponent<CullSystemConfigAuthoring>().HasCull = true;
         }
 
         /// <summary>A scene object: added inactive, given its serialized values, then activated, as loading a scene does.</summary>

@@ -32,7 +32,7 @@ namespace Rentanix.DotsCity.Common.Authoring
             // the query would invalidate the iteration.
             EntityCommandBuffer entityCommandBuffer = new EntityCommandBuffer(Allocator.Temp);
 
-            foreach (var (removePhysicsTag, entity) in SystemAPI.Query<RemovePhysicsTag>().WithEntityAccess())
+            foreach (var (removePhysicsTag, entity) in SystemAPI.Query<RemovePhysicsTag>().WithEntityAccess().WithOptions(EntityQueryOptions.IncludeDisabledEntities))
             {
                 // Removing a component the entity lacks does nothing, so entities with only some
                 // of these parts are handled.

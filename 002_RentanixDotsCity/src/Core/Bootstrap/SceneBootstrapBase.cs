@@ -41,6 +41,8 @@ namespace Rentanix.DotsCity.Core.Bootstrap
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<LifeTimeEntitySystem, DestroyGroup>();
             DefaultWorldUtils.CreateAndAddSystemManaged<CameraDataSystem, CullSimulationGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<CalcCameraCustomCullingPreinitSystem, CullSimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<CullStaticPhysicsSystem, MainThreadEventGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<RevertCulledPhysicsSystem, MainThreadEventGroup>();
 
             Loaded = true;
             OnEntityLoaded?.Invoke();

@@ -465,7 +465,7 @@ namespace Rentanix.DotsCity.RuntimeRoad.Custom
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static void InverseNode(TrafficNodeData node)
+        public static void InverseNode(this TrafficNodeData node)
         {
             // Only one-way nodes flip their end flag. Two-way nodes just turn around.
             if (node.IsOneWay)

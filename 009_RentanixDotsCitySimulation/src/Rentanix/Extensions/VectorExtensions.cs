@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using Unity.Mathematics;
+using UnityEngine;
 
 namespace Rentanix.Extensions
 {
@@ -12,6 +13,39 @@ namespace Rentanix.Extensions
         public static float3 Flat(this float3 vector)
         {
             return new float3(vector.x, 0, vector.z);
+        }
+
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public static Vector3 Flat(this Vector3 vector)
+        {
+            return new Vector3(vector.x, 0, vector.z);
+        }
+
+        /// <summary>
+        /// Crossing point of the segments p1-p2 and p3-p4 seen from above (height taken along the
+        /// first segment), or Vector3.zero when they do not cross or are parallel.
+        /// </summary>
+        public static Vector3 GetIntersectionPointCoordinates3DSpaceWithCheckIntersection(Vector3 p1, Vector3 p2, Vector3 p3, Vector3 p4)
+        {
+            var d1 = new Vector2(p2.x - p1.x, p2.z - p1.z);
+            var d2 = new Vector2(p4.x - p3.x, p4.z - p3.z);
+            var denominator = d1.x * d2.y - d1.y * d2.x;
+
+            if (Mathf.Abs(denominator) < 1e-6f)
+            {
+                return Vector3.zero;
+            }
+
+            var offset = new Vector2(p3.x - p1.x, p3.z - p1.z);
+            var t = (offset.x * d2.y - offset.y * d2.x) / denominator;
+            var u = (offset.x * d1.y - offset.y * d1.x) / denominator;
+
+            if (t < 0 || t > 1 || u < 0 || u > 1)
+            {
+                return Vector3.zero;
+            }
+
+            return p1 + (p2 - p1) * t;
         }
     }
 }

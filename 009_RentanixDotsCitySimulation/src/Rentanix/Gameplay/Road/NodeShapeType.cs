@@ -1,0 +1,11 @@
+namespace Rentanix.Gameplay.Road
+{
+    public enum NodeShapeType
+    {
+        Default,
+        OneWay,
+        TwoWay,
+        Rectangle,
+        Circle,
+    }
+}

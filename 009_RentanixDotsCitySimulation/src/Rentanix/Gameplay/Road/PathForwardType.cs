@@ -1,0 +1,9 @@
+namespace Rentanix.Gameplay.Road
+{
+    public enum PathForwardType
+    {
+        Default,
+        Forward,
+        Backward,
+    }
+}

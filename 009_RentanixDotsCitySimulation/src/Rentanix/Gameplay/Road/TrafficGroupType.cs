@@ -1,0 +1,7 @@
+namespace Rentanix.Gameplay.Road
+{
+    public enum TrafficGroupType
+    {
+        Default,
+    }
+}

@@ -13,7 +13,7 @@ using System.Text;
 
 public class ApiClientNordeDex
 {
-    private const string BaseUrl = "https://reports-ws.example:8545/NordeDex/rest/";
+    private static readonly string BaseUrl = NordeDexHost.Resolve("https://reports-ws.example:8545/NordeDex/rest/");
     public const string BaseWarUrl = "https://reports-ws.example:8545/NordeDex/";
 
     private static readonly HttpClient HttpClient;

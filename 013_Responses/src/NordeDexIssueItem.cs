@@ -121,7 +121,7 @@ public partial class NordeDexIssueItem : Element<ReportUserInfoDtoPu>
 		         _screenshotContainer.style.backgroundImage.keyword == StyleKeyword.None) ||
 		        _screenshotContainer.style.backgroundImage.value == Background.FromTexture2D(null))
 		    {
-			    var url = "https://feedback-service.example:8545/NordeDex/getScreenshot?reportId=" + dataSource.id +
+			    var url = NordeDexHost.Resolve("https://feedback-service.example:8545/NordeDex/getScreenshot?reportId=") + dataSource.id +
 			              "&userId=" + NordeDexManager.SteamId;
 			    
 			    UnityMainThreadDispatcher.Instance().StartCoroutine(LoadScreenshotBackground(url));

@@ -15,7 +15,7 @@ using UnityEngine.Networking;
 /// </summary>
 public static class NordeDexManager
 {
-    private const string UploadReportDataUrl = "https://reports.example:8545/NordeDex/uploadReportData";
+    private static readonly string UploadReportDataUrl = NordeDexHost.Resolve("https://reports.example:8545/NordeDex/uploadReportData");
 
     private static Texture2D _screenshot;
 

@@ -5,5 +5,7 @@ namespace UnityEngine.UIElements
     {
         StyleLength maxHeight { get; set; }
         StyleBackground backgroundImage { get; set; }
+        StyleEnum<DisplayStyle> display { get; set; }
+        StyleRotate rotate { get; set; }
     }
 }

@@ -22,6 +22,8 @@ namespace UnityEngine.UIElements
         internal bool isRootVisualContainer;
 
         public string name { get; set; }
+        // The object that bindings of this element and its children read, unless a child has its own.
+        public object dataSource { get; set; }
         public bool visible { get; set; } = true;
         // Internal in the engine; the menu marks its checked items with it.
         public PseudoStates pseudoStates { get; set; }
@@ -139,6 +141,8 @@ namespace UnityEngine.UIElements
         {
             public StyleLength maxHeight { get; set; } = new StyleLength(default, StyleKeyword.Null);
             public StyleBackground backgroundImage { get; set; } = new StyleBackground(default, StyleKeyword.Null);
+            public StyleEnum<DisplayStyle> display { get; set; } = new StyleEnum<DisplayStyle>(default, StyleKeyword.Null);
+            public StyleRotate rotate { get; set; } = new StyleRotate(default, StyleKeyword.Null);
         }
 
         public class UxmlFactory : UxmlFactory<VisualElement, UxmlTraits>

@@ -9,7 +9,7 @@ namespace UnityEngine
             this.height = height;
         }
 
-        public int width { get; }
-        public int height { get; }
+        public int width { get; internal set; }
+        public int height { get; internal set; }
     }
 }

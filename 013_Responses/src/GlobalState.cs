@@ -1,0 +1,6 @@
+public static class GlobalState
+{
+    public static bool FeedbackFormOpened { get; set; }
+
+    public static bool MainMenu { get; set; }
+}

@@ -1,0 +1,4 @@
+public static class LoadingScreen
+{
+    public static bool Visible { get; set; }
+}

@@ -1,0 +1,31 @@
+using UnityEngine;
+
+/// <summary>
+/// Pauses the game clock and lets it go on at the speed it had.
+/// </summary>
+public static class TimeManager
+{
+    /// <summary>
+    /// What the game's sound does when the game goes on.
+    /// </summary>
+    public enum ContinueSoundMode
+    {
+        play
+    }
+
+    private static float timeScaleBeforePause = 1f;
+
+    public static void PauseGame(ContinueSoundMode continueSoundMode)
+    {
+        if (Time.timeScale <= 0f)
+            return;
+        timeScaleBeforePause = Time.timeScale;
+        Time.timeScale = 0f;
+    }
+
+    public static void ContinueGame()
+    {
+        if (Time.timeScale <= 0f)
+            Time.timeScale = timeScaleBeforePause;
+    }
+}

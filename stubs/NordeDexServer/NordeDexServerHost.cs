@@ -38,8 +38,10 @@ public static class NordeDexServerHost
         builder.WebHost.ConfigureKestrel(k => k.Limits.MaxRequestBodySize = MaxUpload);
         builder.Services.Configure<FormOptions>(f => f.MultipartBodyLengthLimit = MaxUpload);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        // The store is a service only so that tests can reach it (see ReportStore's test members).
+        builder.Services.AddSingleton(new ReportStore());
         var app = builder.Build();
-        Map(app, new ReportStore());
+        Map(app, app.Services.GetRequiredService<ReportStore>());
         app.StartAsync().GetAwaiter().GetResult();
         return app;
     }
@@ -56,7 +58,6 @@ public static class NordeDexServerHost
         rest.MapPost("/removeVote", Post<ReportDataRequest>(q => s.RemoveVote(q)));
         rest.MapPost("/addComment", Post<CommentRequest>(q => s.AddComment(q)));
         rest.MapPost("/addPlaytimeMinute", Post<PlaytimeRequest>(q => s.AddPlaytimeMinute(q)));
-        rest.MapPost("/setReportState", Post<StateRequest>(s.SetState));
 
         rest.MapGet("/getMostCommonReports" + tail, (string projectToken, string userId, string language) =>
             Answer(() => s.MostCommon(projectToken, userId, language, ReportStore.Bug)));

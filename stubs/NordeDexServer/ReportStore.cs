@@ -8,7 +8,7 @@ namespace NordeDexServer
 {
     internal sealed class ReportStore
     {
-        // Type and state codes as the client compares them (its FeedbackType/FeedbackState are not in the project).
+        // Type and state codes as the client's NordeDexWebservice.Enums and ReportUserInfoDtoPu.StateText use them.
         public const byte Bug = 0, FeatureRequest = 1;
         public const byte Open = 0, InProgress = 1, Fixed = 2, NotReproducible = 3, Confirmed = 4, Discarded = 5,
             Rejected = 6, PublicVoting = 7, Planned = 8;
@@ -115,19 +115,47 @@ namespace NordeDexServer
             }
         }
 
-        /// <summary>The developers' side (not called by the game): sets a report's state and note.</summary>
-        public ReportUserInfo SetState(StateRequest r)
+        // The developers' side, which the game never calls: for tests only.
+        internal void SetState(int reportId, byte state, string devComment = null, string fixedGameVersion = null)
         {
-            if (r.State > Planned)
-                throw new ServiceError(400, "unknown state");
             lock (_gate)
             {
-                var report = Find(r.ReportId) ?? throw new ServiceError(404, "unknown report");
-                report.State = r.State;
-                report.DevComment = r.DevComment ?? report.DevComment;
-                report.FixedGameVersion = r.FixedGameVersion ?? report.FixedGameVersion;
-                return Info(report, null);
+                var report = Find(reportId) ?? throw new ServiceError(404, "unknown report");
+                report.State = state;
+                report.DevComment = devComment ?? report.DevComment;
+                report.FixedGameVersion = fixedGameVersion ?? report.FixedGameVersion;
             }
+        }
+
+        internal void SetFeedbackMode(string steamId, byte feedbackMode)
+        {
+            lock (_gate)
+                _accounts.Find(x => x.SteamId == steamId).FeedbackMode = feedbackMode;
+        }
+
+        internal int Playtime(string steamId, string projectToken)
+        {
+            lock (_gate)
+                return _accounts.Find(x => x.SteamId == steamId)?.PlaytimeMinutes.GetValueOrDefault(projectToken) ?? 0;
+        }
+
+        internal List<string> Comments(int reportDataId)
+        {
+            lock (_gate)
+                return _rows.Find(x => x.Id == reportDataId)?.Comments.ToList();
+        }
+
+        /// <summary>The report's uploads as (type, report data id, file).</summary>
+        internal List<(string Type, int ReportDataId, StoredFile File)> Files(int reportId)
+        {
+            lock (_gate)
+                return _uploads.Where(x => x.ReportId == reportId).OrderBy(x => x.Seq).Select(x => (x.Type, x.ReportDataId, x.Files[0])).ToList();
+        }
+
+        internal List<(int Id, bool VoteRemoved)> Rows(int reportId)
+        {
+            lock (_gate)
+                return _rows.Where(x => x.ReportId == reportId).Select(x => (x.Id, x.VoteRemoved)).ToList();
         }
 
         /// <summary>Open reports of one type in the caller's language, most votes first.</summary>
@@ -343,13 +371,6 @@ namespace NordeDexServer
     }
 
     internal sealed class PlaytimeRequest { public string SteamId, ProjectToken; }
-
-    internal sealed class StateRequest
-    {
-        public int ReportId;
-        public byte State;
-        public string DevComment, FixedGameVersion;
-    }
 
     internal sealed class AccountDto
     {

@@ -18,17 +18,22 @@ namespace DotsCity.Player
 
             using var player = new CityPlayer(Console.Out);
             player.Start(options);
+            if (options.NordeDex != null)
+                NordeDexStart.Start(options.NordeDex, Console.Out);
             player.Run(options.Frames, options.FrameTime);
+            if (options.NordeDex != null)
+                NordeDexStart.Stop(Console.Out);
             return 0;
         }
     }
 
     public sealed class PlayerOptions
     {
-        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS]";
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--nordedex URL]";
 
         public int Frames { get; private set; } = 300;
         public float FrameTime { get; private set; } = 1f / 60f;
+        public string NordeDex { get; private set; }
 
         public static PlayerOptions Parse(string[] args)
         {
@@ -46,6 +51,10 @@ namespace DotsCity.Player
                         break;
                     case "--frame-time" when float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var frameTime) && frameTime > 0:
                         options.FrameTime = frameTime;
+                        i++;
+                        break;
+                    case "--nordedex" when value != null:
+                        options.NordeDex = value;
                         i++;
                         break;
                     default:

@@ -68,7 +68,7 @@ namespace DotsCity.Tests.NordeDex
 
         /// <summary>The loaded items of a list, by their title as the player reads it.</summary>
         public static List<string> Titles(VisualElement list) =>
-            list.Query<NordeDexIssueItem>().ToList().Select(i => i.Q<Label>("issue-item__title")?.text).ToList();
+            list.Query<NordeDexIssueItem>().ToList().Select(i => i.Q<Label>(className: "issue-item__title")?.text).ToList();
 
         public static NordeDexIssueItem Item(VisualElement list, string title) =>
             list.Query<NordeDexIssueItem>().ToList().Single(i => i.dataSource.title == title);

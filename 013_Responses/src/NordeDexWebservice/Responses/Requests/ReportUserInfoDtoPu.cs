@@ -69,7 +69,7 @@ namespace NordeDexWebservice.Responses.Requests {
                 text += " (5x)";
               }
             } else {
-              text += LocaManager.GetNordeDex("Ope");
+              text += LocaManager.GetNordeDex("Open");
             }
             break;
           case 1:

@@ -348,7 +348,7 @@ namespace Rentanix.DotsCity.RuntimeRoad
                 {
                     // User-spawned vehicles are only collected into affectedUserEntities, never
                     // pooled or destroyed, so the caller decides what happens to them.
-                    if (EntityManager.HasComponent<ThirdParty.DormeLin.UserSpawnedVehicleTag>(carHashData.Entity))
+                    if (EntityManager.HasComponent<global::DotsCity.Scripts.GameFlow.DotsCity.ThirdParty.DormeLin.UserSpawnedVehicleTag>(carHashData.Entity))
                     {
                         affectedUserEntities.Add(carHashData.Entity);
                     }

@@ -20,7 +20,7 @@ namespace Rentanix.DotsCity.Simulation.Road
             public NativeList<int> Data;
         }
 
-        protected internal struct Settings : IComponentData
+        internal struct Settings : IComponentData
         {
             public float CellSize;
             public float Offset;

@@ -52,6 +52,7 @@ namespace Unity.Entities
         public ComponentTypeSet(ComponentType a, ComponentType b, ComponentType c) : this(new[] { a, b, c }) { }
 
         public int Length => Types?.Length ?? 0;
+        public ComponentType GetComponentType(int index) => Types[index];
     }
 
     /// <summary>Numbers the component types and knows what kind each one is.</summary>

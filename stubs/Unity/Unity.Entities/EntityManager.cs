@@ -27,6 +27,7 @@ namespace Unity.Entities
         internal static int[] Indices(IEnumerable<ComponentType> types) => types.Select(t => t.TypeIndex).ToArray();
 
         public EntityArchetype CreateArchetype(params ComponentType[] types) => new EntityArchetype { Archetype = Store.GetArchetype(Indices(types)) };
+        public EntityArchetype CreateArchetype(NativeArray<ComponentType> types) => CreateArchetype(types.ToArray());
 
         public Entity CreateEntity(params ComponentType[] types) => Store.Create(Store.GetArchetype(Indices(types)));
 
@@ -57,6 +58,7 @@ namespace Unity.Entities
 
         public bool HasComponent<T>(Entity entity) => Store.Has(entity, TypeManager.Index<T>());
         public bool HasComponent(Entity entity, ComponentType type) => Store.Has(entity, type.TypeIndex);
+        public bool HasComponent<T>(SystemHandle system) => system.m_Entity != Entity.Null && HasComponent<T>(system.m_Entity);
         public bool HasBuffer<T>(Entity entity) where T : struct, IBufferElementData => HasComponent<T>(entity);
 
         public bool AddComponent<T>(Entity entity) => AddComponent(entity, ComponentType.ReadWrite<T>());
@@ -121,6 +123,8 @@ namespace Unity.Entities
         public void SetComponentData<T>(Entity entity, T value) where T : struct, IComponentData => Column<T>(entity, out var slot).Data[slot] = value;
 
         public RefRW<T> GetComponentDataRW<T>(Entity entity) where T : struct, IComponentData => new RefRW<T>(Column<T>(entity, out var slot).Data, slot);
+        public RefRW<T> GetComponentDataRW<T>(SystemHandle system) where T : struct, IComponentData => GetComponentDataRW<T>(system.m_Entity);
+        public T GetComponentData<T>(SystemHandle system) where T : struct, IComponentData => GetComponentData<T>(system.m_Entity);
 
         public bool IsComponentEnabled<T>(Entity entity) => IsComponentEnabled(entity, ComponentType.ReadWrite<T>());
 

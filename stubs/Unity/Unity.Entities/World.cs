@@ -82,6 +82,7 @@ namespace Unity.Entities
         public ComponentSystemBase GetOrCreateSystemManaged(Type type) => (ComponentSystemBase)(Find(type) ?? CreateSystemData(type)).Instance;
 
         public SystemHandle GetExistingSystem<T>() => Find(typeof(T))?.Handle ?? default;
+        public SystemHandle GetExistingSystem(Type type) => Find(type)?.Handle ?? default;
         public T GetExistingSystemManaged<T>() where T : ComponentSystemBase => Find(typeof(T))?.Instance as T;
 
         public void DestroySystem(SystemHandle system)

@@ -55,7 +55,18 @@ namespace Rentanix.Extensions
             var instance = pooled.Count > 0 ? pooled.Pop() : Instantiate(Prefab, Parent);
             instance.transform.SetParent(newParent != null ? newParent : Parent, false);
             instance.SetActive(true);
+            ObjectPoolHelper.Owners[instance] = this;
             return instance;
+        }
+
+        /// <summary>
+        /// Takes an instance back: inactive, under Parent, ready for the next Pop.
+        /// </summary>
+        public void Push(GameObject instance)
+        {
+            instance.SetActive(false);
+            instance.transform.SetParent(Parent, false);
+            pooled.Push(instance);
         }
     }
 }

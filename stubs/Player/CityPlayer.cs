@@ -17,6 +17,7 @@ namespace DotsCity.Player
     public sealed class CityPlayer : IDisposable
     {
         private readonly TextWriter output;
+        private RoadSceneRun roads;
 
         public CityPlayer(TextWriter output)
         {
@@ -42,6 +43,11 @@ namespace DotsCity.Player
             AddInactive<SceneBootstrapBase>("Bootstrap", null);
 
             PrintGroups();
+
+            if (options.Roads != null)
+            {
+                roads = new RoadSceneRun(output, World, options.Roads, options.SaveRoads);
+            }
         }
 
         /// <summary>A scene object: added inactive, given its serialized values, then activated, as loading a scene does.</summary>
@@ -71,6 +77,8 @@ namespace DotsCity.Player
                     PrintFrame();
                 }
             }
+
+            roads?.Finish();
         }
 
         private void PrintGroups()

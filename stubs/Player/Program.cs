@@ -25,10 +25,12 @@ namespace DotsCity.Player
 
     public sealed class PlayerOptions
     {
-        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS]";
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads]]";
 
         public int Frames { get; private set; } = 300;
         public float FrameTime { get; private set; } = 1f / 60f;
+        public string Roads { get; private set; }
+        public bool SaveRoads { get; private set; }
 
         public static PlayerOptions Parse(string[] args)
         {
@@ -48,12 +50,19 @@ namespace DotsCity.Player
                         options.FrameTime = frameTime;
                         i++;
                         break;
+                    case "--roads" when value != null:
+                        options.Roads = value;
+                        i++;
+                        break;
+                    case "--save-roads":
+                        options.SaveRoads = true;
+                        break;
                     default:
                         return null;
                 }
             }
 
-            return options;
+            return options.SaveRoads && options.Roads == null ? null : options;
         }
     }
 }

@@ -83,6 +83,7 @@ namespace Rentanix.DotsCity.RuntimeRoad.Custom
                 var dataItem = new RuntimeSegmentCustomPacked();
                 packedSegments.Add(dataItem);
                 dataItem.Position = segment.Position;
+                dataItem.LightStateContainer = segment.LightStateContainer;
 
                 foreach (var node in segment.GetNodes())
                 {
@@ -210,6 +211,7 @@ namespace Rentanix.DotsCity.RuntimeRoad.Custom
                 var unpackedSegment = new RuntimeSegmentCustom()
                 {
                     Position = packedSegment.Position,
+                    LightStateContainer = packedSegment.LightStateContainer,
                 };
 
                 foreach (var trafficNodePacked in packedSegment.Nodes)
@@ -222,7 +224,9 @@ namespace Rentanix.DotsCity.RuntimeRoad.Custom
                         trafficNodePacked.Data, false)
                     {
                         MinLocalPathIndex = trafficNodePacked.Data.MinLocalPathIndex,
-                        MaxLocalPathIndex = trafficNodePacked.Data.MaxLocalPathIndex
+                        MaxLocalPathIndex = trafficNodePacked.Data.MaxLocalPathIndex,
+                        NodeType = trafficNodePacked.Data.NodeType,
+                        LightIndex = trafficNodePacked.Data.LightIndex,
                     };
 
                     unpackedSegment.Nodes.Add(trafficNode);
@@ -342,6 +346,7 @@ namespace Rentanix.DotsCity.RuntimeRoad.Custom
                 Priority = path.Priority,
 
                 TrafficGroup = path.TrafficGroup,
+                RoadId = path.RoadId,
             };
 
             // Waypoints go into a new list, so changing one path's list does not change the

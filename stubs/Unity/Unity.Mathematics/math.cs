@@ -14,8 +14,10 @@ namespace Unity.Mathematics
         public static float3 abs(float3 x) => new float3(MathF.Abs(x.x), MathF.Abs(x.y), MathF.Abs(x.z));
 
         public static int min(int x, int y) => x < y ? x : y;
+        public static long min(long x, long y) => x < y ? x : y;
         public static float min(float x, float y) => float.IsNaN(y) || x < y ? x : y;
         public static int max(int x, int y) => x > y ? x : y;
+        public static long max(long x, long y) => x > y ? x : y;
         public static float max(float x, float y) => float.IsNaN(y) || x > y ? x : y;
         public static float3 max(float3 x, float3 y) => new float3(max(x.x, y.x), max(x.y, y.y), max(x.z, y.z));
 

@@ -36,6 +36,7 @@ namespace UnityEngine
             Time.deltaTime = scaled;
             Time.timeAsDouble += scaled;
             Time.frameCount++;
+            UnitySynchronizationContext.InstallOnThisThread();
 
             Initialization?.Invoke();
             RunStarts();
@@ -55,6 +56,7 @@ namespace UnityEngine
 
             RunStarts();
             Send(Message.Update);
+            UnitySynchronizationContext.ExecuteTasks();
             Resume(c => c.ReadyAfterUpdate);
             AfterUpdate?.Invoke();
             RunStarts();
@@ -139,6 +141,11 @@ namespace UnityEngine
             s_behaviours.Clear();
             pendingDestroy.Clear();
             Time.Reset();
+
+            if (System.Threading.SynchronizationContext.Current is UnitySynchronizationContext)
+            {
+                System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+            }
         }
     }
 }

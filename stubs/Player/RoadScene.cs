@@ -1,0 +1,154 @@
+// Stand-in for the Unity player: a scene holding the project's runtime road objects, the raw road
+// file they are fed from, and the print-out of the road network the world ends up with.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Rentanix.CityEditor.Utils;
+using Rentanix.DotsCity.RuntimeRoad;
+using Rentanix.DotsCity.RuntimeRoad.Custom;
+using Rentanix.DotsCity.Simulation.Pedestrian;
+using Rentanix.DotsCity.Simulation.Road;
+using Rentanix.Gameplay.Config.Road;
+using Unity.Collections;
+using Unity.Entities;
+using UnityEngine;
+
+namespace DotsCity.Player
+{
+    public static class RoadScene
+    {
+        /// <summary>
+        /// The road objects of the scene, with the values the scene gives them.
+        /// </summary>
+        public static (RuntimeRawSceneManager generator, RuntimeRoadManagerCustom manager) Build(Action<RuntimeRawSceneManager> setup = null)
+        {
+            var manager = AddInactive<RuntimeRoadManagerCustom>("Runtime Road Manager", null);
+            var generator = AddInactive<RuntimeRawSceneManager>("Runtime Raw Scene Manager", g =>
+            {
+                SetField(g, "lightStateContainer", ScriptableObject.CreateInstance<SharedLightStateContainer>());
+                SetField(g, "objectPoolSize", 4096);
+                SetField(g, "segmentPoolSize", 512);
+                setup?.Invoke(g);
+            });
+
+            return (generator, manager);
+        }
+
+        /// <summary>
+        /// Sets a serialized field of a scene object, as loading the scene does.
+        /// </summary>
+        public static void SetField(object target, string name, object value)
+        {
+            target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
+        }
+
+        private static T AddInactive<T>(string name, Action<T> setup) where T : Component
+        {
+            var gameObject = new GameObject(name);
+            gameObject.SetActive(false);
+            var component = gameObject.AddComponent<T>();
+            setup?.Invoke(component);
+            gameObject.SetActive(true);
+            return component;
+        }
+
+        /// <summary>
+        /// One polyline a line: the speed limit in m/s (0 for the default) and the waypoints as
+        /// x,y,z; blank lines and lines starting with # are skipped.
+        /// </summary>
+        public static List<RoadSceneUtils.RawPathData> Read(TextReader reader)
+        {
+            var paths = new List<RoadSceneUtils.RawPathData>();
+            string line;
+
+            while ((line = reader.ReadLine()) != null)
+            {
+                var parts = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+
+                if (parts.Length == 0 || parts[0].StartsWith("#"))
+                {
+                    continue;
+                }
+
+                var path = new RoadSceneUtils.RawPathData { SpeedLimit = float.Parse(parts[0], CultureInfo.InvariantCulture) };
+
+                foreach (var point in parts.Skip(1))
+                {
+                    var xyz = point.Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                    path.Waypoints.Add(new Vector3(xyz[0], xyz[1], xyz[2]));
+                }
+
+                if (path.Waypoints.Count < 2)
+                {
+                    throw new FormatException($"A road needs a speed limit and at least two points: '{line}'");
+                }
+
+                paths.Add(path);
+            }
+
+            return paths;
+        }
+
+        /// <summary>
+        /// Packs the manager's network into a road network asset, takes it out of the world and
+        /// puts the network loaded back from the asset in.
+        /// </summary>
+        public static RoadNetworkAsset SaveAndReload(RuntimeRoadManagerCustom manager)
+        {
+            var asset = ScriptableObject.CreateInstance<RoadNetworkAsset>();
+            var current = manager.Segments.ToList();
+            asset.Pack(current);
+            manager.RemoveSegments(current);
+            manager.AddSegments(asset.Unpack());
+            return asset;
+        }
+
+        public static void Print(TextWriter output, RuntimeRoadManagerCustom manager, World world)
+        {
+            var entityManager = world.EntityManager;
+            var graph = entityManager.CreateEntityQuery(ComponentType.ReadOnly<PathGraphSystem.Singleton>()).GetSingleton<PathGraphSystem.Singleton>();
+            var segments = manager.Segments;
+            int crossroads = segments.Count(s => s.Intersection);
+            output.WriteLine($"Road network: {segments.Count} segments ({segments.Count - crossroads} roads, {crossroads} crossroads)");
+
+            foreach (var segment in segments.OrderBy(s => s.CrossroadID))
+            {
+                var lights = manager.GetLightEntities(segment);
+                output.WriteLine($"  {(segment.Intersection ? "crossroad" : "road")} {segment.CrossroadID} at {Format(segment.Position)}: {segment.NodeCount} traffic nodes, {segment.AllPaths.Count} paths, {segment.PedestrianNodes.Count} pedestrian nodes ({segment.Nodes.Sum(n => (n.CrosswalkNodeRight != null ? 1 : 0) + (n.CrosswalkNodeLeft != null ? 1 : 0))} at crosswalks), {lights.Count} light handlers");
+
+                foreach (var node in segment.GetNodes())
+                {
+                    output.WriteLine($"    node {node.LocalNodeIndex} at {Format(node.Position)}: lanes {node.GetLaneCount(false)} out, {node.GetLaneCount(true)} in, light {node.LightIndex}, {node.NodeType}");
+                }
+
+                foreach (var path in segment.GetAllPaths())
+                {
+                    var data = graph.GetPathData(path.GlobalPathIndex);
+                    output.WriteLine($"    path {path.GlobalPathIndex}: node {segment.Nodes.First(n => segment.HasLocalPathIndex(n, path.LocalPathIndex)).LocalNodeIndex} lane {path.SourceLaneIndex} -> node {path.ConnectedNodeIndex} lane {path.ConnectedLaneIndex}, {data.PathLength:0.0} m, {path.SpeedLimit * 3.6f:0} km/h");
+                }
+
+                foreach (var light in lights)
+                {
+                    var handler = entityManager.GetComponentData<LightHandlerComponent>(light);
+                    var phases = entityManager.GetBuffer<LightHandlerStateElement>(light).AsNativeArray().ToArray().Select(p => $"{p.LightState} {p.Duration:0}s");
+                    output.WriteLine($"    light {entityManager.GetComponentData<LightHandlerID>(light).Value}: cycle {handler.CycleDuration:0} s ({string.Join(", ", phases)})");
+                }
+            }
+
+            int Count<T>() => entityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).CalculateEntityCount();
+            int paths = 0;
+
+            for (int i = 0; i < graph.allPaths.Length; i++)
+            {
+                paths += graph.GetPathData(i).PathIndex >= 0 ? 1 : 0;
+            }
+
+            output.WriteLine($"World: {Count<TrafficNodeComponent>()} traffic lane nodes, {paths} graph paths, {Count<NodeSettingsComponent>()} pedestrian nodes, {Count<LightHandlerComponent>()} light handlers");
+        }
+
+        private static string Format(Vector3 v) => string.Format(CultureInfo.InvariantCulture, "({0:0.#}, {1:0.#}, {2:0.#})", v.x, v.y, v.z);
+    }
+}

@@ -93,16 +93,19 @@ namespace DotsCity.Player
         }
 
         /// <summary>
-        /// Packs the manager's network into a road network asset, takes it out of the world and
-        /// puts the network loaded back from the asset in.
+        /// Packs the manager's network into a road network asset, loads it back, and replaces the
+        /// network in the world with the loaded one.
         /// </summary>
         public static RoadNetworkAsset SaveAndReload(RuntimeRoadManagerCustom manager)
         {
             var asset = ScriptableObject.CreateInstance<RoadNetworkAsset>();
             var current = manager.Segments.ToList();
             asset.Pack(current);
+            // The asset holds the packed nodes themselves, as saving would copy them; they are read
+            // back before the removed segments go back to the pools.
+            var loaded = asset.Unpack();
             manager.RemoveSegments(current);
-            manager.AddSegments(asset.Unpack());
+            manager.AddSegments(loaded);
             return asset;
         }
 

@@ -25,7 +25,7 @@ namespace DotsCity.Tests.Road
             new[] { new Vector3(302, 0, 3), new Vector3(400, 0, 3) });
 
         /// <summary>Player frames until done, as the generation runs on a worker thread meanwhile.</summary>
-        public static void FramesUntil(CityWorld city, System.Func<bool> done)
+        internal static void FramesUntil(CityWorld city, System.Func<bool> done)
         {
             var watch = System.Diagnostics.Stopwatch.StartNew();
 

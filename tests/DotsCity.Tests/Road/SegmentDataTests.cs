@@ -28,7 +28,7 @@ namespace DotsCity.Tests.Road
             return segment;
         }
 
-        public static void Near(Vector3 expected, Vector3 actual) => Assert.True(Vector3.Distance(expected, actual) < 1e-3f, $"expected {expected}, got {actual}");
+        internal static void Near(Vector3 expected, Vector3 actual) => Assert.True(Vector3.Distance(expected, actual) < 1e-3f, $"expected {expected}, got {actual}");
 
         [Fact]
         public void SegmentFromNodeSettingsAnswersPathAndLaneQueries()

@@ -18,6 +18,7 @@ namespace DotsCity.Player
     public sealed class CityPlayer : IDisposable
     {
         private readonly TextWriter output;
+        private RoadSceneRun roads;
 
         public CityPlayer(TextWriter output)
         {
@@ -43,6 +44,11 @@ namespace DotsCity.Player
             AddInactive<SceneBootstrapBase>("Bootstrap", null);
 
             PrintGroups();
+
+            if (options.Roads != null)
+            {
+                roads = new RoadSceneRun(output, World, options.Roads, options.SaveRoads);
+            }
         }
 
         /// <summary>The authoring objects of the city's sub-scene, baked into the world when it loads.</summary>
@@ -80,6 +86,8 @@ namespace DotsCity.Player
                     PrintFrame();
                 }
             }
+
+            roads?.Finish();
         }
 
         private void PrintGroups()

@@ -102,6 +102,10 @@ namespace Rentanix.DotsCity.Simulation.Road
                     {
                         materialMeshInfoLookup.SetComponentEnabled(light.YellowEntity, false);
                     }
+                    else if (light.RedEntity != Entity.Null)
+                    {
+                        materialMeshInfoLookup.SetComponentEnabled(light.RedEntity, false);
+                    }
                     break;
             }
 

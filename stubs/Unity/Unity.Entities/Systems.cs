@@ -54,7 +54,8 @@ namespace Unity.Entities
         internal bool ShouldRun()
         {
             if (Required.Count > 0) return Required.All(q => !q.IsEmptyIgnoreFilter);
-            if (RequireMatching) return Queries.Any(q => !q.IsEmptyIgnoreFilter);
+            // Queries a system builds while updating are known only after its first update.
+            if (RequireMatching) return Queries.Count == 0 || Queries.Any(q => !q.IsEmptyIgnoreFilter);
             return true;
         }
 

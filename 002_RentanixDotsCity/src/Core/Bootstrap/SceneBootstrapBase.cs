@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using Rentanix.DotsCity.Core.Destroy;
+using Rentanix.DotsCity.Simulation.Road;
 using UnityEngine;
 
 namespace Rentanix.DotsCity.Core.Bootstrap
@@ -43,6 +43,9 @@ namespace Rentanix.DotsCity.Core.Bootstrap
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<CalcCameraCustomCullingPreinitSystem, CullSimulationGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<CullStaticPhysicsSystem, MainThreadEventGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<RevertCulledPhysicsSystem, MainThreadEventGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<LightHandlerSwitchSystem, SimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<WorldLightListenerSystem, SimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<WorldLightSwitchSystem, SimulationGroup>();
 
             Loaded = true;
             OnEntityLoaded?.Invoke();

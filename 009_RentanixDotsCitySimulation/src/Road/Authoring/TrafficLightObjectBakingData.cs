@@ -1,4 +1,3 @@
-using Rentanix.DotsCity.Constans;
 using Rentanix.Extensions;
 using Rentanix.Gameplay.Road;
 using Unity.Collections;

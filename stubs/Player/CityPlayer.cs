@@ -80,10 +80,12 @@ namespace DotsCity.Player
             for (int i = 0; i < frames; i++)
             {
                 PlayerLoopHost.RunFrame(frameTime);
+                roads?.Frame();
 
                 if (i == frames - 1 || (i + 1) % 60 == 0)
                 {
                     PrintFrame();
+                    roads?.PrintLights();
                 }
             }
 

@@ -1,8 +1,15 @@
 // Stand-in for the Unity player: the --roads run, feeding the road file to the scene's generator
 // and printing the network once the frames are over.
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using Rentanix.DotsCity.Hybrid.Baker.Road;
 using Rentanix.DotsCity.RuntimeRoad;
+using Rentanix.DotsCity.RuntimeRoad.Custom;
+using Rentanix.DotsCity.Simulation.Road;
 using Unity.Entities;
+using Unity.Rendering;
+using Unity.Scenes;
 using UnityEngine;
 
 namespace DotsCity.Player
@@ -13,6 +20,8 @@ namespace DotsCity.Player
         private readonly World world;
         private readonly bool saveRoads;
         private readonly RuntimeRoadManagerCustom manager;
+        private readonly List<RuntimeSegmentCustom> segments;
+        private RuntimeSegmentCustom litCrossroad;
 
         public RoadSceneRun(TextWriter output, World world, string file, bool saveRoads)
         {
@@ -24,8 +33,75 @@ namespace DotsCity.Player
             var paths = RoadScene.Read(reader);
             var (generator, roadManager) = RoadScene.Build();
             manager = roadManager;
-            var segments = generator.CreateRoads(paths);
+            segments = generator.CreateRoads(paths);
+            var lights = new GameObject("Traffic Light Service").AddComponent<TrafficLightHybridService>();
+            lights.OnStateChanged += (id, state) => output.WriteLine($"[frame {Time.frameCount}] light {id} -> {state}");
             output.WriteLine($"[frame {Time.frameCount}] {paths.Count} raw roads from {file} generated into {segments.Count} segments");
+        }
+
+        /// <summary>
+        /// Once the first lit crossroad has its light handlers, a sub-scene with a traffic light of
+        /// one frame for each of them is loaded at the crossroad.
+        /// </summary>
+        public void Frame()
+        {
+            if (litCrossroad != null)
+            {
+                return;
+            }
+
+            litCrossroad = segments.FirstOrDefault(s => manager.GetLightEntities(s).Count > 0);
+            if (litCrossroad == null)
+            {
+                return;
+            }
+
+            var handlers = manager.GetLightEntities(litCrossroad);
+            var subScene = new GameObject("Traffic Light SubScene");
+            subScene.SetActive(false);
+            var content = subScene.AddComponent<SubScene>().Content;
+
+            for (int i = 0; i < handlers.Count; i++)
+            {
+                var light = new GameObject($"Traffic Light {i}").AddComponent<TrafficLightObject>();
+                light.transform.SetParent(content, false);
+                light.transform.position = litCrossroad.Position + new Vector3(i * 4, 0, 0);
+                light.LightHandlerID = world.EntityManager.GetComponentData<LightHandlerID>(handlers[i]).Value;
+                var frame = TrafficLightConverterUtils.CreateFrame(light, 0);
+                frame.Red = Lamp(frame, "Red");
+                frame.Yellow = Lamp(frame, "Yellow");
+                frame.Green = Lamp(frame, "Green");
+            }
+
+            subScene.SetActive(true);
+            output.WriteLine($"[frame {Time.frameCount}] traffic lights of crossroad {litCrossroad.CrossroadID} loaded");
+        }
+
+        private static GameObject Lamp(TrafficLightFrame frame, string name)
+        {
+            var lamp = new GameObject(name);
+            lamp.transform.SetParent(frame.transform, false);
+            return lamp;
+        }
+
+        /// <summary>Each light handler's state and each traffic-light frame's lit lamps.</summary>
+        public void PrintLights()
+        {
+            var entityManager = world.EntityManager;
+
+            foreach (var handler in entityManager.CreateEntityQuery(typeof(LightHandlerComponent), typeof(LightHandlerID)).ToEntityArray(Unity.Collections.Allocator.Temp))
+            {
+                output.WriteLine($"  light {entityManager.GetComponentData<LightHandlerID>(handler).Value}: {entityManager.GetComponentData<LightHandlerComponent>(handler).State}");
+            }
+
+            foreach (var frame in entityManager.CreateEntityQuery(typeof(LightFrameData), typeof(LightHandlerID)).ToEntityArray(Unity.Collections.Allocator.Temp))
+            {
+                var data = entityManager.GetComponentData<LightFrameData>(frame);
+                var lit = new[] { ("red", data.RedEntity), ("yellow", data.YellowEntity), ("green", data.GreenEntity) }
+                    .Where(lamp => lamp.Item2 != Entity.Null && entityManager.IsComponentEnabled<MaterialMeshInfo>(lamp.Item2))
+                    .Select(lamp => lamp.Item1);
+                output.WriteLine($"  frame of light {entityManager.GetComponentData<LightHandlerID>(frame).Value} at {data.IndexPosition}: {string.Join("+", lit.DefaultIfEmpty("dark"))}");
+            }
         }
 
         public void Finish()

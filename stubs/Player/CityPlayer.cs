@@ -60,7 +60,7 @@ namespace DotsCity.Player
         }
 
         /// <summary>A scene object: added inactive, given its serialized values, then activated, as loading a scene does.</summary>
-        private static T AddInactive<T>(string name, Action<T> setup) where T : Component
+        public static T AddInactive<T>(string name, Action<T> setup) where T : Component
         {
             var gameObject = new GameObject(name);
             gameObject.SetActive(false);

@@ -25,8 +25,8 @@ namespace DotsCity.Player
         /// </summary>
         public static (RuntimeRawSceneManager generator, RuntimeRoadManagerCustom manager) Build(Action<RuntimeRawSceneManager> setup = null)
         {
-            var manager = AddInactive<RuntimeRoadManagerCustom>("Runtime Road Manager", null);
-            var generator = AddInactive<RuntimeRawSceneManager>("Runtime Raw Scene Manager", g =>
+            var manager = CityPlayer.AddInactive<RuntimeRoadManagerCustom>("Runtime Road Manager", null);
+            var generator = CityPlayer.AddInactive<RuntimeRawSceneManager>("Runtime Raw Scene Manager", g =>
             {
                 SetField(g, "lightStateContainer", ScriptableObject.CreateInstance<SharedLightStateContainer>());
                 SetField(g, "objectPoolSize", 4096);
@@ -43,16 +43,6 @@ namespace DotsCity.Player
         public static void SetField(object target, string name, object value)
         {
             target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
-        }
-
-        private static T AddInactive<T>(string name, Action<T> setup) where T : Component
-        {
-            var gameObject = new GameObject(name);
-            gameObject.SetActive(false);
-            var component = gameObject.AddComponent<T>();
-            setup?.Invoke(component);
-            gameObject.SetActive(true);
-            return component;
         }
 
         /// <summary>

@@ -23,15 +23,7 @@ namespace DotsCity.Tests
         public EntityManager EntityManager => World.EntityManager;
 
         /// <summary>A scene object: created inactive, given its serialized values, then activated.</summary>
-        public static T Add<T>(string name, Action<T> setup = null) where T : Component
-        {
-            var gameObject = new GameObject(name);
-            gameObject.SetActive(false);
-            var component = gameObject.AddComponent<T>();
-            setup?.Invoke(component);
-            gameObject.SetActive(true);
-            return component;
-        }
+        public static T Add<T>(string name, Action<T> setup = null) where T : Component => DotsCity.Player.CityPlayer.AddInactive(name, setup);
 
         public void Frames(int count, float frameTime = 1f / 60f)
         {

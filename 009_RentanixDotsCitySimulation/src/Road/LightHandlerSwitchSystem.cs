@@ -63,27 +63,37 @@ namespace Rentanix.DotsCity.Simulation.Road
             }
         }
 
+        /// <summary>
+        /// Frames whose handler is gone wait again, and waiting frames get the handler of their ID.
+        /// </summary>
         private void BindFrames(ref SystemState state)
         {
-            if (unboundFrameQuery.IsEmpty)
-            {
-                return;
-            }
-
+            var entityManager = state.EntityManager;
             var commandBuffer = new EntityCommandBuffer(Unity.Collections.Allocator.Temp);
 
-            foreach (var (handlerId, handler) in SystemAPI.Query<RefRO<LightHandlerID>>().WithAll<LightHandlerComponent>().WithEntityAccess())
+            foreach (var (handler, frame) in SystemAPI.Query<RefRO<LightFrameHandlerEntityComponent>>().WithAll<LightHandlerID>().WithEntityAccess())
             {
-                foreach (var (frameId, frame) in SystemAPI.Query<RefRO<LightHandlerID>>().WithAll<LightFrameData>().WithNone<LightFrameHandlerEntityComponent>().WithEntityAccess())
+                if (!entityManager.Exists(handler.ValueRO.RelatedEntityHandler))
                 {
-                    if (frameId.ValueRO.Value == handlerId.ValueRO.Value)
+                    commandBuffer.RemoveComponent<LightFrameHandlerEntityComponent>(frame);
+                }
+            }
+
+            if (!unboundFrameQuery.IsEmpty)
+            {
+                foreach (var (handlerId, handler) in SystemAPI.Query<RefRO<LightHandlerID>>().WithAll<LightHandlerComponent>().WithEntityAccess())
+                {
+                    foreach (var (frameId, frame) in SystemAPI.Query<RefRO<LightHandlerID>>().WithAll<LightFrameData>().WithNone<LightFrameHandlerEntityComponent>().WithEntityAccess())
                     {
-                        commandBuffer.AddComponent(frame, new LightFrameHandlerEntityComponent { RelatedEntityHandler = handler });
+                        if (frameId.ValueRO.Value == handlerId.ValueRO.Value)
+                        {
+                            commandBuffer.AddComponent(frame, new LightFrameHandlerEntityComponent { RelatedEntityHandler = handler });
+                        }
                     }
                 }
             }
 
-            commandBuffer.Playback(state.EntityManager);
+            commandBuffer.Playback(entityManager);
             commandBuffer.Dispose();
         }
     }

@@ -24,60 +24,20 @@ namespace Unity.Entities
         public EntityQueryBuilder WithAll<T1, T2, T3, T4, T5, T6, T7>() { Desc.Add(Desc.All, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5), typeof(T6), typeof(T7)); return this; }
         public EntityQueryBuilder WithAllRW<T1>() { Desc.Add(Desc.All, typeof(T1)); return this; }
         public EntityQueryBuilder WithAllRW<T1, T2>() { Desc.Add(Desc.All, typeof(T1), typeof(T2)); return this; }
-        public EntityQueryBuilder WithAllRW<T1, T2, T3>() { Desc.Add(Desc.All, typeof(T1), typeof(T2), typeof(T3)); return this; }
-        public EntityQueryBuilder WithAllRW<T1, T2, T3, T4>() { Desc.Add(Desc.All, typeof(T1), typeof(T2), typeof(T3), typeof(T4)); return this; }
-        public EntityQueryBuilder WithAllRW<T1, T2, T3, T4, T5>() { Desc.Add(Desc.All, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5)); return this; }
-        public EntityQueryBuilder WithAllRW<T1, T2, T3, T4, T5, T6>() { Desc.Add(Desc.All, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5), typeof(T6)); return this; }
-        public EntityQueryBuilder WithAllRW<T1, T2, T3, T4, T5, T6, T7>() { Desc.Add(Desc.All, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5), typeof(T6), typeof(T7)); return this; }
         public EntityQueryBuilder WithAny<T1>() { Desc.Add(Desc.Any, typeof(T1)); return this; }
         public EntityQueryBuilder WithAny<T1, T2>() { Desc.Add(Desc.Any, typeof(T1), typeof(T2)); return this; }
-        public EntityQueryBuilder WithAny<T1, T2, T3>() { Desc.Add(Desc.Any, typeof(T1), typeof(T2), typeof(T3)); return this; }
-        public EntityQueryBuilder WithAny<T1, T2, T3, T4>() { Desc.Add(Desc.Any, typeof(T1), typeof(T2), typeof(T3), typeof(T4)); return this; }
-        public EntityQueryBuilder WithAny<T1, T2, T3, T4, T5>() { Desc.Add(Desc.Any, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5)); return this; }
-        public EntityQueryBuilder WithAny<T1, T2, T3, T4, T5, T6>() { Desc.Add(Desc.Any, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5), typeof(T6)); return this; }
-        public EntityQueryBuilder WithAny<T1, T2, T3, T4, T5, T6, T7>() { Desc.Add(Desc.Any, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5), typeof(T6), typeof(T7)); return this; }
         public EntityQueryBuilder WithNone<T1>() { Desc.Add(Desc.None, typeof(T1)); return this; }
         public EntityQueryBuilder WithNone<T1, T2>() { Desc.Add(Desc.None, typeof(T1), typeof(T2)); return this; }
         public EntityQueryBuilder WithNone<T1, T2, T3>() { Desc.Add(Desc.None, typeof(T1), typeof(T2), typeof(T3)); return this; }
-        public EntityQueryBuilder WithNone<T1, T2, T3, T4>() { Desc.Add(Desc.None, typeof(T1), typeof(T2), typeof(T3), typeof(T4)); return this; }
-        public EntityQueryBuilder WithNone<T1, T2, T3, T4, T5>() { Desc.Add(Desc.None, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5)); return this; }
-        public EntityQueryBuilder WithNone<T1, T2, T3, T4, T5, T6>() { Desc.Add(Desc.None, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5), typeof(T6)); return this; }
-        public EntityQueryBuilder WithNone<T1, T2, T3, T4, T5, T6, T7>() { Desc.Add(Desc.None, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5), typeof(T6), typeof(T7)); return this; }
         public EntityQueryBuilder WithDisabled<T1>() { Desc.Add(Desc.Disabled, typeof(T1)); return this; }
         public EntityQueryBuilder WithDisabled<T1, T2>() { Desc.Add(Desc.Disabled, typeof(T1), typeof(T2)); return this; }
         public EntityQueryBuilder WithDisabled<T1, T2, T3>() { Desc.Add(Desc.Disabled, typeof(T1), typeof(T2), typeof(T3)); return this; }
-        public EntityQueryBuilder WithDisabled<T1, T2, T3, T4>() { Desc.Add(Desc.Disabled, typeof(T1), typeof(T2), typeof(T3), typeof(T4)); return this; }
-        public EntityQueryBuilder WithDisabled<T1, T2, T3, T4, T5>() { Desc.Add(Desc.Disabled, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5)); return this; }
-        public EntityQueryBuilder WithDisabled<T1, T2, T3, T4, T5, T6>() { Desc.Add(Desc.Disabled, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5), typeof(T6)); return this; }
-        public EntityQueryBuilder WithDisabled<T1, T2, T3, T4, T5, T6, T7>() { Desc.Add(Desc.Disabled, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5), typeof(T6), typeof(T7)); return this; }
         public EntityQueryBuilder WithDisabledRW<T1>() { Desc.Add(Desc.Disabled, typeof(T1)); return this; }
         public EntityQueryBuilder WithDisabledRW<T1, T2>() { Desc.Add(Desc.Disabled, typeof(T1), typeof(T2)); return this; }
-        public EntityQueryBuilder WithDisabledRW<T1, T2, T3>() { Desc.Add(Desc.Disabled, typeof(T1), typeof(T2), typeof(T3)); return this; }
-        public EntityQueryBuilder WithDisabledRW<T1, T2, T3, T4>() { Desc.Add(Desc.Disabled, typeof(T1), typeof(T2), typeof(T3), typeof(T4)); return this; }
-        public EntityQueryBuilder WithDisabledRW<T1, T2, T3, T4, T5>() { Desc.Add(Desc.Disabled, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5)); return this; }
-        public EntityQueryBuilder WithDisabledRW<T1, T2, T3, T4, T5, T6>() { Desc.Add(Desc.Disabled, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5), typeof(T6)); return this; }
-        public EntityQueryBuilder WithDisabledRW<T1, T2, T3, T4, T5, T6, T7>() { Desc.Add(Desc.Disabled, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5), typeof(T6), typeof(T7)); return this; }
         public EntityQueryBuilder WithPresent<T1>() { Desc.Add(Desc.Present, typeof(T1)); return this; }
-        public EntityQueryBuilder WithPresent<T1, T2>() { Desc.Add(Desc.Present, typeof(T1), typeof(T2)); return this; }
-        public EntityQueryBuilder WithPresent<T1, T2, T3>() { Desc.Add(Desc.Present, typeof(T1), typeof(T2), typeof(T3)); return this; }
-        public EntityQueryBuilder WithPresent<T1, T2, T3, T4>() { Desc.Add(Desc.Present, typeof(T1), typeof(T2), typeof(T3), typeof(T4)); return this; }
-        public EntityQueryBuilder WithPresent<T1, T2, T3, T4, T5>() { Desc.Add(Desc.Present, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5)); return this; }
-        public EntityQueryBuilder WithPresent<T1, T2, T3, T4, T5, T6>() { Desc.Add(Desc.Present, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5), typeof(T6)); return this; }
-        public EntityQueryBuilder WithPresent<T1, T2, T3, T4, T5, T6, T7>() { Desc.Add(Desc.Present, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5), typeof(T6), typeof(T7)); return this; }
         public EntityQueryBuilder WithPresentRW<T1>() { Desc.Add(Desc.Present, typeof(T1)); return this; }
         public EntityQueryBuilder WithPresentRW<T1, T2>() { Desc.Add(Desc.Present, typeof(T1), typeof(T2)); return this; }
-        public EntityQueryBuilder WithPresentRW<T1, T2, T3>() { Desc.Add(Desc.Present, typeof(T1), typeof(T2), typeof(T3)); return this; }
-        public EntityQueryBuilder WithPresentRW<T1, T2, T3, T4>() { Desc.Add(Desc.Present, typeof(T1), typeof(T2), typeof(T3), typeof(T4)); return this; }
-        public EntityQueryBuilder WithPresentRW<T1, T2, T3, T4, T5>() { Desc.Add(Desc.Present, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5)); return this; }
-        public EntityQueryBuilder WithPresentRW<T1, T2, T3, T4, T5, T6>() { Desc.Add(Desc.Present, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5), typeof(T6)); return this; }
-        public EntityQueryBuilder WithPresentRW<T1, T2, T3, T4, T5, T6, T7>() { Desc.Add(Desc.Present, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5), typeof(T6), typeof(T7)); return this; }
         public EntityQueryBuilder WithAbsent<T1>() { Desc.Add(Desc.Absent, typeof(T1)); return this; }
-        public EntityQueryBuilder WithAbsent<T1, T2>() { Desc.Add(Desc.Absent, typeof(T1), typeof(T2)); return this; }
-        public EntityQueryBuilder WithAbsent<T1, T2, T3>() { Desc.Add(Desc.Absent, typeof(T1), typeof(T2), typeof(T3)); return this; }
-        public EntityQueryBuilder WithAbsent<T1, T2, T3, T4>() { Desc.Add(Desc.Absent, typeof(T1), typeof(T2), typeof(T3), typeof(T4)); return this; }
-        public EntityQueryBuilder WithAbsent<T1, T2, T3, T4, T5>() { Desc.Add(Desc.Absent, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5)); return this; }
-        public EntityQueryBuilder WithAbsent<T1, T2, T3, T4, T5, T6>() { Desc.Add(Desc.Absent, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5), typeof(T6)); return this; }
-        public EntityQueryBuilder WithAbsent<T1, T2, T3, T4, T5, T6, T7>() { Desc.Add(Desc.Absent, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5), typeof(T6), typeof(T7)); return this; }
 
         public EntityQueryBuilder WithOptions(EntityQueryOptions options)
         {

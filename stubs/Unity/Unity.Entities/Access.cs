@@ -146,13 +146,6 @@ namespace Unity.Entities
 
         public NativeArray<T> AsNativeArray() => new NativeArray<T>(Data.Items, 0, Data.Length, Allocator.None);
 
-        public NativeArray<T> ToNativeArray(Allocator allocator)
-        {
-            var copy = new T[Data.Length];
-            Array.Copy(Data.Items, copy, Data.Length);
-            return new NativeArray<T>(copy, 0, copy.Length, allocator);
-        }
-
         public IEnumerator<T> GetEnumerator()
         {
             for (int i = 0; i < Data.Length; i++) yield return Data.Items[i];
@@ -173,13 +166,6 @@ namespace Unity.Entities
         }
 
         public bool HasComponent(Entity entity) => Store.Has(entity, type);
-        public bool HasComponent(Entity entity, out bool entityExists)
-        {
-            entityExists = Store.Exists(entity);
-            return HasComponent(entity);
-        }
-
-        public bool EntityExists(Entity entity) => Store.Exists(entity);
 
         private ComponentColumn<T> Column(Entity entity, out int slot) => (ComponentColumn<T>)Store.GetColumnSlot(entity, type, out slot);
 
@@ -195,8 +181,6 @@ namespace Unity.Entities
             return HasComponent(entity);
         }
 
-        public RefRW<T> GetRefRW(Entity entity) => new RefRW<T>(Column(entity, out var slot).Data, slot);
-        public RefRO<T> GetRefRO(Entity entity) => new RefRO<T>(Column(entity, out var slot).Data, slot);
 
         public bool IsComponentEnabled(Entity entity)
         {
@@ -211,7 +195,6 @@ namespace Unity.Entities
             column.Enabled[slot] = value;
         }
 
-        public EnabledRefRW<T2> GetEnabledRefRW<T2>(Entity entity) where T2 : struct, IEnableableComponent => new EnabledRefRW<T2>(Store.GetColumnSlot(entity, type, out var slot).Enabled, slot);
 
         public void Update(ref SystemState state) { }
         public void Update(SystemBase system) { }
@@ -230,7 +213,6 @@ namespace Unity.Entities
 
         public bool HasBuffer(Entity entity) => Store.Has(entity, type);
         public bool HasComponent(Entity entity) => Store.Has(entity, type);
-        public bool EntityExists(Entity entity) => Store.Exists(entity);
 
         public DynamicBuffer<T> this[Entity entity] => new DynamicBuffer<T>(((BufferColumn<T>)Store.GetColumnSlot(entity, type, out var slot)).Data[slot]);
 
@@ -239,14 +221,6 @@ namespace Unity.Entities
             buffer = HasBuffer(entity) ? this[entity] : default;
             return HasBuffer(entity);
         }
-
-        public bool IsBufferEnabled(Entity entity)
-        {
-            var column = Store.GetColumnSlot(entity, type, out var slot);
-            return column.Enabled == null || column.Enabled[slot];
-        }
-
-        public void SetBufferEnabled(Entity entity, bool value) => Store.GetColumnSlot(entity, type, out var slot).Enabled[slot] = value;
 
         public void Update(ref SystemState state) { }
         public void Update(SystemBase system) { }
@@ -318,8 +292,6 @@ namespace Unity.Entities
 
         public BufferAccessor<T> GetBufferAccessor<T>(ref BufferTypeHandle<T> handle) where T : struct, IBufferElementData =>
             Chunk.Column(handle.Type) is BufferColumn<T> column ? new BufferAccessor<T>(column.Data, Chunk.Count) : default;
-
-        public bool Has<T>(ref ComponentTypeHandle<T> handle) => Chunk.Archetype.Has(handle.Type);
 
         public bool IsComponentEnabled<T>(ref ComponentTypeHandle<T> handle, int index)
         {

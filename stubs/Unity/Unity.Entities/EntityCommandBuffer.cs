@@ -90,8 +90,6 @@ namespace Unity.Entities
             return new DynamicBuffer<T>(data);
         }
 
-        public DynamicBuffer<T> SetBuffer<T>(Entity entity) where T : struct, IBufferElementData => AddBuffer<T>(entity);
-
         public void AppendToBuffer<T>(Entity entity, T element) where T : struct, IBufferElementData => Record((m, map) => m.GetBuffer<T>(map.Map(entity)).Add(Fix(element, map)));
 
         public void Playback(EntityManager manager)

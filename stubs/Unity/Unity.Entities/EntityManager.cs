@@ -9,8 +9,6 @@ namespace Unity.Entities
     public struct EntityArchetype
     {
         internal Archetype Archetype;
-
-        public bool Valid => Archetype != null;
     }
 
     public struct EntityManager
@@ -164,9 +162,6 @@ namespace Unity.Entities
         public void AddSharedComponent<T>(Entity entity, T value) where T : struct, ISharedComponentData => Store.SetShared(entity, TypeManager.Index<T>(), value);
         public void SetSharedComponent<T>(Entity entity, T value) where T : struct, ISharedComponentData => Store.SetShared(entity, TypeManager.Index<T>(), value);
         public T GetSharedComponent<T>(Entity entity) where T : struct, ISharedComponentData => (T)Store.GetShared(entity, TypeManager.Index<T>());
-        public void AddSharedComponentManaged<T>(Entity entity, T value) where T : struct, ISharedComponentData => AddSharedComponent(entity, value);
-        public void SetSharedComponentManaged<T>(Entity entity, T value) where T : struct, ISharedComponentData => SetSharedComponent(entity, value);
-        public T GetSharedComponentManaged<T>(Entity entity) where T : struct, ISharedComponentData => GetSharedComponent<T>(entity);
 
         public EntityQuery CreateEntityQuery(params ComponentType[] types)
         {

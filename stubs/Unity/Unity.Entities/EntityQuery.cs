@@ -209,8 +209,6 @@ namespace Unity.Entities
 
         public void ResetFilter() => Data.SharedFilters.Clear();
 
-        public void CompleteDependency() { }
-
         /// <summary>The Transforms the query's entities hold as components, in query order.</summary>
         public UnityEngine.Jobs.TransformAccessArray GetTransformAccessArray()
         {

@@ -190,7 +190,5 @@ namespace Unity.Entities
         public ComponentTypeHandle<T> GetComponentTypeHandle<T>(bool isReadOnly = false) => new ComponentTypeHandle<T>(isReadOnly);
         public BufferTypeHandle<T> GetBufferTypeHandle<T>(bool isReadOnly = false) where T : struct, IBufferElementData => new BufferTypeHandle<T>(isReadOnly);
         public EntityTypeHandle GetEntityTypeHandle() => default;
-
-        public void CompleteDependency() => Data.Dependency.Complete();
     }
 }

@@ -72,8 +72,6 @@ namespace Unity.Entities
             return data;
         }
 
-        public SystemHandle CreateSystem<T>() where T : struct, ISystem => CreateSystemData(typeof(T)).Handle;
-        public SystemHandle CreateSystem(Type type) => CreateSystemData(type).Handle;
         public T CreateSystemManaged<T>() where T : ComponentSystemBase => (T)CreateSystemData(typeof(T)).Instance;
 
         public SystemHandle GetOrCreateSystem<T>() where T : struct, ISystem => (Find(typeof(T)) ?? CreateSystemData(typeof(T))).Handle;
@@ -161,9 +159,6 @@ namespace Unity.Entities
         public string Name => world.Name;
 
         public SystemHandle GetExistingUnmanagedSystem<T>() where T : struct, ISystem => world.GetExistingSystem<T>();
-
-        /// <summary>The system's own struct, as the world keeps it boxed.</summary>
-        public ref T GetUnsafeSystemRef<T>(SystemHandle system) where T : struct, ISystem => ref Unsafe.Unbox<T>(system.Data.Instance);
 
         public ref SystemState ResolveSystemStateRef(SystemHandle system)
         {

@@ -18,7 +18,6 @@ namespace UnityEngine.Jobs
             _transforms = new List<Transform>(capacity);
         }
 
-        public bool isCreated => _transforms != null;
         public int length => _transforms.Count;
 
         public Transform this[int index]

@@ -103,14 +103,6 @@ namespace UnityEngine.UIElements
                 callbacks.Add(new Registration(typeof(TEventType), callback, useTrickleDown, e => callback((TEventType)e)));
         }
 
-        public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
-            where TEventType : EventBase<TEventType>, new()
-        {
-            var i = FindCallback(typeof(TEventType), callback, useTrickleDown);
-            if (i >= 0)
-                callbacks.RemoveAt(i);
-        }
-
         // As in the engine, an element outside a panel sends nothing. With no picking, an event without a
         // target goes to the element it is sent to.
         public void SendEvent(EventBase e)

@@ -89,11 +89,6 @@ namespace UnityEngine
             return coroutine;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            routine?.Stop();
-        }
-
         public void StopAllCoroutines()
         {
             foreach (var coroutine in PlayerLoopHost.coroutines.ToArray())

@@ -76,17 +76,6 @@ namespace UnityEngine
             PlayerLoopHost.pendingDestroy.Add(obj);
         }
 
-        public static void DestroyImmediate(Object obj)
-        {
-            if (obj is Transform)
-            {
-                Debug.LogError("Destroying the Transform component is not permitted. Destroy the GameObject instead.");
-                return;
-            }
-
-            obj?.DestroyNow();
-        }
-
         // A member-wise copy with its own identity; engine types copy the state they must not share.
         internal virtual Object Clone()
         {

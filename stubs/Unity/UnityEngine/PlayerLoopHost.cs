@@ -49,6 +49,7 @@ namespace UnityEngine
                 Time.deltaTime = fixedDelta;
                 RunStarts();
                 Send(Message.FixedUpdate);
+                Physics.Simulate(fixedDelta);
                 Resume(c => c.wait == Coroutine.Wait.FixedUpdate);
                 Time.inFixedTimeStep = false;
                 Time.deltaTime = scaled;

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
+{
+    public class TrafficSettings : MonoBehaviour
+    {
+        public TrafficSettingsConfig TrafficSettingsConfig;
+    }
+}

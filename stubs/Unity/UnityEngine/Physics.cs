@@ -1,0 +1,49 @@
+// Stand-in for UnityEngine.Physics (Unity engine): raycasts against colliders, and the fixed step moving rigidbodies.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public static class Physics
+    {
+        internal static readonly Vector3 gravity = new Vector3(0f, -9.81f, 0f);
+        internal static readonly List<Collider> colliders = new List<Collider>();
+        internal static readonly List<Rigidbody> bodies = new List<Rigidbody>();
+
+        // The nearest hit within maxDistance on a collider of an active object whose layer is in layerMask.
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
+        {
+            hitInfo = default;
+            float length = direction.magnitude;
+            if (length < 1e-6f || !(maxDistance > 0f))
+            {
+                return false;
+            }
+
+            colliders.RemoveAll(c => c.destroyed);
+            foreach (var collider in colliders)
+            {
+                if (collider.gameObject.activeInHierarchy && (layerMask & (1 << collider.gameObject.layer)) != 0 &&
+                    collider.Raycast(origin, direction / length, out var hit) && hit.distance <= maxDistance &&
+                    (hitInfo.colliderInstanceID == 0 || hit.distance < hitInfo.distance))
+                {
+                    hitInfo = hit;
+                }
+            }
+
+            return hitInfo.colliderInstanceID != 0;
+        }
+
+        // Unity's physics step, run by the player loop after the FixedUpdate messages.
+        internal static void Simulate(float deltaTime)
+        {
+            bodies.RemoveAll(b => b.destroyed);
+            foreach (var body in bodies.ToArray())
+            {
+                if (body.gameObject.activeInHierarchy)
+                {
+                    body.Step(deltaTime);
+                }
+            }
+        }
+    }
+}

@@ -37,6 +37,11 @@ namespace Rentanix.DotsCity.Simulation.Mono
         {
             rb = GetComponent<Rigidbody>();
             vehicleInput = GetComponent<IVehicleInput>();
+
+            foreach (var wheel in AllWheels)
+            {
+                wheel.SpringLength = SpringRestLength;
+            }
         }
 
         private void OnEnable()

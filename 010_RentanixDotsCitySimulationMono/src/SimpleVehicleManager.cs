@@ -85,9 +85,7 @@ namespace Rentanix.DotsCity.Simulation.Mono
 
             for (int i = 0; i < vehicles.Count; i++)
             {
-                // A zero hit point counts as no ground, so a real hit exactly at the world origin
-                // would read as airborne.
-                vehicles[i].IsGrounded = results[i].point != default;
+                vehicles[i].IsGrounded = results[i].colliderInstanceID != 0;
             }
 
             TickFixed();

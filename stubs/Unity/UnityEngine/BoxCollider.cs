@@ -15,7 +15,6 @@ namespace UnityEngine
             var toLocal = transform.worldToLocalMatrix;
             float[] o = Axes(toLocal.MultiplyPoint3x4(origin) - center), d = Axes(toLocal.MultiplyVector(direction)), half = Axes(size * 0.5f);
             float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
-            int axis = -1;
             for (int k = 0; k < 3; k++)
             {
                 if (d[k] == 0f)
@@ -34,17 +33,12 @@ namespace UnityEngine
                     (t1, t2) = (t2, t1);
                 }
 
-                if (t1 > enter)
-                {
-                    enter = t1;
-                    axis = k;
-                }
-
+                enter = System.MathF.Max(enter, t1);
                 exit = System.MathF.Min(exit, t2);
             }
 
             // Local and world ray parameters agree, since the direction was mapped linearly with the origin.
-            if (axis < 0 || enter < 0f || enter > exit)
+            if (enter < 0f || enter > exit)
             {
                 return false;
             }
@@ -52,7 +46,6 @@ namespace UnityEngine
             hit = new RaycastHit
             {
                 point = origin + direction * enter,
-                normal = transform.rotation * Axis(axis, d[axis] > 0f ? -1f : 1f),
                 distance = enter,
                 colliderInstanceID = GetInstanceID()
             };

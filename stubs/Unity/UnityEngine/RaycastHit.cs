@@ -3,9 +3,8 @@ namespace UnityEngine
 {
     public struct RaycastHit
     {
-        public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
+        public Vector3 point { get; internal set; }
+        public float distance { get; internal set; }
         public int colliderInstanceID { get; internal set; }
 
         public Collider collider => colliderInstanceID != 0 && PlayerLoopHost.objects.TryGetValue(colliderInstanceID, out var obj) ? obj as Collider : null;

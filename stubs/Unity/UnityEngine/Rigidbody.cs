@@ -9,6 +9,8 @@ namespace UnityEngine
         private Vector3 velocityChange;
         private Vector3 angularVelocityChange;
         private Quaternion? moveRotation;
+        // Unity's default angular drag.
+        private const float AngularDamping = 0.05f;
 
         public Rigidbody()
         {
@@ -17,12 +19,10 @@ namespace UnityEngine
 
         public float mass { get; set; } = 1f;
         public float linearDamping { get; set; }
-        public float angularDamping { get; set; } = 0.05f;
-        public bool isKinematic { get; set; }
         public Vector3 linearVelocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
+        internal Vector3 angularVelocity { get; set; }
 
-        public Vector3 position
+        internal Vector3 position
         {
             get => transform.position;
             set => transform.position = value;
@@ -73,13 +73,8 @@ namespace UnityEngine
 
             Vector3 dv = velocityChange, dw = angularVelocityChange;
             velocityChange = angularVelocityChange = Vector3.zero;
-            if (isKinematic)
-            {
-                return;
-            }
-
             linearVelocity = (linearVelocity + dv + Physics.gravity * dt) * Math.Max(0f, 1f - linearDamping * dt);
-            angularVelocity = (angularVelocity + dw) * Math.Max(0f, 1f - angularDamping * dt);
+            angularVelocity = (angularVelocity + dw) * Math.Max(0f, 1f - AngularDamping * dt);
             position += linearVelocity * dt;
             float speed = angularVelocity.magnitude, half = speed * dt * 0.5f;
             if (half > 0f)

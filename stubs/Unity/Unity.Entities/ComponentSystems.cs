@@ -60,6 +60,8 @@ namespace Unity.Entities
 
         internal override void Update() => OnUpdate();
 
+        protected ForEachLambdaJobDescription Entities => new ForEachLambdaJobDescription(this);
+
         public ComponentLookup<T> GetComponentLookup<T>(bool isReadOnly = false) where T : struct => CheckedStateRef.GetComponentLookup<T>(isReadOnly);
         public BufferLookup<T> GetBufferLookup<T>(bool isReadOnly = false) where T : struct, IBufferElementData => CheckedStateRef.GetBufferLookup<T>(isReadOnly);
     }

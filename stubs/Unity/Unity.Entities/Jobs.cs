@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Reflection;
 using Unity.Burst.Intrinsics;
 using Unity.Jobs;
@@ -67,12 +68,11 @@ namespace Unity.Entities
     /// <summary>Finds a job's Execute by reflection, builds its query from the parameters and the With attributes, and calls it once per matching entity.</summary>
     internal static class JobEntityRunner
     {
+        private delegate void Invoker(object job, Chunk chunk, int slot, int entityIndex, int chunkIndex);
+
         private sealed class Plan
         {
-            public MethodInfo Execute;
-            public ParameterInfo[] Parameters;
-            public Func<Chunk, int, object>[] Readers;
-            public int[] WriteBack;
+            public Invoker Invoke;
             public QueryDesc Desc;
         }
 
@@ -85,27 +85,37 @@ namespace Unity.Entities
                 if (plans.TryGetValue(type, out var plan)) return plan;
 
                 var execute = type.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Single(m => m.Name == "Execute");
-                var parameters = execute.GetParameters();
                 var desc = new QueryDesc();
-                var readers = new Func<Chunk, int, object>[parameters.Length];
-                var writeBack = new List<int>();
+                var job = Expression.Parameter(typeof(object));
+                var chunk = Expression.Parameter(typeof(Chunk));
+                var slot = Expression.Parameter(typeof(int));
+                var entityIndex = Expression.Parameter(typeof(int));
+                var chunkIndex = Expression.Parameter(typeof(int));
+                var arguments = new List<Expression>();
 
-                for (int i = 0; i < parameters.Length; i++)
+                foreach (var parameter in execute.GetParameters())
                 {
-                    var parameter = parameters[i];
                     var parameterType = parameter.ParameterType.IsByRef ? parameter.ParameterType.GetElementType() : parameter.ParameterType;
 
                     if (parameter.IsDefined(typeof(EntityIndexInQueryAttribute)) || parameter.IsDefined(typeof(ChunkIndexInQueryAttribute)))
                     {
+                        arguments.Add(parameter.IsDefined(typeof(EntityIndexInQueryAttribute)) ? entityIndex : chunkIndex);
                         continue;
                     }
 
                     QueryElement.AddTo(desc, parameterType);
-                    readers[i] = QueryElement.Reader(parameterType);
+                    var info = parameterType == typeof(Entity) || parameterType.IsGenericType ? null : TypeManager.GetInfo(TypeManager.GetTypeIndex(parameterType));
 
-                    if (parameter.ParameterType.IsByRef && !parameter.IsIn && parameterType != typeof(Entity) && !parameterType.IsGenericType)
+                    if (info != null && info.Kind == TypeManager.Kind.Component)
                     {
-                        writeBack.Add(i);
+                        // The component's own storage element, so ref parameters write straight into it.
+                        var column = Expression.Convert(Expression.Call(chunk, nameof(Chunk.Column), null, Expression.Constant(info.Index)), info.NewColumn().GetType());
+                        arguments.Add(Expression.ArrayAccess(Expression.Field(column, "Data"), slot));
+                    }
+                    else
+                    {
+                        var reader = QueryElement.Reader(parameterType);
+                        arguments.Add(Expression.Convert(Expression.Invoke(Expression.Constant(reader), chunk, slot), parameterType));
                     }
                 }
 
@@ -116,7 +126,9 @@ namespace Unity.Entities
                 foreach (var attribute in type.GetCustomAttributes<WithPresentAttribute>()) desc.Add(desc.Present, attribute.Types);
                 foreach (var attribute in type.GetCustomAttributes<WithOptionsAttribute>()) desc.Options |= attribute.Options;
 
-                plan = new Plan { Execute = execute, Parameters = parameters, Readers = readers, WriteBack = writeBack.ToArray(), Desc = desc };
+                var call = Expression.Call(Expression.Unbox(job, type), execute, arguments);
+                var invoke = Expression.Lambda<Invoker>(call, job, chunk, slot, entityIndex, chunkIndex).Compile();
+                plan = new Plan { Invoke = invoke, Desc = desc };
                 plans[type] = plan;
                 return plan;
             }
@@ -138,24 +150,7 @@ namespace Unity.Entities
                 {
                     if (!query.Data.Matches(chunk, slot)) continue;
                     any = true;
-
-                    var args = new object[plan.Parameters.Length];
-                    for (int i = 0; i < args.Length; i++)
-                    {
-                        args[i] = plan.Readers[i] != null
-                            ? plan.Readers[i](chunk, slot)
-                            : plan.Parameters[i].IsDefined(typeof(EntityIndexInQueryAttribute)) ? entityIndex : chunkIndex;
-                    }
-
-                    plan.Execute.Invoke(boxed, args);
-
-                    foreach (int i in plan.WriteBack)
-                    {
-                        var type = plan.Parameters[i].ParameterType.GetElementType();
-                        chunk.Column(TypeManager.GetTypeIndex(type)).Set(slot, args[i]);
-                    }
-
-                    entityIndex++;
+                    plan.Invoke(boxed, chunk, slot, entityIndex++, chunkIndex);
                 }
 
                 if (any) chunkIndex++;

@@ -54,7 +54,20 @@ namespace Unity.Entities
 
         private bool IgnoreEnabled => (Desc.Options & EntityQueryOptions.IgnoreComponentEnabledState) != 0;
 
+        private readonly Dictionary<Archetype, bool> matchedArchetypes = new Dictionary<Archetype, bool>();
+
         public bool Matches(Archetype archetype)
+        {
+            if (!matchedArchetypes.TryGetValue(archetype, out var matches))
+            {
+                matches = MatchesTypes(archetype);
+                matchedArchetypes[archetype] = matches;
+            }
+
+            return matches;
+        }
+
+        private bool MatchesTypes(Archetype archetype)
         {
             var options = Desc.Options;
             if (archetype.IsSystem && (options & EntityQueryOptions.IncludeSystems) == 0 && !Named(TypeManager.Index<SystemInstance>())) return false;
@@ -123,9 +136,41 @@ namespace Unity.Entities
             return true;
         }
 
-        public IEnumerable<Chunk> Chunks(bool useFilter = true)
+        public List<Chunk> Chunks(bool useFilter = true)
         {
-            return Store.Archetypes.ToArray().SelectMany(a => a.Chunks.ToArray()).Where(c => Matches(c, useFilter)).ToList();
+            var chunks = new List<Chunk>();
+            foreach (var archetype in Store.Archetypes)
+            {
+                if (!Matches(archetype)) continue;
+
+                foreach (var chunk in archetype.Chunks)
+                {
+                    if (Matches(chunk, useFilter)) chunks.Add(chunk);
+                }
+            }
+
+            return chunks;
+        }
+
+        /// <summary>Whether any entity matches, found without listing them.</summary>
+        public bool Any(bool useFilter)
+        {
+            foreach (var archetype in Store.Archetypes)
+            {
+                if (!Matches(archetype)) continue;
+
+                foreach (var chunk in archetype.Chunks)
+                {
+                    if (!Matches(chunk, useFilter)) continue;
+
+                    for (int i = 0; i < chunk.Count; i++)
+                    {
+                        if (Matches(chunk, i)) return true;
+                    }
+                }
+            }
+
+            return false;
         }
 
         public List<Entity> Entities(bool useFilter = true)
@@ -152,8 +197,8 @@ namespace Unity.Entities
             Data = data;
         }
 
-        public bool IsEmpty => CalculateEntityCount() == 0;
-        public bool IsEmptyIgnoreFilter => Data.Entities(false).Count == 0;
+        public bool IsEmpty => !Data.Any(true);
+        public bool IsEmptyIgnoreFilter => !Data.Any(false);
 
         public int CalculateEntityCount() => Data.Entities().Count;
 

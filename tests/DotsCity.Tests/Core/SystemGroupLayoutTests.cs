@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Rentanix.DotsCity;
 using Unity.Entities;
+using Unity.Physics.Systems;
 using Unity.Transforms;
 using Xunit;
 
@@ -41,7 +42,9 @@ namespace DotsCity.Tests.Core
             InOrder(Children<StructuralSystemGroup>(world), typeof(MainThreadEventGroup), typeof(MainThreadEventPlaybackGroup), typeof(CleanupGroup));
             InOrder(Children<EarlySimulationGroup>(world), typeof(PreEarlyJobGroup), typeof(EarlyJobGroup));
             Assert.Contains(typeof(CullSimulationGroup), Children<PreEarlyJobGroup>(world));
+            InOrder(Children<FixedStepSimulationSystemGroup>(world), typeof(PhysicsSimGroup), typeof(PhysicsSystemGroup), typeof(PhysicsTriggerGroup));
             Assert.Contains(typeof(FixedStepGroup), Children<FixedStepSimulationSystemGroup>(world));
+            InOrder(Children<PhysicsSystemGroup>(world), typeof(PhysicsInitializeGroup), typeof(RaycastGroup), typeof(PhysicsSimulationGroup));
             Assert.Contains(typeof(LateEventGroup), Children<LateSimulationGroup>(world));
             InOrder(Children<PresentationSystemGroup>(world), typeof(BeginPresentationGroup), typeof(BeginPresentationEntityCommandBufferSystem));
         }

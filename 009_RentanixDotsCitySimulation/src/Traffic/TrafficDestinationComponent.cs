@@ -3,11 +3,16 @@ using Unity.Entities;
 namespace Rentanix.DotsCity.Simulation.Traffic
 {
     /// <summary>
-    /// The lane node and path a vehicle takes next; -1 when it has no next path.
+    /// The lane nodes of the car's path: CurrentNode where it started, DestinationNode where it
+    /// ends, and the node and path it takes next (-1 when it has no next path yet).
     /// </summary>
     public struct TrafficDestinationComponent : IComponentData
     {
+        public Entity CurrentNode;
+        public Entity DestinationNode;
         public Entity NextDestinationNode;
         public int NextGlobalPathIndex;
+        public float DistanceToEndOfPath;
+        public float DistanceToWaypoint;
     }
 }

@@ -91,7 +91,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 
                 float targetDirection = hasObstacle ? 0 : 1;
 
-                bool isMoveBackward = trafficPathComponent.PathDirection == PathDirection.Backward;
+                bool isMoveBackward = trafficPathComponent.PathDirection == Rentanix.Gameplay.Road.PathForwardType.Backward;
                 float currentDirectionMovement = 1;
 
                 if (isMoveBackward)

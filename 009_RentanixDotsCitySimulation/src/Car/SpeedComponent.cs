@@ -1,0 +1,14 @@
+using Unity.Entities;
+
+namespace Rentanix.DotsCity.Simulation.Car
+{
+    /// <summary>
+    /// Speeds in m/s: Value is signed (negative when reversing); CurrentLimit is the target the input drives toward; LaneLimit comes from the lane, 0 for the default.
+    /// </summary>
+    public struct SpeedComponent : IComponentData
+    {
+        public float Value;
+        public float CurrentLimit;
+        public float LaneLimit;
+    }
+}

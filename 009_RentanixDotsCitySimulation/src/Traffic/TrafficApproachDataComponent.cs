@@ -1,0 +1,12 @@
+using Unity.Entities;
+
+namespace Rentanix.DotsCity.Simulation.Traffic
+{
+    /// <summary>
+    /// ApproachSpeed caps the speed while approaching the lane end; -1 for no cap.
+    /// </summary>
+    public struct TrafficApproachDataComponent : IComponentData
+    {
+        public float ApproachSpeed;
+    }
+}

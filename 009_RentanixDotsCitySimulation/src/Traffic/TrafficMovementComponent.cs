@@ -1,0 +1,12 @@
+using Unity.Entities;
+
+namespace Rentanix.DotsCity.Simulation.Traffic
+{
+    /// <summary>
+    /// CurrentMovementDirection is 1 moving forward, -1 backward, 0 standing.
+    /// </summary>
+    public struct TrafficMovementComponent : IComponentData
+    {
+        public float CurrentMovementDirection;
+    }
+}

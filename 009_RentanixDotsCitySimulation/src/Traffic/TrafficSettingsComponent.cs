@@ -1,0 +1,14 @@
+using Unity.Entities;
+
+namespace Rentanix.DotsCity.Simulation.Traffic
+{
+    /// <summary>
+    /// Per car: top speed and the accelerations of throttle and brake, in m/s and m/s2.
+    /// </summary>
+    public struct TrafficSettingsComponent : IComponentData
+    {
+        public float MaxSpeed;
+        public float Acceleration;
+        public float BrakePower;
+    }
+}

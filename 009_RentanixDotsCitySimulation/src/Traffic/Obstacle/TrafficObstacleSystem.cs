@@ -1,13 +1,25 @@
+using Rentanix.DotsCity.Core;
+using Rentanix.DotsCity.Simulation.Car;
+using Rentanix.DotsCity.Simulation.Road;
+using Rentanix.Gameplay.Road;
+using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;
+using Unity.Mathematics;
+using Unity.Transforms;
 
 namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
 {
     /// <summary>
-    /// Vehicles by the global path they drive on; the Singleton sits on the system entity. Its
-    /// update (hashing the vehicles and finding their obstacles) belongs to the traffic simulation.
+    /// Hashes the vehicles by the global path they drive on (the Singleton sits on the system
+    /// entity) and gives each driven car its obstacle: the nearest car ahead on its path or at
+    /// the start of its next path closer than the kept distance plus its braking distance, or the
+    /// light of the lane node ending its path while that light says stop and the car can still
+    /// stop before it.
     /// </summary>
+    [UpdateInGroup(typeof(TrafficSimulationGroup))]
     [DisableAutoCreation]
+    [BurstCompile]
     public partial struct TrafficObstacleSystem : ISystem
     {
         public struct Singleton : IComponentData
@@ -18,6 +30,122 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
         public struct CarHashData
         {
             public Entity Entity;
+            public float3 Position;
+            public float DistanceToEnd;
+        }
+
+        private NativeParallelMultiHashMap<int, CarHashData> carHashMap;
+
+        public void OnCreate(ref SystemState state)
+        {
+            carHashMap = new NativeParallelMultiHashMap<int, CarHashData>(256, Allocator.Persistent);
+            state.EntityManager.AddComponentData(state.SystemHandle, new Singleton { CarHashMap = carHashMap });
+            state.RequireForUpdate<PathGraphSystem.Singleton>();
+            state.RequireForUpdate<TrafficObstacleConfigReference>();
+        }
+
+        public void OnDestroy(ref SystemState state)
+        {
+            carHashMap.Dispose();
+        }
+
+        [BurstCompile]
+        public void OnUpdate(ref SystemState state)
+        {
+            carHashMap.Clear();
+
+            foreach (var (path, destination, transform, entity) in SystemAPI.Query<RefRO<TrafficPathComponent>, RefRO<TrafficDestinationComponent>, RefRO<LocalTransform>>().WithAll<TrafficTag, AliveTag>().WithEntityAccess())
+            {
+                carHashMap.Add(path.ValueRO.CurrentGlobalPathIndex, new CarHashData
+                {
+                    Entity = entity,
+                    Position = transform.ValueRO.Position,
+                    DistanceToEnd = destination.ValueRO.DistanceToEndOfPath,
+                });
+            }
+
+            new ObstacleJob
+            {
+                CarHashMap = carHashMap,
+                Graph = SystemAPI.GetSingleton<PathGraphSystem.Singleton>(),
+                MaxDistanceToObstacle = SystemAPI.GetSingleton<TrafficObstacleConfigReference>().Config.Value.MaxDistanceToObstacle,
+                TrafficNodeLookup = SystemAPI.GetComponentLookup<TrafficNodeComponent>(true),
+                LightHandlerLookup = SystemAPI.GetComponentLookup<LightHandlerComponent>(true),
+            }.Run();
+        }
+
+        [WithAll(typeof(TrafficTag), typeof(HasDriverTag), typeof(AliveTag))]
+        [BurstCompile]
+        private partial struct ObstacleJob : IJobEntity
+        {
+            [ReadOnly] public NativeParallelMultiHashMap<int, CarHashData> CarHashMap;
+            [ReadOnly] public PathGraphSystem.Singleton Graph;
+            [ReadOnly] public ComponentLookup<TrafficNodeComponent> TrafficNodeLookup;
+            [ReadOnly] public ComponentLookup<LightHandlerComponent> LightHandlerLookup;
+            public float MaxDistanceToObstacle;
+
+            private void Execute(
+                Entity entity,
+                ref TrafficObstacleComponent obstacle,
+                in TrafficPathComponent path,
+                in TrafficDestinationComponent destination,
+                in SpeedComponent speed,
+                in TrafficSettingsComponent settings)
+            {
+                var brakingDistance = speed.Value * speed.Value / (2 * settings.BrakePower);
+                var checkDistance = MaxDistanceToObstacle + brakingDistance;
+                var ownDistance = destination.DistanceToEndOfPath;
+                var obstacleEntity = Entity.Null;
+                var nearest = checkDistance;
+
+                // Cars ahead on the same path are nearer its end.
+                FindNearest(path.CurrentGlobalPathIndex, entity, ownDistance, ref nearest, ref obstacleEntity);
+
+                if (destination.NextGlobalPathIndex >= 0 && ownDistance < checkDistance)
+                {
+                    var nextLength = Graph.GetPathData(destination.NextGlobalPathIndex).PathLength;
+                    FindNearest(destination.NextGlobalPathIndex, entity, ownDistance + nextLength, ref nearest, ref obstacleEntity);
+                }
+
+                if (obstacleEntity == Entity.Null && TrafficNodeLookup.TryGetComponent(destination.DestinationNode, out var node)
+                    && LightHandlerLookup.TryGetComponent(node.LightEntity, out var light))
+                {
+                    var stop = light.State == LightState.Red || light.State == LightState.RedYellow
+                        || (light.State == LightState.Warning && ownDistance > brakingDistance);
+
+                    if (stop && ownDistance < brakingDistance + 1)
+                    {
+                        obstacleEntity = node.LightEntity;
+                    }
+                }
+
+                obstacle.ObstacleEntity = obstacleEntity;
+                obstacle.HasObstacle = obstacleEntity != Entity.Null;
+            }
+
+            /// <summary>
+            /// A car on the path is ahead by distanceToPathEnd minus its own distance to the path
+            /// end, where distanceToPathEnd is the searching car's distance to that path's end.
+            /// </summary>
+            private void FindNearest(int pathIndex, Entity self, float distanceToPathEnd, ref float nearest, ref Entity obstacleEntity)
+            {
+                if (!CarHashMap.TryGetFirstValue(pathIndex, out var car, out var iterator))
+                {
+                    return;
+                }
+
+                do
+                {
+                    var gap = distanceToPathEnd - car.DistanceToEnd;
+
+                    if (car.Entity != self && gap > 0 && gap < nearest)
+                    {
+                        nearest = gap;
+                        obstacleEntity = car.Entity;
+                    }
+                }
+                while (CarHashMap.TryGetNextValue(out car, ref iterator));
+            }
         }
     }
 }

@@ -1,0 +1,31 @@
+using UnityEngine;
+
+namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
+{
+    [CreateAssetMenu(menuName = "DotsCity/Traffic/Traffic Settings Config")]
+    public class TrafficSettingsConfig : ScriptableObject
+    {
+        public EntityType EntityType = EntityType.PureEntityNoPhysics;
+
+        [Tooltip("Speed limit in km/h of lanes without their own")]
+        public float DefaultLaneSpeed = 50;
+
+        [Tooltip("Top speed of a car in km/h")]
+        public float MaxCarSpeed = 60;
+
+        [Tooltip("Acceleration in m/s2 at full throttle")]
+        public float Acceleration = 3;
+
+        [Tooltip("Deceleration in m/s2 at full brake")]
+        public float BrakePower = 8;
+
+        [Tooltip("Throttle share used to brake when over the speed limit"), Range(0, 1)]
+        public float BrakingRate = 0.5f;
+
+        [Tooltip("Turn rate in degrees per second at the speed of the curve's end")]
+        public float RotationSpeed = 90;
+
+        [Tooltip("Share of RotationSpeed from standstill (first) to top speed (last)")]
+        public float[] RotationSpeedCurve = { 1f };
+    }
+}

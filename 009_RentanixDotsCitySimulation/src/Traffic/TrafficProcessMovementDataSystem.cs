@@ -1,0 +1,112 @@
+using Rentanix.DotsCity.Core;
+using Rentanix.DotsCity.Simulation.Car;
+using Rentanix.DotsCity.Simulation.Road;
+using Unity.Burst;
+using Unity.Collections;
+using Unity.Entities;
+using Unity.Mathematics;
+using Unity.Transforms;
+
+namespace Rentanix.DotsCity.Simulation.Traffic
+{
+    /// <summary>
+    /// Drives the cars each fixed step: the speed follows the input (throttle accelerates up to
+    /// MaxSpeed, a negative throttle or the handbrake brakes to a standstill), and the car moves
+    /// that far along the route nodes of its path, facing its way. At the path end it stops and
+    /// asks for the next path with TrafficSwitchTargetNodeRequestTag.
+    /// </summary>
+    [UpdateInGroup(typeof(TrafficFixedUpdateGroup))]
+    [DisableAutoCreation]
+    [BurstCompile]
+    public partial struct TrafficProcessMovementDataSystem : ISystem
+    {
+        public void OnCreate(ref SystemState state)
+        {
+            state.RequireForUpdate<PathGraphSystem.Singleton>();
+        }
+
+        [BurstCompile]
+        public void OnUpdate(ref SystemState state)
+        {
+            new MovementJob
+            {
+                Graph = SystemAPI.GetSingleton<PathGraphSystem.Singleton>(),
+                DeltaTime = SystemAPI.Time.DeltaTime,
+            }.Run();
+        }
+
+        [WithAll(typeof(TrafficTag), typeof(HasDriverTag), typeof(AliveTag))]
+        [BurstCompile]
+        private partial struct MovementJob : IJobEntity
+        {
+            [ReadOnly] public PathGraphSystem.Singleton Graph;
+            public float DeltaTime;
+
+            private void Execute(
+                ref LocalTransform transform,
+                ref SpeedComponent speed,
+                ref TrafficPathComponent path,
+                ref TrafficDestinationComponent destination,
+                ref TrafficMovementComponent movement,
+                EnabledRefRW<TrafficSwitchTargetNodeRequestTag> switchRequestRW,
+                in VehicleInputReader input,
+                in TrafficSettingsComponent settings)
+            {
+                var brake = math.max(input.HandbrakeInput, -input.Throttle);
+                speed.Value = brake > 0
+                    ? math.max(speed.Value - settings.BrakePower * brake * DeltaTime, 0)
+                    : math.min(speed.Value + settings.Acceleration * input.Throttle * DeltaTime, settings.MaxSpeed);
+
+                if (Graph.GetPathData(path.CurrentGlobalPathIndex).PathIndex < 0)
+                {
+                    return;
+                }
+
+                var nodes = Graph.GetRouteNodes(path.CurrentGlobalPathIndex);
+                var position = transform.Position;
+                var step = switchRequestRW.ValueRO ? 0 : speed.Value * DeltaTime;
+
+                while (step > 0)
+                {
+                    var toWaypoint = math.distance(position, path.DestinationWayPoint);
+
+                    if (toWaypoint > step)
+                    {
+                        position += (path.DestinationWayPoint - position) * (step / toWaypoint);
+                        break;
+                    }
+
+                    position = path.DestinationWayPoint;
+                    step -= toWaypoint;
+
+                    if (path.LocalPathNodeIndex + 1 >= nodes.Length)
+                    {
+                        switchRequestRW.ValueRW = true;
+                        break;
+                    }
+
+                    path.PreviousDestination = path.DestinationWayPoint;
+                    path.LocalPathNodeIndex++;
+                    path.DestinationWayPoint = nodes[path.LocalPathNodeIndex].Position;
+                }
+
+                var direction = position - transform.Position;
+
+                if (math.lengthsq(direction) > 0)
+                {
+                    transform.Rotation = quaternion.LookRotationSafe(direction, math.up());
+                }
+
+                transform.Position = position;
+                movement.CurrentMovementDirection = speed.Value > 0 ? 1 : 0;
+                destination.DistanceToWaypoint = math.distance(position, path.DestinationWayPoint);
+                destination.DistanceToEndOfPath = destination.DistanceToWaypoint;
+
+                for (int i = path.LocalPathNodeIndex + 1; i < nodes.Length; i++)
+                {
+                    destination.DistanceToEndOfPath += math.distance(nodes[i - 1].Position, nodes[i].Position);
+                }
+            }
+        }
+    }
+}

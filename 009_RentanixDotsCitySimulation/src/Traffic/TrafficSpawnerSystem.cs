@@ -1,0 +1,142 @@
+using Rentanix.DotsCity.Core;
+using Rentanix.DotsCity.Simulation.Car;
+using Rentanix.DotsCity.Simulation.Level.Streaming;
+using Rentanix.DotsCity.Simulation.Road;
+using Unity.Entities;
+using Unity.Mathematics;
+using Unity.Transforms;
+
+namespace Rentanix.DotsCity.Simulation.Traffic
+{
+    /// <summary>
+    /// Spawns the traffic cars: once the road graph has paths, MaxCarsCount cars spread over the
+    /// lanes leaving spawn-available lane nodes, MinSpawnCarDistance apart on a lane (the first
+    /// car of every lane before the second of any); later cars through Spawn.
+    /// </summary>
+    [UpdateInGroup(typeof(SpawnerGroup))]
+    [DisableAutoCreation]
+    public partial class TrafficSpawnerSystem : SystemBase
+    {
+        private EntityArchetype carArchetype;
+
+        public bool InitialSpawned { get; private set; }
+
+        protected override void OnCreate()
+        {
+            carArchetype = EntityManager.CreateArchetype(
+                typeof(LocalTransform), typeof(LocalToWorld), typeof(TrafficTag), typeof(HasDriverTag), typeof(CarEngineStartedTag), typeof(AliveTag),
+                typeof(PooledEventTag), typeof(TrafficInitTag), typeof(TrafficIdleTag), typeof(TrafficSwitchTargetNodeRequestTag), typeof(TrafficNextTrafficNodeRequestTag),
+                typeof(TrafficBackwardMovementTag), typeof(TrafficSpawnCallbackTag), typeof(VehicleInputReader), typeof(SpeedComponent), typeof(TrafficPathComponent),
+                typeof(TrafficDestinationComponent), typeof(TrafficStateComponent), typeof(TrafficMovementComponent), typeof(TrafficSettingsComponent),
+                typeof(TrafficApproachDataComponent), typeof(TrafficObstacleComponent));
+            RequireForUpdate<TrafficSpawnerConfigBlobReference>();
+            RequireForUpdate<TrafficSettingsConfigBlobReference>();
+            RequireForUpdate<PathGraphSystem.Singleton>();
+            RequireForUpdate<TrafficNodeResolverSystem.RuntimePathDataRef>();
+        }
+
+        protected override void OnUpdate()
+        {
+            var graph = SystemAPI.GetSingleton<PathGraphSystem.Singleton>();
+
+            if (InitialSpawned || graph.allPaths.Length == 0)
+            {
+                return;
+            }
+
+            InitialSpawned = true;
+            ref var config = ref SystemAPI.GetSingleton<TrafficSpawnerConfigBlobReference>().Reference.Value;
+            var resolver = SystemAPI.GetSingleton<TrafficNodeResolverSystem.RuntimePathDataRef>();
+            var spawned = 0;
+
+            for (int row = 0, added = 1; added > 0 && spawned < config.MaxCarsCount; row++)
+            {
+                added = 0;
+
+                for (int path = 0; path < graph.allPaths.Length && spawned < config.MaxCarsCount; path++)
+                {
+                    var distance = config.MinSpawnCarDistance * (row + 0.5f);
+                    var node = resolver.TryToGetSourceNode(path);
+
+                    if (graph.GetPathData(path).PathIndex < 0 || distance >= graph.GetPathData(path).PathLength
+                        || !EntityManager.HasComponent<TrafficNodeSettingsComponent>(node) || !EntityManager.GetComponentData<TrafficNodeSettingsComponent>(node).IsAvailableForSpawn)
+                    {
+                        continue;
+                    }
+
+                    var position = graph.GetPositionOnRoad(path, graph.GetStartPosition(path), distance, out var nodeIndex);
+                    var forward = graph.GetClosestPoint(path, nodeIndex) - graph.GetClosestPoint(path, nodeIndex - 1);
+                    Spawn(new TrafficSpawnParams
+                    {
+                        NodeEntity = node,
+                        GlobalPathIndex = path,
+                        Position = position,
+                        Rotation = quaternion.LookRotationSafe(forward, math.up()),
+                        TargetWaypointIndex = nodeIndex,
+                    }, false);
+                    spawned++;
+                    added++;
+                }
+            }
+        }
+
+        /// <summary>
+        /// A car at the spawn point, driving toward its target waypoint; with spawnCallback set
+        /// TrafficSpawnerCallbackSystem reports it.
+        /// </summary>
+        public Entity Spawn(TrafficSpawnParams spawnParams, bool spawnCallback)
+        {
+            var graph = SystemAPI.GetSingleton<PathGraphSystem.Singleton>();
+            var resolver = SystemAPI.GetSingleton<TrafficNodeResolverSystem.RuntimePathDataRef>();
+            ref var settings = ref SystemAPI.GetSingleton<TrafficSettingsConfigBlobReference>().Reference.Value;
+            var path = spawnParams.GlobalPathIndex;
+            var target = graph.GetPathNodeData(path, spawnParams.TargetWaypointIndex);
+            var toTarget = math.distance(spawnParams.Position, target.Position);
+            var car = EntityManager.CreateEntity(carArchetype);
+
+            EntityManager.SetComponentData(car, LocalTransform.FromPositionRotation(spawnParams.Position, spawnParams.Rotation));
+            EntityManager.SetComponentData(car, new SpeedComponent { LaneLimit = target.SpeedLimit });
+            EntityManager.SetComponentData(car, new TrafficSettingsComponent { MaxSpeed = settings.MaxCarSpeed, Acceleration = settings.Acceleration, BrakePower = settings.BrakePower });
+            EntityManager.SetComponentData(car, new TrafficApproachDataComponent { ApproachSpeed = -1 });
+            EntityManager.SetComponentData(car, new TrafficPathComponent
+            {
+                CurrentGlobalPathIndex = path,
+                LocalPathNodeIndex = spawnParams.TargetWaypointIndex,
+                DestinationWayPoint = target.Position,
+                PathDirection = target.ForwardNodeDirectionType,
+            });
+            EntityManager.SetComponentData(car, new TrafficDestinationComponent
+            {
+                CurrentNode = spawnParams.NodeEntity,
+                DestinationNode = resolver.TryToGetConnectedNode(path),
+                NextGlobalPathIndex = -1,
+                DistanceToWaypoint = toTarget,
+                DistanceToEndOfPath = toTarget + graph.GetPathData(path).PathLength - PathDistance(graph, path, spawnParams.TargetWaypointIndex),
+            });
+
+            EntityManager.SetComponentEnabled<PooledEventTag>(car, false);
+            EntityManager.SetComponentEnabled<TrafficIdleTag>(car, false);
+            EntityManager.SetComponentEnabled<TrafficSwitchTargetNodeRequestTag>(car, false);
+            EntityManager.SetComponentEnabled<TrafficNextTrafficNodeRequestTag>(car, false);
+            EntityManager.SetComponentEnabled<TrafficBackwardMovementTag>(car, false);
+            EntityManager.SetComponentEnabled<TrafficSpawnCallbackTag>(car, spawnCallback);
+            return car;
+        }
+
+        /// <summary>
+        /// The length of the path up to its route node nodeIndex.
+        /// </summary>
+        private static float PathDistance(in PathGraphSystem.Singleton graph, int path, int nodeIndex)
+        {
+            var nodes = graph.GetRouteNodes(path);
+            var distance = 0f;
+
+            for (int i = 1; i <= nodeIndex; i++)
+            {
+                distance += math.distance(nodes[i - 1].Position, nodes[i].Position);
+            }
+
+            return distance;
+        }
+    }
+}

@@ -59,7 +59,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 
                 var pathDirection = trafficPathComponent.PathDirection;
 
-                var backwardMovement = pathDirection == PathDirection.Backward;
+                var backwardMovement = pathDirection == Rentanix.Gameplay.Road.PathForwardType.Backward;
 
                 float directionModifier = 1f;
 

@@ -3,10 +3,11 @@ using Unity.Entities;
 namespace Rentanix.DotsCity.Simulation.Traffic
 {
     /// <summary>
-    /// CurrentMovementDirection is 1 moving forward, -1 backward, 0 standing.
+    /// CurrentMovementDirection is 1 moving forward, -1 backward, 0 standing; SteeringAngle in radians.
     /// </summary>
     public struct TrafficMovementComponent : IComponentData
     {
         public float CurrentMovementDirection;
+        public float SteeringAngle;
     }
 }

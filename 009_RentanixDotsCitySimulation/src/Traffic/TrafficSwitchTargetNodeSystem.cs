@@ -10,7 +10,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
     /// <summary>
     /// Free-driving cars choose their next path at random among the paths leaving the lane node
     /// ending their path; a car that reached the end (TrafficSwitchTargetNodeRequestTag) takes
-    /// it. A car at a dead end idles with NoTarget until a path leaves its node.
+    /// it. At a dead end the destination config decides (TrafficNoTargetUtils).
     /// </summary>
     [UpdateInGroup(typeof(TrafficProcessNodeGroup), OrderLast = true)]
     [DisableAutoCreation]
@@ -21,6 +21,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         {
             state.RequireForUpdate<PathGraphSystem.Singleton>();
             state.RequireForUpdate<TrafficNodeResolverSystem.RuntimePathDataRef>();
+            state.RequireForUpdate<TrafficDestinationConfigReference>();
         }
 
         [BurstCompile]
@@ -28,6 +29,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         {
             new SwitchTargetNodeJob
             {
+                CommandBuffer = SystemAPI.GetSingleton<BeginSimulationEntityCommandBufferSystem.Singleton>().CreateCommandBuffer(state.WorldUnmanaged),
+                DestinationConfig = SystemAPI.GetSingleton<TrafficDestinationConfigReference>(),
+                UserSpawnedLookup = SystemAPI.GetComponentLookup<global::DotsCity.Scripts.GameFlow.DotsCity.ThirdParty.DormeLin.UserSpawnedVehicleTag>(true),
                 Graph = SystemAPI.GetSingleton<PathGraphSystem.Singleton>(),
                 Resolver = SystemAPI.GetSingleton<TrafficNodeResolverSystem.RuntimePathDataRef>(),
                 Seed = (uint)(SystemAPI.Time.ElapsedTime * 1000) + 1,
@@ -35,9 +39,13 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         }
 
         [WithAll(typeof(TrafficTag))]
+        [WithNone(typeof(TrafficNoTargetTag))]
         [BurstCompile]
         private partial struct SwitchTargetNodeJob : IJobEntity
         {
+            public EntityCommandBuffer CommandBuffer;
+            [ReadOnly] public TrafficDestinationConfigReference DestinationConfig;
+            [ReadOnly] public ComponentLookup<global::DotsCity.Scripts.GameFlow.DotsCity.ThirdParty.DormeLin.UserSpawnedVehicleTag> UserSpawnedLookup;
             [ReadOnly] public PathGraphSystem.Singleton Graph;
             [ReadOnly] public TrafficNodeResolverSystem.RuntimePathDataRef Resolver;
             public uint Seed;
@@ -61,12 +69,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                     return;
                 }
 
-                var noTarget = destination.NextGlobalPathIndex < 0;
-                trafficState.TrafficIdleState = noTarget ? trafficState.TrafficIdleState | TrafficIdleState.NoTarget : trafficState.TrafficIdleState & ~TrafficIdleState.NoTarget;
-                idleTagRW.ValueRW = trafficState.TrafficIdleState != TrafficIdleState.Default;
-
-                if (noTarget)
+                if (destination.NextGlobalPathIndex < 0)
                 {
+                    TrafficNoTargetUtils.AddNoTarget(ref CommandBuffer, entity, ref trafficState, ref idleTagRW, in DestinationConfig, in UserSpawnedLookup);
                     return;
                 }
 

@@ -21,7 +21,8 @@ namespace Unity.Entities
         public static JobHandle Schedule<T>(this T job, EntityQuery query, JobHandle dependsOn = default) where T : struct, IJobEntity => JobEntityRunner.Run(job, query);
         public static JobHandle ScheduleParallel<T>(this T job, JobHandle dependsOn = default) where T : struct, IJobEntity => JobEntityRunner.Run(job, null);
         public static JobHandle ScheduleParallel<T>(this T job, EntityQuery query, JobHandle dependsOn = default) where T : struct, IJobEntity => JobEntityRunner.Run(job, query);
-        public static JobHandle ScheduleByRef<T>(ref this T job, JobHandle dependsOn = default) where T : struct, IJobEntity => JobEntityRunner.Run(job, null);
+        public static JobHandle ScheduleByRef<T>(this T job, JobHandle dependsOn = default) where T : struct, IJobEntity => JobEntityRunner.Run(job, null);
+        public static JobHandle ScheduleByRef<T>(this T job, EntityQuery query, JobHandle dependsOn = default) where T : struct, IJobEntity => JobEntityRunner.Run(job, query);
         public static void Run<T>(this T job) where T : struct, IJobEntity => JobEntityRunner.Run(job, null);
         public static void Run<T>(this T job, EntityQuery query) where T : struct, IJobEntity => JobEntityRunner.Run(job, query);
     }

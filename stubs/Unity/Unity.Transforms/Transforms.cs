@@ -18,6 +18,7 @@ namespace Unity.Transforms
 
         public float3 TransformPoint(float3 point) => Position + math.rotate(Rotation, point) * Scale;
 
+        public LocalTransform RotateX(float angle) => FromPositionRotationScale(Position, math.mul(Rotation, quaternion.RotateX(angle)), Scale);
         public LocalTransform RotateY(float angle) => FromPositionRotationScale(Position, math.mul(Rotation, quaternion.RotateY(angle)), Scale);
 
         /// <summary>This transform applied on top of a parent's.</summary>

@@ -43,6 +43,7 @@ namespace DotsCity.Tests.Traffic
                     settings.TrafficSettingsConfig = ScriptableObject.CreateInstance<TrafficSettingsConfig>();
                     settings.TrafficSettingsConfig.MaxCarSpeed = maxSpeed;
                     settings.gameObject.AddComponent<TrafficObstacleConfigAuthoring>();
+                    settings.gameObject.AddComponent<TrafficDestinationConfigAuthoring>();
                 });
                 var (generator, _) = RoadScene.Build();
                 generator.CreateRoads(roads);

@@ -1,0 +1,8 @@
+using Unity.Entities;
+
+namespace Rentanix.DotsCity.Simulation.Car
+{
+    public struct CarStoppingEngineStartedTag : IComponentData
+    {
+    }
+}

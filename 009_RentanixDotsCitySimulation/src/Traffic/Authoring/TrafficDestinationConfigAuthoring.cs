@@ -1,0 +1,23 @@
+using Unity.Collections;
+using Unity.Entities;
+using UnityEngine;
+
+namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
+{
+    public class TrafficDestinationConfigAuthoring : MonoBehaviour
+    {
+        [SerializeField, Tooltip("What a car does with no path to take: idle, or go back to the pool")]
+        private NoDestinationReactType noDestinationReact = NoDestinationReactType.Idle;
+
+        private class TrafficDestinationConfigAuthoringBaker : Baker<TrafficDestinationConfigAuthoring>
+        {
+            public override void Bake(TrafficDestinationConfigAuthoring authoring)
+            {
+                var entity = CreateAdditionalEntity(TransformUsageFlags.None);
+                using var builder = new BlobBuilder(Allocator.Temp);
+                builder.ConstructRoot<TrafficDestinationConfig>().NoDestinationReact = authoring.noDestinationReact;
+                AddComponent(entity, new TrafficDestinationConfigReference { Config = builder.CreateBlobAssetReference<TrafficDestinationConfig>(Allocator.Persistent) });
+            }
+        }
+    }
+}

@@ -6,7 +6,7 @@ namespace Rentanix.DotsCity.Simulation.Initialization
 {
     /// <summary>
     /// Registers the traffic systems in the default world when the bootstrap initializes the
-    /// scene: the spawner, start-up, speed limit, obstacles, driver input, movement and the
+    /// scene: the spawner, driver profiles, start-up, speed limit, obstacles, driver input, movement and the
     /// choice of the next path.
     /// </summary>
     public class TrafficInitializer : InitializerBase
@@ -15,6 +15,7 @@ namespace Rentanix.DotsCity.Simulation.Initialization
         {
             DefaultWorldUtils.CreateAndAddSystemManaged<TrafficSpawnerSystem, SpawnerGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficSwitchTargetNodeSystem, TrafficProcessNodeGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficBehaviorInitSystem, PreEarlyJobGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficStartInitSystem, PreEarlyJobGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficSpeedLimitSystem, EarlyJobGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficObstacleSystem, TrafficSimulationGroup>();

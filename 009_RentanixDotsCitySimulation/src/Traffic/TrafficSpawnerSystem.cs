@@ -11,7 +11,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
     /// <summary>
     /// Spawns the traffic cars: once the road graph has paths, MaxCarsCount cars spread over the
     /// lanes leaving spawn-available lane nodes, MinSpawnCarDistance apart on a lane (the first
-    /// car of every lane before the second of any); later cars through Spawn.
+    /// car of every lane before the second of any); later cars through Spawn. With random driver
+    /// behaviour configured, each car gets its driver profile rolled by TrafficBehaviorInitSystem.
     /// </summary>
     [UpdateInGroup(typeof(SpawnerGroup))]
     [DisableAutoCreation]
@@ -120,6 +121,13 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             EntityManager.SetComponentEnabled<TrafficNextTrafficNodeRequestTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficBackwardMovementTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficSpawnCallbackTag>(car, spawnCallback);
+
+            if (SystemAPI.TryGetSingleton<TrafficBehaviorConfigReference>(out var behaviorConfig) && behaviorConfig.Config.Value.CustomBehavior)
+            {
+                EntityManager.AddComponent<TrafficBehaviorInitTag>(car);
+                EntityManager.AddComponent<TrafficBehaviorComponent>(car);
+            }
+
             return car;
         }
 

@@ -29,7 +29,7 @@ namespace DotsCity.Tests.Traffic
         {
             public readonly CityWorld City = new CityWorld();
 
-            public TrafficCity(int cars, List<RoadSceneUtils.RawPathData> roads, float spawnDistance = 20, float maxSpeed = 60)
+            public TrafficCity(int cars, List<RoadSceneUtils.RawPathData> roads, float spawnDistance = 20, float maxSpeed = 60, System.Action<GameObject> configs = null)
             {
                 CityWorld.Add<TrafficInitializer>("Traffic Initializer");
                 CityWorld.Add<SceneBootstrapBase>("Bootstrap");
@@ -44,6 +44,7 @@ namespace DotsCity.Tests.Traffic
                     settings.TrafficSettingsConfig.MaxCarSpeed = maxSpeed;
                     settings.gameObject.AddComponent<TrafficObstacleConfigAuthoring>();
                     settings.gameObject.AddComponent<TrafficDestinationConfigAuthoring>();
+                    configs?.Invoke(settings.gameObject);
                 });
                 var (generator, _) = RoadScene.Build();
                 generator.CreateRoads(roads);
@@ -117,6 +118,31 @@ namespace DotsCity.Tests.Traffic
                 var expected = math.max(10, 10 * traffic.Get<DriverBehaviourComponent>(car).PreferredSpeedMultiplier);
                 Assert.Equal(expected, traffic.Get<SpeedComponent>(car).CurrentLimit, 3);
                 Assert.InRange(traffic.Get<SpeedComponent>(car).Value, expected - 0.2f, expected + 0.2f);
+            });
+        }
+
+        [Fact]
+        public void EachDriverGetsAProfileRolledFromTheBehaviourConfigAndSpeedsByIt()
+        {
+            var road = RoadGenerationTests.Roads(new[] { new Vector3(0, 0, 0), new Vector3(400, 0, 0) });
+            road[0].SpeedLimit = 10;
+            using var traffic = new TrafficCity(2, road, maxSpeed: 100, configs: go =>
+            {
+                var container = ScriptableObject.CreateInstance<TrafficBehaviorConfigContainer>();
+                container.UseRandomBehavior = true;
+                container.Behaviors.RemoveRange(1, container.Behaviors.Count - 1);
+                container.Behaviors[0].SpeedingRate = new Vector2(1.2f, 1.3f);
+                RoadScene.SetField(go.AddComponent<TrafficBehaviorConfigAuthoring>(), "trafficBehaviorConfig", container);
+            });
+            traffic.City.Frames(10);
+
+            Assert.All(traffic.Cars, car =>
+            {
+                Assert.False(traffic.City.EntityManager.IsComponentEnabled<TrafficBehaviorInitTag>(car));
+                var rate = traffic.Get<TrafficBehaviorComponent>(car).SpeedingRate;
+                Assert.InRange(rate, 1.2f, 1.3f);
+                var expected = math.max(10 * rate, 10 * rate * traffic.Get<DriverBehaviourComponent>(car).PreferredSpeedMultiplier);
+                Assert.Equal(expected, traffic.Get<SpeedComponent>(car).CurrentLimit, 3);
             });
         }
 

@@ -1,0 +1,8 @@
+using Unity.Entities;
+
+namespace Rentanix.DotsCity.Simulation.Traffic
+{
+    public struct TrafficBehaviorInitTag : IComponentData, IEnableableComponent
+    {
+    }
+}

@@ -5,6 +5,7 @@ using System.Linq;
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Core.Bootstrap;
 using Rentanix.DotsCity.Core.Settings;
+using Rentanix.DotsCity.Simulation.Initialization;
 using Unity.Entities;
 using Unity.Scenes;
 using UnityEngine;
@@ -19,6 +20,7 @@ namespace DotsCity.Player
     {
         private readonly TextWriter output;
         private RoadSceneRun roads;
+        private bool traffic;
 
         public CityPlayer(TextWriter output)
         {
@@ -40,8 +42,14 @@ namespace DotsCity.Player
 
             var settings = ScriptableObject.CreateInstance<GeneralSettingDataCore>();
             AddInactive<CitySettingsInitializerBase<GeneralSettingDataCore>>("City Settings", initializer => initializer.Settings = settings);
-            AddInactive<SubScene>("EntitySubScene", subScene => BuildSubScene(subScene.Content));
+            AddInactive<SubScene>("EntitySubScene", subScene =>
+            {
+                BuildSubScene(subScene.Content);
+                if (options.Traffic > 0) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
+            });
+            if (options.Traffic > 0) AddInactive<TrafficInitializer>("Traffic Initializer", null);
             AddInactive<SceneBootstrapBase>("Bootstrap", null);
+            traffic = options.Traffic > 0;
 
             PrintGroups();
 
@@ -86,6 +94,7 @@ namespace DotsCity.Player
                 {
                     PrintFrame();
                     roads?.PrintLights();
+                    if (traffic) TrafficScene.Print(output, World);
                 }
             }
 

@@ -1,0 +1,45 @@
+// Stand-in for the Unity player: the traffic part of the scene and what a person sees of the cars.
+using System.IO;
+using System.Linq;
+using Rentanix.DotsCity.Simulation.Car;
+using Rentanix.DotsCity.Simulation.Traffic;
+using Rentanix.DotsCity.Simulation.Traffic.Authoring;
+using Unity.Collections;
+using Unity.Entities;
+using Unity.Transforms;
+using UnityEngine;
+
+namespace DotsCity.Player
+{
+    public static class TrafficScene
+    {
+        /// <summary>The traffic settings of the sub-scene, with the scene's default values and this many cars.</summary>
+        public static void BuildSubScene(Transform content, int cars)
+        {
+            var settings = new GameObject("Traffic Settings").AddComponent<TrafficSettings>();
+            settings.transform.SetParent(content, false);
+            settings.TrafficSpawnerConfig = ScriptableObject.CreateInstance<TrafficSpawnerConfig>();
+            settings.TrafficSpawnerConfig.MaxCarsCount = cars;
+            settings.TrafficSettingsConfig = ScriptableObject.CreateInstance<TrafficSettingsConfig>();
+            settings.gameObject.AddComponent<TrafficObstacleConfigAuthoring>();
+            settings.gameObject.AddComponent<TrafficDestinationConfigAuthoring>();
+        }
+
+        /// <summary>How many cars drive, wait behind an obstacle or a light, or idle, and each car's lane, place and speed.</summary>
+        public static void Print(TextWriter output, World world)
+        {
+            var entityManager = world.EntityManager;
+            var cars = entityManager.CreateEntityQuery(typeof(TrafficTag)).ToEntityArray(Allocator.Temp).ToArray();
+            var idle = cars.Count(c => entityManager.IsComponentEnabled<TrafficIdleTag>(c));
+            var waiting = cars.Count(c => !entityManager.IsComponentEnabled<TrafficIdleTag>(c) && entityManager.GetComponentData<TrafficObstacleComponent>(c).HasObstacle);
+            output.WriteLine($"  cars: {cars.Length}, driving {cars.Length - idle - waiting}, waiting {waiting}, idle {idle}");
+
+            foreach (var car in cars)
+            {
+                var obstacle = entityManager.GetComponentData<TrafficObstacleComponent>(car).ObstacleEntity;
+                var reason = obstacle == Entity.Null ? "" : entityManager.HasComponent<TrafficTag>(obstacle) ? $" behind car {obstacle.Index}" : " at a light";
+                output.WriteLine($"  car {car.Index} on path {entityManager.GetComponentData<TrafficPathComponent>(car).CurrentGlobalPathIndex} at {(Vector3)entityManager.GetComponentData<LocalTransform>(car).Position} {entityManager.GetComponentData<SpeedComponent>(car).Value * 3.6f:0} km/h{reason}{(entityManager.IsComponentEnabled<TrafficIdleTag>(car) ? " idle" : "")}");
+            }
+        }
+    }
+}

@@ -36,6 +36,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         }
 
         [WithAll(typeof(TrafficTag), typeof(HasDriverTag), typeof(AliveTag))]
+        [WithPresent(typeof(TrafficSwitchTargetNodeRequestTag))]
         [BurstCompile]
         private partial struct MovementJob : IJobEntity
         {

@@ -19,6 +19,10 @@ namespace Rentanix.DotsCity.Simulation.Traffic
     public partial class TrafficSpawnerSystem : SystemBase
     {
         private EntityArchetype carArchetype;
+        private EntityQuery graphQuery;
+        private EntityQuery resolverQuery;
+        private EntityQuery settingsQuery;
+        private EntityQuery behaviorQuery;
 
         public bool InitialSpawned { get; private set; }
 
@@ -30,15 +34,19 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 typeof(TrafficBackwardMovementTag), typeof(TrafficSpawnCallbackTag), typeof(VehicleInputReader), typeof(SpeedComponent), typeof(TrafficPathComponent),
                 typeof(TrafficDestinationComponent), typeof(TrafficStateComponent), typeof(TrafficMovementComponent), typeof(TrafficSettingsComponent),
                 typeof(TrafficApproachDataComponent), typeof(TrafficObstacleComponent));
+            graphQuery = GetEntityQuery(ComponentType.ReadOnly<PathGraphSystem.Singleton>());
+            resolverQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficNodeResolverSystem.RuntimePathDataRef>());
+            settingsQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficSettingsConfigBlobReference>());
+            behaviorQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficBehaviorConfigReference>());
+            RequireForUpdate(graphQuery);
+            RequireForUpdate(resolverQuery);
+            RequireForUpdate(settingsQuery);
             RequireForUpdate<TrafficSpawnerConfigBlobReference>();
-            RequireForUpdate<TrafficSettingsConfigBlobReference>();
-            RequireForUpdate<PathGraphSystem.Singleton>();
-            RequireForUpdate<TrafficNodeResolverSystem.RuntimePathDataRef>();
         }
 
         protected override void OnUpdate()
         {
-            var graph = SystemAPI.GetSingleton<PathGraphSystem.Singleton>();
+            var graph = graphQuery.GetSingleton<PathGraphSystem.Singleton>();
 
             if (InitialSpawned || graph.allPaths.Length == 0)
             {
@@ -47,7 +55,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 
             InitialSpawned = true;
             ref var config = ref SystemAPI.GetSingleton<TrafficSpawnerConfigBlobReference>().Reference.Value;
-            var resolver = SystemAPI.GetSingleton<TrafficNodeResolverSystem.RuntimePathDataRef>();
+            var resolver = resolverQuery.GetSingleton<TrafficNodeResolverSystem.RuntimePathDataRef>();
             var spawned = 0;
 
             for (int row = 0, added = 1; added > 0 && spawned < config.MaxCarsCount; row++)
@@ -87,9 +95,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         /// </summary>
         public Entity Spawn(TrafficSpawnParams spawnParams, bool spawnCallback)
         {
-            var graph = SystemAPI.GetSingleton<PathGraphSystem.Singleton>();
-            var resolver = SystemAPI.GetSingleton<TrafficNodeResolverSystem.RuntimePathDataRef>();
-            ref var settings = ref SystemAPI.GetSingleton<TrafficSettingsConfigBlobReference>().Reference.Value;
+            var graph = graphQuery.GetSingleton<PathGraphSystem.Singleton>();
+            var resolver = resolverQuery.GetSingleton<TrafficNodeResolverSystem.RuntimePathDataRef>();
+            ref var settings = ref settingsQuery.GetSingleton<TrafficSettingsConfigBlobReference>().Reference.Value;
             var path = spawnParams.GlobalPathIndex;
             var target = graph.GetPathNodeData(path, spawnParams.TargetWaypointIndex);
             var toTarget = math.distance(spawnParams.Position, target.Position);
@@ -120,9 +128,10 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             EntityManager.SetComponentEnabled<TrafficSwitchTargetNodeRequestTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficNextTrafficNodeRequestTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficBackwardMovementTag>(car, false);
+            EntityManager.SetComponentData(car, new TrafficSpawnCallbackTag { HashID = spawnParams.customInitIndex });
             EntityManager.SetComponentEnabled<TrafficSpawnCallbackTag>(car, spawnCallback);
 
-            if (SystemAPI.TryGetSingleton<TrafficBehaviorConfigReference>(out var behaviorConfig) && behaviorConfig.Config.Value.CustomBehavior)
+            if (behaviorQuery.TryGetSingleton<TrafficBehaviorConfigReference>(out var behaviorConfig) && behaviorConfig.Config.Value.CustomBehavior)
             {
                 EntityManager.AddComponent<TrafficBehaviorInitTag>(car);
                 EntityManager.AddComponent<TrafficBehaviorComponent>(car);

@@ -40,6 +40,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 
         [WithAll(typeof(TrafficTag))]
         [WithNone(typeof(TrafficNoTargetTag))]
+        [WithPresent(typeof(TrafficSwitchTargetNodeRequestTag), typeof(TrafficIdleTag))]
         [BurstCompile]
         private partial struct SwitchTargetNodeJob : IJobEntity
         {

@@ -147,16 +147,19 @@ namespace DotsCity.Tests.Traffic
         }
 
         [Fact]
-        public void ACarStopsBehindTheCarAheadWhichStopsAtADeadEnd()
+        public void ACarStopsBehindTheCarAheadWhichSlowsDownToStopAtADeadEnd()
         {
             var road = RoadGenerationTests.Roads(new[] { new Vector3(0, 0, 0), new Vector3(100, 0, 0) });
             using var traffic = new TrafficCity(4, road);
-            traffic.City.Frames(900);
-
+            traffic.City.Frames(3);
             var lane = traffic.Cars.GroupBy(c => traffic.Get<TrafficPathComponent>(c).CurrentGlobalPathIndex).First().ToArray();
             var front = lane.OrderBy(c => traffic.Get<TrafficDestinationComponent>(c).DistanceToEndOfPath).First();
             var back = lane.Single(c => c != front);
-            Assert.True(traffic.City.EntityManager.IsComponentEnabled<TrafficIdleTag>(front));
+
+            RoadGenerationTests.FramesUntil(traffic.City, () => traffic.City.EntityManager.IsComponentEnabled<TrafficIdleTag>(front));
+            Assert.InRange(traffic.Get<SpeedComponent>(front).Value, 0, 2);
+            traffic.City.Frames(600);
+
             Assert.Equal(TrafficIdleState.NoTarget, traffic.Get<TrafficStateComponent>(front).TrafficIdleState);
             Assert.Equal(0, traffic.Get<SpeedComponent>(back).Value);
             Assert.Equal(front, traffic.Get<TrafficObstacleComponent>(back).ObstacleEntity);

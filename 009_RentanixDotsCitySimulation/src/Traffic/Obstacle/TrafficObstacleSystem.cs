@@ -15,7 +15,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
     /// entity) and gives each driven car its obstacle: the nearest car ahead on its path or at
     /// the start of its next path closer than the kept distance plus its braking distance, or the
     /// light of the lane node ending its path while that light says stop and the car can still
-    /// stop before it.
+    /// stop before it. A car without a next path approaches the path end (ApproachType.NoNextNode)
+    /// at the speed it can brake from there at the braking rate, and at least NoNextNodeMinSpeed.
     /// </summary>
     [UpdateInGroup(typeof(TrafficSimulationGroup))]
     [DisableAutoCreation]
@@ -34,6 +35,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
             public float DistanceToEnd;
         }
 
+        private const float NoNextNodeMinSpeed = 1f;
+
         private NativeParallelMultiHashMap<int, CarHashData> carHashMap;
 
         public void OnCreate(ref SystemState state)
@@ -42,6 +45,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
             state.EntityManager.AddComponentData(state.SystemHandle, new Singleton { CarHashMap = carHashMap });
             state.RequireForUpdate<PathGraphSystem.Singleton>();
             state.RequireForUpdate<TrafficObstacleConfigReference>();
+            state.RequireForUpdate<TrafficSettingsConfigBlobReference>();
         }
 
         public void OnDestroy(ref SystemState state)
@@ -69,6 +73,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
                 CarHashMap = carHashMap,
                 Graph = SystemAPI.GetSingleton<PathGraphSystem.Singleton>(),
                 MaxDistanceToObstacle = SystemAPI.GetSingleton<TrafficObstacleConfigReference>().Config.Value.MaxDistanceToObstacle,
+                BrakingRate = SystemAPI.GetSingleton<TrafficSettingsConfigBlobReference>().Reference.Value.BrakingRate,
                 TrafficNodeLookup = SystemAPI.GetComponentLookup<TrafficNodeComponent>(true),
                 LightHandlerLookup = SystemAPI.GetComponentLookup<LightHandlerComponent>(true),
             }.Run();
@@ -83,10 +88,12 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
             [ReadOnly] public ComponentLookup<TrafficNodeComponent> TrafficNodeLookup;
             [ReadOnly] public ComponentLookup<LightHandlerComponent> LightHandlerLookup;
             public float MaxDistanceToObstacle;
+            public float BrakingRate;
 
             private void Execute(
                 Entity entity,
                 ref TrafficObstacleComponent obstacle,
+                ref TrafficApproachDataComponent approach,
                 in TrafficPathComponent path,
                 in TrafficDestinationComponent destination,
                 in SpeedComponent speed,
@@ -121,6 +128,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
 
                 obstacle.ObstacleEntity = obstacleEntity;
                 obstacle.HasObstacle = obstacleEntity != Entity.Null;
+                approach.ApproachSpeed = destination.NextGlobalPathIndex < 0
+                    ? math.max(math.sqrt(2 * settings.BrakePower * BrakingRate * ownDistance), NoNextNodeMinSpeed)
+                    : -1;
             }
 
             /// <summary>

@@ -1,19 +1,17 @@
-using System;
 using UnityEngine;
 
 namespace Rentanix.Attributes
 {
     /// <summary>
-    /// Inspector hint: the named method runs when the field is edited in the inspector.
+    /// Inspector hint: the named method is called when the field is edited.
     /// </summary>
-    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = true)]
     public class OnValueChangedAttribute : PropertyAttribute
     {
-        public string MethodName { get; }
+        public string CallbackName { get; }
 
-        public OnValueChangedAttribute(string methodName)
+        public OnValueChangedAttribute(string callbackName)
         {
-            MethodName = methodName;
+            CallbackName = callbackName;
         }
     }
 }

@@ -1,0 +1,115 @@
+using Rentanix.DotsCity.Simulation.Car;
+using Rentanix.DotsCity.Simulation.Level.Streaming;
+using Rentanix.DotsCity.Simulation.Road;
+using Unity.Burst;
+using Unity.Collections;
+using Unity.Entities;
+
+namespace Rentanix.DotsCity.Simulation.Traffic
+{
+    /// <summary>
+    /// Free-driving cars choose their next path at random among the paths leaving the lane node
+    /// ending their path; a car that reached the end (TrafficSwitchTargetNodeRequestTag) takes
+    /// it. At a dead end the destination config decides (TrafficNoTargetUtils).
+    /// </summary>
+    [UpdateInGroup(typeof(TrafficProcessNodeGroup), OrderLast = true)]
+    [DisableAutoCreation]
+    [BurstCompile]
+    public partial struct TrafficSwitchTargetNodeSystem : ISystem
+    {
+        public void OnCreate(ref SystemState state)
+        {
+            state.RequireForUpdate<PathGraphSystem.Singleton>();
+            state.RequireForUpdate<TrafficNodeResolverSystem.RuntimePathDataRef>();
+            state.RequireForUpdate<TrafficDestinationConfigReference>();
+        }
+
+        [BurstCompile]
+        public void OnUpdate(ref SystemState state)
+        {
+            new SwitchTargetNodeJob
+            {
+                CommandBuffer = SystemAPI.GetSingleton<BeginSimulationEntityCommandBufferSystem.Singleton>().CreateCommandBuffer(state.WorldUnmanaged),
+                DestinationConfig = SystemAPI.GetSingleton<TrafficDestinationConfigReference>(),
+                UserSpawnedLookup = SystemAPI.GetComponentLookup<global::DotsCity.Scripts.GameFlow.DotsCity.ThirdParty.DormeLin.UserSpawnedVehicleTag>(true),
+                Graph = SystemAPI.GetSingleton<PathGraphSystem.Singleton>(),
+                Resolver = SystemAPI.GetSingleton<TrafficNodeResolverSystem.RuntimePathDataRef>(),
+                Seed = (uint)(SystemAPI.Time.ElapsedTime * 1000) + 1,
+            }.Run();
+        }
+
+        [WithAll(typeof(TrafficTag))]
+        [WithNone(typeof(TrafficNoTargetTag))]
+        [WithPresent(typeof(TrafficSwitchTargetNodeRequestTag), typeof(TrafficIdleTag))]
+        [BurstCompile]
+        private partial struct SwitchTargetNodeJob : IJobEntity
+        {
+            public EntityCommandBuffer CommandBuffer;
+            [ReadOnly] public TrafficDestinationConfigReference DestinationConfig;
+            [ReadOnly] public ComponentLookup<global::DotsCity.Scripts.GameFlow.DotsCity.ThirdParty.DormeLin.UserSpawnedVehicleTag> UserSpawnedLookup;
+            [ReadOnly] public PathGraphSystem.Singleton Graph;
+            [ReadOnly] public TrafficNodeResolverSystem.RuntimePathDataRef Resolver;
+            public uint Seed;
+
+            private void Execute(
+                Entity entity,
+                ref TrafficPathComponent path,
+                ref TrafficDestinationComponent destination,
+                ref TrafficStateComponent trafficState,
+                ref SpeedComponent speed,
+                EnabledRefRW<TrafficSwitchTargetNodeRequestTag> switchRequestRW,
+                EnabledRefRW<TrafficIdleTag> idleTagRW)
+            {
+                if (destination.NextGlobalPathIndex < 0)
+                {
+                    ChooseNextPath(entity, path.CurrentGlobalPathIndex, ref destination);
+                }
+
+                if (!switchRequestRW.ValueRO)
+                {
+                    return;
+                }
+
+                if (destination.NextGlobalPathIndex < 0)
+                {
+                    TrafficNoTargetUtils.AddNoTarget(ref CommandBuffer, entity, ref trafficState, ref idleTagRW, in DestinationConfig, in UserSpawnedLookup);
+                    return;
+                }
+
+                var next = destination.NextGlobalPathIndex;
+                var node = Graph.GetPathNodeData(next, 1);
+                path.CurrentGlobalPathIndex = next;
+                path.LocalPathNodeIndex = 1;
+                path.PreviousDestination = path.DestinationWayPoint;
+                path.DestinationWayPoint = node.Position;
+                path.PathDirection = node.ForwardNodeDirectionType;
+                speed.LaneLimit = node.SpeedLimit;
+                destination.CurrentNode = destination.DestinationNode;
+                destination.DestinationNode = destination.NextDestinationNode;
+                destination.NextGlobalPathIndex = -1;
+                destination.NextDestinationNode = Entity.Null;
+                switchRequestRW.ValueRW = false;
+                ChooseNextPath(entity, next, ref destination);
+            }
+
+            private void ChooseNextPath(Entity entity, int currentPath, ref TrafficDestinationComponent destination)
+            {
+                var connected = Graph.GetConnectedPaths(currentPath);
+
+                if (connected.Length == 0)
+                {
+                    return;
+                }
+
+                var random = new Unity.Mathematics.Random(Seed + (uint)entity.Index * 7919u);
+                var next = connected[random.NextInt(0, connected.Length)];
+
+                if (Graph.GetPathData(next).PathIndex >= 0)
+                {
+                    destination.NextGlobalPathIndex = next;
+                    destination.NextDestinationNode = Resolver.TryToGetConnectedNode(next);
+                }
+            }
+        }
+    }
+}

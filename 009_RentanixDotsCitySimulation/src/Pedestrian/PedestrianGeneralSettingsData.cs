@@ -1,3 +1,5 @@
+using Rentanix.DotsCity.Core;
+
 namespace Rentanix.DotsCity.Simulation.Pedestrian
 {
     /// <summary>

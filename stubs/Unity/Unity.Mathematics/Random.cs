@@ -44,7 +44,8 @@ namespace Unity.Mathematics
             return (BitConverter.UInt64BitsToDouble(0x3ff0000000000000ul | sx) - 1.0) * (max - min) + min;
         }
 
-        private float NextFloat() => BitConverter.UInt32BitsToSingle(0x3f800000u | (NextState() >> 9)) - 1f;
+        /// <summary>Uniform in [0, 1).</summary>
+        public float NextFloat() => BitConverter.UInt32BitsToSingle(0x3f800000u | (NextState() >> 9)) - 1f;
 
         private uint NextState()
         {

@@ -1,3 +1,5 @@
+using Unity.Mathematics;
+
 namespace Rentanix.Extensions
 {
     public static class MathUtilMethods
@@ -13,6 +15,15 @@ namespace Rentanix.Extensions
                 hash ^= hash >> 16;
                 return hash == 0 ? 1u : hash;
             }
+        }
+
+        /// <summary>
+        /// A random point in the rectangle of this width (local x) and height (local z) centred on position and turned by rotation.
+        /// </summary>
+        public static float3 GetRandomPointInRectangle(this Random random, float3 position, quaternion rotation, float width, float height)
+        {
+            var offset = new float3(random.NextFloat(-0.5f, 0.5f) * width, 0, random.NextFloat(-0.5f, 0.5f) * height);
+            return position + math.mul(rotation, offset);
         }
     }
 }

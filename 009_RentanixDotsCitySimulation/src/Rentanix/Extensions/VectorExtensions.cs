@@ -22,6 +22,14 @@ namespace Rentanix.Extensions
         }
 
         /// <summary>
+        /// The point of the line through linePoint along the unit lineDirection that is nearest to point.
+        /// </summary>
+        public static Vector3 NearestPointOnLine(this Vector3 linePoint, Vector3 lineDirection, Vector3 point)
+        {
+            return linePoint + lineDirection * Vector3.Dot(point - linePoint, lineDirection);
+        }
+
+        /// <summary>
         /// Crossing point of the segments p1-p2 and p3-p4 seen from above (height taken along the
         /// first segment), or Vector3.zero when they do not cross or are parallel.
         /// </summary>

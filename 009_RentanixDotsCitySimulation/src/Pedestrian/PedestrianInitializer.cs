@@ -1,0 +1,126 @@
+using Rentanix.DotsCity.Core;
+using Rentanix.DotsCity.Simulation.Npc.Navigation;
+using Rentanix.DotsCity.Simulation.Pedestrian.State;
+using Unity.Collections;
+using Unity.Entities;
+using Unity.Transforms;
+using UnityEngine;
+
+namespace Rentanix.DotsCity.Simulation.Pedestrian
+{
+    /// <summary>
+    /// Starts the pedestrian simulation: its settings, the pedestrian prefab and the pedestrian systems of the default world.
+    /// </summary>
+    public class PedestrianInitializer : InitializerBase
+    {
+        [SerializeField] private int minPedestrianCount = 50;
+        [SerializeField] private int maxSpawnCountByIteration = 10;
+        [SerializeField] private float minSpawnDelay = 0.2f;
+        [SerializeField] private float maxSpawnDelay = 0.5f;
+        [SerializeField] private float walkingSpeed = 1.4f;
+        [SerializeField] private float runningSpeed = 3.5f;
+        [SerializeField] private float rotationSpeed = 10f;
+        [SerializeField] private float achieveDistance = 0.5f;
+        [SerializeField] private bool lerpRotation = true;
+
+        private BlobAssetReference<PedestrianSpawnSettings> spawnSettings;
+        private BlobAssetReference<PedestrianSettings> pedestrianSettings;
+        private BlobAssetReference<DestinationConfig> destinationConfig;
+        private BlobAssetReference<PedestrianGeneralSettingsData> generalSettings;
+
+        public int MinPedestrianCount { get => minPedestrianCount; set => minPedestrianCount = value; }
+
+        public override void Initialize()
+        {
+            var entityManager = World.DefaultGameObjectInjectionWorld.EntityManager;
+
+            using (var builder = new BlobBuilder(Allocator.Temp))
+            {
+                ref var spawn = ref builder.ConstructRoot<PedestrianSpawnSettings>();
+                spawn.MinPedestrianCount = minPedestrianCount;
+                spawn.MaxSpawnCountByIteration = maxSpawnCountByIteration;
+                spawn.MinSpawnDelay = minSpawnDelay;
+                spawn.MaxSpawnDelay = maxSpawnDelay;
+                spawnSettings = builder.CreateBlobAssetReference<PedestrianSpawnSettings>(Allocator.Persistent);
+            }
+
+            using (var builder = new BlobBuilder(Allocator.Temp))
+            {
+                ref var settings = ref builder.ConstructRoot<PedestrianSettings>();
+                settings.LerpRotation = lerpRotation;
+                pedestrianSettings = builder.CreateBlobAssetReference<PedestrianSettings>(Allocator.Persistent);
+            }
+
+            using (var builder = new BlobBuilder(Allocator.Temp))
+            {
+                builder.ConstructRoot<DestinationConfig>().AchieveDistanceSQ = achieveDistance * achieveDistance;
+                destinationConfig = builder.CreateBlobAssetReference<DestinationConfig>(Allocator.Persistent);
+            }
+
+            using (var builder = new BlobBuilder(Allocator.Temp))
+            {
+                ref var general = ref builder.ConstructRoot<PedestrianGeneralSettingsData>();
+                general.HasPedestrian = true;
+                general.EntityBakingType = EntityBakingType.Runtime;
+                generalSettings = builder.CreateBlobAssetReference<PedestrianGeneralSettingsData>(Allocator.Persistent);
+            }
+
+            var config = entityManager.CreateEntity();
+            entityManager.AddComponentData(config, new PedestrianSpawnSettingsReference { Config = spawnSettings });
+            entityManager.AddComponentData(config, new PedestrianSettingsReference { Config = pedestrianSettings });
+            entityManager.AddComponentData(config, new DestinationConfigReference { Config = destinationConfig });
+            entityManager.AddComponentData(config, new PedestrianGeneralSettingsReference { Config = generalSettings });
+            entityManager.AddComponentData(config, new CommonStateData { IdleStates = ActionState.Idle | ActionState.WaitForGreenLight | ActionState.Sitting });
+            entityManager.AddBuffer<PedestrianEntityPrefabContainer>(config).Add(new PedestrianEntityPrefabContainer { PrefabEntity = CreatePrefab(entityManager) });
+
+            Bind(entityManager, ActionState.Idle, MovementState.Idle);
+            Bind(entityManager, ActionState.WaitForGreenLight, MovementState.Idle);
+            Bind(entityManager, ActionState.Sitting, MovementState.Idle);
+            Bind(entityManager, ActionState.MovingToNextTargetPoint, MovementState.Walking);
+            Bind(entityManager, ActionState.CrossingTheRoad, MovementState.Walking);
+
+            DefaultWorldUtils.CreateAndAddSystemManaged<PedestrianEntitySpawnerSystem, SpawnerGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<ProcessDefaultNodeSystem, SimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianStateSystem, SimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianMovementSystem, PedestrianFixedSimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<HealthNoRagdollSystem, LateEventGroup>();
+        }
+
+        public override void Dispose()
+        {
+            if (spawnSettings.IsCreated)
+            {
+                spawnSettings.Dispose();
+                pedestrianSettings.Dispose();
+                destinationConfig.Dispose();
+                generalSettings.Dispose();
+            }
+        }
+
+        private static void Bind(EntityManager entityManager, ActionState actionState, MovementState movementState)
+        {
+            var binding = entityManager.CreateEntity();
+            entityManager.AddComponentData(binding, new MovementStateActionBindingData { PedestrianActionState = actionState, PedestrianMovementState = movementState });
+        }
+
+        /// <summary>
+        /// The runtime pedestrian: a walker with its state, destination and the tags the pedestrian systems switch.
+        /// </summary>
+        private Entity CreatePrefab(EntityManager entityManager)
+        {
+            var prefab = entityManager.CreateEntity(
+                typeof(Prefab), typeof(LocalTransform), typeof(LocalToWorld), typeof(PedestrianMovementSettings), typeof(PedestrianCommonSettings),
+                typeof(DestinationComponent), typeof(DestinationDistanceComponent), typeof(StateComponent), typeof(NextStateComponent),
+                typeof(NavAgentComponent), typeof(NavAgentSteeringComponent), typeof(AliveTag), typeof(PooledEventTag), typeof(HasTargetTag),
+                typeof(IdleTag), typeof(ReachTargetTag), typeof(ProcessEnterDefaultNodeTag), typeof(CrosswalkIdleTag));
+
+            entityManager.SetComponentData(prefab, new PedestrianMovementSettings { WalkingValue = walkingSpeed, RunningValue = runningSpeed, RotationSpeed = rotationSpeed });
+            entityManager.SetComponentEnabled<PooledEventTag>(prefab, false);
+            entityManager.SetComponentEnabled<IdleTag>(prefab, false);
+            entityManager.SetComponentEnabled<ReachTargetTag>(prefab, false);
+            entityManager.SetComponentEnabled<ProcessEnterDefaultNodeTag>(prefab, false);
+            entityManager.SetComponentEnabled<CrosswalkIdleTag>(prefab, false);
+            return prefab;
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using Unity.Entities;
+
+namespace Rentanix.DotsCity.Simulation.Pedestrian
+{
+    /// <summary>
+    /// Added when the pedestrian enters a public traffic station node.
+    /// </summary>
+    public struct ProcessEnterTrafficStationNodeTag : IComponentData
+    {
+    }
+}

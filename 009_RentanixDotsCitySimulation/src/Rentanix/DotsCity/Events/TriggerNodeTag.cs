@@ -1,0 +1,11 @@
+using Unity.Entities;
+
+namespace Rentanix.DotsCity.Events
+{
+    /// <summary>
+    /// Enabled when the pedestrian has passed a trigger node.
+    /// </summary>
+    public struct TriggerNodeTag : IComponentData, IEnableableComponent
+    {
+    }
+}

@@ -89,7 +89,14 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 }
 
                 spawnCount--;
-                var pedestrian = commandBuffer.Instantiate(prefabs.GetRandomPrefab(random, out var skinIndex));
+                var prefab = prefabs.GetRandomPrefab(random, out var skinIndex);
+                var pedestrian = commandBuffer.Instantiate(prefab);
+
+                if (EntityManager.HasComponent<SpawnEventTag>(prefab))
+                {
+                    commandBuffer.SetComponentEnabled<SpawnEventTag>(pedestrian, true);
+                }
+
                 Spawn(ref commandBuffer, ref spawnParams, ref random, pedestrian, source, target, nodeSettingsLookup[target], skinIndex);
             }
 

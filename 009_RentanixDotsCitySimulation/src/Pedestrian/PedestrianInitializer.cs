@@ -1,4 +1,5 @@
 using Rentanix.DotsCity.Core;
+using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Npc.Navigation;
 using Rentanix.DotsCity.Simulation.Pedestrian.State;
 using Unity.Collections;
@@ -22,6 +23,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         [SerializeField] private float rotationSpeed = 10f;
         [SerializeField] private float achieveDistance = 0.5f;
         [SerializeField] private bool lerpRotation = true;
+        [SerializeField] private bool invokeSpawnEvent;
 
         private BlobAssetReference<PedestrianSpawnSettings> spawnSettings;
         private BlobAssetReference<PedestrianSettings> pedestrianSettings;
@@ -29,6 +31,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         private BlobAssetReference<PedestrianGeneralSettingsData> generalSettings;
 
         public int MinPedestrianCount { get => minPedestrianCount; set => minPedestrianCount = value; }
+
+        public bool InvokeSpawnEvent { get => invokeSpawnEvent; set => invokeSpawnEvent = value; }
 
         public override void Initialize()
         {
@@ -62,6 +66,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 ref var general = ref builder.ConstructRoot<PedestrianGeneralSettingsData>();
                 general.HasPedestrian = true;
                 general.EntityBakingType = EntityBakingType.Runtime;
+                general.InvokeSpawnEvent = invokeSpawnEvent;
                 generalSettings = builder.CreateBlobAssetReference<PedestrianGeneralSettingsData>(Allocator.Persistent);
             }
 
@@ -79,11 +84,13 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             Bind(entityManager, ActionState.MovingToNextTargetPoint, MovementState.Walking);
             Bind(entityManager, ActionState.CrossingTheRoad, MovementState.Walking);
 
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<SpawnEventSystem, SpawnerGroup>();
             DefaultWorldUtils.CreateAndAddSystemManaged<PedestrianEntitySpawnerSystem, SpawnerGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<ProcessDefaultNodeSystem, SimulationGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianStateSystem, SimulationGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianMovementSystem, PedestrianFixedSimulationGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<HealthNoRagdollSystem, LateEventGroup>();
+            NodeHashMapSystem.Register();
         }
 
         public override void Dispose()
@@ -120,6 +127,13 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             entityManager.SetComponentEnabled<ReachTargetTag>(prefab, false);
             entityManager.SetComponentEnabled<ProcessEnterDefaultNodeTag>(prefab, false);
             entityManager.SetComponentEnabled<CrosswalkIdleTag>(prefab, false);
+
+            if (invokeSpawnEvent)
+            {
+                entityManager.AddComponent<SpawnEventTag>(prefab);
+                entityManager.SetComponentEnabled<SpawnEventTag>(prefab, false);
+            }
+
             return prefab;
         }
     }

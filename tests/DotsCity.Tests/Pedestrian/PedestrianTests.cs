@@ -3,6 +3,7 @@ using DotsCity.Player;
 using DotsCity.Tests.Road;
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Core.Bootstrap;
+using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Pedestrian;
 using Rentanix.DotsCity.Simulation.Pedestrian.State;
 using Rentanix.DotsCity.Simulation.Road;
@@ -18,10 +19,14 @@ namespace DotsCity.Tests.Pedestrian
     public class PedestrianTests
     {
         /// <summary>A city of the test roads whose pedestrian initializer keeps this many pedestrians.</summary>
-        private static CityWorld City(int pedestrians)
+        private static CityWorld City(int pedestrians, bool spawnEvents = false)
         {
             var city = new CityWorld();
-            CityWorld.Add<PedestrianInitializer>("Pedestrians", p => p.MinPedestrianCount = pedestrians);
+            CityWorld.Add<PedestrianInitializer>("Pedestrians", p =>
+            {
+                p.MinPedestrianCount = pedestrians;
+                p.InvokeSpawnEvent = spawnEvents;
+            });
             CityWorld.Add<SceneBootstrapBase>("Bootstrap");
             RoadScene.Build().generator.CreateRoads(RoadGenerationTests.City());
             city.Frames(3);
@@ -112,6 +117,41 @@ namespace DotsCity.Tests.Pedestrian
 
             Assert.Equal(10, All<PedestrianMovementSettings>(city).Length);
             Assert.All(before, p => Assert.False(city.EntityManager.Exists(p)));
+        }
+
+        [Fact]
+        public void ASpawnedPedestrianHasItsSpawnEventForOneFrame()
+        {
+            using var city = City(10, spawnEvents: true);
+            var manager = city.EntityManager;
+            city.Frames(60);
+            var pedestrian = All<PedestrianMovementSettings>(city)[0];
+            Assert.False(manager.IsComponentEnabled<SpawnEventTag>(pedestrian));
+
+            manager.SetComponentEnabled<AliveTag>(pedestrian, false);
+            Entity[] spawned;
+
+            do
+            {
+                city.Frames(1);
+                spawned = All<PedestrianMovementSettings>(city).Where(p => manager.IsComponentEnabled<SpawnEventTag>(p)).ToArray();
+            }
+            while (spawned.Length == 0);
+
+            city.Frames(1);
+            Assert.All(spawned, p => Assert.False(manager.IsComponentEnabled<SpawnEventTag>(p)));
+        }
+
+        [Fact]
+        public void TheClosestPedestrianNodeIsFoundFromTheNodeHashMap()
+        {
+            using var city = City(0);
+            var nodes = All<NodeSettingsComponent>(city);
+            var position = new float3(12, 0, 40);
+            var nearest = nodes.OrderBy(n => math.distance(Get<LocalTransform>(city, n).Position, position)).First();
+
+            Assert.Equal(nearest, NodeHashMapSystem.GetClosestNode(position, out var nodePosition));
+            Assert.Equal(Get<LocalTransform>(city, nearest).Position, nodePosition);
         }
     }
 }

@@ -91,6 +91,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianMovementSystem, PedestrianFixedSimulationGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<HealthNoRagdollSystem, LateEventGroup>();
             NodeHashMapSystem.Register();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<NpcHashMapSystem, HashMapGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianNodeCapacitySystem, HashMapGroup>();
         }
 
         public override void Dispose()

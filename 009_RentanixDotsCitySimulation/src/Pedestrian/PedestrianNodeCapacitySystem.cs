@@ -80,7 +80,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                     {
                         do
                         {
-                            if (math.distancesq(npcGridEntity.Position.Flat(), pos) < CloseDistanceSq)
+                            if (math.distancesq(npcGridEntity.Position.Flat(), pos.Flat()) < CloseDistanceSq)
                             {
                                 totalCount++;
                             }

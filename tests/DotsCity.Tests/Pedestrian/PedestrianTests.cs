@@ -4,6 +4,7 @@ using DotsCity.Tests.Road;
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Core.Bootstrap;
 using Rentanix.DotsCity.Simulation.Npc;
+using Rentanix.DotsCity.Simulation.Npc.Authoring;
 using Rentanix.DotsCity.Simulation.Pedestrian;
 using Rentanix.DotsCity.Simulation.Pedestrian.State;
 using Rentanix.DotsCity.Simulation.Road;
@@ -11,7 +12,9 @@ using Rentanix.Gameplay.Road;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
+using Unity.Scenes;
 using Unity.Transforms;
+using UnityEngine;
 using Xunit;
 
 namespace DotsCity.Tests.Pedestrian
@@ -19,9 +22,15 @@ namespace DotsCity.Tests.Pedestrian
     public class PedestrianTests
     {
         /// <summary>A city of the test roads whose pedestrian initializer keeps this many pedestrians.</summary>
-        private static CityWorld City(int pedestrians, bool spawnEvents = false)
+        private static CityWorld City(int pedestrians, bool spawnEvents = false, bool? npcHashMap = null)
         {
             var city = new CityWorld();
+
+            if (npcHashMap.HasValue)
+            {
+                NpcConfig(npcHashMap.Value);
+            }
+
             CityWorld.Add<PedestrianInitializer>("Pedestrians", p =>
             {
                 p.MinPedestrianCount = pedestrians;
@@ -152,6 +161,54 @@ namespace DotsCity.Tests.Pedestrian
 
             Assert.Equal(nearest, NodeHashMapSystem.GetClosestNode(position, out var nodePosition));
             Assert.Equal(Get<LocalTransform>(city, nearest).Position, nodePosition);
+        }
+
+        /// <summary>The scene's NPC common config, baked from the subscene.</summary>
+        private static void NpcConfig(bool registerHashmap) => CityWorld.Add<SubScene>("EntitySubScene", subScene =>
+        {
+            var settings = ScriptableObject.CreateInstance<NpcCommonSettingsConfig>();
+            RoadScene.SetField(settings, "registerHashmap", registerHashmap);
+            var authoring = new GameObject("Npc Config").AddComponent<NpcCommonConfigAuthoring>();
+            authoring.transform.SetParent(subScene.Content, false);
+            RoadScene.SetField(authoring, "npcCommonSettingsConfig", settings);
+        });
+
+        [Fact]
+        public void ASpawnCapacityNodeStopsSpawningWhileItsCapacityOfNpcsStandsOnIt()
+        {
+            using var city = City(0, npcHashMap: true);
+            var manager = city.EntityManager;
+            var node = All<NodeSettingsComponent>(city)[0];
+            manager.AddComponent<SpawnCapacityTag>(node);
+            manager.SetComponentData(node, new NodeCapacityComponent { MaxAvailableCount = 1 });
+            city.Frames(1);
+            Assert.True(manager.IsComponentEnabled<NodeSettingsComponent>(node));
+
+            var prefab = manager.CreateEntityQuery(typeof(PedestrianEntityPrefabContainer)).GetSingletonBuffer<PedestrianEntityPrefabContainer>()[0].PrefabEntity;
+            var pedestrian = manager.Instantiate(prefab);
+            manager.SetComponentData(pedestrian, LocalTransform.FromPositionRotation(Get<LocalTransform>(city, node).Position + new float3(1, 0, 0), quaternion.identity));
+            manager.SetComponentEnabled<IdleTag>(pedestrian, true);
+            city.Frames(2);
+
+            Assert.False(manager.IsComponentEnabled<NodeSettingsComponent>(node));
+            Assert.Equal(0, Get<NodeCapacityComponent>(city, node).CurrentCount);
+
+            manager.SetComponentEnabled<AliveTag>(pedestrian, false);
+            city.Frames(2);
+            Assert.True(manager.IsComponentEnabled<NodeSettingsComponent>(node));
+            Assert.Equal(1, Get<NodeCapacityComponent>(city, node).CurrentCount);
+        }
+
+        [Fact]
+        public void WithoutHashmapRegistrationTheNpcConfigKeepsNoNpcHashMap()
+        {
+            using var city = City(5, npcHashMap: false);
+            city.Frames(30);
+
+            var config = city.EntityManager.CreateEntityQuery(typeof(NpcCommonConfigReference)).GetSingleton<NpcCommonConfigReference>().Config.Value;
+            Assert.False(config.HashEnabled);
+            Assert.Equal(0, config.NpcHashMapCapacity);
+            Assert.Equal(0, city.EntityManager.CreateEntityQuery(typeof(NpcHashMapSystem.Singleton)).CalculateEntityCount());
         }
     }
 }

@@ -1,0 +1,17 @@
+using UnityEngine;
+
+namespace Rentanix.Attributes
+{
+    /// <summary>
+    /// Inspector hint: a link to the documentation of the field.
+    /// </summary>
+    public class DocLinkerAttribute : PropertyAttribute
+    {
+        public string Url { get; }
+
+        public DocLinkerAttribute(string url)
+        {
+            Url = url;
+        }
+    }
+}

@@ -6,6 +6,7 @@ using Rentanix.DotsCity.Core.Bootstrap;
 using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Npc.Authoring;
 using Rentanix.DotsCity.Simulation.Pedestrian;
+using Rentanix.DotsCity.Simulation.Pedestrian.Authoring;
 using Rentanix.DotsCity.Simulation.Pedestrian.State;
 using Rentanix.DotsCity.Simulation.Road;
 using Rentanix.Gameplay.Road;
@@ -209,6 +210,24 @@ namespace DotsCity.Tests.Pedestrian
             Assert.False(config.HashEnabled);
             Assert.Equal(0, config.NpcHashMapCapacity);
             Assert.Equal(0, city.EntityManager.CreateEntityQuery(typeof(NpcHashMapSystem.Singleton)).CalculateEntityCount());
+        }
+
+        [Fact]
+        public void TheCrosswalkConfigIsBakedWithItsSpeedInMetresPerSecond()
+        {
+            using var city = new CityWorld();
+            CityWorld.Add<SubScene>("EntitySubScene", subScene =>
+            {
+                var authoring = new GameObject("Crosswalk Config").AddComponent<PedestrianCrosswalkConfigAuthoring>();
+                authoring.transform.SetParent(subScene.Content, false);
+                RoadScene.SetField(authoring, "minSpeed", 36f);
+            });
+            CityWorld.Add<SceneBootstrapBase>("Bootstrap");
+            city.Frames(2);
+
+            var config = city.EntityManager.CreateEntityQuery(typeof(CrosswalkConfigReference)).GetSingleton<CrosswalkConfigReference>().Config.Value;
+            Assert.Equal(10f, config.MinSpeed, 4);
+            Assert.Equal(ActionState.WaitForGreenLight, config.IdleAction);
         }
     }
 }

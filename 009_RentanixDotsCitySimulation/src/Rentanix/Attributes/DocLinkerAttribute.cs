@@ -3,7 +3,7 @@ using UnityEngine;
 namespace Rentanix.Attributes
 {
     /// <summary>
-    /// Inspector hint: a link to the documentation of the field.
+    /// Inspector hint: a link to the documentation page of the component.
     /// </summary>
     public class DocLinkerAttribute : PropertyAttribute
     {

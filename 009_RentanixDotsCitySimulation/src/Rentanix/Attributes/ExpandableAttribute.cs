@@ -3,7 +3,7 @@ using UnityEngine;
 namespace Rentanix.Attributes
 {
     /// <summary>
-    /// Inspector hint: the referenced asset is shown expanded inside the field.
+    /// Inspector hint: a referenced asset is shown expanded in place.
     /// </summary>
     public class ExpandableAttribute : PropertyAttribute
     {

@@ -3,15 +3,15 @@ using UnityEngine;
 namespace Rentanix.Attributes
 {
     /// <summary>
-    /// Inspector hint: the named method is called when the field is changed in the inspector.
+    /// Inspector hint: the named method is called when the field is edited.
     /// </summary>
     public class OnValueChangedAttribute : PropertyAttribute
     {
-        public string MethodName { get; }
+        public string CallbackName { get; }
 
-        public OnValueChangedAttribute(string methodName)
+        public OnValueChangedAttribute(string callbackName)
         {
-            MethodName = methodName;
+            CallbackName = callbackName;
         }
     }
 }

@@ -34,6 +34,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             pooledQuery = SystemAPI.QueryBuilder().WithAll<PedestrianMovementSettings, PooledEventTag>().Build();
             RequireForUpdate<PedestrianSpawnSettingsReference>();
             RequireForUpdate<PedestrianEntityPrefabContainer>();
+            RequireForUpdate<PedestrianSettingsReference>();
         }
 
         protected override void OnUpdate()
@@ -62,6 +63,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             var nodes = nodeQuery.ToEntityArray(Allocator.Temp);
             var commandBuffer = new EntityCommandBuffer(Allocator.Temp);
             var prefabs = SystemAPI.GetSingletonBuffer<PedestrianEntityPrefabContainer>(true);
+            var pedestrianSettings = SystemAPI.GetSingleton<PedestrianSettingsReference>().Config;
             var spawnParams = new PedestrianSpawnUtils.SpawnRequestParams
             {
                 NodeLightSettingsLookup = SystemAPI.GetComponentLookup<NodeLightSettingsComponent>(true),
@@ -81,7 +83,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                     continue;
                 }
 
-                var target = PedestrianNodeEntityUtils.GetRandomDestinationEntity(connectionLookup[source], nodeSettingsLookup, nodeCapacityLookup, seed.ModifySeed(attempt));
+                var target = PedestrianNodeEntityUtils.GetRandomDestinationEntity(connectionLookup[source], nodeSettingsLookup, nodeCapacityLookup, seed.ModifySeed(attempt), sourceSettings.SumWeight);
 
                 if (target == Entity.Null || !spawnParams.WorldTransformLookup.HasComponent(target))
                 {
@@ -97,7 +99,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                     commandBuffer.SetComponentEnabled<SpawnEventTag>(pedestrian, true);
                 }
 
-                Spawn(ref commandBuffer, ref spawnParams, ref random, pedestrian, source, target, nodeSettingsLookup[target], skinIndex);
+                Spawn(ref commandBuffer, ref spawnParams, ref random, pedestrian, source, target, nodeSettingsLookup[target], skinIndex, pedestrianSettings);
             }
 
             commandBuffer.Playback(EntityManager);
@@ -105,34 +107,36 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         }
 
         private static void Spawn(ref EntityCommandBuffer commandBuffer, ref PedestrianSpawnUtils.SpawnRequestParams spawnParams, ref Random random,
-            Entity pedestrian, Entity source, Entity target, NodeSettingsComponent targetSettings, int skinIndex)
+            Entity pedestrian, Entity source, Entity target, NodeSettingsComponent targetSettings, int skinIndex, in BlobAssetReference<PedestrianSettings> pedestrianSettings)
         {
             var sourcePosition = spawnParams.WorldTransformLookup[source].Position;
             var targetTransform = spawnParams.WorldTransformLookup[target];
             var sourceLight = spawnParams.NodeLightSettingsLookup[source];
-            var targetLight = spawnParams.NodeLightSettingsLookup[target];
+            var direction = math.normalizesafe((targetTransform.Position - sourcePosition).Flat(), math.forward());
+            var rotation = quaternion.LookRotationSafe(direction, math.up());
 
-            commandBuffer.SetComponent(pedestrian, new DestinationComponent
+            PedestrianInitUtils.Initialize(ref commandBuffer, pedestrian, new SpawnParams
             {
-                DestinationNode = target,
-                PreviuosDestinationNode = source,
-                Value = DestinationNodeUtils.GetDestination(random, targetSettings, targetTransform),
-                PreviousDestination = sourcePosition,
-                DestinationLightEntity = sourceLight.IsCrosswalk(targetLight) ? sourceLight.LightEntity : Entity.Null,
-                CustomAchieveDistanceSQ = targetSettings.CustomAchieveDistance * targetSettings.CustomAchieveDistance,
-            });
-            commandBuffer.SetComponent(pedestrian, new PedestrianCommonSettings { SkinIndex = skinIndex });
-            commandBuffer.SetComponentEnabled<HasTargetTag>(pedestrian, true);
-            commandBuffer.SetComponentEnabled<IdleTag>(pedestrian, false);
+                DestinationComponent = new DestinationComponent
+                {
+                    DestinationNode = target,
+                    PreviuosDestinationNode = source,
+                    Value = DestinationNodeUtils.GetDestination(random, targetSettings, targetTransform),
+                    PreviousDestination = sourcePosition,
+                    DestinationLightEntity = sourceLight.IsCrosswalk(spawnParams.NodeLightSettingsLookup[target]) ? sourceLight.LightEntity : Entity.Null,
+                    CustomAchieveDistanceSQ = targetSettings.CustomAchieveDistance * targetSettings.CustomAchieveDistance,
+                },
+                RigidTransform = new RigidTransform(rotation, sourcePosition),
+                Seed = random.state,
+                SkinIndex = skinIndex,
+            }, pedestrianSettings);
 
             spawnParams.SourceEntity = source;
             spawnParams.DstEntity = target;
             spawnParams.PedestrianEntity = pedestrian;
             spawnParams.TargetNodeSettings = targetSettings;
             var position = DefaultNodeSpawnHelper.GetSpawnPositionAndSetCustomParams(ref commandBuffer, ref spawnParams, sourcePosition, targetTransform.Position, random);
-
-            var direction = math.normalizesafe((targetTransform.Position - position).Flat(), math.forward());
-            commandBuffer.SetComponent(pedestrian, LocalTransform.FromPositionRotation(position, quaternion.LookRotationSafe(direction, math.up())));
+            commandBuffer.SetComponent(pedestrian, LocalTransform.FromPositionRotation(position, rotation));
         }
     }
 }

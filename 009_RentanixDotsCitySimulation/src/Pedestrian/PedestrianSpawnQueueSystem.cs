@@ -1,6 +1,4 @@
 using Rentanix.DotsCity.Core;
-using Rentanix.DotsCity.Hybrid.Systems;
-using Rentanix.DotsCity.DormeLin.Components;
 using Rentanix.Extensions;
 using System.Runtime.CompilerServices;
 using Unity.Burst;

@@ -20,7 +20,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         {
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianSpawnQueueSystem, StructuralSystemGroup>(true);
 
-            eventQueueQuery = EntityManager.CreateEntityQuery(ComponentType.ReadOnly<PedestrianSpawnQueueSystem.Singleton>());
+            eventQueueQuery = new EntityQueryBuilder(Unity.Collections.Allocator.Temp).WithAll<PedestrianSpawnQueueSystem.Singleton>().WithOptions(EntityQueryOptions.IncludeSystems).Build(EntityManager);
         }
 
         public void Spawn(Entity nodeEntity, int skinIndex = -1)

@@ -229,5 +229,23 @@ namespace DotsCity.Tests.Pedestrian
             Assert.Equal(10f, config.MinSpeed, 4);
             Assert.Equal(ActionState.WaitForGreenLight, config.IdleAction);
         }
+
+        [Fact]
+        public void TheSpawnServiceSpawnsAPedestrianAtTheRequestedNode()
+        {
+            using var city = City(0);
+            var service = CityWorld.Add<PedestrianSpawnService>("Pedestrian Spawn Service");
+            city.Frames(1);
+            var node = All<NodeSettingsComponent>(city).First(n => city.EntityManager.GetBuffer<NodeConnectionDataElement>(n).Length > 0);
+
+            service.Spawn(node);
+            city.Frames(2);
+
+            var pedestrian = Assert.Single(All<PedestrianMovementSettings>(city));
+            var destination = Get<DestinationComponent>(city, pedestrian);
+            Assert.Equal(node, destination.PreviuosDestinationNode);
+            Assert.True(PedestrianNodeEntityUtils.IsConnectedTo(city.EntityManager, node, destination.DestinationNode));
+            Assert.Equal(ActionState.MovingToNextTargetPoint, Get<StateComponent>(city, pedestrian).ActionState);
+        }
     }
 }

@@ -83,11 +83,12 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.State
 
             if (nodeConnectionBufferLookup.TryGetBuffer(node, out var connections) && connections.Length > 0)
             {
-                next = PedestrianNodeEntityUtils.GetRandomDestinationEntity(connections, nodeSettingsLookup, nodeCapacityLookup, seed, destinationComponent.PreviuosDestinationNode);
+                var sumWeight = nodeSettingsLookup[node].SumWeight;
+                next = PedestrianNodeEntityUtils.GetRandomDestinationEntity(connections, nodeSettingsLookup, nodeCapacityLookup, seed, destinationComponent.PreviuosDestinationNode, sumWeight);
 
                 if (next == Entity.Null)
                 {
-                    next = PedestrianNodeEntityUtils.GetRandomDestinationEntity(connections, nodeSettingsLookup, nodeCapacityLookup, seed);
+                    next = PedestrianNodeEntityUtils.GetRandomDestinationEntity(connections, nodeSettingsLookup, nodeCapacityLookup, seed, sumWeight);
                 }
             }
 

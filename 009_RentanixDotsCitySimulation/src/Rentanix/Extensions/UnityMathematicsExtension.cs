@@ -1,0 +1,25 @@
+using Unity.Entities;
+using Unity.Mathematics;
+
+namespace Rentanix.Extensions
+{
+    public static class UnityMathematicsExtension
+    {
+        /// <summary>
+        /// A generator seeded from the time, the entity and a salt, so entities and calls differ.
+        /// </summary>
+        public static Random GetRandomGen(float time, Entity entity, int salt)
+        {
+            return new Random(GetSeed(time, entity.Index, salt));
+        }
+
+        /// <summary>
+        /// A non-zero seed from the time, an index and a salt.
+        /// </summary>
+        public static uint GetSeed(float time, int index, int salt)
+        {
+            var seed = (uint)(index + 1) * 0x9E3779B9u ^ (uint)(salt + 1) * 0x85EBCA6Bu ^ (uint)(time * 1000);
+            return seed == 0 ? 1u : seed;
+        }
+    }
+}

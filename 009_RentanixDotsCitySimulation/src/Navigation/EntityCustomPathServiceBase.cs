@@ -36,6 +36,14 @@ namespace Rentanix.DotsCity.Simulation.Navigation
 
         protected abstract void SetTargetInternal(Entity entity, Entity endNode);
 
+        /// <summary>
+        /// A route to endNode that ends at destination; by default the route ends at the node.
+        /// </summary>
+        protected virtual void SetTargetInternal(Entity entity, Entity endNode, float3 destination)
+        {
+            SetTargetInternal(entity, endNode);
+        }
+
         protected abstract bool AddFollowPathComponents(Entity entity);
 
         protected virtual void Awake()

@@ -16,13 +16,14 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         /// The light handler the pedestrian waits for before crossing to DestinationNode, or Entity.Null.
         /// </summary>
         public Entity DestinationLightEntity;
+        public Entity PreviousLightEntity;
         /// <summary>
         /// Squared reach radius of this destination; 0 uses DestinationConfig.AchieveDistanceSQ.
         /// </summary>
         public float CustomAchieveDistanceSQ;
 
         /// <summary>
-        /// Turns back: the previous node and point become the destination.
+        /// Turns back along the same way: the previous node and point become the destination.
         /// </summary>
         public DestinationComponent SwapBack()
         {
@@ -31,7 +32,6 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             swapped.PreviuosDestinationNode = DestinationNode;
             swapped.Value = PreviousDestination;
             swapped.PreviousDestination = Value;
-            swapped.DestinationLightEntity = Entity.Null;
             swapped.CustomAchieveDistanceSQ = 0;
             return swapped;
         }

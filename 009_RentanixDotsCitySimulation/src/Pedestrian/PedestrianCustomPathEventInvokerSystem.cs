@@ -22,16 +22,10 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         {
             base.OnCreate();
 
-            updateQuery = GetEntityQuery
-            (
-                ComponentType.ReadOnly<PathAgentComponent>(),
-                ComponentType.ReadOnly<CustomReachTargetTag>(),
-                ComponentType.ReadOnly<PooledEventTag>(),
-                ComponentType.ReadOnly<PathAgentUpdateState>()
-            );
+            updateQuery = new EntityQueryBuilder(Unity.Collections.Allocator.Temp).WithAny<PathAgentUpdateState, PooledEventTag>()
+                .WithAll<PathAgentComponent, CustomReachTargetTag>().Build(EntityManager);
 
-            // The system only updates while some entity has all four components, though the loop
-            // below visits a wider set.
+            // The system only updates while some route agent has a status update or is pooled.
             RequireForUpdate(updateQuery);
         }
 

@@ -1,5 +1,4 @@
 using Rentanix.DotsCity.Simulation.Pedestrian.State;
-using Rentanix.DotsCity.Simulation.Zone;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;

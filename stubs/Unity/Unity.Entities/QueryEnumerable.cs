@@ -227,6 +227,7 @@ namespace Unity.Entities
         public TSelf WithDisabled<T1, T2>() { Desc.Add(Desc.Disabled, typeof(T1), typeof(T2)); return (TSelf)this; }
         public TSelf WithDisabled<T1, T2, T3>() { Desc.Add(Desc.Disabled, typeof(T1), typeof(T2), typeof(T3)); return (TSelf)this; }
         public TSelf WithPresent<T1>() { Desc.Add(Desc.Present, typeof(T1)); return (TSelf)this; }
+        public TSelf WithPresentRW<T1>() { Desc.Add(Desc.Present, typeof(T1)); return (TSelf)this; }
         public TSelf WithAbsent<T1>() { Desc.Add(Desc.Absent, typeof(T1)); return (TSelf)this; }
     }
 }

@@ -3,6 +3,7 @@ using DotsCity.Player;
 using DotsCity.Tests.Road;
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Core.Bootstrap;
+using Rentanix.DotsCity.Simulation.Navigation;
 using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Npc.Authoring;
 using Rentanix.DotsCity.Simulation.Pedestrian;
@@ -246,6 +247,37 @@ namespace DotsCity.Tests.Pedestrian
             Assert.Equal(node, destination.PreviuosDestinationNode);
             Assert.True(PedestrianNodeEntityUtils.IsConnectedTo(city.EntityManager, node, destination.DestinationNode));
             Assert.Equal(ActionState.MovingToNextTargetPoint, Get<StateComponent>(city, pedestrian).ActionState);
+        }
+
+        [Fact]
+        public void APedestrianFollowsACustomRouteToTheChosenNode()
+        {
+            using var city = City(0);
+            var spawn = CityWorld.Add<PedestrianSpawnService>("Pedestrian Spawn Service");
+            var paths = CityWorld.Add<PedestrianCustomPathService>("Pedestrian Custom Path Service");
+            city.Frames(1);
+            var nodes = All<NodeSettingsComponent>(city);
+            Entity Nearest(float3 point) => nodes.OrderBy(n => math.distance(Get<LocalTransform>(city, n).Position, point)).First();
+            var target = Nearest(new float3(10, 0, 70));
+            var statuses = new System.Collections.Generic.List<PathStatus>();
+            paths.OnStatusUpdated += (entity, status) => statuses.Add(status);
+
+            spawn.Spawn(Nearest(new float3(-30, 0, 10)));
+            city.Frames(2);
+            var pedestrian = All<PedestrianMovementSettings>(city).Single();
+            paths.SetFollowPath(pedestrian, target);
+            city.Frames(3);
+            paths.StartPath(pedestrian);
+
+            for (int i = 0; i < 3000 && paths.GetStatus(pedestrian) != PathStatus.Complete; i++)
+            {
+                city.Frames(1, 0.1f);
+            }
+
+            city.Frames(1);
+            Assert.Equal(new[] { PathStatus.Found, PathStatus.OnTheWay, PathStatus.Complete }, statuses);
+            Assert.True(math.distance(Get<LocalTransform>(city, pedestrian).Position, Get<LocalTransform>(city, target).Position) < 1.5f);
+            Assert.Equal(ActionState.Idle, Get<StateComponent>(city, pedestrian).ActionState);
         }
     }
 }

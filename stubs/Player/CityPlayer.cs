@@ -5,6 +5,7 @@ using System.Linq;
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Core.Bootstrap;
 using Rentanix.DotsCity.Core.Settings;
+using Rentanix.DotsCity.Simulation.Pedestrian;
 using Unity.Entities;
 using Unity.Scenes;
 using UnityEngine;
@@ -19,6 +20,7 @@ namespace DotsCity.Player
     {
         private readonly TextWriter output;
         private RoadSceneRun roads;
+        private bool pedestrians;
 
         public CityPlayer(TextWriter output)
         {
@@ -41,7 +43,9 @@ namespace DotsCity.Player
             var settings = ScriptableObject.CreateInstance<GeneralSettingDataCore>();
             AddInactive<CitySettingsInitializerBase<GeneralSettingDataCore>>("City Settings", initializer => initializer.Settings = settings);
             AddInactive<SubScene>("EntitySubScene", subScene => BuildSubScene(subScene.Content));
+            if (options.Pedestrians > 0) AddInactive<PedestrianInitializer>("Pedestrian Initializer", initializer => initializer.MinPedestrianCount = options.Pedestrians);
             AddInactive<SceneBootstrapBase>("Bootstrap", null);
+            pedestrians = options.Pedestrians > 0;
 
             PrintGroups();
 
@@ -86,6 +90,7 @@ namespace DotsCity.Player
                 {
                     PrintFrame();
                     roads?.PrintLights();
+                    if (pedestrians) PedestrianScene.Print(output, World);
                 }
             }
 

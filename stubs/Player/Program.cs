@@ -29,12 +29,13 @@ namespace DotsCity.Player
 
     public sealed class PlayerOptions
     {
-        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads]] [--nordedex URL]";
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--pedestrians N]] [--nordedex URL]";
 
         public int Frames { get; private set; } = 300;
         public float FrameTime { get; private set; } = 1f / 60f;
         public string Roads { get; private set; }
         public bool SaveRoads { get; private set; }
+        public int Pedestrians { get; private set; }
         public string NordeDex { get; private set; }
 
         public static PlayerOptions Parse(string[] args)
@@ -63,6 +64,10 @@ namespace DotsCity.Player
                         options.Roads = value;
                         i++;
                         break;
+                    case "--pedestrians" when int.TryParse(value, out var pedestrians) && pedestrians >= 0:
+                        options.Pedestrians = pedestrians;
+                        i++;
+                        break;
                     case "--save-roads":
                         options.SaveRoads = true;
                         break;
@@ -71,7 +76,7 @@ namespace DotsCity.Player
                 }
             }
 
-            return options.SaveRoads && options.Roads == null ? null : options;
+            return (options.SaveRoads || options.Pedestrians > 0) && options.Roads == null ? null : options;
         }
     }
 }

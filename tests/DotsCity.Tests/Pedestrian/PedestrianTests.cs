@@ -279,5 +279,23 @@ namespace DotsCity.Tests.Pedestrian
             Assert.True(math.distance(Get<LocalTransform>(city, pedestrian).Position, Get<LocalTransform>(city, target).Position) < 1.5f);
             Assert.Equal(ActionState.Idle, Get<StateComponent>(city, pedestrian).ActionState);
         }
+
+        [Fact]
+        public void ThePlayerWalksItsPedestriansOnTheRoadFile()
+        {
+            var file = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllText(file, "0 -90,0,10 110,0,10\n16.7 10,0,-90 10,0,110\n");
+            var output = new System.IO.StringWriter();
+
+            using (var player = new CityPlayer(output))
+            {
+                var options = PlayerOptions.Parse(new[] { "--frames", "120", "--roads", file, "--pedestrians", "8" });
+                player.Start(options);
+                player.Run(options.Frames, options.FrameTime);
+            }
+
+            Assert.Contains("pedestrians: 8, walking ", output.ToString());
+            System.IO.File.Delete(file);
+        }
     }
 }

@@ -1,0 +1,30 @@
+// Stand-in for the Unity player: the pedestrian part of the scene and what a person sees of the pedestrians.
+using System.IO;
+using System.Linq;
+using Rentanix.DotsCity.Simulation.Pedestrian;
+using Rentanix.DotsCity.Simulation.Pedestrian.State;
+using Unity.Collections;
+using Unity.Entities;
+using Unity.Transforms;
+using UnityEngine;
+
+namespace DotsCity.Player
+{
+    public static class PedestrianScene
+    {
+        /// <summary>How many pedestrians walk, cross the road or wait at a crosswalk, and each one's place and state.</summary>
+        public static void Print(TextWriter output, World world)
+        {
+            var entityManager = world.EntityManager;
+            var pedestrians = entityManager.CreateEntityQuery(typeof(PedestrianMovementSettings)).ToEntityArray(Allocator.Temp).ToArray();
+            var states = pedestrians.Select(p => entityManager.GetComponentData<StateComponent>(p).ActionState).ToArray();
+            output.WriteLine($"  pedestrians: {pedestrians.Length}, walking {states.Count(s => s == ActionState.MovingToNextTargetPoint)}, crossing {states.Count(s => s == ActionState.CrossingTheRoad)}, waiting for green {states.Count(s => s == ActionState.WaitForGreenLight)}");
+
+            foreach (var pedestrian in pedestrians)
+            {
+                var destination = entityManager.GetComponentData<DestinationComponent>(pedestrian);
+                output.WriteLine($"  pedestrian {pedestrian.Index} at {(Vector3)entityManager.GetComponentData<LocalTransform>(pedestrian).Position} {entityManager.GetComponentData<StateComponent>(pedestrian).ActionState} to node {destination.DestinationNode.Index} at {(Vector3)destination.Value}");
+            }
+        }
+    }
+}

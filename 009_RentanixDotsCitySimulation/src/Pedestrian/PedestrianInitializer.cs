@@ -87,6 +87,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<SpawnEventSystem, SpawnerGroup>();
             DefaultWorldUtils.CreateAndAddSystemManaged<PedestrianEntitySpawnerSystem, SpawnerGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<ProcessDefaultNodeSystem, SimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianIdleTimeSystem, SimulationGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianStateSystem, SimulationGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianMovementSystem, PedestrianFixedSimulationGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<HealthNoRagdollSystem, LateEventGroup>();

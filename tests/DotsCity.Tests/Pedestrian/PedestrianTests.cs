@@ -297,5 +297,43 @@ namespace DotsCity.Tests.Pedestrian
             Assert.Contains("pedestrians: 8, walking ", output.ToString());
             System.IO.File.Delete(file);
         }
+
+        [Fact]
+        public void APedestrianStandsAtAnIdleNodeForItsIdleTimeThenWalksOn()
+        {
+            using var city = City(0);
+            var manager = city.EntityManager;
+            var spawn = CityWorld.Add<PedestrianSpawnService>("Pedestrian Spawn Service");
+            var nodes = All<NodeSettingsComponent>(city);
+
+            foreach (var node in nodes)
+            {
+                var settings = Get<NodeSettingsComponent>(city, node);
+                settings.NodeType = PedestrianNodeType.Idle;
+                manager.SetComponentData(node, settings);
+                manager.AddComponentData(node, new NodeIdleComponent { MinIdleTime = 2, MaxIdleTime = 2 });
+            }
+
+            city.Frames(1);
+            spawn.Spawn(nodes.First(n => manager.GetBuffer<NodeConnectionDataElement>(n).Length > 0));
+            city.Frames(2);
+            var pedestrian = All<PedestrianMovementSettings>(city).Single();
+            var idleNode = Get<DestinationComponent>(city, pedestrian).DestinationNode;
+
+            while (Get<StateComponent>(city, pedestrian).ActionState != ActionState.Idle)
+            {
+                city.Frames(1);
+            }
+
+            var standing = Get<LocalTransform>(city, pedestrian).Position;
+            city.Frames(100);
+            Assert.True(manager.IsComponentEnabled<IdleTag>(pedestrian));
+            Assert.Equal(standing, Get<LocalTransform>(city, pedestrian).Position);
+
+            city.Frames(40);
+            Assert.Equal(ActionState.MovingToNextTargetPoint, Get<StateComponent>(city, pedestrian).ActionState);
+            Assert.Equal(idleNode, Get<DestinationComponent>(city, pedestrian).PreviuosDestinationNode);
+            Assert.NotEqual(standing, Get<LocalTransform>(city, pedestrian).Position);
+        }
     }
 }

@@ -91,6 +91,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianStateSystem, SimulationGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianMovementSystem, PedestrianFixedSimulationGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<HealthNoRagdollSystem, LateEventGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<PoolNoRagdollSystem, LateEventGroup>();
             NodeHashMapSystem.Register();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<NpcHashMapSystem, HashMapGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianNodeCapacitySystem, HashMapGroup>();
@@ -122,7 +123,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 typeof(Prefab), typeof(LocalTransform), typeof(LocalToWorld), typeof(PedestrianMovementSettings), typeof(PedestrianCommonSettings),
                 typeof(DestinationComponent), typeof(DestinationDistanceComponent), typeof(StateComponent), typeof(NextStateComponent),
                 typeof(NavAgentComponent), typeof(NavAgentSteeringComponent), typeof(AliveTag), typeof(PooledEventTag), typeof(HasTargetTag),
-                typeof(IdleTag), typeof(ReachTargetTag), typeof(ProcessEnterDefaultNodeTag), typeof(CrosswalkIdleTag));
+                typeof(IdleTag), typeof(ReachTargetTag), typeof(ProcessEnterDefaultNodeTag), typeof(CrosswalkIdleTag), typeof(HasSkinTag));
 
             entityManager.SetComponentData(prefab, new PedestrianMovementSettings { WalkingValue = walkingSpeed, RunningValue = runningSpeed, RotationSpeed = rotationSpeed });
             entityManager.SetComponentEnabled<PooledEventTag>(prefab, false);
@@ -130,6 +131,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             entityManager.SetComponentEnabled<ReachTargetTag>(prefab, false);
             entityManager.SetComponentEnabled<ProcessEnterDefaultNodeTag>(prefab, false);
             entityManager.SetComponentEnabled<CrosswalkIdleTag>(prefab, false);
+            entityManager.SetComponentEnabled<HasSkinTag>(prefab, false);
 
             if (invokeSpawnEvent)
             {

@@ -115,11 +115,14 @@ namespace DotsCity.Tests.Pedestrian
             using var city = City(10);
             city.Frames(60);
             var dead = All<PedestrianMovementSettings>(city)[0];
+            var ragdoll = All<PedestrianMovementSettings>(city)[1];
 
             city.EntityManager.SetComponentEnabled<AliveTag>(dead, false);
+            city.EntityManager.AddComponent<RagdollActivateEventTag>(ragdoll);
             city.Frames(60);
 
             Assert.False(city.EntityManager.Exists(dead));
+            Assert.False(city.EntityManager.Exists(ragdoll));
             Assert.Equal(10, All<PedestrianMovementSettings>(city).Length);
 
             var before = All<PedestrianMovementSettings>(city);

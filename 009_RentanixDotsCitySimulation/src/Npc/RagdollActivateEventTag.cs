@@ -1,0 +1,11 @@
+using Unity.Entities;
+
+namespace Rentanix.DotsCity.Simulation.Npc
+{
+    /// <summary>
+    /// Added when the NPC dies and falls as a ragdoll.
+    /// </summary>
+    public struct RagdollActivateEventTag : IComponentData
+    {
+    }
+}

@@ -11,7 +11,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
     using Unity.Transforms;
     using Unity.Collections;
 
-    [UpdateInGroup(typeof(Rentanix.DotsCity.Simulation.MainThreadEventGroup))]
+    [UpdateInGroup(typeof(Rentanix.DotsCity.MainThreadEventGroup))]
     [DisableAutoCreation]
     [DisableAutoTypeRegistration]
     [RequireMatchingQueriesForUpdate]

@@ -14,6 +14,14 @@ namespace Rentanix.Extensions
         }
 
         /// <summary>
+        /// A generator seeded from the time and an index.
+        /// </summary>
+        public static Random GetRandomGen(this float time, int index)
+        {
+            return new Random(GetSeed(time, index, 0));
+        }
+
+        /// <summary>
         /// A non-zero seed from the time, an index and a salt.
         /// </summary>
         public static uint GetSeed(float time, int index, int salt)

@@ -29,7 +29,7 @@ namespace DotsCity.Player
 
     public sealed class PlayerOptions
     {
-        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS]] [--nordedex URL]";
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads | --traffic CARS]] [--nordedex URL]";
 
         public int Frames { get; private set; } = 300;
         public float FrameTime { get; private set; } = 1f / 60f;
@@ -76,7 +76,9 @@ namespace DotsCity.Player
                 }
             }
 
-            return (options.SaveRoads || options.Traffic > 0) && options.Roads == null ? null : options;
+            // Replacing the roads under traffic needs the next-path map, which waits for the
+            // pedestrian spawn settings the scene cannot have yet.
+            return ((options.SaveRoads || options.Traffic > 0) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0) ? null : options;
         }
     }
 }

@@ -37,6 +37,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 
         [WithAll(typeof(TrafficTag), typeof(HasDriverTag), typeof(AliveTag))]
         [WithPresent(typeof(TrafficSwitchTargetNodeRequestTag))]
+        [WithDisabled(typeof(PooledEventTag))]
         [BurstCompile]
         private partial struct MovementJob : IJobEntity
         {

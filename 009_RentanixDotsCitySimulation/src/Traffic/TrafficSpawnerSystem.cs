@@ -23,6 +23,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         private EntityQuery resolverQuery;
         private EntityQuery settingsQuery;
         private EntityQuery behaviorQuery;
+        private EntityQuery pooledQuery;
 
         public bool InitialSpawned { get; private set; }
 
@@ -38,6 +39,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             resolverQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficNodeResolverSystem.RuntimePathDataRef>());
             settingsQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficSettingsConfigBlobReference>());
             behaviorQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficBehaviorConfigReference>());
+            pooledQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficTag>(), ComponentType.ReadOnly<PooledEventTag>());
             RequireForUpdate(graphQuery);
             RequireForUpdate(resolverQuery);
             RequireForUpdate(settingsQuery);
@@ -90,8 +92,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         }
 
         /// <summary>
-        /// A car at the spawn point, driving toward its target waypoint; with spawnCallback set
-        /// TrafficSpawnerCallbackSystem reports it.
+        /// A car at the spawn point, driving toward its target waypoint: a car back in the pool
+        /// (PooledEventTag enabled) when there is one, with its driving state started afresh, else
+        /// a new one. With spawnCallback set TrafficSpawnerCallbackSystem reports it.
         /// </summary>
         public Entity Spawn(TrafficSpawnParams spawnParams, bool spawnCallback)
         {
@@ -101,7 +104,14 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             var path = spawnParams.GlobalPathIndex;
             var target = graph.GetPathNodeData(path, spawnParams.TargetWaypointIndex);
             var toTarget = math.distance(spawnParams.Position, target.Position);
-            var car = EntityManager.CreateEntity(carArchetype);
+            var pooled = pooledQuery.ToEntityArray(Unity.Collections.Allocator.Temp);
+            var car = pooled.Length > 0 ? pooled[0] : EntityManager.CreateEntity(carArchetype);
+            EntityManager.RemoveComponent<TrafficNoTargetTag>(car);
+            EntityManager.SetComponentData(car, new TrafficStateComponent());
+            EntityManager.SetComponentData(car, new VehicleInputReader());
+            EntityManager.SetComponentData(car, new TrafficMovementComponent());
+            EntityManager.SetComponentData(car, new TrafficObstacleComponent());
+            EntityManager.SetComponentEnabled<TrafficInitTag>(car, true);
 
             EntityManager.SetComponentData(car, LocalTransform.FromPositionRotation(spawnParams.Position, spawnParams.Rotation));
             EntityManager.SetComponentData(car, new SpeedComponent { LaneLimit = target.SpeedLimit });
@@ -135,6 +145,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             {
                 EntityManager.AddComponent<TrafficBehaviorInitTag>(car);
                 EntityManager.AddComponent<TrafficBehaviorComponent>(car);
+                EntityManager.SetComponentEnabled<TrafficBehaviorInitTag>(car, true);
             }
 
             return car;

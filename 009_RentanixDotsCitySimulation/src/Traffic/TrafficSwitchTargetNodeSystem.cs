@@ -1,3 +1,4 @@
+using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Simulation.Car;
 using Rentanix.DotsCity.Simulation.Level.Streaming;
 using Rentanix.DotsCity.Simulation.Road;
@@ -41,6 +42,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         [WithAll(typeof(TrafficTag))]
         [WithNone(typeof(TrafficNoTargetTag))]
         [WithPresent(typeof(TrafficSwitchTargetNodeRequestTag), typeof(TrafficIdleTag))]
+        [WithDisabled(typeof(PooledEventTag))]
         [BurstCompile]
         private partial struct SwitchTargetNodeJob : IJobEntity
         {

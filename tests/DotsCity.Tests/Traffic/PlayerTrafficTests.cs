@@ -24,6 +24,7 @@ namespace DotsCity.Tests.Traffic
             Assert.Contains("cars: 6, driving 6, waiting 0, idle 0", text);
             Assert.Contains("km/h at a light", text);
             Assert.Null(PlayerOptions.Parse(new[] { "--traffic", "6" }));
+            Assert.Null(PlayerOptions.Parse(new[] { "--roads", file, "--traffic", "6", "--save-roads" }));
             File.Delete(file);
         }
     }

@@ -3,10 +3,14 @@ using System.Linq;
 using DotsCity.Player;
 using DotsCity.Tests.Road;
 using Rentanix.CityEditor.Utils;
+using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Core.Bootstrap;
+using Rentanix.DotsCity.RuntimeRoad;
+using Rentanix.DotsCity.RuntimeRoad.Custom;
 using Rentanix.DotsCity.Simulation.Car;
 using Rentanix.DotsCity.Simulation.Initialization;
 using Rentanix.DotsCity.Simulation.Level.Streaming;
+using Rentanix.DotsCity.Simulation.Pedestrian;
 using Rentanix.DotsCity.Simulation.Road;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Rentanix.DotsCity.Simulation.Traffic.Authoring;
@@ -28,6 +32,8 @@ namespace DotsCity.Tests.Traffic
         internal sealed class TrafficCity : System.IDisposable
         {
             public readonly CityWorld City = new CityWorld();
+            public readonly RuntimeRoadManagerCustom Manager;
+            public readonly List<RuntimeSegmentCustom> Segments;
 
             public TrafficCity(int cars, List<RoadSceneUtils.RawPathData> roads, float spawnDistance = 20, float maxSpeed = 60, System.Action<GameObject> configs = null)
             {
@@ -46,8 +52,9 @@ namespace DotsCity.Tests.Traffic
                     settings.gameObject.AddComponent<TrafficDestinationConfigAuthoring>();
                     configs?.Invoke(settings.gameObject);
                 });
-                var (generator, _) = RoadScene.Build();
-                generator.CreateRoads(roads);
+                var (generator, manager) = RoadScene.Build();
+                Manager = manager;
+                Segments = generator.CreateRoads(roads);
             }
 
             public Entity[] Cars => City.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<TrafficTag>()).ToEntityArray(Allocator.Temp).ToArray();
@@ -84,6 +91,46 @@ namespace DotsCity.Tests.Traffic
 
             Assert.All(cars, c => Assert.True(math.distance(traffic.Get<LocalTransform>(c).Position, start[c]) > 1));
             Assert.All(cars, c => Assert.True(traffic.Get<SpeedComponent>(c).Value > 0));
+        }
+
+        [Fact]
+        public void CarsOfARemovedRoadGoBackToThePoolAndTheSpawnerTakesThemOutAgain()
+        {
+            using var traffic = new TrafficCity(4, RoadGenerationTests.City());
+            // The city's pedestrian spawn settings (their authoring is not in the tree yet): the
+            // next-path map the road manager clears on removal waits for them.
+            using var builder = new BlobBuilder(Allocator.Temp);
+            builder.ConstructRoot<PedestrianSpawnSettings>().MinPedestrianCount = 10;
+            var settings = traffic.City.EntityManager.CreateEntity();
+            traffic.City.EntityManager.AddComponentData(settings, new PedestrianSpawnSettingsReference { Config = builder.CreateBlobAssetReference<PedestrianSpawnSettings>(Allocator.Persistent) });
+            traffic.City.Frames(3);
+            var west = traffic.Segments.Single(s => s.GetNode(0).Position == new Vector3(-90, 0, 10));
+            var onWest = traffic.Cars.Where(c => west.TakenPaths.Contains(traffic.Get<TrafficPathComponent>(c).CurrentGlobalPathIndex)).ToArray();
+            Assert.NotEmpty(onWest);
+
+            traffic.Manager.RemoveSegment(west);
+            traffic.City.Frames(1);
+            var position = traffic.Get<LocalTransform>(onWest[0]).Position;
+            traffic.City.Frames(30);
+
+            Assert.All(onWest, c => Assert.True(traffic.City.EntityManager.IsComponentEnabled<PooledEventTag>(c)));
+            Assert.Equal(position, traffic.Get<LocalTransform>(onWest[0]).Position);
+            var graph = traffic.Graph;
+            var path = traffic.Get<TrafficPathComponent>(traffic.Cars.Except(onWest).First()).CurrentGlobalPathIndex;
+            var car = traffic.City.World.GetExistingSystemManaged<TrafficSpawnerSystem>().Spawn(new TrafficSpawnParams
+            {
+                NodeEntity = traffic.Resolver.TryToGetSourceNode(path),
+                GlobalPathIndex = path,
+                Position = graph.GetStartPosition(path),
+                Rotation = quaternion.identity,
+                TargetWaypointIndex = 1,
+            }, false);
+            traffic.City.Frames(60);
+
+            Assert.Contains(car, onWest);
+            Assert.False(traffic.City.EntityManager.IsComponentEnabled<PooledEventTag>(car));
+            Assert.Equal(path, traffic.Get<TrafficPathComponent>(car).CurrentGlobalPathIndex);
+            Assert.True(math.distance(graph.GetStartPosition(path), traffic.Get<LocalTransform>(car).Position) > 0.5f);
         }
 
         [Fact]

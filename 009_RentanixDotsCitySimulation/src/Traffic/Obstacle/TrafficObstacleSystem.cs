@@ -58,7 +58,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
         {
             carHashMap.Clear();
 
-            foreach (var (path, destination, transform, entity) in SystemAPI.Query<RefRO<TrafficPathComponent>, RefRO<TrafficDestinationComponent>, RefRO<LocalTransform>>().WithAll<TrafficTag, AliveTag>().WithEntityAccess())
+            foreach (var (path, destination, transform, entity) in SystemAPI.Query<RefRO<TrafficPathComponent>, RefRO<TrafficDestinationComponent>, RefRO<LocalTransform>>().WithAll<TrafficTag, AliveTag>().WithDisabled<PooledEventTag>().WithEntityAccess())
             {
                 carHashMap.Add(path.ValueRO.CurrentGlobalPathIndex, new CarHashData
                 {
@@ -80,6 +80,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
         }
 
         [WithAll(typeof(TrafficTag), typeof(HasDriverTag), typeof(AliveTag))]
+        [WithDisabled(typeof(PooledEventTag))]
         [BurstCompile]
         private partial struct ObstacleJob : IJobEntity
         {

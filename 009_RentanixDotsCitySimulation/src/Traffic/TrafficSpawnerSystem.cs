@@ -34,7 +34,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 typeof(PooledEventTag), typeof(TrafficInitTag), typeof(TrafficIdleTag), typeof(TrafficSwitchTargetNodeRequestTag), typeof(TrafficNextTrafficNodeRequestTag),
                 typeof(TrafficBackwardMovementTag), typeof(TrafficSpawnCallbackTag), typeof(VehicleInputReader), typeof(SpeedComponent), typeof(TrafficPathComponent),
                 typeof(TrafficDestinationComponent), typeof(TrafficStateComponent), typeof(TrafficMovementComponent), typeof(TrafficSettingsComponent),
-                typeof(TrafficApproachDataComponent), typeof(TrafficObstacleComponent));
+                typeof(TrafficApproachDataComponent), typeof(TrafficObstacleComponent), typeof(TrafficTargetDirectionComponent), typeof(VehicleLightComponent));
             graphQuery = GetEntityQuery(ComponentType.ReadOnly<PathGraphSystem.Singleton>());
             resolverQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficNodeResolverSystem.RuntimePathDataRef>());
             settingsQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficSettingsConfigBlobReference>());
@@ -111,6 +111,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             EntityManager.SetComponentData(car, new VehicleInputReader());
             EntityManager.SetComponentData(car, new TrafficMovementComponent());
             EntityManager.SetComponentData(car, new TrafficObstacleComponent());
+            EntityManager.SetComponentData(car, new TrafficTargetDirectionComponent());
             EntityManager.SetComponentEnabled<TrafficInitTag>(car, true);
 
             EntityManager.SetComponentData(car, LocalTransform.FromPositionRotation(spawnParams.Position, spawnParams.Rotation));

@@ -5,13 +5,15 @@ using Rentanix.DotsCity.Simulation.Road;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;
+using Unity.Mathematics;
 
 namespace Rentanix.DotsCity.Simulation.Traffic
 {
     /// <summary>
     /// Free-driving cars choose their next path at random among the paths leaving the lane node
-    /// ending their path; a car that reached the end (TrafficSwitchTargetNodeRequestTag) takes
-    /// it. At a dead end the destination config decides (TrafficNoTargetUtils).
+    /// ending their path, and the side it turns them to (TrafficTargetDirectionComponent); a car
+    /// that reached the end (TrafficSwitchTargetNodeRequestTag) takes it. At a dead end the
+    /// destination config decides (TrafficNoTargetUtils).
     /// </summary>
     [UpdateInGroup(typeof(TrafficProcessNodeGroup), OrderLast = true)]
     [DisableAutoCreation]
@@ -59,12 +61,13 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 ref TrafficDestinationComponent destination,
                 ref TrafficStateComponent trafficState,
                 ref SpeedComponent speed,
+                ref TrafficTargetDirectionComponent targetDirection,
                 EnabledRefRW<TrafficSwitchTargetNodeRequestTag> switchRequestRW,
                 EnabledRefRW<TrafficIdleTag> idleTagRW)
             {
                 if (destination.NextGlobalPathIndex < 0)
                 {
-                    ChooseNextPath(entity, path.CurrentGlobalPathIndex, ref destination);
+                    ChooseNextPath(entity, path.CurrentGlobalPathIndex, ref destination, ref targetDirection);
                 }
 
                 if (!switchRequestRW.ValueRO)
@@ -91,12 +94,17 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 destination.NextGlobalPathIndex = -1;
                 destination.NextDestinationNode = Entity.Null;
                 switchRequestRW.ValueRW = false;
-                ChooseNextPath(entity, next, ref destination);
+                ChooseNextPath(entity, next, ref destination, ref targetDirection);
             }
 
-            private void ChooseNextPath(Entity entity, int currentPath, ref TrafficDestinationComponent destination)
+            /// <summary>
+            /// The turn is the side the next path's last piece points to from the current path's
+            /// last piece: -1 left, 1 right, 0 within 30 degrees of straight on.
+            /// </summary>
+            private void ChooseNextPath(Entity entity, int currentPath, ref TrafficDestinationComponent destination, ref TrafficTargetDirectionComponent targetDirection)
             {
                 var connected = Graph.GetConnectedPaths(currentPath);
+                targetDirection.Direction = 0;
 
                 if (connected.Length == 0)
                 {
@@ -110,7 +118,15 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 {
                     destination.NextGlobalPathIndex = next;
                     destination.NextDestinationNode = Resolver.TryToGetConnectedNode(next);
+                    var turn = math.cross(LastPiece(currentPath), LastPiece(next)).y;
+                    targetDirection.Direction = turn > 0.5f ? 1 : turn < -0.5f ? -1 : 0;
                 }
+            }
+
+            private float3 LastPiece(int path)
+            {
+                var nodes = Graph.GetRouteNodes(path);
+                return math.normalizesafe(nodes[nodes.Length - 1].Position - nodes[nodes.Length - 2].Position);
             }
         }
     }

@@ -215,13 +215,18 @@ namespace DotsCity.Tests.Traffic
         }
 
         [Fact]
-        public void ACarWaitsAtTheLineWhileItsLightIsRedAndGoesOnGreen()
+        public void ACarSignalsItsTurnWaitsAtTheLineWithBrakeLightsWhileItsLightIsRedAndGoesOnGreen()
         {
             using var traffic = new TrafficCity(1, RoadGenerationTests.City());
             traffic.City.Frames(3);
             var car = traffic.Cars.Single();
             var first = traffic.Get<TrafficPathComponent>(car).CurrentGlobalPathIndex;
             Assert.NotEqual(LightState.None, traffic.LightAhead(car));
+            // Heading east, the right turn ends to the south (-z) of the path end.
+            var next = traffic.Get<TrafficDestinationComponent>(car).NextGlobalPathIndex;
+            var side = traffic.Graph.GetEndPosition(next).z - traffic.Graph.GetEndPosition(first).z;
+            var blinker = side < -3 ? BlinkerState.Right : side > 3 ? BlinkerState.Left : BlinkerState.None;
+            Assert.Equal(blinker, traffic.Get<VehicleLightComponent>(car).BlinkerState);
             var waitedAtRed = false;
             var lightWhenCrossing = LightState.None;
 
@@ -237,6 +242,7 @@ namespace DotsCity.Tests.Traffic
                     Assert.NotEqual(LightState.Green, light);
                     Assert.InRange(distance, 0.01f, 1.5f);
                     waitedAtRed |= light == LightState.Red;
+                    Assert.True(traffic.Get<VehicleLightComponent>(car).Braking);
                 }
             }
 

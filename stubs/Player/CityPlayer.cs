@@ -6,6 +6,7 @@ using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Core.Bootstrap;
 using Rentanix.DotsCity.Core.Settings;
 using Rentanix.DotsCity.Simulation.Initialization;
+using Rentanix.DotsCity.Simulation.Pedestrian;
 using Unity.Entities;
 using Unity.Scenes;
 using UnityEngine;
@@ -21,6 +22,7 @@ namespace DotsCity.Player
         private readonly TextWriter output;
         private RoadSceneRun roads;
         private bool traffic;
+        private bool pedestrians;
 
         public CityPlayer(TextWriter output)
         {
@@ -48,8 +50,10 @@ namespace DotsCity.Player
                 if (options.Traffic > 0) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
             });
             if (options.Traffic > 0) AddInactive<TrafficInitializer>("Traffic Initializer", null);
+            if (options.Pedestrians > 0) AddInactive<PedestrianInitializer>("Pedestrian Initializer", initializer => initializer.MinPedestrianCount = options.Pedestrians);
             AddInactive<SceneBootstrapBase>("Bootstrap", null);
             traffic = options.Traffic > 0;
+            pedestrians = options.Pedestrians > 0;
 
             PrintGroups();
 
@@ -95,6 +99,7 @@ namespace DotsCity.Player
                     PrintFrame();
                     roads?.PrintLights();
                     if (traffic) TrafficScene.Print(output, World);
+                    if (pedestrians) PedestrianScene.Print(output, World);
                 }
             }
 

@@ -35,9 +35,10 @@ namespace DotsCity.Tests.Traffic
             public readonly RuntimeRoadManagerCustom Manager;
             public readonly List<RuntimeSegmentCustom> Segments;
 
-            public TrafficCity(int cars, List<RoadSceneUtils.RawPathData> roads, float spawnDistance = 20, float maxSpeed = 60, System.Action<GameObject> configs = null)
+            public TrafficCity(int cars, List<RoadSceneUtils.RawPathData> roads, float spawnDistance = 20, float maxSpeed = 60, System.Action<GameObject> configs = null, bool pedestrians = false)
             {
                 CityWorld.Add<TrafficInitializer>("Traffic Initializer");
+                if (pedestrians) CityWorld.Add<PedestrianInitializer>("Pedestrian Initializer", p => p.MinPedestrianCount = 2);
                 CityWorld.Add<SceneBootstrapBase>("Bootstrap");
                 CityWorld.Add<SubScene>("EntitySubScene", subScene =>
                 {
@@ -96,13 +97,9 @@ namespace DotsCity.Tests.Traffic
         [Fact]
         public void CarsOfARemovedRoadGoBackToThePoolAndTheSpawnerTakesThemOutAgain()
         {
-            using var traffic = new TrafficCity(4, RoadGenerationTests.City());
-            // The city's pedestrian spawn settings (their authoring is not in the tree yet): the
-            // next-path map the road manager clears on removal waits for them.
-            using var builder = new BlobBuilder(Allocator.Temp);
-            builder.ConstructRoot<PedestrianSpawnSettings>().MinPedestrianCount = 10;
-            var settings = traffic.City.EntityManager.CreateEntity();
-            traffic.City.EntityManager.AddComponentData(settings, new PedestrianSpawnSettingsReference { Config = builder.CreateBlobAssetReference<PedestrianSpawnSettings>(Allocator.Persistent) });
+            // With pedestrians: the next-path map the road manager clears on removal waits for
+            // their spawn settings.
+            using var traffic = new TrafficCity(4, RoadGenerationTests.City(), pedestrians: true);
             traffic.City.Frames(3);
             var west = traffic.Segments.Single(s => s.GetNode(0).Position == new Vector3(-90, 0, 10));
             var onWest = traffic.Cars.Where(c => west.TakenPaths.Contains(traffic.Get<TrafficPathComponent>(c).CurrentGlobalPathIndex)).ToArray();

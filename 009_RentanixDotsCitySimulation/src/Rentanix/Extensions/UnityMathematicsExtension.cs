@@ -10,8 +10,16 @@ namespace Rentanix.Extensions
         /// </summary>
         public static Random GetRandomGen(float time, Entity entity, int salt)
         {
-            var seed = (uint)(entity.Index + 1) * 0x9E3779B9u ^ (uint)(salt + 1) * 0x85EBCA6Bu ^ (uint)(time * 1000);
-            return new Random(seed == 0 ? 1u : seed);
+            return new Random(GetSeed(time, entity.Index, salt));
+        }
+
+        /// <summary>
+        /// A non-zero seed from the time, an index and a salt.
+        /// </summary>
+        public static uint GetSeed(float time, int index, int salt)
+        {
+            var seed = (uint)(index + 1) * 0x9E3779B9u ^ (uint)(salt + 1) * 0x85EBCA6Bu ^ (uint)(time * 1000);
+            return seed == 0 ? 1u : seed;
         }
     }
 }

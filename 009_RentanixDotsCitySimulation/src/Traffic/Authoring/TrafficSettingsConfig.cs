@@ -27,5 +27,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
 
         [Tooltip("Share of RotationSpeed from standstill (first) to top speed (last)")]
         public float[] RotationSpeedCurve = { 1f };
+
+        [Tooltip("Mono cars cast their wheel rays in one batch from their manager")]
+        public bool JobSystem;
     }
 }

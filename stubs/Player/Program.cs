@@ -81,7 +81,9 @@ namespace DotsCity.Player
                 }
             }
 
-            return (options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0) && options.Roads == null ? null : options;
+            // Replacing the roads under traffic needs the next-path map, which waits for the
+            // pedestrian spawn settings that come with the pedestrians.
+            return ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) ? null : options;
         }
     }
 }

@@ -3,10 +3,14 @@ using System.Linq;
 using DotsCity.Player;
 using DotsCity.Tests.Road;
 using Rentanix.CityEditor.Utils;
+using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Core.Bootstrap;
+using Rentanix.DotsCity.RuntimeRoad;
+using Rentanix.DotsCity.RuntimeRoad.Custom;
 using Rentanix.DotsCity.Simulation.Car;
 using Rentanix.DotsCity.Simulation.Initialization;
 using Rentanix.DotsCity.Simulation.Level.Streaming;
+using Rentanix.DotsCity.Simulation.Pedestrian;
 using Rentanix.DotsCity.Simulation.Road;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Rentanix.DotsCity.Simulation.Traffic.Authoring;
@@ -28,10 +32,13 @@ namespace DotsCity.Tests.Traffic
         internal sealed class TrafficCity : System.IDisposable
         {
             public readonly CityWorld City = new CityWorld();
+            public readonly RuntimeRoadManagerCustom Manager;
+            public readonly List<RuntimeSegmentCustom> Segments;
 
-            public TrafficCity(int cars, List<RoadSceneUtils.RawPathData> roads, float spawnDistance = 20, float maxSpeed = 60, System.Action<GameObject> configs = null)
+            public TrafficCity(int cars, List<RoadSceneUtils.RawPathData> roads, float spawnDistance = 20, float maxSpeed = 60, System.Action<GameObject> configs = null, bool pedestrians = false)
             {
                 CityWorld.Add<TrafficInitializer>("Traffic Initializer");
+                if (pedestrians) CityWorld.Add<PedestrianInitializer>("Pedestrian Initializer", p => p.MinPedestrianCount = 2);
                 CityWorld.Add<SceneBootstrapBase>("Bootstrap");
                 CityWorld.Add<SubScene>("EntitySubScene", subScene =>
                 {
@@ -46,8 +53,9 @@ namespace DotsCity.Tests.Traffic
                     settings.gameObject.AddComponent<TrafficDestinationConfigAuthoring>();
                     configs?.Invoke(settings.gameObject);
                 });
-                var (generator, _) = RoadScene.Build();
-                generator.CreateRoads(roads);
+                var (generator, manager) = RoadScene.Build();
+                Manager = manager;
+                Segments = generator.CreateRoads(roads);
             }
 
             public Entity[] Cars => City.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<TrafficTag>()).ToEntityArray(Allocator.Temp).ToArray();
@@ -84,6 +92,42 @@ namespace DotsCity.Tests.Traffic
 
             Assert.All(cars, c => Assert.True(math.distance(traffic.Get<LocalTransform>(c).Position, start[c]) > 1));
             Assert.All(cars, c => Assert.True(traffic.Get<SpeedComponent>(c).Value > 0));
+        }
+
+        [Fact]
+        public void CarsOfARemovedRoadGoBackToThePoolAndTheSpawnerTakesThemOutAgain()
+        {
+            // With pedestrians: the next-path map the road manager clears on removal waits for
+            // their spawn settings.
+            using var traffic = new TrafficCity(4, RoadGenerationTests.City(), pedestrians: true);
+            traffic.City.Frames(3);
+            var west = traffic.Segments.Single(s => s.GetNode(0).Position == new Vector3(-90, 0, 10));
+            var onWest = traffic.Cars.Where(c => west.TakenPaths.Contains(traffic.Get<TrafficPathComponent>(c).CurrentGlobalPathIndex)).ToArray();
+            Assert.NotEmpty(onWest);
+
+            traffic.Manager.RemoveSegment(west);
+            traffic.City.Frames(1);
+            var position = traffic.Get<LocalTransform>(onWest[0]).Position;
+            traffic.City.Frames(30);
+
+            Assert.All(onWest, c => Assert.True(traffic.City.EntityManager.IsComponentEnabled<PooledEventTag>(c)));
+            Assert.Equal(position, traffic.Get<LocalTransform>(onWest[0]).Position);
+            var graph = traffic.Graph;
+            var path = traffic.Get<TrafficPathComponent>(traffic.Cars.Except(onWest).First()).CurrentGlobalPathIndex;
+            var car = traffic.City.World.GetExistingSystemManaged<TrafficSpawnerSystem>().Spawn(new TrafficSpawnParams
+            {
+                NodeEntity = traffic.Resolver.TryToGetSourceNode(path),
+                GlobalPathIndex = path,
+                Position = graph.GetStartPosition(path),
+                Rotation = quaternion.identity,
+                TargetWaypointIndex = 1,
+            }, false);
+            traffic.City.Frames(60);
+
+            Assert.Contains(car, onWest);
+            Assert.False(traffic.City.EntityManager.IsComponentEnabled<PooledEventTag>(car));
+            Assert.Equal(path, traffic.Get<TrafficPathComponent>(car).CurrentGlobalPathIndex);
+            Assert.True(math.distance(graph.GetStartPosition(path), traffic.Get<LocalTransform>(car).Position) > 0.5f);
         }
 
         [Fact]
@@ -168,13 +212,18 @@ namespace DotsCity.Tests.Traffic
         }
 
         [Fact]
-        public void ACarWaitsAtTheLineWhileItsLightIsRedAndGoesOnGreen()
+        public void ACarSignalsItsTurnWaitsAtTheLineWithBrakeLightsWhileItsLightIsRedAndGoesOnGreen()
         {
             using var traffic = new TrafficCity(1, RoadGenerationTests.City());
             traffic.City.Frames(3);
             var car = traffic.Cars.Single();
             var first = traffic.Get<TrafficPathComponent>(car).CurrentGlobalPathIndex;
             Assert.NotEqual(LightState.None, traffic.LightAhead(car));
+            // Heading east, the right turn ends to the south (-z) of the path end.
+            var next = traffic.Get<TrafficDestinationComponent>(car).NextGlobalPathIndex;
+            var side = traffic.Graph.GetEndPosition(next).z - traffic.Graph.GetEndPosition(first).z;
+            var blinker = side < -3 ? BlinkerState.Right : side > 3 ? BlinkerState.Left : BlinkerState.None;
+            Assert.Equal(blinker, traffic.Get<VehicleLightComponent>(car).BlinkerState);
             var waitedAtRed = false;
             var lightWhenCrossing = LightState.None;
 
@@ -190,6 +239,7 @@ namespace DotsCity.Tests.Traffic
                     Assert.NotEqual(LightState.Green, light);
                     Assert.InRange(distance, 0.01f, 1.5f);
                     waitedAtRed |= light == LightState.Red;
+                    Assert.True(traffic.Get<VehicleLightComponent>(car).Braking);
                 }
             }
 

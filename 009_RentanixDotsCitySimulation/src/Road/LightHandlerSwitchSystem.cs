@@ -30,7 +30,7 @@ namespace Rentanix.DotsCity.Simulation.Road
             float time = (float)state.WorldUnmanaged.Time.ElapsedTime;
             BindFrames(ref state);
 
-            foreach (var (handlerRW, phases, initTagRW, updateTagRW) in SystemAPI.Query<RefRW<LightHandlerComponent>, DynamicBuffer<LightHandlerStateElement>, EnabledRefRW<LightHandlerInitTag>, EnabledRefRW<LightHandlerStateUpdateTag>>().WithNone<LightHandlerOverrideStateTag>())
+            foreach (var (handlerRW, phases, initTagRW, updateTagRW) in SystemAPI.Query<RefRW<LightHandlerComponent>, DynamicBuffer<LightHandlerStateElement>, EnabledRefRW<LightHandlerInitTag>, EnabledRefRW<LightHandlerStateUpdateTag>>().WithPresent<LightHandlerInitTag>().WithPresent<LightHandlerStateUpdateTag>().WithNone<LightHandlerOverrideStateTag>())
             {
                 ref var handler = ref handlerRW.ValueRW;
 

@@ -27,6 +27,7 @@ namespace Unity.Entities
         public readonly List<int> Disabled = new List<int>();
         public readonly List<int> Present = new List<int>();
         public readonly List<int> Absent = new List<int>();
+        public readonly List<int> EnabledRefs = new List<int>();
         public EntityQueryOptions Options;
 
         public QueryDesc Add(List<int> list, params Type[] types)
@@ -35,7 +36,25 @@ namespace Unity.Entities
             return this;
         }
 
-        public string Key => string.Join("|", new[] { All, Any, None, Disabled, Present, Absent }.Select(l => string.Join(",", l.OrderBy(t => t)))) + "|" + (int)Options;
+        public string Key => string.Join("|", new[] { All, Any, None, Disabled, Present, Absent, EnabledRefs }.Select(l => string.Join(",", l.OrderBy(t => t)))) + "|" + (int)Options;
+
+        /// <summary>
+        /// An enabled-ref element asks for its component enabled, unless the query also names it
+        /// as present, disabled, any or none.
+        /// </summary>
+        public QueryDesc Resolve()
+        {
+            foreach (var type in EnabledRefs)
+            {
+                if (!All.Contains(type) && !Present.Contains(type) && !Disabled.Contains(type) && !Any.Contains(type) && !None.Contains(type))
+                {
+                    All.Add(type);
+                }
+            }
+
+            EnabledRefs.Clear();
+            return this;
+        }
     }
 
     internal sealed class QueryData
@@ -47,7 +66,7 @@ namespace Unity.Entities
         public QueryData(EntityStore store, QueryDesc desc)
         {
             Store = store;
-            Desc = desc;
+            Desc = desc.Resolve();
         }
 
         private bool Named(int type) => Desc.All.Contains(type) || Desc.Any.Contains(type) || Desc.Present.Contains(type) || Desc.Disabled.Contains(type);

@@ -25,7 +25,7 @@ namespace Unity.Entities
         {
             var (component, present) = Component(type);
             if (component == null) return;
-            desc.Add(present ? desc.Present : desc.All, component);
+            desc.Add(present ? desc.EnabledRefs : desc.All, component);
         }
 
         /// <summary>Reads the value a parameter of this type gets for the entity in a chunk slot.</summary>

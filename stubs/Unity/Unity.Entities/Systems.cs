@@ -61,6 +61,7 @@ namespace Unity.Entities
 
         internal EntityQuery GetQuery(QueryDesc desc)
         {
+            desc.Resolve();
             foreach (var query in Queries)
             {
                 if (query.Data.Desc.Key == desc.Key) return query;

@@ -34,6 +34,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.State
             bindings.Dispose();
         }
 
+        [WithPresent(typeof(IdleTag), typeof(HasTargetTag))]
         private partial struct SwitchStateJob : IJobEntity
         {
             [ReadOnly]

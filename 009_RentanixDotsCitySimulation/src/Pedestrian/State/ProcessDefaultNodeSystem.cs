@@ -42,6 +42,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.State
         }
 
         [WithAll(typeof(ProcessEnterDefaultNodeTag))]
+        [WithPresent(typeof(HasTargetTag))]
         private partial struct ProcessNodeJob : IJobEntity
         {
             public EntityCommandBuffer CommandBuffer;

@@ -8,7 +8,6 @@ namespace UnityEngine
         internal static double fixedTimeAsDouble;
 
         public static float time => (float)(inFixedTimeStep ? fixedTimeAsDouble : timeAsDouble);
-        public static float fixedTime => (float)fixedTimeAsDouble;
         public static float unscaledTime => (float)unscaledTimeAsDouble;
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }

@@ -1,4 +1,5 @@
 using Rentanix.DotsCity.Core;
+using Rentanix.DotsCity.Hybrid.Core;
 using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Npc.Navigation;
 using Rentanix.DotsCity.Simulation.Pedestrian.State;
@@ -24,11 +25,13 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         [SerializeField] private float achieveDistance = 0.5f;
         [SerializeField] private bool lerpRotation = true;
         [SerializeField] private bool invokeSpawnEvent;
+        [SerializeField] private float antistuckTargetPointOffset = 3f;
 
         private BlobAssetReference<PedestrianSpawnSettings> spawnSettings;
         private BlobAssetReference<PedestrianSettings> pedestrianSettings;
         private BlobAssetReference<DestinationConfig> destinationConfig;
         private BlobAssetReference<PedestrianGeneralSettingsData> generalSettings;
+        private BlobAssetReference<AntistuckConfig> antistuckConfig;
 
         public int MinPedestrianCount { get => minPedestrianCount; set => minPedestrianCount = value; }
 
@@ -70,11 +73,18 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 generalSettings = builder.CreateBlobAssetReference<PedestrianGeneralSettingsData>(Allocator.Persistent);
             }
 
+            using (var builder = new BlobBuilder(Allocator.Temp))
+            {
+                builder.ConstructRoot<AntistuckConfig>().TargetPointOffset = antistuckTargetPointOffset;
+                antistuckConfig = builder.CreateBlobAssetReference<AntistuckConfig>(Allocator.Persistent);
+            }
+
             var config = entityManager.CreateEntity();
             entityManager.AddComponentData(config, new PedestrianSpawnSettingsReference { Config = spawnSettings });
             entityManager.AddComponentData(config, new PedestrianSettingsReference { Config = pedestrianSettings });
             entityManager.AddComponentData(config, new DestinationConfigReference { Config = destinationConfig });
             entityManager.AddComponentData(config, new PedestrianGeneralSettingsReference { Config = generalSettings });
+            entityManager.AddComponentData(config, new AntistuckConfigReference { Config = antistuckConfig });
             entityManager.AddComponentData(config, new CommonStateData { IdleStates = ActionState.Idle | ActionState.WaitForGreenLight | ActionState.Sitting });
             entityManager.AddBuffer<PedestrianEntityPrefabContainer>(config).Add(new PedestrianEntityPrefabContainer { PrefabEntity = CreatePrefab(entityManager) });
 
@@ -92,6 +102,10 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianMovementSystem, PedestrianFixedSimulationGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<HealthNoRagdollSystem, LateEventGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<PoolNoRagdollSystem, LateEventGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<AntistuckTargetSystem, LateEventGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<DisableSpawnAreaSystem, LateEventGroup>();
+            DefaultWorldUtils.CreateAndAddSystemManaged<NpcProcessHitReactionSystem, StructuralSystemGroup>();
+            DefaultWorldUtils.CreateAndAddSystemManaged<NpcRagdollSystem, MainThreadInitGroup>();
             NodeHashMapSystem.Register();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<NpcHashMapSystem, HashMapGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianNodeCapacitySystem, HashMapGroup>();
@@ -105,6 +119,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 pedestrianSettings.Dispose();
                 destinationConfig.Dispose();
                 generalSettings.Dispose();
+                antistuckConfig.Dispose();
             }
         }
 
@@ -123,7 +138,9 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 typeof(Prefab), typeof(LocalTransform), typeof(LocalToWorld), typeof(PedestrianMovementSettings), typeof(PedestrianCommonSettings),
                 typeof(DestinationComponent), typeof(DestinationDistanceComponent), typeof(StateComponent), typeof(NextStateComponent),
                 typeof(NavAgentComponent), typeof(NavAgentSteeringComponent), typeof(AliveTag), typeof(PooledEventTag), typeof(HasTargetTag),
-                typeof(IdleTag), typeof(ReachTargetTag), typeof(ProcessEnterDefaultNodeTag), typeof(CrosswalkIdleTag), typeof(HasSkinTag));
+                typeof(IdleTag), typeof(ReachTargetTag), typeof(ProcessEnterDefaultNodeTag), typeof(CrosswalkIdleTag), typeof(HasSkinTag),
+                typeof(CollisionComponent), typeof(AntistuckActivateTag), typeof(AntistuckDeactivateTag), typeof(AntistuckDestinationComponent),
+                typeof(NpcTag), typeof(HealthComponent), typeof(ProcessHitReactionTag), typeof(CopyTransformToGameObject));
 
             entityManager.SetComponentData(prefab, new PedestrianMovementSettings { WalkingValue = walkingSpeed, RunningValue = runningSpeed, RotationSpeed = rotationSpeed });
             entityManager.SetComponentEnabled<PooledEventTag>(prefab, false);
@@ -132,6 +149,10 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             entityManager.SetComponentEnabled<ProcessEnterDefaultNodeTag>(prefab, false);
             entityManager.SetComponentEnabled<CrosswalkIdleTag>(prefab, false);
             entityManager.SetComponentEnabled<HasSkinTag>(prefab, false);
+            entityManager.SetComponentEnabled<AntistuckActivateTag>(prefab, false);
+            entityManager.SetComponentEnabled<AntistuckDeactivateTag>(prefab, false);
+            entityManager.SetComponentEnabled<ProcessHitReactionTag>(prefab, false);
+            entityManager.SetComponentEnabled<CopyTransformToGameObject>(prefab, false);
 
             if (invokeSpawnEvent)
             {

@@ -24,7 +24,7 @@ namespace DotsCity.Tests.Pedestrian
     public class PedestrianTests
     {
         /// <summary>A city of the test roads whose pedestrian initializer keeps this many pedestrians.</summary>
-        private static CityWorld City(int pedestrians, bool spawnEvents = false, bool? npcHashMap = null)
+        internal static CityWorld City(int pedestrians, bool spawnEvents = false, bool? npcHashMap = null)
         {
             var city = new CityWorld();
 
@@ -44,10 +44,10 @@ namespace DotsCity.Tests.Pedestrian
             return city;
         }
 
-        private static Entity[] All<T>(CityWorld city) =>
+        internal static Entity[] All<T>(CityWorld city) =>
             city.EntityManager.CreateEntityQuery(typeof(T)).ToEntityArray(Allocator.Temp).ToArray();
 
-        private static T Get<T>(CityWorld city, Entity entity) where T : unmanaged, IComponentData => city.EntityManager.GetComponentData<T>(entity);
+        internal static T Get<T>(CityWorld city, Entity entity) where T : unmanaged, IComponentData => city.EntityManager.GetComponentData<T>(entity);
 
         [Fact]
         public void PedestriansSpawnOnPedestrianNodesAndWalkFromNodeToConnectedNode()

@@ -124,6 +124,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.State
                     PreviousFlags = stateComponent.AdditiveStateFlags,
                 };
 
+                NextStateComponentLookup[entity] = nextStateComponent;
+
                 // Disabling the activate tag drops the entity from this job's query, so the target
                 // is only computed once per activation.
                 antistuckActivateTagRW.ValueRW = false;

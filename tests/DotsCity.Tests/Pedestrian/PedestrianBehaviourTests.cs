@@ -1,0 +1,141 @@
+using System.Collections.Generic;
+using System.Linq;
+using Rentanix.DotsCity.Core;
+using Rentanix.DotsCity.Hybrid.Core;
+using Rentanix.DotsCity.Simulation.Npc;
+using Rentanix.DotsCity.Simulation.Pedestrian;
+using Rentanix.DotsCity.Simulation.Pedestrian.State;
+using Rentanix.Gameplay.Road;
+using Unity.Entities;
+using Unity.Mathematics;
+using Unity.Transforms;
+using UnityEngine;
+using Xunit;
+using static DotsCity.Tests.Pedestrian.PedestrianTests;
+
+namespace DotsCity.Tests.Pedestrian
+{
+    public class PedestrianBehaviourTests
+    {
+        /// <summary>A pedestrian's GameObject that records the hit reactions and death effects it is asked for.</summary>
+        private class HitRecorder : MonoBehaviour, INpcHitReaction
+        {
+            public readonly List<float3> Hits = new List<float3>();
+            public readonly List<float3> Deaths = new List<float3>();
+
+            public void HandleHitReaction(float3 hitPosition, float3 hitDirection) => Hits.Add(hitPosition + hitDirection);
+
+            public void ActivateDeathEffect(float3 forceDirection) => Deaths.Add(forceDirection);
+        }
+
+        /// <summary>Gives the pedestrian a GameObject as a hybrid skin load does: its entity ref and its Transform on the entity.</summary>
+        private static GameObject Hybrid(CityWorld city, Entity pedestrian)
+        {
+            var gameObject = new GameObject("Pedestrian skin");
+            gameObject.AddComponent<NpcHybridEntityRef>().Initialize(pedestrian, city.EntityManager);
+            city.EntityManager.AddComponentObject(pedestrian, gameObject.transform);
+            return gameObject;
+        }
+
+        [Fact]
+        public void AHitPedestrianReactsOnceAndAKilledOneTurnsIntoARagdollOnce()
+        {
+            using var city = City(1);
+            var manager = city.EntityManager;
+            city.Frames(60);
+            var pedestrian = All<PedestrianMovementSettings>(city).Single();
+            var recorder = Hybrid(city, pedestrian).AddComponent<HitRecorder>();
+
+            manager.SetComponentData(pedestrian, new HealthComponent { HitPosition = new float3(1, 0, 0), HitDirection = new float3(0, 0, 1) });
+            manager.SetComponentEnabled<ProcessHitReactionTag>(pedestrian, true);
+            city.Frames(3);
+
+            Assert.Equal(new[] { new float3(1, 0, 1) }, recorder.Hits);
+            Assert.False(manager.IsComponentEnabled<ProcessHitReactionTag>(pedestrian));
+
+            manager.SetComponentEnabled<CopyTransformToGameObject>(pedestrian, true);
+            manager.AddComponentData(pedestrian, new RagdollComponent { ForceDirection = new float3(0, 1, 0) });
+            manager.AddComponent<RagdollActivateEventTag>(pedestrian);
+            manager.AddComponent<HasSkinTag>(pedestrian);
+            manager.SetComponentEnabled<HasSkinTag>(pedestrian, true);
+            city.Frames(3);
+
+            Assert.Equal(new[] { new float3(0, 1, 0) }, recorder.Deaths);
+            Assert.True(manager.GetComponentData<RagdollComponent>(pedestrian).Activated);
+            Assert.False(manager.IsComponentEnabled<CopyTransformToGameObject>(pedestrian));
+        }
+
+        [Fact]
+        public void AStuckPedestrianGetsAnEscapeTargetAwayFromWhatItHitAndIdlesUnlessItIsAlreadyIdle()
+        {
+            using var city = City(1);
+            var manager = city.EntityManager;
+            city.Frames(60);
+            var pedestrian = All<PedestrianMovementSettings>(city).Single();
+            var position = Get<LocalTransform>(city, pedestrian).Position;
+            manager.SetComponentData(pedestrian, new CollisionComponent { CollidablePosition = position + new float3(1, 0, 0), Position = position });
+            manager.SetComponentEnabled<AntistuckActivateTag>(pedestrian, true);
+            city.Frames(1);
+
+            var escape = Get<AntistuckDestinationComponent>(city, pedestrian);
+            Assert.False(manager.IsComponentEnabled<AntistuckActivateTag>(pedestrian));
+            Assert.False(manager.IsComponentEnabled<AntistuckDeactivateTag>(pedestrian));
+            Assert.True(math.distance(new float3(-1, 0, 0), escape.DstDirection) < 0.1f);
+            Assert.True(math.abs(math.distance(new float3(position.x, 0, position.z), escape.Destination) - 3) < 0.1f);
+            Assert.NotEqual(ActionState.Idle, escape.PreviousActionState);
+            city.Frames(2);
+            Assert.Equal(ActionState.Idle, Get<StateComponent>(city, pedestrian).ActionState);
+
+            manager.SetComponentEnabled<AntistuckActivateTag>(pedestrian, true);
+            city.Frames(1);
+            Assert.True(manager.IsComponentEnabled<AntistuckDeactivateTag>(pedestrian));
+            Assert.Equal(escape.ActivateTimestamp, Get<AntistuckDestinationComponent>(city, pedestrian).ActivateTimestamp);
+        }
+
+        [Fact]
+        public void ASpawnAreaOutOfViewMaySpawnAgainAndOneInViewStaysSpawned()
+        {
+            using var city = City(0);
+            var manager = city.EntityManager;
+            Entity Area(bool culled)
+            {
+                var area = manager.CreateEntity(typeof(SpawnAreaComponent), typeof(NodeAreaSpawnedTag), typeof(CulledEventTag));
+                manager.SetComponentData(area, new SpawnAreaComponent { AreaType = PedestrianAreaShapeType.Circle, AreaSize = 3, MinSpawnCount = 1, MaxSpawnCount = 2 });
+                manager.SetComponentEnabled<CulledEventTag>(area, culled);
+                return area;
+            }
+
+            var outOfView = Area(true);
+            var inView = Area(false);
+            city.Frames(1);
+
+            Assert.False(manager.IsComponentEnabled<NodeAreaSpawnedTag>(outOfView));
+            Assert.True(manager.IsComponentEnabled<NodeAreaSpawnedTag>(inView));
+        }
+
+        [Fact]
+        public void APedestrianTakenOutOfTheSimulationStandsAndIsPutBackWhereItsGameObjectWasLeft()
+        {
+            using var city = City(1);
+            var manager = city.EntityManager;
+            city.Frames(60);
+            var pedestrian = All<PedestrianMovementSettings>(city).Single();
+            var gameObject = Hybrid(city, pedestrian);
+            var interactable = gameObject.AddComponent<PedestrianInteractable>();
+
+            Assert.True(interactable.Activate());
+            Assert.False(interactable.Activate());
+            var standing = Get<LocalTransform>(city, pedestrian).Position;
+            city.Frames(30);
+            Assert.Equal(standing, Get<LocalTransform>(city, pedestrian).Position);
+
+            gameObject.transform.position = new Vector3(standing.x + 2, standing.y, standing.z);
+            Assert.True(interactable.Deactivate());
+            Assert.False(interactable.Activated);
+            Assert.Equal(standing + new float3(2, 0, 0), Get<LocalTransform>(city, pedestrian).Position);
+            city.Frames(30);
+            Assert.NotEqual(standing + new float3(2, 0, 0), Get<LocalTransform>(city, pedestrian).Position);
+            Assert.False(interactable.Deactivate());
+        }
+    }
+}

@@ -1,4 +1,5 @@
 using Unity.Entities;
+using Unity.Mathematics;
 
 namespace Rentanix.DotsCity.Simulation.Car
 {
@@ -10,5 +11,7 @@ namespace Rentanix.DotsCity.Simulation.Car
         public float Value;
         public float CurrentLimit;
         public float LaneLimit;
+
+        public float ValueAbs => math.abs(Value);
     }
 }

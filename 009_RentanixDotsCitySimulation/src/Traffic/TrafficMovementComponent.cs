@@ -1,4 +1,5 @@
 using Unity.Entities;
+using Unity.Mathematics;
 
 namespace Rentanix.DotsCity.Simulation.Traffic
 {
@@ -9,5 +10,6 @@ namespace Rentanix.DotsCity.Simulation.Traffic
     {
         public float CurrentMovementDirection;
         public float SteeringAngle;
+        public quaternion CurrentCalculatedRotation;
     }
 }

@@ -44,6 +44,17 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             return true;
         }
 
+        public static bool AddIdleState(this ref TrafficStateComponent trafficStateComponent, ref EnabledRefRW<TrafficIdleTag> trafficIdleTagRW, TrafficIdleState idleState)
+        {
+            if (!AddIdleState(ref trafficStateComponent, idleState))
+            {
+                return false;
+            }
+
+            trafficIdleTagRW.ValueRW = true;
+            return true;
+        }
+
         private static bool AddIdleState(ref TrafficStateComponent trafficStateComponent, TrafficIdleState idleState)
         {
             if ((trafficStateComponent.TrafficIdleState & idleState) == idleState)

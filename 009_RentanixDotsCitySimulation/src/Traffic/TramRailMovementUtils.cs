@@ -1,5 +1,6 @@
 using Rentanix.DotsCity.Simulation.Car;
 using Rentanix.Extensions;
+using Rentanix.Gameplay.Road;
 using System.Runtime.CompilerServices;
 using Unity.Mathematics;
 using UnityEngine;
@@ -28,7 +29,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 
             var previousDestination = trafficPathComponent.PreviousDestination;
 
-            var isReverse = trafficPathComponent.PathDirection == CarPathDirection.Reverse;
+            var isReverse = trafficPathComponent.PathDirection == PathForwardType.Backward;
 
             // A NaN or zero previous destination falls back to the tram's own position, so the
             // segment then runs from the tram to the waypoint.
@@ -87,7 +88,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 {
                     quaternion rot = quaternion.LookRotation(forward, new float3(0, 1, 0));
 
-                    bool smoothRotation = trafficSettingsComponent.AdditionalSettings.HasFlagUnsafe(TrafficAdditionalSettings.RelaxedAxisOnStop);
+                    bool smoothRotation = trafficSettingsComponent.AdditionalSettings.HasFlagUnsafe(TrafficAdditionalSettings.HasRailRotationLerp);
 
                     if (!smoothRotation)
                     {

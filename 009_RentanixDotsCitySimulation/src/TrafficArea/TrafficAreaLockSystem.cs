@@ -17,12 +17,12 @@ namespace Rentanix.DotsCity.Simulation.TrafficArea
         private EntityQuery updateQuery;
 
         [BurstCompile]
+        [WithAll(typeof(TrafficAreaUpdateLockStateTag))]
         partial struct LockJob : IJobEntity
         {
             public ComponentLookup<TrafficNodeSettingsComponent> NodeSettingsLookup;
             public ComponentLookup<TrafficNodeCapacityComponent> NodeCapacityLookup;
 
-            [WithAll(typeof(TrafficAreaUpdateLockStateTag))]
             void Execute(
                 Entity entity,
                 ref DynamicBuffer<TrafficAreaEnterCarQueueElement> enterQueue,

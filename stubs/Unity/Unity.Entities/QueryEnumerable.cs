@@ -218,6 +218,7 @@ namespace Unity.Entities
         public TSelf WithAll<T1>() { Desc.Add(Desc.All, typeof(T1)); return (TSelf)this; }
         public TSelf WithAll<T1, T2>() { Desc.Add(Desc.All, typeof(T1), typeof(T2)); return (TSelf)this; }
         public TSelf WithAll<T1, T2, T3>() { Desc.Add(Desc.All, typeof(T1), typeof(T2), typeof(T3)); return (TSelf)this; }
+        public TSelf WithAll<T1, T2, T3, T4, T5, T6>() { Desc.Add(Desc.All, typeof(T1), typeof(T2), typeof(T3), typeof(T4), typeof(T5), typeof(T6)); return (TSelf)this; }
         public TSelf WithAny<T1>() { Desc.Add(Desc.Any, typeof(T1)); return (TSelf)this; }
         public TSelf WithAny<T1, T2>() { Desc.Add(Desc.Any, typeof(T1), typeof(T2)); return (TSelf)this; }
         public TSelf WithNone<T1>() { Desc.Add(Desc.None, typeof(T1)); return (TSelf)this; }

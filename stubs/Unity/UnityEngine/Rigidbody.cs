@@ -9,6 +9,7 @@ namespace UnityEngine
         private Vector3 velocityChange;
         private Vector3 angularVelocityChange;
         private Quaternion? moveRotation;
+        private (Vector3 position, Quaternion rotation)? movePose;
         // Unity's default angular drag.
         private const float AngularDamping = 0.05f;
 
@@ -36,6 +37,9 @@ namespace UnityEngine
 
         // Taken at the next physics step, as Unity does.
         public void MoveRotation(Quaternion rot) => moveRotation = rot;
+
+        // Taken at the next physics step: the body is placed there instead of moving by its velocity that step.
+        public void Move(Vector3 position, Quaternion rotation) => movePose = (position, rotation);
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) => velocityChange += mode switch
         {
@@ -65,6 +69,14 @@ namespace UnityEngine
 
         internal void Step(float dt)
         {
+            if (movePose.HasValue)
+            {
+                (position, rotation) = movePose.Value;
+                movePose = null;
+                velocityChange = angularVelocityChange = Vector3.zero;
+                return;
+            }
+
             if (moveRotation.HasValue)
             {
                 rotation = moveRotation.Value;

@@ -22,6 +22,15 @@ namespace Rentanix.Extensions
         }
 
         /// <summary>
+        /// Whether the two points are the same within a hundredth of a millimetre.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public static bool IsEqual(this float3 a, float3 b)
+        {
+            return math.lengthsq(a - b) < 1e-10f;
+        }
+
+        /// <summary>
         /// The point of the line through linePoint along the unit lineDirection that is nearest to point.
         /// </summary>
         public static Vector3 NearestPointOnLine(this Vector3 linePoint, Vector3 lineDirection, Vector3 point)

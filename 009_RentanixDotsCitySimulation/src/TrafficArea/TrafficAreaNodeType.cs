@@ -1,0 +1,10 @@
+namespace Rentanix.DotsCity.Simulation.TrafficArea
+{
+    public enum TrafficAreaNodeType
+    {
+        Default,
+        Enter,
+        Queue,
+        Exit,
+    }
+}

@@ -1,0 +1,11 @@
+namespace Rentanix.Gameplay.Road
+{
+    /// <summary>
+    /// The shape of a path's waypoints.
+    /// </summary>
+    public enum PathCurveType
+    {
+        StraightLine,
+        BezierCubic,
+    }
+}

@@ -49,7 +49,7 @@ namespace Rentanix.DotsCity.ThirdParty.Astar
         {
             var localTransformLookup = GetComponentLookup<LocalTransform>(true);
             var destinationPointLookup = GetComponentLookup<DestinationPoint>();
-            var autoRepathPolicyLookup = GetComponentLookup<AutoRepathPolicy>();
+            var autoRepathPolicyLookup = GetComponentLookup<Pathfinding.ECS.AutoRepathPolicy>();
             var pathAgentComponentLookup = GetComponentLookup<PathAgentComponent>();
             var pathAgentUpdateStateLookup = GetComponentLookup<PathAgentUpdateState>();
 

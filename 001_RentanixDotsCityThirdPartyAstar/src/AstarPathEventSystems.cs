@@ -46,7 +46,7 @@ namespace Rentanix.DotsCity.ThirdParty.Astar
         /// Rebuilds the entity's fixed route from the finished path. The entity must already have
         /// the components added by the AddComponents event, or the lookups below throw.
         /// </summary>
-        protected override void PathOnCompleteInternal(Path path, Entity entity, in ComponentLookup<LocalTransform> localTransformLookup)
+        protected override void PathOnCompleteInternal(Pathfinding.Path path, Entity entity, in ComponentLookup<LocalTransform> localTransformLookup)
         {
             var pathConnectionBufferLookup = GetBufferLookup<PathConnectionElement>(true);
             var fixedRouteNodeElementLookup = GetBufferLookup<FixedRouteNodeElement>();

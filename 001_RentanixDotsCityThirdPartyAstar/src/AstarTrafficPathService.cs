@@ -94,7 +94,7 @@ namespace Rentanix.DotsCity.ThirdParty.Astar
                 if (!allowStructuralChanges)
                 {
                     Debug.LogError($"{nameof(AstarTrafficPathService)}. Entity found without pathfinding component make sure you have added" +
-                        $" <b>{nameof(TrafficPathfindingAuthoring)}</b> & <b>{nameof(AstarAgentAuthoring)}</b>" +
+                        $" <b>{nameof(Simulation.Traffic.Authoring.TrafficPathfindingAuthoring)}</b> & <b>{nameof(AstarAgentAuthoring)}</b>" +
                         $" to entity traffic prefabs otherwise disable <b>allowStructralChanges</b>");
                 }
 

@@ -1,5 +1,6 @@
 using Rentanix.DotsCity.Simulation.Road;
 using Unity.Entities;
+using Unity.Transforms;
 
 namespace Rentanix.DotsCity.ThirdParty.Astar
 {
@@ -36,7 +37,7 @@ namespace Rentanix.DotsCity.ThirdParty.Astar
                 for (int i = 0; i < entities.Length; i++)
                 {
                     var entity = entities[i];
-                    var position = EntityManager.GetComponentData<TrafficNodeComponent>(entity).Value;
+                    var position = EntityManager.GetComponentData<LocalTransform>(entity).Position;
 
                     var node = PointGraph.AddNode<CustomEntityNode>(new CustomEntityNode(AstarPath.active) { Entity = entity }, PosToInt(position));
                     entityBinding.Add(entity, node);
@@ -46,22 +47,21 @@ namespace Rentanix.DotsCity.ThirdParty.Astar
                 for (int i = 0; i < entities.Length; i++)
                 {
                     var entityA = entities[i];
-                    var trafficNodeComponent = EntityManager.GetComponentData<TrafficNodeComponent>(entityA);
-                    var connectedPaths = trafficNodeComponent.ConnectedPaths;
+                    var connectedPaths = EntityManager.GetBuffer<PathConnectionElement>(entityA, true);
 
                     foreach (var entitiesPair in connectedPaths)
                     {
-                        var sourceNodeEntity = entitiesPair.Key;
-                        var destinationNodeEntity = entitiesPair.Value;
+                        var sourceNodeEntity = entityA;
+                        var destinationNodeEntity = entitiesPair.ConnectedNodeEntity;
 
                         var nodeA = entityBinding[sourceNodeEntity];
                         var nodeB = entityBinding[destinationNodeEntity];
 
-                        var positionA = EntityManager.GetComponentData<TrafficNodeComponent>(sourceNodeEntity).Value;
-                        var positionB = EntityManager.GetComponentData<TrafficNodeComponent>(destinationNodeEntity).Value;
+                        var positionA = EntityManager.GetComponentData<LocalTransform>(sourceNodeEntity).Position;
+                        var positionB = EntityManager.GetComponentData<LocalTransform>(destinationNodeEntity).Position;
 
-                        // Each ConnectedPaths pair yields one edge from key to value, costed from
-                        // the two node positions.
+                        // Each connected path yields one edge from this node to the node it
+                        // reaches, costed from the two node positions.
                         CustomEntityNode.Connect(nodeA, nodeB, GetCost(positionA, positionB), Pathfinding.OffMeshLinks.Directionality.OneWay);
                     }
                 }

@@ -8,6 +8,12 @@ namespace Pathfinding
     {
         internal readonly List<GraphNode> nodes = new List<GraphNode>();
 
+        /// <summary>Calls the action with each node of the graph (the player's graph print-out uses it).</summary>
+        public void GetNodes(Action<GraphNode> action)
+        {
+            nodes.ForEach(action);
+        }
+
         public T AddNode<T>(T node, Int3 position) where T : PointNode
         {
             node.position = position;

@@ -172,7 +172,7 @@ namespace Unity.Entities
         public T this[Entity entity]
         {
             get => Column(entity, out var slot).Data[slot];
-            set => Column(entity, out var slot).Data[slot] = value;
+            readonly set => Column(entity, out var slot).Data[slot] = value;
         }
 
         public bool TryGetComponent(Entity entity, out T component)

@@ -2,6 +2,7 @@
 using System.IO;
 using System.Linq;
 using Rentanix.DotsCity.Simulation.Car;
+using Rentanix.DotsCity.Simulation.Npc.Authoring;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Rentanix.DotsCity.Simulation.Traffic.Authoring;
 using Unity.Collections;
@@ -23,21 +24,26 @@ namespace DotsCity.Player
             settings.TrafficSettingsConfig = ScriptableObject.CreateInstance<TrafficSettingsConfig>();
             settings.gameObject.AddComponent<TrafficObstacleConfigAuthoring>();
             settings.gameObject.AddComponent<TrafficDestinationConfigAuthoring>();
+            settings.gameObject.AddComponent<TrafficNpcObstacleConfigAuthoring>();
+            var npc = ScriptableObject.CreateInstance<NpcCommonSettingsConfig>();
+            RoadScene.SetField(npc, "registerHashmap", true);
+            RoadScene.SetField(settings.gameObject.AddComponent<NpcCommonConfigAuthoring>(), "npcCommonSettingsConfig", npc);
         }
 
-        /// <summary>How many cars drive, wait behind an obstacle or a light, or idle, and each car's lane, place and speed.</summary>
+        /// <summary>How many cars drive, wait behind an obstacle, a light or a crossing pedestrian, or idle, and each car's lane, place and speed.</summary>
         public static void Print(TextWriter output, World world)
         {
             var entityManager = world.EntityManager;
             var cars = entityManager.CreateEntityQuery(typeof(TrafficTag)).ToEntityArray(Allocator.Temp).ToArray();
             var idle = cars.Count(c => entityManager.IsComponentEnabled<TrafficIdleTag>(c));
-            var waiting = cars.Count(c => !entityManager.IsComponentEnabled<TrafficIdleTag>(c) && entityManager.GetComponentData<TrafficObstacleComponent>(c).HasObstacle);
+            var waiting = cars.Count(c => !entityManager.IsComponentEnabled<TrafficIdleTag>(c) && (entityManager.GetComponentData<TrafficObstacleComponent>(c).HasObstacle || entityManager.GetComponentData<TrafficNpcObstacleComponent>(c).HasObstacle));
             output.WriteLine($"  cars: {cars.Length}, driving {cars.Length - idle - waiting}, waiting {waiting}, idle {idle}");
 
             foreach (var car in cars)
             {
                 var obstacle = entityManager.GetComponentData<TrafficObstacleComponent>(car).ObstacleEntity;
                 var reason = obstacle == Entity.Null ? "" : entityManager.HasComponent<TrafficTag>(obstacle) ? $" behind car {obstacle.Index}" : " at a light";
+                reason += entityManager.GetComponentData<TrafficNpcObstacleComponent>(car).HasObstacle ? " for a pedestrian" : "";
                 output.WriteLine($"  car {car.Index} on path {entityManager.GetComponentData<TrafficPathComponent>(car).CurrentGlobalPathIndex} at {(Vector3)entityManager.GetComponentData<LocalTransform>(car).Position} {entityManager.GetComponentData<SpeedComponent>(car).Value * 3.6f:0} km/h{reason}{(entityManager.IsComponentEnabled<TrafficIdleTag>(car) ? " idle" : "")}");
             }
         }

@@ -1,4 +1,5 @@
 using Unity.Entities;
+using Unity.Mathematics;
 
 namespace Rentanix.DotsCity.Simulation.Car
 {
@@ -10,5 +11,10 @@ namespace Rentanix.DotsCity.Simulation.Car
         public float Value;
         public float CurrentLimit;
         public float LaneLimit;
+
+        /// <summary>
+        /// 1 driving forward, -1 reversing, 0 standing.
+        /// </summary>
+        public int Direction => (int)math.sign(Value);
     }
 }

@@ -1,13 +1,16 @@
 using Rentanix.DotsCity.Core;
+using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Rentanix.DotsCity.Simulation.Traffic.Obstacle;
+using Unity.Entities;
 
 namespace Rentanix.DotsCity.Simulation.Initialization
 {
     /// <summary>
     /// Registers the traffic systems in the default world when the bootstrap initializes the
-    /// scene: the spawner, driver profiles, start-up, speed limit, obstacles, driver input, movement and the
-    /// choice of the next path.
+    /// scene: the spawner, driver profiles, start-up, speed limit, rotation speed, obstacles (cars
+    /// ahead, lights, pedestrians crossing), driver input (eased by the driver profile with random
+    /// behaviour on), movement and the choice of the next path.
     /// </summary>
     public class TrafficInitializer : InitializerBase
     {
@@ -19,8 +22,27 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficStartInitSystem, PreEarlyJobGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficSpeedLimitSystem, EarlyJobGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficObstacleSystem, TrafficSimulationGroup>();
-            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficInputSystem, TrafficInputGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<NpcHashMapSystem, HashMapGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficNpcCalculateObstacleSystem, HashMapGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficSpeedRotationSystem, PreEarlyJobGroup>();
+
+            // With random driver behaviour every car gets a driver profile, and its input eases in.
+            if (HasCustomBehavior())
+            {
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficInputBehaviorSystem, TrafficInputGroup>();
+            }
+            else
+            {
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficInputSystem, TrafficInputGroup>();
+            }
+
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficProcessMovementDataSystem, TrafficFixedUpdateGroup>();
+        }
+
+        private static bool HasCustomBehavior()
+        {
+            var query = World.DefaultGameObjectInjectionWorld.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<TrafficBehaviorConfigReference>());
+            return query.TryGetSingleton<TrafficBehaviorConfigReference>(out var config) && config.Config.Value.CustomBehavior;
         }
     }
 }

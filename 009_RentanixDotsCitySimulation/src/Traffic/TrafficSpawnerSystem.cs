@@ -25,6 +25,11 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         private EntityQuery behaviorQuery;
         private EntityQuery pooledQuery;
 
+        /// <summary>
+        /// Half the size of a car (width, height, length) in metres, until the car prefabs give theirs.
+        /// </summary>
+        private static readonly UnityEngine.Vector3 CarExtents = new UnityEngine.Vector3(1f, 0.75f, 2.25f);
+
         public bool InitialSpawned { get; private set; }
 
         protected override void OnCreate()
@@ -34,7 +39,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 typeof(PooledEventTag), typeof(TrafficInitTag), typeof(TrafficIdleTag), typeof(TrafficSwitchTargetNodeRequestTag), typeof(TrafficNextTrafficNodeRequestTag),
                 typeof(TrafficBackwardMovementTag), typeof(TrafficSpawnCallbackTag), typeof(VehicleInputReader), typeof(SpeedComponent), typeof(TrafficPathComponent),
                 typeof(TrafficDestinationComponent), typeof(TrafficStateComponent), typeof(TrafficMovementComponent), typeof(TrafficSettingsComponent),
-                typeof(TrafficApproachDataComponent), typeof(TrafficObstacleComponent), typeof(TrafficTargetDirectionComponent), typeof(VehicleLightComponent));
+                typeof(TrafficApproachDataComponent), typeof(TrafficObstacleComponent), typeof(TrafficTargetDirectionComponent), typeof(VehicleLightComponent), typeof(TrafficRotationSpeedComponent),
+                typeof(BoundsComponent), typeof(TrafficNpcObstacleComponent));
             graphQuery = GetEntityQuery(ComponentType.ReadOnly<PathGraphSystem.Singleton>());
             resolverQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficNodeResolverSystem.RuntimePathDataRef>());
             settingsQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficSettingsConfigBlobReference>());
@@ -118,6 +124,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             EntityManager.SetComponentData(car, new SpeedComponent { LaneLimit = target.SpeedLimit });
             EntityManager.SetComponentData(car, new TrafficSettingsComponent { MaxSpeed = settings.MaxCarSpeed, Acceleration = settings.Acceleration, BrakePower = settings.BrakePower });
             EntityManager.SetComponentData(car, new TrafficApproachDataComponent { ApproachSpeed = -1 });
+            EntityManager.SetComponentData(car, new BoundsComponent { Extents = CarExtents });
             EntityManager.SetComponentData(car, new TrafficPathComponent
             {
                 CurrentGlobalPathIndex = path,

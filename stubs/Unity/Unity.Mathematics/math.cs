@@ -11,6 +11,7 @@ namespace Unity.Mathematics
 
         public static int abs(int x) => x < 0 ? -x : x;
         public static float abs(float x) => MathF.Abs(x);
+        public static float sign(float x) => x > 0 ? 1f : x < 0 ? -1f : 0f;
         public static float3 abs(float3 x) => new float3(MathF.Abs(x.x), MathF.Abs(x.y), MathF.Abs(x.z));
 
         public static int min(int x, int y) => x < y ? x : y;

@@ -22,6 +22,20 @@ namespace Rentanix.Extensions
         }
 
         /// <summary>
+        /// Whether point lies, seen from above, in the rectangle with the corners a (this), b, c
+        /// and d in order round its edge.
+        /// </summary>
+        public static bool PointInRectangle3D(this float3 a, float3 b, float3 c, float3 d, float3 point)
+        {
+            var ab = (b - a).Flat();
+            var ad = (d - a).Flat();
+            var ap = (point - a).Flat();
+            var alongAb = math.dot(ap, ab);
+            var alongAd = math.dot(ap, ad);
+            return alongAb >= 0 && alongAb <= math.dot(ab, ab) && alongAd >= 0 && alongAd <= math.dot(ad, ad);
+        }
+
+        /// <summary>
         /// The point of the line through linePoint along the unit lineDirection that is nearest to point.
         /// </summary>
         public static Vector3 NearestPointOnLine(this Vector3 linePoint, Vector3 lineDirection, Vector3 point)

@@ -12,6 +12,8 @@ namespace Rentanix.DotsCity.Simulation.Car
         public float CurrentLimit;
         public float LaneLimit;
 
+        public float ValueAbs => math.abs(Value);
+
         /// <summary>
         /// 1 driving forward, -1 reversing, 0 standing.
         /// </summary>

@@ -2,6 +2,7 @@ using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Rentanix.DotsCity.Simulation.Traffic.Obstacle;
+using Rentanix.DotsCity.Simulation.Train;
 using Unity.Entities;
 
 namespace Rentanix.DotsCity.Simulation.Initialization
@@ -10,7 +11,8 @@ namespace Rentanix.DotsCity.Simulation.Initialization
     /// Registers the traffic systems in the default world when the bootstrap initializes the
     /// scene: the spawner, driver profiles, start-up, speed limit, rotation speed, obstacles (cars
     /// ahead, lights, pedestrians crossing), driver input (eased by the driver profile with random
-    /// behaviour on), movement and the choice of the next path.
+    /// behaviour on), movement and the choice of the next path; the trains' speed and their movement
+    /// through their rigidbodies.
     /// </summary>
     public class TrafficInitializer : InitializerBase
     {
@@ -37,6 +39,8 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             }
 
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficProcessMovementDataSystem, TrafficFixedUpdateGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainSpeedSystem, TrafficFixedUpdateGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainMonoMovementSystem, BeforePhysXFixedStepGroup>();
         }
 
         private static bool HasCustomBehavior()

@@ -22,6 +22,15 @@ namespace Rentanix.Extensions
         }
 
         /// <summary>
+        /// Whether the two points are the same within a hundredth of a millimetre.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public static bool IsEqual(this float3 a, float3 b)
+        {
+            return math.lengthsq(a - b) < 1e-10f;
+        }
+
+        /// <summary>
         /// Whether point lies, seen from above, in the rectangle with the corners a (this), b, c
         /// and d in order round its edge.
         /// </summary>

@@ -23,6 +23,7 @@ namespace DotsCity.Player
         private RoadSceneRun roads;
         private bool traffic;
         private bool pedestrians;
+        private System.Collections.Generic.List<string[]> pedestrianNodes;
 
         public CityPlayer(TextWriter output)
         {
@@ -61,6 +62,12 @@ namespace DotsCity.Player
             {
                 roads = new RoadSceneRun(output, World, options.Roads, options.SaveRoads);
             }
+
+            if (options.PedestrianNodes != null)
+            {
+                using var reader = File.OpenText(options.PedestrianNodes);
+                pedestrianNodes = PedestrianNodesScene.Read(reader);
+            }
         }
 
         /// <summary>The authoring objects of the city's sub-scene, baked into the world when it loads.</summary>
@@ -93,6 +100,11 @@ namespace DotsCity.Player
             {
                 PlayerLoopHost.RunFrame(frameTime);
                 roads?.Frame();
+
+                if (pedestrianNodes != null && PedestrianNodesScene.Place(output, World, pedestrianNodes))
+                {
+                    pedestrianNodes = null;
+                }
 
                 if (i == frames - 1 || (i + 1) % 60 == 0)
                 {

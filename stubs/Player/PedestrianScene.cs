@@ -1,6 +1,7 @@
 // Stand-in for the Unity player: the pedestrian part of the scene and what a person sees of the pedestrians.
 using System.IO;
 using System.Linq;
+using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Pedestrian;
 using Rentanix.DotsCity.Simulation.Pedestrian.State;
 using Unity.Collections;
@@ -20,10 +21,17 @@ namespace DotsCity.Player
             var states = pedestrians.Select(p => entityManager.GetComponentData<StateComponent>(p).ActionState).ToArray();
             output.WriteLine($"  pedestrians: {pedestrians.Length}, walking {states.Count(s => s == ActionState.MovingToNextTargetPoint)}, crossing {states.Count(s => s == ActionState.CrossingTheRoad)}, waiting for green {states.Count(s => s == ActionState.WaitForGreenLight)}");
 
+            int Count(System.Func<Entity, bool> predicate) => pedestrians.Count(predicate);
+            output.WriteLine($"  talking {Count(p => entityManager.HasComponent<TalkComponent>(p))}, triggered {Count(p => entityManager.HasComponent<HasImpactTriggerTag>(p))}, " +
+                $"hit {Count(p => entityManager.IsComponentEnabled<ProcessHitReactionTag>(p))}, ragdolls {Count(p => entityManager.HasComponent<RagdollComponent>(p) && entityManager.GetComponentData<RagdollComponent>(p).Activated)}, " +
+                $"skins loaded {Count(p => entityManager.IsComponentEnabled<HasSkinTag>(p))}");
+
             foreach (var pedestrian in pedestrians)
             {
                 var destination = entityManager.GetComponentData<DestinationComponent>(pedestrian);
-                output.WriteLine($"  pedestrian {pedestrian.Index} at {(Vector3)entityManager.GetComponentData<LocalTransform>(pedestrian).Position} {entityManager.GetComponentData<StateComponent>(pedestrian).ActionState} to node {destination.DestinationNode.Index} at {(Vector3)destination.Value}");
+                var talking = entityManager.HasComponent<TalkComponent>(pedestrian) ? " talking" : "";
+                output.WriteLine($"  pedestrian {pedestrian.Index} at {(Vector3)entityManager.GetComponentData<LocalTransform>(pedestrian).Position} {entityManager.GetComponentData<StateComponent>(pedestrian).ActionState}{talking} " +
+                    $"animation {entityManager.GetComponentData<AnimationStateComponent>(pedestrian).AnimationState} to node {destination.DestinationNode.Index} at {(Vector3)destination.Value}");
             }
         }
     }

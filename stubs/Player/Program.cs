@@ -29,7 +29,7 @@ namespace DotsCity.Player
 
     public sealed class PlayerOptions
     {
-        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS] [--pedestrians N]] [--nordedex URL]";
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS] [--pedestrians N [--ped-nodes FILE]]] [--nordedex URL]";
 
         public int Frames { get; private set; } = 300;
         public float FrameTime { get; private set; } = 1f / 60f;
@@ -37,6 +37,7 @@ namespace DotsCity.Player
         public bool SaveRoads { get; private set; }
         public int Traffic { get; private set; }
         public int Pedestrians { get; private set; }
+        public string PedestrianNodes { get; private set; }
         public string NordeDex { get; private set; }
 
         public static PlayerOptions Parse(string[] args)
@@ -73,6 +74,10 @@ namespace DotsCity.Player
                         options.Pedestrians = pedestrians;
                         i++;
                         break;
+                    case "--ped-nodes" when value != null:
+                        options.PedestrianNodes = value;
+                        i++;
+                        break;
                     case "--save-roads":
                         options.SaveRoads = true;
                         break;
@@ -83,7 +88,7 @@ namespace DotsCity.Player
 
             // Replacing the roads under traffic needs the next-path map, which waits for the
             // pedestrian spawn settings that come with the pedestrians.
-            return ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) ? null : options;
+            return (options.PedestrianNodes != null && options.Pedestrians == 0) || ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) ? null : options;
         }
     }
 }

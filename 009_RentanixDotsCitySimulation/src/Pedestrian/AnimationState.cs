@@ -7,5 +7,6 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
     {
         Default,
         None,
+        Talking,
     }
 }

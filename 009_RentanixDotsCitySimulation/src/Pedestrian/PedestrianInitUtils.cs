@@ -18,5 +18,16 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             commandBuffer.SetComponentEnabled<HasTargetTag>(pedestrian, true);
             commandBuffer.SetComponentEnabled<IdleTag>(pedestrian, false);
         }
+
+        /// <summary>
+        /// The pedestrian stands talking until the end time (elapsed time), switching its talking animation from the
+        /// start.
+        /// </summary>
+        public static void InitTalkState(ref EntityCommandBuffer commandBuffer, Entity pedestrian, float talkEndTime)
+        {
+            commandBuffer.AddComponent(pedestrian, new TalkComponent { StopTalkingTime = talkEndTime });
+            commandBuffer.SetComponent(pedestrian, new NextStateComponent(ActionState.Idle));
+            commandBuffer.SetComponentEnabled<IdleTag>(pedestrian, true);
+        }
     }
 }

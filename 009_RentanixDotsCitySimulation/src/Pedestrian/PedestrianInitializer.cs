@@ -5,6 +5,7 @@ using Rentanix.DotsCity.Simulation.Npc.Navigation;
 using Rentanix.DotsCity.Simulation.Pedestrian.State;
 using Unity.Collections;
 using Unity.Entities;
+using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
 
@@ -26,12 +27,20 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         [SerializeField] private bool lerpRotation = true;
         [SerializeField] private bool invokeSpawnEvent;
         [SerializeField] private float antistuckTargetPointOffset = 3f;
+        [SerializeField] private bool talkingSupport = true;
+        [SerializeField] private Vector2 talkSwitchDuration = new Vector2(2, 5);
+        [SerializeField] private AnimationState[] talkingStates = { AnimationState.Talking };
+        [SerializeField] private bool triggerSupport = true;
+        [SerializeField] private float triggerHashMapCellSize = 20f;
+        [SerializeField] private float[] triggerImpactDurations = { 5f, 5f };
 
         private BlobAssetReference<PedestrianSpawnSettings> spawnSettings;
         private BlobAssetReference<PedestrianSettings> pedestrianSettings;
         private BlobAssetReference<DestinationConfig> destinationConfig;
         private BlobAssetReference<PedestrianGeneralSettingsData> generalSettings;
         private BlobAssetReference<AntistuckConfig> antistuckConfig;
+        private BlobAssetReference<TalkSpawnSettings> talkSpawnSettings;
+        private BlobAssetReference<TriggerConfig> triggerConfig;
 
         public int MinPedestrianCount { get => minPedestrianCount; set => minPedestrianCount = value; }
 
@@ -70,6 +79,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 general.HasPedestrian = true;
                 general.EntityBakingType = EntityBakingType.Runtime;
                 general.InvokeSpawnEvent = invokeSpawnEvent;
+                general.TalkingSupport = talkingSupport;
+                general.TriggerSupport = triggerSupport;
                 generalSettings = builder.CreateBlobAssetReference<PedestrianGeneralSettingsData>(Allocator.Persistent);
             }
 
@@ -79,12 +90,43 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 antistuckConfig = builder.CreateBlobAssetReference<AntistuckConfig>(Allocator.Persistent);
             }
 
+            using (var builder = new BlobBuilder(Allocator.Temp))
+            {
+                ref var talk = ref builder.ConstructRoot<TalkSpawnSettings>();
+                talk.MinMaxSwitchDuration = new float2(talkSwitchDuration.x, talkSwitchDuration.y);
+                var states = builder.Allocate(ref talk.TalkingStates, talkingStates.Length);
+
+                for (int i = 0; i < talkingStates.Length; i++)
+                {
+                    states[i] = talkingStates[i];
+                }
+
+                talkSpawnSettings = builder.CreateBlobAssetReference<TalkSpawnSettings>(Allocator.Persistent);
+            }
+
+            using (var builder = new BlobBuilder(Allocator.Temp))
+            {
+                ref var trigger = ref builder.ConstructRoot<TriggerConfig>();
+                trigger.TriggerHashMapCapacity = 100;
+                trigger.TriggerHashMapCellSize = triggerHashMapCellSize;
+                var durations = builder.Allocate(ref trigger.TriggerDataConfigs, triggerImpactDurations.Length);
+
+                for (int i = 0; i < triggerImpactDurations.Length; i++)
+                {
+                    durations[i].ImpactTriggerDuration = triggerImpactDurations[i];
+                }
+
+                triggerConfig = builder.CreateBlobAssetReference<TriggerConfig>(Allocator.Persistent);
+            }
+
             var config = entityManager.CreateEntity();
             entityManager.AddComponentData(config, new PedestrianSpawnSettingsReference { Config = spawnSettings });
             entityManager.AddComponentData(config, new PedestrianSettingsReference { Config = pedestrianSettings });
             entityManager.AddComponentData(config, new DestinationConfigReference { Config = destinationConfig });
             entityManager.AddComponentData(config, new PedestrianGeneralSettingsReference { Config = generalSettings });
             entityManager.AddComponentData(config, new AntistuckConfigReference { Config = antistuckConfig });
+            entityManager.AddComponentData(config, new TalkSpawnSettingsReference { Config = talkSpawnSettings });
+            entityManager.AddComponentData(config, new TriggerConfigReference { Config = triggerConfig });
             entityManager.AddComponentData(config, new CommonStateData { IdleStates = ActionState.Idle | ActionState.WaitForGreenLight | ActionState.Sitting });
             entityManager.AddBuffer<PedestrianEntityPrefabContainer>(config).Add(new PedestrianEntityPrefabContainer { PrefabEntity = CreatePrefab(entityManager) });
 
@@ -107,6 +149,21 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             DefaultWorldUtils.CreateAndAddSystemManaged<NpcProcessHitReactionSystem, StructuralSystemGroup>();
             DefaultWorldUtils.CreateAndAddSystemManaged<NpcRagdollSystem, MainThreadInitGroup>();
             NodeHashMapSystem.Register();
+
+            if (talkingSupport)
+            {
+                DefaultWorldUtils.CreateAndAddSystemManaged<PedestrianSpawnTalkAreaSystem, SpawnerGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<SwitchTalkingKeySystem, MainThreadEventGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<StopTalkStateSystem, MainThreadEventGroup>();
+                DefaultWorldUtils.CreateAndAddSystemManaged<DisableTalkStateSystem, MainThreadEventGroup>();
+            }
+
+            if (triggerSupport)
+            {
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<AreaTriggerSystem, LateSimulationGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<AreaTriggerPlaybackSystem, LateSimulationGroup>();
+            }
+
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<NpcHashMapSystem, HashMapGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianNodeCapacitySystem, HashMapGroup>();
         }
@@ -120,6 +177,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 destinationConfig.Dispose();
                 generalSettings.Dispose();
                 antistuckConfig.Dispose();
+                talkSpawnSettings.Dispose();
+                triggerConfig.Dispose();
             }
         }
 
@@ -140,7 +199,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 typeof(NavAgentComponent), typeof(NavAgentSteeringComponent), typeof(AliveTag), typeof(PooledEventTag), typeof(HasTargetTag),
                 typeof(IdleTag), typeof(ReachTargetTag), typeof(ProcessEnterDefaultNodeTag), typeof(CrosswalkIdleTag), typeof(HasSkinTag),
                 typeof(CollisionComponent), typeof(AntistuckActivateTag), typeof(AntistuckDeactivateTag), typeof(AntistuckDestinationComponent),
-                typeof(NpcTag), typeof(HealthComponent), typeof(ProcessHitReactionTag), typeof(CopyTransformToGameObject));
+                typeof(NpcTag), typeof(HealthComponent), typeof(ProcessHitReactionTag), typeof(CopyTransformToGameObject),
+                typeof(AnimationStateComponent), typeof(UpdateCustomAnimationTag), typeof(ExitCustomAnimationTag));
 
             entityManager.SetComponentData(prefab, new PedestrianMovementSettings { WalkingValue = walkingSpeed, RunningValue = runningSpeed, RotationSpeed = rotationSpeed });
             entityManager.SetComponentEnabled<PooledEventTag>(prefab, false);
@@ -153,6 +213,13 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             entityManager.SetComponentEnabled<AntistuckDeactivateTag>(prefab, false);
             entityManager.SetComponentEnabled<ProcessHitReactionTag>(prefab, false);
             entityManager.SetComponentEnabled<CopyTransformToGameObject>(prefab, false);
+            entityManager.SetComponentEnabled<UpdateCustomAnimationTag>(prefab, false);
+            entityManager.SetComponentEnabled<ExitCustomAnimationTag>(prefab, false);
+
+            if (triggerSupport)
+            {
+                entityManager.AddComponent<TriggerConsumerTag>(prefab);
+            }
 
             if (invokeSpawnEvent)
             {

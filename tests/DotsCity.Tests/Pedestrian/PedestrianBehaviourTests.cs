@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using DotsCity.Player;
 using System.Linq;
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Hybrid.Core;
@@ -90,6 +92,72 @@ namespace DotsCity.Tests.Pedestrian
             city.Frames(1);
             Assert.True(manager.IsComponentEnabled<AntistuckDeactivateTag>(pedestrian));
             Assert.Equal(escape.ActivateTimestamp, Get<AntistuckDestinationComponent>(city, pedestrian).ActivateTimestamp);
+        }
+
+        private static void PlaceNodes(CityWorld city, params string[] lines) =>
+            Assert.True(PedestrianNodesScene.Place(System.IO.TextWriter.Null, city.World, lines.Select(l => l.Split(' ')).ToList()));
+
+        [Fact]
+        public void ATalkAreaSpawnsOneTalkingGroupThatSwitchesTalkAnimationsAndBreaksUpAfterItsTalkTime()
+        {
+            using var city = City(0);
+            var manager = city.EntityManager;
+            PlaceNodes(city, "talk 30,0,16 3 1 2 2 2");
+            city.Frames(3);
+
+            var area = All<TalkAreaSettingsComponent>(city).Single();
+            var talkers = All<TalkComponent>(city);
+            Assert.InRange(talkers.Length, 2, 4);
+            Assert.True(manager.IsComponentEnabled<NodeAreaSpawnedTag>(area));
+            Assert.False(manager.IsComponentEnabled<NodeAreaSpawnRequestedTag>(area));
+            var roadNode = manager.GetBuffer<NodeConnectionDataElement>(area)[0].ConnectedEntity;
+            var standing = talkers.Select(p => Get<LocalTransform>(city, p).Position).ToArray();
+            Assert.All(talkers, p =>
+            {
+                Assert.True(math.distance(new float3(30, 0, 16), Get<LocalTransform>(city, p).Position) < 5);
+                Assert.Equal(ActionState.Idle, Get<StateComponent>(city, p).ActionState);
+                Assert.True(manager.HasComponent<TalkAreaComponent>(p));
+                Assert.True(manager.IsComponentEnabled<UpdateCustomAnimationTag>(p));
+                Assert.Equal(AnimationState.Talking, Get<AnimationStateComponent>(city, p).NewAnimationState);
+            });
+
+            city.Frames(60);
+            Assert.Equal(standing, talkers.Select(p => Get<LocalTransform>(city, p).Position).ToArray());
+            city.Frames(90);
+
+            Assert.Equal(talkers.Length, All<PedestrianMovementSettings>(city).Length);
+            Assert.All(talkers, p =>
+            {
+                Assert.False(manager.HasComponent<TalkComponent>(p));
+                Assert.False(manager.HasComponent<TalkAreaComponent>(p));
+                Assert.Equal(ActionState.MovingToNextTargetPoint, Get<StateComponent>(city, p).ActionState);
+                Assert.Equal(roadNode, Get<DestinationComponent>(city, p).DestinationNode);
+            });
+            Assert.All(talkers.Zip(standing), t => Assert.NotEqual(t.Second, Get<LocalTransform>(city, t.First).Position));
+        }
+
+        [Fact]
+        public void APedestrianEnteringATriggerAreaIsToldSoForTheImpactDurationAndOneOutsideIsNot()
+        {
+            using var city = City(1);
+            var manager = city.EntityManager;
+            city.Frames(60);
+            var pedestrian = All<PedestrianMovementSettings>(city).Single();
+            PlaceNodes(city, "trigger 500,0,500 3 fear");
+            city.Frames(3);
+            Assert.False(manager.HasComponent<HasImpactTriggerTag>(pedestrian));
+
+            var position = Get<LocalTransform>(city, pedestrian).Position;
+            PlaceNodes(city, FormattableString.Invariant($"trigger {position.x},{position.y},{position.z} 3 fear"));
+            city.Frames(3);
+
+            Assert.True(manager.HasComponent<HasImpactTriggerTag>(pedestrian));
+            Assert.Equal(5, Get<ImpactTriggerData>(city, pedestrian).Duration);
+            Assert.Equal(position, Get<ProcessScaryRunningTag>(city, pedestrian).TriggerPosition);
+            city.Frames(240);
+            Assert.True(manager.HasComponent<HasImpactTriggerTag>(pedestrian));
+            city.Frames(60);
+            Assert.False(manager.HasComponent<HasImpactTriggerTag>(pedestrian) && Get<ImpactTriggerData>(city, pedestrian).EndTime < 5.5f);
         }
 
         [Fact]

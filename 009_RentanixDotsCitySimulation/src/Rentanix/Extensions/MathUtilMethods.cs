@@ -20,6 +20,16 @@ namespace Rentanix.Extensions
         /// <summary>
         /// A random point in the rectangle of this width (local x) and height (local z) centred on position and turned by rotation.
         /// </summary>
+        public static uint GetRandomSeed() => (uint)UnityEngine.Random.Range(1, int.MaxValue);
+
+        /// <summary>
+        /// A random point of the box of this size around the centre.
+        /// </summary>
+        public static UnityEngine.Vector3 RandomPointInBox(this float3 center, UnityEngine.Vector3 size, Random random)
+        {
+            return center + random.NextFloat3(-0.5f, 0.5f) * (float3)size;
+        }
+
         public static float3 GetRandomPointInRectangle(this Random random, float3 position, quaternion rotation, float width, float height)
         {
             var offset = new float3(random.NextFloat(-0.5f, 0.5f) * width, 0, random.NextFloat(-0.5f, 0.5f) * height);

@@ -1,0 +1,99 @@
+// Stand-in for the Unity player: the special pedestrian nodes a level places beside the roads (benches, talk
+// areas, idle nodes, trigger areas), as their sub-scene would load them, each joined to the nearest road node.
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Rentanix.DotsCity.Simulation.Pedestrian;
+using Rentanix.Gameplay.Road;
+using Unity.Collections;
+using Unity.Entities;
+using Unity.Mathematics;
+using Unity.Transforms;
+
+namespace DotsCity.Player
+{
+    public static class PedestrianNodesScene
+    {
+        /// <summary>
+        /// Reads one node a line: its kind, its position x,y,z and its values (see the README); blank lines and lines
+        /// starting with '#' are skipped.
+        /// </summary>
+        public static List<string[]> Read(TextReader reader)
+        {
+            var lines = new List<string[]>();
+            string line;
+
+            while ((line = reader.ReadLine()) != null)
+            {
+                var fields = line.Split((char[])null, System.StringSplitOptions.RemoveEmptyEntries);
+                if (fields.Length > 0 && !fields[0].StartsWith("#")) lines.Add(fields);
+            }
+
+            return lines;
+        }
+
+        /// <summary>Places the nodes once the roads have their pedestrian nodes; false until then.</summary>
+        public static bool Place(TextWriter output, World world, List<string[]> nodes)
+        {
+            var entityManager = world.EntityManager;
+            var roadNodes = entityManager.CreateEntityQuery(typeof(NodeSettingsComponent), typeof(LocalTransform)).ToEntityArray(Allocator.Temp).ToArray();
+
+            if (roadNodes.Length == 0)
+            {
+                return false;
+            }
+
+            foreach (var fields in nodes)
+            {
+                var position = Vector(fields[1]);
+                var values = fields.Skip(2).Select(v => float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : 0).ToArray();
+                var node = entityManager.CreateEntity(typeof(LocalTransform), typeof(LocalToWorld), typeof(NodeConnectionDataElement));
+                entityManager.SetComponentData(node, LocalTransform.FromPositionRotation(position, quaternion.identity));
+                var nearest = roadNodes.OrderBy(n => math.distancesq(position, entityManager.GetComponentData<LocalTransform>(n).Position)).First();
+
+                switch (fields[0])
+                {
+                    case "idle":
+                        Walkable(entityManager, node, PedestrianNodeType.Idle, nearest);
+                        entityManager.AddComponentData(node, new NodeIdleComponent { MinIdleTime = values[0], MaxIdleTime = values[1] });
+                        break;
+                    case "talk":
+                        entityManager.AddComponentData(node, new SpawnAreaComponent { AreaType = PedestrianAreaShapeType.Circle, AreaSize = values[0], MinSpawnCount = (int)values[1], MaxSpawnCount = (int)values[2] });
+                        entityManager.AddComponentData(node, new TalkAreaSettingsComponent { MinTalkTime = values[3], MaxTalkTime = values[4] });
+                        entityManager.AddComponent<NodeTalkAreaTag>(node);
+                        entityManager.AddComponent<NodeAreaSpawnRequestedTag>(node);
+                        entityManager.AddComponent<NodeAreaSpawnedTag>(node);
+                        entityManager.SetComponentEnabled<NodeAreaSpawnedTag>(node, false);
+                        entityManager.AddComponentData(node, new NodeSettingsComponent { Weight = 1 });
+                        entityManager.SetComponentEnabled<NodeSettingsComponent>(node, false);
+                        PedestrianNodeEntityUtils.AddConnectedEntity(entityManager, node, nearest);
+                        break;
+                    case "trigger":
+                        var type = fields.Length > 3 && fields[3] == "fear" ? TriggerAreaType.FearPointTrigger : TriggerAreaType.Default;
+                        entityManager.AddComponentData(node, new TriggerComponent { Position = position, TriggerDistanceSQ = values[0] * values[0], TriggerAreaType = type });
+                        break;
+                }
+
+                output.WriteLine($"  {fields[0]} node {node.Index} at {(UnityEngine.Vector3)position}, joined to road node {nearest.Index}");
+            }
+
+            return true;
+        }
+
+        /// <summary>A node pedestrians walk to and from, joined both ways with the road node.</summary>
+        private static void Walkable(EntityManager entityManager, Entity node, PedestrianNodeType type, Entity roadNode)
+        {
+            entityManager.AddComponentData(node, new NodeSettingsComponent { NodeType = type, Weight = 1, MaxPathWidth = 1, Height = 1 });
+            entityManager.AddComponentData(node, new NodeCapacityComponent { MaxAvailableCount = -1 });
+            entityManager.AddComponentData(node, new NodeLightSettingsComponent { LightEntity = Entity.Null, CrosswalkIndex = -1 });
+            PedestrianNodeEntityUtils.AddConnection(entityManager, node, roadNode);
+        }
+
+        private static float3 Vector(string text)
+        {
+            var parts = text.Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+            return new float3(parts[0], parts[1], parts[2]);
+        }
+    }
+}

@@ -47,12 +47,14 @@ namespace DotsCity.Player
 
         /// <summary>
         /// One polyline a line: the speed limit in m/s (0 for the default) and the waypoints as
-        /// x,y,z; blank lines and lines starting with # are skipped.
+        /// x,y,z; blank lines and lines starting with # are skipped. A line "lanes N" sets the
+        /// generator's lane count, the lanes each road has in each direction (1 when not given).
         /// </summary>
-        public static List<RoadSceneUtils.RawPathData> Read(TextReader reader)
+        public static List<RoadSceneUtils.RawPathData> Read(TextReader reader, out int laneCount)
         {
             var paths = new List<RoadSceneUtils.RawPathData>();
             string line;
+            laneCount = 1;
 
             while ((line = reader.ReadLine()) != null)
             {
@@ -60,6 +62,12 @@ namespace DotsCity.Player
 
                 if (parts.Length == 0 || parts[0].StartsWith("#"))
                 {
+                    continue;
+                }
+
+                if (parts[0] == "lanes" && parts.Length == 2)
+                {
+                    laneCount = int.Parse(parts[1], CultureInfo.InvariantCulture);
                     continue;
                 }
 

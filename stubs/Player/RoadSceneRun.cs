@@ -30,8 +30,8 @@ namespace DotsCity.Player
             this.saveRoads = saveRoads;
 
             using var reader = File.OpenText(file);
-            var paths = RoadScene.Read(reader);
-            var (generator, roadManager) = RoadScene.Build();
+            var paths = RoadScene.Read(reader, out var laneCount);
+            var (generator, roadManager) = RoadScene.Build(g => RoadScene.SetField(g, "laneCount", laneCount));
             manager = roadManager;
             segments = generator.CreateRoads(paths);
             var lights = new GameObject("Traffic Light Service").AddComponent<TrafficLightHybridService>();

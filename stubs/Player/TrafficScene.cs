@@ -25,6 +25,7 @@ namespace DotsCity.Player
             settings.gameObject.AddComponent<TrafficObstacleConfigAuthoring>();
             settings.gameObject.AddComponent<TrafficDestinationConfigAuthoring>();
             settings.gameObject.AddComponent<TrafficNpcObstacleConfigAuthoring>();
+            settings.gameObject.AddComponent<TrafficChangeLaneConfigAuthoring>();
             var npc = ScriptableObject.CreateInstance<NpcCommonSettingsConfig>();
             RoadScene.SetField(npc, "registerHashmap", true);
             RoadScene.SetField(settings.gameObject.AddComponent<NpcCommonConfigAuthoring>(), "npcCommonSettingsConfig", npc);
@@ -44,6 +45,7 @@ namespace DotsCity.Player
                 var obstacle = entityManager.GetComponentData<TrafficObstacleComponent>(car).ObstacleEntity;
                 var reason = obstacle == Entity.Null ? "" : entityManager.HasComponent<TrafficTag>(obstacle) ? $" behind car {obstacle.Index}" : " at a light";
                 reason += entityManager.GetComponentData<TrafficNpcObstacleComponent>(car).HasObstacle ? " for a pedestrian" : "";
+                reason += entityManager.IsComponentEnabled<TrafficChangingLaneEventTag>(car) ? $" changing to path {entityManager.GetComponentData<TrafficChangeLaneComponent>(car).TargetPathGlobalIndex}" : "";
                 output.WriteLine($"  car {car.Index} on path {entityManager.GetComponentData<TrafficPathComponent>(car).CurrentGlobalPathIndex} at {(Vector3)entityManager.GetComponentData<LocalTransform>(car).Position} {entityManager.GetComponentData<SpeedComponent>(car).Value * 3.6f:0} km/h{reason}{(entityManager.IsComponentEnabled<TrafficIdleTag>(car) ? " idle" : "")}");
             }
         }

@@ -10,7 +10,7 @@ namespace Rentanix.DotsCity.Simulation.Initialization
     /// <summary>
     /// Registers the traffic systems in the default world when the bootstrap initializes the
     /// scene: the spawner, driver profiles, start-up, speed limit, rotation speed, obstacles (cars
-    /// ahead, lights, pedestrians crossing), driver input (eased by the driver profile with random
+    /// ahead, lights, pedestrians crossing), lane changes, driver input (eased by the driver profile with random
     /// behaviour on), movement and the choice of the next path; the trains' speed and their movement
     /// through their rigidbodies.
     /// </summary>
@@ -24,6 +24,8 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficStartInitSystem, PreEarlyJobGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficSpeedLimitSystem, EarlyJobGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficObstacleSystem, TrafficSimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficChangeLaneSystem, TrafficSimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficChangeLaneTargetSystem, TrafficLateSimulationGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<NpcHashMapSystem, HashMapGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficNpcCalculateObstacleSystem, HashMapGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficSpeedRotationSystem, PreEarlyJobGroup>();

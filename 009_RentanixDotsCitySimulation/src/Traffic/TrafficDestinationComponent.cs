@@ -1,13 +1,16 @@
 using Unity.Entities;
+using Unity.Mathematics;
 
 namespace Rentanix.DotsCity.Simulation.Traffic
 {
     /// <summary>
     /// The lane nodes of the car's path: CurrentNode where it started, DestinationNode where it
-    /// ends, and the node and path it takes next (-1 when it has no next path yet).
+    /// ends, and the node and path it takes next (-1 when it has no next path yet); Destination: the
+    /// point it heads for off its path, the change point of a lane change.
     /// </summary>
     public struct TrafficDestinationComponent : IComponentData
     {
+        public float3 Destination;
         public Entity CurrentNode;
         public Entity DestinationNode;
         public Entity NextDestinationNode;

@@ -1,3 +1,4 @@
+using Rentanix.DotsCity.Simulation.Traffic.Obstacle;
 using Unity.Entities;
 
 namespace Rentanix.DotsCity.Simulation.Traffic
@@ -5,6 +6,12 @@ namespace Rentanix.DotsCity.Simulation.Traffic
     public struct TrafficObstacleComponent : IComponentData
     {
         public Entity ObstacleEntity;
-        public bool HasObstacle;
+        public ObstacleType ObstacleType;
+        public ApproachType ApproachType;
+        public float ApproachSpeed;
+
+        public bool HasObstacle => ObstacleEntity != Entity.Null;
+
+        public static TrafficObstacleComponent GetDefault() => new TrafficObstacleComponent { ApproachSpeed = -1 };
     }
 }

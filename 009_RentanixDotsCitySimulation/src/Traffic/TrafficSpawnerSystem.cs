@@ -40,7 +40,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 typeof(TrafficBackwardMovementTag), typeof(TrafficSpawnCallbackTag), typeof(VehicleInputReader), typeof(SpeedComponent), typeof(TrafficPathComponent),
                 typeof(TrafficDestinationComponent), typeof(TrafficStateComponent), typeof(TrafficMovementComponent), typeof(TrafficSettingsComponent),
                 typeof(TrafficApproachDataComponent), typeof(TrafficObstacleComponent), typeof(TrafficTargetDirectionComponent), typeof(VehicleLightComponent), typeof(TrafficRotationSpeedComponent),
-                typeof(BoundsComponent), typeof(TrafficNpcObstacleComponent));
+                typeof(BoundsComponent), typeof(TrafficNpcObstacleComponent), typeof(TrafficChangeLaneComponent), typeof(TrafficChangingLaneEventTag));
             graphQuery = GetEntityQuery(ComponentType.ReadOnly<PathGraphSystem.Singleton>());
             resolverQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficNodeResolverSystem.RuntimePathDataRef>());
             settingsQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficSettingsConfigBlobReference>());
@@ -118,6 +118,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             EntityManager.SetComponentData(car, new TrafficMovementComponent());
             EntityManager.SetComponentData(car, new TrafficObstacleComponent());
             EntityManager.SetComponentData(car, new TrafficTargetDirectionComponent());
+            EntityManager.SetComponentData(car, new TrafficChangeLaneComponent());
+            EntityManager.SetComponentEnabled<TrafficChangingLaneEventTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficInitTag>(car, true);
 
             EntityManager.SetComponentData(car, LocalTransform.FromPositionRotation(spawnParams.Position, spawnParams.Rotation));

@@ -35,7 +35,7 @@ namespace DotsCity.Tests.Traffic
             public readonly RuntimeRoadManagerCustom Manager;
             public readonly List<RuntimeSegmentCustom> Segments;
 
-            public TrafficCity(int cars, List<RoadSceneUtils.RawPathData> roads, float spawnDistance = 20, float maxSpeed = 60, System.Action<GameObject> configs = null, bool pedestrians = false)
+            public TrafficCity(int cars, List<RoadSceneUtils.RawPathData> roads, float spawnDistance = 20, float maxSpeed = 60, System.Action<GameObject> configs = null, bool pedestrians = false, System.Action<RuntimeRawSceneManager> generatorSetup = null)
             {
                 CityWorld.Add<TrafficInitializer>("Traffic Initializer");
                 if (pedestrians) CityWorld.Add<PedestrianInitializer>("Pedestrian Initializer", p => p.MinPedestrianCount = 2);
@@ -53,7 +53,7 @@ namespace DotsCity.Tests.Traffic
                     settings.gameObject.AddComponent<TrafficDestinationConfigAuthoring>();
                     configs?.Invoke(settings.gameObject);
                 });
-                var (generator, manager) = RoadScene.Build();
+                var (generator, manager) = RoadScene.Build(generatorSetup);
                 Manager = manager;
                 Segments = generator.CreateRoads(roads);
             }

@@ -9,13 +9,22 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
         [SerializeField, Tooltip("Distance in metres between car centres kept from the car ahead when standing"), Range(3, 20)]
         private float maxDistanceToObstacle = 7;
 
+        [SerializeField, Tooltip("Nearer its change point than this (metres), a car changing lane keeps the change-lane distance to cars on the target lane")]
+        private float closeDistanceToChangeLanePoint = 8;
+
+        [SerializeField, Tooltip("Distance in metres a car changing lane keeps to cars on the target lane near its change point and between change points")]
+        private float maxDistanceToObstacleChangeLane = 10;
+
         private class TrafficObstacleConfigAuthoringBaker : Baker<TrafficObstacleConfigAuthoring>
         {
             public override void Bake(TrafficObstacleConfigAuthoring authoring)
             {
                 var entity = CreateAdditionalEntity(TransformUsageFlags.None);
                 using var builder = new BlobBuilder(Allocator.Temp);
-                builder.ConstructRoot<TrafficObstacleConfig>().MaxDistanceToObstacle = authoring.maxDistanceToObstacle;
+                ref var config = ref builder.ConstructRoot<TrafficObstacleConfig>();
+                config.MaxDistanceToObstacle = authoring.maxDistanceToObstacle;
+                config.CloseDistanceToChangeLanePoint = authoring.closeDistanceToChangeLanePoint;
+                config.MaxDistanceToObstacleChangeLane = authoring.maxDistanceToObstacleChangeLane;
                 AddComponent(entity, new TrafficObstacleConfigReference { Config = builder.CreateBlobAssetReference<TrafficObstacleConfig>(Allocator.Persistent) });
             }
         }

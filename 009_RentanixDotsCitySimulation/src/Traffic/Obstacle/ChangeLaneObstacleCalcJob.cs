@@ -86,7 +86,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
 
                             // The obstacle is waiting on some other car, so keep it as this car's
                             // obstacle.
-                            if (hashData.CurrentObstacleEntity != currentEntity)
+                            if (hashData.ObstacleEntity != currentEntity)
                                 break;
 
                             hasExit = true;

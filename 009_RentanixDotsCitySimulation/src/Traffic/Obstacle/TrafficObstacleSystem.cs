@@ -17,6 +17,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
     /// light of the lane node ending its path while that light says stop and the car can still
     /// stop before it. A car without a next path approaches the path end (ApproachType.NoNextNode)
     /// at the speed it can brake from there at the braking rate, and at least NoNextNodeMinSpeed.
+    /// A car changing lane gets its obstacle from ChangeLaneObstacleCalcJob instead: a car on the
+    /// target lane near it, or another car changing to near its change point (hashed by the
+    /// target path in CarHashMapChangeLane).
     /// </summary>
     [UpdateInGroup(typeof(TrafficSimulationGroup))]
     [DisableAutoCreation]
@@ -28,20 +31,15 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
             public NativeParallelMultiHashMap<int, CarHashData> CarHashMap;
         }
 
-        public struct CarHashData
-        {
-            public Entity Entity;
-            public float3 Position;
-            public float DistanceToEnd;
-        }
-
         private const float NoNextNodeMinSpeed = 1f;
 
         private NativeParallelMultiHashMap<int, CarHashData> carHashMap;
+        private NativeParallelMultiHashMap<int, CarChangeLaneEntityComponent> carHashMapChangeLane;
 
         public void OnCreate(ref SystemState state)
         {
             carHashMap = new NativeParallelMultiHashMap<int, CarHashData>(256, Allocator.Persistent);
+            carHashMapChangeLane = new NativeParallelMultiHashMap<int, CarChangeLaneEntityComponent>(64, Allocator.Persistent);
             state.EntityManager.AddComponentData(state.SystemHandle, new Singleton { CarHashMap = carHashMap });
             state.RequireForUpdate<PathGraphSystem.Singleton>();
             state.RequireForUpdate<TrafficObstacleConfigReference>();
@@ -51,20 +49,38 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
         public void OnDestroy(ref SystemState state)
         {
             carHashMap.Dispose();
+            carHashMapChangeLane.Dispose();
         }
 
         [BurstCompile]
         public void OnUpdate(ref SystemState state)
         {
             carHashMap.Clear();
+            carHashMapChangeLane.Clear();
 
-            foreach (var (path, destination, transform, entity) in SystemAPI.Query<RefRO<TrafficPathComponent>, RefRO<TrafficDestinationComponent>, RefRO<LocalTransform>>().WithAll<TrafficTag, AliveTag>().WithDisabled<PooledEventTag>().WithEntityAccess())
+            foreach (var (path, destination, transform, speed, obstacle, entity) in SystemAPI.Query<RefRO<TrafficPathComponent>, RefRO<TrafficDestinationComponent>, RefRO<LocalTransform>, RefRO<SpeedComponent>, RefRO<TrafficObstacleComponent>>().WithAll<TrafficTag, AliveTag>().WithDisabled<PooledEventTag>().WithEntityAccess())
             {
                 carHashMap.Add(path.ValueRO.CurrentGlobalPathIndex, new CarHashData
                 {
                     Entity = entity,
+                    PathIndex = path.ValueRO.CurrentGlobalPathIndex,
                     Position = transform.ValueRO.Position,
+                    Forward = transform.ValueRO.Forward(),
+                    Speed = speed.ValueRO.Value,
                     DistanceToEnd = destination.ValueRO.DistanceToEndOfPath,
+                    ObstacleEntity = obstacle.ValueRO.ObstacleEntity,
+                });
+            }
+
+            foreach (var (changeLane, path, destination, obstacle, entity) in SystemAPI.Query<RefRO<TrafficChangeLaneComponent>, RefRO<TrafficPathComponent>, RefRO<TrafficDestinationComponent>, RefRO<TrafficObstacleComponent>>().WithAll<TrafficTag, AliveTag, TrafficChangingLaneEventTag>().WithDisabled<PooledEventTag>().WithEntityAccess())
+            {
+                carHashMapChangeLane.Add(changeLane.ValueRO.TargetPathGlobalIndex, new CarChangeLaneEntityComponent
+                {
+                    Entity = entity,
+                    Destination = changeLane.ValueRO.Destination,
+                    DistanceToEnd = destination.ValueRO.DistanceToEndOfPath,
+                    SourcePathIndex = path.ValueRO.CurrentGlobalPathIndex,
+                    ObstacleEntity = obstacle.ValueRO.ObstacleEntity,
                 });
             }
 
@@ -77,9 +93,17 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
                 TrafficNodeLookup = SystemAPI.GetComponentLookup<TrafficNodeComponent>(true),
                 LightHandlerLookup = SystemAPI.GetComponentLookup<LightHandlerComponent>(true),
             }.Run();
+
+            new ChangeLaneObstacleCalcJob
+            {
+                CarHashMap = carHashMap,
+                CarHashMapChangeLane = carHashMapChangeLane,
+                TrafficObstacleConfigReference = SystemAPI.GetSingleton<TrafficObstacleConfigReference>(),
+            }.Run();
         }
 
         [WithAll(typeof(TrafficTag), typeof(HasDriverTag), typeof(AliveTag))]
+        [WithNone(typeof(TrafficChangingLaneEventTag))]
         [WithDisabled(typeof(PooledEventTag))]
         [BurstCompile]
         private partial struct ObstacleJob : IJobEntity
@@ -128,7 +152,6 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
                 }
 
                 obstacle.ObstacleEntity = obstacleEntity;
-                obstacle.HasObstacle = obstacleEntity != Entity.Null;
                 approach.ApproachSpeed = destination.NextGlobalPathIndex < 0
                     ? math.max(math.sqrt(2 * settings.BrakePower * BrakingRate * ownDistance), NoNextNodeMinSpeed)
                     : -1;

@@ -1,0 +1,15 @@
+namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
+{
+    /// <summary>
+    /// Why a car has its obstacle. Undefined: none, or the car ahead of it on its path.
+    /// </summary>
+    public enum ObstacleType : byte
+    {
+        Undefined = 0,
+        JamCase_1,
+        Intersect_2_TargetCarCloseToIntersectPoint,
+        Intersect_3_OtherHasPriority,
+        DefaultPath,
+        FewChangeLaneCars,
+    }
+}

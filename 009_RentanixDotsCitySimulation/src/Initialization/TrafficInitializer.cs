@@ -1,6 +1,7 @@
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Rentanix.DotsCity.Simulation.Traffic.Obstacle;
+using Rentanix.DotsCity.Simulation.TrafficPublic;
 using Rentanix.DotsCity.Simulation.Train;
 
 namespace Rentanix.DotsCity.Simulation.Initialization
@@ -8,7 +9,7 @@ namespace Rentanix.DotsCity.Simulation.Initialization
     /// <summary>
     /// Registers the traffic systems in the default world when the bootstrap initializes the
     /// scene: the spawner, driver profiles, start-up, speed limit, obstacles, driver input, movement and the
-    /// choice of the next path; the trains' speed and their movement through their rigidbodies.
+    /// choice of the next path; the trains' speed and their movement through their rigidbodies; the clean-up of public routes and stations.
     /// </summary>
     public class TrafficInitializer : InitializerBase
     {
@@ -24,6 +25,8 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficProcessMovementDataSystem, TrafficFixedUpdateGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainSpeedSystem, TrafficFixedUpdateGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainMonoMovementSystem, BeforePhysXFixedStepGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicRouteCleanerSystem, CleanupGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicStationCleanupSystem, CleanupGroup>();
         }
     }
 }

@@ -24,6 +24,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         [SerializeField] private float achieveDistance = 0.5f;
         [SerializeField] private bool lerpRotation = true;
         [SerializeField] private bool invokeSpawnEvent;
+        [SerializeField] private bool trafficPublicSupport;
 
         private BlobAssetReference<PedestrianSpawnSettings> spawnSettings;
         private BlobAssetReference<PedestrianSettings> pedestrianSettings;
@@ -33,6 +34,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         public int MinPedestrianCount { get => minPedestrianCount; set => minPedestrianCount = value; }
 
         public bool InvokeSpawnEvent { get => invokeSpawnEvent; set => invokeSpawnEvent = value; }
+
+        public bool TrafficPublicSupport { get => trafficPublicSupport; set => trafficPublicSupport = value; }
 
         public override void Initialize()
         {
@@ -67,6 +70,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 general.HasPedestrian = true;
                 general.EntityBakingType = EntityBakingType.Runtime;
                 general.InvokeSpawnEvent = invokeSpawnEvent;
+                general.TrafficPublicSupport = trafficPublicSupport;
                 generalSettings = builder.CreateBlobAssetReference<PedestrianGeneralSettingsData>(Allocator.Persistent);
             }
 
@@ -95,6 +99,11 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             NodeHashMapSystem.Register();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<NpcHashMapSystem, HashMapGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianNodeCapacitySystem, HashMapGroup>();
+
+            if (trafficPublicSupport)
+            {
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<ProcessTrafficStationNodeSystem, MainThreadEventGroup>();
+            }
         }
 
         public override void Dispose()

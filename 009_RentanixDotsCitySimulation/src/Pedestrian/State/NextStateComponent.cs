@@ -28,5 +28,13 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.State
             NextActionState = actionState;
             return true;
         }
+
+        /// <summary>
+        /// The same switch for a pedestrian at its destination node, which stays its destination.
+        /// </summary>
+        public bool TryToSetNextState(ActionState actionState, ref DestinationComponent destinationComponent)
+        {
+            return TryToSetNextState(actionState);
+        }
     }
 }

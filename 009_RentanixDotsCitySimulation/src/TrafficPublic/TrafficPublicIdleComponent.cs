@@ -1,0 +1,12 @@
+using Unity.Entities;
+
+namespace Rentanix.DotsCity.Simulation.TrafficPublic
+{
+    /// <summary>
+    /// A public vehicle standing at a station: the station's pedestrian node; stays when the vehicle is destroyed until TrafficPublicStationCleanupSystem closes the station's queue.
+    /// </summary>
+    public struct TrafficPublicIdleComponent : IComponentData, ICleanupComponentData
+    {
+        public Entity NodeEntity;
+    }
+}

@@ -1,0 +1,9 @@
+namespace Rentanix.DotsCity.Simulation.TrafficPublic
+{
+    public enum TrafficPublicType
+    {
+        Bus,
+        Tram,
+        Train,
+    }
+}

@@ -23,6 +23,7 @@ namespace DotsCity.Player
         private RoadSceneRun roads;
         private bool traffic;
         private bool pedestrians;
+        private Rentanix.DotsCity.Core.Sound.BuiltInSoundService sound;
 
         public CityPlayer(TextWriter output)
         {
@@ -48,7 +49,9 @@ namespace DotsCity.Player
             {
                 BuildSubScene(subScene.Content);
                 if (options.Traffic > 0) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
+                if (options.Sound) SoundScene.BuildSubScene(subScene.Content);
             });
+            if (options.Sound) sound = SoundScene.AddSoundService();
             if (options.Traffic > 0) AddInactive<TrafficInitializer>("Traffic Initializer", null);
             if (options.Pedestrians > 0) AddInactive<PedestrianInitializer>("Pedestrian Initializer", initializer => initializer.MinPedestrianCount = options.Pedestrians);
             AddInactive<SceneBootstrapBase>("Bootstrap", null);
@@ -100,6 +103,7 @@ namespace DotsCity.Player
                     roads?.PrintLights();
                     if (traffic) TrafficScene.Print(output, World);
                     if (pedestrians) PedestrianScene.Print(output, World);
+                    if (sound != null) SoundScene.Print(output, sound);
                 }
             }
 

@@ -29,7 +29,7 @@ namespace DotsCity.Player
 
     public sealed class PlayerOptions
     {
-        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS] [--pedestrians N]] [--nordedex URL]";
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS] [--pedestrians N]] [--sound] [--nordedex URL]";
 
         public int Frames { get; private set; } = 300;
         public float FrameTime { get; private set; } = 1f / 60f;
@@ -37,6 +37,7 @@ namespace DotsCity.Player
         public bool SaveRoads { get; private set; }
         public int Traffic { get; private set; }
         public int Pedestrians { get; private set; }
+        public bool Sound { get; private set; }
         public string NordeDex { get; private set; }
 
         public static PlayerOptions Parse(string[] args)
@@ -75,6 +76,9 @@ namespace DotsCity.Player
                         break;
                     case "--save-roads":
                         options.SaveRoads = true;
+                        break;
+                    case "--sound":
+                        options.Sound = true;
                         break;
                     default:
                         return null;

@@ -27,6 +27,18 @@ namespace Rentanix.DotsCity.Core
             return additionalEntity;
         }
 
+        /// <summary>
+        /// Makes the entity poolable: handed back to its pool (PooledEventTag, off while in use) and
+        /// kept with the entities of its world type.
+        /// </summary>
+        public static void AddPoolComponents(this IBaker baker, Entity entity, EntityWorldType entityWorldType)
+        {
+            baker.AddComponent<PoolableTag>(entity);
+            baker.AddComponent<PooledEventTag>(entity);
+            baker.SetComponentEnabled<PooledEventTag>(entity, false);
+            baker.AddSharedComponent(entity, new WorldEntitySharedType(entityWorldType));
+        }
+
         public static Entity GetEntity(this EntityManager entityManager, Entity entity)
         {
             if (entityManager.HasComponent<BakerEntityRef>(entity))

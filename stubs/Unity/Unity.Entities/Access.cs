@@ -172,7 +172,12 @@ namespace Unity.Entities
         public T this[Entity entity]
         {
             get => Column(entity, out var slot).Data[slot];
-            set => Column(entity, out var slot).Data[slot] = value;
+            set
+            {
+                var column = Column(entity, out var slot);
+                column.Data[slot] = value;
+                Store.Changed(column);
+            }
         }
 
         public bool TryGetComponent(Entity entity, out T component)
@@ -193,6 +198,7 @@ namespace Unity.Entities
             var column = Store.GetColumnSlot(entity, type, out var slot);
             if (column.Enabled == null) throw new ArgumentException($"{typeof(T).Name} is not an enableable component.");
             column.Enabled[slot] = value;
+            Store.Changed(column);
         }
 
 

@@ -54,11 +54,12 @@ namespace Unity.Entities
 
         /// <summary>
         /// Bakes the objects under the root (the root itself left out) and copies the resulting
-        /// entities into the destination world.
+        /// entities into the destination world; those a baking system put into a scene section
+        /// other than 0 wait for their section to be requested (Unity.Scenes.SceneSections).
         /// </summary>
-        public static void Bake(GameObject root, World destination)
+        public static void Bake(GameObject root, World destination, Hash128 sceneGuid = default)
         {
-            using var world = new World("Baking", WorldFlags.Conversion);
+            var world = new World("Baking", WorldFlags.Conversion);
             var context = new BakingContext { World = world };
             var manager = world.EntityManager;
             var prefabRoots = new List<GameObject>();
@@ -130,7 +131,7 @@ namespace Unity.Entities
             RunBakingSystems(world);
 
             foreach (var entity in context.BakingOnly) manager.DestroyEntity(entity);
-            CopyInto(world, destination);
+            Unity.Scenes.SceneSections.Load(world, destination, sceneGuid);
         }
 
         private static IEnumerable<GameObject> Hierarchy(GameObject root)
@@ -213,15 +214,17 @@ namespace Unity.Entities
             postBaking.m_State.Update();
         }
 
-        /// <summary>Copies every baked entity, without its baking-only components, with its entity references remapped.</summary>
-        private static void CopyInto(World source, World destination)
+        /// <summary>
+        /// Copies baked entities, without their baking-only components, with their entity references
+        /// remapped through the map (which gets the copies); references to entities not copied become null.
+        /// </summary>
+        internal static List<Entity> CopyInto(World source, World destination, IEnumerable<Entity> entities, Dictionary<Entity, Entity> map)
         {
             var from = source.EntityManager.Store;
             var to = destination.EntityManager.Store;
-            var entities = from.AllEntities().Where(e => !from.GetInfo(e).Chunk.Archetype.IsSystem).ToList();
-            var map = new Dictionary<Entity, Entity>();
+            var copies = new List<Entity>();
 
-            foreach (var entity in entities)
+            foreach (var entity in entities.Where(e => !from.GetInfo(e).Chunk.Archetype.IsSystem).ToList())
             {
                 var info = from.GetInfo(entity);
                 var archetype = info.Chunk.Archetype;
@@ -237,12 +240,15 @@ namespace Unity.Entities
                 }
 
                 map[entity] = copy;
+                copies.Add(copy);
             }
 
-            foreach (var copy in map.Values)
+            foreach (var copy in copies)
             {
                 EntityRemap.RemapEntity(to, copy, e => map.TryGetValue(e, out var mapped) ? mapped : e.Index < 0 ? e : Entity.Null);
             }
+
+            return copies;
         }
     }
 }

@@ -46,6 +46,15 @@ namespace Unity.Entities
         public void RequireForUpdate(EntityQuery query) => CheckedStateRef.RequireForUpdate(query);
         protected internal EntityQuery GetEntityQuery(params ComponentType[] types) => CheckedStateRef.GetEntityQuery(types);
         protected internal EntityQuery GetEntityQuery(in EntityQueryBuilder builder) => CheckedStateRef.GetEntityQuery(builder);
+
+        protected internal EntityQuery GetEntityQuery(EntityQueryDesc desc)
+        {
+            var query = new QueryDesc { Options = desc.Options };
+            foreach (var type in desc.All ?? new ComponentType[0]) query.All.Add(type.TypeIndex);
+            foreach (var type in desc.Any ?? new ComponentType[0]) query.Any.Add(type.TypeIndex);
+            foreach (var type in desc.None ?? new ComponentType[0]) query.None.Add(type.TypeIndex);
+            return CheckedStateRef.GetEntityQuery(query);
+        }
     }
 
     public abstract class SystemBase : ComponentSystemBase

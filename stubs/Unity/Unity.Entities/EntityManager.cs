@@ -118,9 +118,15 @@ namespace Unity.Entities
 
         public T GetComponentData<T>(Entity entity) where T : struct, IComponentData => Column<T>(entity, out var slot).Data[slot];
 
-        public void SetComponentData<T>(Entity entity, T value) where T : struct, IComponentData => Column<T>(entity, out var slot).Data[slot] = value;
+        public void SetComponentData<T>(Entity entity, T value) where T : struct, IComponentData => Written(Column<T>(entity, out var slot)).Data[slot] = value;
 
-        public RefRW<T> GetComponentDataRW<T>(Entity entity) where T : struct, IComponentData => new RefRW<T>(Column<T>(entity, out var slot).Data, slot);
+        public RefRW<T> GetComponentDataRW<T>(Entity entity) where T : struct, IComponentData => new RefRW<T>(Written(Column<T>(entity, out var slot)).Data, slot);
+
+        private TColumn Written<TColumn>(TColumn column) where TColumn : Column
+        {
+            Store.Changed(column);
+            return column;
+        }
         public RefRW<T> GetComponentDataRW<T>(SystemHandle system) where T : struct, IComponentData => GetComponentDataRW<T>(system.m_Entity);
         public T GetComponentData<T>(SystemHandle system) where T : struct, IComponentData => GetComponentData<T>(system.m_Entity);
 
@@ -142,6 +148,7 @@ namespace Unity.Entities
                 throw new ArgumentException($"{type} is not an enableable component.");
             }
 
+            Store.Changed(column);
             column.Enabled[slot] = value;
         }
 

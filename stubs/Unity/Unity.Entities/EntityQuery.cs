@@ -18,6 +18,15 @@ namespace Unity.Entities
         IncludeSystems = 16,
     }
 
+    /// <summary>A query's type lists, as a system asks for one.</summary>
+    public class EntityQueryDesc
+    {
+        public ComponentType[] All;
+        public ComponentType[] Any;
+        public ComponentType[] None;
+        public EntityQueryOptions Options;
+    }
+
     /// <summary>What a query asks for: the type lists and options of a builder.</summary>
     internal sealed class QueryDesc
     {
@@ -28,6 +37,7 @@ namespace Unity.Entities
         public readonly List<int> Present = new List<int>();
         public readonly List<int> Absent = new List<int>();
         public readonly List<int> EnabledRefs = new List<int>();
+        public readonly List<int> Changed = new List<int>();
         public EntityQueryOptions Options;
 
         public QueryDesc Add(List<int> list, params Type[] types)
@@ -36,7 +46,7 @@ namespace Unity.Entities
             return this;
         }
 
-        public string Key => string.Join("|", new[] { All, Any, None, Disabled, Present, Absent, EnabledRefs }.Select(l => string.Join(",", l.OrderBy(t => t)))) + "|" + (int)Options;
+        public string Key => string.Join("|", new[] { All, Any, None, Disabled, Present, Absent, EnabledRefs, Changed }.Select(l => string.Join(",", l.OrderBy(t => t)))) + "|" + (int)Options;
 
         /// <summary>
         /// An enabled-ref element asks for its component enabled, unless the query also names it
@@ -62,6 +72,9 @@ namespace Unity.Entities
         public readonly EntityStore Store;
         public readonly QueryDesc Desc;
         public readonly List<(int type, object value)> SharedFilters = new List<(int, object)>();
+
+        /// <summary>The system whose query this is; its last update is what a change filter compares with.</summary>
+        public SystemData Owner;
 
         public QueryData(EntityStore store, QueryDesc desc)
         {
@@ -114,7 +127,8 @@ namespace Unity.Entities
                 if (!Equals(Store.GetSharedOf(chunk, type), value)) return false;
             }
 
-            return true;
+            // A chunk passes a change filter when any filtered component was written since the system last ran.
+            return Desc.Changed.Count == 0 || Owner == null || Desc.Changed.Any(t => chunk.Column(t)?.ChangeVersion > Owner.LastSystemVersion);
         }
 
         /// <summary>Whether the entity in this slot passes the enabled-bit rules of the query.</summary>

@@ -21,6 +21,14 @@ namespace Unity.Entities
         internal readonly List<Archetype> Archetypes = new List<Archetype>();
         internal readonly World World;
 
+        /// <summary>Moves on before and after each system update; writes are stamped with it.</summary>
+        internal uint GlobalSystemVersion = 1;
+
+        internal void Changed(Column column)
+        {
+            if (column != null) column.ChangeVersion = GlobalSystemVersion;
+        }
+
         internal EntityStore(World world)
         {
             World = world;
@@ -112,6 +120,7 @@ namespace Unity.Entities
                 if (column == null) continue;
                 column.Clear(slot);
                 if (column.Enabled != null) column.Enabled[slot] = true;
+                Changed(column);
             }
 
             infos[entity.Index].Chunk = chunk;

@@ -76,6 +76,7 @@ namespace Unity.Entities
         {
             public Invoker Invoke;
             public QueryDesc Desc;
+            public readonly List<int> Written = new List<int>();
         }
 
         private static readonly Dictionary<Type, Plan> plans = new Dictionary<Type, Plan>();
@@ -94,6 +95,7 @@ namespace Unity.Entities
                 var entityIndex = Expression.Parameter(typeof(int));
                 var chunkIndex = Expression.Parameter(typeof(int));
                 var arguments = new List<Expression>();
+                var written = new List<int>();
 
                 foreach (var parameter in execute.GetParameters())
                 {
@@ -110,6 +112,8 @@ namespace Unity.Entities
 
                     if (info != null && info.Kind == TypeManager.Kind.Component)
                     {
+                        if (parameter.ParameterType.IsByRef && !parameter.IsIn) written.Add(info.Index);
+
                         // The component's own storage element, so ref parameters write straight into it.
                         var column = Expression.Convert(Expression.Call(chunk, nameof(Chunk.Column), null, Expression.Constant(info.Index)), info.NewColumn().GetType());
                         arguments.Add(Expression.ArrayAccess(Expression.Field(column, "Data"), slot));
@@ -131,6 +135,7 @@ namespace Unity.Entities
                 var call = Expression.Call(Expression.Unbox(job, type), execute, arguments);
                 var invoke = Expression.Lambda<Invoker>(call, job, chunk, slot, entityIndex, chunkIndex).Compile();
                 plan = new Plan { Invoke = invoke, Desc = desc };
+                plan.Written.AddRange(written);
                 plans[type] = plan;
                 return plan;
             }
@@ -155,7 +160,10 @@ namespace Unity.Entities
                     plan.Invoke(boxed, chunk, slot, entityIndex++, chunkIndex);
                 }
 
-                if (any) chunkIndex++;
+                if (!any) continue;
+
+                chunkIndex++;
+                foreach (var type in plan.Written) system.World.EntityManager.Store.Changed(chunk.Column(type));
             }
 
             return default;

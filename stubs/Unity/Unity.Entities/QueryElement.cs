@@ -38,17 +38,20 @@ namespace Unity.Entities
             var info = TypeManager.GetInfo(index);
             var definition = type.IsGenericType ? type.GetGenericTypeDefinition() : null;
 
+            // Read-write access counts as a write for change filters, as in Unity.
+            bool write = definition == typeof(RefRW<>) || definition == typeof(EnabledRefRW<>);
+
             if (definition == typeof(RefRW<>) || definition == typeof(RefRO<>))
             {
                 var ctor = type.GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { component.MakeArrayType(), typeof(int) }, null);
                 var data = typeof(ComponentColumn<>).MakeGenericType(component).GetField("Data");
-                return (c, s) => ctor.Invoke(new[] { data.GetValue(c.Column(index)), s });
+                return (c, s) => ctor.Invoke(new[] { data.GetValue(Access(c, index, write)), s });
             }
 
             if (definition == typeof(EnabledRefRW<>) || definition == typeof(EnabledRefRO<>))
             {
                 var ctor = type.GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(bool[]), typeof(int) }, null);
-                return (c, s) => ctor.Invoke(new object[] { c.Column(index).Enabled, s });
+                return (c, s) => ctor.Invoke(new object[] { Access(c, index, write).Enabled, s });
             }
 
             if (definition == typeof(DynamicBuffer<>))
@@ -66,6 +69,13 @@ namespace Unity.Entities
             if (info.Kind == TypeManager.Kind.Shared) return (c, s) => GetShared(c, index);
 
             return (c, s) => c.Column(index).Get(s);
+        }
+
+        internal static Column Access(Chunk chunk, int type, bool write)
+        {
+            var column = chunk.Column(type);
+            if (write) SystemData.Current?.World.EntityManager.Store.Changed(column);
+            return column;
         }
 
         private static object GetShared(Chunk chunk, int type) =>

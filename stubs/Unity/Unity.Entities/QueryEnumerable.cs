@@ -229,5 +229,6 @@ namespace Unity.Entities
         public TSelf WithPresent<T1>() { Desc.Add(Desc.Present, typeof(T1)); return (TSelf)this; }
         public TSelf WithPresentRW<T1>() { Desc.Add(Desc.Present, typeof(T1)); return (TSelf)this; }
         public TSelf WithAbsent<T1>() { Desc.Add(Desc.Absent, typeof(T1)); return (TSelf)this; }
+        public TSelf WithChangeFilter<T1>() { Desc.Add(Desc.Changed, typeof(T1)); return (TSelf)this; }
     }
 }

@@ -9,6 +9,9 @@ namespace Unity.Entities
     {
         public bool[] Enabled;
 
+        /// <summary>The global system version of the last write access to this component in its chunk.</summary>
+        public uint ChangeVersion;
+
         public abstract void CopyFrom(Column source, int sourceIndex, int index);
         public abstract void CloneFrom(Column source, int sourceIndex, int index);
         public abstract void Clear(int index);

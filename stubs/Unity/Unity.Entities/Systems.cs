@@ -48,6 +48,7 @@ namespace Unity.Entities
         public bool Running;
         public bool RequireMatching;
         public JobHandle Dependency;
+        public uint LastSystemVersion;
         public readonly List<EntityQuery> Queries = new List<EntityQuery>();
         public readonly List<EntityQuery> Required = new List<EntityQuery>();
 
@@ -67,7 +68,7 @@ namespace Unity.Entities
                 if (query.Data.Desc.Key == desc.Key) return query;
             }
 
-            var created = new EntityQuery(new QueryData(World.EntityManager.Store, desc));
+            var created = new EntityQuery(new QueryData(World.EntityManager.Store, desc) { Owner = this });
             Queries.Add(created);
             return created;
         }
@@ -101,6 +102,9 @@ namespace Unity.Entities
                 return;
             }
 
+            var store = World.EntityManager.Store;
+            store.GlobalSystemVersion++;
+
             Run(s =>
             {
                 if (!s.Running)
@@ -119,6 +123,9 @@ namespace Unity.Entities
                     ((ISystem)s.Instance).OnUpdate(ref state);
                 }
             });
+
+            // A change filter passes a chunk written after this update, by other systems or from outside any system.
+            LastSystemVersion = store.GlobalSystemVersion++;
         }
 
         private void StartRunning()

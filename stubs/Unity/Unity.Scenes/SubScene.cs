@@ -31,11 +31,22 @@ namespace Unity.Scenes
 
         public bool IsLoaded { get; private set; }
 
+        /// <summary>The scene's id, which its entities' SceneSection and its section entities carry.</summary>
+        public Hash128 SceneGUID
+        {
+            get
+            {
+                uint hash = 2166136261;
+                foreach (var c in name) hash = (hash ^ c) * 16777619;
+                return new Hash128 { x = hash, y = (uint)name.Length, z = 1, w = 1 };
+            }
+        }
+
         private void OnEnable()
         {
             if (!IsLoaded && World.DefaultGameObjectInjectionWorld != null)
             {
-                BakingWorld.Bake(Content.gameObject, World.DefaultGameObjectInjectionWorld);
+                BakingWorld.Bake(Content.gameObject, World.DefaultGameObjectInjectionWorld, SceneGUID);
                 IsLoaded = true;
             }
         }

@@ -33,6 +33,28 @@ namespace UnityEngine
             return hitInfo.colliderInstanceID != 0;
         }
 
+        // Every hit along the ray within maxDistance on a collider of an active object, in no set order.
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance)
+        {
+            var hits = new List<RaycastHit>();
+            float length = direction.magnitude;
+            if (length < 1e-6f || !(maxDistance > 0f))
+            {
+                return hits.ToArray();
+            }
+
+            colliders.RemoveAll(c => c.destroyed);
+            foreach (var collider in colliders)
+            {
+                if (collider.gameObject.activeInHierarchy && collider.Raycast(origin, direction / length, out var hit) && hit.distance <= maxDistance)
+                {
+                    hits.Add(hit);
+                }
+            }
+
+            return hits.ToArray();
+        }
+
         // Unity's physics step, run by the player loop after the FixedUpdate messages.
         internal static void Simulate(float deltaTime)
         {

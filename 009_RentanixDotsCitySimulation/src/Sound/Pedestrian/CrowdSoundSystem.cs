@@ -6,6 +6,7 @@ using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
 using Rentanix.Extensions;
+using Rentanix.DotsCity.Simulation.General;
 
 namespace Rentanix.DotsCity.Simulation.Sound.Pedestrian
 {

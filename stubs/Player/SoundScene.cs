@@ -1,0 +1,67 @@
+// Stand-in for the Unity player: the sound part of the scene (the sound service with its audio
+// source prefab and sound assets) and what a person hears.
+using System.IO;
+using System.Linq;
+using Rentanix.DotsCity.Core;
+using Rentanix.DotsCity.Core.Sound;
+using Rentanix.DotsCity.Simulation.Sound.Pedestrian;
+using UnityEngine;
+
+namespace DotsCity.Player
+{
+    public static class SoundScene
+    {
+        public const int CrowdSoundId = 1;
+        public const int EngineSoundId = 2;
+        public const int HornSoundId = 3;
+
+        /// <summary>The sound settings of the sub-scene: the crowd ambience.</summary>
+        public static void BuildSubScene(Transform content)
+        {
+            var crowd = new GameObject("Crowd Sound");
+            crowd.transform.SetParent(content, false);
+            crowd.AddComponent<CrowdSoundAuthoring>().SoundId = CrowdSoundId;
+        }
+
+        /// <summary>The sound service with an audio source prefab and three sounds: crowd ambience and engine (looping), a horn of one second.</summary>
+        public static BuiltInSoundService AddSoundService()
+        {
+            var prefabs = new GameObject("Prefabs");
+            prefabs.SetActive(false);
+            var prefab = new GameObject("Audio Source").AddComponent<AudioSourceBehaviour>();
+            prefab.transform.SetParent(prefabs.transform, false);
+
+            return CityPlayer.AddInactive<BuiltInSoundService>("Sound Service", service =>
+            {
+                service.SourcePrefab = prefab;
+                service.Sounds.Add(Sound(CrowdSoundId, "crowd", 10f, true));
+                service.Sounds.Add(Sound(EngineSoundId, "engine", 2f, true));
+                service.Sounds.Add(Sound(HornSoundId, "horn", 1f, false));
+            });
+        }
+
+        private static SoundData Sound(int id, string name, float seconds, bool loop)
+        {
+            var sound = ScriptableObject.CreateInstance<SoundData>();
+            sound.Id = id;
+            sound.Clip = AudioClip.Create(name, (int)(seconds * 44100), 1, 44100, false);
+            sound.Loop = loop;
+            return sound;
+        }
+
+        /// <summary>The audio sources of the service that are playing, with their clip, volume and place.</summary>
+        public static AudioSourceBehaviour[] Playing(BuiltInSoundService service) =>
+            service.GetComponentsInChildren<AudioSourceBehaviour>(true).Where(s => s.AudioSource != null && s.AudioSource.isPlaying).ToArray();
+
+        public static void Print(TextWriter output, BuiltInSoundService service)
+        {
+            var playing = Playing(service);
+            output.WriteLine($"  sounds playing: {playing.Length}");
+
+            foreach (var source in playing)
+            {
+                output.WriteLine($"  sound {source.AudioSource.clip.name} volume {source.AudioSource.volume:0.00} at {source.Transform.position}{(source.AudioSource.loop ? " loop" : "")}");
+            }
+        }
+    }
+}

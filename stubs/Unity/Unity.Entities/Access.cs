@@ -172,7 +172,7 @@ namespace Unity.Entities
         public T this[Entity entity]
         {
             get => Column(entity, out var slot).Data[slot];
-            set
+            readonly set
             {
                 var column = Column(entity, out var slot);
                 column.Data[slot] = value;

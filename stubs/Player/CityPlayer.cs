@@ -23,6 +23,7 @@ namespace DotsCity.Player
         private RoadSceneRun roads;
         private bool traffic;
         private bool pedestrians;
+        private GameTrafficRun game;
 
         public CityPlayer(TextWriter output)
         {
@@ -35,6 +36,7 @@ namespace DotsCity.Player
         {
             PlayerLoopHost.Reset();
             World = DefaultWorldInitialization.Initialize("Default World");
+            PlayerLoopHost.RunLoadMethods();
             SceneBootstrapBase.OnEntityLoaded += OnEntityLoaded;
 
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
@@ -53,6 +55,7 @@ namespace DotsCity.Player
             if (options.Pedestrians > 0) AddInactive<PedestrianInitializer>("Pedestrian Initializer", initializer => initializer.MinPedestrianCount = options.Pedestrians);
             AddInactive<SceneBootstrapBase>("Bootstrap", null);
             traffic = options.Traffic > 0;
+            if (traffic) game = new GameTrafficRun(output, options);
             pedestrians = options.Pedestrians > 0;
 
             PrintGroups();
@@ -93,6 +96,7 @@ namespace DotsCity.Player
             {
                 PlayerLoopHost.RunFrame(frameTime);
                 roads?.Frame();
+                game?.Frame();
 
                 if (i == frames - 1 || (i + 1) % 60 == 0)
                 {

@@ -29,7 +29,7 @@ namespace DotsCity.Player
 
     public sealed class PlayerOptions
     {
-        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS] [--pedestrians N]] [--nordedex URL]";
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS [--density N] [--zone X,Y,Z,R]] [--pedestrians N]] [--nordedex URL]";
 
         public int Frames { get; private set; } = 300;
         public float FrameTime { get; private set; } = 1f / 60f;
@@ -38,6 +38,8 @@ namespace DotsCity.Player
         public int Traffic { get; private set; }
         public int Pedestrians { get; private set; }
         public string NordeDex { get; private set; }
+        public int Density { get; private set; }
+        public Unity.Mathematics.float4? Zone { get; private set; }
 
         public static PlayerOptions Parse(string[] args)
         {
@@ -73,6 +75,14 @@ namespace DotsCity.Player
                         options.Pedestrians = pedestrians;
                         i++;
                         break;
+                    case "--density" when int.TryParse(value, out var density) && density >= 0:
+                        options.Density = density;
+                        i++;
+                        break;
+                    case "--zone" when value != null && GameTrafficRun.ParseZone(value) != null:
+                        options.Zone = GameTrafficRun.ParseZone(value);
+                        i++;
+                        break;
                     case "--save-roads":
                         options.SaveRoads = true;
                         break;
@@ -83,6 +93,11 @@ namespace DotsCity.Player
 
             // Replacing the roads under traffic needs the next-path map, which waits for the
             // pedestrian spawn settings that come with the pedestrians.
+            if ((options.Density > 0 || options.Zone != null) && options.Traffic == 0)
+            {
+                return null;
+            }
+
             return ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) ? null : options;
         }
     }

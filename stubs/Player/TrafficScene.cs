@@ -1,6 +1,7 @@
 // Stand-in for the Unity player: the traffic part of the scene and what a person sees of the cars.
 using System.IO;
 using System.Linq;
+using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Simulation.Car;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Rentanix.DotsCity.Simulation.Traffic.Authoring;
@@ -29,10 +30,11 @@ namespace DotsCity.Player
         public static void Print(TextWriter output, World world)
         {
             var entityManager = world.EntityManager;
-            var cars = entityManager.CreateEntityQuery(typeof(TrafficTag)).ToEntityArray(Allocator.Temp).ToArray();
+            var all = entityManager.CreateEntityQuery(typeof(TrafficTag)).ToEntityArray(Allocator.Temp).ToArray();
+            var cars = all.Where(c => !entityManager.IsComponentEnabled<PooledEventTag>(c)).ToArray();
             var idle = cars.Count(c => entityManager.IsComponentEnabled<TrafficIdleTag>(c));
             var waiting = cars.Count(c => !entityManager.IsComponentEnabled<TrafficIdleTag>(c) && entityManager.GetComponentData<TrafficObstacleComponent>(c).HasObstacle);
-            output.WriteLine($"  cars: {cars.Length}, driving {cars.Length - idle - waiting}, waiting {waiting}, idle {idle}");
+            output.WriteLine($"  cars: {cars.Length}, driving {cars.Length - idle - waiting}, waiting {waiting}, idle {idle}, in the pool {all.Length - cars.Length}");
 
             foreach (var car in cars)
             {

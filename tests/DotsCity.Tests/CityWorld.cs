@@ -17,6 +17,7 @@ namespace DotsCity.Tests
         {
             PlayerLoopHost.Reset();
             World = DefaultWorldInitialization.Initialize("Default World");
+            PlayerLoopHost.RunLoadMethods();
         }
 
         public World World { get; }

@@ -11,7 +11,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
     /// <summary>
     /// Spawns the traffic cars: once the road graph has paths, MaxCarsCount cars spread over the
     /// lanes leaving spawn-available lane nodes, MinSpawnCarDistance apart on a lane (the first
-    /// car of every lane before the second of any); later cars through Spawn. With random driver
+    /// car of every lane before the second of any); later cars through AddCars and Spawn. With random driver
     /// behaviour configured, each car gets its driver profile rolled by TrafficBehaviorInitSystem.
     /// </summary>
     [UpdateInGroup(typeof(SpawnerGroup))]
@@ -24,6 +24,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         private EntityQuery settingsQuery;
         private EntityQuery behaviorQuery;
         private EntityQuery pooledQuery;
+        private EntityQuery drivingQuery;
+        private EntityQuery spawnerConfigQuery;
 
         public bool InitialSpawned { get; private set; }
 
@@ -40,25 +42,35 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             settingsQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficSettingsConfigBlobReference>());
             behaviorQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficBehaviorConfigReference>());
             pooledQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficTag>(), ComponentType.ReadOnly<PooledEventTag>());
+            drivingQuery = SystemAPI.QueryBuilder().WithAll<TrafficTag, LocalTransform>().WithDisabled<PooledEventTag>()
+                .WithNone<global::DotsCity.Scripts.GameFlow.DotsCity.ThirdParty.DormeLin.UserSpawnedVehicleTag>().Build();
             RequireForUpdate(graphQuery);
             RequireForUpdate(resolverQuery);
             RequireForUpdate(settingsQuery);
-            RequireForUpdate<TrafficSpawnerConfigBlobReference>();
+            spawnerConfigQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficSpawnerConfigBlobReference>());
+            RequireForUpdate(spawnerConfigQuery);
         }
 
         protected override void OnUpdate()
         {
-            var graph = graphQuery.GetSingleton<PathGraphSystem.Singleton>();
-
-            if (InitialSpawned || graph.allPaths.Length == 0)
+            if (!InitialSpawned && graphQuery.GetSingleton<PathGraphSystem.Singleton>().allPaths.Length > 0)
             {
-                return;
+                InitialSpawned = true;
+                AddCars(false);
             }
+        }
 
-            InitialSpawned = true;
-            ref var config = ref SystemAPI.GetSingleton<TrafficSpawnerConfigBlobReference>().Reference.Value;
+        /// <summary>
+        /// Adds cars until MaxCarsCount are driving, row by row over the lanes; with skipOccupied a
+        /// spot nearer than MinSpawnCarDistance to a driving car is left out.
+        /// </summary>
+        public void AddCars(bool skipOccupied)
+        {
+            var graph = graphQuery.GetSingleton<PathGraphSystem.Singleton>();
+            ref var config = ref spawnerConfigQuery.GetSingleton<TrafficSpawnerConfigBlobReference>().Reference.Value;
             var resolver = resolverQuery.GetSingleton<TrafficNodeResolverSystem.RuntimePathDataRef>();
-            var spawned = 0;
+            var driving = drivingQuery.ToComponentDataArray<LocalTransform>(Unity.Collections.Allocator.Temp);
+            var spawned = driving.Length;
 
             for (int row = 0, added = 1; added > 0 && spawned < config.MaxCarsCount; row++)
             {
@@ -76,6 +88,13 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                     }
 
                     var position = graph.GetPositionOnRoad(path, graph.GetStartPosition(path), distance, out var nodeIndex);
+                    added++;
+
+                    if (skipOccupied && IsOccupied(driving, position, config.MinSpawnCarDistance))
+                    {
+                        continue;
+                    }
+
                     var forward = graph.GetClosestPoint(path, nodeIndex) - graph.GetClosestPoint(path, nodeIndex - 1);
                     Spawn(new TrafficSpawnParams
                     {
@@ -86,9 +105,21 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                         TargetWaypointIndex = nodeIndex,
                     }, false);
                     spawned++;
-                    added++;
                 }
             }
+        }
+
+        private static bool IsOccupied(Unity.Collections.NativeArray<LocalTransform> driving, float3 position, float distance)
+        {
+            for (int i = 0; i < driving.Length; i++)
+            {
+                if (math.distance(driving[i].Position, position) < distance)
+                {
+                    return true;
+                }
+            }
+
+            return false;
         }
 
         /// <summary>

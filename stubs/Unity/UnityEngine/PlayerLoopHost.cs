@@ -1,6 +1,8 @@
 // Stand-in for the Unity player loop (stand-in only): runs frames in Unity's order for the Player and the tests.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 
 namespace UnityEngine
 {
@@ -115,6 +117,27 @@ namespace UnityEngine
                 if (!coroutine.done && ready(coroutine))
                 {
                     coroutine.Step();
+                }
+            }
+        }
+
+        /// <summary>The host's start: calls the [RuntimeInitializeOnLoadMethod] methods, a load type at a time in Unity's order.</summary>
+        public static void RunLoadMethods()
+        {
+            var methods = AppDomain.CurrentDomain.GetAssemblies()
+                .Where(assembly => assembly.GetReferencedAssemblies().Any(name => name.Name == "UnityEngine"))
+                .SelectMany(assembly => assembly.GetTypes())
+                .SelectMany(type => type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                .Select(method => (method, attribute: method.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()))
+                .Where(entry => entry.attribute != null)
+                .ToList();
+
+            foreach (var loadType in new[] { RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
+                RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad, RuntimeInitializeLoadType.AfterSceneLoad })
+            {
+                foreach (var entry in methods.Where(entry => entry.attribute.loadType == loadType))
+                {
+                    entry.method.Invoke(null, null);
                 }
             }
         }

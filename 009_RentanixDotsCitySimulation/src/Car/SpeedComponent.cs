@@ -13,5 +13,10 @@ namespace Rentanix.DotsCity.Simulation.Car
         public float LaneLimit;
 
         public float ValueAbs => math.abs(Value);
+
+        /// <summary>
+        /// 1 driving forward, -1 reversing, 0 standing.
+        /// </summary>
+        public int Direction => (int)math.sign(Value);
     }
 }

@@ -37,6 +37,11 @@ namespace Rentanix.DotsCity.RuntimeRoad
         /// </summary>
         public event Action<List<RuntimeSegmentCustom>> OnRemoved;
 
+        /// <summary>
+        /// Raised with the segments just put into the world, once their entities exist.
+        /// </summary>
+        public event Action<List<RuntimeSegmentCustom>> OnAdded;
+
         public IReadOnlyList<RuntimeSegmentCustom> Segments => segments;
 
         private sealed class Shared
@@ -212,6 +217,7 @@ namespace Rentanix.DotsCity.RuntimeRoad
         private void AddNow(List<RuntimeSegmentCustom> newSegments, int start, int count)
         {
             var commandBuffer = new EntityCommandBuffer(Allocator.Temp);
+            var added = new List<RuntimeSegmentCustom>(count);
             UpdatePathHashmapRef();
 
             for (int i = start; i < start + count; i++)
@@ -221,12 +227,18 @@ namespace Rentanix.DotsCity.RuntimeRoad
                 if (!records.ContainsKey(segment))
                 {
                     AddInternal(segment, ref commandBuffer);
+                    added.Add(segment);
                 }
             }
 
             commandBuffer.Playback(EntityManager);
             commandBuffer.Dispose();
             SaveGraph();
+
+            if (added.Count > 0)
+            {
+                OnAdded?.Invoke(added);
+            }
         }
 
         private void AddInternal(RuntimeSegmentCustom segment, ref EntityCommandBuffer commandBuffer)

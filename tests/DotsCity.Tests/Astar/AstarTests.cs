@@ -3,6 +3,7 @@ using System.Linq;
 using DotsCity.Player;
 using DotsCity.Tests.Road;
 using Pathfinding;
+using Rentanix.DotsCity.RuntimeRoad;
 using Rentanix.DotsCity.Simulation.Pedestrian;
 using Rentanix.DotsCity.Simulation.Road;
 using Rentanix.DotsCity.ThirdParty.Astar;
@@ -55,6 +56,53 @@ namespace DotsCity.Tests.Astar
             var lane = lanes.First(n => manager.GetBuffer<PathConnectionElement>(n).Length > 0);
             var node = Nodes(trafficGraph).Single(n => trafficGraph.GetEntity(n) == lane);
             Assert.Equal((UnityEngine.Vector3)manager.GetComponentData<LocalTransform>(lane).Position, (UnityEngine.Vector3)node.position);
+        }
+    
+        private static HashSet<(Entity, Entity)> Links(AstarEntityGraphBase graph) =>
+            Nodes(graph).SelectMany(a => a.connections.Select(c => (graph.GetEntity(a), graph.GetEntity(c.node)))).ToHashSet();
+
+        private static HashSet<(Entity, Entity)> WalkwayLinks(CityWorld city) =>
+            All<NodeSettingsComponent>(city).SelectMany(n => city.EntityManager.GetBuffer<NodeConnectionDataElement>(n).ToArray().Select(c => (n, c.ConnectedEntity))).ToHashSet();
+
+        private static HashSet<(Entity, Entity)> LaneLinks(CityWorld city) =>
+            All<TrafficNodeComponent>(city).SelectMany(n => city.EntityManager.GetBuffer<PathConnectionElement>(n).ToArray().Select(c => (n, c.ConnectedNodeEntity))).ToHashSet();
+
+        [Fact]
+        public void TheRuntimeGraphsFollowTheSegmentsAddedAndRemoved()
+        {
+            using var city = new CityWorld();
+            Pathfinder();
+            var (generator, roadManager) = RoadScene.Build();
+            var sceneRoads = CityWorld.Add<RuntimeRoadManager>("Runtime Road Segments", m => RoadScene.SetField(m, "roadManager", roadManager));
+            var pedestrianGraph = CityWorld.Add<AstarPedestrianRuntimeGraphModifier>("Pedestrian Graph", g => RoadScene.SetField(g, "runtimeRoadManager", sceneRoads));
+            var trafficGraph = CityWorld.Add<AstarTrafficRuntimeGraphModifier>("Traffic Graph", g =>
+            {
+                RoadScene.SetField(g, "runtimeRoadManager", sceneRoads);
+                RoadScene.SetField(g, "localGraphIndex", 1);
+            });
+            int changes = 0;
+            trafficGraph.OnGraphChanged += () => changes++;
+            var segments = generator.CreateRoads(RoadGenerationTests.City());
+            city.Frames(3);
+
+            Assert.Equal(segments.Count, changes);
+            Assert.Equal(All<NodeSettingsComponent>(city).Length, Nodes(pedestrianGraph).Count);
+            Assert.Equal(WalkwayLinks(city), Links(pedestrianGraph));
+            Assert.Equal(All<TrafficNodeComponent>(city).Length, Nodes(trafficGraph).Count);
+            Assert.Equal(LaneLinks(city), Links(trafficGraph));
+
+            var west = segments.Single(s => s.GetNode(0).Position == new UnityEngine.Vector3(-90, 0, 10));
+            var westScene = sceneRoads.Segments.Single(s => s.crossroadData.ContainsValue(west));
+            Assert.Contains(westScene.crossroadData.Keys.Single().TrafficNodes, n => n.MergeNode != null);
+            Assert.Contains(westScene.pedestrianNodes, n => n.MergeNode != null);
+            roadManager.RemoveSegment(west);
+            city.Frames(1);
+
+            Assert.Equal(segments.Count + 1, changes);
+            Assert.Equal(All<NodeSettingsComponent>(city).Length, Nodes(pedestrianGraph).Count);
+            Assert.Equal(WalkwayLinks(city), Links(pedestrianGraph));
+            Assert.Equal(All<TrafficNodeComponent>(city).Length, Nodes(trafficGraph).Count);
+            Assert.Equal(LaneLinks(city), Links(trafficGraph));
         }
     }
 }

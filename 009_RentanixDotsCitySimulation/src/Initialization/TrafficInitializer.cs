@@ -2,6 +2,7 @@ using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Rentanix.DotsCity.Simulation.Traffic.Obstacle;
+using Rentanix.DotsCity.Simulation.TrafficPublic;
 using Rentanix.DotsCity.Simulation.Train;
 using Unity.Entities;
 
@@ -12,7 +13,7 @@ namespace Rentanix.DotsCity.Simulation.Initialization
     /// scene: the spawner, driver profiles, start-up, speed limit, rotation speed, obstacles (cars
     /// ahead, lights, pedestrians crossing), lane changes, driver input (eased by the driver profile with random
     /// behaviour on), movement and the choice of the next path; the trains' speed and their movement
-    /// through their rigidbodies.
+    /// through their rigidbodies; the clean-up of public routes and stations.
     /// </summary>
     public class TrafficInitializer : InitializerBase
     {
@@ -43,6 +44,8 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficProcessMovementDataSystem, TrafficFixedUpdateGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainSpeedSystem, TrafficFixedUpdateGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainMonoMovementSystem, BeforePhysXFixedStepGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicRouteCleanerSystem, CleanupGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicStationCleanupSystem, CleanupGroup>();
         }
 
         private static bool HasCustomBehavior()

@@ -24,6 +24,8 @@ namespace DotsCity.Player
         private bool traffic;
         private bool pedestrians;
         private System.Collections.Generic.List<string[]> pedestrianNodes;
+        private GameTrafficRun game;
+        private Rentanix.DotsCity.Core.Sound.BuiltInSoundService sound;
 
         public CityPlayer(TextWriter output)
         {
@@ -36,6 +38,7 @@ namespace DotsCity.Player
         {
             PlayerLoopHost.Reset();
             World = DefaultWorldInitialization.Initialize("Default World");
+            PlayerLoopHost.RunLoadMethods();
             SceneBootstrapBase.OnEntityLoaded += OnEntityLoaded;
 
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
@@ -49,11 +52,14 @@ namespace DotsCity.Player
             {
                 BuildSubScene(subScene.Content);
                 if (options.Traffic > 0) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
+                if (options.Sound) SoundScene.BuildSubScene(subScene.Content);
             });
+            if (options.Sound) sound = SoundScene.AddSoundService();
             if (options.Traffic > 0) AddInactive<TrafficInitializer>("Traffic Initializer", null);
             if (options.Pedestrians > 0) AddInactive<PedestrianInitializer>("Pedestrian Initializer", initializer => initializer.MinPedestrianCount = options.Pedestrians);
             AddInactive<SceneBootstrapBase>("Bootstrap", null);
             traffic = options.Traffic > 0;
+            if (traffic) game = new GameTrafficRun(output, options);
             pedestrians = options.Pedestrians > 0;
 
             PrintGroups();
@@ -100,6 +106,7 @@ namespace DotsCity.Player
             {
                 PlayerLoopHost.RunFrame(frameTime);
                 roads?.Frame();
+                game?.Frame();
 
                 if (pedestrianNodes != null && PedestrianNodesScene.Place(output, World, pedestrianNodes))
                 {
@@ -112,6 +119,7 @@ namespace DotsCity.Player
                     roads?.PrintLights();
                     if (traffic) TrafficScene.Print(output, World);
                     if (pedestrians) PedestrianScene.Print(output, World);
+                    if (sound != null) SoundScene.Print(output, sound);
                 }
             }
 

@@ -1,6 +1,7 @@
 // Stand-in for the Unity player: the traffic part of the scene and what a person sees of the cars.
 using System.IO;
 using System.Linq;
+using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Simulation.Car;
 using Rentanix.DotsCity.Simulation.Npc.Authoring;
 using Rentanix.DotsCity.Simulation.Traffic;
@@ -25,6 +26,7 @@ namespace DotsCity.Player
             settings.gameObject.AddComponent<TrafficObstacleConfigAuthoring>();
             settings.gameObject.AddComponent<TrafficDestinationConfigAuthoring>();
             settings.gameObject.AddComponent<TrafficNpcObstacleConfigAuthoring>();
+            settings.gameObject.AddComponent<TrafficChangeLaneConfigAuthoring>();
             var npc = ScriptableObject.CreateInstance<NpcCommonSettingsConfig>();
             RoadScene.SetField(npc, "registerHashmap", true);
             RoadScene.SetField(settings.gameObject.AddComponent<NpcCommonConfigAuthoring>(), "npcCommonSettingsConfig", npc);
@@ -34,16 +36,18 @@ namespace DotsCity.Player
         public static void Print(TextWriter output, World world)
         {
             var entityManager = world.EntityManager;
-            var cars = entityManager.CreateEntityQuery(typeof(TrafficTag)).ToEntityArray(Allocator.Temp).ToArray();
+            var all = entityManager.CreateEntityQuery(typeof(TrafficTag)).ToEntityArray(Allocator.Temp).ToArray();
+            var cars = all.Where(c => !entityManager.IsComponentEnabled<PooledEventTag>(c)).ToArray();
             var idle = cars.Count(c => entityManager.IsComponentEnabled<TrafficIdleTag>(c));
             var waiting = cars.Count(c => !entityManager.IsComponentEnabled<TrafficIdleTag>(c) && (entityManager.GetComponentData<TrafficObstacleComponent>(c).HasObstacle || entityManager.GetComponentData<TrafficNpcObstacleComponent>(c).HasObstacle));
-            output.WriteLine($"  cars: {cars.Length}, driving {cars.Length - idle - waiting}, waiting {waiting}, idle {idle}");
+            output.WriteLine($"  cars: {cars.Length}, driving {cars.Length - idle - waiting}, waiting {waiting}, idle {idle}, in the pool {all.Length - cars.Length}");
 
             foreach (var car in cars)
             {
                 var obstacle = entityManager.GetComponentData<TrafficObstacleComponent>(car).ObstacleEntity;
                 var reason = obstacle == Entity.Null ? "" : entityManager.HasComponent<TrafficTag>(obstacle) ? $" behind car {obstacle.Index}" : " at a light";
                 reason += entityManager.GetComponentData<TrafficNpcObstacleComponent>(car).HasObstacle ? " for a pedestrian" : "";
+                reason += entityManager.IsComponentEnabled<TrafficChangingLaneEventTag>(car) ? $" changing to path {entityManager.GetComponentData<TrafficChangeLaneComponent>(car).TargetPathGlobalIndex}" : "";
                 output.WriteLine($"  car {car.Index} on path {entityManager.GetComponentData<TrafficPathComponent>(car).CurrentGlobalPathIndex} at {(Vector3)entityManager.GetComponentData<LocalTransform>(car).Position} {entityManager.GetComponentData<SpeedComponent>(car).Value * 3.6f:0} km/h{reason}{(entityManager.IsComponentEnabled<TrafficIdleTag>(car) ? " idle" : "")}");
             }
         }

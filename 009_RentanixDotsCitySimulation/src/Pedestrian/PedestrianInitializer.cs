@@ -26,6 +26,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         [SerializeField] private float achieveDistance = 0.5f;
         [SerializeField] private bool lerpRotation = true;
         [SerializeField] private bool invokeSpawnEvent;
+        [SerializeField] private bool trafficPublicSupport;
         [SerializeField] private float antistuckTargetPointOffset = 3f;
         [SerializeField] private bool talkingSupport = true;
         [SerializeField] private Vector2 talkSwitchDuration = new Vector2(2, 5);
@@ -45,6 +46,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         public int MinPedestrianCount { get => minPedestrianCount; set => minPedestrianCount = value; }
 
         public bool InvokeSpawnEvent { get => invokeSpawnEvent; set => invokeSpawnEvent = value; }
+
+        public bool TrafficPublicSupport { get => trafficPublicSupport; set => trafficPublicSupport = value; }
 
         public override void Initialize()
         {
@@ -81,6 +84,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 general.InvokeSpawnEvent = invokeSpawnEvent;
                 general.TalkingSupport = talkingSupport;
                 general.TriggerSupport = triggerSupport;
+                general.TrafficPublicSupport = trafficPublicSupport;
                 generalSettings = builder.CreateBlobAssetReference<PedestrianGeneralSettingsData>(Allocator.Persistent);
             }
 
@@ -166,6 +170,11 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
 
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<NpcHashMapSystem, HashMapGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianNodeCapacitySystem, HashMapGroup>();
+
+            if (trafficPublicSupport)
+            {
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<ProcessTrafficStationNodeSystem, MainThreadEventGroup>();
+            }
         }
 
         public override void Dispose()

@@ -13,7 +13,7 @@ namespace Rentanix.DotsCity.Simulation.Initialization
     /// scene: the spawner, driver profiles, start-up, speed limit, rotation speed, obstacles (cars
     /// ahead, lights, pedestrians crossing), driver input (eased by the driver profile with random
     /// behaviour on), movement and the choice of the next path; the trains' speed and their movement
-    /// through their rigidbodies; the clean-up of public routes and stations.
+    /// through their rigidbodies; public vehicles at their stations and the clean-up of public routes and stations.
     /// </summary>
     public class TrafficInitializer : InitializerBase
     {
@@ -42,6 +42,7 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficProcessMovementDataSystem, TrafficFixedUpdateGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainSpeedSystem, TrafficFixedUpdateGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainMonoMovementSystem, BeforePhysXFixedStepGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicStationSystem, TrafficProcessNodeGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicRouteCleanerSystem, CleanupGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicStationCleanupSystem, CleanupGroup>();
         }

@@ -21,6 +21,7 @@ namespace DotsCity.Player
     {
         private readonly TextWriter output;
         private RoadSceneRun roads;
+        private AstarScene astar;
         private bool traffic;
         private bool pedestrians;
         private Rentanix.DotsCity.Core.Sound.BuiltInSoundService sound;
@@ -64,6 +65,11 @@ namespace DotsCity.Player
             {
                 roads = new RoadSceneRun(output, World, options.Roads, options.SaveRoads);
             }
+
+            if (options.Astar)
+            {
+                astar = AstarScene.Build(Rentanix.DotsCity.RuntimeRoad.RuntimeRoadManagerCustom.Instance, false);
+            }
         }
 
         /// <summary>The authoring objects of the city's sub-scene, baked into the world when it loads.</summary>
@@ -101,6 +107,7 @@ namespace DotsCity.Player
                 {
                     PrintFrame();
                     roads?.PrintLights();
+                    astar?.Print(output);
                     if (traffic) TrafficScene.Print(output, World);
                     if (pedestrians) PedestrianScene.Print(output, World);
                     if (sound != null) SoundScene.Print(output, sound);
@@ -108,6 +115,7 @@ namespace DotsCity.Player
             }
 
             roads?.Finish();
+            astar?.Print(output);
         }
 
         private void PrintGroups()

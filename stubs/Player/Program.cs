@@ -29,7 +29,7 @@ namespace DotsCity.Player
 
     public sealed class PlayerOptions
     {
-        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS] [--pedestrians N]] [--sound] [--nordedex URL]";
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS] [--pedestrians N] [--astar]] [--sound] [--nordedex URL]";
 
         public int Frames { get; private set; } = 300;
         public float FrameTime { get; private set; } = 1f / 60f;
@@ -38,6 +38,7 @@ namespace DotsCity.Player
         public int Traffic { get; private set; }
         public int Pedestrians { get; private set; }
         public bool Sound { get; private set; }
+        public bool Astar { get; private set; }
         public string NordeDex { get; private set; }
 
         public static PlayerOptions Parse(string[] args)
@@ -77,6 +78,9 @@ namespace DotsCity.Player
                     case "--save-roads":
                         options.SaveRoads = true;
                         break;
+                    case "--astar":
+                        options.Astar = true;
+                        break;
                     case "--sound":
                         options.Sound = true;
                         break;
@@ -87,7 +91,7 @@ namespace DotsCity.Player
 
             // Replacing the roads under traffic needs the next-path map, which waits for the
             // pedestrian spawn settings that come with the pedestrians.
-            return ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) ? null : options;
+            return ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0 || options.Astar) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) ? null : options;
         }
     }
 }

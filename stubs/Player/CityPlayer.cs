@@ -21,6 +21,7 @@ namespace DotsCity.Player
     {
         private readonly TextWriter output;
         private RoadSceneRun roads;
+        private AstarScene astar;
         private bool traffic;
         private bool pedestrians;
         private System.Collections.Generic.List<string[]> pedestrianNodes;
@@ -74,6 +75,11 @@ namespace DotsCity.Player
                 using var reader = File.OpenText(options.PedestrianNodes);
                 pedestrianNodes = PedestrianNodesScene.Read(reader);
             }
+
+            if (options.Astar)
+            {
+                astar = AstarScene.Build(Rentanix.DotsCity.RuntimeRoad.RuntimeRoadManagerCustom.Instance, false);
+            }
         }
 
         /// <summary>The authoring objects of the city's sub-scene, baked into the world when it loads.</summary>
@@ -117,6 +123,7 @@ namespace DotsCity.Player
                 {
                     PrintFrame();
                     roads?.PrintLights();
+                    astar?.Print(output);
                     if (traffic) TrafficScene.Print(output, World);
                     if (pedestrians) PedestrianScene.Print(output, World);
                     if (sound != null) SoundScene.Print(output, sound);
@@ -124,6 +131,7 @@ namespace DotsCity.Player
             }
 
             roads?.Finish();
+            astar?.Print(output);
         }
 
         private void PrintGroups()

@@ -54,6 +54,21 @@ namespace DotsCity.Player
 
                 switch (fields[0])
                 {
+                    case "bench":
+                        var seats = (int)values[0];
+                        var facing = entityManager.GetComponentData<LocalTransform>(nearest).Position - position;
+                        Walkable(entityManager, node, PedestrianNodeType.Seat, nearest);
+                        entityManager.SetComponentData(node, new NodeCapacityComponent { MaxAvailableCount = seats, CurrentCount = seats });
+                        entityManager.AddComponentData(node, new NodeSeatSettingsComponent
+                        {
+                            InitialPosition = position,
+                            InitialRotation = quaternion.LookRotationSafe(new float3(facing.x, 0, facing.z), math.up()),
+                            SeatsCount = seats,
+                            SeatOffset = 0.6f,
+                            EnterSeatOffset = 0.8f,
+                        });
+                        entityManager.AddBuffer<BenchSeatElement>(node).Resize(seats, NativeArrayOptions.ClearMemory);
+                        break;
                     case "idle":
                         Walkable(entityManager, node, PedestrianNodeType.Idle, nearest);
                         entityManager.AddComponentData(node, new NodeIdleComponent { MinIdleTime = values[0], MaxIdleTime = values[1] });

@@ -22,7 +22,7 @@ namespace DotsCity.Player
             output.WriteLine($"  pedestrians: {pedestrians.Length}, walking {states.Count(s => s == ActionState.MovingToNextTargetPoint)}, crossing {states.Count(s => s == ActionState.CrossingTheRoad)}, waiting for green {states.Count(s => s == ActionState.WaitForGreenLight)}");
 
             int Count(System.Func<Entity, bool> predicate) => pedestrians.Count(predicate);
-            output.WriteLine($"  talking {Count(p => entityManager.HasComponent<TalkComponent>(p))}, triggered {Count(p => entityManager.HasComponent<HasImpactTriggerTag>(p))}, " +
+            output.WriteLine($"  sitting {Count(p => entityManager.HasComponent<SeatSlotLinkedComponent>(p))}, talking {Count(p => entityManager.HasComponent<TalkComponent>(p))}, triggered {Count(p => entityManager.HasComponent<HasImpactTriggerTag>(p))}, " +
                 $"hit {Count(p => entityManager.IsComponentEnabled<ProcessHitReactionTag>(p))}, ragdolls {Count(p => entityManager.HasComponent<RagdollComponent>(p) && entityManager.GetComponentData<RagdollComponent>(p).Activated)}, " +
                 $"skins loaded {Count(p => entityManager.IsComponentEnabled<HasSkinTag>(p))}");
 
@@ -30,6 +30,7 @@ namespace DotsCity.Player
             {
                 var destination = entityManager.GetComponentData<DestinationComponent>(pedestrian);
                 var talking = entityManager.HasComponent<TalkComponent>(pedestrian) ? " talking" : "";
+                if (entityManager.HasComponent<SeatSlotLinkedComponent>(pedestrian)) talking += $" {entityManager.GetComponentData<SeatSlotLinkedComponent>(pedestrian).SitState} on bench {entityManager.GetComponentData<SeatSlotLinkedComponent>(pedestrian).SeatEntity.Index}";
                 output.WriteLine($"  pedestrian {pedestrian.Index} at {(Vector3)entityManager.GetComponentData<LocalTransform>(pedestrian).Position} {entityManager.GetComponentData<StateComponent>(pedestrian).ActionState}{talking} " +
                     $"animation {entityManager.GetComponentData<AnimationStateComponent>(pedestrian).AnimationState} to node {destination.DestinationNode.Index} at {(Vector3)destination.Value}");
             }

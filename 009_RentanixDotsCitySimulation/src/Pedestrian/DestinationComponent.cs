@@ -22,6 +22,11 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         /// </summary>
         public float CustomAchieveDistanceSQ;
 
+        public void SetCustomAchieveDistance(float achieveDistance)
+        {
+            CustomAchieveDistanceSQ = achieveDistance * achieveDistance;
+        }
+
         /// <summary>
         /// Turns back along the same way: the previous node and point become the destination.
         /// </summary>

@@ -32,6 +32,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         [SerializeField] private Vector2 talkSwitchDuration = new Vector2(2, 5);
         [SerializeField] private AnimationState[] talkingStates = { AnimationState.Talking };
         [SerializeField] private bool triggerSupport = true;
+        [SerializeField] private bool benchSystemSupport = true;
+        [SerializeField] private Vector2 sittingTime = new Vector2(5, 10);
         [SerializeField] private float triggerHashMapCellSize = 20f;
         [SerializeField] private float[] triggerImpactDurations = { 5f, 5f };
 
@@ -42,6 +44,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         private BlobAssetReference<AntistuckConfig> antistuckConfig;
         private BlobAssetReference<TalkSpawnSettings> talkSpawnSettings;
         private BlobAssetReference<TriggerConfig> triggerConfig;
+        private BlobAssetReference<BenchConfig> benchConfig;
 
         public int MinPedestrianCount { get => minPedestrianCount; set => minPedestrianCount = value; }
 
@@ -84,6 +87,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 general.InvokeSpawnEvent = invokeSpawnEvent;
                 general.TalkingSupport = talkingSupport;
                 general.TriggerSupport = triggerSupport;
+                general.BenchSystemSupport = benchSystemSupport;
                 general.TrafficPublicSupport = trafficPublicSupport;
                 generalSettings = builder.CreateBlobAssetReference<PedestrianGeneralSettingsData>(Allocator.Persistent);
             }
@@ -123,6 +127,18 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 triggerConfig = builder.CreateBlobAssetReference<TriggerConfig>(Allocator.Persistent);
             }
 
+            using (var builder = new BlobBuilder(Allocator.Temp))
+            {
+                ref var bench = ref builder.ConstructRoot<BenchConfig>();
+                bench.SittingRotationSpeed = 5;
+                bench.SittingMovementSpeed = 5;
+                bench.SitPointDistanceSQ = 0.01f;
+                bench.EntryDistance = 0.3f;
+                bench.MinSittingTime = sittingTime.x;
+                bench.MaxSittingTime = sittingTime.y;
+                benchConfig = builder.CreateBlobAssetReference<BenchConfig>(Allocator.Persistent);
+            }
+
             var config = entityManager.CreateEntity();
             entityManager.AddComponentData(config, new PedestrianSpawnSettingsReference { Config = spawnSettings });
             entityManager.AddComponentData(config, new PedestrianSettingsReference { Config = pedestrianSettings });
@@ -131,6 +147,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             entityManager.AddComponentData(config, new AntistuckConfigReference { Config = antistuckConfig });
             entityManager.AddComponentData(config, new TalkSpawnSettingsReference { Config = talkSpawnSettings });
             entityManager.AddComponentData(config, new TriggerConfigReference { Config = triggerConfig });
+            entityManager.AddComponentData(config, new BenchConfigReference { Config = benchConfig });
             entityManager.AddComponentData(config, new CommonStateData { IdleStates = ActionState.Idle | ActionState.WaitForGreenLight | ActionState.Sitting });
             entityManager.AddBuffer<PedestrianEntityPrefabContainer>(config).Add(new PedestrianEntityPrefabContainer { PrefabEntity = CreatePrefab(entityManager) });
 
@@ -162,6 +179,13 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 DefaultWorldUtils.CreateAndAddSystemManaged<DisableTalkStateSystem, MainThreadEventGroup>();
             }
 
+            if (benchSystemSupport)
+            {
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<ProcessEnteredSeatNodeSystem, StructuralSystemGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianBenchStateSystem, SimulationGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianMovementSittingSystem, PedestrianFixedSimulationGroup>();
+            }
+
             if (triggerSupport)
             {
                 DefaultWorldUtils.CreateAndAddSystemUnmanaged<AreaTriggerSystem, LateSimulationGroup>();
@@ -188,6 +212,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 antistuckConfig.Dispose();
                 talkSpawnSettings.Dispose();
                 triggerConfig.Dispose();
+                benchConfig.Dispose();
             }
         }
 
@@ -228,6 +253,14 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             if (triggerSupport)
             {
                 entityManager.AddComponent<TriggerConsumerTag>(prefab);
+            }
+
+            if (benchSystemSupport)
+            {
+                entityManager.AddComponent<SeatAchievedTargetTag>(prefab);
+                entityManager.AddComponent<BenchWaitForExitTag>(prefab);
+                entityManager.SetComponentEnabled<SeatAchievedTargetTag>(prefab, false);
+                entityManager.SetComponentEnabled<BenchWaitForExitTag>(prefab, false);
             }
 
             if (invokeSpawnEvent)

@@ -1,3 +1,4 @@
+using Rentanix.DotsCity.Simulation.Npc.Navigation;
 using Rentanix.DotsCity.Simulation.Pedestrian;
 using Rentanix.DotsCity.Simulation.Pedestrian.State;
 using Rentanix.Extensions;
@@ -27,8 +28,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         public void OnCreate(ref SystemState state)
         {
             updateGroup = SystemAPI.QueryBuilder()
-             .WithNone<BenchCustomMovementTag>()
-             .WithAll<CustomMovementTag>()
+             .WithAll<CustomMovementTag, BenchCustomMovementTag>()
              .WithDisabled<SeatAchievedTargetTag>()
              .Build();
 

@@ -8,6 +8,7 @@ namespace Unity.Mathematics
     public static class math
     {
         private const float FLT_MIN_NORMAL = 1.175494351e-38f;
+        public const float PI = 3.14159265358979323846f;
 
         public static int abs(int x) => x < 0 ? -x : x;
         public static float abs(float x) => MathF.Abs(x);

@@ -98,6 +98,46 @@ namespace DotsCity.Tests.Pedestrian
             Assert.True(PedestrianNodesScene.Place(System.IO.TextWriter.Null, city.World, lines.Select(l => l.Split(' ')).ToList()));
 
         [Fact]
+        public void APedestrianReachingABenchSitsOnAFreeSeatForItsTimeThenGetsUpAndWalksOnWhileOneFindingItFullTurnsBack()
+        {
+            using var city = City(2);
+            var manager = city.EntityManager;
+            city.Frames(60);
+            var roadNode = All<NodeSettingsComponent>(city).First(n => Get<NodeSettingsComponent>(city, n).NodeType != PedestrianNodeType.Crosswalk);
+            var roadPosition = Get<LocalTransform>(city, roadNode).Position;
+            PlaceNodes(city, FormattableString.Invariant($"bench {roadPosition.x + 3},{roadPosition.y},{roadPosition.z} 1"));
+            var bench = All<NodeSeatSettingsComponent>(city).Single();
+            var pedestrians = All<PedestrianMovementSettings>(city);
+
+            foreach (var pedestrian in pedestrians)
+            {
+                manager.SetComponentData(pedestrian, LocalTransform.FromPositionRotation(roadPosition, quaternion.identity));
+                manager.SetComponentData(pedestrian, new DestinationComponent { DestinationNode = bench, Value = roadPosition + new float3(3, 0, 0), PreviuosDestinationNode = roadNode, PreviousDestination = roadPosition });
+                city.Frames(30);
+            }
+
+            var (sitter, other) = (pedestrians[0], pedestrians[1]);
+            city.Frames(120);
+
+            var seat = Get<SeatSlotLinkedComponent>(city, sitter);
+            Assert.Equal(SitState.Sitting, seat.SitState);
+            Assert.Equal(ActionState.Sitting, Get<StateComponent>(city, sitter).ActionState);
+            Assert.True(math.distance(roadPosition + new float3(3, 0, 0), Get<LocalTransform>(city, sitter).Position) < 0.2f);
+            Assert.Equal(sitter, manager.GetBuffer<BenchSeatElement>(bench)[0].SeatedEntity);
+            Assert.Equal(0, Get<NodeCapacityComponent>(city, bench).CurrentCount);
+            Assert.False(manager.HasComponent<SeatSlotLinkedComponent>(other));
+            Assert.Equal(roadNode, Get<DestinationComponent>(city, other).DestinationNode);
+
+            city.Frames(600);
+
+            Assert.False(manager.HasComponent<SeatSlotLinkedComponent>(sitter));
+            Assert.Equal(ActionState.MovingToNextTargetPoint, Get<StateComponent>(city, sitter).ActionState);
+            Assert.Equal(Entity.Null, manager.GetBuffer<BenchSeatElement>(bench)[0].SeatedEntity);
+            Assert.Equal(1, Get<NodeCapacityComponent>(city, bench).CurrentCount);
+            Assert.NotEqual(bench, Get<DestinationComponent>(city, sitter).DestinationNode);
+        }
+
+        [Fact]
         public void ATalkAreaSpawnsOneTalkingGroupThatSwitchesTalkAnimationsAndBreaksUpAfterItsTalkTime()
         {
             using var city = City(0);

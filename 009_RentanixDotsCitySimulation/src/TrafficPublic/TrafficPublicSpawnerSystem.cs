@@ -54,6 +54,115 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
             RequireForUpdate<PathGraphSystem.Singleton>();
         }
 
+        /// <summary>
+        /// Fills each public route up to its MaxVehicleCount: at first all at once, then a vehicle a
+        /// second, on available route nodes at least PreferredIntervalDistance from the route's
+        /// vehicles; a forced spawn puts one on that route node of each route, full or not, and reports it
+        /// (TrafficSpawnerCallbackSystem). The
+        /// vehicle keeps its route (TrafficFixedRouteLinkComponent) and follows it from that node.
+        /// </summary>
+        protected override void OnUpdate()
+        {
+            var now = (float)SystemAPI.Time.ElapsedTime;
+
+            if (spawned && now < spawnTime && nextSpawnIndex < 0)
+            {
+                return;
+            }
+
+            var cullStateLookup = GetComponentLookup<CullStateComponent>(true);
+            var availableLookup = GetComponentLookup<TrafficNodeAvailableComponent>(true);
+            var vehicles = new List<(Entity route, float3 position)>();
+
+            foreach (var (link, transform) in SystemAPI.Query<RefRO<TrafficFixedRouteLinkComponent>, RefRO<LocalTransform>>().WithAll<PoolableTag>())
+            {
+                vehicles.Add((link.ValueRO.RouteEntity, transform.ValueRO.Position));
+            }
+
+            foreach (var (settings, capacity, nodes, routeEntity) in SystemAPI.Query<RefRO<TrafficPublicRouteSettings>, RefRO<TrafficPublicRouteCapacityComponent>, DynamicBuffer<FixedRouteNodeElement>>().WithEntityAccess())
+            {
+                var routeNodes = nodes;
+
+                for (int i = 0; i < routeNodes.Length; i++)
+                {
+                    var node = routeNodes[i];
+                    node.IsAvailable = EntityManager.Exists(node.TrafficNodeEntity) && availableLookup.HasComponent(node.TrafficNodeEntity);
+                    routeNodes[i] = node;
+                }
+
+                var available = GetAvailableNodes(ref routeNodes, in cullStateLookup, in availableLookup);
+                var free = nextSpawnIndex >= 0 ? 1 : settings.ValueRO.MaxVehicleCount - capacity.ValueRO.CurrentVehicleCount;
+
+                if (spawned && nextSpawnIndex < 0)
+                {
+                    free = math.min(free, 1);
+                }
+
+                for (int i = 0; i < available.Length && free > 0; i++)
+                {
+                    var node = available[i];
+
+                    if (nextSpawnIndex >= 0 ? node.Index != nextSpawnIndex : IsTaken(vehicles, routeEntity, node.Position, settings.ValueRO.PreferredIntervalDistanceSQ))
+                    {
+                        continue;
+                    }
+
+                    vehicles.Add((routeEntity, node.Position));
+                    free--;
+                    spawnRequests.Add((new TrafficSpawnParams
+                    {
+                        NodeEntity = node.TrafficNodeEntity,
+                        GlobalPathIndex = routeNodes[node.Index].PathKey,
+                        Position = node.Position,
+                        Rotation = node.Rotation,
+                        TargetWaypointIndex = math.max(routeNodes[node.Index].CustomLocalTargetWaypointIndex, 1),
+                    }, new RouteTempEntitySettingsComponent
+                    {
+                        RouteEntity = routeEntity,
+                        RouteNodeIndex = node.Index,
+                        IgnoreCamera = settings.ValueRO.IgnoreCamera,
+                    }, nextSpawnIndex >= 0));
+                }
+            }
+
+            foreach (var (spawnParams, routeSettings, forced) in spawnRequests)
+            {
+                var vehicle = trafficSpawner.Spawn(spawnParams, forced);
+                var routeLength = EntityManager.GetBuffer<FixedRouteNodeElement>(routeSettings.RouteEntity).Length;
+                var capacity = EntityManager.GetComponentData<TrafficPublicRouteCapacityComponent>(routeSettings.RouteEntity);
+                capacity.CurrentVehicleCount++;
+                EntityManager.SetComponentData(routeSettings.RouteEntity, capacity);
+                EntityManager.AddComponent<PoolableTag>(vehicle);
+                EntityManager.AddComponentData(vehicle, new TrafficFixedRouteLinkComponent { RouteEntity = routeSettings.RouteEntity });
+                EntityManager.AddComponentData(vehicle, new TrafficFixedRouteComponent { RouteEntity = routeSettings.RouteEntity, RouteNodeIndex = routeSettings.RouteNodeIndex, RouteLength = routeLength });
+                EntityManager.AddComponent<TrafficFixedRouteTag>(vehicle);
+                EntityManager.SetComponentEnabled<TrafficFixedRouteTag>(vehicle, true);
+
+                if (!EntityManager.HasComponent<Car.CarCapacityComponent>(vehicle))
+                {
+                    EntityManager.AddComponent<Car.CarCapacityComponent>(vehicle);
+                }
+            }
+
+            spawned = true;
+            spawnTime = now + 1f;
+            nextSpawnIndex = -1;
+            spawnRequests.Clear();
+        }
+
+        private static bool IsTaken(List<(Entity route, float3 position)> vehicles, Entity routeEntity, float3 position, float intervalDistanceSQ)
+        {
+            foreach (var vehicle in vehicles)
+            {
+                if (vehicle.route == routeEntity && math.distancesq(vehicle.position, position) < intervalDistanceSQ)
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
         public void ForceSpawn(int index)
         {
             nextSpawnIndex = index;

@@ -13,7 +13,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic
     /// Drives the cars each fixed step: the speed follows the input (throttle accelerates up to
     /// MaxSpeed, a negative throttle or the handbrake brakes to a standstill), and the car moves
     /// that far along the route nodes of its path, facing its way. At the path end it stops and
-    /// asks for the next path with TrafficSwitchTargetNodeRequestTag.
+    /// asks for the next path with TrafficSwitchTargetNodeRequestTag. A rail vehicle (TrafficCustomLocomotion,
+    /// with the rail config) moves along its rail line instead (TramRailMovementUtils), taking each waypoint
+    /// as it reaches it.
     /// </summary>
     [UpdateInGroup(typeof(TrafficFixedUpdateGroup))]
     [DisableAutoCreation]
@@ -32,6 +34,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             {
                 Graph = SystemAPI.GetSingleton<PathGraphSystem.Singleton>(),
                 DeltaTime = SystemAPI.Time.DeltaTime,
+                RailLookup = SystemAPI.GetComponentLookup<TrafficCustomLocomotion>(true),
+                HasRailConfig = SystemAPI.TryGetSingleton<TrafficRailConfigReference>(out var railConfig),
+                RailConfig = railConfig,
             }.Run();
         }
 
@@ -43,8 +48,12 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         {
             [ReadOnly] public PathGraphSystem.Singleton Graph;
             public float DeltaTime;
+            [ReadOnly] public ComponentLookup<TrafficCustomLocomotion> RailLookup;
+            public bool HasRailConfig;
+            public TrafficRailConfigReference RailConfig;
 
             private void Execute(
+                Entity entity,
                 ref LocalTransform transform,
                 ref SpeedComponent speed,
                 ref TrafficPathComponent path,
@@ -52,7 +61,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 ref TrafficMovementComponent movement,
                 EnabledRefRW<TrafficSwitchTargetNodeRequestTag> switchRequestRW,
                 in VehicleInputReader input,
-                in TrafficSettingsComponent settings)
+                in TrafficSettingsComponent settings,
+                in TrafficObstacleComponent obstacle)
             {
                 var brake = math.max(input.HandbrakeInput, -input.Throttle);
                 speed.Value = brake > 0
@@ -67,6 +77,28 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 var nodes = Graph.GetRouteNodes(path.CurrentGlobalPathIndex);
                 var position = transform.Position;
                 var step = switchRequestRW.ValueRO ? 0 : speed.Value * DeltaTime;
+                var rail = HasRailConfig && RailLookup.HasComponent(entity);
+
+                if (rail && step > 0)
+                {
+                    movement.CurrentCalculatedRotation = transform.Rotation;
+                    TramRailMovementUtils.CalculateRailMovement(in path, in movement, in settings, in obstacle, in speed, in transform, in RailConfig, DeltaTime, false, out var velocity, out var rotation);
+                    var railStep = velocity * DeltaTime;
+                    var atWaypoint = math.distance(position, path.DestinationWayPoint) <= math.length(railStep);
+                    var atPathEnd = atWaypoint && path.LocalPathNodeIndex + 1 >= nodes.Length;
+                    position = atPathEnd ? path.DestinationWayPoint : position + railStep;
+                    switchRequestRW.ValueRW = atPathEnd;
+
+                    if (atWaypoint && !atPathEnd)
+                    {
+                        path.PreviousDestination = path.DestinationWayPoint;
+                        path.LocalPathNodeIndex++;
+                        path.DestinationWayPoint = nodes[path.LocalPathNodeIndex].Position;
+                    }
+
+                    transform.Rotation = rotation;
+                    step = 0;
+                }
 
                 while (step > 0)
                 {
@@ -94,7 +126,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 
                 var direction = position - transform.Position;
 
-                if (math.lengthsq(direction) > 0)
+                if (!rail && math.lengthsq(direction) > 0)
                 {
                     transform.Rotation = quaternion.LookRotationSafe(direction, math.up());
                 }

@@ -59,7 +59,8 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
         /// second, on available route nodes at least PreferredIntervalDistance from the route's
         /// vehicles; a forced spawn puts one on that route node of each route, full or not, and reports it
         /// (TrafficSpawnerCallbackSystem). The
-        /// vehicle keeps its route (TrafficFixedRouteLinkComponent) and follows it from that node.
+        /// vehicle keeps its route (TrafficFixedRouteLinkComponent) and follows it from that node; a tram
+        /// moves on rails (TrafficCustomLocomotion).
         /// </summary>
         protected override void OnUpdate()
         {
@@ -137,6 +138,11 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
                 EntityManager.AddComponentData(vehicle, new TrafficFixedRouteComponent { RouteEntity = routeSettings.RouteEntity, RouteNodeIndex = routeSettings.RouteNodeIndex, RouteLength = routeLength });
                 EntityManager.AddComponent<TrafficFixedRouteTag>(vehicle);
                 EntityManager.SetComponentEnabled<TrafficFixedRouteTag>(vehicle, true);
+
+                if (EntityManager.GetComponentData<TrafficPublicRouteSettings>(routeSettings.RouteEntity).TrafficPublicType == TrafficPublicType.Tram)
+                {
+                    EntityManager.AddComponent<TrafficCustomLocomotion>(vehicle);
+                }
 
                 if (!EntityManager.HasComponent<Car.CarCapacityComponent>(vehicle))
                 {

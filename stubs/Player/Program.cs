@@ -29,7 +29,7 @@ namespace DotsCity.Player
 
     public sealed class PlayerOptions
     {
-        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS [--density N] [--zone X,Y,Z,R]] [--pedestrians N] [--astar]] [--sound] [--nordedex URL]";
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS [--density N] [--zone X,Y,Z,R]] [--pedestrians N [--ped-nodes FILE]] [--astar]] [--sound] [--nordedex URL]";
 
         public int Frames { get; private set; } = 300;
         public float FrameTime { get; private set; } = 1f / 60f;
@@ -37,6 +37,7 @@ namespace DotsCity.Player
         public bool SaveRoads { get; private set; }
         public int Traffic { get; private set; }
         public int Pedestrians { get; private set; }
+        public string PedestrianNodes { get; private set; }
         public bool Sound { get; private set; }
         public bool Astar { get; private set; }
         public string NordeDex { get; private set; }
@@ -77,6 +78,10 @@ namespace DotsCity.Player
                         options.Pedestrians = pedestrians;
                         i++;
                         break;
+                    case "--ped-nodes" when value != null:
+                        options.PedestrianNodes = value;
+                        i++;
+                        break;
                     case "--density" when int.TryParse(value, out var density) && density >= 0:
                         options.Density = density;
                         i++;
@@ -106,7 +111,7 @@ namespace DotsCity.Player
                 return null;
             }
 
-            return ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0 || options.Astar) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) ? null : options;
+            return (options.PedestrianNodes != null && options.Pedestrians == 0) || ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0 || options.Astar) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) ? null : options;
         }
     }
 }

@@ -50,8 +50,11 @@ namespace DotsCity.Player
                 BuildSubScene(subScene.Content);
                 if (options.Traffic > 0) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
                 if (options.Sound) SoundScene.BuildSubScene(subScene.Content);
+                if (options.Sound) LevelScene.BuildSubScene(subScene.Content);
             });
             if (options.Sound) sound = SoundScene.AddSoundService();
+            if (options.Sound) LevelScene.AddLevelSubScene();
+            if (options.Sound) AddInactive<LevelInitializer>("Level Initializer", null);
             if (options.Traffic > 0) AddInactive<TrafficInitializer>("Traffic Initializer", null);
             if (options.Pedestrians > 0) AddInactive<PedestrianInitializer>("Pedestrian Initializer", initializer => initializer.MinPedestrianCount = options.Pedestrians);
             AddInactive<SceneBootstrapBase>("Bootstrap", null);
@@ -104,6 +107,7 @@ namespace DotsCity.Player
                     if (traffic) TrafficScene.Print(output, World);
                     if (pedestrians) PedestrianScene.Print(output, World);
                     if (sound != null) SoundScene.Print(output, sound);
+                    if (sound != null) LevelScene.Print(output, World);
                 }
             }
 

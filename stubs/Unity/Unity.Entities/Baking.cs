@@ -120,6 +120,18 @@ namespace Unity.Entities
 
             AddTransforms(context);
 
+            // Objects under a scene section component go into that section of the scene.
+            foreach (var pair in context.Primary)
+            {
+                for (var t = pair.Key.transform; t != null && t != root.transform; t = t.parent)
+                {
+                    var section = t.GetComponent<SceneSectionComponent>();
+                    if (section == null) continue;
+                    manager.AddSharedComponent(pair.Value, new SceneSection { SceneGUID = sceneGuid, Section = section.SectionIndex });
+                    break;
+                }
+            }
+
             foreach (var prefab in prefabRoots)
             {
                 var members = Hierarchy(prefab).Select(go => context.Primary[go]).ToArray();

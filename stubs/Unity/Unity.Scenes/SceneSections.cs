@@ -8,6 +8,12 @@ using Unity.Transforms;
 
 namespace Unity.Entities
 {
+    /// <summary>Puts the sub-scene objects it is on, and those below it, into a section of the scene.</summary>
+    public class SceneSectionComponent : UnityEngine.MonoBehaviour
+    {
+        public int SectionIndex;
+    }
+
     /// <summary>The section entity of a loaded scene: which scene and section, and the box around its entities.</summary>
     public struct SceneSectionData : IComponentData
     {
@@ -31,6 +37,7 @@ namespace Unity.Entities
 
 namespace Unity.Scenes
 {
+
     /// <summary>The baked scenes whose sections stream: the baking result stays as the scene's data on disk would.</summary>
     internal static class SceneSections
     {
@@ -53,18 +60,18 @@ namespace Unity.Scenes
         }
 
         /// <summary>
-        /// Loads section 0 (the entities with no section too) and makes a section entity per section
-        /// of the scene; section 0's is requested, the others load when requested.
+        /// Loads section 0 (the entities with no section too) and, when the scene has other sections,
+        /// makes a section entity per section; section 0's is requested, the others load when requested.
         /// </summary>
         internal static void Load(World baked, World destination, Hash128 guid)
         {
             var scene = new Scene { Baked = baked, Destination = destination, Guid = guid };
             var entities = baked.EntityManager.Store.AllEntities().ToList();
-            var sections = entities.Select(e => SectionOf(baked, e)).Append(0).Distinct().OrderBy(s => s).ToList();
+            var sections = entities.Select(e => SectionOf(baked, e)).Distinct().OrderBy(s => s).ToList();
 
             Copy(scene, 0);
 
-            if (sections.Count == 1)
+            if (sections.All(s => s == 0))
             {
                 baked.Dispose();
                 return;

@@ -1,0 +1,117 @@
+// Stand-in for the Unity player: the level part of the scene (general settings, streaming config,
+// the cull point, a street light prop, a pooled VFX prefab; a level sub-scene whose section 1 holds a bench) and
+// what a person sees of it.
+using System.IO;
+using System.Linq;
+using Rentanix.DotsCity.Core;
+using Rentanix.DotsCity.Hybrid.Baker.Road;
+using Rentanix.DotsCity.Simulation.Common.Authoring;
+using Rentanix.DotsCity.Simulation.Config;
+using Rentanix.DotsCity.Simulation.Level.Props;
+using Rentanix.DotsCity.Simulation.Level.Props.Authoring;
+using Rentanix.DotsCity.Simulation.Level.Streaming;
+using Rentanix.DotsCity.Simulation.Road;
+using Unity.Collections;
+using Unity.Entities;
+using Unity.Rendering;
+using Unity.Scenes;
+using Unity.Transforms;
+using UnityEngine;
+
+namespace DotsCity.Player
+{
+    public static class LevelScene
+    {
+        /// <summary>The level objects of the city's sub-scene (whose sections are the road's, never streamed with the level): a light prop at (20, 0, 0).</summary>
+        public static void BuildSubScene(Transform content)
+        {
+            Settings(content);
+
+            var streaming = Add<StreamingLevelConfigAuthoring>(content, "Streaming Config", Vector3.zero);
+            streaming.StreamingIsEnabled = true;
+            streaming.DistanceForStreamingIn = 100;
+            streaming.DistanceForStreamingOut = 120;
+
+            Add<CullPointAuthoring>(content, "Cull Point", Vector3.zero);
+
+            var light = Prop(content, "Street Light", new Vector3(20, 0, 0));
+            light.GetComponent<PropsAuthoring>().HasCustomPropReset = true;
+            light.gameObject.AddComponent<LightPropAuthoring>();
+            var lightObject = light.gameObject.AddComponent<TrafficLightObject>();
+            var frame = TrafficLightConverterUtils.CreateFrame(lightObject, 0);
+            frame.Red = Lamp(frame, "Red");
+            frame.Yellow = Lamp(frame, "Yellow");
+            frame.Green = Lamp(frame, "Green");
+
+            streaming.RoadScene = content.parent.GetComponent<SubScene>();
+
+            Add<VfxAuthoring>(content, "Sparks VFX", Vector3.zero);
+        }
+
+        /// <summary>The level's own sub-scene, streamed by distance: a bench in its section 1 at (150, 0, 0).</summary>
+        public static SubScene AddLevelSubScene()
+        {
+            return CityPlayer.AddInactive<SubScene>("Level SubScene", subScene =>
+            {
+                Settings(subScene.Content);
+                var section = Add<SceneSectionComponent>(subScene.Content, "Level Section 1", new Vector3(150, 0, 0));
+                section.SectionIndex = 1;
+                Prop(section.transform, "Bench", new Vector3(150, 0, 0));
+            });
+        }
+
+        /// <summary>The general settings each sub-scene with props bakes with: props take damage, physics is not culled.</summary>
+        private static void Settings(Transform content)
+        {
+            var settings = Add<CommonGeneralSettingsAuthoring>(content, "General Settings", Vector3.zero);
+            settings.CullPhysics = false;
+            settings.PropsDamageSupport = true;
+        }
+
+        private static T Add<T>(Transform parent, string name, Vector3 position) where T : Component
+        {
+            var gameObject = new GameObject(name);
+            gameObject.transform.SetParent(parent, false);
+            gameObject.transform.position = position;
+            return gameObject.AddComponent<T>();
+        }
+
+        private static Rigidbody Prop(Transform parent, string name, Vector3 position)
+        {
+            var body = Add<Rigidbody>(parent, name, position);
+            body.mass = 50;
+            body.gameObject.AddComponent<BoxCollider>();
+            body.gameObject.AddComponent<PropsAuthoring>();
+            return body;
+        }
+
+        private static GameObject Lamp(TrafficLightFrame frame, string name)
+        {
+            var lamp = new GameObject(name);
+            lamp.transform.SetParent(frame.transform, false);
+            return lamp;
+        }
+
+        /// <summary>Each prop's place, physics world and damage, the light props' lit lamps, and the loaded scene sections.</summary>
+        public static void Print(TextWriter output, World world)
+        {
+            var manager = world.EntityManager;
+
+            foreach (var prop in manager.CreateEntityQuery(typeof(PropsComponent)).ToEntityArray(Allocator.Temp))
+            {
+                var damaged = manager.IsComponentEnabled<PropsDamagedTag>(prop) || manager.IsComponentEnabled<PropsProcessDamageTag>(prop);
+                var lamps = manager.HasComponent<LightFrameEntityHolderElement>(prop)
+                    ? ", lamps lit " + manager.GetBuffer<LightFrameEntityHolderElement>(prop).AsNativeArray().ToArray()
+                        .Select(f => manager.GetComponentData<LightFrameData>(f.FrameEntity))
+                        .Sum(f => new[] { f.RedEntity, f.YellowEntity, f.GreenEntity }.Count(l => l != Entity.Null && manager.IsComponentEnabled<MaterialMeshInfo>(l)))
+                    : "";
+                output.WriteLine($"  prop {prop.Index} at {(Vector3)manager.GetComponentData<LocalTransform>(prop).Position} physics world {manager.GetSharedComponent<Unity.Physics.PhysicsWorldIndex>(prop).Value}, {(damaged ? "damaged" : "intact")}{lamps}");
+            }
+
+            var sections = manager.CreateEntityQuery(typeof(SceneSectionData)).ToEntityArray(Allocator.Temp)
+                .Where(s => manager.HasComponent<RequestSceneLoaded>(s))
+                .Select(s => manager.GetComponentData<SceneSectionData>(s).SubSectionIndex);
+            output.WriteLine($"  loaded sections: {string.Join(", ", sections)}");
+        }
+    }
+}

@@ -24,6 +24,7 @@ namespace DotsCity.Player
         private AstarScene astar;
         private bool traffic;
         private bool pedestrians;
+        private System.Collections.Generic.List<string[]> pedestrianNodes;
         private GameTrafficRun game;
         private Rentanix.DotsCity.Core.Sound.BuiltInSoundService sound;
 
@@ -72,6 +73,12 @@ namespace DotsCity.Player
                 roads = new RoadSceneRun(output, World, options.Roads, options.SaveRoads);
             }
 
+            if (options.PedestrianNodes != null)
+            {
+                using var reader = File.OpenText(options.PedestrianNodes);
+                pedestrianNodes = PedestrianNodesScene.Read(reader);
+            }
+
             if (options.Astar)
             {
                 astar = AstarScene.Build(Rentanix.DotsCity.RuntimeRoad.RuntimeRoadManagerCustom.Instance, false);
@@ -109,6 +116,11 @@ namespace DotsCity.Player
                 PlayerLoopHost.RunFrame(frameTime);
                 roads?.Frame();
                 game?.Frame();
+
+                if (pedestrianNodes != null && PedestrianNodesScene.Place(output, World, pedestrianNodes))
+                {
+                    pedestrianNodes = null;
+                }
 
                 if (i == frames - 1 || (i + 1) % 60 == 0)
                 {

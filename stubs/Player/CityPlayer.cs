@@ -21,6 +21,7 @@ namespace DotsCity.Player
     {
         private readonly TextWriter output;
         private RoadSceneRun roads;
+        private CarRouteRun carRoute;
         private bool traffic;
         private bool pedestrians;
 
@@ -61,6 +62,11 @@ namespace DotsCity.Player
             {
                 roads = new RoadSceneRun(output, World, options.Roads, options.SaveRoads);
             }
+
+            if (options.CarRoute != null)
+            {
+                carRoute = new CarRouteRun(output, World, options.CarRoute.Value);
+            }
         }
 
         /// <summary>The authoring objects of the city's sub-scene, baked into the world when it loads.</summary>
@@ -93,6 +99,7 @@ namespace DotsCity.Player
             {
                 PlayerLoopHost.RunFrame(frameTime);
                 roads?.Frame();
+                carRoute?.Frame();
 
                 if (i == frames - 1 || (i + 1) % 60 == 0)
                 {

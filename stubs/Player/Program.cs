@@ -2,6 +2,8 @@
 // hold, runs the player loop frame by frame and prints what a person would see.
 using System;
 using System.Globalization;
+using System.Linq;
+using UnityEngine;
 
 namespace DotsCity.Player
 {
@@ -29,7 +31,7 @@ namespace DotsCity.Player
 
     public sealed class PlayerOptions
     {
-        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS] [--pedestrians N]] [--nordedex URL]";
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS [--car-route X,Y,Z]] [--pedestrians N]] [--nordedex URL]";
 
         public int Frames { get; private set; } = 300;
         public float FrameTime { get; private set; } = 1f / 60f;
@@ -37,6 +39,7 @@ namespace DotsCity.Player
         public bool SaveRoads { get; private set; }
         public int Traffic { get; private set; }
         public int Pedestrians { get; private set; }
+        public Vector3? CarRoute { get; private set; }
         public string NordeDex { get; private set; }
 
         public static PlayerOptions Parse(string[] args)
@@ -73,6 +76,10 @@ namespace DotsCity.Player
                         options.Pedestrians = pedestrians;
                         i++;
                         break;
+                    case "--car-route" when TryParsePoint(value, out var point):
+                        options.CarRoute = point;
+                        i++;
+                        break;
                     case "--save-roads":
                         options.SaveRoads = true;
                         break;
@@ -82,8 +89,23 @@ namespace DotsCity.Player
             }
 
             // Replacing the roads under traffic needs the next-path map, which waits for the
-            // pedestrian spawn settings that come with the pedestrians.
-            return ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) ? null : options;
+            // pedestrian spawn settings that come with the pedestrians. A car route needs cars.
+            return ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) || (options.CarRoute != null && options.Traffic == 0) ? null : options;
+        }
+
+        private static bool TryParsePoint(string value, out Vector3 point)
+        {
+            var parts = value?.Split(',') ?? new string[0];
+            var numbers = new float[3];
+            point = default;
+
+            if (parts.Length != 3 || !parts.Select((part, i) => float.TryParse(part, NumberStyles.Float, CultureInfo.InvariantCulture, out numbers[i])).All(ok => ok))
+            {
+                return false;
+            }
+
+            point = new Vector3(numbers[0], numbers[1], numbers[2]);
+            return true;
         }
     }
 }

@@ -23,6 +23,7 @@ namespace DotsCity.Player
             settings.TrafficSettingsConfig = ScriptableObject.CreateInstance<TrafficSettingsConfig>();
             settings.gameObject.AddComponent<TrafficObstacleConfigAuthoring>();
             settings.gameObject.AddComponent<TrafficDestinationConfigAuthoring>();
+            settings.gameObject.AddComponent<TrafficChangeLaneConfigAuthoring>();
         }
 
         /// <summary>How many cars drive, wait behind an obstacle or a light, or idle, and each car's lane, place and speed.</summary>

@@ -1,6 +1,7 @@
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Rentanix.DotsCity.Simulation.Traffic.Obstacle;
+using Rentanix.DotsCity.Simulation.TrafficPublic;
 
 namespace Rentanix.DotsCity.Simulation.Initialization
 {
@@ -21,6 +22,16 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficObstacleSystem, TrafficSimulationGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficInputSystem, TrafficInputGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficProcessMovementDataSystem, TrafficFixedUpdateGroup>();
+        }
+
+        /// <summary>
+        /// The systems that move cars along fixed routes: the next route node at the end of a
+        /// path, and the end of a lane change on the route.
+        /// </summary>
+        public static void RegisterFixedRouteSystems()
+        {
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficFixedRouteSwitchTargetNodeSystem, TrafficProcessNodeGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficFixedRouteChangeLaneReachedSystem, EarlyJobGroup>();
         }
     }
 }

@@ -40,6 +40,32 @@ namespace Rentanix.DotsCity.Simulation.Traffic
     public static class StaticPathfinderUtility
     {
         /// <summary>
+        /// The end position and length of every path of the graph, by global path index (zero for
+        /// a removed path).
+        /// </summary>
+        public static PathCostCache BuildPathCostCache(PathGraphSystem.Singleton graph, Allocator allocator)
+        {
+            var count = graph.allPaths.Length;
+            var cache = new PathCostCache
+            {
+                EndPos = new NativeArray<float3>(count, allocator),
+                SegLen = new NativeArray<float>(count, allocator),
+                Count = count,
+            };
+
+            for (int i = 0; i < count; i++)
+            {
+                if (graph.GetPathData(i).PathIndex >= 0)
+                {
+                    cache.EndPos[i] = graph.GetEndPosition(i);
+                    cache.SegLen[i] = graph.GetPathData(i).PathLength;
+                }
+            }
+
+            return cache;
+        }
+
+        /// <summary>
         /// Walks cameFrom back from current until -1, so the start node's entry must hold -1. The
         /// list comes out target first.
         /// </summary>
@@ -108,15 +134,20 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             bool priorityQueueAllowsDuplicates = true)
         {
             // No end-distance array is passed, so targets are ranked by mid cost alone.
+            var mask = targetMask;
+            var view = gv;
+            var costCache = cache;
+            bestTargetReached = -1;
+            bestMidCost = float.PositiveInfinity;
             return TryGetBestToAnyTarget(
                 startNode,
-                targetMask,
-                gv,
-                cache,
+                ref mask,
+                ref view,
+                ref costCache,
                 default,
                 0f,
-                out bestTargetReached,
-                out bestMidCost,
+                ref bestTargetReached,
+                ref bestMidCost,
                 allocator,
                 midCostCutoff,
                 priorityQueueAllowsDuplicates);
@@ -124,13 +155,13 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 
         public static bool TryGetBestToAnyTarget(
             int startNode,
-            in NativeBitArray targetMask,
-            in global::DotsCity.Scripts.GameFlow.DotsCity.ThirdParty.DormeLin.GraphView gv,
-            in PathCostCache cache,
+            ref NativeBitArray targetMask,
+            ref global::DotsCity.Scripts.GameFlow.DotsCity.ThirdParty.DormeLin.GraphView gv,
+            ref PathCostCache cache,
             NativeArray<float> targetMinEndDist,
             float globalMinEndDist,
-            out int bestTargetReached,
-            out float bestMidCost,
+            ref int bestTargetReached,
+            ref float bestMidCost,
             Allocator allocator,
             float midCostCutoff = -1f,
             bool priorityQueueAllowsDuplicates = true)

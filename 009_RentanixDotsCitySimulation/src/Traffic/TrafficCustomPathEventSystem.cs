@@ -1,4 +1,3 @@
-using Rentanix.DotsCity.Simulation.Clean;
 using Rentanix.DotsCity.Simulation.Navigation;
 using Rentanix.DotsCity.Simulation.TrafficPublic;
 using Unity.Burst;

@@ -1,6 +1,5 @@
 using Rentanix.DotsCity.Simulation.Navigation;
 using Rentanix.DotsCity.Simulation.Road;
-using Rentanix.DotsCity.Simulation.Road.Speed;
 using Rentanix.DotsCity.Simulation.TrafficPublic;
 using Rentanix.Extensions;
 

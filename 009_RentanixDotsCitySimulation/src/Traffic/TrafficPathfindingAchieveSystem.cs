@@ -25,7 +25,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             var routeNodeElementLookup = SystemAPI.GetBufferLookup<FixedRouteNodeElement>(true);
 
             foreach (var (mainAgentComponent, trafficRouteComponent, trafficStateComponent, pathAgentUpdateState, idleTag, pathComponent, localTransform) in SystemAPI.Query<RefRW<PathAgentComponent>, RefRW<TrafficFixedRouteComponent>, RefRW<TrafficStateComponent>, EnabledRefRW<PathAgentUpdateState>, EnabledRefRW<TrafficIdleTag>, TrafficPathComponent, LocalTransform>()
-                .WithAll<TrafficFixedRouteTag>())
+                .WithAll<TrafficFixedRouteTag>().WithPresentRW<PathAgentUpdateState, TrafficIdleTag>())
             {
                 var finished = true;
 

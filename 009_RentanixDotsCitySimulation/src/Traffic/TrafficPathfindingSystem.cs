@@ -246,6 +246,130 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             [ReadOnly] public TrafficChangeLaneConfigReference TrafficChangeLaneConfigReference;
 
             /// <summary>
+            /// A* over the lanes: a lane is reached at its end, a connected lane costs its length and
+            /// a parallel lane (a lane change, on lanes long enough for one) the gap between the two
+            /// lane ends; the goal is a lane ending at the target node.
+            /// </summary>
+            public void Execute(in ArchetypeChunk chunk, int unfilteredChunkIndex, bool useEnabledMask, in v128 chunkEnabledMask)
+            {
+                var entities = chunk.GetNativeArray(EntityHandle);
+                var pathRequestChunk = chunk.GetNativeArray(ref PathRequestHandle);
+                var pathAgentChunk = chunk.GetNativeArray(ref PathAgentComponentHandle);
+                var fixedRouteChunk = chunk.GetNativeArray(ref TrafficFixedRouteComponentHandle);
+                var destinationChunk = chunk.GetNativeArray(ref TrafficCustomDestinationHandle);
+                var bufferAccessor = chunk.GetBufferAccessor(ref FixedRouteNodeElementHandle);
+                var minChangeLaneLength = TrafficChangeLaneConfigReference.Config.Value.ChangeLaneDistance;
+
+                for (int i = 0; i < chunk.Count; i++)
+                {
+                    // A car in the middle of a lane change keeps its request for a later frame.
+                    if (useEnabledMask && !chunk.IsComponentEnabled(ref PathRequestHandle, i) || chunk.IsComponentEnabled(ref TrafficChangingLaneEventHandle, i))
+                        continue;
+
+                    chunk.SetComponentEnabled(ref PathRequestHandle, i, false);
+                    chunk.SetComponentEnabled(ref PathAgentUpdateStateHandle, i, true);
+
+                    var pathRequest = pathRequestChunk[i];
+                    var pathBuffer = bufferAccessor[i];
+                    var fixedRoute = new TrafficFixedRouteComponent { RouteEntity = entities[i] };
+
+                    if (!LocalTransformLookup.HasComponent(pathRequest.TargetNode))
+                    {
+                        pathBuffer.Clear();
+                        fixedRouteChunk[i] = fixedRoute;
+                        pathAgentChunk[i] = new PathAgentComponent { Status = PathStatus.TargetNotExist };
+                        continue;
+                    }
+
+                    var goalPos = LocalTransformLookup[pathRequest.TargetNode].Position;
+                    var openSet = OpenSetContainer[pathRequest.Index].Container;
+                    var cameFrom = CameFromContainer[pathRequest.Index].Container;
+                    var gScore = GScoreContainer[pathRequest.Index].Container;
+                    var fScore = FScoreContainer[pathRequest.Index].Container;
+                    var result = PathResultContainer[pathRequest.Index].Container;
+
+                    openSet.Clear();
+                    cameFrom.Clear();
+                    gScore.Clear();
+                    fScore.Clear();
+
+                    var start = pathRequest.StartPathIndex;
+                    gScore[start] = 0;
+                    fScore[start] = HeuristicCostEstimate(start, goalPos, in RoadGraph, ref fixedRoute);
+                    openSet.Enqueue(start, fScore[start]);
+                    var found = -1;
+
+                    while (!openSet.IsEmpty)
+                    {
+                        var current = openSet.Dequeue();
+
+                        if (EntityGraph.TryToGetConnectedNode(current) == pathRequest.TargetNode)
+                        {
+                            found = current;
+                            break;
+                        }
+
+                        var currentScore = gScore[current];
+                        var connected = RoadGraph.GetConnectedPaths(current);
+                        var parallel = RoadGraph.GetPathData(current).PathLength >= minChangeLaneLength ? RoadGraph.GetParallelPaths(current, false) : default;
+
+                        for (int x = 0; x < connected.Length + parallel.Length; x++)
+                        {
+                            var isConnected = x < connected.Length;
+                            var neighbor = isConnected ? connected[x] : parallel[x - connected.Length];
+
+                            if (RoadGraph.GetPathData(neighbor).PathIndex < 0)
+                            {
+                                continue;
+                            }
+
+                            var cost = isConnected ? RoadGraph.GetPathData(neighbor).PathLength : math.distance(RoadGraph.GetEndPosition(current), RoadGraph.GetEndPosition(neighbor));
+                            var tentativeScore = currentScore + cost;
+
+                            if (!gScore.TryGetValue(neighbor, out var neighborScore) || tentativeScore < neighborScore)
+                            {
+                                cameFrom[neighbor] = current;
+                                gScore[neighbor] = tentativeScore;
+                                fScore[neighbor] = tentativeScore + HeuristicCostEstimate(neighbor, goalPos, in RoadGraph, ref fixedRoute);
+
+                                if (!openSet.Contains(neighbor))
+                                {
+                                    openSet.Enqueue(neighbor, fScore[neighbor]);
+                                }
+                                else
+                                {
+                                    openSet.UpdateFScore(neighbor, fScore[neighbor]);
+                                }
+                            }
+                        }
+                    }
+
+                    if (found < 0)
+                    {
+                        pathBuffer.Clear();
+                        fixedRouteChunk[i] = fixedRoute;
+                        pathAgentChunk[i] = new PathAgentComponent { Status = PathStatus.NotFound };
+                        continue;
+                    }
+
+                    ReconstructPath(in cameFrom, found, in pathRequest, ref result, ref pathBuffer, in RoadGraph, in EntityGraph, out var customPointAgent);
+
+                    fixedRoute.RouteLength = pathBuffer.Length;
+                    fixedRoute.CustomPointAgent = customPointAgent;
+                    fixedRouteChunk[i] = fixedRoute;
+                    pathAgentChunk[i] = new PathAgentComponent { Status = PathStatus.Found };
+
+                    // The next path is taken from the route from now on: the switch request lets
+                    // TrafficFixedRouteSwitchTargetNodeSystem set it.
+                    var destination = destinationChunk[i];
+                    destination.NextGlobalPathIndex = -1;
+                    destination.NextDestinationNode = Entity.Null;
+                    destinationChunk[i] = destination;
+                    chunk.SetComponentEnabled(ref TrafficSwitchTargetNodeRequestTagHandle, i, true);
+                }
+            }
+
+            /// <summary>
             /// Straight-line distance to the goal, used as the A* estimate of the remaining cost.
             /// </summary>
             [MethodImpl(MethodImplOptions.AggressiveInlining)]

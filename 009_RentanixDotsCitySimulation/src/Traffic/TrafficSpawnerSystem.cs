@@ -34,7 +34,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 typeof(PooledEventTag), typeof(TrafficInitTag), typeof(TrafficIdleTag), typeof(TrafficSwitchTargetNodeRequestTag), typeof(TrafficNextTrafficNodeRequestTag),
                 typeof(TrafficBackwardMovementTag), typeof(TrafficSpawnCallbackTag), typeof(VehicleInputReader), typeof(SpeedComponent), typeof(TrafficPathComponent),
                 typeof(TrafficDestinationComponent), typeof(TrafficStateComponent), typeof(TrafficMovementComponent), typeof(TrafficSettingsComponent),
-                typeof(TrafficApproachDataComponent), typeof(TrafficObstacleComponent), typeof(TrafficTargetDirectionComponent), typeof(VehicleLightComponent));
+                typeof(TrafficApproachDataComponent), typeof(TrafficObstacleComponent), typeof(TrafficTargetDirectionComponent), typeof(VehicleLightComponent),
+                typeof(TrafficDefaultTag), typeof(TrafficChangingLaneEventTag), typeof(TrafficEnteringTriggerNodeTag), typeof(TrafficEnteredTriggerNodeTag));
             graphQuery = GetEntityQuery(ComponentType.ReadOnly<PathGraphSystem.Singleton>());
             resolverQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficNodeResolverSystem.RuntimePathDataRef>());
             settingsQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficSettingsConfigBlobReference>());
@@ -139,6 +140,10 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             EntityManager.SetComponentEnabled<TrafficSwitchTargetNodeRequestTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficNextTrafficNodeRequestTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficBackwardMovementTag>(car, false);
+            EntityManager.SetComponentEnabled<TrafficChangingLaneEventTag>(car, false);
+            EntityManager.SetComponentEnabled<TrafficDefaultTag>(car, true);
+            EntityManager.SetComponentEnabled<TrafficEnteringTriggerNodeTag>(car, false);
+            EntityManager.SetComponentEnabled<TrafficEnteredTriggerNodeTag>(car, false);
             EntityManager.SetComponentData(car, new TrafficSpawnCallbackTag { HashID = spawnParams.customInitIndex });
             EntityManager.SetComponentEnabled<TrafficSpawnCallbackTag>(car, spawnCallback);
 

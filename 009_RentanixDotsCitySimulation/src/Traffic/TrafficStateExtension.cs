@@ -44,6 +44,49 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             return true;
         }
 
+        public static bool AddIdleState(this ref TrafficStateComponent trafficStateComponent, ref EnabledRefRW<TrafficIdleTag> trafficIdleTagRW, TrafficIdleState idleState)
+        {
+            if (!AddIdleState(ref trafficStateComponent, idleState))
+            {
+                return false;
+            }
+
+            trafficIdleTagRW.ValueRW = true;
+            return true;
+        }
+
+        /// <summary>
+        /// Removes the reasons; TrafficIdleTag goes off when none is left.
+        /// </summary>
+        public static void RemoveIdleState(this ref TrafficStateComponent trafficStateComponent, ref EnabledRefRW<TrafficIdleTag> trafficIdleTagRW, TrafficIdleState idleState)
+        {
+            trafficStateComponent.TrafficIdleState &= ~idleState;
+            trafficIdleTagRW.ValueRW = trafficStateComponent.TrafficIdleState != TrafficIdleState.Default;
+        }
+
+        public static void RemoveIdleState<T>(ref EntityCommandBuffer commandBuffer, Entity entity, ref TrafficStateComponent trafficStateComponent, TrafficIdleState idleState) where T : unmanaged, IComponentData
+        {
+            trafficStateComponent.TrafficIdleState &= ~idleState;
+            commandBuffer.RemoveComponent<T>(entity);
+            commandBuffer.SetComponentEnabled<TrafficIdleTag>(entity, trafficStateComponent.TrafficIdleState != TrafficIdleState.Default);
+        }
+
+        public static void AddIdleState(this EntityManager entityManager, Entity entity, TrafficIdleState idleState)
+        {
+            var trafficState = entityManager.GetComponentData<TrafficStateComponent>(entity);
+            trafficState.TrafficIdleState |= idleState;
+            entityManager.SetComponentData(entity, trafficState);
+            entityManager.SetComponentEnabled<TrafficIdleTag>(entity, true);
+        }
+
+        public static void RemoveIdleState(this EntityManager entityManager, Entity entity, TrafficIdleState idleState)
+        {
+            var trafficState = entityManager.GetComponentData<TrafficStateComponent>(entity);
+            trafficState.TrafficIdleState &= ~idleState;
+            entityManager.SetComponentData(entity, trafficState);
+            entityManager.SetComponentEnabled<TrafficIdleTag>(entity, trafficState.TrafficIdleState != TrafficIdleState.Default);
+        }
+
         private static bool AddIdleState(ref TrafficStateComponent trafficStateComponent, TrafficIdleState idleState)
         {
             if ((trafficStateComponent.TrafficIdleState & idleState) == idleState)

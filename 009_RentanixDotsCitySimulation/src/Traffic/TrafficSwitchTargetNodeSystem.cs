@@ -10,7 +10,7 @@ using Unity.Mathematics;
 namespace Rentanix.DotsCity.Simulation.Traffic
 {
     /// <summary>
-    /// Free-driving cars choose their next path at random among the paths leaving the lane node
+    /// Free-driving cars (TrafficDefaultTag) choose their next path at random among the paths leaving the lane node
     /// ending their path, and the side it turns them to (TrafficTargetDirectionComponent); a car
     /// that reached the end (TrafficSwitchTargetNodeRequestTag) takes it. At a dead end the
     /// destination config decides (TrafficNoTargetUtils).
@@ -41,7 +41,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             }.Run();
         }
 
-        [WithAll(typeof(TrafficTag))]
+        [WithAll(typeof(TrafficTag), typeof(TrafficDefaultTag))]
         [WithNone(typeof(TrafficNoTargetTag))]
         [WithPresent(typeof(TrafficSwitchTargetNodeRequestTag), typeof(TrafficIdleTag))]
         [WithDisabled(typeof(PooledEventTag))]

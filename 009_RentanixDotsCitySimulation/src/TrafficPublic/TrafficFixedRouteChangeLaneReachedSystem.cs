@@ -1,12 +1,11 @@
 using Rentanix.DotsCity.Simulation.Car;
 using Rentanix.DotsCity.Simulation.Level.Streaming;
-using Rentanix.DotsCity.Simulation.Road.PathGraphSystem;
+using Rentanix.DotsCity.Simulation.Road;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
-using Unity.Mathematics.Extensions;
 using Unity.Transforms;
 using UnityEngine;
 
@@ -64,7 +63,6 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
 
             private void Execute(ref TrafficDestinationComponent trafficDestinationComponent,
                 ref TrafficPathComponent trafficPathComponent,
-                ref TrafficChangeLaneComponent trafficChangeLaneComponent,
                 ref TrafficFixedRouteComponent trafficFixedRouteComponent,
                 ref TrafficTargetDirectionComponent targetDirectionComponent,
                 ref SpeedComponent speedComponent,
@@ -72,6 +70,13 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
                 EnabledRefRW<TrafficSwitchTargetNodeRequestTag> trafficIntersectionEventTagRW
                 )
             {
+                // The car heads for the lane-change point until its waypoint is a route node of
+                // the new lane again.
+                var waypoint = Graph.GetPathNodeData(trafficPathComponent.CurrentGlobalPathIndex, trafficPathComponent.LocalPathNodeIndex).Position;
+
+                if (!trafficPathComponent.DestinationWayPoint.Equals(waypoint))
+                    return;
+
                 // Clearing the event tag takes the entity out of both the query and the job
                 // filter, so each finished lane change is handled exactly once.
                 changingLaneEventTagRW.ValueRW = false;
@@ -82,44 +87,12 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
                     trafficIntersectionEventTagRW.ValueRW = true;
 
                 var waypoints = FixedRouteNodeLookup[trafficFixedRouteComponent.RouteEntity];
-                var routeProgress = trafficFixedRouteComponent.Index;
+                var routeProgress = trafficFixedRouteComponent.RouteNodeIndex;
 
-                ref var unsafeNode = ref Graph.GetSubgraphUnsafe().GetFixedPath(in waypoints, in routeProgress, ref RuntimePathDataRef.RuntimePathDataPoolRef, 0);
-
-                var trafficData = trafficFixedRouteComponent.TrafficData;
-
-                // The target lane becomes the current lane before the destination and lane data
-                // are read, so both refer to the new lane.
-                trafficData.LaneIndex = trafficFixedRouteComponent.TargetLaneIndex;
-
-                ref var laneList = ref unsafeNode.LaneList;
-
-                trafficDestinationComponent.DestinationPosition = laneList.Value.GetRandomValueClamped(trafficData, ref trafficChangeLaneComponent.RandomComponent);
-
-                // The lane index must lie within the node's lane list.
-                var laneData = laneList.Value.List[(int)trafficData.LaneIndex];
-
-                targetDirectionComponent.Value = laneData.PrevLanePoint.RightPoint - laneData.StartPoint.RightPoint;
-                targetDirectionComponent.PointLength = laneData.Length;
-
-                float pathProgress, pathT;
-
-                // The vehicle restarts at the beginning of the new lane's path.
-                pathProgress = 0;
-                pathT = 0;
-
-                trafficChangeLaneComponent.Reset();
-
-                var trafficLightComponents = unsafeNode.TrafficLightComponents;
-                var trafficNodePoints = unsafeNode.TrafficNodePoints;
-                // -1 means the node has no node points; otherwise the first point's progress is
-                // used as the distance to the node end.
-                float distanceToNodeEnd = -1;
-
-                if (trafficNodePoints.Length > 0)
-                    distanceToNodeEnd = trafficNodePoints[0].Progress;
-
-                trafficPathComponent.Reset(ref pathProgress, ref pathT, ref trafficFixedRouteComponent.PathLength, ref trafficFixedRouteComponent.LocalMaxSpeed, ref distanceToNodeEnd, ref trafficLightComponents);
+                // The switch to the next node takes the lane after the new one.
+                trafficDestinationComponent.NextGlobalPathIndex = -1;
+                targetDirectionComponent.Direction = 0;
+                speedComponent.LaneLimit = Graph.GetPathNodeData(waypoints[math.min(routeProgress + 1, waypoints.Length - 1)].PathKey, 0).SpeedLimit;
             }
         }
     }

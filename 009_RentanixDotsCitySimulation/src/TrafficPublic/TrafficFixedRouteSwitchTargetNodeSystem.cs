@@ -1,11 +1,8 @@
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Simulation.Car;
-using Rentanix.DotsCity.Simulation.Events;
 using Rentanix.DotsCity.Simulation.Level.Streaming;
 using Rentanix.DotsCity.Simulation.Road;
-using Rentanix.DotsCity.Simulation.Time;
 using Rentanix.DotsCity.Simulation.Traffic;
-using System.Linq;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;
@@ -30,7 +27,7 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
                 .WithAllRW<TrafficDestinationComponent, TrafficFixedRouteComponent>()
                 .WithAllRW<TrafficPathComponent, TrafficTargetDirectionComponent>()
                 .WithAllRW<TrafficStateComponent, SpeedComponent>()
-                .WithAllRW<TrafficSwitchTargetNodeRequestTag>()
+                .WithPresentRW<TrafficSwitchTargetNodeRequestTag>()
                 .WithPresentRW<TrafficEnteringTriggerNodeTag, TrafficIdleTag>()
                 .WithAll<TrafficFixedRouteTag, LocalTransform>()
                 .Build();
@@ -49,7 +46,6 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
                 FixedRouteNodeLookup = SystemAPI.GetBufferLookup<FixedRouteNodeElement>(true),
                 Graph = SystemAPI.GetSingleton<Road.PathGraphSystem.Singleton>(),
                 RuntimePathDataRef = SystemAPI.GetSingleton<TrafficNodeResolverSystem.RuntimePathDataRef>(),
-                TrafficRoadConfigReference = SystemAPI.GetSingleton<Road.TrafficRoadConfigReference>(),
                 TrafficChangeLaneConfigReference = SystemAPI.GetSingleton<TrafficChangeLaneConfigReference>(),
             };
 
@@ -79,9 +75,6 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
             public TrafficNodeResolverSystem.RuntimePathDataRef RuntimePathDataRef;
 
             [ReadOnly]
-            public Road.TrafficRoadConfigReference TrafficRoadConfigReference;
-
-            [ReadOnly]
             public TrafficChangeLaneConfigReference TrafficChangeLaneConfigReference;
 
             private void Execute(
@@ -97,100 +90,107 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
                 EnabledRefRW<TrafficIdleTag> trafficIdleTag,
                 in LocalTransform localTransform)
             {
-                if (!TrafficCoreUtils.HasTargetNode(trafficDestinationComponent))
-                {
-                    UnityEngine.Debug.LogError($"Entity {entity} has no path target.");
-                    return;
-                }
-
-                var runtimePathData = RuntimePathDataRef.Resolve(ref Graph.View);
-
-                if (!runtimePathData.IsCreated)
+                // The route is not found yet, or the car stands at its end.
+                if (trafficFixedRouteComponent.RouteLength == 0 || trafficFixedRouteComponent.FinishedPath)
                 {
                     return;
                 }
 
-                if (trafficSwitchTargetNodeRequestTag.ValueRO)
+                var route = FixedRouteNodeLookup[trafficFixedRouteComponent.RouteEntity];
+
+                var index = trafficFixedRouteComponent.RouteNodeIndex;
+
+                if (index >= trafficFixedRouteComponent.RouteLength - 1)
                 {
-                    var nextDestingNodeIndex = trafficFixedRouteComponent.FixedRouteNodeIndex + 1;
-                    var nextDestingNodeId = MathUtils.ClampIndex(nextDestingNodeIndex, trafficFixedRouteComponent.NodesCount);
+                    // The car passed the route's closing point: it stops there.
+                    trafficFixedRouteComponent.FinishedPath = true;
+                    StopMovement(trafficStateComponent, ref speedComponent);
+                    trafficIdleTag.ValueRW = true;
+                    return;
+                }
 
-                    var startPathNodeId = trafficFixedRouteComponent.DestinationNode.NodeIndex;
+                if (!trafficSwitchTargetNodeRequestTag.ValueRO)
+                {
+                    return;
+                }
 
-                    var targetEntity = FixedRouteNodeLookup[trafficFixedRouteComponent.FixedRoute].ElementAt(nextDestingNodeId).TrafficEntryNode;
+                // The request comes at the end of a path, at the end of a lane change, or when the
+                // route is found.
+                if (route[index].IsChangeLaneNode && trafficPathComponent.CurrentGlobalPathIndex == route[index + 1].PathKey)
+                {
+                    // The lane change is over: the car drives the new lane on.
+                    trafficFixedRouteComponent.RouteNodeIndex = ++index;
+                }
 
-                    var targetDestinationNodeComponent = WorldTransformLookup[targetEntity];
-                    var targetNodeSettings = TrafficNodeSettingsLookup[targetEntity];
+                var nodes = Graph.GetRouteNodes(trafficPathComponent.CurrentGlobalPathIndex);
+                var atPathEnd = trafficPathComponent.LocalPathNodeIndex >= nodes.Length - 1 && math.distancesq(localTransform.Position, trafficPathComponent.DestinationWayPoint) < 0.01f;
 
-                    var targetNodeIndex = targetNodeSettings.Index;
-                    var segment = new int2(startPathNodeId, targetNodeIndex);
+                if (route[index].IsChangeLaneNode && index + 1 < trafficFixedRouteComponent.RouteLength - 1)
+                {
+                    // Starts the lane change: the car heads for a point of the parallel lane ahead
+                    // and follows that lane from there; TrafficFixedRouteChangeLaneReachedSystem
+                    // ends it.
+                    var targetPath = route[index + 1].PathKey;
+                    var distance = TrafficChangeLaneConfigReference.Config.Value.ChangeLaneDistance;
+                    var point = Graph.GetPositionOnRoad(targetPath, localTransform.Position, distance, out var nodeIndex);
 
-                    var driveDirection = DriveDirection.Forward;
-                    uint maxLength = TrafficRoadConfigReference.TrafficRoadConfig.PathMaxLength;
+                    SwitchWaypoint(ref trafficPathComponent, ref trafficDestinationComponent, ref speedComponent, targetPath, nodeIndex - 1, point);
+                    trafficDestinationComponent.CurrentNode = RuntimePathDataRef.TryToGetSourceNode(targetPath);
+                    CommandBuffer.SetComponentEnabled<TrafficChangingLaneEventTag>(entity, true);
+                }
+                else if (atPathEnd && index + 1 < trafficFixedRouteComponent.RouteLength - 1)
+                {
+                    var nextPath = route[index + 1].PathKey;
 
-                    if (!GetNextPathSegment.Pathfind(
-                            runtimePathData,
-                            in Graph.View,
-                            segment,
-                            trafficDestinationComponent.NextSubNode,
-                            maxLength,
-                            trafficPathComponent.PathBlobRef,
-                            new PathSegment(trafficDestinationComponent.LastSubNode, trafficDestinationComponent.LastSideNode),
-                            driveDirection,
-                            trafficFixedRouteComponent.ChaseSegment.isValidSegment,
-                            out var newPath,
-                            out var breakReason))
+                    SwitchWaypoint(ref trafficPathComponent, ref trafficDestinationComponent, ref speedComponent, nextPath, 1, Graph.GetPathNodeData(nextPath, 1).Position);
+                    trafficDestinationComponent.CurrentNode = route[index + 1].TrafficNodeEntity;
+                    trafficFixedRouteComponent.RouteNodeIndex = ++index;
+
+                    // A lane change from the new lane starts on the next request.
+                    if (route[index].IsChangeLaneNode)
                     {
-                        if (breakReason != BreakReason.NewPathInvalidSegments &&
-                            breakReason != BreakReason.NotInitialized &&
-                            breakReason != BreakReason.PathJobIsntCompleted)
-                        {
-                            UnityEngine.Debug.LogError($"Failed to pathfind to the new target node. Break reason {breakReason}");
-#if UNITY_EDITOR
-                            UnityEngine.Debug.LogException(new PathfindingException($"Break reason {breakReason}."));
-#endif
-                        }
-
-                        trafficEnteringTriggerNodeTag.ValueRW = true;
                         return;
                     }
-
-                    SwitchWaypoint(
-                        in Graph,
-                        entity,
-                        ref trafficPathComponent,
-                        ref trafficDestinationComponent,
-                        ref trafficTargetDirectionComponent,
-                        ref trafficStateComponent,
-                        newPath,
-                        localTransform.Position,
-                        TrafficChangeLaneConfigReference.Config,
-                        driveDirection);
-
-                    trafficFixedRouteComponent.FixedRouteNodeIndex = nextDestingNodeIndex;
-                    trafficFixedRouteComponent.DestinationNode = targetDestinationNodeComponent.Position;
                 }
-                else
+                else if (atPathEnd)
                 {
-                    var nodeIndex = trafficDestinationComponent.TargetNode;
-
-                    if (TrafficCoreUtils.CanIdle(nodeIndex, trafficPathComponent.EndState))
-                    {
-                        StopMovement(trafficStateComponent, ref speedComponent);
-                        trafficIdleTag.ValueRW = true;
-                    }
-                    else
-                    {
-                        trafficIdleTag.ValueRW = false;
-
-                        if (TrafficCoreUtils.IsPathDone(trafficTargetDirectionComponent))
-                        {
-                            trafficEnteringTriggerNodeTag.ValueRW = true;
-                        }
-                    }
+                    // The end of the last lane: the car waits here, at the closing node.
+                    trafficFixedRouteComponent.RouteNodeIndex = trafficFixedRouteComponent.RouteLength - 1;
+                    return;
                 }
 
+                SetNextPath(ref trafficDestinationComponent, in route, trafficFixedRouteComponent.RouteNodeIndex);
+                trafficTargetDirectionComponent.Direction = 0;
                 trafficSwitchTargetNodeRequestTag.ValueRW = false;
+            }
+
+            /// <summary>
+            /// The car takes path from its route node nodeIndex on, heading for waypoint.
+            /// </summary>
+            private void SwitchWaypoint(ref TrafficPathComponent trafficPathComponent, ref TrafficDestinationComponent trafficDestinationComponent, ref SpeedComponent speedComponent, int path, int nodeIndex, float3 waypoint)
+            {
+                trafficPathComponent.CurrentGlobalPathIndex = path;
+                trafficPathComponent.LocalPathNodeIndex = math.max(nodeIndex, 0);
+                trafficPathComponent.PreviousDestination = trafficPathComponent.DestinationWayPoint;
+                trafficPathComponent.DestinationWayPoint = waypoint;
+                trafficPathComponent.PathDirection = Graph.GetPathNodeData(path, 0).ForwardNodeDirectionType;
+                speedComponent.LaneLimit = Graph.GetPathNodeData(path, math.max(nodeIndex, 0)).SpeedLimit;
+                trafficDestinationComponent.DestinationNode = RuntimePathDataRef.TryToGetConnectedNode(path);
+            }
+
+            /// <summary>
+            /// The path after route node index, if the route goes on along a connected lane.
+            /// </summary>
+            private void SetNextPath(ref TrafficDestinationComponent trafficDestinationComponent, in DynamicBuffer<FixedRouteNodeElement> route, int index)
+            {
+                var hasNext = index + 1 < route.Length - 1 && !route[index].IsChangeLaneNode;
+                trafficDestinationComponent.NextGlobalPathIndex = hasNext ? route[index + 1].PathKey : -1;
+                trafficDestinationComponent.NextDestinationNode = hasNext ? RuntimePathDataRef.TryToGetConnectedNode(route[index + 1].PathKey) : Entity.Null;
+            }
+
+            private static void StopMovement(TrafficStateComponent trafficStateComponent, ref SpeedComponent speedComponent)
+            {
+                speedComponent.Value = 0;
             }
         }
     }

@@ -50,6 +50,7 @@ namespace Unity.Entities
 
         public ref bool ValueRW => ref enabled[index];
         public bool ValueRO => enabled[index];
+        public bool IsValid => enabled != null;
     }
 
     public readonly struct EnabledRefRO<T> : IQueryTypeParameter where T : IEnableableComponent

@@ -218,6 +218,8 @@ namespace Unity.Entities
         public TSelf WithAll<T1>() { Desc.Add(Desc.All, typeof(T1)); return (TSelf)this; }
         public TSelf WithAll<T1, T2>() { Desc.Add(Desc.All, typeof(T1), typeof(T2)); return (TSelf)this; }
         public TSelf WithAll<T1, T2, T3>() { Desc.Add(Desc.All, typeof(T1), typeof(T2), typeof(T3)); return (TSelf)this; }
+        public TSelf WithAll<T1, T2, T3, T4>() { Desc.Add(Desc.All, typeof(T1), typeof(T2), typeof(T3), typeof(T4)); return (TSelf)this; }
+        public TSelf WithAllRW<T1>() { Desc.Add(Desc.All, typeof(T1)); return (TSelf)this; }
         public TSelf WithAny<T1>() { Desc.Add(Desc.Any, typeof(T1)); return (TSelf)this; }
         public TSelf WithAny<T1, T2>() { Desc.Add(Desc.Any, typeof(T1), typeof(T2)); return (TSelf)this; }
         public TSelf WithNone<T1>() { Desc.Add(Desc.None, typeof(T1)); return (TSelf)this; }
@@ -228,6 +230,7 @@ namespace Unity.Entities
         public TSelf WithDisabled<T1, T2, T3>() { Desc.Add(Desc.Disabled, typeof(T1), typeof(T2), typeof(T3)); return (TSelf)this; }
         public TSelf WithPresent<T1>() { Desc.Add(Desc.Present, typeof(T1)); return (TSelf)this; }
         public TSelf WithPresentRW<T1>() { Desc.Add(Desc.Present, typeof(T1)); return (TSelf)this; }
+        public TSelf WithPresentRW<T1, T2>() { Desc.Add(Desc.Present, typeof(T1), typeof(T2)); return (TSelf)this; }
         public TSelf WithAbsent<T1>() { Desc.Add(Desc.Absent, typeof(T1)); return (TSelf)this; }
     }
 }

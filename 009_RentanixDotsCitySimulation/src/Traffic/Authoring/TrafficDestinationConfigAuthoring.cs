@@ -9,13 +9,18 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
         [SerializeField, Tooltip("What a car does with no path to take: idle, or go back to the pool")]
         private NoDestinationReactType noDestinationReact = NoDestinationReactType.Idle;
 
+        [SerializeField, Tooltip("How close a car on a custom route comes to its end point to complete it")]
+        private float minDistanceToTargetRouteNode = 2f;
+
         private class TrafficDestinationConfigAuthoringBaker : Baker<TrafficDestinationConfigAuthoring>
         {
             public override void Bake(TrafficDestinationConfigAuthoring authoring)
             {
                 var entity = CreateAdditionalEntity(TransformUsageFlags.None);
                 using var builder = new BlobBuilder(Allocator.Temp);
-                builder.ConstructRoot<TrafficDestinationConfig>().NoDestinationReact = authoring.noDestinationReact;
+                ref var config = ref builder.ConstructRoot<TrafficDestinationConfig>();
+                config.NoDestinationReact = authoring.noDestinationReact;
+                config.MinDistanceToTargetRouteNode = authoring.minDistanceToTargetRouteNode;
                 AddComponent(entity, new TrafficDestinationConfigReference { Config = builder.CreateBlobAssetReference<TrafficDestinationConfig>(Allocator.Persistent) });
             }
         }

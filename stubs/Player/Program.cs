@@ -31,7 +31,7 @@ namespace DotsCity.Player
 
     public sealed class PlayerOptions
     {
-        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS [--car-route X,Y,Z]] [--pedestrians N]] [--nordedex URL]";
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS [--density N] [--zone X,Y,Z,R] [--car-route X,Y,Z]] [--pedestrians N]] [--sound] [--nordedex URL]";
 
         public int Frames { get; private set; } = 300;
         public float FrameTime { get; private set; } = 1f / 60f;
@@ -40,7 +40,10 @@ namespace DotsCity.Player
         public int Traffic { get; private set; }
         public int Pedestrians { get; private set; }
         public Vector3? CarRoute { get; private set; }
+        public bool Sound { get; private set; }
         public string NordeDex { get; private set; }
+        public int Density { get; private set; }
+        public Unity.Mathematics.float4? Zone { get; private set; }
 
         public static PlayerOptions Parse(string[] args)
         {
@@ -80,8 +83,19 @@ namespace DotsCity.Player
                         options.CarRoute = point;
                         i++;
                         break;
+                    case "--density" when int.TryParse(value, out var density) && density >= 0:
+                        options.Density = density;
+                        i++;
+                        break;
+                    case "--zone" when value != null && GameTrafficRun.ParseZone(value) != null:
+                        options.Zone = GameTrafficRun.ParseZone(value);
+                        i++;
+                        break;
                     case "--save-roads":
                         options.SaveRoads = true;
+                        break;
+                    case "--sound":
+                        options.Sound = true;
                         break;
                     default:
                         return null;
@@ -89,8 +103,13 @@ namespace DotsCity.Player
             }
 
             // Replacing the roads under traffic needs the next-path map, which waits for the
-            // pedestrian spawn settings that come with the pedestrians. A car route needs cars.
-            return ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) || (options.CarRoute != null && options.Traffic == 0) ? null : options;
+            // pedestrian spawn settings that come with the pedestrians. Density, zone and car route need cars.
+            if ((options.Density > 0 || options.Zone != null || options.CarRoute != null) && options.Traffic == 0)
+            {
+                return null;
+            }
+
+            return ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) ? null : options;
         }
 
         private static bool TryParsePoint(string value, out Vector3 point)

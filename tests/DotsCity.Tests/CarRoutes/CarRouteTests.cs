@@ -55,12 +55,12 @@ namespace DotsCity.Tests.CarRoutes
             city.Traffic.City.Frames(3);
             var route = city.Service.GetPathBuffer(car).AsNativeArray().ToArray();
             var driven = new List<int>();
-            RoadGenerationTests.FramesUntil(city.Traffic.City, () =>
+            for (int i = 0; i < 2000 && city.Service.GetStatus(car) != PathStatus.Complete; i++)
             {
                 var path = city.Traffic.Get<TrafficPathComponent>(car).CurrentGlobalPathIndex;
                 if (driven.LastOrDefault(-1) != path) driven.Add(path);
-                return city.Service.GetStatus(car) == PathStatus.Complete;
-            });
+                city.Traffic.City.Frames(1);
+            }
 
             city.Traffic.City.Frames(30);
             Assert.Equal(new[] { PathStatus.Found, PathStatus.OnTheWay, PathStatus.NearlyCompleted, PathStatus.Complete }, city.Of(car));

@@ -63,6 +63,7 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
 
             private void Execute(ref TrafficDestinationComponent trafficDestinationComponent,
                 ref TrafficPathComponent trafficPathComponent,
+                ref TrafficChangeLaneComponent trafficChangeLaneComponent,
                 ref TrafficFixedRouteComponent trafficFixedRouteComponent,
                 ref TrafficTargetDirectionComponent targetDirectionComponent,
                 ref SpeedComponent speedComponent,
@@ -70,11 +71,7 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
                 EnabledRefRW<TrafficSwitchTargetNodeRequestTag> trafficIntersectionEventTagRW
                 )
             {
-                // The car heads for the lane-change point until its waypoint is a route node of
-                // the new lane again.
-                var waypoint = Graph.GetPathNodeData(trafficPathComponent.CurrentGlobalPathIndex, trafficPathComponent.LocalPathNodeIndex).Position;
-
-                if (!trafficPathComponent.DestinationWayPoint.Equals(waypoint))
+                if (!trafficChangeLaneComponent.ReachedTarget)
                     return;
 
                 // Clearing the event tag takes the entity out of both the query and the job
@@ -86,13 +83,13 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
                 if (trafficIntersectionEventTagRW.IsValid)
                     trafficIntersectionEventTagRW.ValueRW = true;
 
-                var waypoints = FixedRouteNodeLookup[trafficFixedRouteComponent.RouteEntity];
-                var routeProgress = trafficFixedRouteComponent.RouteNodeIndex;
-
-                // The switch to the next node takes the lane after the new one.
+                // The car drives the new lane on; the switch to the next node takes the lane after
+                // it from the route.
                 trafficDestinationComponent.NextGlobalPathIndex = -1;
                 targetDirectionComponent.Direction = 0;
-                speedComponent.LaneLimit = Graph.GetPathNodeData(waypoints[math.min(routeProgress + 1, waypoints.Length - 1)].PathKey, 0).SpeedLimit;
+                trafficChangeLaneComponent.ReachedTarget = false;
+                trafficChangeLaneComponent.Complete = true;
+                speedComponent.LaneLimit = Graph.GetPathNodeData(trafficPathComponent.CurrentGlobalPathIndex, trafficPathComponent.LocalPathNodeIndex).SpeedLimit;
             }
         }
     }

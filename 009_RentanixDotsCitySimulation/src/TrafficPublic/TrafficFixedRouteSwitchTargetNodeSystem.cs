@@ -44,6 +44,7 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
                 WorldTransformLookup = SystemAPI.GetComponentLookup<LocalToWorld>(true),
                 TrafficNodeSettingsLookup = SystemAPI.GetComponentLookup<TrafficNodeSettingsComponent>(true),
                 FixedRouteNodeLookup = SystemAPI.GetBufferLookup<FixedRouteNodeElement>(true),
+                ChangeLaneLookup = SystemAPI.GetComponentLookup<TrafficChangeLaneComponent>(),
                 Graph = SystemAPI.GetSingleton<Road.PathGraphSystem.Singleton>(),
                 RuntimePathDataRef = SystemAPI.GetSingleton<TrafficNodeResolverSystem.RuntimePathDataRef>(),
                 TrafficChangeLaneConfigReference = SystemAPI.GetSingleton<TrafficChangeLaneConfigReference>(),
@@ -70,6 +71,8 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
 
             [ReadOnly]
             public BufferLookup<FixedRouteNodeElement> FixedRouteNodeLookup;
+
+            public ComponentLookup<TrafficChangeLaneComponent> ChangeLaneLookup;
 
             [ReadOnly]
             public TrafficNodeResolverSystem.RuntimePathDataRef RuntimePathDataRef;
@@ -128,14 +131,21 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
                 if (route[index].IsChangeLaneNode && index + 1 < trafficFixedRouteComponent.RouteLength - 1)
                 {
                     // Starts the lane change: the car heads for a point of the parallel lane ahead
-                    // and follows that lane from there; TrafficFixedRouteChangeLaneReachedSystem
-                    // ends it.
+                    // and follows that lane from there; once TrafficChangeLaneTargetSystem finds
+                    // the point reached, TrafficFixedRouteChangeLaneReachedSystem ends it.
                     var targetPath = route[index + 1].PathKey;
                     var distance = TrafficChangeLaneConfigReference.Config.Value.ChangeLaneDistance;
                     var point = Graph.GetPositionOnRoad(targetPath, localTransform.Position, distance, out var nodeIndex);
 
                     SwitchWaypoint(ref trafficPathComponent, ref trafficDestinationComponent, ref speedComponent, targetPath, nodeIndex - 1, point);
                     trafficDestinationComponent.CurrentNode = RuntimePathDataRef.TryToGetSourceNode(targetPath);
+                    trafficDestinationComponent.Destination = point;
+                    var changeLane = ChangeLaneLookup[entity];
+                    changeLane.TargetPathGlobalIndex = targetPath;
+                    changeLane.Destination = point;
+                    changeLane.ReachedTarget = false;
+                    changeLane.Complete = false;
+                    ChangeLaneLookup[entity] = changeLane;
                     CommandBuffer.SetComponentEnabled<TrafficChangingLaneEventTag>(entity, true);
                 }
                 else if (atPathEnd && index + 1 < trafficFixedRouteComponent.RouteLength - 1)

@@ -19,17 +19,18 @@ namespace DotsCity.Tests.CarRoutes
 {
     public class CarRouteTests
     {
-        /// <summary>A four-way crossroad at (10, 0, 10) with four dead ends, cars, and the custom path service in the scene.</summary>
+        /// <summary>A four-way crossroad at (10, 0, 10) with four dead ends, lanes each way, cars, and the custom path service in the scene.</summary>
         private sealed class RouteCity : System.IDisposable
         {
             public readonly TrafficTests.TrafficCity Traffic;
             public readonly TrafficCustomPathService Service;
             public readonly List<(Entity, PathStatus)> Statuses = new List<(Entity, PathStatus)>();
 
-            public RouteCity(int cars, int agentLimit = 50)
+            public RouteCity(int cars, int agentLimit = 50, int lanes = 1)
             {
                 var roads = RoadGenerationTests.Roads(new[] { new Vector3(-90, 0, 10), new Vector3(110, 0, 10) }, new[] { new Vector3(10, 0, -90), new Vector3(10, 0, 110) });
-                Traffic = new TrafficTests.TrafficCity(cars, roads, configs: go => go.AddComponent<TrafficChangeLaneConfigAuthoring>());
+                Traffic = new TrafficTests.TrafficCity(cars, roads, configs: go => go.AddComponent<TrafficChangeLaneConfigAuthoring>(),
+                    generatorSetup: g => RoadScene.SetField(g, "laneCount", lanes));
                 Service = CityWorld.Add<TrafficCustomPathService>("Traffic Custom Path Service", s => RoadScene.SetField(s, "limitAgentCount", agentLimit));
                 Service.OnStatusUpdated += (entity, status) =>
                 {
@@ -47,13 +48,15 @@ namespace DotsCity.Tests.CarRoutes
         [Fact]
         public void ACarSentToARoadPointFollowsItsRouteNodeByNodeAndReportsEachStatus()
         {
-            using var city = new RouteCity(1);
+            using var city = new RouteCity(1, lanes: 2);
             var car = city.Traffic.Cars.Single();
             Assert.Equal(0, city.Traffic.Get<TrafficPathComponent>(car).CurrentGlobalPathIndex);
 
-            city.Service.SetFollowPath(car, new float3(13, 0, 90));
+            // The outer northbound lane: the car turns into the inner one and changes lanes.
+            city.Service.SetFollowPath(car, new float3(17, 0, 90));
             city.Traffic.City.Frames(3);
             var route = city.Service.GetPathBuffer(car).AsNativeArray().ToArray();
+            Assert.Single(route, n => n.IsChangeLaneNode);
             var driven = new List<int>();
             for (int i = 0; i < 2000 && city.Service.GetStatus(car) != PathStatus.Complete; i++)
             {
@@ -65,8 +68,8 @@ namespace DotsCity.Tests.CarRoutes
             city.Traffic.City.Frames(30);
             Assert.Equal(new[] { PathStatus.Found, PathStatus.OnTheWay, PathStatus.NearlyCompleted, PathStatus.Complete }, city.Of(car));
             Assert.Equal(route.Take(route.Length - 1).Select(n => n.PathKey), driven);
-            Assert.Equal(new float3(12, 0, 90), route.Last().Position);
-            Assert.True(math.distance(city.Traffic.Get<LocalTransform>(car).Position, new float3(12, 0, 90)) < 2);
+            Assert.Equal(new float3(16, 0, 90), route.Last().Position);
+            Assert.True(math.distance(city.Traffic.Get<LocalTransform>(car).Position, new float3(16, 0, 90)) < 2);
             Assert.Equal(0, city.Traffic.Get<Rentanix.DotsCity.Simulation.Car.SpeedComponent>(car).Value);
         }
 

@@ -22,6 +22,7 @@ namespace DotsCity.Player
         private readonly TextWriter output;
         private RoadSceneRun roads;
         private CarRouteRun carRoute;
+        private AstarScene astar;
         private bool traffic;
         private bool pedestrians;
         private GameTrafficRun game;
@@ -73,6 +74,11 @@ namespace DotsCity.Player
             {
                 carRoute = new CarRouteRun(output, World, options.CarRoute.Value);
             }
+
+            if (options.Astar)
+            {
+                astar = AstarScene.Build(Rentanix.DotsCity.RuntimeRoad.RuntimeRoadManagerCustom.Instance, false);
+            }
         }
 
         /// <summary>The authoring objects of the city's sub-scene, baked into the world when it loads.</summary>
@@ -112,6 +118,7 @@ namespace DotsCity.Player
                 {
                     PrintFrame();
                     roads?.PrintLights();
+                    astar?.Print(output);
                     if (traffic) TrafficScene.Print(output, World);
                     if (pedestrians) PedestrianScene.Print(output, World);
                     if (sound != null) SoundScene.Print(output, sound);
@@ -119,6 +126,7 @@ namespace DotsCity.Player
             }
 
             roads?.Finish();
+            astar?.Print(output);
         }
 
         private void PrintGroups()

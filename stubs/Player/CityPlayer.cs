@@ -25,6 +25,7 @@ namespace DotsCity.Player
         private AstarScene astar;
         private bool traffic;
         private bool pedestrians;
+        private System.Collections.Generic.List<string[]> pedestrianNodes;
         private GameTrafficRun game;
         private Rentanix.DotsCity.Core.Sound.BuiltInSoundService sound;
 
@@ -75,6 +76,12 @@ namespace DotsCity.Player
                 carRoute = new CarRouteRun(output, World, options.CarRoute.Value);
             }
 
+            if (options.PedestrianNodes != null)
+            {
+                using var reader = File.OpenText(options.PedestrianNodes);
+                pedestrianNodes = PedestrianNodesScene.Read(reader);
+            }
+
             if (options.Astar)
             {
                 astar = AstarScene.Build(Rentanix.DotsCity.RuntimeRoad.RuntimeRoadManagerCustom.Instance, false);
@@ -113,6 +120,11 @@ namespace DotsCity.Player
                 roads?.Frame();
                 carRoute?.Frame();
                 game?.Frame();
+
+                if (pedestrianNodes != null && PedestrianNodesScene.Place(output, World, pedestrianNodes))
+                {
+                    pedestrianNodes = null;
+                }
 
                 if (i == frames - 1 || (i + 1) % 60 == 0)
                 {

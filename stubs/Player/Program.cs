@@ -31,7 +31,7 @@ namespace DotsCity.Player
 
     public sealed class PlayerOptions
     {
-        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS [--density N] [--zone X,Y,Z,R] [--car-route X,Y,Z]] [--pedestrians N] [--astar]] [--sound] [--nordedex URL]";
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS [--density N] [--zone X,Y,Z,R] [--car-route X,Y,Z]] [--pedestrians N [--ped-nodes FILE]] [--astar]] [--sound] [--nordedex URL]";
 
         public int Frames { get; private set; } = 300;
         public float FrameTime { get; private set; } = 1f / 60f;
@@ -40,6 +40,7 @@ namespace DotsCity.Player
         public int Traffic { get; private set; }
         public int Pedestrians { get; private set; }
         public Vector3? CarRoute { get; private set; }
+        public string PedestrianNodes { get; private set; }
         public bool Sound { get; private set; }
         public bool Astar { get; private set; }
         public string NordeDex { get; private set; }
@@ -84,6 +85,10 @@ namespace DotsCity.Player
                         options.CarRoute = point;
                         i++;
                         break;
+                    case "--ped-nodes" when value != null:
+                        options.PedestrianNodes = value;
+                        i++;
+                        break;
                     case "--density" when int.TryParse(value, out var density) && density >= 0:
                         options.Density = density;
                         i++;
@@ -113,7 +118,7 @@ namespace DotsCity.Player
                 return null;
             }
 
-            return ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0 || options.Astar) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) ? null : options;
+            return (options.PedestrianNodes != null && options.Pedestrians == 0) || ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0 || options.Astar) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) ? null : options;
         }
 
         private static bool TryParsePoint(string value, out Vector3 point)

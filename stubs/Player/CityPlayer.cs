@@ -53,6 +53,7 @@ namespace DotsCity.Player
             AddInactive<SubScene>("EntitySubScene", subScene =>
             {
                 BuildSubScene(subScene.Content);
+                if (options.Pedestrians > 0 && !options.Sound) new GameObject("General Settings").AddComponent<Rentanix.DotsCity.Simulation.Config.CommonGeneralSettingsAuthoring>().transform.SetParent(subScene.Content, false);
                 if (options.Traffic > 0) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
                 if (options.Sound) SoundScene.BuildSubScene(subScene.Content);
                 if (options.Sound) LevelScene.BuildSubScene(subScene.Content);

@@ -2,6 +2,7 @@ using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Hybrid.Core;
 using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Npc.Navigation;
+using Rentanix.DotsCity.Simulation.Pedestrian.Authoring;
 using Rentanix.DotsCity.Simulation.Pedestrian.State;
 using Unity.Collections;
 using Unity.Entities;
@@ -23,6 +24,9 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         [SerializeField] private float walkingSpeed = 1.4f;
         [SerializeField] private float runningSpeed = 3.5f;
         [SerializeField] private float rotationSpeed = 10f;
+        [SerializeField] private float colliderRadius = 0.3f;
+        [SerializeField] private NpcSkinType skinType = NpcSkinType.RigShowOnlyInView;
+        [SerializeField] private NpcRigType rigType = NpcRigType.HybridLegacy;
         [SerializeField] private float achieveDistance = 0.5f;
         [SerializeField] private bool lerpRotation = true;
         [SerializeField] private bool invokeSpawnEvent;
@@ -45,6 +49,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         private BlobAssetReference<TalkSpawnSettings> talkSpawnSettings;
         private BlobAssetReference<TriggerConfig> triggerConfig;
         private BlobAssetReference<BenchConfig> benchConfig;
+        private BlobAssetReference<MiscConversionSettings> miscConversionSettings;
 
         public int MinPedestrianCount { get => minPedestrianCount; set => minPedestrianCount = value; }
 
@@ -70,6 +75,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             {
                 ref var settings = ref builder.ConstructRoot<PedestrianSettings>();
                 settings.LerpRotation = lerpRotation;
+                settings.SkinType = skinType;
+                settings.RigType = rigType;
                 pedestrianSettings = builder.CreateBlobAssetReference<PedestrianSettings>(Allocator.Persistent);
             }
 
@@ -139,6 +146,12 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 benchConfig = builder.CreateBlobAssetReference<BenchConfig>(Allocator.Persistent);
             }
 
+            using (var builder = new BlobBuilder(Allocator.Temp))
+            {
+                builder.ConstructRoot<MiscConversionSettings>();
+                miscConversionSettings = builder.CreateBlobAssetReference<MiscConversionSettings>(Allocator.Persistent);
+            }
+
             var config = entityManager.CreateEntity();
             entityManager.AddComponentData(config, new PedestrianSpawnSettingsReference { Config = spawnSettings });
             entityManager.AddComponentData(config, new PedestrianSettingsReference { Config = pedestrianSettings });
@@ -148,6 +161,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             entityManager.AddComponentData(config, new TalkSpawnSettingsReference { Config = talkSpawnSettings });
             entityManager.AddComponentData(config, new TriggerConfigReference { Config = triggerConfig });
             entityManager.AddComponentData(config, new BenchConfigReference { Config = benchConfig });
+            entityManager.AddComponentData(config, new MiscConversionSettingsReference { Config = miscConversionSettings });
             entityManager.AddComponentData(config, new CommonStateData { IdleStates = ActionState.Idle | ActionState.WaitForGreenLight | ActionState.Sitting });
             entityManager.AddBuffer<PedestrianEntityPrefabContainer>(config).Add(new PedestrianEntityPrefabContainer { PrefabEntity = CreatePrefab(entityManager) });
 
@@ -157,6 +171,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             Bind(entityManager, ActionState.MovingToNextTargetPoint, MovementState.Walking);
             Bind(entityManager, ActionState.CrossingTheRoad, MovementState.Walking);
 
+            World.DefaultGameObjectInjectionWorld.GetExistingSystemManaged<PedestrianEntityRuntimeConversionSystem>().Enabled = true;
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<SpawnEventSystem, SpawnerGroup>();
             DefaultWorldUtils.CreateAndAddSystemManaged<PedestrianEntitySpawnerSystem, SpawnerGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<ProcessDefaultNodeSystem, SimulationGroup>();
@@ -213,6 +228,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 talkSpawnSettings.Dispose();
                 triggerConfig.Dispose();
                 benchConfig.Dispose();
+                miscConversionSettings.Dispose();
             }
         }
 
@@ -223,52 +239,14 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         }
 
         /// <summary>
-        /// The runtime pedestrian: a walker with its state, destination and the tags the pedestrian systems switch.
+        /// The pedestrian prefab as its authoring gives it, a walker of the collider radius and speeds; the runtime
+        /// conversion gives it the rest (PedestrianEntityRuntimeConversionSystem, PedestrianEntityBakingUtils).
         /// </summary>
         private Entity CreatePrefab(EntityManager entityManager)
         {
-            var prefab = entityManager.CreateEntity(
-                typeof(Prefab), typeof(LocalTransform), typeof(LocalToWorld), typeof(PedestrianMovementSettings), typeof(PedestrianCommonSettings),
-                typeof(DestinationComponent), typeof(DestinationDistanceComponent), typeof(StateComponent), typeof(NextStateComponent),
-                typeof(NavAgentComponent), typeof(NavAgentSteeringComponent), typeof(AliveTag), typeof(PooledEventTag), typeof(HasTargetTag),
-                typeof(IdleTag), typeof(ReachTargetTag), typeof(ProcessEnterDefaultNodeTag), typeof(CrosswalkIdleTag), typeof(HasSkinTag),
-                typeof(CollisionComponent), typeof(AntistuckActivateTag), typeof(AntistuckDeactivateTag), typeof(AntistuckDestinationComponent),
-                typeof(NpcTag), typeof(HealthComponent), typeof(ProcessHitReactionTag), typeof(CopyTransformToGameObject),
-                typeof(AnimationStateComponent), typeof(UpdateCustomAnimationTag), typeof(ExitCustomAnimationTag));
-
+            var prefab = entityManager.CreateEntity(typeof(Prefab), typeof(LocalTransform), typeof(StateComponent), typeof(CircleColliderComponent), typeof(PedestrianMovementSettings));
+            entityManager.SetComponentData(prefab, new CircleColliderComponent { Radius = colliderRadius });
             entityManager.SetComponentData(prefab, new PedestrianMovementSettings { WalkingValue = walkingSpeed, RunningValue = runningSpeed, RotationSpeed = rotationSpeed });
-            entityManager.SetComponentEnabled<PooledEventTag>(prefab, false);
-            entityManager.SetComponentEnabled<IdleTag>(prefab, false);
-            entityManager.SetComponentEnabled<ReachTargetTag>(prefab, false);
-            entityManager.SetComponentEnabled<ProcessEnterDefaultNodeTag>(prefab, false);
-            entityManager.SetComponentEnabled<CrosswalkIdleTag>(prefab, false);
-            entityManager.SetComponentEnabled<HasSkinTag>(prefab, false);
-            entityManager.SetComponentEnabled<AntistuckActivateTag>(prefab, false);
-            entityManager.SetComponentEnabled<AntistuckDeactivateTag>(prefab, false);
-            entityManager.SetComponentEnabled<ProcessHitReactionTag>(prefab, false);
-            entityManager.SetComponentEnabled<CopyTransformToGameObject>(prefab, false);
-            entityManager.SetComponentEnabled<UpdateCustomAnimationTag>(prefab, false);
-            entityManager.SetComponentEnabled<ExitCustomAnimationTag>(prefab, false);
-
-            if (triggerSupport)
-            {
-                entityManager.AddComponent<TriggerConsumerTag>(prefab);
-            }
-
-            if (benchSystemSupport)
-            {
-                entityManager.AddComponent<SeatAchievedTargetTag>(prefab);
-                entityManager.AddComponent<BenchWaitForExitTag>(prefab);
-                entityManager.SetComponentEnabled<SeatAchievedTargetTag>(prefab, false);
-                entityManager.SetComponentEnabled<BenchWaitForExitTag>(prefab, false);
-            }
-
-            if (invokeSpawnEvent)
-            {
-                entityManager.AddComponent<SpawnEventTag>(prefab);
-                entityManager.SetComponentEnabled<SpawnEventTag>(prefab, false);
-            }
-
             return prefab;
         }
     }

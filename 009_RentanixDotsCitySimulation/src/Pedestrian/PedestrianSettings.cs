@@ -12,5 +12,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         public bool LerpRotationInView;
         public bool AlignYAxis;
         public float YAxisLerpSpeed;
+        public NpcSkinType SkinType;
+        public NpcRigType RigType;
     }
 }

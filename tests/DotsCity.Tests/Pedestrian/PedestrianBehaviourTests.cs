@@ -40,6 +40,55 @@ namespace DotsCity.Tests.Pedestrian
         }
 
         [Fact]
+        public void ThePedestrianPrefabIsConvertedWithTheComponentsOfItsSettingsAndSkinType()
+        {
+            Entity Prefab(CityWorld city, NpcSkinType skin, NpcRigType rig, bool triggers)
+            {
+                PedestrianTests.GeneralSettings();
+                CityWorld.Add<PedestrianInitializer>("Pedestrians", p =>
+                {
+                    p.MinPedestrianCount = 0;
+                    RoadScene.SetField(p, "skinType", skin);
+                    RoadScene.SetField(p, "rigType", rig);
+                    RoadScene.SetField(p, "triggerSupport", triggers);
+                });
+                CityWorld.Add<Rentanix.DotsCity.Core.Bootstrap.SceneBootstrapBase>("Bootstrap");
+                city.Frames(2);
+                var container = city.EntityManager.CreateEntityQuery(typeof(PedestrianEntityPrefabContainer)).GetSingletonBuffer<PedestrianEntityPrefabContainer>();
+                return container[0].PrefabEntity;
+            }
+
+            using (var city = new CityWorld())
+            {
+                var manager = city.EntityManager;
+                var prefab = Prefab(city, NpcSkinType.RigShowOnlyInView, NpcRigType.HybridLegacy, true);
+
+                Assert.True(manager.HasComponent<Prefab>(prefab));
+                Assert.Equal(0.3f, manager.GetComponentData<CircleColliderComponent>(prefab).Radius);
+                Assert.Equal(1.4f, manager.GetComponentData<PedestrianMovementSettings>(prefab).WalkingValue);
+                Assert.True(manager.HasComponent<DestinationComponent>(prefab) && manager.HasComponent<NextStateComponent>(prefab) && manager.HasComponent<HealthComponent>(prefab));
+                Assert.True(manager.IsComponentEnabled<AliveTag>(prefab));
+                Assert.False(manager.IsComponentEnabled<PooledEventTag>(prefab));
+                Assert.False(manager.IsComponentEnabled<IdleTag>(prefab));
+                Assert.False(manager.IsComponentEnabled<HasSkinTag>(prefab));
+                Assert.False(manager.IsComponentEnabled<SeatAchievedTargetTag>(prefab));
+                Assert.True(manager.HasComponent<TriggerConsumerTag>(prefab));
+                Assert.False(manager.HasComponent<HybridShapeTag>(prefab));
+            }
+
+            using (var city = new CityWorld())
+            {
+                var manager = city.EntityManager;
+                var prefab = Prefab(city, NpcSkinType.NoSkin, NpcRigType.HybridShapeGPU, false);
+
+                Assert.False(manager.HasComponent<HasSkinTag>(prefab));
+                Assert.False(manager.HasComponent<TriggerConsumerTag>(prefab));
+                Assert.False(manager.IsComponentEnabled<HybridShapeTag>(prefab));
+                Assert.Equal(EntityWorldType.PureEntity, manager.GetSharedComponent<WorldEntitySharedType>(prefab).EntityWorldType);
+            }
+        }
+
+        [Fact]
         public void AHitPedestrianReactsOnceAndAKilledOneTurnsIntoARagdollOnce()
         {
             using var city = City(1);

@@ -27,6 +27,7 @@ namespace DotsCity.Tests.Pedestrian
         internal static CityWorld City(int pedestrians, bool spawnEvents = false, bool? npcHashMap = null)
         {
             var city = new CityWorld();
+            GeneralSettings();
 
             if (npcHashMap.HasValue)
             {
@@ -169,6 +170,10 @@ namespace DotsCity.Tests.Pedestrian
         }
 
         /// <summary>The scene's NPC common config, baked from the subscene.</summary>
+        /// <summary>The city's general settings in a sub-scene, which the pedestrian prefab's runtime conversion reads.</summary>
+        internal static void GeneralSettings() => CityWorld.Add<SubScene>("General Settings SubScene", subScene =>
+            new GameObject("General Settings").AddComponent<Rentanix.DotsCity.Simulation.Config.CommonGeneralSettingsAuthoring>().transform.SetParent(subScene.Content, false));
+
         private static void NpcConfig(bool registerHashmap) => CityWorld.Add<SubScene>("EntitySubScene", subScene =>
         {
             var settings = ScriptableObject.CreateInstance<NpcCommonSettingsConfig>();

@@ -38,6 +38,7 @@ namespace DotsCity.Tests.Traffic
             public TrafficCity(int cars, List<RoadSceneUtils.RawPathData> roads, float spawnDistance = 20, float maxSpeed = 60, System.Action<GameObject> configs = null, bool pedestrians = false, System.Action<RuntimeRawSceneManager> generatorSetup = null)
             {
                 CityWorld.Add<TrafficInitializer>("Traffic Initializer");
+                if (pedestrians) Pedestrian.PedestrianTests.GeneralSettings();
                 if (pedestrians) CityWorld.Add<PedestrianInitializer>("Pedestrian Initializer", p => p.MinPedestrianCount = 2);
                 CityWorld.Add<SceneBootstrapBase>("Bootstrap");
                 CityWorld.Add<SubScene>("EntitySubScene", subScene =>

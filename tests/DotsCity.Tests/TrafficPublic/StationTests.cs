@@ -17,6 +17,7 @@ namespace DotsCity.Tests.TrafficPublic
         public void APedestrianReachingAStationNodeQueuesThereAndTakesAPlace()
         {
             using var city = new CityWorld();
+            Pedestrian.PedestrianTests.GeneralSettings();
             CityWorld.Add<PedestrianInitializer>("Pedestrians", p =>
             {
                 p.MinPedestrianCount = 0;

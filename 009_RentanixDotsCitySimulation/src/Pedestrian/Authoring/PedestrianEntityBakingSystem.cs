@@ -1,6 +1,5 @@
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Simulation.Config;
-using Rentanix.DotsCity.Simulation.Pedestrian.Addressable;
 using Rentanix.DotsCity.Simulation.Pedestrian.Components.Data;
 using Unity.Collections;
 using Unity.Entities;

@@ -1,5 +1,4 @@
 using Rentanix.DotsCity.Core;
-using Rentanix.DotsCity.Core.Road;
 using Rentanix.DotsCity.Events;
 using Rentanix.DotsCity.Simulation.Config;
 using Rentanix.DotsCity.Simulation.Navigation;

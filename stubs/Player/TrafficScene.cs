@@ -4,6 +4,7 @@ using System.Linq;
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Simulation.Car;
 using Rentanix.DotsCity.Simulation.Npc.Authoring;
+using Rentanix.DotsCity.Simulation.Pedestrian;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Rentanix.DotsCity.Simulation.Traffic.Authoring;
 using Unity.Collections;
@@ -32,7 +33,7 @@ namespace DotsCity.Player
             RoadScene.SetField(settings.gameObject.AddComponent<NpcCommonConfigAuthoring>(), "npcCommonSettingsConfig", npc);
         }
 
-        /// <summary>How many cars drive, wait behind an obstacle, a light or a crossing pedestrian, or idle, and each car's lane, place and speed.</summary>
+        /// <summary>How many cars drive, wait behind an obstacle, a light or a crossing pedestrian, or idle, each car's lane, place, speed and lane change, and the pedestrians colliding with a car.</summary>
         public static void Print(TextWriter output, World world)
         {
             var entityManager = world.EntityManager;
@@ -49,6 +50,14 @@ namespace DotsCity.Player
                 reason += entityManager.GetComponentData<TrafficNpcObstacleComponent>(car).HasObstacle ? " for a pedestrian" : "";
                 reason += entityManager.IsComponentEnabled<TrafficChangingLaneEventTag>(car) ? $" changing to path {entityManager.GetComponentData<TrafficChangeLaneComponent>(car).TargetPathGlobalIndex}" : "";
                 output.WriteLine($"  car {car.Index} on path {entityManager.GetComponentData<TrafficPathComponent>(car).CurrentGlobalPathIndex} at {(Vector3)entityManager.GetComponentData<LocalTransform>(car).Position} {entityManager.GetComponentData<SpeedComponent>(car).Value * 3.6f:0} km/h{reason}{(entityManager.IsComponentEnabled<TrafficIdleTag>(car) ? " idle" : "")}");
+            }
+
+            foreach (var pedestrian in entityManager.CreateEntityQuery(typeof(HasCollisionTag)).ToEntityArray(Allocator.Temp))
+            {
+                if (entityManager.IsComponentEnabled<HasCollisionTag>(pedestrian))
+                {
+                    output.WriteLine($"  pedestrian {pedestrian.Index} collides with the car at {(Vector3)entityManager.GetComponentData<CollisionComponent>(pedestrian).CollidablePosition}");
+                }
             }
         }
     }

@@ -1,4 +1,5 @@
 using Rentanix.DotsCity.Core;
+using Rentanix.DotsCity.Simulation.Car;
 using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Rentanix.DotsCity.Simulation.Traffic.Obstacle;
@@ -28,6 +29,7 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficChangeLaneSystem, TrafficSimulationGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficChangeLaneTargetSystem, TrafficLateSimulationGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<NpcHashMapSystem, HashMapGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<CarHashMapSystem, HashMapGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficNpcCalculateObstacleSystem, HashMapGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficSpeedRotationSystem, PreEarlyJobGroup>();
 

@@ -27,12 +27,18 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         [SerializeField] private bool invokeSpawnEvent;
         [SerializeField] private bool trafficPublicSupport;
         [SerializeField] private float antistuckTargetPointOffset = 3f;
+        [SerializeField] private float colliderRadius = 0.3f;
+        [SerializeField] private float navMaxDistanceToObstacle = 10f;
+        [SerializeField] private float navMaxHeightDiff = 2f;
+        [SerializeField] private float navRecalcFrequency = 1f;
+        [SerializeField] private float navObstacleThresholdDistance = 1f;
 
         private BlobAssetReference<PedestrianSpawnSettings> spawnSettings;
         private BlobAssetReference<PedestrianSettings> pedestrianSettings;
         private BlobAssetReference<DestinationConfig> destinationConfig;
         private BlobAssetReference<PedestrianGeneralSettingsData> generalSettings;
         private BlobAssetReference<AntistuckConfig> antistuckConfig;
+        private BlobAssetReference<NavAgentConfig> navAgentConfig;
 
         public int MinPedestrianCount { get => minPedestrianCount; set => minPedestrianCount = value; }
 
@@ -83,12 +89,23 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 antistuckConfig = builder.CreateBlobAssetReference<AntistuckConfig>(Allocator.Persistent);
             }
 
+            using (var builder = new BlobBuilder(Allocator.Temp))
+            {
+                ref var nav = ref builder.ConstructRoot<NavAgentConfig>();
+                nav.MaxDistanceToObstacleSQ = navMaxDistanceToObstacle * navMaxDistanceToObstacle;
+                nav.MaxHeightDiff = navMaxHeightDiff;
+                nav.RecalcFrequency = navRecalcFrequency;
+                nav.ObstacleThresholdDistanceSQ = navObstacleThresholdDistance * navObstacleThresholdDistance;
+                navAgentConfig = builder.CreateBlobAssetReference<NavAgentConfig>(Allocator.Persistent);
+            }
+
             var config = entityManager.CreateEntity();
             entityManager.AddComponentData(config, new PedestrianSpawnSettingsReference { Config = spawnSettings });
             entityManager.AddComponentData(config, new PedestrianSettingsReference { Config = pedestrianSettings });
             entityManager.AddComponentData(config, new DestinationConfigReference { Config = destinationConfig });
             entityManager.AddComponentData(config, new PedestrianGeneralSettingsReference { Config = generalSettings });
             entityManager.AddComponentData(config, new AntistuckConfigReference { Config = antistuckConfig });
+            entityManager.AddComponentData(config, new NavAgentConfigReference { Config = navAgentConfig });
             entityManager.AddComponentData(config, new CommonStateData { IdleStates = ActionState.Idle | ActionState.WaitForGreenLight | ActionState.Sitting });
             entityManager.AddBuffer<PedestrianEntityPrefabContainer>(config).Add(new PedestrianEntityPrefabContainer { PrefabEntity = CreatePrefab(entityManager) });
 
@@ -113,6 +130,11 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             NodeHashMapSystem.Register();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<NpcHashMapSystem, HashMapGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianNodeCapacitySystem, HashMapGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<CalculateCollisionSystem, SimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<NpcRecalculateNavTargetSystem, NavSimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<NavAgentNavigationSystem, NavSimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<NavAgentPersistTargetListenerSystem, NavSimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<RevertNavAgentTargetSystem, MainThreadEventGroup>();
 
             if (trafficPublicSupport)
             {
@@ -129,6 +151,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 destinationConfig.Dispose();
                 generalSettings.Dispose();
                 antistuckConfig.Dispose();
+                navAgentConfig.Dispose();
             }
         }
 
@@ -149,7 +172,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 typeof(NavAgentComponent), typeof(NavAgentSteeringComponent), typeof(AliveTag), typeof(PooledEventTag), typeof(HasTargetTag),
                 typeof(IdleTag), typeof(ReachTargetTag), typeof(ProcessEnterDefaultNodeTag), typeof(CrosswalkIdleTag), typeof(HasSkinTag),
                 typeof(CollisionComponent), typeof(AntistuckActivateTag), typeof(AntistuckDeactivateTag), typeof(AntistuckDestinationComponent),
-                typeof(NpcTag), typeof(HealthComponent), typeof(ProcessHitReactionTag), typeof(CopyTransformToGameObject));
+                typeof(NpcTag), typeof(HealthComponent), typeof(ProcessHitReactionTag), typeof(CopyTransformToGameObject),
+                typeof(HasCollisionTag), typeof(CircleColliderComponent), typeof(UpdateNavTargetTag), typeof(EnabledNavigationTag));
 
             entityManager.SetComponentData(prefab, new PedestrianMovementSettings { WalkingValue = walkingSpeed, RunningValue = runningSpeed, RotationSpeed = rotationSpeed });
             entityManager.SetComponentEnabled<PooledEventTag>(prefab, false);
@@ -162,6 +186,10 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             entityManager.SetComponentEnabled<AntistuckDeactivateTag>(prefab, false);
             entityManager.SetComponentEnabled<ProcessHitReactionTag>(prefab, false);
             entityManager.SetComponentEnabled<CopyTransformToGameObject>(prefab, false);
+            entityManager.SetComponentEnabled<HasCollisionTag>(prefab, false);
+            entityManager.SetComponentData(prefab, new CircleColliderComponent { Radius = colliderRadius });
+            entityManager.SetComponentEnabled<UpdateNavTargetTag>(prefab, false);
+            entityManager.SetComponentEnabled<EnabledNavigationTag>(prefab, false);
 
             if (invokeSpawnEvent)
             {

@@ -19,6 +19,8 @@ namespace Unity.Mathematics
             this.z = z;
         }
 
+        public float3(UnityEngine.Vector3 v) : this(v.x, v.y, v.z) { }
+
         public float3(float v)
         {
             x = y = z = v;

@@ -32,6 +32,7 @@ namespace Unity.Transforms
 
         public float3 Position => World.Position;
         public quaternion Rotation => World.Rotation;
+        public float3 Forward => math.mul(World.Rotation, new float3(0, 0, 1));
     }
 
     public struct Parent : IComponentData

@@ -7,6 +7,34 @@ namespace Rentanix.Extensions
     public static class VectorExtensions
     {
         /// <summary>
+        /// A segment from Start to End.
+        /// </summary>
+        public struct Line
+        {
+            public float3 Start;
+            public float3 End;
+
+            public Line(float3 start, float3 end)
+            {
+                Start = start;
+                End = end;
+            }
+        }
+
+        /// <summary>
+        /// A rectangle seen from above, its corners A, B, C and D in order round its edge.
+        /// </summary>
+        public struct Square
+        {
+            public float3 A;
+            public float3 B;
+            public float3 C;
+            public float3 D;
+
+            public bool PointInRectangle3D(float3 point) => A.PointInRectangle3D(B, C, D, point);
+        }
+
+        /// <summary>
         /// The point on the ground plane: Y set to zero.
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -42,6 +70,35 @@ namespace Rentanix.Extensions
             var alongAb = math.dot(ap, ab);
             var alongAd = math.dot(ap, ad);
             return alongAb >= 0 && alongAb <= math.dot(ab, ab) && alongAd >= 0 && alongAd <= math.dot(ad, ad);
+        }
+
+        /// <summary>
+        /// Where the segment crosses an edge of the square seen from above (the crossing nearest
+        /// its start with nearestToStart, else the first edge's), or Vector3.zero.
+        /// </summary>
+        public static Vector3 LineWithSquareIntersect(this Line line, Square square, bool nearestToStart = false)
+        {
+            var result = Vector3.zero;
+            var nearest = float.MaxValue;
+            var corners = new[] { square.A, square.B, square.C, square.D };
+
+            for (int i = 0; i < corners.Length; i++)
+            {
+                var point = GetIntersectionPointCoordinates3DSpaceWithCheckIntersection(line.Start, line.End, corners[i], corners[(i + 1) % corners.Length]);
+
+                if (point != Vector3.zero && math.distancesq(line.Start, point) < nearest)
+                {
+                    result = point;
+                    nearest = math.distancesq(line.Start, point);
+
+                    if (!nearestToStart)
+                    {
+                        break;
+                    }
+                }
+            }
+
+            return result;
         }
 
         /// <summary>

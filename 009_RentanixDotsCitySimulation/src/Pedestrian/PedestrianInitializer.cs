@@ -5,6 +5,7 @@ using Rentanix.DotsCity.Simulation.Npc.Navigation;
 using Rentanix.DotsCity.Simulation.Pedestrian.State;
 using Unity.Collections;
 using Unity.Entities;
+using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
 
@@ -32,6 +33,12 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         [SerializeField] private float navMaxHeightDiff = 2f;
         [SerializeField] private float navRecalcFrequency = 1f;
         [SerializeField] private float navObstacleThresholdDistance = 1f;
+        [SerializeField] private bool talkingSupport = true;
+        [SerializeField] private Vector2 talkSwitchDuration = new Vector2(2, 5);
+        [SerializeField] private AnimationState[] talkingStates = { AnimationState.Talking };
+        [SerializeField] private bool triggerSupport = true;
+        [SerializeField] private float triggerHashMapCellSize = 20f;
+        [SerializeField] private float[] triggerImpactDurations = { 5f, 5f };
 
         private BlobAssetReference<PedestrianSpawnSettings> spawnSettings;
         private BlobAssetReference<PedestrianSettings> pedestrianSettings;
@@ -39,6 +46,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         private BlobAssetReference<PedestrianGeneralSettingsData> generalSettings;
         private BlobAssetReference<AntistuckConfig> antistuckConfig;
         private BlobAssetReference<NavAgentConfig> navAgentConfig;
+        private BlobAssetReference<TalkSpawnSettings> talkSpawnSettings;
+        private BlobAssetReference<TriggerConfig> triggerConfig;
 
         public int MinPedestrianCount { get => minPedestrianCount; set => minPedestrianCount = value; }
 
@@ -79,6 +88,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 general.HasPedestrian = true;
                 general.EntityBakingType = EntityBakingType.Runtime;
                 general.InvokeSpawnEvent = invokeSpawnEvent;
+                general.TalkingSupport = talkingSupport;
+                general.TriggerSupport = triggerSupport;
                 general.TrafficPublicSupport = trafficPublicSupport;
                 generalSettings = builder.CreateBlobAssetReference<PedestrianGeneralSettingsData>(Allocator.Persistent);
             }
@@ -99,6 +110,35 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 navAgentConfig = builder.CreateBlobAssetReference<NavAgentConfig>(Allocator.Persistent);
             }
 
+            using (var builder = new BlobBuilder(Allocator.Temp))
+            {
+                ref var talk = ref builder.ConstructRoot<TalkSpawnSettings>();
+                talk.MinMaxSwitchDuration = new float2(talkSwitchDuration.x, talkSwitchDuration.y);
+                var states = builder.Allocate(ref talk.TalkingStates, talkingStates.Length);
+
+                for (int i = 0; i < talkingStates.Length; i++)
+                {
+                    states[i] = talkingStates[i];
+                }
+
+                talkSpawnSettings = builder.CreateBlobAssetReference<TalkSpawnSettings>(Allocator.Persistent);
+            }
+
+            using (var builder = new BlobBuilder(Allocator.Temp))
+            {
+                ref var trigger = ref builder.ConstructRoot<TriggerConfig>();
+                trigger.TriggerHashMapCapacity = 100;
+                trigger.TriggerHashMapCellSize = triggerHashMapCellSize;
+                var durations = builder.Allocate(ref trigger.TriggerDataConfigs, triggerImpactDurations.Length);
+
+                for (int i = 0; i < triggerImpactDurations.Length; i++)
+                {
+                    durations[i].ImpactTriggerDuration = triggerImpactDurations[i];
+                }
+
+                triggerConfig = builder.CreateBlobAssetReference<TriggerConfig>(Allocator.Persistent);
+            }
+
             var config = entityManager.CreateEntity();
             entityManager.AddComponentData(config, new PedestrianSpawnSettingsReference { Config = spawnSettings });
             entityManager.AddComponentData(config, new PedestrianSettingsReference { Config = pedestrianSettings });
@@ -106,6 +146,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             entityManager.AddComponentData(config, new PedestrianGeneralSettingsReference { Config = generalSettings });
             entityManager.AddComponentData(config, new AntistuckConfigReference { Config = antistuckConfig });
             entityManager.AddComponentData(config, new NavAgentConfigReference { Config = navAgentConfig });
+            entityManager.AddComponentData(config, new TalkSpawnSettingsReference { Config = talkSpawnSettings });
+            entityManager.AddComponentData(config, new TriggerConfigReference { Config = triggerConfig });
             entityManager.AddComponentData(config, new CommonStateData { IdleStates = ActionState.Idle | ActionState.WaitForGreenLight | ActionState.Sitting });
             entityManager.AddBuffer<PedestrianEntityPrefabContainer>(config).Add(new PedestrianEntityPrefabContainer { PrefabEntity = CreatePrefab(entityManager) });
 
@@ -128,6 +170,21 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             DefaultWorldUtils.CreateAndAddSystemManaged<NpcProcessHitReactionSystem, StructuralSystemGroup>();
             DefaultWorldUtils.CreateAndAddSystemManaged<NpcRagdollSystem, MainThreadInitGroup>();
             NodeHashMapSystem.Register();
+
+            if (talkingSupport)
+            {
+                DefaultWorldUtils.CreateAndAddSystemManaged<PedestrianSpawnTalkAreaSystem, SpawnerGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<SwitchTalkingKeySystem, MainThreadEventGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<StopTalkStateSystem, MainThreadEventGroup>();
+                DefaultWorldUtils.CreateAndAddSystemManaged<DisableTalkStateSystem, MainThreadEventGroup>();
+            }
+
+            if (triggerSupport)
+            {
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<AreaTriggerSystem, LateSimulationGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<AreaTriggerPlaybackSystem, LateSimulationGroup>();
+            }
+
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<NpcHashMapSystem, HashMapGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianNodeCapacitySystem, HashMapGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<CalculateCollisionSystem, SimulationGroup>();
@@ -152,6 +209,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 generalSettings.Dispose();
                 antistuckConfig.Dispose();
                 navAgentConfig.Dispose();
+                talkSpawnSettings.Dispose();
+                triggerConfig.Dispose();
             }
         }
 
@@ -173,7 +232,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 typeof(IdleTag), typeof(ReachTargetTag), typeof(ProcessEnterDefaultNodeTag), typeof(CrosswalkIdleTag), typeof(HasSkinTag),
                 typeof(CollisionComponent), typeof(AntistuckActivateTag), typeof(AntistuckDeactivateTag), typeof(AntistuckDestinationComponent),
                 typeof(NpcTag), typeof(HealthComponent), typeof(ProcessHitReactionTag), typeof(CopyTransformToGameObject),
-                typeof(HasCollisionTag), typeof(CircleColliderComponent), typeof(UpdateNavTargetTag), typeof(EnabledNavigationTag));
+                typeof(HasCollisionTag), typeof(CircleColliderComponent), typeof(UpdateNavTargetTag), typeof(EnabledNavigationTag),
+                typeof(AnimationStateComponent), typeof(UpdateCustomAnimationTag), typeof(ExitCustomAnimationTag));
 
             entityManager.SetComponentData(prefab, new PedestrianMovementSettings { WalkingValue = walkingSpeed, RunningValue = runningSpeed, RotationSpeed = rotationSpeed });
             entityManager.SetComponentEnabled<PooledEventTag>(prefab, false);
@@ -190,6 +250,13 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             entityManager.SetComponentData(prefab, new CircleColliderComponent { Radius = colliderRadius });
             entityManager.SetComponentEnabled<UpdateNavTargetTag>(prefab, false);
             entityManager.SetComponentEnabled<EnabledNavigationTag>(prefab, false);
+            entityManager.SetComponentEnabled<UpdateCustomAnimationTag>(prefab, false);
+            entityManager.SetComponentEnabled<ExitCustomAnimationTag>(prefab, false);
+
+            if (triggerSupport)
+            {
+                entityManager.AddComponent<TriggerConsumerTag>(prefab);
+            }
 
             if (invokeSpawnEvent)
             {

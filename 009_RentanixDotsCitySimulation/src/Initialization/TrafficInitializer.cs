@@ -56,5 +56,15 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             var query = World.DefaultGameObjectInjectionWorld.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<TrafficBehaviorConfigReference>());
             return query.TryGetSingleton<TrafficBehaviorConfigReference>(out var config) && config.Config.Value.CustomBehavior;
         }
+
+        /// <summary>
+        /// The systems that move cars along fixed routes: the next route node at the end of a
+        /// path, and the end of a lane change on the route.
+        /// </summary>
+        public static void RegisterFixedRouteSystems()
+        {
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficFixedRouteSwitchTargetNodeSystem, TrafficProcessNodeGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficFixedRouteChangeLaneReachedSystem, EarlyJobGroup>();
+        }
     }
 }

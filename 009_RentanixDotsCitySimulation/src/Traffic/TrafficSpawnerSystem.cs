@@ -42,7 +42,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 typeof(TrafficBackwardMovementTag), typeof(TrafficSpawnCallbackTag), typeof(VehicleInputReader), typeof(SpeedComponent), typeof(TrafficPathComponent),
                 typeof(TrafficDestinationComponent), typeof(TrafficStateComponent), typeof(TrafficMovementComponent), typeof(TrafficSettingsComponent),
                 typeof(TrafficApproachDataComponent), typeof(TrafficObstacleComponent), typeof(TrafficTargetDirectionComponent), typeof(VehicleLightComponent), typeof(TrafficRotationSpeedComponent),
-                typeof(BoundsComponent), typeof(TrafficNpcObstacleComponent), typeof(TrafficChangeLaneComponent), typeof(TrafficChangingLaneEventTag));
+                typeof(BoundsComponent), typeof(TrafficNpcObstacleComponent), typeof(TrafficChangeLaneComponent), typeof(TrafficChangingLaneEventTag), typeof(TrafficDefaultTag),
+                typeof(TrafficEnteringTriggerNodeTag), typeof(TrafficEnteredTriggerNodeTag));
             graphQuery = GetEntityQuery(ComponentType.ReadOnly<PathGraphSystem.Singleton>());
             resolverQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficNodeResolverSystem.RuntimePathDataRef>());
             settingsQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficSettingsConfigBlobReference>());
@@ -179,6 +180,10 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             EntityManager.SetComponentEnabled<TrafficSwitchTargetNodeRequestTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficNextTrafficNodeRequestTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficBackwardMovementTag>(car, false);
+            EntityManager.SetComponentEnabled<TrafficChangingLaneEventTag>(car, false);
+            EntityManager.SetComponentEnabled<TrafficDefaultTag>(car, true);
+            EntityManager.SetComponentEnabled<TrafficEnteringTriggerNodeTag>(car, false);
+            EntityManager.SetComponentEnabled<TrafficEnteredTriggerNodeTag>(car, false);
             EntityManager.SetComponentData(car, new TrafficSpawnCallbackTag { HashID = spawnParams.customInitIndex });
             EntityManager.SetComponentEnabled<TrafficSpawnCallbackTag>(car, spawnCallback);
 

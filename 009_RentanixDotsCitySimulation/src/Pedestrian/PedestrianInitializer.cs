@@ -32,6 +32,10 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         [SerializeField] private bool invokeSpawnEvent;
         [SerializeField] private bool trafficPublicSupport;
         [SerializeField] private float antistuckTargetPointOffset = 3f;
+        [SerializeField] private float navMaxDistanceToObstacle = 10f;
+        [SerializeField] private float navMaxHeightDiff = 2f;
+        [SerializeField] private float navRecalcFrequency = 1f;
+        [SerializeField] private float navObstacleThresholdDistance = 1f;
         [SerializeField] private bool talkingSupport = true;
         [SerializeField] private Vector2 talkSwitchDuration = new Vector2(2, 5);
         [SerializeField] private AnimationState[] talkingStates = { AnimationState.Talking };
@@ -46,6 +50,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         private BlobAssetReference<DestinationConfig> destinationConfig;
         private BlobAssetReference<PedestrianGeneralSettingsData> generalSettings;
         private BlobAssetReference<AntistuckConfig> antistuckConfig;
+        private BlobAssetReference<NavAgentConfig> navAgentConfig;
         private BlobAssetReference<TalkSpawnSettings> talkSpawnSettings;
         private BlobAssetReference<TriggerConfig> triggerConfig;
         private BlobAssetReference<BenchConfig> benchConfig;
@@ -107,6 +112,16 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
 
             using (var builder = new BlobBuilder(Allocator.Temp))
             {
+                ref var nav = ref builder.ConstructRoot<NavAgentConfig>();
+                nav.MaxDistanceToObstacleSQ = navMaxDistanceToObstacle * navMaxDistanceToObstacle;
+                nav.MaxHeightDiff = navMaxHeightDiff;
+                nav.RecalcFrequency = navRecalcFrequency;
+                nav.ObstacleThresholdDistanceSQ = navObstacleThresholdDistance * navObstacleThresholdDistance;
+                navAgentConfig = builder.CreateBlobAssetReference<NavAgentConfig>(Allocator.Persistent);
+            }
+
+            using (var builder = new BlobBuilder(Allocator.Temp))
+            {
                 ref var talk = ref builder.ConstructRoot<TalkSpawnSettings>();
                 talk.MinMaxSwitchDuration = new float2(talkSwitchDuration.x, talkSwitchDuration.y);
                 var states = builder.Allocate(ref talk.TalkingStates, talkingStates.Length);
@@ -158,6 +173,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             entityManager.AddComponentData(config, new DestinationConfigReference { Config = destinationConfig });
             entityManager.AddComponentData(config, new PedestrianGeneralSettingsReference { Config = generalSettings });
             entityManager.AddComponentData(config, new AntistuckConfigReference { Config = antistuckConfig });
+            entityManager.AddComponentData(config, new NavAgentConfigReference { Config = navAgentConfig });
             entityManager.AddComponentData(config, new TalkSpawnSettingsReference { Config = talkSpawnSettings });
             entityManager.AddComponentData(config, new TriggerConfigReference { Config = triggerConfig });
             entityManager.AddComponentData(config, new BenchConfigReference { Config = benchConfig });
@@ -209,6 +225,11 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
 
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<NpcHashMapSystem, HashMapGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianNodeCapacitySystem, HashMapGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<CalculateCollisionSystem, SimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<NpcRecalculateNavTargetSystem, NavSimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<NavAgentNavigationSystem, NavSimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<NavAgentPersistTargetListenerSystem, NavSimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<RevertNavAgentTargetSystem, MainThreadEventGroup>();
 
             if (trafficPublicSupport)
             {
@@ -225,6 +246,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 destinationConfig.Dispose();
                 generalSettings.Dispose();
                 antistuckConfig.Dispose();
+                navAgentConfig.Dispose();
                 talkSpawnSettings.Dispose();
                 triggerConfig.Dispose();
                 benchConfig.Dispose();

@@ -44,6 +44,9 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.Authoring
             Disable<CopyTransformToGameObject>(ref commandBuffer, entity);
             Disable<UpdateCustomAnimationTag>(ref commandBuffer, entity);
             Disable<ExitCustomAnimationTag>(ref commandBuffer, entity);
+            Disable<HasCollisionTag>(ref commandBuffer, entity);
+            Disable<UpdateNavTargetTag>(ref commandBuffer, entity);
+            Disable<EnabledNavigationTag>(ref commandBuffer, entity);
 
             if (settings.SkinType != NpcSkinType.NoSkin)
             {

@@ -1,9 +1,9 @@
 using Unity.Entities;
 
-namespace Rentanix.DotsCity.Core
+namespace Rentanix.DotsCity.Simulation.Pedestrian
 {
     /// <summary>
-    /// The round footprint an NPC takes on the ground.
+    /// The pedestrian's body as a circle on the ground of this radius in metres.
     /// </summary>
     public struct CircleColliderComponent : IComponentData
     {

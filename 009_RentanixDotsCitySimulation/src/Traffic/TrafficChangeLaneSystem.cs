@@ -46,7 +46,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             }.Run();
         }
 
-        [WithAll(typeof(TrafficTag), typeof(HasDriverTag), typeof(AliveTag))]
+        [WithAll(typeof(TrafficTag), typeof(HasDriverTag), typeof(AliveTag), typeof(TrafficDefaultTag))]
         [WithPresent(typeof(TrafficChangingLaneEventTag))]
         [WithDisabled(typeof(PooledEventTag), typeof(TrafficIdleTag))]
         [BurstCompile]

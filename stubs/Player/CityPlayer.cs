@@ -49,7 +49,12 @@ namespace DotsCity.Player
                 BuildSubScene(subScene.Content);
                 if (options.Traffic > 0) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
             });
-            if (options.Traffic > 0) AddInactive<TrafficInitializer>("Traffic Initializer", null);
+            if (options.Traffic > 0)
+            {
+                var carPool = TrafficScene.CarPool();
+                AddInactive<TrafficInitializer>("Traffic Initializer", initializer => initializer.TrafficCarPoolGlobal = carPool);
+            }
+
             if (options.Pedestrians > 0) AddInactive<PedestrianInitializer>("Pedestrian Initializer", initializer => initializer.MinPedestrianCount = options.Pedestrians);
             AddInactive<SceneBootstrapBase>("Bootstrap", null);
             traffic = options.Traffic > 0;

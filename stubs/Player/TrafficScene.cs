@@ -1,7 +1,11 @@
 // Stand-in for the Unity player: the traffic part of the scene and what a person sees of the cars.
 using System.IO;
 using System.Linq;
+using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Simulation.Car;
+using Rentanix.DotsCity.Simulation.Config.Authoring;
+using Rentanix.DotsCity.Simulation.Factory.Traffic;
+using Rentanix.DotsCity.Simulation.Mono;
 using Rentanix.DotsCity.Simulation.Npc.Authoring;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Rentanix.DotsCity.Simulation.Traffic.Authoring;
@@ -14,7 +18,12 @@ namespace DotsCity.Player
 {
     public static class TrafficScene
     {
-        /// <summary>The traffic settings of the sub-scene, with the scene's default values and this many cars.</summary>
+        private static Transform prefabs;
+
+        /// <summary>
+        /// The traffic settings of the sub-scene, with the scene's default values and this many cars,
+        /// and the car prefab: hybrid mono-physics cars converted at run time.
+        /// </summary>
         public static void BuildSubScene(Transform content, int cars)
         {
             var settings = new GameObject("Traffic Settings").AddComponent<TrafficSettings>();
@@ -28,6 +37,83 @@ namespace DotsCity.Player
             var npc = ScriptableObject.CreateInstance<NpcCommonSettingsConfig>();
             RoadScene.SetField(npc, "registerHashmap", true);
             RoadScene.SetField(settings.gameObject.AddComponent<NpcCommonConfigAuthoring>(), "npcCommonSettingsConfig", npc);
+            settings.gameObject.AddComponent<CommonGeneralSettingsAuthoring>();
+            settings.gameObject.AddComponent<TrafficRailConfigAuthoring>();
+            settings.TrafficSettingsConfig.EntityType = EntityType.HybridEntityMonoPhysics;
+            settings.TrafficSettingsConfig.EntityBakingType = EntityBakingType.Runtime;
+        }
+
+        /// <summary>A prefab asset (kept under an inactive holder, outside the scenes).</summary>
+        private static GameObject Asset(string name)
+        {
+            if (prefabs == null)
+            {
+                prefabs = new GameObject("Prefabs").transform;
+                prefabs.gameObject.SetActive(false);
+            }
+
+            var asset = new GameObject(name);
+            asset.transform.SetParent(prefabs, false);
+            return asset;
+        }
+
+        private static GameObject Child(GameObject parent, string name, Vector3 position)
+        {
+            var child = new GameObject(name);
+            child.transform.SetParent(parent.transform, false);
+            child.transform.localPosition = position;
+            return child;
+        }
+
+        /// <summary>Car model 0: four wheels (the front two steer) and an entity hull with its body mesh.</summary>
+        private static GameObject CarPrefab()
+        {
+            var car = Asset("Car");
+            var authoring = car.AddComponent<TrafficCarEntityAuthoring>();
+
+            foreach (var z in new[] { 1.4f, -1.4f })
+            {
+                foreach (var x in new[] { -0.8f, 0.8f })
+                {
+                    var wheel = Child(car, "Wheel", new Vector3(x, 0.35f, z));
+                    authoring.Wheels.Add(wheel.transform);
+                    if (z > 0) authoring.SteeringWheels.Add(wheel.transform);
+                }
+            }
+
+            var hull = Child(car, "Hull", Vector3.zero);
+            Child(hull, "Body", new Vector3(0, 0.75f, 0)).AddComponent<MeshRenderer>();
+            authoring.Hull = hull.transform;
+            return car;
+        }
+
+        /// <summary>
+        /// The scene's car pool, with the hull GameObject of car model 0: its lamps, shown by its light
+        /// adapter, and the mono-physics adapter that binds it to its car (physics off: the car places it).
+        /// </summary>
+        public static TrafficCarPoolGlobal CarPool()
+        {
+            var hull = Asset("Car Hull");
+            hull.AddComponent<Rigidbody>();
+            hull.AddComponent<PhysicsSwitcher>();
+            hull.AddComponent<TrafficHybridInputControl>();
+            var lights = hull.AddComponent<CarLightEntityAdapter>();
+
+            foreach (var (field, name) in new[] { ("leftBlinkers", "Left Blinker"), ("rightBlinkers", "Right Blinker"), ("brakingLights", "Brake Light"), ("reverseLights", "Reverse Light") })
+            {
+                RoadScene.SetField(lights, field, new System.Collections.Generic.List<GameObject> { Child(hull, name, Vector3.zero) });
+            }
+
+            var adapter = hull.AddComponent<CarEntityAdapter>();
+            RoadScene.SetField(adapter, "carLightBase", lights);
+            typeof(PhysicsHybridEntityAdapter).GetField("cullPhysics", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(adapter, false);
+
+            return CityPlayer.AddInactive<TrafficCarPoolGlobal>("Car Pool", pool => pool.HullPrefabs.Add(new TrafficCarPoolGlobal.HullPrefab
+            {
+                EntityType = EntityType.HybridEntityMonoPhysics,
+                CarModel = 0,
+                Prefab = hull,
+            }));
         }
 
         /// <summary>How many cars drive, wait behind an obstacle, a light or a crossing pedestrian, or idle, and each car's lane, place and speed.</summary>
@@ -45,7 +131,41 @@ namespace DotsCity.Player
                 var reason = obstacle == Entity.Null ? "" : entityManager.HasComponent<TrafficTag>(obstacle) ? $" behind car {obstacle.Index}" : " at a light";
                 reason += entityManager.GetComponentData<TrafficNpcObstacleComponent>(car).HasObstacle ? " for a pedestrian" : "";
                 output.WriteLine($"  car {car.Index} on path {entityManager.GetComponentData<TrafficPathComponent>(car).CurrentGlobalPathIndex} at {(Vector3)entityManager.GetComponentData<LocalTransform>(car).Position} {entityManager.GetComponentData<SpeedComponent>(car).Value * 3.6f:0} km/h{reason}{(entityManager.IsComponentEnabled<TrafficIdleTag>(car) ? " idle" : "")}");
+                PrintBody(output, entityManager, car);
             }
+        }
+
+        /// <summary>A car made from a car prefab: its model, its hull's place and lit lamps, and each wheel's steering and spin.</summary>
+        private static void PrintBody(TextWriter output, EntityManager entityManager, Entity car)
+        {
+            if (!entityManager.HasComponent<CarModelComponent>(car))
+            {
+                return;
+            }
+
+            var line = $"    model {entityManager.GetComponentData<CarModelComponent>(car).Value}";
+
+            if (entityManager.HasComponent<Transform>(car))
+            {
+                var hull = entityManager.GetComponentObject<Transform>(car);
+                var lit = hull.GetComponentsInChildren<Transform>().Where(lamp => lamp != hull).Select(lamp => lamp.gameObject.name.ToLowerInvariant());
+                line += $", hull at {hull.position}, lit: {(lit.Any() ? string.Join(", ", lit) : "none")}";
+            }
+
+            if (entityManager.HasBuffer<VehicleWheel>(car))
+            {
+                var wheels = entityManager.GetBuffer<VehicleWheel>(car).AsNativeArray().ToArray().Select(wheel =>
+                {
+                    var rotation = entityManager.GetComponentData<LocalTransform>(wheel.WheelEntity).Rotation;
+                    var right = Unity.Mathematics.math.mul(rotation, new Unity.Mathematics.float3(1, 0, 0));
+                    var steer = System.MathF.Atan2(-right.z, right.x);
+                    var up = Unity.Mathematics.math.mul(Unity.Mathematics.math.mul(Unity.Mathematics.quaternion.RotateY(-steer), rotation), new Unity.Mathematics.float3(0, 1, 0));
+                    return $"steer {steer * 180 / System.MathF.PI:0} spin {System.MathF.Atan2(up.z, up.y) * 180 / System.MathF.PI:0}";
+                });
+                line += $", wheels: {string.Join("; ", wheels)}";
+            }
+
+            output.WriteLine(line);
         }
     }
 }

@@ -1,6 +1,8 @@
 using Rentanix.DotsCity.Core;
+using Rentanix.DotsCity.Simulation.Factory.Traffic;
 using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Traffic;
+using Rentanix.DotsCity.Simulation.Traffic.Authoring;
 using Rentanix.DotsCity.Simulation.Traffic.Obstacle;
 using Rentanix.DotsCity.Simulation.Train;
 using Unity.Entities;
@@ -12,10 +14,16 @@ namespace Rentanix.DotsCity.Simulation.Initialization
     /// scene: the spawner, driver profiles, start-up, speed limit, rotation speed, obstacles (cars
     /// ahead, lights, pedestrians crossing), driver input (eased by the driver profile with random
     /// behaviour on), movement and the choice of the next path; the trains' speed and their movement
-    /// through their rigidbodies.
+    /// through their rigidbodies; the run-time conversion of the car prefabs (when the traffic
+    /// settings ask for it), the wheels' spin, steering and culling, the hulls from the scene's car
+    /// pool and the mono-physics sync.
     /// </summary>
     public class TrafficInitializer : InitializerBase
     {
+        [UnityEngine.SerializeField] private TrafficCarPoolGlobal trafficCarPoolGlobal;
+
+        public TrafficCarPoolGlobal TrafficCarPoolGlobal { get => trafficCarPoolGlobal; set => trafficCarPoolGlobal = value; }
+
         public override void Initialize()
         {
             DefaultWorldUtils.CreateAndAddSystemManaged<TrafficSpawnerSystem, SpawnerGroup>();
@@ -41,6 +49,18 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficProcessMovementDataSystem, TrafficFixedUpdateGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainSpeedSystem, TrafficFixedUpdateGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainMonoMovementSystem, BeforePhysXFixedStepGroup>();
+
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<CarSimpleWheelSystem, TrafficFixedUpdateGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficDisableWheelSystem, SimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficCullWheelSystem, LateEventGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficEnableWheelSystem, LateSimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemManaged<TrafficHybridMonoSyncSystem, MonoSyncGroup>();
+
+            if (trafficCarPoolGlobal != null)
+            {
+                DefaultWorldUtils.CreateAndAddSystemManaged<TrafficInitializeHybridHullSystem, StructuralSystemGroup>().Initialize(trafficCarPoolGlobal);
+                DefaultWorldUtils.CreateAndAddSystemManaged<TrafficUnloadHybridHullSystem, StructuralSystemGroup>().Initialize(trafficCarPoolGlobal);
+            }
         }
 
         private static bool HasCustomBehavior()

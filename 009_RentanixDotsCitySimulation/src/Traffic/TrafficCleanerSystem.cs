@@ -1,5 +1,4 @@
 using Rentanix.DotsCity.Core;
-using Rentanix.DotsCity.Simulation.Generation;
 using Unity.Burst;
 using Unity.Entities;
 using Unity.Physics;

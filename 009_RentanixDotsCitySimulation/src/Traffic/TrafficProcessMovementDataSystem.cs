@@ -35,6 +35,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             }.Run();
         }
 
+        /// <summary>Metres between the front and rear axles of a car.</summary>
+        private const float SteeringWheelBase = 2.5f;
+
         [WithAll(typeof(TrafficTag), typeof(HasDriverTag), typeof(AliveTag))]
         [WithPresent(typeof(TrafficSwitchTargetNodeRequestTag))]
         [WithDisabled(typeof(PooledEventTag))]
@@ -96,6 +99,17 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 
                 if (math.lengthsq(direction) > 0)
                 {
+                    // The steering angle that turns the heading this much over the step's distance,
+                    // for a car SteeringWheelBase long, within the car's maximum when it has one.
+                    var heading = math.rotate(transform.Rotation, math.forward());
+                    var turn = math.atan2(heading.z * direction.x - heading.x * direction.z, heading.x * direction.x + heading.z * direction.z);
+                    movement.SteeringAngle = math.atan(SteeringWheelBase * turn / math.length(direction));
+
+                    if (settings.MaxSteerAngle > 0)
+                    {
+                        movement.SteeringAngle = math.clamp(movement.SteeringAngle, -settings.MaxSteerAngle, settings.MaxSteerAngle);
+                    }
+
                     transform.Rotation = quaternion.LookRotationSafe(direction, math.up());
                 }
 

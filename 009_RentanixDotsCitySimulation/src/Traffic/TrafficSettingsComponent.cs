@@ -11,5 +11,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         public float Acceleration;
         public float BrakePower;
         public TrafficAdditionalSettings AdditionalSettings;
+        /// <summary>Radians.</summary>
+        public float MaxSteerAngle;
     }
 }

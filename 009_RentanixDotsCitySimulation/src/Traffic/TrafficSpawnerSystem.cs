@@ -24,9 +24,12 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         private EntityQuery settingsQuery;
         private EntityQuery behaviorQuery;
         private EntityQuery pooledQuery;
+        private EntityQuery prefabQuery;
+        private EntityQuery unconvertedPrefabQuery;
+        private int spawnedCount;
 
         /// <summary>
-        /// Half the size of a car (width, height, length) in metres, until the car prefabs give theirs.
+        /// Half the size of a car (width, height, length) in metres, for a scene without car prefabs.
         /// </summary>
         private static readonly UnityEngine.Vector3 CarExtents = new UnityEngine.Vector3(1f, 0.75f, 2.25f);
 
@@ -46,6 +49,10 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             settingsQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficSettingsConfigBlobReference>());
             behaviorQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficBehaviorConfigReference>());
             pooledQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficTag>(), ComponentType.ReadOnly<PooledEventTag>());
+            // Car prefabs once baked (TrafficEntityBakingSystem) or converted at run time
+            // (TrafficEntityRuntimeConversionSystem) into simulation cars.
+            prefabQuery = new EntityQueryBuilder(Unity.Collections.Allocator.Temp).WithAll<TrafficTag, TrafficPathComponent, Prefab>().WithOptions(EntityQueryOptions.IncludePrefab).Build(this);
+            unconvertedPrefabQuery = new EntityQueryBuilder(Unity.Collections.Allocator.Temp).WithAll<TrafficTag, Prefab>().WithNone<TrafficPathComponent>().WithOptions(EntityQueryOptions.IncludePrefab).Build(this);
             RequireForUpdate(graphQuery);
             RequireForUpdate(resolverQuery);
             RequireForUpdate(settingsQuery);
@@ -56,7 +63,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         {
             var graph = graphQuery.GetSingleton<PathGraphSystem.Singleton>();
 
-            if (InitialSpawned || graph.allPaths.Length == 0)
+            // Car prefabs still waiting for their run-time conversion are waited for.
+            if (InitialSpawned || graph.allPaths.Length == 0 || !unconvertedPrefabQuery.IsEmpty)
             {
                 return;
             }
@@ -100,7 +108,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         /// <summary>
         /// A car at the spawn point, driving toward its target waypoint: a car back in the pool
         /// (PooledEventTag enabled) when there is one, with its driving state started afresh, else
-        /// a new one. With spawnCallback set TrafficSpawnerCallbackSystem reports it.
+        /// a new one: an instance of the car prefabs in turn, or, in a scene without car prefabs,
+        /// a plain car. With spawnCallback set TrafficSpawnerCallbackSystem reports it.
         /// </summary>
         public Entity Spawn(TrafficSpawnParams spawnParams, bool spawnCallback)
         {
@@ -111,7 +120,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             var target = graph.GetPathNodeData(path, spawnParams.TargetWaypointIndex);
             var toTarget = math.distance(spawnParams.Position, target.Position);
             var pooled = pooledQuery.ToEntityArray(Unity.Collections.Allocator.Temp);
-            var car = pooled.Length > 0 ? pooled[0] : EntityManager.CreateEntity(carArchetype);
+            var prefabs = prefabQuery.ToEntityArray(Unity.Collections.Allocator.Temp);
+            var car = pooled.Length > 0 ? pooled[0] : prefabs.Length > 0 ? EntityManager.Instantiate(prefabs[spawnedCount % prefabs.Length]) : EntityManager.CreateEntity(carArchetype);
+            spawnedCount++;
             EntityManager.RemoveComponent<TrafficNoTargetTag>(car);
             EntityManager.SetComponentData(car, new TrafficStateComponent());
             EntityManager.SetComponentData(car, new VehicleInputReader());
@@ -122,9 +133,13 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 
             EntityManager.SetComponentData(car, LocalTransform.FromPositionRotation(spawnParams.Position, spawnParams.Rotation));
             EntityManager.SetComponentData(car, new SpeedComponent { LaneLimit = target.SpeedLimit });
-            EntityManager.SetComponentData(car, new TrafficSettingsComponent { MaxSpeed = settings.MaxCarSpeed, Acceleration = settings.Acceleration, BrakePower = settings.BrakePower });
             EntityManager.SetComponentData(car, new TrafficApproachDataComponent { ApproachSpeed = -1 });
-            EntityManager.SetComponentData(car, new BoundsComponent { Extents = CarExtents });
+
+            if (prefabs.Length == 0)
+            {
+                EntityManager.SetComponentData(car, new TrafficSettingsComponent { MaxSpeed = settings.MaxCarSpeed, Acceleration = settings.Acceleration, BrakePower = settings.BrakePower });
+                EntityManager.SetComponentData(car, new BoundsComponent { Extents = CarExtents });
+            }
             EntityManager.SetComponentData(car, new TrafficPathComponent
             {
                 CurrentGlobalPathIndex = path,

@@ -13,7 +13,8 @@ namespace Unity.Entities
         {
             var world = new World(defaultWorldName);
             World.DefaultGameObjectInjectionWorld = world;
-            AddSystemsToRootLevelSystemGroups(world, GetAllSystems(WorldSystemFilterFlags.Default));
+            // The default world is a local simulation: its systems are the Default and LocalSimulation ones, as in Unity.
+            AddSystemsToRootLevelSystemGroups(world, GetAllSystems(WorldSystemFilterFlags.Default | WorldSystemFilterFlags.LocalSimulation));
             ScriptBehaviourUpdateOrder.AppendWorldToCurrentPlayerLoop(world);
             return world;
         }

@@ -11,6 +11,8 @@ namespace Unity.Mathematics
 
         public static int abs(int x) => x < 0 ? -x : x;
         public static float abs(float x) => MathF.Abs(x);
+        public static float atan(float x) => MathF.Atan(x);
+        public static float atan2(float y, float x) => MathF.Atan2(y, x);
         public static float sign(float x) => x > 0 ? 1f : x < 0 ? -1f : 0f;
         public static float3 abs(float3 x) => new float3(MathF.Abs(x.x), MathF.Abs(x.y), MathF.Abs(x.z));
 

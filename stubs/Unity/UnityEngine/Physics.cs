@@ -39,7 +39,7 @@ namespace UnityEngine
             bodies.RemoveAll(b => b.destroyed);
             foreach (var body in bodies.ToArray())
             {
-                if (body.gameObject.activeInHierarchy)
+                if (body.gameObject.activeInHierarchy && !body.isKinematic)
                 {
                     body.Step(deltaTime);
                 }

@@ -21,6 +21,8 @@ namespace UnityEngine
         public float mass { get; set; } = 1f;
         public float linearDamping { get; set; }
         public Vector3 linearVelocity { get; set; }
+        // A kinematic body is left where it is placed: the physics step does not move it.
+        public bool isKinematic { get; set; }
         internal Vector3 angularVelocity { get; set; }
 
         internal Vector3 position

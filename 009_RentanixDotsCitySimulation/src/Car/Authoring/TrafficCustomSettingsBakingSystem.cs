@@ -1,4 +1,5 @@
 using Rentanix.DotsCity.Simulation.Traffic;
+using Rentanix.DotsCity.Simulation.Traffic.Authoring;
 using Unity.Collections;
 using Unity.Entities;
 

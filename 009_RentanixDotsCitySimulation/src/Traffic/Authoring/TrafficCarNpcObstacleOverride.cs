@@ -1,4 +1,3 @@
-using Rentanix.DotsCity.Simulation.TrafficPublic;
 using Unity.Entities;
 using UnityEngine;
 

@@ -7,6 +7,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
     {
         public EntityType EntityType = EntityType.PureEntityNoPhysics;
 
+        [Tooltip("Car prefabs become simulation cars when the sub-scene is baked, or at run time")]
+        public Rentanix.DotsCity.Core.EntityBakingType EntityBakingType = Rentanix.DotsCity.Core.EntityBakingType.SubSceneBaking;
+
         [Tooltip("Speed limit in km/h of lanes without their own")]
         public float DefaultLaneSpeed = 50;
 

@@ -29,6 +29,14 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
             var curvesEntity = CreateAdditionalEntity(TransformUsageFlags.None);
             var rotationCurveReference = TrafficRotationCurveAuthoring.CreateConfigStatic(this, trafficSettings);
             AddComponent(curvesEntity, rotationCurveReference);
+
+            var generalSettingsEntity = CreateAdditionalEntity(TransformUsageFlags.None);
+            AddComponent(generalSettingsEntity, TrafficGeneralSettingsAuthoring.CreateConfigStatic(this, trafficSettings));
+
+            foreach (var carPrefab in trafficSettings.CarPrefabs)
+            {
+                GetEntity(carPrefab, TransformUsageFlags.Dynamic);
+            }
         }
     }
 }

@@ -1,0 +1,7 @@
+namespace Rentanix.DotsCity.Simulation.Config
+{
+    public struct CommonGeneralSettingsData
+    {
+        public bool PropsDamageSupport;
+    }
+}

@@ -21,8 +21,12 @@ namespace DotsCity.Player
     {
         private readonly TextWriter output;
         private RoadSceneRun roads;
+        private AstarScene astar;
         private bool traffic;
         private bool pedestrians;
+        private System.Collections.Generic.List<string[]> pedestrianNodes;
+        private GameTrafficRun game;
+        private Rentanix.DotsCity.Core.Sound.BuiltInSoundService sound;
 
         public CityPlayer(TextWriter output)
         {
@@ -35,6 +39,7 @@ namespace DotsCity.Player
         {
             PlayerLoopHost.Reset();
             World = DefaultWorldInitialization.Initialize("Default World");
+            PlayerLoopHost.RunLoadMethods();
             SceneBootstrapBase.OnEntityLoaded += OnEntityLoaded;
 
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
@@ -48,7 +53,9 @@ namespace DotsCity.Player
             {
                 BuildSubScene(subScene.Content);
                 if (options.Traffic > 0) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
+                if (options.Sound) SoundScene.BuildSubScene(subScene.Content);
             });
+            if (options.Sound) sound = SoundScene.AddSoundService();
             if (options.Traffic > 0)
             {
                 var carPool = TrafficScene.CarPool();
@@ -58,6 +65,7 @@ namespace DotsCity.Player
             if (options.Pedestrians > 0) AddInactive<PedestrianInitializer>("Pedestrian Initializer", initializer => initializer.MinPedestrianCount = options.Pedestrians);
             AddInactive<SceneBootstrapBase>("Bootstrap", null);
             traffic = options.Traffic > 0;
+            if (traffic) game = new GameTrafficRun(output, options);
             pedestrians = options.Pedestrians > 0;
 
             PrintGroups();
@@ -65,6 +73,17 @@ namespace DotsCity.Player
             if (options.Roads != null)
             {
                 roads = new RoadSceneRun(output, World, options.Roads, options.SaveRoads);
+            }
+
+            if (options.PedestrianNodes != null)
+            {
+                using var reader = File.OpenText(options.PedestrianNodes);
+                pedestrianNodes = PedestrianNodesScene.Read(reader);
+            }
+
+            if (options.Astar)
+            {
+                astar = AstarScene.Build(Rentanix.DotsCity.RuntimeRoad.RuntimeRoadManagerCustom.Instance, false);
             }
         }
 
@@ -98,17 +117,26 @@ namespace DotsCity.Player
             {
                 PlayerLoopHost.RunFrame(frameTime);
                 roads?.Frame();
+                game?.Frame();
+
+                if (pedestrianNodes != null && PedestrianNodesScene.Place(output, World, pedestrianNodes))
+                {
+                    pedestrianNodes = null;
+                }
 
                 if (i == frames - 1 || (i + 1) % 60 == 0)
                 {
                     PrintFrame();
                     roads?.PrintLights();
+                    astar?.Print(output);
                     if (traffic) TrafficScene.Print(output, World);
                     if (pedestrians) PedestrianScene.Print(output, World);
+                    if (sound != null) SoundScene.Print(output, sound);
                 }
             }
 
             roads?.Finish();
+            astar?.Print(output);
         }
 
         private void PrintGroups()

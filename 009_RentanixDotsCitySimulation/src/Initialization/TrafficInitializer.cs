@@ -4,6 +4,7 @@ using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Rentanix.DotsCity.Simulation.Traffic.Authoring;
 using Rentanix.DotsCity.Simulation.Traffic.Obstacle;
+using Rentanix.DotsCity.Simulation.TrafficPublic;
 using Rentanix.DotsCity.Simulation.Train;
 using Unity.Entities;
 
@@ -12,11 +13,11 @@ namespace Rentanix.DotsCity.Simulation.Initialization
     /// <summary>
     /// Registers the traffic systems in the default world when the bootstrap initializes the
     /// scene: the spawner, driver profiles, start-up, speed limit, rotation speed, obstacles (cars
-    /// ahead, lights, pedestrians crossing), driver input (eased by the driver profile with random
+    /// ahead, lights, pedestrians crossing), lane changes, driver input (eased by the driver profile with random
     /// behaviour on), movement and the choice of the next path; the trains' speed and their movement
-    /// through their rigidbodies; the run-time conversion of the car prefabs (when the traffic
-    /// settings ask for it), the wheels' spin, steering and culling, the hulls from the scene's car
-    /// pool and the mono-physics sync.
+    /// through their rigidbodies; public vehicles at their stations and the clean-up of public routes and stations;
+    /// the run-time conversion of the car prefabs (when the traffic settings ask for it), the wheels' spin,
+    /// steering and culling, the hulls from the scene's car pool and the mono-physics sync.
     /// </summary>
     public class TrafficInitializer : InitializerBase
     {
@@ -32,6 +33,8 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficStartInitSystem, PreEarlyJobGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficSpeedLimitSystem, EarlyJobGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficObstacleSystem, TrafficSimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficChangeLaneSystem, TrafficSimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficChangeLaneTargetSystem, TrafficLateSimulationGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<NpcHashMapSystem, HashMapGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficNpcCalculateObstacleSystem, HashMapGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficSpeedRotationSystem, PreEarlyJobGroup>();
@@ -49,6 +52,9 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficProcessMovementDataSystem, TrafficFixedUpdateGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainSpeedSystem, TrafficFixedUpdateGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainMonoMovementSystem, BeforePhysXFixedStepGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicStationSystem, TrafficProcessNodeGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicRouteCleanerSystem, CleanupGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicStationCleanupSystem, CleanupGroup>();
 
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<CarSimpleWheelSystem, TrafficFixedUpdateGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficDisableWheelSystem, SimulationGroup>();

@@ -1,7 +1,0 @@
-namespace Rentanix.DotsCity.Simulation.Config
-{
-    public struct CommonGeneralSettingsData
-    {
-        public bool PropsDamageSupport;
-    }
-}

@@ -54,8 +54,11 @@ namespace DotsCity.Player
                 BuildSubScene(subScene.Content);
                 if (options.Traffic > 0) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
                 if (options.Sound) SoundScene.BuildSubScene(subScene.Content);
+                if (options.Sound) LevelScene.BuildSubScene(subScene.Content);
             });
             if (options.Sound) sound = SoundScene.AddSoundService();
+            if (options.Sound) LevelScene.AddLevelSubScene();
+            if (options.Sound) AddInactive<LevelInitializer>("Level Initializer", null);
             if (options.Traffic > 0)
             {
                 var carPool = TrafficScene.CarPool();
@@ -132,6 +135,7 @@ namespace DotsCity.Player
                     if (traffic) TrafficScene.Print(output, World);
                     if (pedestrians) PedestrianScene.Print(output, World);
                     if (sound != null) SoundScene.Print(output, sound);
+                    if (sound != null) LevelScene.Print(output, World);
                 }
             }
 

@@ -38,7 +38,6 @@ namespace DotsCity.Player
             var npc = ScriptableObject.CreateInstance<NpcCommonSettingsConfig>();
             RoadScene.SetField(npc, "registerHashmap", true);
             RoadScene.SetField(settings.gameObject.AddComponent<NpcCommonConfigAuthoring>(), "npcCommonSettingsConfig", npc);
-            settings.gameObject.AddComponent<CommonGeneralSettingsAuthoring>();
             settings.gameObject.AddComponent<TrafficRailConfigAuthoring>();
             settings.TrafficSettingsConfig.EntityType = EntityType.HybridEntityMonoPhysics;
             settings.TrafficSettingsConfig.EntityBakingType = EntityBakingType.Runtime;

@@ -21,6 +21,7 @@ namespace DotsCity.Player
     {
         private readonly TextWriter output;
         private RoadSceneRun roads;
+        private CarRouteRun carRoute;
         private AstarScene astar;
         private bool traffic;
         private bool pedestrians;
@@ -78,6 +79,11 @@ namespace DotsCity.Player
                 roads = new RoadSceneRun(output, World, options.Roads, options.SaveRoads);
             }
 
+            if (options.CarRoute != null)
+            {
+                carRoute = new CarRouteRun(output, World, options.CarRoute.Value);
+            }
+
             if (options.PedestrianNodes != null)
             {
                 using var reader = File.OpenText(options.PedestrianNodes);
@@ -120,6 +126,7 @@ namespace DotsCity.Player
             {
                 PlayerLoopHost.RunFrame(frameTime);
                 roads?.Frame();
+                carRoute?.Frame();
                 game?.Frame();
 
                 if (pedestrianNodes != null && PedestrianNodesScene.Place(output, World, pedestrianNodes))

@@ -7,6 +7,7 @@ using Rentanix.DotsCity.Simulation.Config;
 using Rentanix.DotsCity.Simulation.Factory.Traffic;
 using Rentanix.DotsCity.Simulation.Mono;
 using Rentanix.DotsCity.Simulation.Npc.Authoring;
+using Rentanix.DotsCity.Simulation.Pedestrian;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Rentanix.DotsCity.Simulation.Traffic.Authoring;
 using Unity.Collections;
@@ -116,7 +117,7 @@ namespace DotsCity.Player
             }));
         }
 
-        /// <summary>How many cars drive, wait behind an obstacle, a light or a crossing pedestrian, or idle, and each car's lane, place and speed.</summary>
+        /// <summary>How many cars drive, wait behind an obstacle, a light or a crossing pedestrian, or idle, each car's lane, place, speed and lane change, and the pedestrians colliding with a car.</summary>
         public static void Print(TextWriter output, World world)
         {
             var entityManager = world.EntityManager;
@@ -134,6 +135,14 @@ namespace DotsCity.Player
                 reason += entityManager.IsComponentEnabled<TrafficChangingLaneEventTag>(car) ? $" changing to path {entityManager.GetComponentData<TrafficChangeLaneComponent>(car).TargetPathGlobalIndex}" : "";
                 output.WriteLine($"  car {car.Index} on path {entityManager.GetComponentData<TrafficPathComponent>(car).CurrentGlobalPathIndex} at {(Vector3)entityManager.GetComponentData<LocalTransform>(car).Position} {entityManager.GetComponentData<SpeedComponent>(car).Value * 3.6f:0} km/h{reason}{(entityManager.IsComponentEnabled<TrafficIdleTag>(car) ? " idle" : "")}");
                 PrintBody(output, entityManager, car);
+            }
+
+            foreach (var pedestrian in entityManager.CreateEntityQuery(typeof(HasCollisionTag)).ToEntityArray(Allocator.Temp))
+            {
+                if (entityManager.IsComponentEnabled<HasCollisionTag>(pedestrian))
+                {
+                    output.WriteLine($"  pedestrian {pedestrian.Index} collides with the car at {(Vector3)entityManager.GetComponentData<CollisionComponent>(pedestrian).CollidablePosition}");
+                }
             }
         }
 

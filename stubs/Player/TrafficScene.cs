@@ -40,7 +40,7 @@ namespace DotsCity.Player
             RoadScene.SetField(npc, "registerHashmap", true);
             RoadScene.SetField(settings.gameObject.AddComponent<NpcCommonConfigAuthoring>(), "npcCommonSettingsConfig", npc);
             settings.gameObject.AddComponent<TrafficRailConfigAuthoring>();
-            settings.TrafficSettingsConfig.EntityType = EntityType.HybridEntityMonoPhysics;
+            settings.TrafficSettingsConfig.EntityType = Rentanix.DotsCity.Simulation.Traffic.EntityType.HybridEntityMonoPhysics;
             settings.TrafficSettingsConfig.EntityBakingType = EntityBakingType.Runtime;
         }
 
@@ -111,7 +111,7 @@ namespace DotsCity.Player
 
             return CityPlayer.AddInactive<TrafficCarPoolGlobal>("Car Pool", pool => pool.HullPrefabs.Add(new TrafficCarPoolGlobal.HullPrefab
             {
-                EntityType = EntityType.HybridEntityMonoPhysics,
+                EntityType = Rentanix.DotsCity.Simulation.Traffic.EntityType.HybridEntityMonoPhysics,
                 CarModel = 0,
                 Prefab = hull,
             }));

@@ -1,7 +1,9 @@
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Simulation.Car;
+using Rentanix.DotsCity.Simulation.Factory.Traffic;
 using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Traffic;
+using Rentanix.DotsCity.Simulation.Traffic.Authoring;
 using Rentanix.DotsCity.Simulation.Traffic.Obstacle;
 using Rentanix.DotsCity.Simulation.TrafficPublic;
 using Rentanix.DotsCity.Simulation.Train;
@@ -14,10 +16,16 @@ namespace Rentanix.DotsCity.Simulation.Initialization
     /// scene: the spawner, driver profiles, start-up, speed limit, rotation speed, obstacles (cars
     /// ahead, lights, pedestrians crossing), lane changes, driver input (eased by the driver profile with random
     /// behaviour on), movement and the choice of the next path; the trains' speed and their movement
-    /// through their rigidbodies; public vehicles at their stations and the clean-up of public routes and stations.
+    /// through their rigidbodies; public vehicles at their stations and the clean-up of public routes and stations;
+    /// the run-time conversion of the car prefabs (when the traffic settings ask for it), the wheels' spin,
+    /// steering and culling, the hulls from the scene's car pool and the mono-physics sync.
     /// </summary>
     public class TrafficInitializer : InitializerBase
     {
+        [UnityEngine.SerializeField] private TrafficCarPoolGlobal trafficCarPoolGlobal;
+
+        public TrafficCarPoolGlobal TrafficCarPoolGlobal { get => trafficCarPoolGlobal; set => trafficCarPoolGlobal = value; }
+
         public override void Initialize()
         {
             DefaultWorldUtils.CreateAndAddSystemManaged<TrafficSpawnerSystem, SpawnerGroup>();
@@ -49,6 +57,18 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicStationSystem, TrafficProcessNodeGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicRouteCleanerSystem, CleanupGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicStationCleanupSystem, CleanupGroup>();
+
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<CarSimpleWheelSystem, TrafficFixedUpdateGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficDisableWheelSystem, SimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficCullWheelSystem, LateEventGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficEnableWheelSystem, LateSimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemManaged<TrafficHybridMonoSyncSystem, MonoSyncGroup>();
+
+            if (trafficCarPoolGlobal != null)
+            {
+                DefaultWorldUtils.CreateAndAddSystemManaged<TrafficInitializeHybridHullSystem, StructuralSystemGroup>().Initialize(trafficCarPoolGlobal);
+                DefaultWorldUtils.CreateAndAddSystemManaged<TrafficUnloadHybridHullSystem, StructuralSystemGroup>().Initialize(trafficCarPoolGlobal);
+            }
         }
 
         private static bool HasCustomBehavior()

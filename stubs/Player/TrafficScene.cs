@@ -28,6 +28,7 @@ namespace DotsCity.Player
             settings.gameObject.AddComponent<TrafficDestinationConfigAuthoring>();
             settings.gameObject.AddComponent<TrafficNpcObstacleConfigAuthoring>();
             settings.gameObject.AddComponent<TrafficChangeLaneConfigAuthoring>();
+            settings.gameObject.AddComponent<TrafficAntistuckConfigAuthoring>();
             var npc = ScriptableObject.CreateInstance<NpcCommonSettingsConfig>();
             RoadScene.SetField(npc, "registerHashmap", true);
             RoadScene.SetField(settings.gameObject.AddComponent<NpcCommonConfigAuthoring>(), "npcCommonSettingsConfig", npc);

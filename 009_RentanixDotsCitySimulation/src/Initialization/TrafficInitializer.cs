@@ -12,9 +12,10 @@ namespace Rentanix.DotsCity.Simulation.Initialization
     /// <summary>
     /// Registers the traffic systems in the default world when the bootstrap initializes the
     /// scene: the spawner, driver profiles, start-up, speed limit, rotation speed, obstacles (cars
-    /// ahead, lights, pedestrians crossing), lane changes, driver input (eased by the driver profile with random
-    /// behaviour on), movement and the choice of the next path; the trains' speed and their movement
-    /// through their rigidbodies; public vehicles at their stations and the clean-up of public routes and stations.
+    /// ahead, lights, pedestrians crossing), lane changes, driver input (eased by the driver profile
+    /// with random behaviour on), culling of cars stuck too long (with the anti-stuck config),
+    /// movement and the choice of the next path; the trains' speed and their movement through their
+    /// rigidbodies; public vehicles at their stations and the clean-up of public routes and stations.
     /// </summary>
     public class TrafficInitializer : InitializerBase
     {
@@ -44,6 +45,13 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             }
 
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficProcessMovementDataSystem, TrafficFixedUpdateGroup>();
+
+            // Stuck cars are culled when the sub-scene holds the anti-stuck config.
+            if (World.DefaultGameObjectInjectionWorld.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<TrafficAntistuckConfigReference>()).CalculateEntityCount() > 0)
+            {
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficCullStuckedSystem, LateEventGroup>();
+            }
+
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainSpeedSystem, TrafficFixedUpdateGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainMonoMovementSystem, BeforePhysXFixedStepGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicStationSystem, TrafficProcessNodeGroup>();

@@ -43,7 +43,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 typeof(TrafficDestinationComponent), typeof(TrafficStateComponent), typeof(TrafficMovementComponent), typeof(TrafficSettingsComponent),
                 typeof(TrafficApproachDataComponent), typeof(TrafficObstacleComponent), typeof(TrafficTargetDirectionComponent), typeof(VehicleLightComponent), typeof(TrafficRotationSpeedComponent),
                 typeof(BoundsComponent), typeof(TrafficNpcObstacleComponent), typeof(TrafficChangeLaneComponent), typeof(TrafficChangingLaneEventTag), typeof(TrafficDefaultTag),
-                typeof(TrafficEnteringTriggerNodeTag), typeof(TrafficEnteredTriggerNodeTag));
+                typeof(TrafficEnteringTriggerNodeTag), typeof(TrafficEnteredTriggerNodeTag), typeof(TrafficLightDataComponent), typeof(TrafficStuckInfoComponent));
             graphQuery = GetEntityQuery(ComponentType.ReadOnly<PathGraphSystem.Singleton>());
             resolverQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficNodeResolverSystem.RuntimePathDataRef>());
             settingsQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficSettingsConfigBlobReference>());
@@ -151,6 +151,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             EntityManager.SetComponentData(car, new TrafficObstacleComponent());
             EntityManager.SetComponentData(car, new TrafficTargetDirectionComponent());
             EntityManager.SetComponentData(car, new TrafficChangeLaneComponent());
+            EntityManager.SetComponentData(car, new TrafficStuckInfoComponent());
             EntityManager.SetComponentEnabled<TrafficChangingLaneEventTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficInitTag>(car, true);
 

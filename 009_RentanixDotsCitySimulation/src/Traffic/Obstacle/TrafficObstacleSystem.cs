@@ -15,7 +15,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
     /// entity) and gives each driven car its obstacle: the nearest car ahead on its path or at
     /// the start of its next path closer than the kept distance plus its braking distance, or the
     /// light of the lane node ending its path while that light says stop and the car can still
-    /// stop before it. A car without a next path approaches the path end (ApproachType.NoNextNode)
+    /// stop before it; the light's state is kept in TrafficLightDataComponent. A car without a next path approaches the path end (ApproachType.NoNextNode)
     /// at the speed it can brake from there at the braking rate, and at least NoNextNodeMinSpeed.
     /// A car changing lane gets its obstacle from ChangeLaneObstacleCalcJob instead: a car on the
     /// target lane near it, or another car changing to near its change point (hashed by the
@@ -119,6 +119,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
                 Entity entity,
                 ref TrafficObstacleComponent obstacle,
                 ref TrafficApproachDataComponent approach,
+                ref TrafficLightDataComponent lightData,
                 in TrafficPathComponent path,
                 in TrafficDestinationComponent destination,
                 in SpeedComponent speed,
@@ -139,8 +140,14 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
                     FindNearest(destination.NextGlobalPathIndex, entity, ownDistance + nextLength, ref nearest, ref obstacleEntity);
                 }
 
-                if (obstacleEntity == Entity.Null && TrafficNodeLookup.TryGetComponent(destination.DestinationNode, out var node)
-                    && LightHandlerLookup.TryGetComponent(node.LightEntity, out var light))
+                lightData.LightStateOfTargetNode = LightState.None;
+
+                if (TrafficNodeLookup.TryGetComponent(destination.DestinationNode, out var node) && LightHandlerLookup.TryGetComponent(node.LightEntity, out var light))
+                {
+                    lightData.LightStateOfTargetNode = light.State;
+                }
+
+                if (obstacleEntity == Entity.Null && LightHandlerLookup.TryGetComponent(node.LightEntity, out light))
                 {
                     var stop = light.State == LightState.Red || light.State == LightState.RedYellow
                         || (light.State == LightState.Warning && ownDistance > brakingDistance);

@@ -22,6 +22,7 @@ namespace DotsCity.Player
         private readonly TextWriter output;
         private RoadSceneRun roads;
         private CarRouteRun carRoute;
+        private SelectionRun selection;
         private AstarScene astar;
         private bool traffic;
         private bool pedestrians;
@@ -85,6 +86,11 @@ namespace DotsCity.Player
                 pedestrianNodes = PedestrianNodesScene.Read(reader);
             }
 
+            if (options.Select != null)
+            {
+                selection = new SelectionRun(output, World, options.Select == "traffic", options.Clicks);
+            }
+
             if (options.Astar)
             {
                 astar = AstarScene.Build(Rentanix.DotsCity.RuntimeRoad.RuntimeRoadManagerCustom.Instance, false);
@@ -119,7 +125,9 @@ namespace DotsCity.Player
         {
             for (int i = 0; i < frames; i++)
             {
+                selection?.BeforeFrame();
                 PlayerLoopHost.RunFrame(frameTime);
+                selection?.AfterFrame();
                 roads?.Frame();
                 carRoute?.Frame();
                 game?.Frame();

@@ -31,7 +31,7 @@ namespace DotsCity.Player
 
     public sealed class PlayerOptions
     {
-        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS [--density N] [--zone X,Y,Z,R] [--car-route X,Y,Z]] [--pedestrians N [--ped-nodes FILE]] [--astar]] [--sound] [--nordedex URL]";
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS [--density N] [--zone X,Y,Z,R] [--car-route X,Y,Z]] [--pedestrians N [--ped-nodes FILE]] [--astar] [--select traffic|pedestrians [--click FRAME:X,Y,Z|car|pedestrian]...]] [--sound] [--nordedex URL]";
 
         public int Frames { get; private set; } = 300;
         public float FrameTime { get; private set; } = 1f / 60f;
@@ -40,6 +40,8 @@ namespace DotsCity.Player
         public int Traffic { get; private set; }
         public int Pedestrians { get; private set; }
         public Vector3? CarRoute { get; private set; }
+        public string Select { get; private set; }
+        public System.Collections.Generic.SortedDictionary<int, string> Clicks { get; } = new System.Collections.Generic.SortedDictionary<int, string>();
         public string PedestrianNodes { get; private set; }
         public bool Sound { get; private set; }
         public bool Astar { get; private set; }
@@ -81,6 +83,15 @@ namespace DotsCity.Player
                         options.Pedestrians = pedestrians;
                         i++;
                         break;
+                    case "--select" when value == "traffic" || value == "pedestrians":
+                        options.Select = value;
+                        i++;
+                        break;
+                    case "--click" when value != null && value.Split(':') is var click && click.Length == 2 && int.TryParse(click[0], out var frame)
+                        && (click[1] == "car" || click[1] == "pedestrian" || TryParsePoint(click[1], out _)):
+                        options.Clicks[frame] = click[1];
+                        i++;
+                        break;
                     case "--car-route" when TryParsePoint(value, out var point):
                         options.CarRoute = point;
                         i++;
@@ -112,8 +123,9 @@ namespace DotsCity.Player
             }
 
             // Replacing the roads under traffic needs the next-path map, which waits for the
-            // pedestrian spawn settings that come with the pedestrians. Density, zone and car route need cars.
-            if ((options.Density > 0 || options.Zone != null || options.CarRoute != null) && options.Traffic == 0)
+            // pedestrian spawn settings that come with the pedestrians. Density, zone, car route and car selection need cars.
+            if ((options.Density > 0 || options.Zone != null || options.CarRoute != null || options.Select == "traffic") && options.Traffic == 0
+                || (options.Select == "pedestrians" && options.Pedestrians == 0) || (options.Clicks.Count > 0 && options.Select == null) || (options.Select == "traffic" && options.CarRoute != null))
             {
                 return null;
             }

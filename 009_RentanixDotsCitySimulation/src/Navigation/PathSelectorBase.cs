@@ -343,6 +343,13 @@ namespace Rentanix.DotsCity.Simulation.Navigation
         }
 
         /// <summary>
+        /// Sends the selected agent to a clicked point; agents that only go to nodes ignore it.
+        /// </summary>
+        protected virtual void SetFollowPath(Vector3 worldPosition)
+        {
+        }
+
+        /// <summary>
         /// In Node mode a click only selects agents, and destinations arrive through the node
         /// selector's OnEntitySelected. In CustomPoint mode, a click near an agent selects or
         /// toggles it. Otherwise the point becomes the selected agent's destination.

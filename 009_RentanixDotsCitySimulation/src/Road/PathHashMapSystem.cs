@@ -197,6 +197,13 @@ namespace Rentanix.DotsCity.Simulation.Road
 
         public static void Register(float cellSize, float offset)
         {
+            // Several scene objects register it (the road manager, path selectors, the game's
+            // pathfinding manager); the map and its settings exist once.
+            if (World.DefaultGameObjectInjectionWorld.GetExistingSystem(typeof(PathHashMapSystem)) != SystemHandle.Null)
+            {
+                return;
+            }
+
             var entity = World.DefaultGameObjectInjectionWorld.EntityManager.CreateEntity();
 
             World.DefaultGameObjectInjectionWorld.EntityManager.AddComponentData(entity, new Settings()

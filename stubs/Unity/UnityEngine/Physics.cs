@@ -33,6 +33,10 @@ namespace UnityEngine
             return hitInfo.colliderInstanceID != 0;
         }
 
+        // The same along the ray; the stand-in's colliders are never triggers.
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
+            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask);
+
         // Every hit along the ray within maxDistance on a collider of an active object, in no set order.
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance)
         {

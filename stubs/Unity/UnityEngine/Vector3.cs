@@ -11,6 +11,10 @@ namespace UnityEngine
         public float y;
         public float z;
 
+        public Vector3(float x, float y) : this(x, y, 0f)
+        {
+        }
+
         public Vector3(float x, float y, float z)
         {
             this.x = x;

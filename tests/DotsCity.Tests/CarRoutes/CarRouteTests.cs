@@ -149,5 +149,34 @@ namespace DotsCity.Tests.CarRoutes
             targets.Dispose();
             minEnd.Dispose();
         }
+
+        [Fact]
+        public void ClicksSelectACarOrAPedestrianAndSendItToAClickedPointOrNodeWithItsPathDrawn()
+        {
+            var file = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllText(file, "0 -90,0,10 110,0,10\n0 10,0,-90 10,0,110\n");
+
+            string Run(params string[] args)
+            {
+                var output = new System.IO.StringWriter();
+                using var player = new CityPlayer(output);
+                var options = PlayerOptions.Parse(new[] { "--frames", "130", "--roads", file }.Concat(args).ToArray());
+                player.Start(options);
+                player.Run(options.Frames, options.FrameTime);
+                return output.ToString();
+            }
+
+            var cars = Run("--traffic", "2", "--select", "traffic", "--click", "60:car", "--click", "90:13,0,90", "--click", "120:car");
+            Assert.Matches(@"\[frame 60\] selected car \d+, bounding box shown in RGBA\(0.000, 1.000, 0.000", cars);
+            Assert.Matches(@"\[frame 91\] car \d+ route: Found", cars);
+            Assert.Contains("path line drawn (RGBA(0.000, 1.000, 0.000, 1.000)): (-90.00, 1.00, 8.00) -> (2.94, 1.00, 8.00) -> (12.00, 1.00, 17.06) -> (12.00, 1.00, 90.00)", cars);
+            Assert.Contains("[frame 120] nothing selected", cars);
+
+            var pedestrians = Run("--pedestrians", "1", "--select", "pedestrians", "--click", "60:pedestrian", "--click", "100:14.28,0,38.22");
+            Assert.Matches(@"\[frame 61\] selected pedestrian \d+, circle shown in .*, \d+ node buttons shown", pedestrians);
+            Assert.Matches(@"\[frame 101\] pedestrian \d+ route: Found", pedestrians);
+            Assert.Matches(@"path line drawn .*-> \(15.00, 1.00, 37.72\)", pedestrians);
+            System.IO.File.Delete(file);
+        }
     }
 }

@@ -1,3 +1,5 @@
+using Unity.Entities;
+
 namespace Rentanix.DotsCity.Simulation.Pedestrian.State
 {
     public static class StateComponentExtension
@@ -17,5 +19,22 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.State
         public static bool HasActionStateFlag(this in StateComponent state, ActionState actionState) => (state.ActionState & actionState) != 0;
 
         public static bool HasAnyAdditiveStateFlags(this in StateComponent state) => state.AdditiveStateFlags != ActionState.Default;
+
+        /// <summary>
+        /// Requests the pedestrian's next state; force sets it even when a switch to it is not allowed.
+        /// </summary>
+        public static bool TryToSetNextState(this EntityManager entityManager, Entity entity, ActionState actionState, bool force)
+        {
+            var nextState = entityManager.GetComponentData<NextStateComponent>(entity);
+            var switched = nextState.TryToSetNextState(actionState);
+
+            if (!switched && force)
+            {
+                nextState.NextActionState = actionState;
+            }
+
+            entityManager.SetComponentData(entity, nextState);
+            return switched || force;
+        }
     }
 }

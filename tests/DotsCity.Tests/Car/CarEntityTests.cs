@@ -36,6 +36,7 @@ namespace DotsCity.Tests.Car
             {
                 var pool = TrafficScene.CarPool();
                 CityWorld.Add<TrafficInitializer>("Traffic Initializer", initializer => initializer.TrafficCarPoolGlobal = pool);
+                Pedestrian.PedestrianTests.GeneralSettings();
                 CityWorld.Add<PedestrianInitializer>("Pedestrian Initializer", initializer => initializer.MinPedestrianCount = 0);
                 CityWorld.Add<SceneBootstrapBase>("Bootstrap");
                 CityWorld.Add<SubScene>("EntitySubScene", subScene =>

@@ -46,6 +46,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         None = 0,
         Collision = 1,
         Avoidance = 2,
+        Obstacle = 3,
     }
 
     /// <summary>

@@ -7,6 +7,31 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 {
     public static class TrafficSpawnUtils
     {
+        /// <summary>
+        /// A car leaving nodeEntity on its path defaultCustomInitIndex (the index in the node's
+        /// PathConnectionElement buffer), at defaultNormalizedPoint of the path's length, or at
+        /// currentPosition and currentRotation when given.
+        /// </summary>
+        public static TrafficSpawnParams GetSpawnParams(ref PathGraphSystem.Singleton graph, EntityManager entityManager, Entity nodeEntity,
+            LocationType startTrafficAgentLocation, TrafficCustomInitType customInitType, int defaultCustomInitIndex, float defaultNormalizedPoint,
+            Vector3? currentPosition = null, Quaternion? currentRotation = null)
+        {
+            var globalPathIndex = entityManager.GetBuffer<PathConnectionElement>(nodeEntity)[defaultCustomInitIndex].GlobalPathIndex;
+            var targetWaypointIndex = 0;
+            var rotation = Quaternion.identity;
+            var position = GetSpawnData(in graph, graph.GetPathData(globalPathIndex), defaultNormalizedPoint, ref targetWaypointIndex, ref rotation);
+
+            return new TrafficSpawnParams
+            {
+                NodeEntity = nodeEntity,
+                GlobalPathIndex = globalPathIndex,
+                Position = currentPosition ?? position,
+                Rotation = currentRotation ?? rotation,
+                TargetWaypointIndex = targetWaypointIndex,
+                customInitIndex = defaultCustomInitIndex,
+            };
+        }
+
         private static Vector3 GetSpawnData(in PathGraphSystem.Singleton graph, in PathGraphSystem.PathData path,
         float normalizedLength, ref int targetWaypointIndex, ref Quaternion spawnRotation)
         {

@@ -21,6 +21,8 @@ namespace DotsCity.Player
     {
         private readonly TextWriter output;
         private RoadSceneRun roads;
+        private CarRouteRun carRoute;
+        private AstarScene astar;
         private bool traffic;
         private bool pedestrians;
         private GameTrafficRun game;
@@ -67,6 +69,16 @@ namespace DotsCity.Player
             {
                 roads = new RoadSceneRun(output, World, options.Roads, options.SaveRoads);
             }
+
+            if (options.CarRoute != null)
+            {
+                carRoute = new CarRouteRun(output, World, options.CarRoute.Value);
+            }
+
+            if (options.Astar)
+            {
+                astar = AstarScene.Build(Rentanix.DotsCity.RuntimeRoad.RuntimeRoadManagerCustom.Instance, false);
+            }
         }
 
         /// <summary>The authoring objects of the city's sub-scene, baked into the world when it loads.</summary>
@@ -99,19 +111,23 @@ namespace DotsCity.Player
             {
                 PlayerLoopHost.RunFrame(frameTime);
                 roads?.Frame();
+                carRoute?.Frame();
                 game?.Frame();
 
                 if (i == frames - 1 || (i + 1) % 60 == 0)
                 {
                     PrintFrame();
                     roads?.PrintLights();
+                    astar?.Print(output);
                     if (traffic) TrafficScene.Print(output, World);
+                    game?.Print();
                     if (pedestrians) PedestrianScene.Print(output, World);
                     if (sound != null) SoundScene.Print(output, sound);
                 }
             }
 
             roads?.Finish();
+            astar?.Print(output);
         }
 
         private void PrintGroups()

@@ -1,5 +1,5 @@
 // Stand-in for the Unity player: the game's part for the traffic API of 005 (its code is not in the
-// project), the --density and --zone options.
+// project), the --density, --zone and --vehicles options.
 using System.Globalization;
 using System.IO;
 using Rentanix.DotsCity.Simulation.Traffic.Authoring;
@@ -14,6 +14,7 @@ namespace DotsCity.Player
         private readonly TextWriter output;
         private readonly int density;
         private readonly TrafficManager trafficManager;
+        private readonly GameVehiclesRun vehicles;
 
         public GameTrafficRun(TextWriter output, PlayerOptions options)
         {
@@ -22,6 +23,11 @@ namespace DotsCity.Player
             CityPlayer.AddInactive<UnityMainThreadDispatcher>("Main Thread Dispatcher", null);
             var settings = CityPlayer.AddInactive<TrafficSpawnerSettingsAuthoring>("Traffic Spawner Settings", null);
             trafficManager = CityPlayer.AddInactive<TrafficManager>("Traffic Manager", manager => manager.settings = settings);
+
+            if (options.Vehicles != null)
+            {
+                vehicles = new GameVehiclesRun(output, options.Vehicles);
+            }
 
             if (options.Zone != null)
             {
@@ -34,12 +40,16 @@ namespace DotsCity.Player
         /// <summary>The game sets its density once the first cars drive, after the first second.</summary>
         public void Frame()
         {
+            vehicles?.Frame();
+
             if (density > 0 && Time.frameCount == 60)
             {
                 trafficManager.SetTrafficDensity(density);
                 output.WriteLine($"[frame {Time.frameCount}] traffic density set to {density}");
             }
         }
+
+        public void Print() => vehicles?.Print();
 
         public static float4? ParseZone(string value)
         {

@@ -2,6 +2,8 @@
 // hold, runs the player loop frame by frame and prints what a person would see.
 using System;
 using System.Globalization;
+using System.Linq;
+using UnityEngine;
 
 namespace DotsCity.Player
 {
@@ -29,7 +31,7 @@ namespace DotsCity.Player
 
     public sealed class PlayerOptions
     {
-        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS [--density N] [--zone X,Y,Z,R]] [--pedestrians N]] [--sound] [--nordedex URL]";
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS [--density N] [--zone X,Y,Z,R] [--car-route X,Y,Z]] [--pedestrians N] [--astar]] [--sound] [--nordedex URL]";
 
         public int Frames { get; private set; } = 300;
         public float FrameTime { get; private set; } = 1f / 60f;
@@ -37,9 +39,12 @@ namespace DotsCity.Player
         public bool SaveRoads { get; private set; }
         public int Traffic { get; private set; }
         public int Pedestrians { get; private set; }
+        public Vector3? CarRoute { get; private set; }
         public bool Sound { get; private set; }
+        public bool Astar { get; private set; }
         public string NordeDex { get; private set; }
         public int Density { get; private set; }
+        public string Vehicles { get; private set; }
         public Unity.Mathematics.float4? Zone { get; private set; }
 
         public static PlayerOptions Parse(string[] args)
@@ -76,6 +81,14 @@ namespace DotsCity.Player
                         options.Pedestrians = pedestrians;
                         i++;
                         break;
+                    case "--car-route" when TryParsePoint(value, out var point):
+                        options.CarRoute = point;
+                        i++;
+                        break;
+                    case "--vehicles" when value != null:
+                        options.Vehicles = value;
+                        i++;
+                        break;
                     case "--density" when int.TryParse(value, out var density) && density >= 0:
                         options.Density = density;
                         i++;
@@ -87,6 +100,9 @@ namespace DotsCity.Player
                     case "--save-roads":
                         options.SaveRoads = true;
                         break;
+                    case "--astar":
+                        options.Astar = true;
+                        break;
                     case "--sound":
                         options.Sound = true;
                         break;
@@ -96,13 +112,28 @@ namespace DotsCity.Player
             }
 
             // Replacing the roads under traffic needs the next-path map, which waits for the
-            // pedestrian spawn settings that come with the pedestrians.
-            if ((options.Density > 0 || options.Zone != null) && options.Traffic == 0)
+            // pedestrian spawn settings that come with the pedestrians. Density, zone and car route need cars.
+            if ((options.Density > 0 || options.Zone != null || options.Vehicles != null || options.CarRoute != null) && options.Traffic == 0)
             {
                 return null;
             }
 
-            return ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) ? null : options;
+            return ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0 || options.Astar) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) ? null : options;
+        }
+
+        private static bool TryParsePoint(string value, out Vector3 point)
+        {
+            var parts = value?.Split(',') ?? new string[0];
+            var numbers = new float[3];
+            point = default;
+
+            if (parts.Length != 3 || !parts.Select((part, i) => float.TryParse(part, NumberStyles.Float, CultureInfo.InvariantCulture, out numbers[i])).All(ok => ok))
+            {
+                return false;
+            }
+
+            point = new Vector3(numbers[0], numbers[1], numbers[2]);
+            return true;
         }
     }
 }

@@ -42,12 +42,13 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 typeof(TrafficBackwardMovementTag), typeof(TrafficSpawnCallbackTag), typeof(VehicleInputReader), typeof(SpeedComponent), typeof(TrafficPathComponent),
                 typeof(TrafficDestinationComponent), typeof(TrafficStateComponent), typeof(TrafficMovementComponent), typeof(TrafficSettingsComponent),
                 typeof(TrafficApproachDataComponent), typeof(TrafficObstacleComponent), typeof(TrafficTargetDirectionComponent), typeof(VehicleLightComponent), typeof(TrafficRotationSpeedComponent),
-                typeof(BoundsComponent), typeof(TrafficNpcObstacleComponent));
+                typeof(BoundsComponent), typeof(TrafficNpcObstacleComponent), typeof(TrafficChangeLaneComponent), typeof(TrafficChangingLaneEventTag), typeof(TrafficDefaultTag),
+                typeof(TrafficEnteringTriggerNodeTag), typeof(TrafficEnteredTriggerNodeTag));
             graphQuery = GetEntityQuery(ComponentType.ReadOnly<PathGraphSystem.Singleton>());
             resolverQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficNodeResolverSystem.RuntimePathDataRef>());
             settingsQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficSettingsConfigBlobReference>());
             behaviorQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficBehaviorConfigReference>());
-            pooledQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficTag>(), ComponentType.ReadOnly<PooledEventTag>());
+            pooledQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficSettingsComponent>(), ComponentType.ReadOnly<PooledEventTag>());
             drivingQuery = SystemAPI.QueryBuilder().WithAll<TrafficTag, LocalTransform>().WithDisabled<PooledEventTag>()
                 .WithNone<global::DotsCity.Scripts.GameFlow.DotsCity.ThirdParty.DormeLin.UserSpawnedVehicleTag>().Build();
             RequireForUpdate(graphQuery);
@@ -143,12 +144,17 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             var toTarget = math.distance(spawnParams.Position, target.Position);
             var pooled = pooledQuery.ToEntityArray(Unity.Collections.Allocator.Temp);
             var car = pooled.Length > 0 ? pooled[0] : EntityManager.CreateEntity(carArchetype);
+            // A car the game destroyed comes back without its traffic and driver tags.
+            EntityManager.AddComponent<TrafficTag>(car);
+            EntityManager.AddComponent<HasDriverTag>(car);
             EntityManager.RemoveComponent<TrafficNoTargetTag>(car);
             EntityManager.SetComponentData(car, new TrafficStateComponent());
             EntityManager.SetComponentData(car, new VehicleInputReader());
             EntityManager.SetComponentData(car, new TrafficMovementComponent());
             EntityManager.SetComponentData(car, new TrafficObstacleComponent());
             EntityManager.SetComponentData(car, new TrafficTargetDirectionComponent());
+            EntityManager.SetComponentData(car, new TrafficChangeLaneComponent());
+            EntityManager.SetComponentEnabled<TrafficChangingLaneEventTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficInitTag>(car, true);
 
             EntityManager.SetComponentData(car, LocalTransform.FromPositionRotation(spawnParams.Position, spawnParams.Rotation));
@@ -177,6 +183,10 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             EntityManager.SetComponentEnabled<TrafficSwitchTargetNodeRequestTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficNextTrafficNodeRequestTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficBackwardMovementTag>(car, false);
+            EntityManager.SetComponentEnabled<TrafficChangingLaneEventTag>(car, false);
+            EntityManager.SetComponentEnabled<TrafficDefaultTag>(car, true);
+            EntityManager.SetComponentEnabled<TrafficEnteringTriggerNodeTag>(car, false);
+            EntityManager.SetComponentEnabled<TrafficEnteredTriggerNodeTag>(car, false);
             EntityManager.SetComponentData(car, new TrafficSpawnCallbackTag { HashID = spawnParams.customInitIndex });
             EntityManager.SetComponentEnabled<TrafficSpawnCallbackTag>(car, spawnCallback);
 

@@ -65,16 +65,17 @@ namespace Rentanix.DotsCity.ThirdParty.DormeLin {
                 }
             }
 
-            var min = new Vector2(float.MaxValue, float.MaxValue);
-            var max = new Vector2(float.MinValue, float.MinValue);
+            float minX = float.MaxValue, minZ = float.MaxValue, maxX = float.MinValue, maxZ = float.MinValue;
 
             foreach (var lanePoint in lanePoints) {
-                min = Vector2.Min(min, new Vector2(lanePoint.Position.x, lanePoint.Position.z));
-                max = Vector2.Max(max, new Vector2(lanePoint.Position.x, lanePoint.Position.z));
+                minX = math.min(minX, lanePoint.Position.x);
+                minZ = math.min(minZ, lanePoint.Position.z);
+                maxX = math.max(maxX, lanePoint.Position.x);
+                maxZ = math.max(maxZ, lanePoint.Position.z);
             }
 
             // One metre of margin keeps points on the far edges inside the root bounds.
-            _lanePointQuadtree = new DynamicQuadtree<LanePoint>(lanePoints.Count > 0 ? new Rect(min - Vector2.one, max - min + Vector2.one * 2f) : new Rect());
+            _lanePointQuadtree = new DynamicQuadtree<LanePoint>(lanePoints.Count > 0 ? new Rect(minX - 1f, minZ - 1f, maxX - minX + 2f, maxZ - minZ + 2f) : new Rect());
 
             foreach (var lanePoint in lanePoints) {
                 _lanePointQuadtree.Insert(new Vector2(lanePoint.Position.x, lanePoint.Position.z), lanePoint);

@@ -25,6 +25,7 @@ namespace DotsCity.Player
         private AstarScene astar;
         private bool traffic;
         private bool pedestrians;
+        private System.Collections.Generic.List<string[]> pedestrianNodes;
         private GameTrafficRun game;
         private Rentanix.DotsCity.Core.Sound.BuiltInSoundService sound;
 
@@ -54,9 +55,17 @@ namespace DotsCity.Player
                 BuildSubScene(subScene.Content);
                 if (options.Traffic > 0) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
                 if (options.Sound) SoundScene.BuildSubScene(subScene.Content);
+                if (options.Sound) LevelScene.BuildSubScene(subScene.Content);
             });
             if (options.Sound) sound = SoundScene.AddSoundService();
-            if (options.Traffic > 0) AddInactive<TrafficInitializer>("Traffic Initializer", null);
+            if (options.Sound) LevelScene.AddLevelSubScene();
+            if (options.Sound) AddInactive<LevelInitializer>("Level Initializer", null);
+            if (options.Traffic > 0)
+            {
+                var carPool = TrafficScene.CarPool();
+                AddInactive<TrafficInitializer>("Traffic Initializer", initializer => initializer.TrafficCarPoolGlobal = carPool);
+            }
+
             if (options.Pedestrians > 0) AddInactive<PedestrianInitializer>("Pedestrian Initializer", initializer => initializer.MinPedestrianCount = options.Pedestrians);
             AddInactive<SceneBootstrapBase>("Bootstrap", null);
             traffic = options.Traffic > 0;
@@ -73,6 +82,12 @@ namespace DotsCity.Player
             if (options.CarRoute != null)
             {
                 carRoute = new CarRouteRun(output, World, options.CarRoute.Value);
+            }
+
+            if (options.PedestrianNodes != null)
+            {
+                using var reader = File.OpenText(options.PedestrianNodes);
+                pedestrianNodes = PedestrianNodesScene.Read(reader);
             }
 
             if (options.Astar)
@@ -114,6 +129,11 @@ namespace DotsCity.Player
                 carRoute?.Frame();
                 game?.Frame();
 
+                if (pedestrianNodes != null && PedestrianNodesScene.Place(output, World, pedestrianNodes))
+                {
+                    pedestrianNodes = null;
+                }
+
                 if (i == frames - 1 || (i + 1) % 60 == 0)
                 {
                     PrintFrame();
@@ -123,6 +143,7 @@ namespace DotsCity.Player
                     game?.Print();
                     if (pedestrians) PedestrianScene.Print(output, World);
                     if (sound != null) SoundScene.Print(output, sound);
+                    if (sound != null) LevelScene.Print(output, World);
                 }
             }
 

@@ -5,6 +5,7 @@ using Rentanix.DotsCity.Simulation.Npc.Navigation;
 using Rentanix.DotsCity.Simulation.Pedestrian.State;
 using Unity.Collections;
 using Unity.Entities;
+using Unity.Mathematics;
 using Unity.Transforms;
 using UnityEngine;
 
@@ -27,12 +28,29 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         [SerializeField] private bool invokeSpawnEvent;
         [SerializeField] private bool trafficPublicSupport;
         [SerializeField] private float antistuckTargetPointOffset = 3f;
+        [SerializeField] private float colliderRadius = 0.3f;
+        [SerializeField] private float navMaxDistanceToObstacle = 10f;
+        [SerializeField] private float navMaxHeightDiff = 2f;
+        [SerializeField] private float navRecalcFrequency = 1f;
+        [SerializeField] private float navObstacleThresholdDistance = 1f;
+        [SerializeField] private bool talkingSupport = true;
+        [SerializeField] private Vector2 talkSwitchDuration = new Vector2(2, 5);
+        [SerializeField] private AnimationState[] talkingStates = { AnimationState.Talking };
+        [SerializeField] private bool triggerSupport = true;
+        [SerializeField] private bool benchSystemSupport = true;
+        [SerializeField] private Vector2 sittingTime = new Vector2(5, 10);
+        [SerializeField] private float triggerHashMapCellSize = 20f;
+        [SerializeField] private float[] triggerImpactDurations = { 5f, 5f };
 
         private BlobAssetReference<PedestrianSpawnSettings> spawnSettings;
         private BlobAssetReference<PedestrianSettings> pedestrianSettings;
         private BlobAssetReference<DestinationConfig> destinationConfig;
         private BlobAssetReference<PedestrianGeneralSettingsData> generalSettings;
         private BlobAssetReference<AntistuckConfig> antistuckConfig;
+        private BlobAssetReference<NavAgentConfig> navAgentConfig;
+        private BlobAssetReference<TalkSpawnSettings> talkSpawnSettings;
+        private BlobAssetReference<TriggerConfig> triggerConfig;
+        private BlobAssetReference<BenchConfig> benchConfig;
 
         public int MinPedestrianCount { get => minPedestrianCount; set => minPedestrianCount = value; }
 
@@ -73,6 +91,9 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 general.HasPedestrian = true;
                 general.EntityBakingType = EntityBakingType.Runtime;
                 general.InvokeSpawnEvent = invokeSpawnEvent;
+                general.TalkingSupport = talkingSupport;
+                general.TriggerSupport = triggerSupport;
+                general.BenchSystemSupport = benchSystemSupport;
                 general.TrafficPublicSupport = trafficPublicSupport;
                 generalSettings = builder.CreateBlobAssetReference<PedestrianGeneralSettingsData>(Allocator.Persistent);
             }
@@ -83,12 +104,67 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 antistuckConfig = builder.CreateBlobAssetReference<AntistuckConfig>(Allocator.Persistent);
             }
 
+            using (var builder = new BlobBuilder(Allocator.Temp))
+            {
+                ref var nav = ref builder.ConstructRoot<NavAgentConfig>();
+                nav.MaxDistanceToObstacleSQ = navMaxDistanceToObstacle * navMaxDistanceToObstacle;
+                nav.MaxHeightDiff = navMaxHeightDiff;
+                nav.RecalcFrequency = navRecalcFrequency;
+                nav.ObstacleThresholdDistanceSQ = navObstacleThresholdDistance * navObstacleThresholdDistance;
+                navAgentConfig = builder.CreateBlobAssetReference<NavAgentConfig>(Allocator.Persistent);
+            }
+
+            using (var builder = new BlobBuilder(Allocator.Temp))
+            {
+                ref var talk = ref builder.ConstructRoot<TalkSpawnSettings>();
+                talk.MinMaxSwitchDuration = new float2(talkSwitchDuration.x, talkSwitchDuration.y);
+                var states = builder.Allocate(ref talk.TalkingStates, talkingStates.Length);
+
+                for (int i = 0; i < talkingStates.Length; i++)
+                {
+                    states[i] = talkingStates[i];
+                }
+
+                talkSpawnSettings = builder.CreateBlobAssetReference<TalkSpawnSettings>(Allocator.Persistent);
+            }
+
+            using (var builder = new BlobBuilder(Allocator.Temp))
+            {
+                ref var trigger = ref builder.ConstructRoot<TriggerConfig>();
+                trigger.TriggerHashMapCapacity = 100;
+                trigger.TriggerHashMapCellSize = triggerHashMapCellSize;
+                var durations = builder.Allocate(ref trigger.TriggerDataConfigs, triggerImpactDurations.Length);
+
+                for (int i = 0; i < triggerImpactDurations.Length; i++)
+                {
+                    durations[i].ImpactTriggerDuration = triggerImpactDurations[i];
+                }
+
+                triggerConfig = builder.CreateBlobAssetReference<TriggerConfig>(Allocator.Persistent);
+            }
+
+            using (var builder = new BlobBuilder(Allocator.Temp))
+            {
+                ref var bench = ref builder.ConstructRoot<BenchConfig>();
+                bench.SittingRotationSpeed = 5;
+                bench.SittingMovementSpeed = 5;
+                bench.SitPointDistanceSQ = 0.01f;
+                bench.EntryDistance = 0.3f;
+                bench.MinSittingTime = sittingTime.x;
+                bench.MaxSittingTime = sittingTime.y;
+                benchConfig = builder.CreateBlobAssetReference<BenchConfig>(Allocator.Persistent);
+            }
+
             var config = entityManager.CreateEntity();
             entityManager.AddComponentData(config, new PedestrianSpawnSettingsReference { Config = spawnSettings });
             entityManager.AddComponentData(config, new PedestrianSettingsReference { Config = pedestrianSettings });
             entityManager.AddComponentData(config, new DestinationConfigReference { Config = destinationConfig });
             entityManager.AddComponentData(config, new PedestrianGeneralSettingsReference { Config = generalSettings });
             entityManager.AddComponentData(config, new AntistuckConfigReference { Config = antistuckConfig });
+            entityManager.AddComponentData(config, new NavAgentConfigReference { Config = navAgentConfig });
+            entityManager.AddComponentData(config, new TalkSpawnSettingsReference { Config = talkSpawnSettings });
+            entityManager.AddComponentData(config, new TriggerConfigReference { Config = triggerConfig });
+            entityManager.AddComponentData(config, new BenchConfigReference { Config = benchConfig });
             entityManager.AddComponentData(config, new CommonStateData { IdleStates = ActionState.Idle | ActionState.WaitForGreenLight | ActionState.Sitting });
             entityManager.AddBuffer<PedestrianEntityPrefabContainer>(config).Add(new PedestrianEntityPrefabContainer { PrefabEntity = CreatePrefab(entityManager) });
 
@@ -111,8 +187,35 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             DefaultWorldUtils.CreateAndAddSystemManaged<NpcProcessHitReactionSystem, StructuralSystemGroup>();
             DefaultWorldUtils.CreateAndAddSystemManaged<NpcRagdollSystem, MainThreadInitGroup>();
             NodeHashMapSystem.Register();
+
+            if (talkingSupport)
+            {
+                DefaultWorldUtils.CreateAndAddSystemManaged<PedestrianSpawnTalkAreaSystem, SpawnerGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<SwitchTalkingKeySystem, MainThreadEventGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<StopTalkStateSystem, MainThreadEventGroup>();
+                DefaultWorldUtils.CreateAndAddSystemManaged<DisableTalkStateSystem, MainThreadEventGroup>();
+            }
+
+            if (benchSystemSupport)
+            {
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<ProcessEnteredSeatNodeSystem, StructuralSystemGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianBenchStateSystem, SimulationGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianMovementSittingSystem, PedestrianFixedSimulationGroup>();
+            }
+
+            if (triggerSupport)
+            {
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<AreaTriggerSystem, LateSimulationGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<AreaTriggerPlaybackSystem, LateSimulationGroup>();
+            }
+
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<NpcHashMapSystem, HashMapGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianNodeCapacitySystem, HashMapGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<CalculateCollisionSystem, SimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<NpcRecalculateNavTargetSystem, NavSimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<NavAgentNavigationSystem, NavSimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<NavAgentPersistTargetListenerSystem, NavSimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<RevertNavAgentTargetSystem, MainThreadEventGroup>();
 
             if (trafficPublicSupport)
             {
@@ -129,6 +232,10 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 destinationConfig.Dispose();
                 generalSettings.Dispose();
                 antistuckConfig.Dispose();
+                navAgentConfig.Dispose();
+                talkSpawnSettings.Dispose();
+                triggerConfig.Dispose();
+                benchConfig.Dispose();
             }
         }
 
@@ -149,7 +256,9 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 typeof(NavAgentComponent), typeof(NavAgentSteeringComponent), typeof(AliveTag), typeof(PooledEventTag), typeof(HasTargetTag),
                 typeof(IdleTag), typeof(ReachTargetTag), typeof(ProcessEnterDefaultNodeTag), typeof(CrosswalkIdleTag), typeof(HasSkinTag),
                 typeof(CollisionComponent), typeof(AntistuckActivateTag), typeof(AntistuckDeactivateTag), typeof(AntistuckDestinationComponent),
-                typeof(NpcTag), typeof(HealthComponent), typeof(ProcessHitReactionTag), typeof(CopyTransformToGameObject));
+                typeof(NpcTag), typeof(HealthComponent), typeof(ProcessHitReactionTag), typeof(CopyTransformToGameObject),
+                typeof(HasCollisionTag), typeof(CircleColliderComponent), typeof(UpdateNavTargetTag), typeof(EnabledNavigationTag),
+                typeof(AnimationStateComponent), typeof(UpdateCustomAnimationTag), typeof(ExitCustomAnimationTag));
 
             entityManager.SetComponentData(prefab, new PedestrianMovementSettings { WalkingValue = walkingSpeed, RunningValue = runningSpeed, RotationSpeed = rotationSpeed });
             entityManager.SetComponentEnabled<PooledEventTag>(prefab, false);
@@ -162,6 +271,25 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             entityManager.SetComponentEnabled<AntistuckDeactivateTag>(prefab, false);
             entityManager.SetComponentEnabled<ProcessHitReactionTag>(prefab, false);
             entityManager.SetComponentEnabled<CopyTransformToGameObject>(prefab, false);
+            entityManager.SetComponentEnabled<HasCollisionTag>(prefab, false);
+            entityManager.SetComponentData(prefab, new CircleColliderComponent { Radius = colliderRadius });
+            entityManager.SetComponentEnabled<UpdateNavTargetTag>(prefab, false);
+            entityManager.SetComponentEnabled<EnabledNavigationTag>(prefab, false);
+            entityManager.SetComponentEnabled<UpdateCustomAnimationTag>(prefab, false);
+            entityManager.SetComponentEnabled<ExitCustomAnimationTag>(prefab, false);
+
+            if (triggerSupport)
+            {
+                entityManager.AddComponent<TriggerConsumerTag>(prefab);
+            }
+
+            if (benchSystemSupport)
+            {
+                entityManager.AddComponent<SeatAchievedTargetTag>(prefab);
+                entityManager.AddComponent<BenchWaitForExitTag>(prefab);
+                entityManager.SetComponentEnabled<SeatAchievedTargetTag>(prefab, false);
+                entityManager.SetComponentEnabled<BenchWaitForExitTag>(prefab, false);
+            }
 
             if (invokeSpawnEvent)
             {

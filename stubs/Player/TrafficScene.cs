@@ -123,7 +123,7 @@ namespace DotsCity.Player
         {
             var entityManager = world.EntityManager;
             var all = entityManager.CreateEntityQuery(typeof(TrafficTag)).ToEntityArray(Allocator.Temp).ToArray();
-            var cars = all.Where(c => !entityManager.IsComponentEnabled<PooledEventTag>(c)).ToArray();
+            var cars = all.Where(c => !entityManager.HasComponent<PooledEventTag>(c) || !entityManager.IsComponentEnabled<PooledEventTag>(c)).ToArray();
             var idle = cars.Count(c => entityManager.IsComponentEnabled<TrafficIdleTag>(c));
             var waiting = cars.Count(c => !entityManager.IsComponentEnabled<TrafficIdleTag>(c) && (entityManager.GetComponentData<TrafficObstacleComponent>(c).HasObstacle || entityManager.GetComponentData<TrafficNpcObstacleComponent>(c).HasObstacle));
             output.WriteLine($"  cars: {cars.Length}, driving {cars.Length - idle - waiting}, waiting {waiting}, idle {idle}, in the pool {all.Length - cars.Length}");

@@ -9,6 +9,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         public ObstacleType ObstacleType;
         public ApproachType ApproachType;
         public float ApproachSpeed;
+        public IgnoreType IgnoreType;
 
         public bool HasObstacle => ObstacleEntity != Entity.Null;
 

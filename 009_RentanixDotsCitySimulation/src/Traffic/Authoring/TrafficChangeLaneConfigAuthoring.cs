@@ -10,7 +10,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
         private float changeLaneDistance = 12;
 
         [SerializeField, Tooltip("No lane change starts nearer the path end than this, in metres")]
-        private float minDistanceToEnd = 20;
+        private float minChangeLaneOffset = 20;
 
         [SerializeField, Tooltip("The change ends this near the change point, in metres")]
         private float achieveDistance = 1.5f;
@@ -23,7 +23,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
                 using var builder = new BlobBuilder(Allocator.Temp);
                 ref var config = ref builder.ConstructRoot<TrafficChangeLaneConfig>();
                 config.ChangeLaneDistance = authoring.changeLaneDistance;
-                config.MinDistanceToEnd = authoring.minDistanceToEnd;
+                config.MinChangeLaneOffset = authoring.minChangeLaneOffset;
                 config.AchieveDistanceSQ = authoring.achieveDistance * authoring.achieveDistance;
                 AddComponent(entity, new TrafficChangeLaneConfigReference { Config = builder.CreateBlobAssetReference<TrafficChangeLaneConfig>(Allocator.Persistent) });
             }

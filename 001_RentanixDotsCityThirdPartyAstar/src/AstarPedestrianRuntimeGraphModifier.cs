@@ -105,7 +105,7 @@ namespace Rentanix.DotsCity.ThirdParty.Astar
                         entityBinding.Remove(entityBindingInversed[graphNode]);
                         entityBindingInversed.Remove(graphNode);
                     }
-                    else
+                    else if (mergedNode.GetCrosswalk() != null)
                     {
                         // A crosswalk has two nodes, so (i + 1) % 2 picks the other end. Index 0
                         // gives 1, and index 1 gives 0.

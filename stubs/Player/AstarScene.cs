@@ -1,5 +1,6 @@
 // Stand-in for the Unity player: the A* part of the scene (the pathfinder with a point graph for
-// pedestrians and one for cars, the graph objects that fill them) and what a person sees of it.
+// pedestrians and one for cars, the graph objects that fill them, the two route services) and what a
+// person sees of it.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -14,10 +15,12 @@ namespace DotsCity.Player
         public AstarPath Pathfinder { get; private set; }
         public AstarEntityGraphBase PedestrianGraph { get; private set; }
         public AstarEntityGraphBase TrafficGraph { get; private set; }
+        public AstarPedestrianPathService PedestrianPaths { get; private set; }
+        public AstarTrafficPathService TrafficPaths { get; private set; }
 
         /// <summary>
-        /// The pathfinder, and graphs built once from the baked road nodes (static) or kept in step
-        /// with the runtime road segments of the road manager.
+        /// The pathfinder, graphs built once from the baked road nodes (static) or kept in step with
+        /// the runtime road segments of the road manager, and the route services on them.
         /// </summary>
         public static AstarScene Build(RuntimeRoadManagerCustom roadManager, bool baked)
         {
@@ -40,6 +43,8 @@ namespace DotsCity.Player
                 });
             }
 
+            scene.PedestrianPaths = CityPlayer.AddInactive<AstarPedestrianPathService>("A* Pedestrian Path Service", service => RoadScene.SetField(service, "astarGraph", scene.PedestrianGraph));
+            scene.TrafficPaths = CityPlayer.AddInactive<AstarTrafficPathService>("A* Traffic Path Service", service => RoadScene.SetField(service, "astarGraph", scene.TrafficGraph));
             return scene;
         }
 

@@ -170,6 +170,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             {
                 CurrentNode = spawnParams.NodeEntity,
                 DestinationNode = resolver.TryToGetConnectedNode(path),
+                Destination = graph.GetEndPosition(path),
                 NextGlobalPathIndex = -1,
                 DistanceToWaypoint = toTarget,
                 DistanceToEndOfPath = toTarget + graph.GetPathData(path).PathLength - PathDistance(graph, path, spawnParams.TargetWaypointIndex),

@@ -91,6 +91,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 speed.LaneLimit = node.SpeedLimit;
                 destination.CurrentNode = destination.DestinationNode;
                 destination.DestinationNode = destination.NextDestinationNode;
+                destination.Destination = Graph.GetEndPosition(next);
                 destination.NextGlobalPathIndex = -1;
                 destination.NextDestinationNode = Entity.Null;
                 switchRequestRW.ValueRW = false;

@@ -17,9 +17,23 @@ namespace Unity.Entities
 
         public static EntityQueryBuilder QueryBuilder() => new EntityQueryBuilder(Collections.Allocator.Temp);
 
-        public static T GetSingleton<T>() where T : struct, IComponentData => SingletonQuery<T>().GetSingleton<T>();
-        public static RefRW<T> GetSingletonRW<T>() where T : struct, IComponentData => SingletonQuery<T>().GetSingletonRW<T>();
-        public static Entity GetSingletonEntity<T>() => SingletonQuery<T>().GetSingletonEntity();
+        /// <summary>
+        /// Unity's generated code gives a system its queries before its first update, so a system
+        /// that requires matching queries does not update while all of them are empty. Here they
+        /// are known only as the update runs: one that finds its singleton missing with all its
+        /// queries empty ends that update.
+        /// </summary>
+        private static EntityQuery RequiredSingletonQuery<T>()
+        {
+            var query = SingletonQuery<T>();
+            var system = SystemData.Current;
+            if (system.Updating && system.RequireMatching && system.Queries.TrueForAll(q => q.IsEmptyIgnoreFilter)) throw new SystemData.NoMatchingQueries();
+            return query;
+        }
+
+        public static T GetSingleton<T>() where T : struct, IComponentData => RequiredSingletonQuery<T>().GetSingleton<T>();
+        public static RefRW<T> GetSingletonRW<T>() where T : struct, IComponentData => RequiredSingletonQuery<T>().GetSingletonRW<T>();
+        public static Entity GetSingletonEntity<T>() => RequiredSingletonQuery<T>().GetSingletonEntity();
         public static bool HasSingleton<T>() => SingletonQuery<T>().CalculateEntityCount() == 1;
         public static bool TryGetSingleton<T>(out T value) where T : struct, IComponentData => SingletonQuery<T>().TryGetSingleton(out value);
         public static void SetSingleton<T>(T value) where T : struct, IComponentData => SingletonQuery<T>().SetSingleton(value);

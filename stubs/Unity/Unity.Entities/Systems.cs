@@ -47,10 +47,16 @@ namespace Unity.Entities
         public bool Enabled = true;
         public bool Running;
         public bool RequireMatching;
+        public bool Updating;
         public JobHandle Dependency;
         public uint LastSystemVersion;
         public readonly List<EntityQuery> Queries = new List<EntityQuery>();
         public readonly List<EntityQuery> Required = new List<EntityQuery>();
+
+        /// <summary>Ends the update of a system that would not have updated (SystemAPI's singletons).</summary>
+        internal sealed class NoMatchingQueries : Exception
+        {
+        }
 
         internal bool ShouldRun()
         {
@@ -114,13 +120,24 @@ namespace Unity.Entities
                 }
 
                 var state = new SystemState(s);
-                if (s.Instance is ComponentSystemBase managed)
+                s.Updating = true;
+                try
                 {
-                    managed.Update();
+                    if (s.Instance is ComponentSystemBase managed)
+                    {
+                        managed.Update();
+                    }
+                    else
+                    {
+                        ((ISystem)s.Instance).OnUpdate(ref state);
+                    }
                 }
-                else
+                catch (NoMatchingQueries)
                 {
-                    ((ISystem)s.Instance).OnUpdate(ref state);
+                }
+                finally
+                {
+                    s.Updating = false;
                 }
             });
 

@@ -3,12 +3,17 @@ using System.Linq;
 using DotsCity.Player;
 using DotsCity.Tests.Road;
 using Pathfinding;
+using Rentanix.DotsCity.Core.Bootstrap;
 using Rentanix.DotsCity.RuntimeRoad;
+using Rentanix.DotsCity.Simulation.Navigation;
 using Rentanix.DotsCity.Simulation.Pedestrian;
 using Rentanix.DotsCity.Simulation.Road;
+using Rentanix.DotsCity.Simulation.Traffic;
+using Rentanix.DotsCity.Simulation.TrafficPublic;
 using Rentanix.DotsCity.ThirdParty.Astar;
 using Unity.Collections;
 using Unity.Entities;
+using Unity.Mathematics;
 using Unity.Transforms;
 using Xunit;
 
@@ -103,6 +108,110 @@ namespace DotsCity.Tests.Astar
             Assert.Equal(WalkwayLinks(city), Links(pedestrianGraph));
             Assert.Equal(All<TrafficNodeComponent>(city).Length, Nodes(trafficGraph).Count);
             Assert.Equal(LaneLinks(city), Links(trafficGraph));
+        }
+    
+        /// <summary>The test roads with the A* scene of the Player on their runtime segments, and the pedestrian simulation.</summary>
+        private static (CityWorld city, AstarScene astar, RuntimeRoadManagerCustom roads, List<Rentanix.DotsCity.RuntimeRoad.Custom.RuntimeSegmentCustom> segments) PedestrianCity()
+        {
+            var city = new CityWorld();
+            CityWorld.Add<PedestrianInitializer>("Pedestrians", p => p.MinPedestrianCount = 0);
+            CityWorld.Add<SceneBootstrapBase>("Bootstrap");
+            var (generator, roadManager) = RoadScene.Build();
+            var astar = AstarScene.Build(roadManager, false);
+            var segments = generator.CreateRoads(RoadGenerationTests.City());
+            city.Frames(3);
+            return (city, astar, roadManager, segments);
+        }
+
+        private static Entity SpawnPedestrian(CityWorld city, float3 near)
+        {
+            var node = All<NodeSettingsComponent>(city).OrderBy(n => math.distance(city.EntityManager.GetComponentData<LocalTransform>(n).Position, near)).First();
+            PedestrianSpawnService.Instance.Spawn(node);
+            city.Frames(2);
+            return All<PedestrianMovementSettings>(city).Single();
+        }
+
+        private static Entity NodeNear(CityWorld city, float3 point) =>
+            All<NodeSettingsComponent>(city).OrderBy(n => math.distance(city.EntityManager.GetComponentData<LocalTransform>(n).Position, point)).First();
+
+        [Fact]
+        public void APedestrianIsRoutedToANodeOverTheGraphAndReroutedWhenTheGraphChanges()
+        {
+            var (city, astar, roads, segments) = PedestrianCity();
+            using var _ = city;
+            CityWorld.Add<PedestrianSpawnService>("Pedestrian Spawn Service");
+            city.Frames(1);
+            var pedestrian = SpawnPedestrian(city, new float3(-30, 0, 10));
+            var target = NodeNear(city, new float3(10, 0, 70));
+            var statuses = new List<PathStatus>();
+            astar.PedestrianPaths.OnStatusUpdated += (entity, status) => statuses.Add(status);
+
+            astar.PedestrianPaths.SetFollowPath(pedestrian, target);
+            city.Frames(4);
+
+            Assert.Equal(new[] { PathStatus.Running, PathStatus.PathFound }, statuses);
+            var route = astar.PedestrianPaths.GetPathBuffer(pedestrian).ToArray().Select(n => n.Entity).ToArray();
+            Assert.Equal(target, route[^1]);
+            Assert.All(route.Zip(route.Skip(1)), step => Assert.True(PedestrianNodeEntityUtils.IsConnectedTo(city.EntityManager, step.First, step.Second)));
+            Assert.Equal(route[0], city.EntityManager.GetComponentData<DestinationComponent>(pedestrian).DestinationNode);
+
+            roads.RemoveSegment(segments.First(s => s.Position.x > 300));
+            city.Frames(4);
+
+            Assert.Equal(new[] { PathStatus.Running, PathStatus.PathFound, PathStatus.Running, PathStatus.PathFound }, statuses);
+            Assert.Equal(route, astar.PedestrianPaths.GetPathBuffer(pedestrian).ToArray().Select(n => n.Entity).ToArray());
+        }
+    
+        [Fact]
+        public void ACarIsRoutedOverTheLaneGraphFromTheNodeItHeadsToAndReportsItsStatuses()
+        {
+            using var traffic = new Traffic.TrafficTests.TrafficCity(1, RoadGenerationTests.City());
+            var astar = AstarScene.Build(traffic.Manager, false);
+            traffic.City.Frames(3);
+            var car = traffic.Cars.Single();
+            var manager = traffic.City.EntityManager;
+            var target = All<TrafficNodeComponent>(traffic.City).OrderBy(n => math.distance(manager.GetComponentData<LocalTransform>(n).Position, new float3(13, 0, 90))).First();
+            var statuses = new List<PathStatus>();
+            astar.TrafficPaths.OnStatusUpdated += (entity, status) => statuses.Add(status);
+
+            astar.TrafficPaths.SetFollowPath(car, target);
+            traffic.City.Frames(4);
+
+            Assert.Equal(new[] { PathStatus.Running, PathStatus.PathFound }, statuses);
+            var route = astar.TrafficPaths.GetPathBuffer(car).ToArray();
+            var destination = traffic.Get<TrafficDestinationComponent>(car);
+            Assert.Equal(destination.DestinationNode, route[0].TrafficNodeEntity);
+            Assert.Equal(target, route[^1].TrafficNodeEntity);
+            Assert.Equal(-1, route[^1].PathKey);
+            Assert.All(route.Zip(route.Skip(1)), step => Assert.Contains(new PathConnectionElement { GlobalPathIndex = step.First.PathKey, ConnectedNodeEntity = step.Second.TrafficNodeEntity }, manager.GetBuffer<PathConnectionElement>(step.First.TrafficNodeEntity).ToArray()));
+            Assert.Equal(route.Length, traffic.Get<TrafficFixedRouteComponent>(car).RouteLength);
+            Assert.Equal(route[1].TrafficNodeEntity, destination.NextDestinationNode);
+        }
+    
+        [Fact]
+        public void AnUnreachableTargetReportsItsErrorAndACancelledRequestReportsNothing()
+        {
+            var (city, astar, _, _) = PedestrianCity();
+            using var _ = city;
+            CityWorld.Add<PedestrianSpawnService>("Pedestrian Spawn Service");
+            city.Frames(1);
+            var pedestrian = SpawnPedestrian(city, new float3(-30, 0, 10));
+            var statuses = new List<PathStatus>();
+            astar.PedestrianPaths.OnStatusUpdated += (entity, status) => statuses.Add(status);
+
+            astar.PedestrianPaths.SetFollowPath(pedestrian, NodeNear(city, new float3(350, 0, 3)));
+            city.Frames(4);
+            Assert.Equal(new[] { PathStatus.Running, PathStatus.TargetIsNotFound }, statuses);
+
+            // The second request cancels the first before the pathfinder answers it.
+            statuses.Clear();
+            var first = NodeNear(city, new float3(10, 0, 70));
+            var second = NodeNear(city, new float3(10, 0, -70));
+            astar.PedestrianPaths.SetFollowPath(pedestrian, first);
+            astar.PedestrianPaths.SetFollowPath(pedestrian, second);
+            city.Frames(4);
+            Assert.Equal(new[] { PathStatus.Running, PathStatus.PathFound }, statuses);
+            Assert.Equal(second, astar.PedestrianPaths.GetPathBuffer(pedestrian)[^1].Entity);
         }
     }
 }

@@ -28,10 +28,17 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         [SerializeField] private bool invokeSpawnEvent;
         [SerializeField] private bool trafficPublicSupport;
         [SerializeField] private float antistuckTargetPointOffset = 3f;
+        [SerializeField] private float colliderRadius = 0.3f;
+        [SerializeField] private float navMaxDistanceToObstacle = 10f;
+        [SerializeField] private float navMaxHeightDiff = 2f;
+        [SerializeField] private float navRecalcFrequency = 1f;
+        [SerializeField] private float navObstacleThresholdDistance = 1f;
         [SerializeField] private bool talkingSupport = true;
         [SerializeField] private Vector2 talkSwitchDuration = new Vector2(2, 5);
         [SerializeField] private AnimationState[] talkingStates = { AnimationState.Talking };
         [SerializeField] private bool triggerSupport = true;
+        [SerializeField] private bool benchSystemSupport = true;
+        [SerializeField] private Vector2 sittingTime = new Vector2(5, 10);
         [SerializeField] private float triggerHashMapCellSize = 20f;
         [SerializeField] private float[] triggerImpactDurations = { 5f, 5f };
 
@@ -40,8 +47,10 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         private BlobAssetReference<DestinationConfig> destinationConfig;
         private BlobAssetReference<PedestrianGeneralSettingsData> generalSettings;
         private BlobAssetReference<AntistuckConfig> antistuckConfig;
+        private BlobAssetReference<NavAgentConfig> navAgentConfig;
         private BlobAssetReference<TalkSpawnSettings> talkSpawnSettings;
         private BlobAssetReference<TriggerConfig> triggerConfig;
+        private BlobAssetReference<BenchConfig> benchConfig;
 
         public int MinPedestrianCount { get => minPedestrianCount; set => minPedestrianCount = value; }
 
@@ -84,6 +93,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 general.InvokeSpawnEvent = invokeSpawnEvent;
                 general.TalkingSupport = talkingSupport;
                 general.TriggerSupport = triggerSupport;
+                general.BenchSystemSupport = benchSystemSupport;
                 general.TrafficPublicSupport = trafficPublicSupport;
                 generalSettings = builder.CreateBlobAssetReference<PedestrianGeneralSettingsData>(Allocator.Persistent);
             }
@@ -92,6 +102,16 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             {
                 builder.ConstructRoot<AntistuckConfig>().TargetPointOffset = antistuckTargetPointOffset;
                 antistuckConfig = builder.CreateBlobAssetReference<AntistuckConfig>(Allocator.Persistent);
+            }
+
+            using (var builder = new BlobBuilder(Allocator.Temp))
+            {
+                ref var nav = ref builder.ConstructRoot<NavAgentConfig>();
+                nav.MaxDistanceToObstacleSQ = navMaxDistanceToObstacle * navMaxDistanceToObstacle;
+                nav.MaxHeightDiff = navMaxHeightDiff;
+                nav.RecalcFrequency = navRecalcFrequency;
+                nav.ObstacleThresholdDistanceSQ = navObstacleThresholdDistance * navObstacleThresholdDistance;
+                navAgentConfig = builder.CreateBlobAssetReference<NavAgentConfig>(Allocator.Persistent);
             }
 
             using (var builder = new BlobBuilder(Allocator.Temp))
@@ -123,14 +143,28 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 triggerConfig = builder.CreateBlobAssetReference<TriggerConfig>(Allocator.Persistent);
             }
 
+            using (var builder = new BlobBuilder(Allocator.Temp))
+            {
+                ref var bench = ref builder.ConstructRoot<BenchConfig>();
+                bench.SittingRotationSpeed = 5;
+                bench.SittingMovementSpeed = 5;
+                bench.SitPointDistanceSQ = 0.01f;
+                bench.EntryDistance = 0.3f;
+                bench.MinSittingTime = sittingTime.x;
+                bench.MaxSittingTime = sittingTime.y;
+                benchConfig = builder.CreateBlobAssetReference<BenchConfig>(Allocator.Persistent);
+            }
+
             var config = entityManager.CreateEntity();
             entityManager.AddComponentData(config, new PedestrianSpawnSettingsReference { Config = spawnSettings });
             entityManager.AddComponentData(config, new PedestrianSettingsReference { Config = pedestrianSettings });
             entityManager.AddComponentData(config, new DestinationConfigReference { Config = destinationConfig });
             entityManager.AddComponentData(config, new PedestrianGeneralSettingsReference { Config = generalSettings });
             entityManager.AddComponentData(config, new AntistuckConfigReference { Config = antistuckConfig });
+            entityManager.AddComponentData(config, new NavAgentConfigReference { Config = navAgentConfig });
             entityManager.AddComponentData(config, new TalkSpawnSettingsReference { Config = talkSpawnSettings });
             entityManager.AddComponentData(config, new TriggerConfigReference { Config = triggerConfig });
+            entityManager.AddComponentData(config, new BenchConfigReference { Config = benchConfig });
             entityManager.AddComponentData(config, new CommonStateData { IdleStates = ActionState.Idle | ActionState.WaitForGreenLight | ActionState.Sitting });
             entityManager.AddBuffer<PedestrianEntityPrefabContainer>(config).Add(new PedestrianEntityPrefabContainer { PrefabEntity = CreatePrefab(entityManager) });
 
@@ -162,6 +196,13 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 DefaultWorldUtils.CreateAndAddSystemManaged<DisableTalkStateSystem, MainThreadEventGroup>();
             }
 
+            if (benchSystemSupport)
+            {
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<ProcessEnteredSeatNodeSystem, StructuralSystemGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianBenchStateSystem, SimulationGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianMovementSittingSystem, PedestrianFixedSimulationGroup>();
+            }
+
             if (triggerSupport)
             {
                 DefaultWorldUtils.CreateAndAddSystemUnmanaged<AreaTriggerSystem, LateSimulationGroup>();
@@ -170,6 +211,11 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
 
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<NpcHashMapSystem, HashMapGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<PedestrianNodeCapacitySystem, HashMapGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<CalculateCollisionSystem, SimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<NpcRecalculateNavTargetSystem, NavSimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<NavAgentNavigationSystem, NavSimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<NavAgentPersistTargetListenerSystem, NavSimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<RevertNavAgentTargetSystem, MainThreadEventGroup>();
 
             if (trafficPublicSupport)
             {
@@ -186,8 +232,10 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 destinationConfig.Dispose();
                 generalSettings.Dispose();
                 antistuckConfig.Dispose();
+                navAgentConfig.Dispose();
                 talkSpawnSettings.Dispose();
                 triggerConfig.Dispose();
+                benchConfig.Dispose();
             }
         }
 
@@ -209,6 +257,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 typeof(IdleTag), typeof(ReachTargetTag), typeof(ProcessEnterDefaultNodeTag), typeof(CrosswalkIdleTag), typeof(HasSkinTag),
                 typeof(CollisionComponent), typeof(AntistuckActivateTag), typeof(AntistuckDeactivateTag), typeof(AntistuckDestinationComponent),
                 typeof(NpcTag), typeof(HealthComponent), typeof(ProcessHitReactionTag), typeof(CopyTransformToGameObject),
+                typeof(HasCollisionTag), typeof(CircleColliderComponent), typeof(UpdateNavTargetTag), typeof(EnabledNavigationTag),
                 typeof(AnimationStateComponent), typeof(UpdateCustomAnimationTag), typeof(ExitCustomAnimationTag));
 
             entityManager.SetComponentData(prefab, new PedestrianMovementSettings { WalkingValue = walkingSpeed, RunningValue = runningSpeed, RotationSpeed = rotationSpeed });
@@ -222,12 +271,24 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             entityManager.SetComponentEnabled<AntistuckDeactivateTag>(prefab, false);
             entityManager.SetComponentEnabled<ProcessHitReactionTag>(prefab, false);
             entityManager.SetComponentEnabled<CopyTransformToGameObject>(prefab, false);
+            entityManager.SetComponentEnabled<HasCollisionTag>(prefab, false);
+            entityManager.SetComponentData(prefab, new CircleColliderComponent { Radius = colliderRadius });
+            entityManager.SetComponentEnabled<UpdateNavTargetTag>(prefab, false);
+            entityManager.SetComponentEnabled<EnabledNavigationTag>(prefab, false);
             entityManager.SetComponentEnabled<UpdateCustomAnimationTag>(prefab, false);
             entityManager.SetComponentEnabled<ExitCustomAnimationTag>(prefab, false);
 
             if (triggerSupport)
             {
                 entityManager.AddComponent<TriggerConsumerTag>(prefab);
+            }
+
+            if (benchSystemSupport)
+            {
+                entityManager.AddComponent<SeatAchievedTargetTag>(prefab);
+                entityManager.AddComponent<BenchWaitForExitTag>(prefab);
+                entityManager.SetComponentEnabled<SeatAchievedTargetTag>(prefab, false);
+                entityManager.SetComponentEnabled<BenchWaitForExitTag>(prefab, false);
             }
 
             if (invokeSpawnEvent)

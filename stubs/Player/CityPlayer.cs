@@ -148,6 +148,7 @@ namespace DotsCity.Player
                     roads?.PrintLights();
                     astar?.Print(output);
                     if (traffic) TrafficScene.Print(output, World);
+                    game?.Print();
                     if (pedestrians) PedestrianScene.Print(output, World);
                     if (sound != null) SoundScene.Print(output, sound);
                     if (sound != null) LevelScene.Print(output, World);

@@ -114,6 +114,7 @@ namespace DotsCity.Tests.Astar
         private static (CityWorld city, AstarScene astar, RuntimeRoadManagerCustom roads, List<Rentanix.DotsCity.RuntimeRoad.Custom.RuntimeSegmentCustom> segments) PedestrianCity()
         {
             var city = new CityWorld();
+            Pedestrian.PedestrianTests.GeneralSettings();
             CityWorld.Add<PedestrianInitializer>("Pedestrians", p => p.MinPedestrianCount = 0);
             CityWorld.Add<SceneBootstrapBase>("Bootstrap");
             var (generator, roadManager) = RoadScene.Build();

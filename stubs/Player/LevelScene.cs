@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Hybrid.Baker.Road;
+using Rentanix.DotsCity.NavMesh;
 using Rentanix.DotsCity.Simulation.Common.Authoring;
 using Rentanix.DotsCity.Simulation.Config;
 using Rentanix.DotsCity.Simulation.Level.Props;
@@ -17,6 +18,7 @@ using Unity.Rendering;
 using Unity.Scenes;
 using Unity.Transforms;
 using UnityEngine;
+using UnityEngine.AI;
 
 namespace DotsCity.Player
 {
@@ -35,7 +37,7 @@ namespace DotsCity.Player
             Add<CullPointAuthoring>(content, "Cull Point", Vector3.zero);
 
             var light = Prop(content, "Street Light", new Vector3(20, 0, 0));
-            light.GetComponent<PropsAuthoring>().HasCustomPropReset = true;
+            RoadScene.SetField(light.GetComponent<PropsAuthoring>(), "hasCustomPropReset", true);
             light.gameObject.AddComponent<LightPropAuthoring>();
             var lightObject = light.gameObject.AddComponent<TrafficLightObject>();
             var frame = TrafficLightConverterUtils.CreateFrame(lightObject, 0);
@@ -46,6 +48,23 @@ namespace DotsCity.Player
             streaming.RoadScene = content.parent.GetComponent<SubScene>();
 
             Add<VfxAuthoring>(content, "Sparks VFX", Vector3.zero);
+        }
+
+        /// <summary>How traffic cars load their NavMesh obstacles, and the obstacle entity prefab.</summary>
+        public static void AddNavMeshConfig(Transform content) => Add<TrafficNavMeshLoaderConfigAuthoring>(content, "NavMesh Loader Config", Vector3.zero);
+
+        /// <summary>The scene's pool of NavMesh obstacles.</summary>
+        public static NavMeshObstacleFactory AddNavMeshObstacleFactory()
+        {
+            var prefabs = new GameObject("NavMesh Prefabs");
+            prefabs.SetActive(false);
+            var prefab = new GameObject("NavMesh Obstacle").AddComponent<NavMeshObstacle>();
+            prefab.transform.SetParent(prefabs.transform, false);
+            return CityPlayer.AddInactive<NavMeshObstacleFactory>("NavMesh Obstacle Factory", factory =>
+            {
+                RoadScene.SetField(factory, "prefab", prefab);
+                RoadScene.SetField(factory, "poolSize", 8);
+            });
         }
 
         /// <summary>The level's own sub-scene, streamed by distance: a bench in its section 1 at (150, 0, 0).</summary>

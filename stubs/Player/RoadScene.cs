@@ -38,11 +38,17 @@ namespace DotsCity.Player
         }
 
         /// <summary>
-        /// Sets a serialized field of a scene object, as loading the scene does.
+        /// Sets a serialized field of a scene object (its own or a base class's), as loading the scene does.
         /// </summary>
         public static void SetField(object target, string name, object value)
         {
-            target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
+            var type = target.GetType();
+            while (type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public) == null)
+            {
+                type = type.BaseType;
+            }
+
+            type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
         }
 
         /// <summary>

@@ -1,17 +1,24 @@
 using Rentanix.DotsCity.Core;
+using Rentanix.DotsCity.NavMesh;
 using Rentanix.DotsCity.Simulation.Level.Props;
 using Rentanix.DotsCity.Simulation.Level.Streaming;
 using Unity.Entities;
+using UnityEngine;
 
 namespace Rentanix.DotsCity.Simulation.Initialization
 {
     /// <summary>
     /// Starts the level in the default world when the bootstrap initializes the scene: the props
     /// systems (damage, light props going dark, reset of culled damaged props, their physics coming
-    /// back) and the streaming of level sections.
+    /// back), the streaming of level sections and, given their factory, the NavMesh obstacles that
+    /// follow traffic cars.
     /// </summary>
     public class LevelInitializer : InitializerBase
     {
+        [SerializeField] private NavMeshObstacleFactory navMeshObstacleFactory;
+
+        public NavMeshObstacleFactory NavMeshObstacleFactory { get => navMeshObstacleFactory; set => navMeshObstacleFactory = value; }
+
         public override void Initialize()
         {
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<PropsDamageSystem, LateEventGroup>();
@@ -24,6 +31,11 @@ namespace Rentanix.DotsCity.Simulation.Initialization
 
             var world = World.DefaultGameObjectInjectionWorld;
             world.Unmanaged.ResolveSystemStateRef(world.GetExistingSystem<StreamingSceneSystem>()).Enabled = true;
+
+            if (navMeshObstacleFactory != null)
+            {
+                DefaultWorldUtils.CreateAndAddSystemManaged<NavMeshObstacleLoader, MainThreadInitGroup>().Initialize(navMeshObstacleFactory);
+            }
         }
     }
 }

@@ -1,4 +1,5 @@
 using Rentanix.DotsCity.Core;
+using Rentanix.DotsCity.Events;
 using Rentanix.DotsCity.Hybrid.Core;
 using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Npc.Navigation;
@@ -234,6 +235,14 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             {
                 entityManager.AddComponent<SpawnEventTag>(prefab);
                 entityManager.SetComponentEnabled<SpawnEventTag>(prefab, false);
+            }
+
+            // As the baked pedestrians (PedestrianSystems): with the trigger node config activated, they raise trigger node events.
+            var triggerNodeConfigQuery = entityManager.CreateEntityQuery(ComponentType.ReadOnly<TriggerNodeConfigReference>());
+            if (triggerNodeConfigQuery.TryGetSingleton<TriggerNodeConfigReference>(out var triggerNodeConfig) && triggerNodeConfig.Config.Value.IsActivated)
+            {
+                entityManager.AddComponent<TriggerNodeTag>(prefab);
+                entityManager.SetComponentEnabled<TriggerNodeTag>(prefab, false);
             }
 
             return prefab;

@@ -1,12 +1,21 @@
 using System.Linq;
 using DotsCity.Player;
+using DotsCity.Tests.Road;
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Core.Bootstrap;
 using Rentanix.DotsCity.Core.Sound;
+using Rentanix.DotsCity.Simulation.Car;
+using Rentanix.DotsCity.Simulation.Car.Sound;
+using Rentanix.DotsCity.Simulation.General;
+using Rentanix.DotsCity.Simulation.Npc.Authoring;
+using Rentanix.DotsCity.Simulation.Pedestrian;
 using Rentanix.DotsCity.Simulation.Sound;
+using Rentanix.DotsCity.Simulation.Sound.Pedestrian;
 using Unity.Entities;
 using Unity.Mathematics;
+using Unity.Scenes;
 using Unity.Transforms;
+using UnityEngine;
 using Xunit;
 
 namespace DotsCity.Tests.Sound
@@ -71,6 +80,84 @@ namespace DotsCity.Tests.Sound
             Assert.False(manager.Exists(tracking));
             Assert.False(horn.gameObject.activeSelf);
             Assert.Equal(new[] { "crowd" }, SoundScene.Playing(service).Select(s => s.AudioSource.clip.name));
+        }
+
+        [Fact]
+        public void CrowdAmbienceVolumeFollowsThePedestriansAroundThePlayer()
+        {
+            using var city = new CityWorld();
+            var service = SoundScene.AddSoundService();
+            CityWorld.Add<SubScene>("EntitySubScene", subScene =>
+            {
+                SoundScene.BuildSubScene(subScene.Content);
+                var settings = ScriptableObject.CreateInstance<NpcCommonSettingsConfig>();
+                RoadScene.SetField(settings, "registerHashmap", true);
+                var npcConfig = new GameObject("Npc Config").AddComponent<NpcCommonConfigAuthoring>();
+                npcConfig.transform.SetParent(subScene.Content, false);
+                RoadScene.SetField(npcConfig, "npcCommonSettingsConfig", settings);
+            });
+            CityWorld.Add<PedestrianInitializer>("Pedestrians", p => p.MinPedestrianCount = 30);
+            CityWorld.Add<SceneBootstrapBase>("Bootstrap");
+            RoadScene.Build().generator.CreateRoads(RoadGenerationTests.City());
+            var manager = city.EntityManager;
+            var player = manager.CreateEntity(typeof(PlayerTag), typeof(LocalTransform));
+            manager.SetComponentData(player, LocalTransform.FromPositionRotation(new float3(10, 0, 10), quaternion.identity));
+            city.Frames(300);
+
+            var crowd = manager.CreateEntityQuery(typeof(CrowdSoundVolume)).GetSingletonEntity();
+            var near = manager.GetComponentData<CrowdSoundVolume>(crowd).CurrentVolume;
+            Assert.True(near > 0.05f);
+            Assert.Equal(near, Source(city, crowd).AudioSource.volume, 3);
+
+            manager.SetComponentData(player, LocalTransform.FromPositionRotation(new float3(1000, 0, 1000), quaternion.identity));
+            city.Frames(300);
+
+            Assert.Equal(0f, manager.GetComponentData<CrowdSoundVolume>(crowd).TargetVolume);
+            Assert.True(Source(city, crowd).AudioSource.volume < near / 10);
+        }
+
+        [Fact]
+        public void CarEngineSoundsTurnOnNearTheCullPointAndOffAwayFromIt()
+        {
+            using var city = new CityWorld();
+            var service = SoundScene.AddSoundService();
+            CityWorld.Add<SubScene>("EntitySubScene", subScene =>
+            {
+                new GameObject("Car Sound Config").AddComponent<CarSoundCommonConfigAuthoring>().transform.SetParent(subScene.Content, false);
+                new GameObject("Cull Point").AddComponent<CullPointAuthoring>().transform.SetParent(subScene.Content, false);
+            });
+            CityWorld.Add<SceneBootstrapBase>("Bootstrap");
+            city.Frames(1);
+            var manager = city.EntityManager;
+
+            // Cars as their prefab would carry their engine sound (car prefabs are not baked yet).
+            Entity Car(float3 position)
+            {
+                var engine = SoundEntity(manager, SoundScene.EngineSoundId, position, 1, typeof(PooledEventTag));
+                manager.SetComponentEnabled<PooledEventTag>(engine, false);
+                var car = manager.CreateEntity(typeof(HasDriverTag), typeof(InViewOfCameraTag), typeof(HasSoundTag));
+                manager.SetComponentEnabled<HasSoundTag>(car, false);
+                manager.AddComponentData(car, LocalTransform.FromPositionRotation(position, quaternion.identity));
+                manager.AddComponentData(car, new CarSoundData { SoundEntity = engine });
+                return car;
+            }
+
+            var near = Car(new float3(20, 0, 0));
+            var far = Car(new float3(200, 0, 0));
+            city.Frames(2);
+
+            Assert.True(manager.IsComponentEnabled<HasSoundTag>(near));
+            Assert.False(manager.IsComponentEnabled<HasSoundTag>(far));
+
+            var engine = manager.GetComponentData<CarSoundData>(near).SoundEntity;
+            var source = Source(city, engine);
+            manager.SetComponentData(near, LocalTransform.FromPositionRotation(new float3(300, 0, 0), quaternion.identity));
+            city.Frames(2);
+
+            Assert.False(manager.IsComponentEnabled<HasSoundTag>(near));
+            Assert.Equal(Entity.Null, manager.GetComponentData<CarSoundData>(near).SoundEntity);
+            Assert.False(manager.Exists(engine));
+            Assert.False(source.gameObject.activeSelf);
         }
     }
 }

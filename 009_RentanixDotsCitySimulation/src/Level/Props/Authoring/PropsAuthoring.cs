@@ -17,8 +17,6 @@ namespace Rentanix.DotsCity.Simulation.Level.Props.Authoring
     {
         [SerializeField] private bool hasCustomPropReset;
 
-        public bool HasCustomPropReset { get => hasCustomPropReset; set => hasCustomPropReset = value; }
-
         private class PropsAuthoringBaker : Baker<PropsAuthoring>
         {
             public override void Bake(PropsAuthoring authoring)

@@ -21,6 +21,7 @@ namespace DotsCity.Player
     {
         private readonly TextWriter output;
         private RoadSceneRun roads;
+        private CarRouteRun carRoute;
         private AstarScene astar;
         private bool traffic;
         private bool pedestrians;
@@ -59,7 +60,12 @@ namespace DotsCity.Player
             if (options.Sound) sound = SoundScene.AddSoundService();
             if (options.Sound) LevelScene.AddLevelSubScene();
             if (options.Sound) AddInactive<LevelInitializer>("Level Initializer", null);
-            if (options.Traffic > 0) AddInactive<TrafficInitializer>("Traffic Initializer", null);
+            if (options.Traffic > 0)
+            {
+                var carPool = TrafficScene.CarPool();
+                AddInactive<TrafficInitializer>("Traffic Initializer", initializer => initializer.TrafficCarPoolGlobal = carPool);
+            }
+
             if (options.Pedestrians > 0) AddInactive<PedestrianInitializer>("Pedestrian Initializer", initializer => initializer.MinPedestrianCount = options.Pedestrians);
             AddInactive<SceneBootstrapBase>("Bootstrap", null);
             traffic = options.Traffic > 0;
@@ -71,6 +77,11 @@ namespace DotsCity.Player
             if (options.Roads != null)
             {
                 roads = new RoadSceneRun(output, World, options.Roads, options.SaveRoads);
+            }
+
+            if (options.CarRoute != null)
+            {
+                carRoute = new CarRouteRun(output, World, options.CarRoute.Value);
             }
 
             if (options.PedestrianNodes != null)
@@ -115,6 +126,7 @@ namespace DotsCity.Player
             {
                 PlayerLoopHost.RunFrame(frameTime);
                 roads?.Frame();
+                carRoute?.Frame();
                 game?.Frame();
 
                 if (pedestrianNodes != null && PedestrianNodesScene.Place(output, World, pedestrianNodes))

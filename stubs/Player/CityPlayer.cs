@@ -38,6 +38,7 @@ namespace DotsCity.Player
 
         public void Start(PlayerOptions options)
         {
+            Rentanix.DotsCity.Events.Authoring.TriggerNodeConfigAuthoring triggerNodeConfig = null;
             PlayerLoopHost.Reset();
             World = DefaultWorldInitialization.Initialize("Default World");
             PlayerLoopHost.RunLoadMethods();
@@ -55,11 +56,10 @@ namespace DotsCity.Player
                 BuildSubScene(subScene.Content);
                 if (options.Traffic > 0) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
                 if (options.Sound) SoundScene.BuildSubScene(subScene.Content);
-                if (options.Sound) LevelScene.BuildSubScene(subScene.Content);
+                if (options.Sound) triggerNodeConfig = LevelScene.BuildSubScene(subScene.Content);
             });
             if (options.Sound) sound = SoundScene.AddSoundService();
-            if (options.Sound) LevelScene.AddLevelSubScene();
-            if (options.Sound) AddInactive<LevelInitializer>("Level Initializer", null);
+            if (options.Sound) LevelScene.AddToScene(triggerNodeConfig, output);
             if (options.Traffic > 0)
             {
                 var carPool = TrafficScene.CarPool();
@@ -102,6 +102,7 @@ namespace DotsCity.Player
             var cullConfig = new GameObject("Cull Config");
             cullConfig.transform.SetParent(content, false);
             cullConfig.AddComponent<CullSystemConfigAuthoring>().HasCull = true;
+            LevelScene.Settings(content);
         }
 
         /// <summary>A scene object: added inactive, given its serialized values, then activated, as loading a scene does.</summary>

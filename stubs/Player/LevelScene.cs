@@ -1,13 +1,17 @@
 // Stand-in for the Unity player: the level part of the scene (general settings, streaming config,
-// the cull point, a street light prop, a pooled VFX prefab; a level sub-scene whose section 1 holds a bench) and
+// the cull point, a street light prop, a pooled VFX prefab, the NavMesh loader and trigger node configs; a
+// level sub-scene whose section 1 holds a bench; the NavMesh obstacle pool and the trigger node service) and
 // what a person sees of it.
 using System.IO;
 using System.Linq;
 using Rentanix.DotsCity.Core;
+using Rentanix.DotsCity.Events;
+using Rentanix.DotsCity.Events.Authoring;
 using Rentanix.DotsCity.Hybrid.Baker.Road;
 using Rentanix.DotsCity.NavMesh;
 using Rentanix.DotsCity.Simulation.Common.Authoring;
 using Rentanix.DotsCity.Simulation.Config;
+using Rentanix.DotsCity.Simulation.Initialization;
 using Rentanix.DotsCity.Simulation.Level.Props;
 using Rentanix.DotsCity.Simulation.Level.Props.Authoring;
 using Rentanix.DotsCity.Simulation.Level.Streaming;
@@ -24,11 +28,12 @@ namespace DotsCity.Player
 {
     public static class LevelScene
     {
-        /// <summary>The level objects of the city's sub-scene (whose sections are the road's, never streamed with the level): a light prop at (20, 0, 0).</summary>
-        public static void BuildSubScene(Transform content)
+        /// <summary>
+        /// The level objects of the city's sub-scene (whose sections are the road's, never streamed with the level):
+        /// a light prop at (20, 0, 0), the NavMesh loader config and the trigger node config (activated), which it returns.
+        /// </summary>
+        public static TriggerNodeConfigAuthoring BuildSubScene(Transform content)
         {
-            Settings(content);
-
             var streaming = Add<StreamingLevelConfigAuthoring>(content, "Streaming Config", Vector3.zero);
             streaming.StreamingIsEnabled = true;
             streaming.DistanceForStreamingIn = 100;
@@ -48,6 +53,21 @@ namespace DotsCity.Player
             streaming.RoadScene = content.parent.GetComponent<SubScene>();
 
             Add<VfxAuthoring>(content, "Sparks VFX", Vector3.zero);
+            AddNavMeshConfig(content);
+
+            var triggerNodeConfig = Add<TriggerNodeConfigAuthoring>(content, "Trigger Node Config", Vector3.zero);
+            RoadScene.SetField(triggerNodeConfig, "isActivated", true);
+            return triggerNodeConfig;
+        }
+
+        /// <summary>The level's scene objects: its sub-scene, the NavMesh obstacle pool, the level initializer and the trigger node service, whose events are printed.</summary>
+        public static void AddToScene(TriggerNodeConfigAuthoring triggerNodeConfig, TextWriter output)
+        {
+            AddLevelSubScene();
+            var factory = AddNavMeshObstacleFactory();
+            CityPlayer.AddInactive<LevelInitializer>("Level Initializer", level => level.NavMeshObstacleFactory = factory);
+            var service = CityPlayer.AddInactive<TriggerNodeService>("Trigger Node Service", s => RoadScene.SetField(s, "triggerNodeConfig", triggerNodeConfig));
+            service.OnTriggerEnter += (agent, node, type) => output.WriteLine($"[frame {Time.frameCount}] trigger: {type} {agent.Index} entered node {node.Index}");
         }
 
         /// <summary>How traffic cars load their NavMesh obstacles, and the obstacle entity prefab.</summary>
@@ -79,8 +99,8 @@ namespace DotsCity.Player
             });
         }
 
-        /// <summary>The general settings each sub-scene with props bakes with: props take damage, physics is not culled.</summary>
-        private static void Settings(Transform content)
+        /// <summary>The general settings each sub-scene bakes with (the city's and the level's): props take damage, physics is not culled.</summary>
+        public static void Settings(Transform content)
         {
             var settings = Add<CommonGeneralSettingsAuthoring>(content, "General Settings", Vector3.zero);
             settings.CullPhysics = false;
@@ -131,6 +151,7 @@ namespace DotsCity.Player
                 .Where(s => manager.HasComponent<RequestSceneLoaded>(s))
                 .Select(s => manager.GetComponentData<SceneSectionData>(s).SubSectionIndex);
             output.WriteLine($"  loaded sections: {string.Join(", ", sections)}");
+            output.WriteLine($"  NavMesh obstacles: {manager.CreateEntityQuery(typeof(NavMeshObstaclePrefabTag)).CalculateEntityCount()}");
         }
     }
 }

@@ -33,6 +33,7 @@ namespace DotsCity.Tests.Level
             CityWorld.Add<SubScene>("EntitySubScene", subScene =>
             {
                 new GameObject("Cull Config").AddComponent<CullSystemConfigAuthoring>().transform.SetParent(subScene.Content, false);
+                LevelScene.Settings(subScene.Content);
                 LevelScene.BuildSubScene(subScene.Content);
                 subScene.Content.GetComponentsInChildren<CommonGeneralSettingsAuthoring>(true)[0].CullPhysics = cullPhysics;
             });

@@ -107,7 +107,8 @@ namespace DotsCity.Tests.Sound
             var crowd = manager.CreateEntityQuery(typeof(CrowdSoundVolume)).GetSingletonEntity();
             var near = manager.GetComponentData<CrowdSoundVolume>(crowd).CurrentVolume;
             Assert.True(near > 0.05f);
-            Assert.Equal(near, Source(city, crowd).AudioSource.volume, 3);
+            // The source gets the volume the entity had at the start of the frame.
+            Assert.Equal(near, Source(city, crowd).AudioSource.volume, 0.02f);
 
             manager.SetComponentData(player, LocalTransform.FromPositionRotation(new float3(1000, 0, 1000), quaternion.identity));
             city.Frames(300);

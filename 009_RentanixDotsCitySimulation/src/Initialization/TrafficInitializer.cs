@@ -14,11 +14,12 @@ namespace Rentanix.DotsCity.Simulation.Initialization
     /// <summary>
     /// Registers the traffic systems in the default world when the bootstrap initializes the
     /// scene: the spawner, driver profiles, start-up, speed limit, rotation speed, obstacles (cars
-    /// ahead, lights, pedestrians crossing), lane changes, driver input (eased by the driver profile with random
-    /// behaviour on), movement and the choice of the next path; the trains' speed and their movement
-    /// through their rigidbodies; public vehicles at their stations and the clean-up of public routes and stations;
-    /// the run-time conversion of the car prefabs (when the traffic settings ask for it), the wheels' spin,
-    /// steering and culling, the hulls from the scene's car pool and the mono-physics sync.
+    /// ahead, lights, pedestrians crossing), lane changes, driver input (eased by the driver profile
+    /// with random behaviour on), culling of cars stuck too long (with the anti-stuck config),
+    /// movement and the choice of the next path; the trains' speed and their movement through their
+    /// rigidbodies; public vehicles at their stations and the clean-up of public routes and stations;
+    /// the run-time conversion of the car prefabs (when the traffic settings ask for it), the wheels'
+    /// spin, steering and culling, the hulls from the scene's car pool and the mono-physics sync.
     /// </summary>
     public class TrafficInitializer : InitializerBase
     {
@@ -52,6 +53,13 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             }
 
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficProcessMovementDataSystem, TrafficFixedUpdateGroup>();
+
+            // Stuck cars are culled when the sub-scene holds the anti-stuck config.
+            if (World.DefaultGameObjectInjectionWorld.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<TrafficAntistuckConfigReference>()).CalculateEntityCount() > 0)
+            {
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficCullStuckedSystem, LateEventGroup>();
+            }
+
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainSpeedSystem, TrafficFixedUpdateGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainMonoMovementSystem, BeforePhysXFixedStepGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicStationSystem, TrafficProcessNodeGroup>();

@@ -1,3 +1,4 @@
+using System;
 using UnityEngine;
 
 /// <summary>
@@ -14,6 +15,16 @@ public static class TimeManager
     }
 
     private static float timeScaleBeforePause = 1f;
+
+    /// <summary>
+    /// The game clock: game time since the start, as a date for subtracting.
+    /// </summary>
+    public static DateTime CurrentTime => DateTime.MinValue + TimeSpan.FromSeconds(Time.time);
+
+    /// <summary>
+    /// How much faster than the standard speed of 1 the game clock runs.
+    /// </summary>
+    public static float StandardTimeScaleFactor => Time.timeScale;
 
     public static void PauseGame(ContinueSoundMode continueSoundMode)
     {

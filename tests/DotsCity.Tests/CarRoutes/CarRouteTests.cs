@@ -151,7 +151,7 @@ namespace DotsCity.Tests.CarRoutes
         }
 
         [Fact]
-        public void ClicksSelectACarOrAPedestrianAndSendItToAClickedPointOrNodeWithItsPathDrawn()
+        public void PlayerSendsTheFirstCarAlongItsRouteAndClicksSendACarOrAPedestrianWithItsPathDrawn()
         {
             var file = System.IO.Path.GetTempFileName();
             System.IO.File.WriteAllText(file, "0 -90,0,10 110,0,10\n0 10,0,-90 10,0,110\n");
@@ -165,6 +165,12 @@ namespace DotsCity.Tests.CarRoutes
                 player.Run(options.Frames, options.FrameTime);
                 return output.ToString();
             }
+
+            var route = Run("--traffic", "2", "--car-route", "13,0,90");
+            Assert.Matches(@"\[frame 3\] car \d+ sent to the road point nearest \(13.00, 0.00, 90.00\)", route);
+            Assert.Contains("route: path 0 from (-90.00, 0.00, 8.00) -> path 17 from (2.94, 0.00, 8.00) -> path 6 from (12.00, 0.00, 17.06) -> end (12.00, 0.00, 90.00)", route);
+            Assert.Matches(@"car \d+ route: OnTheWay", route);
+            Assert.Null(PlayerOptions.Parse(new[] { "--roads", file, "--car-route", "1,2,3" }));
 
             var cars = Run("--traffic", "2", "--select", "traffic", "--click", "60:car", "--click", "90:13,0,90", "--click", "120:car");
             Assert.Matches(@"\[frame 60\] selected car \d+, bounding box shown in RGBA\(0.000, 1.000, 0.000", cars);

@@ -1,5 +1,7 @@
 using Rentanix.DotsCity.Core;
+using Rentanix.DotsCity.Events;
 using Rentanix.DotsCity.Hybrid.Core;
+using Rentanix.DotsCity.Simulation.Config;
 using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Npc.Navigation;
 using Rentanix.DotsCity.Simulation.Pedestrian.Authoring;
@@ -179,7 +181,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             entityManager.AddComponentData(config, new BenchConfigReference { Config = benchConfig });
             entityManager.AddComponentData(config, new MiscConversionSettingsReference { Config = miscConversionSettings });
             entityManager.AddComponentData(config, new CommonStateData { IdleStates = ActionState.Idle | ActionState.WaitForGreenLight | ActionState.Sitting });
-            entityManager.AddBuffer<PedestrianEntityPrefabContainer>(config).Add(new PedestrianEntityPrefabContainer { PrefabEntity = CreatePrefab(entityManager) });
+            var prefab = CreatePrefab(entityManager, config);
+            entityManager.AddBuffer<PedestrianEntityPrefabContainer>(config).Add(new PedestrianEntityPrefabContainer { PrefabEntity = prefab });
 
             Bind(entityManager, ActionState.Idle, MovementState.Idle);
             Bind(entityManager, ActionState.WaitForGreenLight, MovementState.Idle);
@@ -187,7 +190,6 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             Bind(entityManager, ActionState.MovingToNextTargetPoint, MovementState.Walking);
             Bind(entityManager, ActionState.CrossingTheRoad, MovementState.Walking);
 
-            World.DefaultGameObjectInjectionWorld.GetExistingSystemManaged<PedestrianEntityRuntimeConversionSystem>().Enabled = true;
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<SpawnEventSystem, SpawnerGroup>();
             DefaultWorldUtils.CreateAndAddSystemManaged<PedestrianEntitySpawnerSystem, SpawnerGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<ProcessDefaultNodeSystem, SimulationGroup>();
@@ -261,14 +263,32 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         }
 
         /// <summary>
-        /// The pedestrian prefab as its authoring gives it, a walker of the collider radius and speeds; the runtime
-        /// conversion gives it the rest (PedestrianEntityRuntimeConversionSystem, PedestrianEntityBakingUtils).
+        /// The pedestrian prefab: a walker of the collider radius and speeds, converted at run time
+        /// (EntityBakingType.Runtime) into the runtime pedestrian of the settings (PedestrianEntityBakingUtils), with the
+        /// city's general settings when the scene has them.
         /// </summary>
-        private Entity CreatePrefab(EntityManager entityManager)
+        private Entity CreatePrefab(EntityManager entityManager, Entity config)
         {
             var prefab = entityManager.CreateEntity(typeof(Prefab), typeof(LocalTransform), typeof(StateComponent), typeof(CircleColliderComponent), typeof(PedestrianMovementSettings));
             entityManager.SetComponentData(prefab, new CircleColliderComponent { Radius = colliderRadius });
             entityManager.SetComponentData(prefab, new PedestrianMovementSettings { WalkingValue = walkingSpeed, RunningValue = runningSpeed, RotationSpeed = rotationSpeed });
+
+            entityManager.CreateEntityQuery(typeof(GeneralCoreSettingsDataReference)).TryGetSingleton<GeneralCoreSettingsDataReference>(out var generalCoreSettings);
+            entityManager.CreateEntityQuery(typeof(CommonGeneralSettingsReference)).TryGetSingleton<CommonGeneralSettingsReference>(out var commonGeneralSettings);
+            var commandBuffer = new EntityCommandBuffer(Allocator.Temp);
+            PedestrianEntityBakingUtils.Bake(ref commandBuffer, ref entityManager, prefab, entityManager.GetComponentData<MiscConversionSettingsReference>(config), generalCoreSettings, commonGeneralSettings,
+                entityManager.GetComponentData<PedestrianGeneralSettingsReference>(config), entityManager.GetComponentData<PedestrianSettingsReference>(config));
+            commandBuffer.Playback(entityManager);
+            commandBuffer.Dispose();
+
+            // As the baked pedestrians (PedestrianSystems): with the trigger node config activated, they raise trigger node events.
+            var triggerNodeConfigQuery = entityManager.CreateEntityQuery(ComponentType.ReadOnly<TriggerNodeConfigReference>());
+            if (triggerNodeConfigQuery.TryGetSingleton<TriggerNodeConfigReference>(out var triggerNodeConfig) && triggerNodeConfig.Config.Value.IsActivated)
+            {
+                entityManager.AddComponent<TriggerNodeTag>(prefab);
+                entityManager.SetComponentEnabled<TriggerNodeTag>(prefab, false);
+            }
+
             return prefab;
         }
     }

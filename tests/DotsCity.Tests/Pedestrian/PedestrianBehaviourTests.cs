@@ -44,7 +44,6 @@ namespace DotsCity.Tests.Pedestrian
         {
             Entity Prefab(CityWorld city, NpcSkinType skin, NpcRigType rig, bool triggers)
             {
-                PedestrianTests.GeneralSettings();
                 CityWorld.Add<PedestrianInitializer>("Pedestrians", p =>
                 {
                     p.MinPedestrianCount = 0;

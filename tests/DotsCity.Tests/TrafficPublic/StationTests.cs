@@ -17,7 +17,6 @@ namespace DotsCity.Tests.TrafficPublic
         public void APedestrianReachingAStationNodeQueuesThereAndTakesAPlace()
         {
             using var city = new CityWorld();
-            Pedestrian.PedestrianTests.GeneralSettings();
             CityWorld.Add<PedestrianInitializer>("Pedestrians", p =>
             {
                 p.MinPedestrianCount = 0;

@@ -55,12 +55,15 @@ namespace DotsCity.Tests.Sound
             manager.SetComponentData(tracking, new TrackSoundComponent { TargetEntity = target });
             manager.SetComponentEnabled<PooledEventTag>(tracking, false);
 
+            manager.CreateEntityQuery(new EntityQueryBuilder(Unity.Collections.Allocator.Temp).WithAll<SoundEventPlaybackSystem.Singleton>().WithOptions(EntityQueryOptions.IncludeSystems)).GetSingleton<SoundEventPlaybackSystem.Singleton>().PlayOneShot(SoundScene.HornSoundId, new float3(7, 0, 0));
             city.Frames(3);
 
-            // The one-shot plays where it was asked for and its entity is gone; the loop plays; the delayed sound waits.
+            // The one-shots (an entity and a queued one) play where they were asked for and their entity is gone;
+            // the loop plays; the delayed sound waits.
             Assert.False(manager.Exists(oneShot));
-            var horn = SoundScene.Playing(service).Single(s => s.AudioSource.clip.name == "horn");
-            Assert.Equal(new UnityEngine.Vector3(5, 0, 0), horn.Transform.position);
+            var horns = SoundScene.Playing(service).Where(s => s.AudioSource.clip.name == "horn").Select(s => s.Transform.position.x).OrderBy(x => x);
+            Assert.Equal(new[] { 5f, 7f }, horns);
+            var horn = SoundScene.Playing(service).First(s => s.AudioSource.clip.name == "horn");
             Assert.True(Source(city, loop).AudioSource.isPlaying);
             Assert.Equal(0.5f, Source(city, loop).AudioSource.volume);
             Assert.False(Source(city, delayed).AudioSource.isPlaying);

@@ -23,6 +23,7 @@ namespace DotsCity.Player
         private RoadSceneRun roads;
         private bool traffic;
         private bool pedestrians;
+        private bool bakedRoads;
 
         public CityPlayer(TextWriter output)
         {
@@ -47,6 +48,7 @@ namespace DotsCity.Player
             AddInactive<SubScene>("EntitySubScene", subScene =>
             {
                 BuildSubScene(subScene.Content);
+                if (options.Baked) BakedRoadScene.BuildSubScene(subScene.Content, RoadScene.Read(System.IO.File.OpenText(options.Roads)));
                 if (options.Traffic > 0) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
             });
             if (options.Traffic > 0) AddInactive<TrafficInitializer>("Traffic Initializer", null);
@@ -57,7 +59,12 @@ namespace DotsCity.Player
 
             PrintGroups();
 
-            if (options.Roads != null)
+            if (options.Baked)
+            {
+                RoadSceneRun.AddLightService(output);
+                bakedRoads = true;
+            }
+            else if (options.Roads != null)
             {
                 roads = new RoadSceneRun(output, World, options.Roads, options.SaveRoads);
             }
@@ -98,12 +105,14 @@ namespace DotsCity.Player
                 {
                     PrintFrame();
                     roads?.PrintLights();
+                    if (bakedRoads) RoadSceneRun.PrintLights(output, World);
                     if (traffic) TrafficScene.Print(output, World);
                     if (pedestrians) PedestrianScene.Print(output, World);
                 }
             }
 
             roads?.Finish();
+            if (bakedRoads) BakedRoadScene.Print(output, World);
         }
 
         private void PrintGroups()

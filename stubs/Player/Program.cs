@@ -29,12 +29,13 @@ namespace DotsCity.Player
 
     public sealed class PlayerOptions
     {
-        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS] [--pedestrians N]] [--nordedex URL]";
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--baked | --save-roads] [--traffic CARS] [--pedestrians N]] [--nordedex URL]";
 
         public int Frames { get; private set; } = 300;
         public float FrameTime { get; private set; } = 1f / 60f;
         public string Roads { get; private set; }
         public bool SaveRoads { get; private set; }
+        public bool Baked { get; private set; }
         public int Traffic { get; private set; }
         public int Pedestrians { get; private set; }
         public string NordeDex { get; private set; }
@@ -76,6 +77,9 @@ namespace DotsCity.Player
                     case "--save-roads":
                         options.SaveRoads = true;
                         break;
+                    case "--baked":
+                        options.Baked = true;
+                        break;
                     default:
                         return null;
                 }
@@ -83,7 +87,7 @@ namespace DotsCity.Player
 
             // Replacing the roads under traffic needs the next-path map, which waits for the
             // pedestrian spawn settings that come with the pedestrians.
-            return ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) ? null : options;
+            return ((options.SaveRoads || options.Baked || options.Traffic > 0 || options.Pedestrians > 0) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) || (options.Baked && options.SaveRoads) ? null : options;
         }
     }
 }

@@ -23,9 +23,9 @@ namespace DotsCity.Player
         /// <summary>
         /// The road objects of the scene, with the values the scene gives them.
         /// </summary>
-        public static (RuntimeRawSceneManager generator, RuntimeRoadManagerCustom manager) Build(Action<RuntimeRawSceneManager> setup = null)
+        public static (RuntimeRawSceneManager generator, RuntimeRoadManagerCustom manager) Build(Action<RuntimeRawSceneManager> setup = null, bool withManager = true)
         {
-            var manager = CityPlayer.AddInactive<RuntimeRoadManagerCustom>("Runtime Road Manager", null);
+            var manager = withManager ? CityPlayer.AddInactive<RuntimeRoadManagerCustom>("Runtime Road Manager", null) : null;
             var generator = CityPlayer.AddInactive<RuntimeRawSceneManager>("Runtime Raw Scene Manager", g =>
             {
                 SetField(g, "lightStateContainer", ScriptableObject.CreateInstance<SharedLightStateContainer>());

@@ -34,9 +34,15 @@ namespace DotsCity.Player
             var (generator, roadManager) = RoadScene.Build();
             manager = roadManager;
             segments = generator.CreateRoads(paths);
+            AddLightService(output);
+            output.WriteLine($"[frame {Time.frameCount}] {paths.Count} raw roads from {file} generated into {segments.Count} segments");
+        }
+
+        /// <summary>The traffic lights' MonoBehaviour bridge, printing the state changes it hears.</summary>
+        public static void AddLightService(TextWriter output)
+        {
             var lights = new GameObject("Traffic Light Service").AddComponent<TrafficLightHybridService>();
             lights.OnStateChanged += (id, state) => output.WriteLine($"[frame {Time.frameCount}] light {id} -> {state}");
-            output.WriteLine($"[frame {Time.frameCount}] {paths.Count} raw roads from {file} generated into {segments.Count} segments");
         }
 
         /// <summary>
@@ -77,7 +83,7 @@ namespace DotsCity.Player
             output.WriteLine($"[frame {Time.frameCount}] traffic lights of crossroad {litCrossroad.CrossroadID} loaded");
         }
 
-        private static GameObject Lamp(TrafficLightFrame frame, string name)
+        internal static GameObject Lamp(TrafficLightFrame frame, string name)
         {
             var lamp = new GameObject(name);
             lamp.transform.SetParent(frame.transform, false);
@@ -85,7 +91,9 @@ namespace DotsCity.Player
         }
 
         /// <summary>Each light handler's state and each traffic-light frame's lit lamps.</summary>
-        public void PrintLights()
+        public void PrintLights() => PrintLights(output, world);
+
+        public static void PrintLights(TextWriter output, World world)
         {
             var entityManager = world.EntityManager;
 

@@ -1,4 +1,5 @@
 using Rentanix.DotsCity.Core;
+using Rentanix.DotsCity.Simulation.Level.Streaming;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
@@ -12,6 +13,7 @@ namespace Rentanix.DotsCity.Simulation.Road
     /// through the Singleton, whose containers are shared by every copy.
     /// </summary>
     [UpdateInGroup(typeof(InitGroup))]
+    [UpdateAfter(typeof(TrafficNodeResolverSystem))]
     public partial struct PathGraphSystem : ISystem
     {
         public enum RelationType
@@ -408,6 +410,7 @@ namespace Rentanix.DotsCity.Simulation.Road
         }
 
         private Singleton graph;
+        private bool published;
 
         public void OnCreate(ref SystemState state)
         {
@@ -427,13 +430,71 @@ namespace Rentanix.DotsCity.Simulation.Road
         }
 
         /// <summary>
-        /// Publishes the graph on its entity in the first update and then stops.
+        /// Loads the baked road graphs that have come into the world (their paths keep their
+        /// baked indexes, as they come first into the graph), and publishes the graph on its
+        /// entity in the first update.
         /// </summary>
         public void OnUpdate(ref SystemState state)
         {
-            var entity = state.EntityManager.CreateEntity();
-            state.EntityManager.AddComponentData(entity, graph);
-            state.Enabled = false;
+            var bakedGraphs = SystemAPI.QueryBuilder().WithAll<PathGraphReference>().Build();
+
+            if (!bakedGraphs.IsEmpty)
+            {
+                var entities = bakedGraphs.ToEntityArray(Allocator.Temp);
+
+                for (int i = 0; i < entities.Length; i++)
+                {
+                    LoadBakedGraph(ref state, state.EntityManager.GetComponentData<PathGraphReference>(entities[i]).Graph);
+                }
+
+                state.EntityManager.RemoveComponent<PathGraphReference>(bakedGraphs);
+            }
+
+            if (!published)
+            {
+                var entity = state.EntityManager.CreateEntity();
+                state.EntityManager.AddComponentData(entity, graph);
+                published = true;
+            }
+        }
+
+        /// <summary>
+        /// Adds the baked paths in their order; each path's lane nodes are the lane whose
+        /// PathConnectionElement buffer lists the path and the node it names.
+        /// </summary>
+        private void LoadBakedGraph(ref SystemState state, BlobAssetReference<PathBlobDataGraph> bakedGraph)
+        {
+            ref var paths = ref bakedGraph.Value.Paths;
+            var sourceNodes = new NativeArray<Entity>(paths.Length, Allocator.Temp);
+            var connectedNodes = new NativeArray<Entity>(paths.Length, Allocator.Temp);
+
+            foreach (var (connections, entity) in SystemAPI.Query<DynamicBuffer<PathConnectionElement>>().WithEntityAccess())
+            {
+                for (int i = 0; i < connections.Length; i++)
+                {
+                    var path = connections[i].GlobalPathIndex;
+
+                    if (path >= 0 && path < paths.Length)
+                    {
+                        sourceNodes[path] = entity;
+                        connectedNodes[path] = connections[i].ConnectedNodeEntity;
+                    }
+                }
+            }
+
+            SystemAPI.TryGetSingleton<TrafficNodeResolverSystem.RuntimePathDataRef>(out var nodeResolver);
+
+            for (int i = 0; i < paths.Length; i++)
+            {
+                ref var path = ref paths[i];
+                var routeNodes = new NativeArray<RouteNodeData>(path.RouteNodes.ToArray(), Allocator.Temp);
+                var index = graph.AddPath(sourceNodes[i], connectedNodes[i], routeNodes, path.Options, path.ParallelKey, path.LaneIndex);
+
+                if (nodeResolver.IsCreated)
+                {
+                    nodeResolver.SetPath(index, sourceNodes[i], connectedNodes[i]);
+                }
+            }
         }
     }
 }

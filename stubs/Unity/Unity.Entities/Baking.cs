@@ -54,9 +54,10 @@ namespace Unity.Entities
 
         /// <summary>
         /// Bakes the objects under the root (the root itself left out) and copies the resulting
-        /// entities into the destination world.
+        /// entities into the destination world; every entity is in section 0 of the scene until a
+        /// baking system moves it.
         /// </summary>
-        public static void Bake(GameObject root, World destination)
+        public static void Bake(GameObject root, World destination, Hash128 sceneGuid)
         {
             using var world = new World("Baking", WorldFlags.Conversion);
             var context = new BakingContext { World = world };
@@ -118,6 +119,11 @@ namespace Unity.Entities
             }
 
             AddTransforms(context);
+
+            foreach (var entity in manager.Store.AllEntities().ToList())
+            {
+                manager.AddSharedComponent(entity, new SceneSection { SceneGUID = sceneGuid });
+            }
 
             foreach (var prefab in prefabRoots)
             {

@@ -31,11 +31,14 @@ namespace Unity.Scenes
 
         public bool IsLoaded { get; private set; }
 
+        /// <summary>The sub-scene's ID; its entities are in sections of it (SceneSection).</summary>
+        public Hash128 SceneGUID => new Hash128 { x = (uint)GetInstanceID(), w = 1 };
+
         private void OnEnable()
         {
             if (!IsLoaded && World.DefaultGameObjectInjectionWorld != null)
             {
-                BakingWorld.Bake(Content.gameObject, World.DefaultGameObjectInjectionWorld);
+                BakingWorld.Bake(Content.gameObject, World.DefaultGameObjectInjectionWorld, SceneGUID);
                 IsLoaded = true;
             }
         }

@@ -17,6 +17,20 @@ namespace UnityEngine
         public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _gameObject.GetComponentsInChildren<T>(includeInactive);
 
+        /// <summary>The first T on this object or the nearest of its parents that has one.</summary>
+        public T GetComponentInParent<T>(bool includeInactive = false)
+        {
+            for (var t = transform; t != null; t = t.parent)
+            {
+                if ((includeInactive || t.gameObject.activeInHierarchy) && t.TryGetComponent<T>(out var component))
+                {
+                    return component;
+                }
+            }
+
+            return default;
+        }
+
         internal override void DestroyNow()
         {
             if (destroyed)

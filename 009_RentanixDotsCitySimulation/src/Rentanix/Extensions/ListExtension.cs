@@ -17,5 +17,13 @@ namespace Rentanix.Extensions
             list.Add(item);
             return true;
         }
+
+        /// <summary>
+        /// Removes the item if the list holds it; true when it was removed.
+        /// </summary>
+        public static bool TryToRemove<T>(this List<T> list, T item)
+        {
+            return list.Remove(item);
+        }
     }
 }

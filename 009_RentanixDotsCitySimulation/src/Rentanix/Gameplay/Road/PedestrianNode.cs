@@ -1,5 +1,9 @@
+using Rentanix.DotsCity.Simulation.Pedestrian;
+using Rentanix.DotsCity.Simulation.Pedestrian.Authoring;
 using System;
 using System.Collections.Generic;
+using Unity.Entities;
+using Unity.Mathematics;
 using UnityEngine;
 
 namespace Rentanix.Gameplay.Road
@@ -11,6 +15,68 @@ namespace Rentanix.Gameplay.Road
     /// </summary>
     public class PedestrianNode : MonoBehaviour
     {
+        /// <summary>
+        /// Bakes the node as the runtime road manager makes pedestrian nodes, with its links (each
+        /// weighted by the linked node's weight) and the baking data that the node conversion
+        /// systems complete: its crosswalk's traffic node, light and segment, and its merge
+        /// partner.
+        /// </summary>
+        private class PedestrianNodeBaker : Baker<PedestrianNode>
+        {
+            public override void Bake(PedestrianNode authoring)
+            {
+                var entity = GetEntity(TransformUsageFlags.Dynamic);
+                var connections = new List<NodeConnectionDataElement>();
+                var sumWeight = 0f;
+
+                authoring.IterateConnectedNodes(node =>
+                {
+                    sumWeight += node.Weight;
+                    connections.Add(new NodeConnectionDataElement { ConnectedEntity = GetEntity(node, TransformUsageFlags.Dynamic), SumWeight = sumWeight });
+                });
+
+                AddComponent(entity, new NodeSettingsComponent
+                {
+                    NodeType = authoring.PedestrianNodeType,
+                    NodeShapeType = authoring.NodeShapeType,
+                    ChanceToSpawn = authoring.ChanceToSpawn,
+                    Weight = authoring.Weight,
+                    SumWeight = sumWeight,
+                    CustomAchieveDistance = authoring.CustomAchieveDistance,
+                    CanSpawnInView = authoring.CanSpawnInView,
+                    MaxPathWidth = authoring.MaxPathWidth,
+                    Height = authoring.Height,
+                    HasMovementRandomOffset = authoring.HasMovementRandomOffset ? 1 : 0,
+                });
+                AddComponent(entity, new NodeCapacityComponent { MaxAvailableCount = -1 });
+                AddComponent(entity, new NodeLightSettingsComponent { LightEntity = Entity.Null, CrosswalkIndex = -1 });
+
+                var crosswalk = authoring.GetCrosswalk();
+                var segment = authoring.GetComponentInParent<RoadSegment>(true);
+
+                AddComponent(entity, new PedestrianNodeBakingData
+                {
+                    LightEntity = GetEntity(authoring.LightHandler, TransformUsageFlags.None),
+                    TrafficNodeScopeEntity = GetEntity(crosswalk, TransformUsageFlags.None),
+                    CrossroadEntity = GetEntity(segment, TransformUsageFlags.None),
+                    PedestrianNodeInstanceId = authoring.GetInstanceID(),
+                    Position = (float3)authoring.transform.position,
+                });
+
+                if (authoring.MergeNode != null)
+                {
+                    AddComponent(entity, new PedestrianNodeMergeBakingData { MergeEntity = GetEntity(authoring.MergeNode, TransformUsageFlags.Dynamic) });
+                }
+
+                var buffer = AddBuffer<NodeConnectionDataElement>(entity);
+
+                foreach (var connection in connections)
+                {
+                    buffer.Add(connection);
+                }
+            }
+        }
+
         public PedestrianNodeType PedestrianNodeType = PedestrianNodeType.Walkway;
         public NodeShapeType NodeShapeType;
         public float ChanceToSpawn = 1f;
@@ -20,6 +86,11 @@ namespace Rentanix.Gameplay.Road
         public float MaxPathWidth = 1f;
         public float Height = 2f;
         public bool HasMovementRandomOffset = true;
+
+        /// <summary>
+        /// The light a crosswalk node waits for, or none.
+        /// </summary>
+        public TrafficLightHandler LightHandler;
 
         public List<PedestrianNode> DefaultConnectedPedestrianNodes = new List<PedestrianNode>();
         public TrafficNode ConnectedTrafficNode;

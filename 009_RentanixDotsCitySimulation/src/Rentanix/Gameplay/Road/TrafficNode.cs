@@ -1,6 +1,11 @@
 using Rentanix.CityEditor.Utils;
+using Rentanix.DotsCity.Simulation.Road;
+using Rentanix.DotsCity.Simulation.Road.Authoring;
 using System;
 using System.Collections.Generic;
+using Unity.Collections;
+using Unity.Entities;
+using Unity.Transforms;
 using UnityEngine;
 
 namespace Rentanix.Gameplay.Road
@@ -13,6 +18,100 @@ namespace Rentanix.Gameplay.Road
     /// </summary>
     public class TrafficNode : MonoBehaviour
     {
+        /// <summary>
+        /// Bakes the node into its lane node entities, made as the runtime road manager makes
+        /// them, and the TrafficNodeScopeBakingData that TrafficNodeConversionSystem completes.
+        /// Of two merged nodes the one with the lower instance ID makes the lanes.
+        /// </summary>
+        private class TrafficNodeBaker : Baker<TrafficNode>
+        {
+            public override void Bake(TrafficNode authoring)
+            {
+                var entity = GetEntity(TransformUsageFlags.None);
+                var hasMerge = authoring.MergeNode != null && authoring.MergeNode.GetInstanceID() < authoring.GetInstanceID();
+
+                var scope = new TrafficNodeScopeBakingData
+                {
+                    TrafficNodeInstanceId = authoring.GetInstanceID(),
+                    CrossroadEntity = GetEntity(authoring.TrafficLightCrossroad, TransformUsageFlags.None),
+                    LightEntity = GetEntity(authoring.LightHandler, TransformUsageFlags.None),
+                    CrossWalkIndex = authoring.CrosswalkIndex,
+                    HasMerge = hasMerge,
+                    MergeScopeEntity = GetEntity(authoring.MergeNode, TransformUsageFlags.None),
+                    RightLaneEntities = CreateLanes(authoring, false, hasMerge),
+                    LeftLaneEntities = CreateLanes(authoring, true, hasMerge),
+                };
+
+                var paths = new List<Path>();
+                authoring.IterateAllPaths(paths.Add, true);
+                scope.Paths = new NativeArray<PathTempSettingsData>(paths.Count, Allocator.Temp);
+                var routeNodes = new List<RouteNodeData>();
+
+                for (int i = 0; i < paths.Count; i++)
+                {
+                    var path = paths[i];
+                    var min = routeNodes.Count;
+
+                    foreach (var point in path.WayPoints)
+                    {
+                        routeNodes.Add(new RouteNodeData { Position = point, SpeedLimit = path.SpeedLimit, ForwardNodeDirection = true, TrafficGroup = path.TrafficGroup });
+                    }
+
+                    scope.Paths[i] = new PathTempSettingsData
+                    {
+                        InstanceId = path.GetInstanceID(),
+                        MinPathWaypointIndex = min,
+                        MaxPathWaypointIndex = routeNodes.Count,
+                        LaneIndex = path.SourceLaneIndex,
+                        ConnectedLaneIndex = path.ConnectedLaneIndex,
+                        ConnectedNodeInstanceId = path.ConnectedTrafficNode.GetInstanceID(),
+                        PathLength = path.PathLength,
+                        InversedConnection = i >= authoring.Paths.Count,
+                        PathCurveType = path.PathCurveType,
+                        PathRoadType = path.PathRoadType,
+                        PathConnectionType = path.PathConnectionType,
+                        TrafficGroup = path.TrafficGroup,
+                    };
+                }
+
+                scope.RouteNodes = new NativeArray<RouteNodeData>(routeNodes.ToArray(), Allocator.Temp);
+                AddComponent(entity, scope);
+            }
+
+            private NativeArray<TrafficNodeTempData> CreateLanes(TrafficNode authoring, bool external, bool merged)
+            {
+                var lanes = new NativeArray<TrafficNodeTempData>(merged ? 0 : authoring.GetLaneCount(external), Allocator.Temp);
+
+                for (int i = 0; i < lanes.Length; i++)
+                {
+                    var lane = CreateAdditionalEntity(TransformUsageFlags.ManualOverride);
+                    AddComponent(lane, LocalTransform.FromPositionRotation(authoring.GetLanePosition(i, external), authoring.GetLaneRotation(external)));
+                    AddComponent<LocalToWorld>(lane);
+                    AddComponent(lane, new TrafficNodeComponent { LightEntity = Entity.Null });
+                    AddComponent(lane, new TrafficNodeAvailableComponent { IsAvailable = true });
+                    AddComponent<TrafficNodeAvailableTag>(lane);
+                    AddComponent(lane, new TrafficNodeCapacityComponent { Capacity = -1 });
+                    AddComponent(lane, new TrafficNodeSettingsComponent
+                    {
+                        TrafficNodeType = authoring.TrafficNodeType,
+                        LaneDirectionSide = external ? -1 : 1,
+                        LaneIndex = i,
+                        ChanceToSpawn = authoring.ChanceToSpawn,
+                        Weight = authoring.Weight,
+                        CustomAchieveDistance = authoring.CustomAchieveDistance,
+                        HasCrosswalk = authoring.HasCrosswalk || (authoring.MergeNode != null && authoring.MergeNode.HasCrosswalk),
+                        AllowedRouteRandomizeSpawning = true,
+                        IsAvailableForSpawn = authoring.IsAvailableForSpawn,
+                        IsAvailableForSpawnTarget = authoring.IsAvailableForSpawnTarget,
+                    });
+                    AddBuffer<PathConnectionElement>(lane);
+                    lanes[i] = new TrafficNodeTempData { Entity = lane };
+                }
+
+                return lanes;
+            }
+        }
+
         public TrafficNodeType TrafficNodeType;
 
         public int LaneCount = 1;
@@ -29,11 +128,11 @@ namespace Rentanix.Gameplay.Road
         public bool IsAvailableForSpawnTarget = true;
 
         /// <summary>
-        /// The crossroad that owns the node, and the index of the crossroad's light handler that
-        /// rules its right lanes (-1: no light).
+        /// The crossroad that owns the node, and the light handler that rules its right lanes
+        /// (none: no light).
         /// </summary>
         public TrafficLightCrossroad TrafficLightCrossroad;
-        public int LightIndex = -1;
+        public TrafficLightHandler LightHandler;
 
         /// <summary>
         /// The node of a neighbouring segment that lies on this one (a road end at a crossroad):

@@ -10,12 +10,15 @@ using Rentanix.CityEditor.Utils;
 using Rentanix.DotsCity.Hybrid.Baker.Road;
 using Rentanix.DotsCity.RuntimeRoad;
 using Rentanix.DotsCity.RuntimeRoad.Custom;
+using Rentanix.DotsCity.Simulation.Level.Streaming;
 using Rentanix.DotsCity.Simulation.Pedestrian;
+using Rentanix.DotsCity.Simulation.Pedestrian.Authoring;
 using Rentanix.DotsCity.Simulation.Road;
 using Rentanix.DotsCity.Simulation.Road.Authoring;
 using Rentanix.Gameplay.Road;
 using Unity.Collections;
 using Unity.Entities;
+using Unity.Scenes;
 using UnityEngine;
 using Path = Rentanix.Gameplay.Road.Path;
 
@@ -28,16 +31,18 @@ namespace DotsCity.Player
         private const int CrossroadIdStep = 100;
 
         /// <summary>
-        /// The road scene of the file under the sub-scene's content: the road settings and a
-        /// segment object per generated segment; the first lit crossroad gets a traffic light per
+        /// The road scene of the file under the sub-scene's content: the road and streaming settings
+        /// and a segment object per generated segment; the first lit crossroad gets a traffic light per
         /// light handler.
         /// </summary>
-        public static void BuildSubScene(Transform content, List<RoadSceneUtils.RawPathData> roads)
+        public static void BuildSubScene(SubScene subScene, List<RoadSceneUtils.RawPathData> roads)
         {
+            var content = subScene.Content;
             var segments = Generate(roads);
             var config = new GameObject("Road Scene Config");
             config.transform.SetParent(content, false);
             config.AddComponent<RoadSceneConfigAuthoring>();
+            config.AddComponent<StreamingLevelConfigAuthoring>().RoadScene = subScene;
             var trafficNodes = new List<TrafficNode>();
             var pedestrianNodes = new List<PedestrianNode>();
 
@@ -177,6 +182,17 @@ namespace DotsCity.Player
                     path.SpeedLimit = pathData.SpeedLimit;
                     path.TrafficGroup = pathData.TrafficGroup;
                     (pathData.External ? node.ExternalPaths : node.Paths).Add(path);
+                }
+            }
+
+            // A crossroad's crosswalk lies across the paths that leave or reach its node.
+            foreach (var node in segment.Intersection ? trafficNodes : new List<TrafficNode>())
+            {
+                var crossed = trafficNodes.SelectMany(n => n.Paths).Where(p => p.transform.parent == node.transform || p.ConnectedTrafficNode == node).ToList();
+
+                foreach (var end in new[] { node.CrosswalkNodeRight, node.CrosswalkNodeLeft }.Where(e => e != null))
+                {
+                    end.gameObject.AddComponent<PedestrianCrosswalkNodeAuthoring>().paths = crossed;
                 }
             }
         }

@@ -24,6 +24,7 @@ namespace DotsCity.Player
         private bool traffic;
         private bool pedestrians;
         private bool bakedRoads;
+        private Rentanix.DotsCity.Core.Sound.BuiltInSoundService sound;
 
         public CityPlayer(TextWriter output)
         {
@@ -48,9 +49,11 @@ namespace DotsCity.Player
             AddInactive<SubScene>("EntitySubScene", subScene =>
             {
                 BuildSubScene(subScene.Content);
-                if (options.Baked) BakedRoadScene.BuildSubScene(subScene.Content, RoadScene.Read(System.IO.File.OpenText(options.Roads)));
+                if (options.Baked) BakedRoadScene.BuildSubScene(subScene, RoadScene.Read(System.IO.File.OpenText(options.Roads)));
                 if (options.Traffic > 0) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
+                if (options.Sound) SoundScene.BuildSubScene(subScene.Content);
             });
+            if (options.Sound) sound = SoundScene.AddSoundService();
             if (options.Traffic > 0) AddInactive<TrafficInitializer>("Traffic Initializer", null);
             if (options.Pedestrians > 0) AddInactive<PedestrianInitializer>("Pedestrian Initializer", initializer => initializer.MinPedestrianCount = options.Pedestrians);
             AddInactive<SceneBootstrapBase>("Bootstrap", null);
@@ -108,6 +111,7 @@ namespace DotsCity.Player
                     if (bakedRoads) RoadSceneRun.PrintLights(output, World);
                     if (traffic) TrafficScene.Print(output, World);
                     if (pedestrians) PedestrianScene.Print(output, World);
+                    if (sound != null) SoundScene.Print(output, sound);
                 }
             }
 

@@ -48,6 +48,7 @@ namespace Unity.Entities
         public bool Running;
         public bool RequireMatching;
         public JobHandle Dependency;
+        public uint LastSystemVersion;
         public readonly List<EntityQuery> Queries = new List<EntityQuery>();
         public readonly List<EntityQuery> Required = new List<EntityQuery>();
 
@@ -67,7 +68,7 @@ namespace Unity.Entities
                 if (query.Data.Desc.Key == desc.Key) return query;
             }
 
-            var created = new EntityQuery(new QueryData(World.EntityManager.Store, desc));
+            var created = new EntityQuery(new QueryData(World.EntityManager.Store, desc) { Owner = this });
             Queries.Add(created);
             return created;
         }
@@ -101,6 +102,10 @@ namespace Unity.Entities
                 return;
             }
 
+            var store = World.EntityManager.Store;
+            store.GlobalSystemVersion++;
+            var probing = RequireMatching && Required.Count == 0 && Queries.Count == 0;
+
             Run(s =>
             {
                 if (!s.Running)
@@ -110,15 +115,27 @@ namespace Unity.Entities
                 }
 
                 var state = new SystemState(s);
-                if (s.Instance is ComponentSystemBase managed)
+                try
                 {
-                    managed.Update();
+                    if (s.Instance is ComponentSystemBase managed)
+                    {
+                        managed.Update();
+                    }
+                    else
+                    {
+                        ((ISystem)s.Instance).OnUpdate(ref state);
+                    }
                 }
-                else
+                catch (Exception) when (probing && Queries.All(q => q.IsEmptyIgnoreFilter))
                 {
-                    ((ISystem)s.Instance).OnUpdate(ref state);
+                    // Unity knows the queries of a system when it creates it; a first update that
+                    // fails while every query it has built matches nothing is one Unity would not
+                    // have run.
                 }
             });
+
+            // A change filter passes a chunk written after this update, by other systems or from outside any system.
+            LastSystemVersion = store.GlobalSystemVersion++;
         }
 
         private void StartRunning()

@@ -3,7 +3,7 @@ using Unity.Entities;
 namespace Rentanix.DotsCity.Simulation.Level.Streaming
 {
     /// <summary>
-    /// The road scene's singleton: Hash128 is the ID of the scene whose sections hold the roads.
+    /// The scene that holds the road: its main section is never streamed with the level.
     /// </summary>
     public struct RoadSceneData : IComponentData
     {

@@ -4,11 +4,11 @@ namespace Rentanix.DotsCity.Simulation.Level.Streaming
 {
     public struct RoadStreamingConfig
     {
-        /// <summary>
-        /// With streaming, road segments are baked into the scene sections of their segments;
-        /// pedestrian nodes linking sections are matched by the hash of their NodeCellSize cell.
-        /// </summary>
         public bool StreamingIsEnabled;
+
+        /// <summary>
+        /// Cell size of the grid that road nodes are put into sections by.
+        /// </summary>
         public float NodeCellSize;
     }
 

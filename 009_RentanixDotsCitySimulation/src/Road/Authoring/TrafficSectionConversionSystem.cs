@@ -5,8 +5,8 @@ using Unity.Entities;
 namespace Rentanix.DotsCity.Simulation.Road.Authoring
 {
     /// <summary>
-    /// Records the road scene's ID in RoadSceneData and, with road streaming, puts the lane nodes
-    /// and pedestrian nodes of each segment into the scene section of their segment.
+    /// With road streaming, puts the lane nodes and pedestrian nodes of each segment into the
+    /// scene section of their segment.
     /// </summary>
     [WorldSystemFilter(WorldSystemFilterFlags.BakingSystem)]
     [UpdateInGroup(typeof(BakingSystemGroup))]
@@ -22,9 +22,7 @@ namespace Rentanix.DotsCity.Simulation.Road.Authoring
 
         protected override void OnUpdate()
         {
-            var sceneEntity = SystemAPI.GetSingletonEntity<RoadSceneData>();
-            var sceneGuid = EntityManager.GetSharedComponent<SceneSection>(sceneEntity).SceneGUID;
-            EntityManager.SetComponentData(sceneEntity, new RoadSceneData { Hash128 = sceneGuid });
+            var sceneGuid = SystemAPI.GetSingleton<RoadSceneData>().Hash128;
 
             if (!SystemAPI.GetSingleton<RoadStreamingConfigReference>().Config.Value.StreamingIsEnabled)
             {

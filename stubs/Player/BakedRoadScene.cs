@@ -35,10 +35,10 @@ namespace DotsCity.Player
         /// and a segment object per generated segment; the first lit crossroad gets a traffic light per
         /// light handler.
         /// </summary>
-        public static void BuildSubScene(SubScene subScene, List<RoadSceneUtils.RawPathData> roads)
+        public static void BuildSubScene(SubScene subScene, List<RoadSceneUtils.RawPathData> roads, int laneCount = 1)
         {
             var content = subScene.Content;
-            var segments = Generate(roads);
+            var segments = Generate(roads, laneCount);
             var config = new GameObject("Road Scene Config");
             config.transform.SetParent(content, false);
             config.AddComponent<RoadSceneConfigAuthoring>();
@@ -73,9 +73,13 @@ namespace DotsCity.Player
         /// The segments the scene's road generator makes of the raw roads, with no road manager to
         /// hand them to, as the editor's road tool uses it.
         /// </summary>
-        private static List<RuntimeSegmentCustom> Generate(List<RoadSceneUtils.RawPathData> paths)
+        private static List<RuntimeSegmentCustom> Generate(List<RoadSceneUtils.RawPathData> paths, int laneCount)
         {
-            var (generator, _) = RoadScene.Build(g => RoadScene.SetField(g, "objectPoolSize", 0), false);
+            var (generator, _) = RoadScene.Build(g =>
+            {
+                RoadScene.SetField(g, "objectPoolSize", 0);
+                RoadScene.SetField(g, "laneCount", laneCount);
+            }, false);
             var segments = (List<RuntimeSegmentCustom>)typeof(RuntimeRawSceneManager).GetMethod("CreateRoadsInternal", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(generator, new object[] { paths });
             Object.Destroy(generator.gameObject);
             return segments;

@@ -21,9 +21,11 @@ namespace DotsCity.Player
     {
         private readonly TextWriter output;
         private RoadSceneRun roads;
+        private AstarScene astar;
         private bool traffic;
         private bool pedestrians;
         private bool bakedRoads;
+        private GameTrafficRun game;
         private Rentanix.DotsCity.Core.Sound.BuiltInSoundService sound;
 
         public CityPlayer(TextWriter output)
@@ -37,6 +39,7 @@ namespace DotsCity.Player
         {
             PlayerLoopHost.Reset();
             World = DefaultWorldInitialization.Initialize("Default World");
+            PlayerLoopHost.RunLoadMethods();
             SceneBootstrapBase.OnEntityLoaded += OnEntityLoaded;
 
             var camera = new GameObject("Main Camera") { tag = "MainCamera" };
@@ -49,7 +52,7 @@ namespace DotsCity.Player
             AddInactive<SubScene>("EntitySubScene", subScene =>
             {
                 BuildSubScene(subScene.Content);
-                if (options.Baked) BakedRoadScene.BuildSubScene(subScene, RoadScene.Read(System.IO.File.OpenText(options.Roads)));
+                if (options.Baked) BakedRoadScene.BuildSubScene(subScene, RoadScene.Read(System.IO.File.OpenText(options.Roads), out var laneCount), laneCount);
                 if (options.Traffic > 0) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
                 if (options.Sound) SoundScene.BuildSubScene(subScene.Content);
             });
@@ -58,6 +61,7 @@ namespace DotsCity.Player
             if (options.Pedestrians > 0) AddInactive<PedestrianInitializer>("Pedestrian Initializer", initializer => initializer.MinPedestrianCount = options.Pedestrians);
             AddInactive<SceneBootstrapBase>("Bootstrap", null);
             traffic = options.Traffic > 0;
+            if (traffic) game = new GameTrafficRun(output, options);
             pedestrians = options.Pedestrians > 0;
 
             PrintGroups();
@@ -70,6 +74,11 @@ namespace DotsCity.Player
             else if (options.Roads != null)
             {
                 roads = new RoadSceneRun(output, World, options.Roads, options.SaveRoads);
+            }
+
+            if (options.Astar)
+            {
+                astar = AstarScene.Build(Rentanix.DotsCity.RuntimeRoad.RuntimeRoadManagerCustom.Instance, false);
             }
         }
 
@@ -103,12 +112,14 @@ namespace DotsCity.Player
             {
                 PlayerLoopHost.RunFrame(frameTime);
                 roads?.Frame();
+                game?.Frame();
 
                 if (i == frames - 1 || (i + 1) % 60 == 0)
                 {
                     PrintFrame();
                     roads?.PrintLights();
                     if (bakedRoads) RoadSceneRun.PrintLights(output, World);
+                    astar?.Print(output);
                     if (traffic) TrafficScene.Print(output, World);
                     if (pedestrians) PedestrianScene.Print(output, World);
                     if (sound != null) SoundScene.Print(output, sound);
@@ -117,6 +128,7 @@ namespace DotsCity.Player
 
             roads?.Finish();
             if (bakedRoads) BakedRoadScene.Print(output, World);
+            astar?.Print(output);
         }
 
         private void PrintGroups()

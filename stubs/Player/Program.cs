@@ -2,6 +2,8 @@
 // hold, runs the player loop frame by frame and prints what a person would see.
 using System;
 using System.Globalization;
+using System.Linq;
+using UnityEngine;
 
 namespace DotsCity.Player
 {
@@ -29,7 +31,7 @@ namespace DotsCity.Player
 
     public sealed class PlayerOptions
     {
-        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--baked | --save-roads] [--traffic CARS [--density N] [--zone X,Y,Z,R]] [--pedestrians N [--ped-nodes FILE]] [--astar]] [--sound] [--nordedex URL]";
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--baked | --save-roads] [--traffic CARS [--density N] [--zone X,Y,Z,R] [--car-route X,Y,Z]] [--pedestrians N [--ped-nodes FILE]] [--astar]] [--sound] [--nordedex URL]";
 
         public int Frames { get; private set; } = 300;
         public float FrameTime { get; private set; } = 1f / 60f;
@@ -38,6 +40,7 @@ namespace DotsCity.Player
         public bool Baked { get; private set; }
         public int Traffic { get; private set; }
         public int Pedestrians { get; private set; }
+        public Vector3? CarRoute { get; private set; }
         public string PedestrianNodes { get; private set; }
         public bool Sound { get; private set; }
         public bool Astar { get; private set; }
@@ -79,6 +82,10 @@ namespace DotsCity.Player
                         options.Pedestrians = pedestrians;
                         i++;
                         break;
+                    case "--car-route" when TryParsePoint(value, out var point):
+                        options.CarRoute = point;
+                        i++;
+                        break;
                     case "--ped-nodes" when value != null:
                         options.PedestrianNodes = value;
                         i++;
@@ -109,13 +116,28 @@ namespace DotsCity.Player
             }
 
             // Replacing the roads under traffic needs the next-path map, which waits for the
-            // pedestrian spawn settings that come with the pedestrians.
-            if ((options.Density > 0 || options.Zone != null) && options.Traffic == 0)
+            // pedestrian spawn settings that come with the pedestrians. Density, zone and car route need cars.
+            if ((options.Density > 0 || options.Zone != null || options.CarRoute != null) && options.Traffic == 0)
             {
                 return null;
             }
 
             return (options.PedestrianNodes != null && options.Pedestrians == 0) || ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0 || options.Astar || options.Baked) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) || (options.Baked && options.SaveRoads) ? null : options;
+        }
+
+        private static bool TryParsePoint(string value, out Vector3 point)
+        {
+            var parts = value?.Split(',') ?? new string[0];
+            var numbers = new float[3];
+            point = default;
+
+            if (parts.Length != 3 || !parts.Select((part, i) => float.TryParse(part, NumberStyles.Float, CultureInfo.InvariantCulture, out numbers[i])).All(ok => ok))
+            {
+                return false;
+            }
+
+            point = new Vector3(numbers[0], numbers[1], numbers[2]);
+            return true;
         }
     }
 }

@@ -45,7 +45,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 
         [WithAll(typeof(TrafficTag), typeof(HasDriverTag), typeof(AliveTag))]
         [WithPresent(typeof(TrafficSwitchTargetNodeRequestTag))]
-        [WithDisabled(typeof(PooledEventTag))]
+        [WithNone(typeof(PooledEventTag))]
         [BurstCompile]
         private partial struct MovementJob : IJobEntity
         {

@@ -51,7 +51,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             resolverQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficNodeResolverSystem.RuntimePathDataRef>());
             settingsQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficSettingsConfigBlobReference>());
             behaviorQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficBehaviorConfigReference>());
-            pooledQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficTag>(), ComponentType.ReadOnly<PooledEventTag>());
+            pooledQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficSettingsComponent>(), ComponentType.ReadOnly<PooledEventTag>());
             // Car prefabs once baked (TrafficEntityBakingSystem) or converted at run time
             // (TrafficEntityRuntimeConversionSystem) into simulation cars.
             prefabQuery = new EntityQueryBuilder(Unity.Collections.Allocator.Temp).WithAll<TrafficTag, TrafficPathComponent, Prefab>().WithOptions(EntityQueryOptions.IncludePrefab).Build(this);
@@ -155,6 +155,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             var prefabs = prefabQuery.ToEntityArray(Unity.Collections.Allocator.Temp);
             var car = pooled.Length > 0 ? pooled[0] : prefabs.Length > 0 ? EntityManager.Instantiate(prefabs[spawnedCount % prefabs.Length]) : EntityManager.CreateEntity(carArchetype);
             spawnedCount++;
+            // A car the game destroyed comes back without its traffic and driver tags.
+            EntityManager.AddComponent<TrafficTag>(car);
+            EntityManager.AddComponent<HasDriverTag>(car);
             EntityManager.RemoveComponent<TrafficNoTargetTag>(car);
             EntityManager.SetComponentData(car, new TrafficStateComponent());
             EntityManager.SetComponentData(car, new VehicleInputReader());

@@ -42,9 +42,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         }
 
         [WithAll(typeof(TrafficTag), typeof(TrafficDefaultTag))]
-        [WithNone(typeof(TrafficNoTargetTag))]
+        [WithNone(typeof(TrafficNoTargetTag), typeof(PooledEventTag))]
         [WithPresent(typeof(TrafficSwitchTargetNodeRequestTag), typeof(TrafficIdleTag))]
-        [WithDisabled(typeof(PooledEventTag))]
         [BurstCompile]
         private partial struct SwitchTargetNodeJob : IJobEntity
         {

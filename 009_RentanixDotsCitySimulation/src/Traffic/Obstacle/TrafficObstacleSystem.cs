@@ -58,7 +58,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
             carHashMap.Clear();
             carHashMapChangeLane.Clear();
 
-            foreach (var (path, destination, transform, speed, obstacle, entity) in SystemAPI.Query<RefRO<TrafficPathComponent>, RefRO<TrafficDestinationComponent>, RefRO<LocalTransform>, RefRO<SpeedComponent>, RefRO<TrafficObstacleComponent>>().WithAll<TrafficTag, AliveTag>().WithDisabled<PooledEventTag>().WithEntityAccess())
+            foreach (var (path, destination, transform, speed, obstacle, entity) in SystemAPI.Query<RefRO<TrafficPathComponent>, RefRO<TrafficDestinationComponent>, RefRO<LocalTransform>, RefRO<SpeedComponent>, RefRO<TrafficObstacleComponent>>().WithAll<TrafficTag, AliveTag, BoundsComponent>().WithNone<PooledEventTag>().WithEntityAccess())
             {
                 carHashMap.Add(path.ValueRO.CurrentGlobalPathIndex, new CarHashData
                 {
@@ -72,7 +72,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
                 });
             }
 
-            foreach (var (changeLane, path, destination, obstacle, entity) in SystemAPI.Query<RefRO<TrafficChangeLaneComponent>, RefRO<TrafficPathComponent>, RefRO<TrafficDestinationComponent>, RefRO<TrafficObstacleComponent>>().WithAll<TrafficTag, AliveTag, TrafficChangingLaneEventTag>().WithDisabled<PooledEventTag>().WithEntityAccess())
+            foreach (var (changeLane, path, destination, obstacle, entity) in SystemAPI.Query<RefRO<TrafficChangeLaneComponent>, RefRO<TrafficPathComponent>, RefRO<TrafficDestinationComponent>, RefRO<TrafficObstacleComponent>>().WithAll<TrafficTag, AliveTag, TrafficChangingLaneEventTag>().WithNone<PooledEventTag>().WithEntityAccess())
             {
                 carHashMapChangeLane.Add(changeLane.ValueRO.TargetPathGlobalIndex, new CarChangeLaneEntityComponent
                 {
@@ -103,8 +103,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
         }
 
         [WithAll(typeof(TrafficTag), typeof(HasDriverTag), typeof(AliveTag))]
-        [WithNone(typeof(TrafficChangingLaneEventTag))]
-        [WithDisabled(typeof(PooledEventTag))]
+        [WithNone(typeof(TrafficChangingLaneEventTag), typeof(PooledEventTag))]
         [BurstCompile]
         private partial struct ObstacleJob : IJobEntity
         {
@@ -131,10 +130,13 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
                 var obstacleEntity = Entity.Null;
                 var nearest = checkDistance;
 
-                // Cars ahead on the same path are nearer its end.
-                FindNearest(path.CurrentGlobalPathIndex, entity, ownDistance, ref nearest, ref obstacleEntity);
+                // Cars ahead on the same path are nearer its end; a car ignoring obstacles drives through them.
+                if (obstacle.IgnoreType != IgnoreType.Obstacle)
+                {
+                    FindNearest(path.CurrentGlobalPathIndex, entity, ownDistance, ref nearest, ref obstacleEntity);
+                }
 
-                if (destination.NextGlobalPathIndex >= 0 && ownDistance < checkDistance)
+                if (obstacle.IgnoreType != IgnoreType.Obstacle && destination.NextGlobalPathIndex >= 0 && ownDistance < checkDistance)
                 {
                     var nextLength = Graph.GetPathData(destination.NextGlobalPathIndex).PathLength;
                     FindNearest(destination.NextGlobalPathIndex, entity, ownDistance + nextLength, ref nearest, ref obstacleEntity);

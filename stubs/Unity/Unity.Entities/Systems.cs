@@ -47,10 +47,16 @@ namespace Unity.Entities
         public bool Enabled = true;
         public bool Running;
         public bool RequireMatching;
+        public bool Updating;
         public JobHandle Dependency;
         public uint LastSystemVersion;
         public readonly List<EntityQuery> Queries = new List<EntityQuery>();
         public readonly List<EntityQuery> Required = new List<EntityQuery>();
+
+        /// <summary>Ends the update of a system that would not have updated (SystemAPI's singletons).</summary>
+        internal sealed class NoMatchingQueries : Exception
+        {
+        }
 
         internal bool ShouldRun()
         {
@@ -104,7 +110,6 @@ namespace Unity.Entities
 
             var store = World.EntityManager.Store;
             store.GlobalSystemVersion++;
-            var probing = RequireMatching && Required.Count == 0 && Queries.Count == 0;
 
             Run(s =>
             {
@@ -115,6 +120,7 @@ namespace Unity.Entities
                 }
 
                 var state = new SystemState(s);
+                s.Updating = true;
                 try
                 {
                     if (s.Instance is ComponentSystemBase managed)
@@ -126,11 +132,12 @@ namespace Unity.Entities
                         ((ISystem)s.Instance).OnUpdate(ref state);
                     }
                 }
-                catch (Exception) when (probing && Queries.All(q => q.IsEmptyIgnoreFilter))
+                catch (NoMatchingQueries)
                 {
-                    // Unity knows the queries of a system when it creates it; a first update that
-                    // fails while every query it has built matches nothing is one Unity would not
-                    // have run.
+                }
+                finally
+                {
+                    s.Updating = false;
                 }
             });
 

@@ -80,7 +80,7 @@ namespace DotsCity.Player
                 roads = new RoadSceneRun(output, World, options.Roads, options.SaveRoads);
             }
 
-            if (options.CarRoute != null)
+            if (options.CarRoute != null && !options.Astar)
             {
                 carRoute = new CarRouteRun(output, World, options.CarRoute.Value);
             }
@@ -99,6 +99,7 @@ namespace DotsCity.Player
             if (options.Astar)
             {
                 astar = AstarScene.Build(Rentanix.DotsCity.RuntimeRoad.RuntimeRoadManagerCustom.Instance, false);
+                astar.StartRoutes(output, World, options.CarRoute);
             }
         }
 
@@ -135,6 +136,7 @@ namespace DotsCity.Player
                 selection?.AfterFrame();
                 roads?.Frame();
                 carRoute?.Frame();
+                astar?.Frame();
                 game?.Frame();
 
                 if (pedestrianNodes != null && PedestrianNodesScene.Place(output, World, pedestrianNodes))

@@ -9,11 +9,13 @@ using Rentanix.DotsCity.Simulation.Navigation;
 using Rentanix.DotsCity.Simulation.Pedestrian;
 using Rentanix.DotsCity.Simulation.Road;
 using Rentanix.DotsCity.Simulation.Traffic;
+using Rentanix.DotsCity.Simulation.Traffic.Authoring;
 using Rentanix.DotsCity.Simulation.TrafficPublic;
 using Rentanix.DotsCity.ThirdParty.Astar;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Mathematics;
+using Unity.Scenes;
 using Unity.Transforms;
 using Xunit;
 
@@ -212,6 +214,44 @@ namespace DotsCity.Tests.Astar
             city.Frames(4);
             Assert.Equal(new[] { PathStatus.Running, PathStatus.PathFound }, statuses);
             Assert.Equal(second, astar.PedestrianPaths.GetPathBuffer(pedestrian)[^1].Entity);
+        }
+    
+        [Fact]
+        public void AnAgentPrefabIsBakedWithItsAstarComponentsAndGivenItsManagedState()
+        {
+            using var city = new CityWorld();
+            var prefabs = new UnityEngine.GameObject("Prefabs");
+            prefabs.SetActive(false);
+            var agent = new UnityEngine.GameObject("A* Car");
+            agent.transform.SetParent(prefabs.transform, false);
+            agent.AddComponent<AstarAgentAuthoring>();
+            agent.AddComponent<TrafficPathfindingAuthoring>();
+            CityWorld.Add<SubScene>("EntitySubScene", subScene =>
+            {
+                TrafficScene.BuildSubScene(subScene.Content, 0);
+                subScene.Content.GetComponentsInChildren<TrafficSettings>(true)[0].CarPrefabs.Add(agent);
+            });
+            CityWorld.Add<SceneBootstrapBase>("Bootstrap");
+            Pathfinder();
+            var graph = CityWorld.Add<AstarTrafficStaticGraph>("Traffic Graph");
+            CityWorld.Add<AstarTrafficPathService>("A* Traffic Path Service", service =>
+            {
+                RoadScene.SetField(service, "allowStructuralChanges", false);
+                RoadScene.SetField(service, "astarGraph", graph);
+            });
+
+            var manager = city.EntityManager;
+            var prefab = manager.CreateEntityQuery(new EntityQueryBuilder(Allocator.Temp).WithAll<Pathfinding.ECS.AutoRepathPolicy, Prefab>().WithOptions(EntityQueryOptions.IncludePrefab)).ToEntityArray(Allocator.Temp).ToArray().Single();
+            Assert.True(manager.HasComponent<ManagedStateInit>(prefab));
+            Assert.Equal(Pathfinding.AutoRepathPolicy.Mode.Never, manager.GetComponentData<Pathfinding.ECS.AutoRepathPolicy>(prefab).mode);
+            Assert.True(manager.HasComponent<Pathfinding.ECS.DestinationPoint>(prefab));
+            Assert.True(manager.HasComponent<Pathfinding.ECS.AgentMovementPlane>(prefab));
+            Assert.True(manager.HasComponent<TrafficFixedRouteTag>(prefab));
+
+            city.Frames(3);
+
+            Assert.False(manager.HasComponent<ManagedStateInit>(prefab));
+            Assert.NotNull(manager.GetComponentData<Pathfinding.ECS.ManagedState>(prefab));
         }
     }
 }

@@ -26,6 +26,7 @@ namespace DotsCity.Player
         private AstarScene astar;
         private bool traffic;
         private bool pedestrians;
+        private bool bakedRoads;
         private System.Collections.Generic.List<string[]> pedestrianNodes;
         private GameTrafficRun game;
         private Rentanix.DotsCity.Core.Sound.BuiltInSoundService sound;
@@ -55,6 +56,7 @@ namespace DotsCity.Player
             AddInactive<SubScene>("EntitySubScene", subScene =>
             {
                 BuildSubScene(subScene.Content);
+                if (options.Baked) BakedRoadScene.BuildSubScene(subScene, RoadScene.Read(System.IO.File.OpenText(options.Roads), out var laneCount), laneCount);
                 if (options.Traffic > 0) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
                 if (options.Sound) SoundScene.BuildSubScene(subScene.Content);
                 if (options.Sound) triggerNodeConfig = LevelScene.BuildSubScene(subScene.Content);
@@ -75,12 +77,17 @@ namespace DotsCity.Player
 
             PrintGroups();
 
-            if (options.Roads != null)
+            if (options.Baked)
+            {
+                RoadSceneRun.AddLightService(output);
+                bakedRoads = true;
+            }
+            else if (options.Roads != null)
             {
                 roads = new RoadSceneRun(output, World, options.Roads, options.SaveRoads);
             }
 
-            if (options.CarRoute != null)
+            if (options.CarRoute != null && !options.Astar)
             {
                 carRoute = new CarRouteRun(output, World, options.CarRoute.Value);
             }
@@ -99,6 +106,7 @@ namespace DotsCity.Player
             if (options.Astar)
             {
                 astar = AstarScene.Build(Rentanix.DotsCity.RuntimeRoad.RuntimeRoadManagerCustom.Instance, false);
+                astar.StartRoutes(output, World, options.CarRoute);
             }
         }
 
@@ -136,6 +144,7 @@ namespace DotsCity.Player
                 selection?.AfterFrame();
                 roads?.Frame();
                 carRoute?.Frame();
+                astar?.Frame();
                 game?.Frame();
 
                 if (pedestrianNodes != null && PedestrianNodesScene.Place(output, World, pedestrianNodes))
@@ -147,6 +156,7 @@ namespace DotsCity.Player
                 {
                     PrintFrame();
                     roads?.PrintLights();
+                    if (bakedRoads) RoadSceneRun.PrintLights(output, World);
                     astar?.Print(output);
                     if (traffic) TrafficScene.Print(output, World);
                     game?.Print();
@@ -157,6 +167,7 @@ namespace DotsCity.Player
             }
 
             roads?.Finish();
+            if (bakedRoads) BakedRoadScene.Print(output, World);
             astar?.Print(output);
         }
 

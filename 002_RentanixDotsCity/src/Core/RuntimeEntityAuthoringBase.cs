@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Linq;
+using Rentanix.DotsCity.Hybrid.Core;
 using Unity.Entities;
 using UnityEngine;
 
@@ -6,10 +8,15 @@ namespace Rentanix.DotsCity.Core
 {
     /// <summary>
     /// Gives a scene object an entity of its own, with the components that the object's
-    /// IRuntimeEntityComponentSetProviders ask for, set up by its IRuntimeInitEntitys.
+    /// IRuntimeEntityComponentSetProviders and hybrid components ask for, set up by its
+    /// IRuntimeInitEntitys.
     /// </summary>
     public abstract class RuntimeEntityAuthoringBase : MonoBehaviour
     {
+        [SerializeField] private List<HybridComponentBase> hybridComponents = new List<HybridComponentBase>();
+
+        public List<HybridComponentBase> HybridComponents => hybridComponents;
+
         public Entity Entity { get; private set; }
 
         public EntityManager EntityManager => World.DefaultGameObjectInjectionWorld.EntityManager;
@@ -28,13 +35,13 @@ namespace Rentanix.DotsCity.Core
                 entityManager.DestroyEntity(Entity);
             }
 
-            var types = GetComponents<IRuntimeEntityComponentSetProvider>()
+            var types = GetComponents<IRuntimeEntityComponentSetProvider>().Concat(hybridComponents.OfType<IRuntimeEntityComponentSetProvider>())
                 .SelectMany(provider => provider.GetComponentSet())
                 .ToArray();
 
             Entity = entityManager.CreateEntity(types);
 
-            foreach (var initEntity in GetComponents<IRuntimeInitEntity>())
+            foreach (var initEntity in GetComponents<IRuntimeInitEntity>().Concat(hybridComponents.OfType<IRuntimeInitEntity>()))
             {
                 initEntity.Initialize(entityManager, gameObject, Entity);
             }

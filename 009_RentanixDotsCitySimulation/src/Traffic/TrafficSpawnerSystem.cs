@@ -155,6 +155,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             var prefabs = prefabQuery.ToEntityArray(Unity.Collections.Allocator.Temp);
             var car = pooled.Length > 0 ? pooled[0] : prefabs.Length > 0 ? EntityManager.Instantiate(prefabs[spawnedCount % prefabs.Length]) : EntityManager.CreateEntity(carArchetype);
             spawnedCount++;
+            // A car made from a prefab also gets what a plain car has and its prefab lacks.
+            EntityManager.AddComponent(car, new ComponentTypeSet(carArchetype.GetComponentTypes().ToArray()));
             EntityManager.RemoveComponent<TrafficNoTargetTag>(car);
             EntityManager.SetComponentData(car, new TrafficStateComponent());
             EntityManager.SetComponentData(car, new VehicleInputReader());

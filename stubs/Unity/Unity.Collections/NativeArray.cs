@@ -72,6 +72,13 @@ namespace Unity.Collections
 
         public ReadOnly AsReadOnly() => new ReadOnly(this);
 
+        public T[] ToArray()
+        {
+            var copy = new T[m_Length];
+            for (int i = 0; i < m_Length; i++) copy[i] = this[i];
+            return copy;
+        }
+
         public Enumerator GetEnumerator() => new Enumerator(this);
 
         IEnumerator<T> IEnumerable<T>.GetEnumerator() => GetEnumerator();

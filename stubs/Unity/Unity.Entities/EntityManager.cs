@@ -9,6 +9,9 @@ namespace Unity.Entities
     public struct EntityArchetype
     {
         internal Archetype Archetype;
+
+        public NativeArray<ComponentType> GetComponentTypes(Allocator allocator = Allocator.Temp) =>
+            new NativeArray<ComponentType>(Archetype.Types.Select(type => new ComponentType { TypeIndex = type }).ToArray(), allocator);
     }
 
     public struct EntityManager

@@ -1,0 +1,8 @@
+namespace Rentanix.DotsCity.Simulation.Npc
+{
+    public enum NpcType
+    {
+        Npc,
+        Player,
+    }
+}

@@ -22,9 +22,11 @@ namespace DotsCity.Player
         private readonly TextWriter output;
         private RoadSceneRun roads;
         private CarRouteRun carRoute;
+        private SelectionRun selection;
         private AstarScene astar;
         private bool traffic;
         private bool pedestrians;
+        private bool bakedRoads;
         private System.Collections.Generic.List<string[]> pedestrianNodes;
         private GameTrafficRun game;
         private Rentanix.DotsCity.Core.Sound.BuiltInSoundService sound;
@@ -38,6 +40,7 @@ namespace DotsCity.Player
 
         public void Start(PlayerOptions options)
         {
+            Rentanix.DotsCity.Events.Authoring.TriggerNodeConfigAuthoring triggerNodeConfig = null;
             PlayerLoopHost.Reset();
             World = DefaultWorldInitialization.Initialize("Default World");
             PlayerLoopHost.RunLoadMethods();
@@ -53,13 +56,13 @@ namespace DotsCity.Player
             AddInactive<SubScene>("EntitySubScene", subScene =>
             {
                 BuildSubScene(subScene.Content);
+                if (options.Baked) BakedRoadScene.BuildSubScene(subScene, RoadScene.Read(System.IO.File.OpenText(options.Roads), out var laneCount), laneCount);
                 if (options.Traffic > 0) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
                 if (options.Sound) SoundScene.BuildSubScene(subScene.Content);
-                if (options.Sound) LevelScene.BuildSubScene(subScene.Content);
+                if (options.Sound) triggerNodeConfig = LevelScene.BuildSubScene(subScene.Content);
             });
             if (options.Sound) sound = SoundScene.AddSoundService();
-            if (options.Sound) LevelScene.AddLevelSubScene();
-            if (options.Sound) AddInactive<LevelInitializer>("Level Initializer", null);
+            if (options.Sound) LevelScene.AddToScene(triggerNodeConfig, output);
             if (options.Traffic > 0)
             {
                 var carPool = TrafficScene.CarPool();
@@ -74,12 +77,17 @@ namespace DotsCity.Player
 
             PrintGroups();
 
-            if (options.Roads != null)
+            if (options.Baked)
+            {
+                RoadSceneRun.AddLightService(output);
+                bakedRoads = true;
+            }
+            else if (options.Roads != null)
             {
                 roads = new RoadSceneRun(output, World, options.Roads, options.SaveRoads);
             }
 
-            if (options.CarRoute != null)
+            if (options.CarRoute != null && !options.Astar)
             {
                 carRoute = new CarRouteRun(output, World, options.CarRoute.Value);
             }
@@ -90,9 +98,15 @@ namespace DotsCity.Player
                 pedestrianNodes = PedestrianNodesScene.Read(reader);
             }
 
+            if (options.Select != null)
+            {
+                selection = new SelectionRun(output, World, options.Select == "traffic", options.Clicks);
+            }
+
             if (options.Astar)
             {
                 astar = AstarScene.Build(Rentanix.DotsCity.RuntimeRoad.RuntimeRoadManagerCustom.Instance, false);
+                astar.StartRoutes(output, World, options.CarRoute);
             }
         }
 
@@ -102,6 +116,7 @@ namespace DotsCity.Player
             var cullConfig = new GameObject("Cull Config");
             cullConfig.transform.SetParent(content, false);
             cullConfig.AddComponent<CullSystemConfigAuthoring>().HasCull = true;
+            LevelScene.Settings(content);
         }
 
         /// <summary>A scene object: added inactive, given its serialized values, then activated, as loading a scene does.</summary>
@@ -124,9 +139,12 @@ namespace DotsCity.Player
         {
             for (int i = 0; i < frames; i++)
             {
+                selection?.BeforeFrame();
                 PlayerLoopHost.RunFrame(frameTime);
+                selection?.AfterFrame();
                 roads?.Frame();
                 carRoute?.Frame();
+                astar?.Frame();
                 game?.Frame();
 
                 if (pedestrianNodes != null && PedestrianNodesScene.Place(output, World, pedestrianNodes))
@@ -138,8 +156,10 @@ namespace DotsCity.Player
                 {
                     PrintFrame();
                     roads?.PrintLights();
+                    if (bakedRoads) RoadSceneRun.PrintLights(output, World);
                     astar?.Print(output);
                     if (traffic) TrafficScene.Print(output, World);
+                    game?.Print();
                     if (pedestrians) PedestrianScene.Print(output, World);
                     if (sound != null) SoundScene.Print(output, sound);
                     if (sound != null) LevelScene.Print(output, World);
@@ -147,6 +167,7 @@ namespace DotsCity.Player
             }
 
             roads?.Finish();
+            if (bakedRoads) BakedRoadScene.Print(output, World);
             astar?.Print(output);
         }
 

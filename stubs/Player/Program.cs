@@ -31,20 +31,24 @@ namespace DotsCity.Player
 
     public sealed class PlayerOptions
     {
-        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS [--density N] [--zone X,Y,Z,R] [--car-route X,Y,Z]] [--pedestrians N [--ped-nodes FILE]] [--astar]] [--sound] [--nordedex URL]";
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--baked | --save-roads] [--traffic CARS [--density N] [--zone X,Y,Z,R] [--car-route X,Y,Z] [--vehicles FILE]] [--pedestrians N [--ped-nodes FILE]] [--astar] [--select traffic|pedestrians [--click FRAME:X,Y,Z|car|pedestrian]...]] [--sound] [--nordedex URL]";
 
         public int Frames { get; private set; } = 300;
         public float FrameTime { get; private set; } = 1f / 60f;
         public string Roads { get; private set; }
         public bool SaveRoads { get; private set; }
+        public bool Baked { get; private set; }
         public int Traffic { get; private set; }
         public int Pedestrians { get; private set; }
         public Vector3? CarRoute { get; private set; }
+        public string Select { get; private set; }
+        public System.Collections.Generic.SortedDictionary<int, string> Clicks { get; } = new System.Collections.Generic.SortedDictionary<int, string>();
         public string PedestrianNodes { get; private set; }
         public bool Sound { get; private set; }
         public bool Astar { get; private set; }
         public string NordeDex { get; private set; }
         public int Density { get; private set; }
+        public string Vehicles { get; private set; }
         public Unity.Mathematics.float4? Zone { get; private set; }
 
         public static PlayerOptions Parse(string[] args)
@@ -81,8 +85,21 @@ namespace DotsCity.Player
                         options.Pedestrians = pedestrians;
                         i++;
                         break;
+                    case "--select" when value == "traffic" || value == "pedestrians":
+                        options.Select = value;
+                        i++;
+                        break;
+                    case "--click" when value != null && value.Split(':') is var click && click.Length == 2 && int.TryParse(click[0], out var frame)
+                        && (click[1] == "car" || click[1] == "pedestrian" || TryParsePoint(click[1], out _)):
+                        options.Clicks[frame] = click[1];
+                        i++;
+                        break;
                     case "--car-route" when TryParsePoint(value, out var point):
                         options.CarRoute = point;
+                        i++;
+                        break;
+                    case "--vehicles" when value != null:
+                        options.Vehicles = value;
                         i++;
                         break;
                     case "--ped-nodes" when value != null:
@@ -100,6 +117,9 @@ namespace DotsCity.Player
                     case "--save-roads":
                         options.SaveRoads = true;
                         break;
+                    case "--baked":
+                        options.Baked = true;
+                        break;
                     case "--astar":
                         options.Astar = true;
                         break;
@@ -112,13 +132,14 @@ namespace DotsCity.Player
             }
 
             // Replacing the roads under traffic needs the next-path map, which waits for the
-            // pedestrian spawn settings that come with the pedestrians. Density, zone and car route need cars.
-            if ((options.Density > 0 || options.Zone != null || options.CarRoute != null) && options.Traffic == 0)
+            // pedestrian spawn settings that come with the pedestrians. Density, zone, vehicles, car route and car selection need cars.
+            if ((options.Density > 0 || options.Zone != null || options.Vehicles != null || options.CarRoute != null || options.Select == "traffic") && options.Traffic == 0
+                || (options.Select == "pedestrians" && options.Pedestrians == 0) || (options.Clicks.Count > 0 && options.Select == null) || (options.Select == "traffic" && options.CarRoute != null))
             {
                 return null;
             }
 
-            return (options.PedestrianNodes != null && options.Pedestrians == 0) || ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0 || options.Astar) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) ? null : options;
+            return (options.PedestrianNodes != null && options.Pedestrians == 0) || ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0 || options.Astar || options.Baked) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) || (options.Baked && options.SaveRoads) ? null : options;
         }
 
         private static bool TryParsePoint(string value, out Vector3 point)

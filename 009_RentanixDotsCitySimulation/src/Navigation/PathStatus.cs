@@ -2,6 +2,7 @@ namespace Rentanix.DotsCity.Simulation.Navigation
 {
     /// <summary>
     /// Where an agent is with its custom route: waiting for a path, found or not, on the way, complete.
+    /// Approaching is the game's name for NearlyCompleted.
     /// </summary>
     public enum PathStatus
     {
@@ -15,8 +16,8 @@ namespace Rentanix.DotsCity.Simulation.Navigation
         TargetIsNotFound,
         AgentNotExist,
         OnTheWay,
-        Approaching,
         NearlyCompleted,
+        Approaching = NearlyCompleted,
         DriveToDestinationPoint,
         Winded,
         Complete,

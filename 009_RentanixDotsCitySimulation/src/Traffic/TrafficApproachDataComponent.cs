@@ -7,6 +7,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
     /// </summary>
     public struct TrafficApproachDataComponent : IComponentData
     {
+        public ApproachType ApproachType;
         public float ApproachSpeed;
     }
 }

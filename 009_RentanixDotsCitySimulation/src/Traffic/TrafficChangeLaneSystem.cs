@@ -48,7 +48,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 
         [WithAll(typeof(TrafficTag), typeof(HasDriverTag), typeof(AliveTag), typeof(TrafficDefaultTag))]
         [WithPresent(typeof(TrafficChangingLaneEventTag))]
-        [WithDisabled(typeof(PooledEventTag), typeof(TrafficIdleTag))]
+        [WithNone(typeof(PooledEventTag))]
+        [WithDisabled(typeof(TrafficIdleTag))]
         [BurstCompile]
         private partial struct ChangeLaneJob : IJobEntity
         {
@@ -84,7 +85,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 
                 if (!SpeedLookup.TryGetComponent(obstacle.ObstacleEntity, out var obstacleSpeed) || obstacleSpeed.Value >= speed.CurrentLimit
                     || PathLookup[obstacle.ObstacleEntity].CurrentGlobalPathIndex != path.CurrentGlobalPathIndex
-                    || destination.DistanceToEndOfPath < config.MinDistanceToEnd + config.ChangeLaneDistance)
+                    || destination.DistanceToEndOfPath < config.MinChangeLaneOffset + config.ChangeLaneDistance)
                 {
                     return;
                 }

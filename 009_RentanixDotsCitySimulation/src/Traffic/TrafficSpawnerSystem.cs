@@ -46,12 +46,12 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 typeof(TrafficDestinationComponent), typeof(TrafficStateComponent), typeof(TrafficMovementComponent), typeof(TrafficSettingsComponent),
                 typeof(TrafficApproachDataComponent), typeof(TrafficObstacleComponent), typeof(TrafficTargetDirectionComponent), typeof(VehicleLightComponent), typeof(TrafficRotationSpeedComponent),
                 typeof(BoundsComponent), typeof(TrafficNpcObstacleComponent), typeof(TrafficChangeLaneComponent), typeof(TrafficChangingLaneEventTag), typeof(TrafficDefaultTag),
-                typeof(TrafficEnteringTriggerNodeTag), typeof(TrafficEnteredTriggerNodeTag));
+                typeof(TrafficEnteringTriggerNodeTag), typeof(TrafficEnteredTriggerNodeTag), typeof(TrafficLightDataComponent), typeof(TrafficStuckInfoComponent));
             graphQuery = GetEntityQuery(ComponentType.ReadOnly<PathGraphSystem.Singleton>());
             resolverQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficNodeResolverSystem.RuntimePathDataRef>());
             settingsQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficSettingsConfigBlobReference>());
             behaviorQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficBehaviorConfigReference>());
-            pooledQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficTag>(), ComponentType.ReadOnly<PooledEventTag>());
+            pooledQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficSettingsComponent>(), ComponentType.ReadOnly<PooledEventTag>());
             // Car prefabs once baked (TrafficEntityBakingSystem) or converted at run time
             // (TrafficEntityRuntimeConversionSystem) into simulation cars.
             prefabQuery = new EntityQueryBuilder(Unity.Collections.Allocator.Temp).WithAll<TrafficTag, TrafficPathComponent, Prefab>().WithOptions(EntityQueryOptions.IncludePrefab).Build(this);
@@ -155,6 +155,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             var prefabs = prefabQuery.ToEntityArray(Unity.Collections.Allocator.Temp);
             var car = pooled.Length > 0 ? pooled[0] : prefabs.Length > 0 ? EntityManager.Instantiate(prefabs[spawnedCount % prefabs.Length]) : EntityManager.CreateEntity(carArchetype);
             spawnedCount++;
+            // A car the game destroyed comes back without its traffic and driver tags.
+            EntityManager.AddComponent<TrafficTag>(car);
+            EntityManager.AddComponent<HasDriverTag>(car);
             // A car made from a prefab also gets what a plain car has and its prefab lacks.
             EntityManager.AddComponent(car, new ComponentTypeSet(carArchetype.GetComponentTypes().ToArray()));
             EntityManager.RemoveComponent<TrafficNoTargetTag>(car);
@@ -164,6 +167,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             EntityManager.SetComponentData(car, new TrafficObstacleComponent());
             EntityManager.SetComponentData(car, new TrafficTargetDirectionComponent());
             EntityManager.SetComponentData(car, new TrafficChangeLaneComponent());
+            EntityManager.SetComponentData(car, new TrafficStuckInfoComponent());
             EntityManager.SetComponentEnabled<TrafficChangingLaneEventTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficInitTag>(car, true);
 
@@ -187,6 +191,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             {
                 CurrentNode = spawnParams.NodeEntity,
                 DestinationNode = resolver.TryToGetConnectedNode(path),
+                Destination = graph.GetEndPosition(path),
                 NextGlobalPathIndex = -1,
                 DistanceToWaypoint = toTarget,
                 DistanceToEndOfPath = toTarget + graph.GetPathData(path).PathLength - PathDistance(graph, path, spawnParams.TargetWaypointIndex),

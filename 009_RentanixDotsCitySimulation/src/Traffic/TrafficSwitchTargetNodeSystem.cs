@@ -42,9 +42,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         }
 
         [WithAll(typeof(TrafficTag), typeof(TrafficDefaultTag))]
-        [WithNone(typeof(TrafficNoTargetTag))]
+        [WithNone(typeof(TrafficNoTargetTag), typeof(PooledEventTag))]
         [WithPresent(typeof(TrafficSwitchTargetNodeRequestTag), typeof(TrafficIdleTag))]
-        [WithDisabled(typeof(PooledEventTag))]
         [BurstCompile]
         private partial struct SwitchTargetNodeJob : IJobEntity
         {
@@ -91,6 +90,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 speed.LaneLimit = node.SpeedLimit;
                 destination.CurrentNode = destination.DestinationNode;
                 destination.DestinationNode = destination.NextDestinationNode;
+                destination.Destination = Graph.GetEndPosition(next);
                 destination.NextGlobalPathIndex = -1;
                 destination.NextDestinationNode = Entity.Null;
                 switchRequestRW.ValueRW = false;

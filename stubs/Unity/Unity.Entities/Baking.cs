@@ -54,8 +54,9 @@ namespace Unity.Entities
 
         /// <summary>
         /// Bakes the objects under the root (the root itself left out) and copies the resulting
-        /// entities into the destination world; those a baking system put into a scene section
-        /// other than 0 wait for their section to be requested (Unity.Scenes.SceneSections).
+        /// entities into the destination world. Every entity starts in section 0 of the scene;
+        /// those a baking system put into a scene section other than 0 wait for their section to be
+        /// requested (Unity.Scenes.SceneSections).
         /// </summary>
         public static void Bake(GameObject root, World destination, Hash128 sceneGuid = default)
         {
@@ -119,6 +120,11 @@ namespace Unity.Entities
             }
 
             AddTransforms(context);
+
+            foreach (var entity in manager.Store.AllEntities().ToList())
+            {
+                manager.AddSharedComponent(entity, new SceneSection { SceneGUID = sceneGuid });
+            }
 
             // Objects under a scene section component go into that section of the scene.
             foreach (var pair in context.Primary)

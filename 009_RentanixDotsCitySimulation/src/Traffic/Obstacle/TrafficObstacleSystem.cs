@@ -15,7 +15,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
     /// entity) and gives each driven car its obstacle: the nearest car ahead on its path or at
     /// the start of its next path closer than the kept distance plus its braking distance, or the
     /// light of the lane node ending its path while that light says stop and the car can still
-    /// stop before it. A car without a next path approaches the path end (ApproachType.NoNextNode)
+    /// stop before it; the light's state is kept in TrafficLightDataComponent. A car without a next path approaches the path end (ApproachType.NoNextNode)
     /// at the speed it can brake from there at the braking rate, and at least NoNextNodeMinSpeed.
     /// A car changing lane gets its obstacle from ChangeLaneObstacleCalcJob instead: a car on the
     /// target lane near it, or another car changing to near its change point (hashed by the
@@ -58,7 +58,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
             carHashMap.Clear();
             carHashMapChangeLane.Clear();
 
-            foreach (var (path, destination, transform, speed, obstacle, entity) in SystemAPI.Query<RefRO<TrafficPathComponent>, RefRO<TrafficDestinationComponent>, RefRO<LocalTransform>, RefRO<SpeedComponent>, RefRO<TrafficObstacleComponent>>().WithAll<TrafficTag, AliveTag>().WithDisabled<PooledEventTag>().WithEntityAccess())
+            foreach (var (path, destination, transform, speed, obstacle, entity) in SystemAPI.Query<RefRO<TrafficPathComponent>, RefRO<TrafficDestinationComponent>, RefRO<LocalTransform>, RefRO<SpeedComponent>, RefRO<TrafficObstacleComponent>>().WithAll<TrafficTag, AliveTag, BoundsComponent>().WithNone<PooledEventTag>().WithEntityAccess())
             {
                 carHashMap.Add(path.ValueRO.CurrentGlobalPathIndex, new CarHashData
                 {
@@ -72,7 +72,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
                 });
             }
 
-            foreach (var (changeLane, path, destination, obstacle, entity) in SystemAPI.Query<RefRO<TrafficChangeLaneComponent>, RefRO<TrafficPathComponent>, RefRO<TrafficDestinationComponent>, RefRO<TrafficObstacleComponent>>().WithAll<TrafficTag, AliveTag, TrafficChangingLaneEventTag>().WithDisabled<PooledEventTag>().WithEntityAccess())
+            foreach (var (changeLane, path, destination, obstacle, entity) in SystemAPI.Query<RefRO<TrafficChangeLaneComponent>, RefRO<TrafficPathComponent>, RefRO<TrafficDestinationComponent>, RefRO<TrafficObstacleComponent>>().WithAll<TrafficTag, AliveTag, TrafficChangingLaneEventTag>().WithNone<PooledEventTag>().WithEntityAccess())
             {
                 carHashMapChangeLane.Add(changeLane.ValueRO.TargetPathGlobalIndex, new CarChangeLaneEntityComponent
                 {
@@ -103,8 +103,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
         }
 
         [WithAll(typeof(TrafficTag), typeof(HasDriverTag), typeof(AliveTag))]
-        [WithNone(typeof(TrafficChangingLaneEventTag))]
-        [WithDisabled(typeof(PooledEventTag))]
+        [WithNone(typeof(TrafficChangingLaneEventTag), typeof(PooledEventTag))]
         [BurstCompile]
         private partial struct ObstacleJob : IJobEntity
         {
@@ -119,6 +118,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
                 Entity entity,
                 ref TrafficObstacleComponent obstacle,
                 ref TrafficApproachDataComponent approach,
+                ref TrafficLightDataComponent lightData,
                 in TrafficPathComponent path,
                 in TrafficDestinationComponent destination,
                 in SpeedComponent speed,
@@ -130,17 +130,26 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
                 var obstacleEntity = Entity.Null;
                 var nearest = checkDistance;
 
-                // Cars ahead on the same path are nearer its end.
-                FindNearest(path.CurrentGlobalPathIndex, entity, ownDistance, ref nearest, ref obstacleEntity);
+                // Cars ahead on the same path are nearer its end; a car ignoring obstacles drives through them.
+                if (obstacle.IgnoreType != IgnoreType.Obstacle)
+                {
+                    FindNearest(path.CurrentGlobalPathIndex, entity, ownDistance, ref nearest, ref obstacleEntity);
+                }
 
-                if (destination.NextGlobalPathIndex >= 0 && ownDistance < checkDistance)
+                if (obstacle.IgnoreType != IgnoreType.Obstacle && destination.NextGlobalPathIndex >= 0 && ownDistance < checkDistance)
                 {
                     var nextLength = Graph.GetPathData(destination.NextGlobalPathIndex).PathLength;
                     FindNearest(destination.NextGlobalPathIndex, entity, ownDistance + nextLength, ref nearest, ref obstacleEntity);
                 }
 
-                if (obstacleEntity == Entity.Null && TrafficNodeLookup.TryGetComponent(destination.DestinationNode, out var node)
-                    && LightHandlerLookup.TryGetComponent(node.LightEntity, out var light))
+                lightData.LightStateOfTargetNode = LightState.None;
+
+                if (TrafficNodeLookup.TryGetComponent(destination.DestinationNode, out var node) && LightHandlerLookup.TryGetComponent(node.LightEntity, out var light))
+                {
+                    lightData.LightStateOfTargetNode = light.State;
+                }
+
+                if (obstacleEntity == Entity.Null && LightHandlerLookup.TryGetComponent(node.LightEntity, out light))
                 {
                     var stop = light.State == LightState.Red || light.State == LightState.RedYellow
                         || (light.State == LightState.Warning && ownDistance > brakingDistance);

@@ -99,7 +99,8 @@ namespace DotsCity.Player
             if (options.Astar)
             {
                 astar = AstarScene.Build(Rentanix.DotsCity.RuntimeRoad.RuntimeRoadManagerCustom.Instance, false);
-                astar.StartRoutes(output, World, options.CarRoute);
+                // Replacing the network under them destroys the agents the services route.
+                if (!options.SaveRoads) astar.StartRoutes(output, World, options.CarRoute);
             }
         }
 

@@ -152,7 +152,16 @@ namespace Rentanix.DotsCity.RuntimeRoad
             root.transform.position = data.Position;
             var crossroad = root.AddComponent<TrafficLightCrossroad>();
             root.AddComponent<RoadSegment>();
-            crossroad.LightStateContainer = data.TrafficLightEnabled ? data.LightStateContainer : null;
+            var lights = data.TrafficLightEnabled ? data.LightStateContainer : null;
+
+            for (int i = 0; lights != null && i < lights.LightCount; i++)
+            {
+                var handler = new GameObject($"Light {i}").AddComponent<TrafficLightHandler>();
+                handler.transform.SetParent(root.transform, false);
+                handler.LightStates = lights.GetLightStates(i);
+                crossroad.LightHandlers.Add(handler);
+            }
+
             crossroad.UniqueID = data.CrossroadID;
 
             var walkways = new PedestrianNode[data.PedestrianNodes.Count];
@@ -194,7 +203,7 @@ namespace Rentanix.DotsCity.RuntimeRoad
                 node.Weight = nodeData.Weight;
                 node.CustomAchieveDistance = nodeData.CustomAchieveDistance;
                 node.TrafficLightCrossroad = crossroad;
-                node.LightIndex = nodeData.LightIndex;
+                node.LightHandler = nodeData.LightIndex >= 0 && nodeData.LightIndex < crossroad.LightHandlers.Count ? crossroad.LightHandlers[nodeData.LightIndex] : null;
                 node.CrosswalkIndex = nodeData.CrosswalkIndex;
                 node.CrosswalkNodeRight = nodeData.CrosswalkNodeRight != null ? walkways[data.PedestrianNodes.IndexOf(nodeData.CrosswalkNodeRight)] : null;
                 node.CrosswalkNodeLeft = nodeData.CrosswalkNodeLeft != null ? walkways[data.PedestrianNodes.IndexOf(nodeData.CrosswalkNodeLeft)] : null;

@@ -16,6 +16,7 @@ using Rentanix.DotsCity.Simulation.Level.Props;
 using Rentanix.DotsCity.Simulation.Level.Props.Authoring;
 using Rentanix.DotsCity.Simulation.Level.Streaming;
 using Rentanix.DotsCity.Simulation.Road;
+using Rentanix.Gameplay.Road;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Rendering;
@@ -30,11 +31,14 @@ namespace DotsCity.Player
     {
         /// <summary>
         /// The level objects of the city's sub-scene (whose sections are the road's, never streamed with the level):
-        /// a light prop at (20, 0, 0), the NavMesh loader config and the trigger node config (activated), which it returns.
+        /// a light prop at (20, 0, 0), the NavMesh loader config, trigger nodes on baked roads and the trigger node config
+        /// (activated), which it returns.
         /// </summary>
         public static TriggerNodeConfigAuthoring BuildSubScene(Transform content)
         {
-            var streaming = Add<StreamingLevelConfigAuthoring>(content, "Streaming Config", Vector3.zero);
+            // The baked road scene brings the scene's streaming config already.
+            var existing = content.GetComponentsInChildren<StreamingLevelConfigAuthoring>(true);
+            var streaming = existing.Length > 0 ? existing[0] : Add<StreamingLevelConfigAuthoring>(content, "Streaming Config", Vector3.zero);
             streaming.StreamingIsEnabled = true;
             streaming.DistanceForStreamingIn = 100;
             streaming.DistanceForStreamingOut = 120;
@@ -54,6 +58,13 @@ namespace DotsCity.Player
 
             Add<VfxAuthoring>(content, "Sparks VFX", Vector3.zero);
             AddNavMeshConfig(content);
+
+            // On baked roads every fourth pedestrian node off the crosswalks is a trigger node.
+            var walkways = content.GetComponentsInChildren<PedestrianNode>(true).Where(n => n.PedestrianNodeType == PedestrianNodeType.Default && n.GetCrosswalk() == null).ToArray();
+            for (int i = 0; i < walkways.Length; i += 4)
+            {
+                walkways[i].PedestrianNodeType = PedestrianNodeType.TriggerSingle;
+            }
 
             var triggerNodeConfig = Add<TriggerNodeConfigAuthoring>(content, "Trigger Node Config", Vector3.zero);
             RoadScene.SetField(triggerNodeConfig, "isActivated", true);

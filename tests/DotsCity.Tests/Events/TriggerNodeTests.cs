@@ -17,20 +17,6 @@ namespace DotsCity.Tests.Events
 {
     public class TriggerNodeTests
     {
-        /// <summary>A node of trigger type, as the road baking hands it to the check.</summary>
-        public class TriggerNodeAuthoring : MonoBehaviour
-        {
-            private class Baker : Baker<TriggerNodeAuthoring>
-            {
-                public override void Bake(TriggerNodeAuthoring authoring)
-                {
-                    var entity = GetEntity(TransformUsageFlags.Dynamic);
-                    AddComponent(entity, new NodeSettingsComponent { NodeType = PedestrianNodeType.TriggerSingle });
-                    AddComponent<TriggerNodeValidationTag>(entity);
-                }
-            }
-        }
-
         private static TriggerNodeConfigAuthoring Config(Transform content, bool activated)
         {
             var config = new GameObject("Trigger Node Config").AddComponent<TriggerNodeConfigAuthoring>();
@@ -82,7 +68,9 @@ namespace DotsCity.Tests.Events
                 CityWorld.Add<SubScene>(name, subScene =>
                 {
                     if (activated.HasValue) Config(subScene.Content, activated.Value);
-                    new GameObject(name).AddComponent<TriggerNodeAuthoring>().transform.SetParent(subScene.Content, false);
+                    var node = new GameObject(name).AddComponent<PedestrianNode>();
+                    node.PedestrianNodeType = PedestrianNodeType.TriggerSingle;
+                    node.transform.SetParent(subScene.Content, false);
                 });
             }
 

@@ -1,3 +1,4 @@
+using Rentanix.DotsCity.Events.Authoring;
 using Rentanix.DotsCity.Simulation.Pedestrian;
 using Rentanix.DotsCity.Simulation.Pedestrian.Authoring;
 using System;
@@ -48,6 +49,11 @@ namespace Rentanix.Gameplay.Road
                     Height = authoring.Height,
                     HasMovementRandomOffset = authoring.HasMovementRandomOffset ? 1 : 0,
                 });
+                if (authoring.PedestrianNodeType == PedestrianNodeType.TriggerSingle || authoring.PedestrianNodeType == PedestrianNodeType.TriggerLoop)
+                {
+                    AddComponent<TriggerNodeValidationTag>(entity);
+                }
+
                 AddComponent(entity, new NodeCapacityComponent { MaxAvailableCount = -1 });
                 AddComponent(entity, new NodeLightSettingsComponent { LightEntity = Entity.Null, CrosswalkIndex = -1 });
 

@@ -1,4 +1,5 @@
 using Rentanix.CityEditor.Utils;
+using Rentanix.DotsCity.Events.Authoring;
 using Rentanix.DotsCity.Simulation.Road;
 using Rentanix.DotsCity.Simulation.Road.Authoring;
 using System;
@@ -90,6 +91,12 @@ namespace Rentanix.Gameplay.Road
                     AddComponent(lane, new TrafficNodeComponent { LightEntity = Entity.Null });
                     AddComponent(lane, new TrafficNodeAvailableComponent { IsAvailable = true });
                     AddComponent<TrafficNodeAvailableTag>(lane);
+
+                    if (authoring.TrafficNodeType == TrafficNodeType.Trigger)
+                    {
+                        AddComponent<TriggerNodeValidationTag>(lane);
+                    }
+
                     AddComponent(lane, new TrafficNodeCapacityComponent { Capacity = -1 });
                     AddComponent(lane, new TrafficNodeSettingsComponent
                     {

@@ -98,15 +98,15 @@ namespace DotsCity.Player
             });
         }
 
-        /// <summary>The level's own sub-scene, streamed by distance: a bench in its section 1 at (150, 0, 0).</summary>
+        /// <summary>The level's own sub-scene, streamed by distance: a bench in its section 1 at (90, 0, 0).</summary>
         public static SubScene AddLevelSubScene()
         {
             return CityPlayer.AddInactive<SubScene>("Level SubScene", subScene =>
             {
                 Settings(subScene.Content);
-                var section = Add<SceneSectionComponent>(subScene.Content, "Level Section 1", new Vector3(150, 0, 0));
+                var section = Add<SceneSectionComponent>(subScene.Content, "Level Section 1", new Vector3(90, 0, 0));
                 section.SectionIndex = 1;
-                Prop(section.transform, "Bench", new Vector3(150, 0, 0));
+                Prop(section.transform, "Bench", new Vector3(90, 0, 0));
             });
         }
 

@@ -98,16 +98,16 @@ namespace DotsCity.Tests.Level
         {
             using var city = City(false);
             city.Frames(3);
-            Assert.Single(All<PropsComponent>(city));
-
-            MoveCullPoint(city, new float3(130, 0, 0));
-            city.Frames(3);
             var bench = All<PropsComponent>(city).Single(p => !city.EntityManager.HasComponent<LightPropTag>(p));
-            Assert.Equal(new float3(150, 0, 0), city.EntityManager.GetComponentData<LocalTransform>(bench).Position);
+            Assert.Equal(new float3(90, 0, 0), city.EntityManager.GetComponentData<LocalTransform>(bench).Position);
 
-            MoveCullPoint(city, new float3(20, 0, 0));
+            MoveCullPoint(city, new float3(-40, 0, 0));
             city.Frames(3);
             Assert.Single(All<PropsComponent>(city));
+
+            MoveCullPoint(city, new float3(0, 0, 0));
+            city.Frames(3);
+            Assert.Equal(2, All<PropsComponent>(city).Length);
         }
     }
 }

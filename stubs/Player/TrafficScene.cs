@@ -37,6 +37,7 @@ namespace DotsCity.Player
             settings.gameObject.AddComponent<TrafficNpcObstacleConfigAuthoring>();
             settings.gameObject.AddComponent<TrafficChangeLaneConfigAuthoring>();
             settings.gameObject.AddComponent<TrafficAntistuckConfigAuthoring>();
+            settings.gameObject.AddComponent<Rentanix.DotsCity.Simulation.Road.Authoring.TrafficRoadOverlapConfigAuthoring>();
             var npc = ScriptableObject.CreateInstance<NpcCommonSettingsConfig>();
             RoadScene.SetField(npc, "registerHashmap", true);
             RoadScene.SetField(settings.gameObject.AddComponent<NpcCommonConfigAuthoring>(), "npcCommonSettingsConfig", npc);

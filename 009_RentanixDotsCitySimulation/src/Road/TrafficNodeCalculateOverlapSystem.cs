@@ -27,18 +27,16 @@ namespace Rentanix.DotsCity.Simulation.Road
 
         public void OnCreate(ref SystemState state)
         {
-            carHashMapSystem = state.WorldUnmanaged.GetExistingUnmanagedSystem<CarHashMapSystem>();
-            calcCullingSystem = state.WorldUnmanaged.GetExistingUnmanagedSystem<CalcCullingSystem>();
-
             updateQuery = new EntityQueryBuilder(Unity.Collections.Allocator.Temp)
                     .WithNone<CulledEventTag>()
                     .WithAll<TrafficNodeAvailableComponent>()
                     .Build(ref state);
 
-            // The system runs only when there are visible nodes and the car hash map singleton
-            // exists.
+            // The system runs only when there are visible nodes, the car hash map singleton and the
+            // overlap config exist.
             state.RequireForUpdate(updateQuery);
             state.RequireForUpdate<CarHashMapSystem.Singleton>();
+            state.RequireForUpdate<TrafficRoadOverlapConfigReference>();
         }
 
         [BurstCompile]
@@ -48,6 +46,11 @@ namespace Rentanix.DotsCity.Simulation.Road
             // Completing the incoming handle lets the job below depend only on the car and culling
             // handles without dropping earlier writers.
             dependancy.Complete();
+
+            // The traffic initializer creates the car hash map after this system, so both systems
+            // are looked up once the hash map's singleton exists.
+            carHashMapSystem = state.WorldUnmanaged.GetExistingUnmanagedSystem<CarHashMapSystem>();
+            calcCullingSystem = state.WorldUnmanaged.GetExistingUnmanagedSystem<CalcCullingSystem>();
 
             var carJobHandle = state.WorldUnmanaged.ResolveSystemStateRef(carHashMapSystem).Dependency;
             var cullJobHandle = state.WorldUnmanaged.ResolveSystemStateRef(calcCullingSystem).Dependency;

@@ -1,6 +1,8 @@
 using System.Linq;
 using DotsCity.Player;
+using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Core.Bootstrap;
+using Rentanix.DotsCity.Simulation.Initialization;
 using Rentanix.DotsCity.Simulation.Level.Streaming;
 using Rentanix.DotsCity.Simulation.Pedestrian;
 using Rentanix.DotsCity.Simulation.Road;
@@ -21,21 +23,30 @@ namespace DotsCity.Tests.Road
     /// </summary>
     public class BakedRoadTests
     {
-        internal static CityWorld BakedCross()
+        /// <summary>With cars, the sub-scene holds the Player's traffic settings and the scene the traffic initializer; culling is off.</summary>
+        internal static CityWorld BakedCross(int cars = 0)
         {
             var city = new CityWorld();
             RoadSceneRun.AddLightService(System.IO.TextWriter.Null);
+            if (cars > 0) CityWorld.Add<TrafficInitializer>("Traffic Initializer");
             CityWorld.Add<SceneBootstrapBase>("Bootstrap");
-            CityWorld.Add<SubScene>("EntitySubScene", s => BakedRoadScene.BuildSubScene(s, RoadGenerationTests.Roads(
-                new[] { new Vector3(-90, 0, 10), new Vector3(110, 0, 10) },
-                new[] { new Vector3(10, 0, -90), new Vector3(10, 0, 110) })));
+            CityWorld.Add<SubScene>("EntitySubScene", s =>
+            {
+                var cull = new GameObject("Cull Config").AddComponent<CullSystemConfigAuthoring>();
+                cull.transform.SetParent(s.Content, false);
+                cull.HasCull = false;
+                if (cars > 0) TrafficScene.BuildSubScene(s.Content, cars);
+                BakedRoadScene.BuildSubScene(s, RoadGenerationTests.Roads(
+                    new[] { new Vector3(-90, 0, 10), new Vector3(110, 0, 10) },
+                    new[] { new Vector3(10, 0, -90), new Vector3(10, 0, 110) }));
+            });
             city.Frames(2);
             return city;
         }
 
-        private static Entity[] All<T>(EntityManager entityManager) => entityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).ToEntityArray(Allocator.Temp).ToArray();
+        internal static Entity[] All<T>(EntityManager entityManager) => entityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).ToEntityArray(Allocator.Temp).ToArray();
 
-        private static Entity LaneAt(EntityManager entityManager, float3 position) =>
+        internal static Entity LaneAt(EntityManager entityManager, float3 position) =>
             All<TrafficNodeComponent>(entityManager).Single(e => math.distance(entityManager.GetComponentData<LocalTransform>(e).Position, position) < 0.01f);
 
         [Fact]

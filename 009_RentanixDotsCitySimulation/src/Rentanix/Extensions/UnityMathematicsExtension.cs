@@ -22,6 +22,14 @@ namespace Rentanix.Extensions
         }
 
         /// <summary>
+        /// The point on the ground plane: Y set to zero.
+        /// </summary>
+        public static float3 Flat(this float3 vector)
+        {
+            return new float3(vector.x, 0, vector.z);
+        }
+
+        /// <summary>
         /// A non-zero seed from the time, an index and a salt.
         /// </summary>
         public static uint GetSeed(float time, int index, int salt)

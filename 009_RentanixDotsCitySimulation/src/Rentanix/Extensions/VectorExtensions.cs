@@ -35,14 +35,8 @@ namespace Rentanix.Extensions
         }
 
         /// <summary>
-        /// The point on the ground plane: Y set to zero.
+        /// The point on the ground plane: Y set to zero (UnityMathematicsExtension.Flat for float3).
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static float3 Flat(this float3 vector)
-        {
-            return new float3(vector.x, 0, vector.z);
-        }
-
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static Vector3 Flat(this Vector3 vector)
         {

@@ -1,4 +1,5 @@
 using Rentanix.DotsCity.Core;
+using Rentanix.DotsCity.Core.Authoring;
 using System;
 using System.Collections.Generic;
 using Unity.Collections;
@@ -9,12 +10,13 @@ namespace Rentanix.DotsCity.Simulation.Road.Authoring
     /// <summary>
     /// Completes the baked lane nodes of the scene traffic nodes: a merged node takes its
     /// partner's lanes crosswise; lanes get their crossroad index, the light of their node (right
-    /// lanes) and the cull components. Then every path gets its global index in scope order, is
+    /// lanes) and the cull components, whose start state the cull state baking sets. Then every path gets its global index in scope order, is
     /// listed in its source lane's PathConnectionElement buffer and goes into the baked path graph
     /// (PathGraphReference), which PathGraphSystem loads at run time.
     /// </summary>
     [WorldSystemFilter(WorldSystemFilterFlags.BakingSystem)]
     [UpdateInGroup(typeof(BakingSystemGroup))]
+    [UpdateBefore(typeof(CullStateBakingSystem))]
     public partial class TrafficNodeConversionSystem : SimpleSystemBase
     {
         /// <summary>

@@ -105,7 +105,7 @@ namespace DotsCity.Player
 
             if (options.Astar)
             {
-                astar = AstarScene.Build(Rentanix.DotsCity.RuntimeRoad.RuntimeRoadManagerCustom.Instance, false);
+                astar = AstarScene.Build(Rentanix.DotsCity.RuntimeRoad.RuntimeRoadManagerCustom.Instance, options.Baked);
                 // Replacing the network under them destroys the agents the services route.
                 if (!options.SaveRoads) astar.StartRoutes(output, World, options.CarRoute);
             }

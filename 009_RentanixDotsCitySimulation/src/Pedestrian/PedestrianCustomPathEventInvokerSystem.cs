@@ -36,7 +36,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             var arriveTargetLookup = GetComponentLookup<CustomReachTargetTag>(true);
 
             // Visits every agent that has PooledEventTag or PathAgentUpdateState.
-            foreach (var (agentValue, entity) in SystemAPI.Query<PathAgentComponent>().WithAny<PooledEventTag, PathAgentUpdateState>().WithEntityAccess())
+            foreach (var (agentValue, entity) in SystemAPI.Query<PathAgentComponent>().WithAll<CustomReachTargetTag>().WithAny<PooledEventTag, PathAgentUpdateState>().WithEntityAccess())
             {
                 var pathAgentComponent = agentValue;
 

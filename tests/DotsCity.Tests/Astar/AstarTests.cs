@@ -37,34 +37,26 @@ namespace DotsCity.Tests.Astar
             city.EntityManager.CreateEntityQuery(typeof(T)).ToEntityArray(Allocator.Temp).ToArray();
 
         [Fact]
-        public void TheStaticGraphsHoldANodePerRoadNodeAndALinkPerConnection()
+        public void TheStaticGraphsAreBuiltFromTheBakedRoadNodesWithALinkPerConnection()
         {
             using var city = new CityWorld();
-            Pathfinder();
-            var pedestrianGraph = CityWorld.Add<AstarPedestrianStaticGraph>("Pedestrian Graph");
+            CityWorld.Add<SubScene>("EntitySubScene", subScene => BakedRoadScene.BuildSubScene(subScene, RoadGenerationTests.Roads(
+                new[] { new UnityEngine.Vector3(-90, 0, 10), new UnityEngine.Vector3(110, 0, 10) },
+                new[] { new UnityEngine.Vector3(10, 0, -90), new UnityEngine.Vector3(10, 0, 110) })));
+            var astar = AstarScene.Build(null, true);
             city.Frames(2);
-            Assert.Empty(Nodes(pedestrianGraph));
 
-            RoadScene.Build().generator.CreateRoads(RoadGenerationTests.City());
-            city.Frames(3);
-            var trafficGraph = CityWorld.Add<AstarTrafficStaticGraph>("Traffic Graph", graph => RoadScene.SetField(graph, "localGraphIndex", 1));
-            city.Frames(1);
-
-            var manager = city.EntityManager;
-            var walkways = All<NodeSettingsComponent>(city);
-            var walkwayLinks = walkways.SelectMany(n => manager.GetBuffer<NodeConnectionDataElement>(n).ToArray().Select(c => (n, c.ConnectedEntity))).ToHashSet();
-            Assert.Equal(walkways.Length, Nodes(pedestrianGraph).Count);
-            Assert.Equal(walkwayLinks, Nodes(pedestrianGraph).SelectMany(a => a.connections.Select(c => (pedestrianGraph.GetEntity(a), pedestrianGraph.GetEntity(c.node)))).ToHashSet());
-
+            Assert.Equal(All<NodeSettingsComponent>(city).Length, Nodes(astar.PedestrianGraph).Count);
+            Assert.NotEmpty(WalkwayLinks(city));
+            Assert.Equal(WalkwayLinks(city), Links(astar.PedestrianGraph));
             var lanes = All<TrafficNodeComponent>(city);
-            var laneLinks = lanes.SelectMany(n => manager.GetBuffer<PathConnectionElement>(n).ToArray().Select(c => (n, c.ConnectedNodeEntity))).ToHashSet();
-            Assert.Equal(lanes.Length, Nodes(trafficGraph).Count);
-            Assert.Equal(laneLinks, Nodes(trafficGraph).SelectMany(a => a.connections.Select(c => (trafficGraph.GetEntity(a), trafficGraph.GetEntity(c.node)))).ToHashSet());
-            var lane = lanes.First(n => manager.GetBuffer<PathConnectionElement>(n).Length > 0);
-            var node = Nodes(trafficGraph).Single(n => trafficGraph.GetEntity(n) == lane);
-            Assert.Equal((UnityEngine.Vector3)manager.GetComponentData<LocalTransform>(lane).Position, (UnityEngine.Vector3)node.position);
+            Assert.Equal(lanes.Length, Nodes(astar.TrafficGraph).Count);
+            Assert.NotEmpty(LaneLinks(city));
+            Assert.Equal(LaneLinks(city), Links(astar.TrafficGraph));
+            var node = Nodes(astar.TrafficGraph).First();
+            Assert.Equal((UnityEngine.Vector3)city.EntityManager.GetComponentData<LocalTransform>(astar.TrafficGraph.GetEntity(node)).Position, (UnityEngine.Vector3)node.position);
         }
-    
+
         private static HashSet<(Entity, Entity)> Links(AstarEntityGraphBase graph) =>
             Nodes(graph).SelectMany(a => a.connections.Select(c => (graph.GetEntity(a), graph.GetEntity(c.node)))).ToHashSet();
 
@@ -165,20 +157,25 @@ namespace DotsCity.Tests.Astar
         }
     
         [Fact]
-        public void ACarIsRoutedOverTheLaneGraphFromTheNodeItHeadsToAndReportsItsStatuses()
+        public void ACarIsRoutedOverTheLaneGraphFromTheNodeItHeadsToAndReportsItsStatusesToItsService()
         {
-            using var traffic = new Traffic.TrafficTests.TrafficCity(1, RoadGenerationTests.City());
+            using var traffic = new Traffic.TrafficTests.TrafficCity(1, RoadGenerationTests.City(), pedestrians: true);
             var astar = AstarScene.Build(traffic.Manager, false);
-            traffic.City.Frames(3);
+            RoadGenerationTests.FramesUntil(traffic.City, () => All<PedestrianMovementSettings>(traffic.City).Length > 0);
             var car = traffic.Cars.Single();
+            var pedestrian = All<PedestrianMovementSettings>(traffic.City).First();
             var manager = traffic.City.EntityManager;
             var target = All<TrafficNodeComponent>(traffic.City).OrderBy(n => math.distance(manager.GetComponentData<LocalTransform>(n).Position, new float3(13, 0, 90))).First();
             var statuses = new List<PathStatus>();
+            var pedestrianStatuses = new List<(Entity, PathStatus)>();
             astar.TrafficPaths.OnStatusUpdated += (entity, status) => statuses.Add(status);
+            astar.PedestrianPaths.OnStatusUpdated += (entity, status) => pedestrianStatuses.Add((entity, status));
 
             astar.TrafficPaths.SetFollowPath(car, target);
+            astar.PedestrianPaths.SetFollowPath(pedestrian, NodeNear(traffic.City, new float3(10, 0, 70)));
             traffic.City.Frames(4);
 
+            Assert.Equal(new[] { (pedestrian, PathStatus.Running), (pedestrian, PathStatus.PathFound) }, pedestrianStatuses);
             Assert.Equal(new[] { PathStatus.Running, PathStatus.PathFound }, statuses);
             var route = astar.TrafficPaths.GetPathBuffer(car).ToArray();
             var destination = traffic.Get<TrafficDestinationComponent>(car);

@@ -24,7 +24,7 @@ namespace DotsCity.Tests.Road
     public class BakedRoadTests
     {
         /// <summary>With cars, the sub-scene holds the Player's traffic settings and the scene the traffic initializer; culling is off.</summary>
-        internal static CityWorld BakedCross(int cars = 0)
+        internal static CityWorld BakedCross(int cars = 0, System.Action<SubScene> scene = null)
         {
             var city = new CityWorld();
             RoadSceneRun.AddLightService(System.IO.TextWriter.Null);
@@ -39,6 +39,7 @@ namespace DotsCity.Tests.Road
                 BakedRoadScene.BuildSubScene(s, RoadGenerationTests.Roads(
                     new[] { new Vector3(-90, 0, 10), new Vector3(110, 0, 10) },
                     new[] { new Vector3(10, 0, -90), new Vector3(10, 0, 110) }));
+                scene?.Invoke(s);
             });
             city.Frames(2);
             return city;

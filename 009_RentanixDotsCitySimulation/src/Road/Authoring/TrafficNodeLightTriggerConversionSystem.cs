@@ -56,7 +56,7 @@ namespace Rentanix.DotsCity.Simulation.Road.Authoring
                             var targetLightEntity = EntityManager.GetEntity(bakingData.TargetLightEntities[j]);
                             lightTriggerRelatedEntity.Add(new LightTriggerRelatedEntity { LightEntity = targetLightEntity });
 
-                            var targetLightState = EntityManager.GetComponentData<LightHandlerComponent>(trafficLightNodeEntity);
+                            var targetLightState = EntityManager.GetComponentData<LightHandlerComponent>(targetLightEntity);
                             targetLightState = targetLightState.SetState(LightState.Green);
 
                             ecb.AddComponent<LightHandlerOverrideStateTag>(targetLightEntity);

@@ -53,6 +53,7 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             }
 
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficProcessMovementDataSystem, TrafficFixedUpdateGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficIdleAtParkingNodeSystem, MainThreadEventGroup>();
 
             // Stuck cars are culled when the sub-scene holds the anti-stuck config.
             if (World.DefaultGameObjectInjectionWorld.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<TrafficAntistuckConfigReference>()).CalculateEntityCount() > 0)

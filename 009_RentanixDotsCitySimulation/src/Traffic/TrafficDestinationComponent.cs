@@ -6,11 +6,13 @@ namespace Rentanix.DotsCity.Simulation.Traffic
     /// <summary>
     /// The lane nodes of the car's path: CurrentNode where it started, DestinationNode where it
     /// ends, and the node and path it takes next (-1 when it has no next path yet); Destination: the
-    /// point it heads for off its path, the change point of a lane change.
+    /// point it heads for off its path, the change point of a lane change; PathConnectionType: what
+    /// the path ends at.
     /// </summary>
     public struct TrafficDestinationComponent : IComponentData
     {
         public float3 Destination;
+        public Rentanix.Gameplay.Road.PathConnectionType PathConnectionType;
         public Entity CurrentNode;
         public Entity DestinationNode;
         public Entity NextDestinationNode;

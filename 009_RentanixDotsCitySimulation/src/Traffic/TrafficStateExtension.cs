@@ -71,6 +71,12 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             commandBuffer.SetComponentEnabled<TrafficIdleTag>(entity, trafficStateComponent.TrafficIdleState != TrafficIdleState.Default);
         }
 
+        public static void RemoveIdleState<T>(ref EntityCommandBuffer commandBuffer, Entity entity, ref TrafficStateComponent trafficStateComponent, ref EnabledRefRW<TrafficIdleTag> trafficIdleTagRW, TrafficIdleState idleState) where T : unmanaged, IComponentData
+        {
+            commandBuffer.RemoveComponent<T>(entity);
+            trafficStateComponent.RemoveIdleState(ref trafficIdleTagRW, idleState);
+        }
+
         public static void AddIdleState(this EntityManager entityManager, Entity entity, TrafficIdleState idleState)
         {
             var trafficState = entityManager.GetComponentData<TrafficStateComponent>(entity);

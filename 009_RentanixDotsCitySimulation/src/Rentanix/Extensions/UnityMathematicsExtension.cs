@@ -22,6 +22,14 @@ namespace Rentanix.Extensions
         }
 
         /// <summary>
+        /// A value between range.x and range.y drawn from the time and an index.
+        /// </summary>
+        public static float GetRandomValue(this float2 range, float time, int index)
+        {
+            return GetRandomGen(time, index).NextFloat(range.x, range.y);
+        }
+
+        /// <summary>
         /// A non-zero seed from the time, an index and a salt.
         /// </summary>
         public static uint GetSeed(float time, int index, int salt)

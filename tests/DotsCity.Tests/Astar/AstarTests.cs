@@ -26,12 +26,7 @@ namespace DotsCity.Tests.Astar
         private static AstarPath Pathfinder() =>
             CityWorld.Add<AstarPath>("A*", astar => astar.graphs = new NavGraph[] { new PointGraph(), new PointGraph() });
 
-        private static List<GraphNode> Nodes(AstarEntityGraphBase graph)
-        {
-            var nodes = new List<GraphNode>();
-            graph.PointGraph.GetNodes(nodes.Add);
-            return nodes;
-        }
+        private static List<GraphNode> Nodes(AstarEntityGraphBase graph) => AstarScene.Nodes(graph);
 
         private static Entity[] All<T>(CityWorld city) =>
             city.EntityManager.CreateEntityQuery(typeof(T)).ToEntityArray(Allocator.Temp).ToArray();
@@ -70,15 +65,10 @@ namespace DotsCity.Tests.Astar
         public void TheRuntimeGraphsFollowTheSegmentsAddedAndRemoved()
         {
             using var city = new CityWorld();
-            Pathfinder();
             var (generator, roadManager) = RoadScene.Build();
-            var sceneRoads = CityWorld.Add<RuntimeRoadManager>("Runtime Road Segments", m => RoadScene.SetField(m, "roadManager", roadManager));
-            var pedestrianGraph = CityWorld.Add<AstarPedestrianRuntimeGraphModifier>("Pedestrian Graph", g => RoadScene.SetField(g, "runtimeRoadManager", sceneRoads));
-            var trafficGraph = CityWorld.Add<AstarTrafficRuntimeGraphModifier>("Traffic Graph", g =>
-            {
-                RoadScene.SetField(g, "runtimeRoadManager", sceneRoads);
-                RoadScene.SetField(g, "localGraphIndex", 1);
-            });
+            var astar = AstarScene.Build(roadManager, false);
+            var (pedestrianGraph, trafficGraph) = (astar.PedestrianGraph, (AstarTrafficRuntimeGraphModifier)astar.TrafficGraph);
+            var sceneRoads = UnityEngine.Object.FindObjectOfType<RuntimeRoadManager>();
             int changes = 0;
             trafficGraph.OnGraphChanged += () => changes++;
             var segments = generator.CreateRoads(RoadGenerationTests.City());

@@ -37,6 +37,7 @@ namespace DotsCity.Player
             settings.gameObject.AddComponent<TrafficNpcObstacleConfigAuthoring>();
             settings.gameObject.AddComponent<TrafficChangeLaneConfigAuthoring>();
             settings.gameObject.AddComponent<TrafficAntistuckConfigAuthoring>();
+            settings.gameObject.AddComponent<TrafficRaycastConfigAuthoring>();
             var npc = ScriptableObject.CreateInstance<NpcCommonSettingsConfig>();
             RoadScene.SetField(npc, "registerHashmap", true);
             RoadScene.SetField(settings.gameObject.AddComponent<NpcCommonConfigAuthoring>(), "npcCommonSettingsConfig", npc);

@@ -15,7 +15,8 @@ namespace Rentanix.DotsCity.Simulation.Initialization
     /// Registers the traffic systems in the default world when the bootstrap initializes the
     /// scene: the spawner, driver profiles, start-up, speed limit, rotation speed, obstacles (cars
     /// ahead, lights, pedestrians crossing), lane changes, driver input (eased by the driver profile
-    /// with random behaviour on), culling of cars stuck too long (with the anti-stuck config),
+    /// with random behaviour on), culling of cars stuck too long (with the anti-stuck config), box
+    /// casts for obstacles (with the raycast config),
     /// movement and the choice of the next path; the trains' speed and their movement through their
     /// rigidbodies; public vehicles at their stations and the clean-up of public routes and stations;
     /// the run-time conversion of the car prefabs (when the traffic settings ask for it), the wheels'
@@ -55,9 +56,27 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficProcessMovementDataSystem, TrafficFixedUpdateGroup>();
 
             // Stuck cars are culled when the sub-scene holds the anti-stuck config.
-            if (World.DefaultGameObjectInjectionWorld.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<TrafficAntistuckConfigReference>()).CalculateEntityCount() > 0)
+            if (Has<TrafficAntistuckConfigReference>())
             {
                 DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficCullStuckedSystem, LateEventGroup>();
+            }
+
+            // With the raycast config, cars also box-cast ahead unless the settings say CalculateOnly;
+            // in Hybrid mode toward the custom raycast targets the selectors switch on and off.
+            var mode = World.DefaultGameObjectInjectionWorld.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<TrafficCommonSettingsConfigBlobReference>())
+                .TryGetSingleton<TrafficCommonSettingsConfigBlobReference>(out var common) ? common.Reference.Value.DetectObstacleMode : DetectObstacleMode.CalculateOnly;
+
+            if (Has<RaycastConfigReference>() && mode != DetectObstacleMode.CalculateOnly)
+            {
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficEnableRaycastSystem, RaycastGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficRaycastObstacleSystem, RaycastGroup>();
+
+                if (mode == DetectObstacleMode.Hybrid)
+                {
+                    DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficRaycastEnableCustomTargetSelectorSystem, MainThreadEventGroup>();
+                    DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficRaycastDisableCustomTargetSelectorSystem1, MainThreadEventGroup>();
+                    DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficRaycastDisableCustomTargetSelectorSystem2, MainThreadEventGroup>();
+                }
             }
 
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainSpeedSystem, TrafficFixedUpdateGroup>();
@@ -94,5 +113,8 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficFixedRouteSwitchTargetNodeSystem, TrafficProcessNodeGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficFixedRouteChangeLaneReachedSystem, EarlyJobGroup>();
         }
+
+        private static bool Has<T>() where T : unmanaged, IComponentData =>
+            World.DefaultGameObjectInjectionWorld.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).CalculateEntityCount() > 0;
     }
 }

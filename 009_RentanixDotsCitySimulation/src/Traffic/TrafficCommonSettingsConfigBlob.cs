@@ -7,5 +7,6 @@ namespace Rentanix.DotsCity.Simulation.Traffic
     {
         public float DefaultLaneSpeed;
         public EntityType EntityType;
+        public DetectObstacleMode DetectObstacleMode;
     }
 }

@@ -2,9 +2,15 @@ using Unity.Entities;
 
 namespace Rentanix.DotsCity.Simulation.Traffic
 {
+    /// <summary>
+    /// What the car's cast ahead hit: the entity and its distance in metres; HasObstacle when that
+    /// is within the kept distance. IgnoreTarget: the hit does not stop the car.
+    /// </summary>
     public struct TrafficRaycastObstacleComponent : IComponentData
     {
         public bool HasObstacle;
         public bool IgnoreTarget;
+        public Entity ObstacleEntity;
+        public float Distance;
     }
 }

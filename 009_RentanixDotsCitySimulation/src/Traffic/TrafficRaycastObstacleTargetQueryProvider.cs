@@ -1,7 +1,6 @@
 namespace Rentanix.DotsCity.Simulation.Traffic
 {
     using System.Runtime.CompilerServices;
-    using Rentanix.DotsCity.Core.Pathfinding;
     using Unity.Collections;
     using Unity.Entities;
     using Unity.Transforms;

@@ -46,7 +46,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 typeof(TrafficDestinationComponent), typeof(TrafficStateComponent), typeof(TrafficMovementComponent), typeof(TrafficSettingsComponent),
                 typeof(TrafficApproachDataComponent), typeof(TrafficObstacleComponent), typeof(TrafficTargetDirectionComponent), typeof(VehicleLightComponent), typeof(TrafficRotationSpeedComponent),
                 typeof(BoundsComponent), typeof(TrafficNpcObstacleComponent), typeof(TrafficChangeLaneComponent), typeof(TrafficChangingLaneEventTag), typeof(TrafficDefaultTag),
-                typeof(TrafficEnteringTriggerNodeTag), typeof(TrafficEnteredTriggerNodeTag), typeof(TrafficLightDataComponent), typeof(TrafficStuckInfoComponent));
+                typeof(TrafficEnteringTriggerNodeTag), typeof(TrafficEnteredTriggerNodeTag), typeof(TrafficLightDataComponent), typeof(TrafficStuckInfoComponent),
+                typeof(TrafficRaycastTag), typeof(TrafficRaycastObstacleComponent), typeof(TrafficCustomRaycastTargetTag));
             graphQuery = GetEntityQuery(ComponentType.ReadOnly<PathGraphSystem.Singleton>());
             resolverQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficNodeResolverSystem.RuntimePathDataRef>());
             settingsQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficSettingsConfigBlobReference>());
@@ -163,6 +164,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             EntityManager.SetComponentData(car, new TrafficTargetDirectionComponent());
             EntityManager.SetComponentData(car, new TrafficChangeLaneComponent());
             EntityManager.SetComponentData(car, new TrafficStuckInfoComponent());
+            EntityManager.SetComponentData(car, new TrafficRaycastObstacleComponent());
+            EntityManager.SetComponentEnabled<TrafficRaycastTag>(car, false);
+            EntityManager.SetComponentEnabled<TrafficCustomRaycastTargetTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficChangingLaneEventTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficInitTag>(car, true);
 

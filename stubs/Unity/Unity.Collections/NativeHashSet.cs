@@ -19,6 +19,8 @@ namespace Unity.Collections
 
         public bool Contains(T item) => set.Contains(item);
 
+        public void Clear() => set.Clear();
+
         public void Dispose()
         {
             if (set == null)

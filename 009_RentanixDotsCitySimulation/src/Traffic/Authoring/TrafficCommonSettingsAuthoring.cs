@@ -11,6 +11,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
             ref var config = ref builder.ConstructRoot<TrafficCommonSettingsConfigBlob>();
             config.DefaultLaneSpeed = settings.TrafficSettingsConfig.DefaultLaneSpeed / 3.6f;
             config.EntityType = settings.TrafficSettingsConfig.EntityType;
+            config.DetectObstacleMode = settings.TrafficSettingsConfig.DetectObstacleMode;
             return new TrafficCommonSettingsConfigBlobReference { Reference = builder.CreateBlobAssetReference<TrafficCommonSettingsConfigBlob>(Allocator.Persistent) };
         }
     }

@@ -31,6 +31,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
         [Tooltip("Share of RotationSpeed from standstill (first) to top speed (last)")]
         public float[] RotationSpeedCurve = { 1f };
 
+        [Tooltip("How cars find obstacles: by the car hash (CalculateOnly), also by box casts toward raycast targets (Hybrid), or by box casts alone (RaycastOnly)")]
+        public DetectObstacleMode DetectObstacleMode = DetectObstacleMode.Hybrid;
+
         [Tooltip("Mono cars cast their wheel rays in one batch from their manager")]
         public bool JobSystem;
     }

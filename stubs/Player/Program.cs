@@ -31,12 +31,13 @@ namespace DotsCity.Player
 
     public sealed class PlayerOptions
     {
-        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--save-roads] [--traffic CARS [--density N] [--zone X,Y,Z,R] [--car-route X,Y,Z]] [--pedestrians N [--ped-nodes FILE]] [--astar] [--select traffic|pedestrians [--click FRAME:X,Y,Z|car|pedestrian]...]] [--sound] [--nordedex URL]";
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--baked | --save-roads] [--traffic CARS [--density N] [--zone X,Y,Z,R] [--car-route X,Y,Z] [--vehicles FILE]] [--pedestrians N [--ped-nodes FILE]] [--astar] [--select traffic|pedestrians [--click FRAME:X,Y,Z|car|pedestrian]...]] [--sound] [--nordedex URL]";
 
         public int Frames { get; private set; } = 300;
         public float FrameTime { get; private set; } = 1f / 60f;
         public string Roads { get; private set; }
         public bool SaveRoads { get; private set; }
+        public bool Baked { get; private set; }
         public int Traffic { get; private set; }
         public int Pedestrians { get; private set; }
         public Vector3? CarRoute { get; private set; }
@@ -47,6 +48,7 @@ namespace DotsCity.Player
         public bool Astar { get; private set; }
         public string NordeDex { get; private set; }
         public int Density { get; private set; }
+        public string Vehicles { get; private set; }
         public Unity.Mathematics.float4? Zone { get; private set; }
 
         public static PlayerOptions Parse(string[] args)
@@ -96,6 +98,10 @@ namespace DotsCity.Player
                         options.CarRoute = point;
                         i++;
                         break;
+                    case "--vehicles" when value != null:
+                        options.Vehicles = value;
+                        i++;
+                        break;
                     case "--ped-nodes" when value != null:
                         options.PedestrianNodes = value;
                         i++;
@@ -111,6 +117,9 @@ namespace DotsCity.Player
                     case "--save-roads":
                         options.SaveRoads = true;
                         break;
+                    case "--baked":
+                        options.Baked = true;
+                        break;
                     case "--astar":
                         options.Astar = true;
                         break;
@@ -123,14 +132,14 @@ namespace DotsCity.Player
             }
 
             // Replacing the roads under traffic needs the next-path map, which waits for the
-            // pedestrian spawn settings that come with the pedestrians. Density, zone, car route and car selection need cars.
-            if ((options.Density > 0 || options.Zone != null || options.CarRoute != null || options.Select == "traffic") && options.Traffic == 0
+            // pedestrian spawn settings that come with the pedestrians. Density, zone, vehicles, car route and car selection need cars.
+            if ((options.Density > 0 || options.Zone != null || options.Vehicles != null || options.CarRoute != null || options.Select == "traffic") && options.Traffic == 0
                 || (options.Select == "pedestrians" && options.Pedestrians == 0) || (options.Clicks.Count > 0 && options.Select == null) || (options.Select == "traffic" && options.CarRoute != null))
             {
                 return null;
             }
 
-            return (options.PedestrianNodes != null && options.Pedestrians == 0) || ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0 || options.Astar) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) ? null : options;
+            return (options.PedestrianNodes != null && options.Pedestrians == 0) || ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0 || options.Astar || options.Baked) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) || (options.Baked && options.SaveRoads) ? null : options;
         }
 
         private static bool TryParsePoint(string value, out Vector3 point)

@@ -159,6 +159,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             // A car the game destroyed comes back without its traffic and driver tags.
             EntityManager.AddComponent<TrafficTag>(car);
             EntityManager.AddComponent<HasDriverTag>(car);
+            // A car made from a prefab also gets what a plain car has and its prefab lacks.
+            EntityManager.AddComponent(car, new ComponentTypeSet(carArchetype.GetComponentTypes().ToArray()));
             EntityManager.RemoveComponent<TrafficNoTargetTag>(car);
             EntityManager.SetComponentData(car, new TrafficStateComponent());
             EntityManager.SetComponentData(car, new VehicleInputReader());

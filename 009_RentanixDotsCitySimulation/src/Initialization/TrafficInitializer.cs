@@ -54,6 +54,7 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             }
 
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficProcessMovementDataSystem, TrafficFixedUpdateGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficIdleAtParkingNodeSystem, MainThreadEventGroup>();
 
             // Stuck cars are culled when the sub-scene holds the anti-stuck config.
             if (Has<TrafficAntistuckConfigReference>())

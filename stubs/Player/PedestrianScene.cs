@@ -24,7 +24,7 @@ namespace DotsCity.Player
             int Count(System.Func<Entity, bool> predicate) => pedestrians.Count(predicate);
             output.WriteLine($"  sitting {Count(p => entityManager.HasComponent<SeatSlotLinkedComponent>(p))}, talking {Count(p => entityManager.HasComponent<TalkComponent>(p))}, triggered {Count(p => entityManager.HasComponent<HasImpactTriggerTag>(p))}, " +
                 $"hit {Count(p => entityManager.IsComponentEnabled<ProcessHitReactionTag>(p))}, ragdolls {Count(p => entityManager.HasComponent<RagdollComponent>(p) && entityManager.GetComponentData<RagdollComponent>(p).Activated)}, " +
-                $"skins loaded {Count(p => entityManager.IsComponentEnabled<HasSkinTag>(p))}");
+                $"skins loaded {Count(p => entityManager.IsComponentEnabled<HasSkinTag>(p))}, hybrid shapes {Count(p => entityManager.HasComponent<HybridShapeTag>(p) && entityManager.IsComponentEnabled<HybridShapeTag>(p))}");
 
             foreach (var pedestrian in pedestrians)
             {

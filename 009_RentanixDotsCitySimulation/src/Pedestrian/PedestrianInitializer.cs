@@ -29,6 +29,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         [SerializeField] private float colliderRadius = 0.3f;
         [SerializeField] private NpcSkinType skinType = NpcSkinType.RigShowOnlyInView;
         [SerializeField] private NpcRigType rigType = NpcRigType.HybridLegacy;
+        [SerializeField] private HybridShapeFactory hybridShapeFactory;
         [SerializeField] private float achieveDistance = 0.5f;
         [SerializeField] private bool lerpRotation = true;
         [SerializeField] private bool invokeSpawnEvent;
@@ -210,6 +211,13 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 DefaultWorldUtils.CreateAndAddSystemUnmanaged<SwitchTalkingKeySystem, MainThreadEventGroup>();
                 DefaultWorldUtils.CreateAndAddSystemUnmanaged<StopTalkStateSystem, MainThreadEventGroup>();
                 DefaultWorldUtils.CreateAndAddSystemManaged<DisableTalkStateSystem, MainThreadEventGroup>();
+            }
+
+            if (rigType == NpcRigType.HybridShapeGPU && hybridShapeFactory != null)
+            {
+                DefaultWorldUtils.CreateAndAddSystemManaged<LoadHybridShapeSystem, MainThreadEventGroup>().Initialize(hybridShapeFactory);
+                DefaultWorldUtils.CreateAndAddSystemManaged<LoadAlwaysHybridShapeSystem, MainThreadEventGroup>().Initialize(hybridShapeFactory);
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<UnloadHybridShapeSystem, MainThreadEventGroup>();
             }
 
             if (benchSystemSupport)

@@ -88,6 +88,46 @@ namespace DotsCity.Tests.Pedestrian
         }
 
         [Fact]
+        public void HybridShapesLoadForPedestriansInViewFollowThemTakeTheirHitsAndUnloadOutOfView()
+        {
+            using var city = new CityWorld();
+            var manager = city.EntityManager;
+            var template = new GameObject("Pedestrian Shape");
+            template.AddComponent<NpcHybridEntityRef>();
+            template.AddComponent<HitRecorder>();
+            template.SetActive(false);
+            var factory = CityWorld.Add<HybridShapeFactory>("Hybrid Shapes", f => RoadScene.SetField(f, "prefab", template));
+            CityWorld.Add<PedestrianInitializer>("Pedestrians", p =>
+            {
+                p.MinPedestrianCount = 1;
+                RoadScene.SetField(p, "rigType", NpcRigType.HybridShapeGPU);
+                RoadScene.SetField(p, "hybridShapeFactory", factory);
+            });
+            CityWorld.Add<Rentanix.DotsCity.Core.Bootstrap.SceneBootstrapBase>("Bootstrap");
+            RoadScene.Build().generator.CreateRoads(Road.RoadGenerationTests.City());
+            city.Frames(60);
+
+            var pedestrian = All<PedestrianMovementSettings>(city).Single();
+            Assert.True(manager.IsComponentEnabled<HybridShapeTag>(pedestrian));
+            var shape = manager.GetComponentObject<Transform>(pedestrian).gameObject;
+            Assert.Equal(pedestrian, shape.GetComponent<NpcHybridEntityRef>().RelatedEntity);
+            Assert.True(shape.activeSelf);
+            city.Frames(10);
+            Assert.True(Vector3.Distance(shape.transform.position, Get<LocalTransform>(city, pedestrian).Position) < 0.1f);
+
+            manager.SetComponentData(pedestrian, new HealthComponent { HitPosition = new float3(1, 0, 0), HitDirection = new float3(0, 0, 1) });
+            manager.SetComponentEnabled<ProcessHitReactionTag>(pedestrian, true);
+            city.Frames(2);
+            Assert.Equal(new[] { new float3(1, 0, 1) }, shape.GetComponent<HitRecorder>().Hits);
+
+            manager.SetComponentEnabled<InViewOfCameraTag>(pedestrian, false);
+            city.Frames(2);
+            Assert.False(manager.IsComponentEnabled<HybridShapeTag>(pedestrian));
+            Assert.False(manager.HasComponent<Transform>(pedestrian));
+            Assert.False(shape.activeSelf);
+        }
+
+        [Fact]
         public void AHitPedestrianReactsOnceAndAKilledOneTurnsIntoARagdollOnce()
         {
             using var city = City(1);

@@ -55,6 +55,10 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.Authoring
 
             if (settings.RigType == NpcRigType.HybridShapeGPU)
             {
+                // The shape loads in view of the camera; a pedestrian starts in view until the culling says otherwise.
+                commandBuffer.AddComponent(entity, CullComponentsExtension.GetComponentSet());
+                commandBuffer.SetComponentEnabled<CulledEventTag>(entity, false);
+                commandBuffer.SetComponentEnabled<InPermittedRangeTag>(entity, false);
                 Disable<HybridShapeTag>(ref commandBuffer, entity);
                 commandBuffer.AddSharedComponent(entity, new WorldEntitySharedType(EntityWorldType.PureEntity));
             }

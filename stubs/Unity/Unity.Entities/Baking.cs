@@ -19,12 +19,14 @@ namespace Unity.Entities
     internal static class BakingWorld
     {
         private static Dictionary<Type, List<Type>> bakers;
+        private static int bakersAssemblyCount;
 
         /// <summary>Every baker type in the loaded code, by the authoring type it bakes.</summary>
         private static List<Type> BakersFor(Type authoring)
         {
-            if (bakers == null)
+            if (bakers == null || bakersAssemblyCount != AppDomain.CurrentDomain.GetAssemblies().Length)
             {
+                bakersAssemblyCount = AppDomain.CurrentDomain.GetAssemblies().Length;
                 bakers = new Dictionary<Type, List<Type>>();
                 foreach (var type in DefaultWorldInitialization.LoadedTypes())
                 {

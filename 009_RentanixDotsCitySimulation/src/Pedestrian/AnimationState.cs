@@ -8,5 +8,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         Default,
         None,
         Talking,
+        Idle,
+        Walking,
+        Running,
     }
 }

@@ -1,5 +1,6 @@
 using Rentanix.DotsCity.Simulation.Pedestrian.State;
 using Unity.Entities;
+using static Unity.Entities.SystemAPI.ManagedAPI;
 using UnityEngine;
 
 namespace Rentanix.DotsCity.Simulation.Pedestrian

@@ -30,6 +30,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         [SerializeField] private NpcSkinType skinType = NpcSkinType.RigShowOnlyInView;
         [SerializeField] private NpcRigType rigType = NpcRigType.HybridLegacy;
         [SerializeField] private HybridShapeFactory hybridShapeFactory;
+        [SerializeField] private Factory.Pedestrian.PedestrianSkinFactory pedestrianSkinFactory;
+        [SerializeField] private AnimatorDataPreset animatorDataPreset;
         [SerializeField] private float achieveDistance = 0.5f;
         [SerializeField] private bool lerpRotation = true;
         [SerializeField] private bool invokeSpawnEvent;
@@ -218,6 +220,23 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 DefaultWorldUtils.CreateAndAddSystemManaged<LoadHybridShapeSystem, MainThreadEventGroup>().Initialize(hybridShapeFactory);
                 DefaultWorldUtils.CreateAndAddSystemManaged<LoadAlwaysHybridShapeSystem, MainThreadEventGroup>().Initialize(hybridShapeFactory);
                 DefaultWorldUtils.CreateAndAddSystemUnmanaged<UnloadHybridShapeSystem, MainThreadEventGroup>();
+            }
+
+            if (rigType == NpcRigType.HybridLegacy && skinType != NpcSkinType.NoSkin && pedestrianSkinFactory != null && animatorDataPreset != null)
+            {
+                DefaultWorldUtils.CreateAndAddSystemManaged<AnimatorDataProviderSystem, MainThreadInitGroup>().Initialize(animatorDataPreset);
+                DefaultWorldUtils.CreateAndAddSystemManaged<LoadHybridSkinSystem, MainThreadEventGroup>().Initialize(pedestrianSkinFactory);
+                DefaultWorldUtils.CreateAndAddSystemManaged<LoadAlwaysHybridSkinSystem, MainThreadEventGroup>().Initialize(pedestrianSkinFactory);
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<UnloadHybridSkinSystem, MainThreadEventGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<AnimatorCustomUnloadSkinListenerSystem, MainThreadEventGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<LegacyAnimatorSystem, MainThreadInitGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<LegacyAnimatorCustomStateSystem, MainThreadInitGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<LegacyAnimatorCustomExitStateSystem, MainThreadInitGroup>();
+
+                if (benchSystemSupport)
+                {
+                    DefaultWorldUtils.CreateAndAddSystemUnmanaged<BenchWaitForExitLegacySkinSystem, MainThreadInitGroup>();
+                }
             }
 
             if (benchSystemSupport)

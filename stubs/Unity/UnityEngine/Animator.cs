@@ -5,7 +5,16 @@ namespace UnityEngine
 {
     public class Animator : Behaviour
     {
+        private static readonly Dictionary<int, string> _names = new Dictionary<int, string>();
         private Dictionary<int, string> _states = new Dictionary<int, string>();
+
+        // The hash of a state name; the stand-in remembers the name so a state played by hash still answers IsName.
+        public static int StringToHash(string name)
+        {
+            var hash = name == null ? 0 : name.GetHashCode();
+            lock (_names) _names[hash] = name;
+            return hash;
+        }
 
         internal override Object Clone()
         {
@@ -18,6 +27,11 @@ namespace UnityEngine
 
         // A layer of -1 means the base layer, as Unity.
         public void Play(string stateName, int layer = -1) => _states[layer < 0 ? 0 : layer] = stateName;
+
+        public void Play(int stateNameHash, int layer = -1)
+        {
+            lock (_names) Play(_names.TryGetValue(stateNameHash, out var name) ? name : null, layer);
+        }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) =>
             new AnimatorStateInfo(_states.TryGetValue(layerIndex, out var name) ? name : null);

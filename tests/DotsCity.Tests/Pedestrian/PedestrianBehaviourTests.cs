@@ -7,6 +7,7 @@ using Rentanix.DotsCity.Hybrid.Core;
 using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Pedestrian;
 using Rentanix.DotsCity.Simulation.Pedestrian.State;
+using AnimationState = Rentanix.DotsCity.Simulation.Pedestrian.AnimationState;
 using Rentanix.Gameplay.Road;
 using Unity.Entities;
 using Unity.Mathematics;
@@ -125,6 +126,60 @@ namespace DotsCity.Tests.Pedestrian
             Assert.False(manager.IsComponentEnabled<HybridShapeTag>(pedestrian));
             Assert.False(manager.HasComponent<Transform>(pedestrian));
             Assert.False(shape.activeSelf);
+        }
+
+        [Fact]
+        public void HybridSkinsLoadInViewTheirAnimatorsFollowMovementAndCustomStatesAndTheyUnloadOutOfView()
+        {
+            using var city = new CityWorld();
+            var manager = city.EntityManager;
+            var template = new GameObject("Pedestrian Skin");
+            template.AddComponent<PedestrianEntityRef>();
+            template.AddComponent<Animator>();
+            template.SetActive(false);
+            var factory = CityWorld.Add<Rentanix.DotsCity.Simulation.Factory.Pedestrian.PedestrianSkinFactory>("Skins", f => RoadScene.SetField(f, "skins", new List<GameObject> { template }));
+            var preset = ScriptableObject.CreateInstance<AnimatorDataPreset>();
+            preset.MovementAnimationBinding.Add(MovementState.Idle, AnimationState.Idle);
+            preset.MovementAnimationBinding.Add(MovementState.Walking, AnimationState.Walking);
+            preset.LegacyAnimationData.Add(AnimationState.Idle, new LegacyAnimationData { StateName = "Idle" });
+            preset.LegacyAnimationData.Add(AnimationState.Walking, new LegacyAnimationData { StateName = "Walk" });
+            preset.LegacyAnimationData.Add(AnimationState.Talking, new LegacyAnimationData { StateName = "Talk", Layer = 1 });
+            CityWorld.Add<PedestrianInitializer>("Pedestrians", p =>
+            {
+                p.MinPedestrianCount = 1;
+                RoadScene.SetField(p, "pedestrianSkinFactory", factory);
+                RoadScene.SetField(p, "animatorDataPreset", preset);
+            });
+            CityWorld.Add<Rentanix.DotsCity.Core.Bootstrap.SceneBootstrapBase>("Bootstrap");
+            RoadScene.Build().generator.CreateRoads(Road.RoadGenerationTests.City());
+            city.Frames(60);
+
+            var pedestrian = All<PedestrianMovementSettings>(city).Single();
+            Assert.True(manager.IsComponentEnabled<HasSkinTag>(pedestrian));
+            var animator = manager.GetComponentObject<Animator>(pedestrian);
+            Assert.Equal(pedestrian, animator.GetComponent<PedestrianEntityRef>().RelatedEntity);
+            Assert.True(animator.GetCurrentAnimatorStateInfo(0).IsName("Walk"));
+            Assert.Equal(AnimationState.Walking, Get<AnimationStateComponent>(city, pedestrian).AnimationState);
+
+            manager.SetComponentData(pedestrian, new NextStateComponent(ActionState.Idle));
+            city.Frames(2);
+            Assert.True(animator.GetCurrentAnimatorStateInfo(0).IsName("Idle"));
+
+            manager.SetComponentData(pedestrian, new AnimationStateComponent { NewAnimationState = AnimationState.Talking, AnimationState = AnimationState.Idle });
+            manager.SetComponentEnabled<UpdateCustomAnimationTag>(pedestrian, true);
+            city.Frames(1);
+            Assert.True(animator.GetCurrentAnimatorStateInfo(1).IsName("Talk"));
+            Assert.Equal(AnimationState.Idle, Get<AnimationStateComponent>(city, pedestrian).PreviousAnimationState);
+            manager.SetComponentEnabled<ExitCustomAnimationTag>(pedestrian, true);
+            city.Frames(1);
+            Assert.True(animator.GetCurrentAnimatorStateInfo(1).IsName("Empty"));
+            Assert.True(animator.GetCurrentAnimatorStateInfo(0).IsName("Idle"));
+
+            manager.SetComponentEnabled<InViewOfCameraTag>(pedestrian, false);
+            city.Frames(2);
+            Assert.False(manager.IsComponentEnabled<HasSkinTag>(pedestrian));
+            Assert.False(manager.HasComponent<Animator>(pedestrian));
+            Assert.False(animator.gameObject.activeSelf);
         }
 
         [Fact]

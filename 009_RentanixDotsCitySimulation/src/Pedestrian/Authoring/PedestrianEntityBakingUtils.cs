@@ -53,14 +53,23 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.Authoring
                 Disable<HasSkinTag>(ref commandBuffer, entity);
             }
 
-            if (settings.RigType == NpcRigType.HybridShapeGPU)
+            if (settings.RigType == NpcRigType.HybridShapeGPU || (settings.RigType == NpcRigType.HybridLegacy && settings.SkinType != NpcSkinType.NoSkin))
             {
-                // The shape loads in view of the camera; a pedestrian starts in view until the culling says otherwise.
+                // Shapes and skins load in view of the camera; a pedestrian starts in view until the culling says otherwise.
                 commandBuffer.AddComponent(entity, CullComponentsExtension.GetComponentSet());
                 commandBuffer.SetComponentEnabled<CulledEventTag>(entity, false);
                 commandBuffer.SetComponentEnabled<InPermittedRangeTag>(entity, false);
-                Disable<HybridShapeTag>(ref commandBuffer, entity);
                 commandBuffer.AddSharedComponent(entity, new WorldEntitySharedType(EntityWorldType.PureEntity));
+            }
+
+            if (settings.RigType == NpcRigType.HybridShapeGPU)
+            {
+                Disable<HybridShapeTag>(ref commandBuffer, entity);
+            }
+            else if (settings.RigType == NpcRigType.HybridLegacy && settings.SkinType != NpcSkinType.NoSkin)
+            {
+                commandBuffer.AddComponent<HybridLegacySkinTag>(entity);
+                Disable<MovementStateChangedEventTag>(ref commandBuffer, entity);
             }
 
             if (general.TriggerSupport)

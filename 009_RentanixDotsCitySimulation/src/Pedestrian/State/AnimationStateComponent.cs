@@ -14,5 +14,14 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.State
         public AnimationState AnimationState;
         public AnimationState PreviousAnimationState;
         public float StartTime;
+
+        /// <summary>
+        /// Clears the requested animation once it is played.
+        /// </summary>
+        public void Reset()
+        {
+            NewAnimationState = AnimationState.Default;
+            NewStartPlaybacktime = 0;
+        }
     }
 }

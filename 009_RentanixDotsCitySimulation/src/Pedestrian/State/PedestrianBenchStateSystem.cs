@@ -56,9 +56,14 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.State
                         slot.DeactivateTimestamp = timestamp + UnityMathematicsExtension.GetRandomGen(timestamp, entity, 0).NextFloat(config.MinSittingTime, config.MaxSittingTime);
                         break;
                     case SitState.Sitting when !slot.Exited && !waitForExitRW.ValueRO && timestamp >= slot.DeactivateTimestamp:
-                        // A skinned pedestrian leaves the seat once its stand-up animation has played.
+                        // A skinned pedestrian leaves the seat once its animator has left the sitting animation.
                         waitForExitRW.ValueRW = state.EntityManager.IsComponentEnabled<HasSkinTag>(entity);
                         slot.Exited = !waitForExitRW.ValueRO;
+
+                        if (waitForExitRW.ValueRO)
+                        {
+                            commandBuffer.SetComponentEnabled<ExitCustomAnimationTag>(entity, true);
+                        }
                         break;
                     case SitState.Sitting when slot.Exited:
                         slot.SitState = SitState.SittingOut;

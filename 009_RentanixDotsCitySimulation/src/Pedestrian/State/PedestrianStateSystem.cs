@@ -29,6 +29,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.State
             {
                 Bindings = bindings,
                 CommonStateData = SystemAPI.GetSingleton<CommonStateData>(),
+                MovementStateChangedLookup = SystemAPI.GetComponentLookup<MovementStateChangedEventTag>(),
             }.Run();
 
             bindings.Dispose();
@@ -40,8 +41,9 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.State
             [ReadOnly]
             public NativeArray<MovementStateActionBindingData> Bindings;
             public CommonStateData CommonStateData;
+            public ComponentLookup<MovementStateChangedEventTag> MovementStateChangedLookup;
 
-            private void Execute(ref StateComponent stateComponent, ref NextStateComponent nextStateComponent, ref PedestrianMovementSettings movementSettings,
+            private void Execute(Entity entity, ref StateComponent stateComponent, ref NextStateComponent nextStateComponent, ref PedestrianMovementSettings movementSettings,
                 EnabledRefRW<IdleTag> idleTagRW, EnabledRefRW<HasTargetTag> hasTargetTagRW)
             {
                 if (!nextStateComponent.HasNextState)
@@ -61,6 +63,12 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.State
                     {
                         stateComponent.MovementState = Bindings[i].PedestrianMovementState;
                     }
+                }
+
+                // A skinned pedestrian's animator follows its movement state.
+                if (stateComponent.MovementState != stateComponent.PreviousMovementState && MovementStateChangedLookup.HasComponent(entity))
+                {
+                    MovementStateChangedLookup.SetComponentEnabled(entity, true);
                 }
 
                 movementSettings.CurrentMovementSpeed = stateComponent.MovementState switch

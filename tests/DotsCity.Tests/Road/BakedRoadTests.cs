@@ -137,5 +137,49 @@ namespace DotsCity.Tests.Road
                 Assert.Equal(6, entityManager.GetBuffer<NodeCrosswalkRelatedPathElement>(node).Length);
             }
         }
+
+        [Fact]
+        public void WithRoadStreamingPedestrianLinksIntoOtherSectionsAreHashed()
+        {
+            // The crossroad in the main section, the roads in section 1 (not loaded).
+            using var city = BakedCross(0, scene =>
+            {
+                RoadScene.SetField(scene.Content.GetComponentsInChildren<StreamingLevelConfigAuthoring>(true).Single(), "roadStreamingIsEnabled", true);
+
+                foreach (var segment in scene.Content.GetComponentsInChildren<Rentanix.Gameplay.Road.RoadSegment>(true))
+                {
+                    segment.SectionIndex = segment.name.StartsWith("Road") ? 1 : 0;
+                }
+
+                // The road ends link to the crosswalk nodes instead of lying on them.
+                foreach (var node in scene.Content.GetComponentsInChildren<Rentanix.Gameplay.Road.PedestrianNode>(true).Where(n => n.MergeNode != null && n.ConnectedTrafficNode != null))
+                {
+                    node.DefaultConnectedPedestrianNodes.Add(node.MergeNode);
+                    node.MergeNode.DefaultConnectedPedestrianNodes.Add(node);
+                    node.MergeNode.MergeNode = null;
+                    node.MergeNode = null;
+                }
+            });
+            var entityManager = city.EntityManager;
+            var nodes = All<NodeSettingsComponent>(entityManager);
+            Assert.Equal(8, nodes.Length);
+
+            // Each crosswalk node is a boundary node hashed by its cell, and its link into the road
+            // section is kept as the linked node's cell hash (the same cell: the road end lies on it).
+            // (The road ends, in the unloaded section, are listed by their road segments too.)
+            var boundaryNodes = All<SegmentPedestrianNodeData>(entityManager).SelectMany(s => entityManager.GetBuffer<SegmentPedestrianNodeData>(s).AsNativeArray().ToArray()).Select(n => n.Entity).Where(e => e != Entity.Null);
+            Assert.Equal(nodes.OrderBy(n => n.Index), boundaryNodes.OrderBy(n => n.Index));
+
+            foreach (var node in nodes)
+            {
+                var hashes = entityManager.GetBuffer<NodeSectionConnectionDataElement>(node).AsNativeArray().ToArray().Select(h => h.ConnectedHash).ToArray();
+                var links = entityManager.GetBuffer<NodeConnectionDataElement>(node);
+                Assert.Equal(links.Length, hashes.Length);
+                Assert.Equal(2, hashes.Count(h => h == -1));
+                var nodeHash = entityManager.GetComponentData<PedestrianSectionData>(node).NodeHash;
+                Assert.Equal(HashMapHelper.GetHashMapPosition(entityManager.GetComponentData<LocalTransform>(node).Position, 100), nodeHash);
+                Assert.Equal(nodeHash, hashes.Single(h => h >= 0));
+            }
+        }
     }
 }

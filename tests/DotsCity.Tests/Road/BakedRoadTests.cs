@@ -181,5 +181,29 @@ namespace DotsCity.Tests.Road
                 Assert.Equal(nodeHash, hashes.Single(h => h >= 0));
             }
         }
+
+        [Fact]
+        public void ALinkThroughSubNodesBakesIntoAChainOfWalkwayNodes()
+        {
+            // The first link of the west road's first walkway node runs through a point 2 m aside.
+            Rentanix.Gameplay.Road.PedestrianNode source = null, target = null;
+            using var city = BakedCross(0, scene =>
+            {
+                source = scene.Content.GetComponentsInChildren<Rentanix.Gameplay.Road.PedestrianNode>(true).First(n => n.transform.position == new Vector3(-90, 0, 15));
+                target = source.DefaultConnectedPedestrianNodes[0];
+                source.SubNodeLinks.Add(new Rentanix.Gameplay.Road.PedestrianNode.SubNodeLink { TargetNode = target, Points = { (source.transform.position + target.transform.position) / 2 + new Vector3(0, 0, 2) } });
+            });
+            var entityManager = city.EntityManager;
+            Entity At(Vector3 position) => All<NodeSettingsComponent>(entityManager).Single(n => math.distance(entityManager.GetComponentData<LocalTransform>(n).Position, position) < 0.01f);
+            Entity[] Links(Entity node) => entityManager.GetBuffer<NodeConnectionDataElement>(node).AsNativeArray().ToArray().Select(c => c.ConnectedEntity).ToArray();
+
+            Assert.Equal(81, All<NodeSettingsComponent>(entityManager).Length);
+            var (from, to) = (At(source.transform.position), At(target.transform.position));
+            var subNode = At((source.transform.position + target.transform.position) / 2 + new Vector3(0, 0, 2));
+            Assert.Equal(new[] { subNode }, Links(from));
+            Assert.Equal(new[] { to, from }, Links(subNode));
+            Assert.Contains(subNode, Links(to));
+            Assert.DoesNotContain(from, Links(to));
+        }
     }
 }

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using Unity.Entities;
 using Unity.Mathematics;
+using Unity.Transforms;
 using UnityEngine;
 
 namespace Rentanix.Gameplay.Road
@@ -33,7 +34,9 @@ namespace Rentanix.Gameplay.Road
                 authoring.IterateConnectedNodes(node =>
                 {
                     sumWeight += node.Weight;
-                    connections.Add(new NodeConnectionDataElement { ConnectedEntity = GetEntity(node, TransformUsageFlags.Dynamic), SumWeight = sumWeight });
+                    var subNodes = authoring.SubNodeLinks.Find(link => link.TargetNode == node);
+                    var connected = subNodes != null && subNodes.Points.Count > 0 ? CreateSubNodes(authoring, entity, subNodes) : GetEntity(node, TransformUsageFlags.Dynamic);
+                    connections.Add(new NodeConnectionDataElement { ConnectedEntity = connected, SumWeight = sumWeight });
                 });
 
                 AddComponent(entity, new NodeSettingsComponent
@@ -81,6 +84,53 @@ namespace Rentanix.Gameplay.Road
                     buffer.Add(connection);
                 }
             }
+
+            /// <summary>
+            /// The sub nodes of the link to the link's target: walkway nodes on its points, each
+            /// linked on to the next (the last to the target) and, when two-way, back; the first one.
+            /// </summary>
+            private Entity CreateSubNodes(PedestrianNode authoring, Entity source, SubNodeLink link)
+            {
+                var target = GetEntity(link.TargetNode, TransformUsageFlags.Dynamic);
+                var subNodes = new Entity[link.Points.Count];
+
+                for (int i = 0; i < subNodes.Length; i++)
+                {
+                    subNodes[i] = CreateAdditionalEntity(TransformUsageFlags.ManualOverride);
+                }
+
+                for (int i = 0; i < subNodes.Length; i++)
+                {
+                    var subNode = subNodes[i];
+                    var next = i + 1 < subNodes.Length ? subNodes[i + 1] : target;
+                    var previous = i > 0 ? subNodes[i - 1] : source;
+                    var nextWeight = next == target ? link.TargetNode.Weight : authoring.Weight;
+                    var sumWeight = link.Oneway ? nextWeight : nextWeight + authoring.Weight;
+                    AddComponent(subNode, LocalTransform.FromPositionRotation(link.Points[i], quaternion.identity));
+                    AddComponent<LocalToWorld>(subNode);
+                    AddComponent(subNode, new NodeSettingsComponent
+                    {
+                        NodeType = PedestrianNodeType.Walkway,
+                        Weight = authoring.Weight,
+                        SumWeight = sumWeight,
+                        MaxPathWidth = authoring.MaxPathWidth,
+                        Height = authoring.Height,
+                        HasMovementRandomOffset = authoring.HasMovementRandomOffset ? 1 : 0,
+                    });
+                    AddComponent(subNode, new NodeCapacityComponent { MaxAvailableCount = -1 });
+                    AddComponent(subNode, new NodeLightSettingsComponent { LightEntity = Entity.Null, CrosswalkIndex = -1 });
+                    AddComponent(subNode, new PedestrianSubNodeBakingData { SourceEntity = source, TargetEntity = target, Last = next == target, Oneway = link.Oneway });
+                    var connections = AddBuffer<NodeConnectionDataElement>(subNode);
+                    connections.Add(new NodeConnectionDataElement { ConnectedEntity = next, SumWeight = nextWeight });
+
+                    if (!link.Oneway)
+                    {
+                        connections.Add(new NodeConnectionDataElement { ConnectedEntity = previous, SumWeight = sumWeight });
+                    }
+                }
+
+                return subNodes[0];
+            }
         }
 
         public PedestrianNodeType PedestrianNodeType = PedestrianNodeType.Walkway;
@@ -97,6 +147,20 @@ namespace Rentanix.Gameplay.Road
         /// The light a crosswalk node waits for, or none.
         /// </summary>
         public TrafficLightHandler LightHandler;
+
+        /// <summary>
+        /// The points a link to one of the connected nodes passes through (its sub nodes); a
+        /// one-way link's sub nodes lead only towards the target.
+        /// </summary>
+        [Serializable]
+        public class SubNodeLink
+        {
+            public PedestrianNode TargetNode;
+            public List<Vector3> Points = new List<Vector3>();
+            public bool Oneway;
+        }
+
+        public List<SubNodeLink> SubNodeLinks = new List<SubNodeLink>();
 
         public List<PedestrianNode> DefaultConnectedPedestrianNodes = new List<PedestrianNode>();
         public TrafficNode ConnectedTrafficNode;

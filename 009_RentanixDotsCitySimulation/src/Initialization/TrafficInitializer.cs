@@ -16,7 +16,7 @@ namespace Rentanix.DotsCity.Simulation.Initialization
     /// scene: the spawner, driver profiles, start-up, speed limit, rotation speed, obstacles (cars
     /// ahead, lights, pedestrians crossing), lane changes, driver input (eased by the driver profile with random
     /// behaviour on), movement and the choice of the next path; the trains' speed and their movement
-    /// through their rigidbodies; public vehicles at their stations and the clean-up of public routes and stations;
+    /// through their rigidbodies; public vehicles spawned on their routes, following them, at their stations, and the clean-up of public routes and stations;
     /// the run-time conversion of the car prefabs (when the traffic settings ask for it), the wheels' spin,
     /// steering and culling, the hulls from the scene's car pool and the mono-physics sync.
     /// </summary>
@@ -54,6 +54,8 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficProcessMovementDataSystem, TrafficFixedUpdateGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainSpeedSystem, TrafficFixedUpdateGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainMonoMovementSystem, BeforePhysXFixedStepGroup>();
+            DefaultWorldUtils.CreateAndAddSystemManaged<TrafficPublicSpawnerSystem, SpawnerGroup>();
+            RegisterFixedRouteSystems();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicStationSystem, TrafficProcessNodeGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicRouteCleanerSystem, CleanupGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicStationCleanupSystem, CleanupGroup>();

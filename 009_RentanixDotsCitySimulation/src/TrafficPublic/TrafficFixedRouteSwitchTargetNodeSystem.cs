@@ -44,6 +44,7 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
                 WorldTransformLookup = SystemAPI.GetComponentLookup<LocalToWorld>(true),
                 TrafficNodeSettingsLookup = SystemAPI.GetComponentLookup<TrafficNodeSettingsComponent>(true),
                 FixedRouteNodeLookup = SystemAPI.GetBufferLookup<FixedRouteNodeElement>(true),
+                RouteLinkLookup = SystemAPI.GetComponentLookup<TrafficFixedRouteLinkComponent>(true),
                 ChangeLaneLookup = SystemAPI.GetComponentLookup<TrafficChangeLaneComponent>(),
                 Graph = SystemAPI.GetSingleton<Road.PathGraphSystem.Singleton>(),
                 RuntimePathDataRef = SystemAPI.GetSingleton<TrafficNodeResolverSystem.RuntimePathDataRef>(),
@@ -71,6 +72,9 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
 
             [ReadOnly]
             public BufferLookup<FixedRouteNodeElement> FixedRouteNodeLookup;
+
+            [ReadOnly]
+            public ComponentLookup<TrafficFixedRouteLinkComponent> RouteLinkLookup;
 
             public ComponentLookup<TrafficChangeLaneComponent> ChangeLaneLookup;
 
@@ -103,7 +107,11 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
 
                 var index = trafficFixedRouteComponent.RouteNodeIndex;
 
-                if (index >= trafficFixedRouteComponent.RouteLength - 1)
+                // A public route has no closing point: its vehicles go round it again.
+                var loop = RouteLinkLookup.HasComponent(entity);
+                var length = trafficFixedRouteComponent.RouteLength;
+
+                if (!loop && index >= length - 1)
                 {
                     // The car passed the route's closing point: it stops there.
                     trafficFixedRouteComponent.FinishedPath = true;
@@ -119,21 +127,24 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
 
                 // The request comes at the end of a path, at the end of a lane change, or when the
                 // route is found.
-                if (route[index].IsChangeLaneNode && trafficPathComponent.CurrentGlobalPathIndex == route[index + 1].PathKey)
+                if (route[index].IsChangeLaneNode && trafficPathComponent.CurrentGlobalPathIndex == route[(index + 1) % length].PathKey)
                 {
                     // The lane change is over: the car drives the new lane on.
-                    trafficFixedRouteComponent.RouteNodeIndex = ++index;
+                    trafficFixedRouteComponent.RouteNodeIndex = index = (index + 1) % length;
                 }
+
+                var hasNext = loop || index + 1 < length - 1;
+                var next = (index + 1) % length;
 
                 var nodes = Graph.GetRouteNodes(trafficPathComponent.CurrentGlobalPathIndex);
                 var atPathEnd = trafficPathComponent.LocalPathNodeIndex >= nodes.Length - 1 && math.distancesq(localTransform.Position, trafficPathComponent.DestinationWayPoint) < 0.01f;
 
-                if (route[index].IsChangeLaneNode && index + 1 < trafficFixedRouteComponent.RouteLength - 1)
+                if (route[index].IsChangeLaneNode && hasNext)
                 {
                     // Starts the lane change: the car heads for a point of the parallel lane ahead
                     // and follows that lane from there; once TrafficChangeLaneTargetSystem finds
                     // the point reached, TrafficFixedRouteChangeLaneReachedSystem ends it.
-                    var targetPath = route[index + 1].PathKey;
+                    var targetPath = route[next].PathKey;
                     var distance = TrafficChangeLaneConfigReference.Config.Value.ChangeLaneDistance;
                     var point = Graph.GetPositionOnRoad(targetPath, localTransform.Position, distance, out var nodeIndex);
 
@@ -148,13 +159,13 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
                     ChangeLaneLookup[entity] = changeLane;
                     CommandBuffer.SetComponentEnabled<TrafficChangingLaneEventTag>(entity, true);
                 }
-                else if (atPathEnd && index + 1 < trafficFixedRouteComponent.RouteLength - 1)
+                else if (atPathEnd && hasNext)
                 {
-                    var nextPath = route[index + 1].PathKey;
+                    var nextPath = route[next].PathKey;
 
                     SwitchWaypoint(ref trafficPathComponent, ref trafficDestinationComponent, ref speedComponent, nextPath, 1, Graph.GetPathNodeData(nextPath, 1).Position);
-                    trafficDestinationComponent.CurrentNode = route[index + 1].TrafficNodeEntity;
-                    trafficFixedRouteComponent.RouteNodeIndex = ++index;
+                    trafficDestinationComponent.CurrentNode = route[next].TrafficNodeEntity;
+                    trafficFixedRouteComponent.RouteNodeIndex = index = next;
 
                     // A lane change from the new lane starts on the next request.
                     if (route[index].IsChangeLaneNode)
@@ -169,7 +180,7 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
                     return;
                 }
 
-                SetNextPath(ref trafficDestinationComponent, in route, trafficFixedRouteComponent.RouteNodeIndex);
+                SetNextPath(ref trafficDestinationComponent, in route, trafficFixedRouteComponent.RouteNodeIndex, loop);
                 trafficTargetDirectionComponent.Direction = 0;
                 trafficSwitchTargetNodeRequestTag.ValueRW = false;
             }
@@ -191,11 +202,12 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
             /// <summary>
             /// The path after route node index, if the route goes on along a connected lane.
             /// </summary>
-            private void SetNextPath(ref TrafficDestinationComponent trafficDestinationComponent, in DynamicBuffer<FixedRouteNodeElement> route, int index)
+            private void SetNextPath(ref TrafficDestinationComponent trafficDestinationComponent, in DynamicBuffer<FixedRouteNodeElement> route, int index, bool loop)
             {
-                var hasNext = index + 1 < route.Length - 1 && !route[index].IsChangeLaneNode;
-                trafficDestinationComponent.NextGlobalPathIndex = hasNext ? route[index + 1].PathKey : -1;
-                trafficDestinationComponent.NextDestinationNode = hasNext ? RuntimePathDataRef.TryToGetConnectedNode(route[index + 1].PathKey) : Entity.Null;
+                var hasNext = (loop || index + 1 < route.Length - 1) && !route[index].IsChangeLaneNode;
+                var next = (index + 1) % route.Length;
+                trafficDestinationComponent.NextGlobalPathIndex = hasNext ? route[next].PathKey : -1;
+                trafficDestinationComponent.NextDestinationNode = hasNext ? RuntimePathDataRef.TryToGetConnectedNode(route[next].PathKey) : Entity.Null;
             }
 
             private static void StopMovement(TrafficStateComponent trafficStateComponent, ref SpeedComponent speedComponent)

@@ -37,6 +37,7 @@ namespace Rentanix.DotsCity.Simulation.Train.Authoring
             // Buffer order defines the order of the following cars.
             foreach ((var wagonBufferElement, var entity) in SystemAPI.Query<DynamicBuffer<TrafficWagonElement>>().WithAll<TrafficParentWagonBakingTag>().WithOptions(EntityQueryOptions.IncludePrefab).WithEntityAccess())
             {
+                ecb.AddComponent<TrafficCustomMovementTag>(entity);
                 ecb.SetComponentEnabled<TrafficCustomMovementTag>(entity, true);
                 ecb.AddComponent(entity, new HybridLinkedEntityTag());
                 ecb.AddComponent(entity, new IgnoreCullPhysicsTag());
@@ -57,6 +58,7 @@ namespace Rentanix.DotsCity.Simulation.Train.Authoring
                     ecb.AddComponent(wagonEntity, new HasDriverTag());
                     ecb.AddComponent(wagonEntity, new TrainTag());
                     ecb.AddComponent(wagonEntity, new TrafficCustomTargetingTag());
+                    ecb.AddComponent<TrafficCustomMovementTag>(wagonEntity);
                     ecb.SetComponentEnabled<TrafficCustomMovementTag>(wagonEntity, true);
 
                     ecb.AddComponent(wagonEntity, new TrainComponent()

@@ -1,0 +1,126 @@
+// Stand-in for the Unity player: the public-transport part of the baked road scene (--public) and what a
+// person sees of it.
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Rentanix.DotsCity.Simulation.Car;
+using Rentanix.DotsCity.Simulation.TrafficArea;
+using Rentanix.DotsCity.Simulation.TrafficArea.Authoring;
+using Rentanix.DotsCity.Simulation.TrafficPublic;
+using Rentanix.DotsCity.Simulation.TrafficPublic.Authoring;
+using Rentanix.DotsCity.Simulation.Traffic.Authoring;
+using Rentanix.DotsCity.Simulation.Train;
+using Rentanix.Gameplay.Road;
+using Unity.Collections;
+using Unity.Entities;
+using UnityEngine;
+using Path = Rentanix.Gameplay.Road.Path;
+
+namespace DotsCity.Player
+{
+    public static class PublicScene
+    {
+        private const float JoinDistance = 0.5f;
+
+        /// <summary>
+        /// Beside the baked roads under the sub-scene's content: the rail config, a bus line along the
+        /// lanes that follow each other from the first road's lane, a tram line on rails along another
+        /// lane, and a traffic area at the first crossroad, its lane nodes the enter nodes and the lane
+        /// nodes of the roads leading to it the queue nodes.
+        /// </summary>
+        public static void BuildSubScene(Transform content)
+        {
+            var config = new GameObject("Public Transport Config");
+            config.transform.SetParent(content, false);
+            config.AddComponent<TrafficRailConfigAuthoring>();
+
+            var paths = content.GetComponentsInChildren<Path>(true).Where(p => p.WayPoints.Count > 1).ToList();
+            var bus = Line(content, "Bus Line", TrafficPublicType.Bus, Chain(paths, paths.First()));
+            var tramStart = paths.FirstOrDefault(p => !bus.Routes.Contains(p));
+
+            if (tramStart != null)
+            {
+                Line(content, "Tram Line", TrafficPublicType.Tram, Chain(paths, tramStart));
+            }
+
+            var crossroad = content.GetComponentsInChildren<RoadSegment>(true).FirstOrDefault(s => s.TrafficLightCrossroad.TrafficNodes.Count > 2);
+
+            if (crossroad != null)
+            {
+                var enter = crossroad.TrafficLightCrossroad.TrafficNodes;
+                var queue = paths.Where(p => enter.Contains(p.ConnectedTrafficNode) && !enter.Contains(p.transform.parent.GetComponent<TrafficNode>())).Select(p => p.transform.parent.GetComponent<TrafficNode>()).Distinct().ToList();
+                var area = new GameObject("Traffic Area");
+                area.transform.SetParent(content, false);
+                area.transform.position = crossroad.transform.position;
+                var authoring = area.AddComponent<TrafficAreaAuthoring>();
+                RoadScene.SetField(authoring, "relatedSegment", crossroad);
+                RoadScene.SetField(authoring, "enterNodes", enter.ToList());
+                RoadScene.SetField(authoring, "queueNodes", queue);
+            }
+        }
+
+        /// <summary>
+        /// The lanes that follow each other from first: each next lane starts where the last ends,
+        /// not back the way it came, until the line comes round to first or has no lane to go on.
+        /// </summary>
+        private static List<Path> Chain(List<Path> paths, Path first)
+        {
+            var route = new List<Path> { first };
+
+            while (route.Count < paths.Count)
+            {
+                var last = route[^1];
+                var end = last.WayPoints[^1];
+                var heading = end - last.WayPoints[^2];
+                var next = paths.FirstOrDefault(p => Vector3.Distance(p.WayPoints[0], end) < JoinDistance && Vector3.Dot(p.WayPoints[1] - p.WayPoints[0], heading) > 0);
+
+                if (next == null || route.Contains(next))
+                {
+                    break;
+                }
+
+                route.Add(next);
+            }
+
+            return route;
+        }
+
+        private static TrafficPublicRoute Line(Transform content, string name, TrafficPublicType type, List<Path> route)
+        {
+            var line = new GameObject(name).AddComponent<TrafficPublicRoute>();
+            line.transform.SetParent(content, false);
+            line.TrafficPublicType = type;
+            line.Routes = route;
+            line.MaxVehicleCount = 2;
+            line.PreferredIntervalDistance = 30;
+            return line;
+        }
+
+        /// <summary>Each public vehicle's route node and station state, each train's speed, and each area's queue.</summary>
+        public static void Print(TextWriter output, World world)
+        {
+            var entityManager = world.EntityManager;
+
+            foreach (var vehicle in All<TrafficFixedRouteLinkComponent>(entityManager))
+            {
+                var route = entityManager.GetComponentData<TrafficFixedRouteLinkComponent>(vehicle).RouteEntity;
+                var type = entityManager.GetComponentData<TrafficPublicRouteSettings>(route).TrafficPublicType;
+                var station = entityManager.HasComponent<TrafficPublicIdleComponent>(vehicle) ? $"at station {entityManager.GetComponentData<TrafficPublicIdleComponent>(vehicle).NodeEntity.Index}" : "driving";
+                output.WriteLine($"  {type} {vehicle.Index} route node {entityManager.GetComponentData<TrafficFixedRouteComponent>(vehicle).RouteNodeIndex} {station}");
+            }
+
+            foreach (var train in All<TrainParentTag>(entityManager))
+            {
+                output.WriteLine($"  train {train.Index} {entityManager.GetComponentData<SpeedComponent>(train).Value * 3.6f:0} km/h");
+            }
+
+            foreach (var area in All<TrafficAreaComponent>(entityManager))
+            {
+                var queue = entityManager.GetBuffer<TrafficAreaEnterCarQueueElement>(area).Length;
+                output.WriteLine($"  area {area.Index} queue {queue}{(entityManager.GetComponentData<TrafficAreaComponent>(area).Locked ? " locked" : "")}");
+            }
+        }
+
+        private static Entity[] All<T>(EntityManager entityManager) => entityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).ToEntityArray(Allocator.Temp).ToArray();
+    }
+}

@@ -11,5 +11,10 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         public float CurrentMovementDirection;
         public float SteeringAngle;
         public quaternion CurrentCalculatedRotation;
+        public float3 LinearVelocity;
+        public float3 AngularVelocity;
+        public float TargetSpeed;
+        public float3 TargetDirection;
+        public float DesiredSteeringAngle;
     }
 }

@@ -1,4 +1,3 @@
-using BurstCurveUtilities;
 using DotsCity.Scripts.GameFlow.DotsCity.ThirdParty.DormeLin;
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Hybrid.Core;
@@ -8,9 +7,7 @@ using Rentanix.DotsCity.Simulation.Navigation;
 using Rentanix.DotsCity.Simulation.Road;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Rentanix.DotsCity.Simulation.TrafficPublic;
-using Rentanix.DotsCity.Simulation.TrafficPublic.Systems;
 using Rentanix.DotsCity.ThirdParty.DormeLin.PathRender.Components;
-using Rentanix.DotsCity.ThirdParty.DormeLin.Raycast;
 using Rentanix.DotsCity.ThirdParty.DormeLin.Traffic.Component;
 using System;
 using System.Collections;
@@ -45,11 +42,11 @@ namespace Rentanix.DotsCity.ThirdParty.DormeLin {
         // exit-position handover has not happened yet.
         private readonly Dictionary<int, (Transform exitTransform, Vector3 boundsCenter, Vector3 boundsSize)> _earlySpawnHandoverData = new Dictionary<int, (Transform exitTransform, Vector3 boundsCenter, Vector3 boundsSize)>();
 
-        // Entities whose path status (PathStatus.None) arrived before the early spawn handover;
+        // Entities whose path status (PathStatus.Found) arrived before the early spawn handover;
         // the handover then clears the idle state directly.
         private readonly HashSet<Entity> _earlySpawnPathReady = new HashSet<Entity>();
 
-        // Entities whose early spawn handover ran before PathStatus.None was reported;
+        // Entities whose early spawn handover ran before PathStatus.Found was reported;
         // the status handler in SetDestination clears the idle state when it fires.
         private readonly HashSet<Entity> _earlySpawnActivateOnPath = new HashSet<Entity>();
 
@@ -1731,7 +1728,7 @@ namespace Rentanix.DotsCity.ThirdParty.DormeLin {
                 if (targetEntity != entity)
                     return;
 
-                if (pathstatus == PathStatus.None) {
+                if (pathstatus == PathStatus.Found) {
                     // Early spawn: clear the idle state only once the exit handover has happened.
                     if (deferActivation) {
                         if (_earlySpawnActivateOnPath.Remove(entity)) {

@@ -39,6 +39,7 @@ namespace DotsCity.Player
 
         public void Start(PlayerOptions options)
         {
+            Rentanix.DotsCity.Events.Authoring.TriggerNodeConfigAuthoring triggerNodeConfig = null;
             PlayerLoopHost.Reset();
             World = DefaultWorldInitialization.Initialize("Default World");
             PlayerLoopHost.RunLoadMethods();
@@ -56,11 +57,10 @@ namespace DotsCity.Player
                 BuildSubScene(subScene.Content);
                 if (options.Traffic > 0) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
                 if (options.Sound) SoundScene.BuildSubScene(subScene.Content);
-                if (options.Sound) LevelScene.BuildSubScene(subScene.Content);
+                if (options.Sound) triggerNodeConfig = LevelScene.BuildSubScene(subScene.Content);
             });
             if (options.Sound) sound = SoundScene.AddSoundService();
-            if (options.Sound) LevelScene.AddLevelSubScene();
-            if (options.Sound) AddInactive<LevelInitializer>("Level Initializer", null);
+            if (options.Sound) LevelScene.AddToScene(triggerNodeConfig, output);
             if (options.Traffic > 0)
             {
                 var carPool = TrafficScene.CarPool();
@@ -80,7 +80,7 @@ namespace DotsCity.Player
                 roads = new RoadSceneRun(output, World, options.Roads, options.SaveRoads);
             }
 
-            if (options.CarRoute != null)
+            if (options.CarRoute != null && !options.Astar)
             {
                 carRoute = new CarRouteRun(output, World, options.CarRoute.Value);
             }
@@ -99,6 +99,7 @@ namespace DotsCity.Player
             if (options.Astar)
             {
                 astar = AstarScene.Build(Rentanix.DotsCity.RuntimeRoad.RuntimeRoadManagerCustom.Instance, false);
+                astar.StartRoutes(output, World, options.CarRoute);
             }
         }
 
@@ -108,6 +109,7 @@ namespace DotsCity.Player
             var cullConfig = new GameObject("Cull Config");
             cullConfig.transform.SetParent(content, false);
             cullConfig.AddComponent<CullSystemConfigAuthoring>().HasCull = true;
+            LevelScene.Settings(content);
         }
 
         /// <summary>A scene object: added inactive, given its serialized values, then activated, as loading a scene does.</summary>
@@ -135,6 +137,7 @@ namespace DotsCity.Player
                 selection?.AfterFrame();
                 roads?.Frame();
                 carRoute?.Frame();
+                astar?.Frame();
                 game?.Frame();
 
                 if (pedestrianNodes != null && PedestrianNodesScene.Place(output, World, pedestrianNodes))

@@ -26,6 +26,7 @@ namespace DotsCity.Player
         private AstarScene astar;
         private bool traffic;
         private bool pedestrians;
+        private bool bakedRoads;
         private System.Collections.Generic.List<string[]> pedestrianNodes;
         private GameTrafficRun game;
         private Rentanix.DotsCity.Core.Sound.BuiltInSoundService sound;
@@ -55,6 +56,7 @@ namespace DotsCity.Player
             AddInactive<SubScene>("EntitySubScene", subScene =>
             {
                 BuildSubScene(subScene.Content);
+                if (options.Baked) BakedRoadScene.BuildSubScene(subScene, RoadScene.Read(System.IO.File.OpenText(options.Roads), out var laneCount), laneCount);
                 if (options.Traffic > 0) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
                 if (options.Sound) SoundScene.BuildSubScene(subScene.Content);
                 if (options.Sound) triggerNodeConfig = LevelScene.BuildSubScene(subScene.Content);
@@ -75,7 +77,12 @@ namespace DotsCity.Player
 
             PrintGroups();
 
-            if (options.Roads != null)
+            if (options.Baked)
+            {
+                RoadSceneRun.AddLightService(output);
+                bakedRoads = true;
+            }
+            else if (options.Roads != null)
             {
                 roads = new RoadSceneRun(output, World, options.Roads, options.SaveRoads);
             }
@@ -99,7 +106,8 @@ namespace DotsCity.Player
             if (options.Astar)
             {
                 astar = AstarScene.Build(Rentanix.DotsCity.RuntimeRoad.RuntimeRoadManagerCustom.Instance, false);
-                astar.StartRoutes(output, World, options.CarRoute);
+                // Replacing the network under them destroys the agents the services route.
+                if (!options.SaveRoads) astar.StartRoutes(output, World, options.CarRoute);
             }
         }
 
@@ -149,6 +157,7 @@ namespace DotsCity.Player
                 {
                     PrintFrame();
                     roads?.PrintLights();
+                    if (bakedRoads) RoadSceneRun.PrintLights(output, World);
                     astar?.Print(output);
                     if (traffic) TrafficScene.Print(output, World);
                     game?.Print();
@@ -159,6 +168,7 @@ namespace DotsCity.Player
             }
 
             roads?.Finish();
+            if (bakedRoads) BakedRoadScene.Print(output, World);
             astar?.Print(output);
         }
 

@@ -62,8 +62,14 @@ namespace Rentanix.DotsCity.Simulation.Initialization
 
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainSpeedSystem, TrafficFixedUpdateGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainMonoMovementSystem, BeforePhysXFixedStepGroup>();
-            DefaultWorldUtils.CreateAndAddSystemManaged<TrafficPublicSpawnerSystem, SpawnerGroup>();
-            RegisterFixedRouteSystems();
+
+            // Public vehicles are spawned and follow their routes when the sub-scene holds public routes.
+            if (World.DefaultGameObjectInjectionWorld.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<TrafficPublicRouteSettings>()).CalculateEntityCount() > 0)
+            {
+                DefaultWorldUtils.CreateAndAddSystemManaged<TrafficPublicSpawnerSystem, SpawnerGroup>();
+                RegisterFixedRouteSystems();
+            }
+
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicStationSystem, TrafficProcessNodeGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicRouteCleanerSystem, CleanupGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicStationCleanupSystem, CleanupGroup>();

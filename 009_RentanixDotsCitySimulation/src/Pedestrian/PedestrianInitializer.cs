@@ -1,8 +1,10 @@
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Events;
 using Rentanix.DotsCity.Hybrid.Core;
+using Rentanix.DotsCity.Simulation.Config;
 using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Npc.Navigation;
+using Rentanix.DotsCity.Simulation.Pedestrian.Authoring;
 using Rentanix.DotsCity.Simulation.Pedestrian.State;
 using Unity.Collections;
 using Unity.Entities;
@@ -24,12 +26,14 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         [SerializeField] private float walkingSpeed = 1.4f;
         [SerializeField] private float runningSpeed = 3.5f;
         [SerializeField] private float rotationSpeed = 10f;
+        [SerializeField] private float colliderRadius = 0.3f;
+        [SerializeField] private NpcSkinType skinType = NpcSkinType.RigShowOnlyInView;
+        [SerializeField] private NpcRigType rigType = NpcRigType.HybridLegacy;
         [SerializeField] private float achieveDistance = 0.5f;
         [SerializeField] private bool lerpRotation = true;
         [SerializeField] private bool invokeSpawnEvent;
         [SerializeField] private bool trafficPublicSupport;
         [SerializeField] private float antistuckTargetPointOffset = 3f;
-        [SerializeField] private float colliderRadius = 0.3f;
         [SerializeField] private float navMaxDistanceToObstacle = 10f;
         [SerializeField] private float navMaxHeightDiff = 2f;
         [SerializeField] private float navRecalcFrequency = 1f;
@@ -52,6 +56,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         private BlobAssetReference<TalkSpawnSettings> talkSpawnSettings;
         private BlobAssetReference<TriggerConfig> triggerConfig;
         private BlobAssetReference<BenchConfig> benchConfig;
+        private BlobAssetReference<MiscConversionSettings> miscConversionSettings;
 
         public int MinPedestrianCount { get => minPedestrianCount; set => minPedestrianCount = value; }
 
@@ -77,6 +82,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             {
                 ref var settings = ref builder.ConstructRoot<PedestrianSettings>();
                 settings.LerpRotation = lerpRotation;
+                settings.SkinType = skinType;
+                settings.RigType = rigType;
                 pedestrianSettings = builder.CreateBlobAssetReference<PedestrianSettings>(Allocator.Persistent);
             }
 
@@ -156,6 +163,12 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 benchConfig = builder.CreateBlobAssetReference<BenchConfig>(Allocator.Persistent);
             }
 
+            using (var builder = new BlobBuilder(Allocator.Temp))
+            {
+                builder.ConstructRoot<MiscConversionSettings>();
+                miscConversionSettings = builder.CreateBlobAssetReference<MiscConversionSettings>(Allocator.Persistent);
+            }
+
             var config = entityManager.CreateEntity();
             entityManager.AddComponentData(config, new PedestrianSpawnSettingsReference { Config = spawnSettings });
             entityManager.AddComponentData(config, new PedestrianSettingsReference { Config = pedestrianSettings });
@@ -166,8 +179,10 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             entityManager.AddComponentData(config, new TalkSpawnSettingsReference { Config = talkSpawnSettings });
             entityManager.AddComponentData(config, new TriggerConfigReference { Config = triggerConfig });
             entityManager.AddComponentData(config, new BenchConfigReference { Config = benchConfig });
+            entityManager.AddComponentData(config, new MiscConversionSettingsReference { Config = miscConversionSettings });
             entityManager.AddComponentData(config, new CommonStateData { IdleStates = ActionState.Idle | ActionState.WaitForGreenLight | ActionState.Sitting });
-            entityManager.AddBuffer<PedestrianEntityPrefabContainer>(config).Add(new PedestrianEntityPrefabContainer { PrefabEntity = CreatePrefab(entityManager) });
+            var prefab = CreatePrefab(entityManager, config);
+            entityManager.AddBuffer<PedestrianEntityPrefabContainer>(config).Add(new PedestrianEntityPrefabContainer { PrefabEntity = prefab });
 
             Bind(entityManager, ActionState.Idle, MovementState.Idle);
             Bind(entityManager, ActionState.WaitForGreenLight, MovementState.Idle);
@@ -237,6 +252,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 talkSpawnSettings.Dispose();
                 triggerConfig.Dispose();
                 benchConfig.Dispose();
+                miscConversionSettings.Dispose();
             }
         }
 
@@ -247,56 +263,23 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         }
 
         /// <summary>
-        /// The runtime pedestrian: a walker with its state, destination and the tags the pedestrian systems switch.
+        /// The pedestrian prefab: a walker of the collider radius and speeds, converted at run time
+        /// (EntityBakingType.Runtime) into the runtime pedestrian of the settings (PedestrianEntityBakingUtils), with the
+        /// city's general settings when the scene has them.
         /// </summary>
-        private Entity CreatePrefab(EntityManager entityManager)
+        private Entity CreatePrefab(EntityManager entityManager, Entity config)
         {
-            var prefab = entityManager.CreateEntity(
-                typeof(Prefab), typeof(LocalTransform), typeof(LocalToWorld), typeof(PedestrianMovementSettings), typeof(PedestrianCommonSettings),
-                typeof(DestinationComponent), typeof(DestinationDistanceComponent), typeof(StateComponent), typeof(NextStateComponent),
-                typeof(NavAgentComponent), typeof(NavAgentSteeringComponent), typeof(AliveTag), typeof(PooledEventTag), typeof(HasTargetTag),
-                typeof(IdleTag), typeof(ReachTargetTag), typeof(ProcessEnterDefaultNodeTag), typeof(CrosswalkIdleTag), typeof(HasSkinTag),
-                typeof(CollisionComponent), typeof(AntistuckActivateTag), typeof(AntistuckDeactivateTag), typeof(AntistuckDestinationComponent),
-                typeof(NpcTag), typeof(HealthComponent), typeof(ProcessHitReactionTag), typeof(CopyTransformToGameObject),
-                typeof(HasCollisionTag), typeof(CircleColliderComponent), typeof(UpdateNavTargetTag), typeof(EnabledNavigationTag),
-                typeof(AnimationStateComponent), typeof(UpdateCustomAnimationTag), typeof(ExitCustomAnimationTag));
-
-            entityManager.SetComponentData(prefab, new PedestrianMovementSettings { WalkingValue = walkingSpeed, RunningValue = runningSpeed, RotationSpeed = rotationSpeed });
-            entityManager.SetComponentEnabled<PooledEventTag>(prefab, false);
-            entityManager.SetComponentEnabled<IdleTag>(prefab, false);
-            entityManager.SetComponentEnabled<ReachTargetTag>(prefab, false);
-            entityManager.SetComponentEnabled<ProcessEnterDefaultNodeTag>(prefab, false);
-            entityManager.SetComponentEnabled<CrosswalkIdleTag>(prefab, false);
-            entityManager.SetComponentEnabled<HasSkinTag>(prefab, false);
-            entityManager.SetComponentEnabled<AntistuckActivateTag>(prefab, false);
-            entityManager.SetComponentEnabled<AntistuckDeactivateTag>(prefab, false);
-            entityManager.SetComponentEnabled<ProcessHitReactionTag>(prefab, false);
-            entityManager.SetComponentEnabled<CopyTransformToGameObject>(prefab, false);
-            entityManager.SetComponentEnabled<HasCollisionTag>(prefab, false);
+            var prefab = entityManager.CreateEntity(typeof(Prefab), typeof(LocalTransform), typeof(StateComponent), typeof(CircleColliderComponent), typeof(PedestrianMovementSettings));
             entityManager.SetComponentData(prefab, new CircleColliderComponent { Radius = colliderRadius });
-            entityManager.SetComponentEnabled<UpdateNavTargetTag>(prefab, false);
-            entityManager.SetComponentEnabled<EnabledNavigationTag>(prefab, false);
-            entityManager.SetComponentEnabled<UpdateCustomAnimationTag>(prefab, false);
-            entityManager.SetComponentEnabled<ExitCustomAnimationTag>(prefab, false);
+            entityManager.SetComponentData(prefab, new PedestrianMovementSettings { WalkingValue = walkingSpeed, RunningValue = runningSpeed, RotationSpeed = rotationSpeed });
 
-            if (triggerSupport)
-            {
-                entityManager.AddComponent<TriggerConsumerTag>(prefab);
-            }
-
-            if (benchSystemSupport)
-            {
-                entityManager.AddComponent<SeatAchievedTargetTag>(prefab);
-                entityManager.AddComponent<BenchWaitForExitTag>(prefab);
-                entityManager.SetComponentEnabled<SeatAchievedTargetTag>(prefab, false);
-                entityManager.SetComponentEnabled<BenchWaitForExitTag>(prefab, false);
-            }
-
-            if (invokeSpawnEvent)
-            {
-                entityManager.AddComponent<SpawnEventTag>(prefab);
-                entityManager.SetComponentEnabled<SpawnEventTag>(prefab, false);
-            }
+            entityManager.CreateEntityQuery(typeof(GeneralCoreSettingsDataReference)).TryGetSingleton<GeneralCoreSettingsDataReference>(out var generalCoreSettings);
+            entityManager.CreateEntityQuery(typeof(CommonGeneralSettingsReference)).TryGetSingleton<CommonGeneralSettingsReference>(out var commonGeneralSettings);
+            var commandBuffer = new EntityCommandBuffer(Allocator.Temp);
+            PedestrianEntityBakingUtils.Bake(ref commandBuffer, ref entityManager, prefab, entityManager.GetComponentData<MiscConversionSettingsReference>(config), generalCoreSettings, commonGeneralSettings,
+                entityManager.GetComponentData<PedestrianGeneralSettingsReference>(config), entityManager.GetComponentData<PedestrianSettingsReference>(config));
+            commandBuffer.Playback(entityManager);
+            commandBuffer.Dispose();
 
             // As the baked pedestrians (PedestrianSystems): with the trigger node config activated, they raise trigger node events.
             var triggerNodeConfigQuery = entityManager.CreateEntityQuery(ComponentType.ReadOnly<TriggerNodeConfigReference>());

@@ -172,20 +172,26 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 miscConversionSettings = builder.CreateBlobAssetReference<MiscConversionSettings>(Allocator.Persistent);
             }
 
+            // Pedestrians baked in the sub-scene (PedestrianSettingsAuthoring) come with their prefabs and settings.
+            var bakedPrefabs = entityManager.CreateEntityQuery(typeof(PedestrianEntityPrefabContainer)).CalculateEntityCount() > 0;
             var config = entityManager.CreateEntity();
             entityManager.AddComponentData(config, new PedestrianSpawnSettingsReference { Config = spawnSettings });
-            entityManager.AddComponentData(config, new PedestrianSettingsReference { Config = pedestrianSettings });
-            entityManager.AddComponentData(config, new DestinationConfigReference { Config = destinationConfig });
-            entityManager.AddComponentData(config, new PedestrianGeneralSettingsReference { Config = generalSettings });
             entityManager.AddComponentData(config, new AntistuckConfigReference { Config = antistuckConfig });
             entityManager.AddComponentData(config, new NavAgentConfigReference { Config = navAgentConfig });
             entityManager.AddComponentData(config, new TalkSpawnSettingsReference { Config = talkSpawnSettings });
             entityManager.AddComponentData(config, new TriggerConfigReference { Config = triggerConfig });
             entityManager.AddComponentData(config, new BenchConfigReference { Config = benchConfig });
-            entityManager.AddComponentData(config, new MiscConversionSettingsReference { Config = miscConversionSettings });
             entityManager.AddComponentData(config, new CommonStateData { IdleStates = ActionState.Idle | ActionState.WaitForGreenLight | ActionState.Sitting });
-            var prefab = CreatePrefab(entityManager, config);
-            entityManager.AddBuffer<PedestrianEntityPrefabContainer>(config).Add(new PedestrianEntityPrefabContainer { PrefabEntity = prefab });
+
+            if (!bakedPrefabs)
+            {
+                entityManager.AddComponentData(config, new PedestrianSettingsReference { Config = pedestrianSettings });
+                entityManager.AddComponentData(config, new DestinationConfigReference { Config = destinationConfig });
+                entityManager.AddComponentData(config, new PedestrianGeneralSettingsReference { Config = generalSettings });
+                entityManager.AddComponentData(config, new MiscConversionSettingsReference { Config = miscConversionSettings });
+                var prefab = CreatePrefab(entityManager, config);
+                entityManager.AddBuffer<PedestrianEntityPrefabContainer>(config).Add(new PedestrianEntityPrefabContainer { PrefabEntity = prefab });
+            }
 
             Bind(entityManager, ActionState.Idle, MovementState.Idle);
             Bind(entityManager, ActionState.WaitForGreenLight, MovementState.Idle);

@@ -6,6 +6,8 @@ using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Hybrid.Core;
 using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Pedestrian;
+using Rentanix.DotsCity.Simulation.Pedestrian.Authoring;
+using Unity.Scenes;
 using Rentanix.DotsCity.Simulation.Pedestrian.State;
 using AnimationState = Rentanix.DotsCity.Simulation.Pedestrian.AnimationState;
 using Rentanix.Gameplay.Road;
@@ -86,6 +88,43 @@ namespace DotsCity.Tests.Pedestrian
                 Assert.False(manager.IsComponentEnabled<HybridShapeTag>(prefab));
                 Assert.Equal(EntityWorldType.PureEntity, manager.GetSharedComponent<WorldEntitySharedType>(prefab).EntityWorldType);
             }
+        }
+
+        [Fact]
+        public void PedestrianPrefabsOfTheSubSceneAreBakedWithTheirComponentsAndTriggerNodeSupportAndSpawned()
+        {
+            using var city = new CityWorld();
+            var manager = city.EntityManager;
+            var prefab = new GameObject("Pedestrian Prefab");
+            prefab.AddComponent<PedestrianAuthoring>();
+            var prefabData = ScriptableObject.CreateInstance<PedestrianPrefabEntityData>();
+            RoadScene.SetField(prefabData, "pedestrianEntityPrefabData", new PedestrianPrefabEntityData.PedestrianEntityPrefabDataDictionary { ["City"] = new PedestrianPrefabEntityData.PrefabList { List = { prefab.GetComponent<PedestrianAuthoring>() } } });
+            CityWorld.Add<SubScene>("EntitySubScene", subScene =>
+            {
+                new GameObject("General Settings").AddComponent<Rentanix.DotsCity.Simulation.Config.CommonGeneralSettingsAuthoring>().transform.SetParent(subScene.Content, false);
+                var triggerNodes = new GameObject("Trigger Node Config").AddComponent<Rentanix.DotsCity.Events.Authoring.TriggerNodeConfigAuthoring>();
+                RoadScene.SetField(triggerNodes, "isActivated", true);
+                triggerNodes.transform.SetParent(subScene.Content, false);
+                var settings = new GameObject("Pedestrian Settings").AddComponent<PedestrianSettingsAuthoring>();
+                RoadScene.SetField(settings, "prefabData", prefabData);
+                RoadScene.SetField(settings, "invokeSpawnEvent", true);
+                settings.transform.SetParent(subScene.Content, false);
+            });
+            CityWorld.Add<PedestrianInitializer>("Pedestrians", p => p.MinPedestrianCount = 3);
+            CityWorld.Add<Rentanix.DotsCity.Core.Bootstrap.SceneBootstrapBase>("Bootstrap");
+            RoadScene.Build().generator.CreateRoads(Road.RoadGenerationTests.City());
+            city.Frames(60);
+
+            var baked = manager.CreateEntityQuery(typeof(PedestrianEntityPrefabContainer)).GetSingletonBuffer<PedestrianEntityPrefabContainer>()[0].PrefabEntity;
+            Assert.True(manager.HasComponent<Prefab>(baked));
+            Assert.False(manager.HasComponent<Rentanix.DotsCity.Simulation.Pedestrian.Components.Data.BakingTag>(baked));
+            Assert.False(manager.HasComponent<PedestrianEntityEditorBakingTag>(baked));
+            Assert.True(manager.HasComponent<DestinationComponent>(baked) && manager.HasComponent<TriggerConsumerTag>(baked));
+            Assert.False(manager.IsComponentEnabled<Rentanix.DotsCity.Events.TriggerNodeTag>(baked));
+            Assert.False(manager.IsComponentEnabled<SpawnEventTag>(baked));
+            Assert.False(manager.HasComponent<PostReachEventTag>(baked));
+            Assert.Equal(3, All<PedestrianMovementSettings>(city).Length);
+            Assert.All(All<PedestrianMovementSettings>(city), p => Assert.Equal(0.3f, Get<CircleColliderComponent>(city, p).Radius));
         }
 
         [Fact]

@@ -1,6 +1,5 @@
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Core.Authoring;
-using System;
 using System.Collections.Generic;
 using Unity.Collections;
 using Unity.Entities;
@@ -10,9 +9,9 @@ namespace Rentanix.DotsCity.Simulation.Road.Authoring
     /// <summary>
     /// Completes the baked lane nodes of the scene traffic nodes: a merged node takes its
     /// partner's lanes crosswise; lanes get their crossroad index, the light of their node (right
-    /// lanes) and the cull components, whose start state the cull state baking sets. Then every path gets its global index in scope order, is
-    /// listed in its source lane's PathConnectionElement buffer and goes into the baked path graph
-    /// (PathGraphReference), which PathGraphSystem loads at run time.
+    /// lanes) and the cull components, whose start state the cull state baking sets. Then every
+    /// path gets its global index in scope order and is listed in its source lane's
+    /// PathConnectionElement buffer; TrafficPathConversionSystem bakes the paths themselves.
     /// </summary>
     [WorldSystemFilter(WorldSystemFilterFlags.BakingSystem)]
     [UpdateInGroup(typeof(BakingSystemGroup))]
@@ -112,22 +111,10 @@ namespace Rentanix.DotsCity.Simulation.Road.Authoring
 
         private void AddPaths(Dictionary<int, Entity> scopes)
         {
-            var builder = new BlobBuilder(Allocator.Temp);
-            ref var graph = ref builder.ConstructRoot<PathBlobDataGraph>();
-            var pathCount = 0;
-
-            foreach (var scope in SystemAPI.Query<TrafficNodeScopeBakingData>())
-            {
-                pathCount += scope.Paths.Length;
-            }
-
-            var paths = builder.Allocate(ref graph.Paths, pathCount);
             var globalPathIndex = 0;
 
             foreach (var scope in SystemAPI.Query<TrafficNodeScopeBakingData>())
             {
-                var options = EntityManager.GetComponentData<CrossroadBakingData>(scope.CrossroadEntity).TrafficNodeScopes.Length != 2 ? PathOptions.EnterOfCrossroad : PathOptions.None;
-
                 for (int i = 0; i < scope.Paths.Length; i++)
                 {
                     var path = scope.Paths[i];
@@ -138,25 +125,9 @@ namespace Rentanix.DotsCity.Simulation.Road.Authoring
 
                     EntityManager.GetBuffer<PathConnectionElement>(source).Add(new PathConnectionElement { GlobalPathIndex = globalPathIndex, ConnectedNodeEntity = connected });
                     InstanceIdToGlobalIndexPathMap[path.InstanceId] = globalPathIndex;
-
-                    ref var pathData = ref paths[globalPathIndex];
-                    pathData.Options = options;
-                    pathData.ParallelKey = HashCode.Combine(scope.TrafficNodeInstanceId, external, path.ConnectedNodeInstanceId) | 1;
-                    pathData.LaneIndex = path.LaneIndex;
-                    var routeNodes = builder.Allocate(ref pathData.RouteNodes, path.MaxPathWaypointIndex - path.MinPathWaypointIndex);
-
-                    for (int j = 0; j < routeNodes.Length; j++)
-                    {
-                        routeNodes[j] = scope.RouteNodes[path.MinPathWaypointIndex + j];
-                    }
-
                     globalPathIndex++;
                 }
             }
-
-            var graphEntity = EntityManager.CreateEntity();
-            EntityManager.AddComponentData(graphEntity, new PathGraphReference { Graph = builder.CreateBlobAssetReference<PathBlobDataGraph>(Allocator.Persistent) });
-            builder.Dispose();
         }
     }
 }

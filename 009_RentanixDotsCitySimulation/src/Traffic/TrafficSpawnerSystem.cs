@@ -10,7 +10,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 {
     /// <summary>
     /// Spawns the traffic cars: once the road graph has paths, MaxCarsCount cars spread over the
-    /// lanes leaving spawn-available lane nodes, MinSpawnCarDistance apart on a lane (the first
+    /// lanes leaving spawn-available lane nodes that no car overlaps, MinSpawnCarDistance apart on a lane (the first
     /// car of every lane before the second of any); later cars through AddCars and Spawn. With random driver
     /// behaviour configured, each car gets its driver profile rolled by TrafficBehaviorInitSystem.
     /// </summary>
@@ -98,7 +98,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                     var node = resolver.TryToGetSourceNode(path);
 
                     if (graph.GetPathData(path).PathIndex < 0 || distance >= graph.GetPathData(path).PathLength
-                        || !EntityManager.HasComponent<TrafficNodeSettingsComponent>(node) || !EntityManager.GetComponentData<TrafficNodeSettingsComponent>(node).IsAvailableForSpawn)
+                        || !EntityManager.HasComponent<TrafficNodeSettingsComponent>(node) || !EntityManager.GetComponentData<TrafficNodeSettingsComponent>(node).IsAvailableForSpawn
+                        || EntityManager.HasComponent<TrafficNodeAvailableComponent>(node) && !EntityManager.GetComponentData<TrafficNodeAvailableComponent>(node).IsAvailable)
                     {
                         continue;
                     }

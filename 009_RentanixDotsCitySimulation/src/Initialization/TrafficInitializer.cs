@@ -18,7 +18,7 @@ namespace Rentanix.DotsCity.Simulation.Initialization
     /// with random behaviour on), culling of cars stuck too long (with the anti-stuck config), box
     /// casts for obstacles (with the raycast config),
     /// movement and the choice of the next path; the trains' speed and their movement through their
-    /// rigidbodies; public vehicles at their stations and the clean-up of public routes and stations;
+    /// rigidbodies; public vehicles spawned on their routes, following them, at their stations, and the clean-up of public routes and stations;
     /// the run-time conversion of the car prefabs (when the traffic settings ask for it), the wheels'
     /// spin, steering and culling, the hulls from the scene's car pool and the mono-physics sync.
     /// </summary>
@@ -82,6 +82,14 @@ namespace Rentanix.DotsCity.Simulation.Initialization
 
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainSpeedSystem, TrafficFixedUpdateGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainMonoMovementSystem, BeforePhysXFixedStepGroup>();
+
+            // Public vehicles are spawned and follow their routes when the sub-scene holds public routes.
+            if (World.DefaultGameObjectInjectionWorld.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<TrafficPublicRouteSettings>()).CalculateEntityCount() > 0)
+            {
+                DefaultWorldUtils.CreateAndAddSystemManaged<TrafficPublicSpawnerSystem, SpawnerGroup>();
+                RegisterFixedRouteSystems();
+            }
+
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicStationSystem, TrafficProcessNodeGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicRouteCleanerSystem, CleanupGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPublicStationCleanupSystem, CleanupGroup>();

@@ -27,6 +27,7 @@ namespace DotsCity.Player
         private bool traffic;
         private bool pedestrians;
         private bool bakedRoads;
+        private bool publicTransport;
         private System.Collections.Generic.List<string[]> pedestrianNodes;
         private GameTrafficRun game;
         private Rentanix.DotsCity.Core.Sound.BuiltInSoundService sound;
@@ -57,13 +58,14 @@ namespace DotsCity.Player
             {
                 BuildSubScene(subScene.Content);
                 if (options.Baked) BakedRoadScene.BuildSubScene(subScene, RoadScene.Read(System.IO.File.OpenText(options.Roads), out var laneCount), laneCount);
-                if (options.Traffic > 0) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
+                if (options.Traffic > 0 || options.Public) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
+                if (options.Public) PublicScene.BuildSubScene(subScene.Content);
                 if (options.Sound) SoundScene.BuildSubScene(subScene.Content);
                 if (options.Sound) triggerNodeConfig = LevelScene.BuildSubScene(subScene.Content);
             });
             if (options.Sound) sound = SoundScene.AddSoundService();
             if (options.Sound) LevelScene.AddToScene(triggerNodeConfig, output);
-            if (options.Traffic > 0)
+            if (options.Traffic > 0 || options.Public)
             {
                 var carPool = TrafficScene.CarPool();
                 AddInactive<TrafficInitializer>("Traffic Initializer", initializer => initializer.TrafficCarPoolGlobal = carPool);
@@ -74,6 +76,7 @@ namespace DotsCity.Player
             traffic = options.Traffic > 0;
             if (traffic) game = new GameTrafficRun(output, options);
             pedestrians = options.Pedestrians > 0;
+            publicTransport = options.Public;
 
             PrintGroups();
 
@@ -162,6 +165,7 @@ namespace DotsCity.Player
                     if (traffic) TrafficScene.Print(output, World);
                     game?.Print();
                     if (pedestrians) PedestrianScene.Print(output, World);
+                    if (publicTransport) PublicScene.Print(output, World);
                     if (sound != null) SoundScene.Print(output, sound);
                     if (sound != null) LevelScene.Print(output, World);
                 }

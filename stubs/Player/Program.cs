@@ -31,13 +31,14 @@ namespace DotsCity.Player
 
     public sealed class PlayerOptions
     {
-        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--baked | --save-roads] [--traffic CARS [--density N] [--zone X,Y,Z,R] [--car-route X,Y,Z] [--vehicles FILE]] [--pedestrians N [--ped-nodes FILE]] [--astar] [--select traffic|pedestrians [--click FRAME:X,Y,Z|car|pedestrian]...]] [--sound] [--nordedex URL]";
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--baked [--public] | --save-roads] [--traffic CARS [--density N] [--zone X,Y,Z,R] [--car-route X,Y,Z] [--vehicles FILE]] [--pedestrians N [--ped-nodes FILE]] [--astar] [--select traffic|pedestrians [--click FRAME:X,Y,Z|car|pedestrian]...]] [--sound] [--nordedex URL]";
 
         public int Frames { get; private set; } = 300;
         public float FrameTime { get; private set; } = 1f / 60f;
         public string Roads { get; private set; }
         public bool SaveRoads { get; private set; }
         public bool Baked { get; private set; }
+        public bool Public { get; private set; }
         public int Traffic { get; private set; }
         public int Pedestrians { get; private set; }
         public Vector3? CarRoute { get; private set; }
@@ -117,6 +118,9 @@ namespace DotsCity.Player
                     case "--save-roads":
                         options.SaveRoads = true;
                         break;
+                    case "--public":
+                        options.Public = true;
+                        break;
                     case "--baked":
                         options.Baked = true;
                         break;
@@ -139,7 +143,7 @@ namespace DotsCity.Player
                 return null;
             }
 
-            return (options.PedestrianNodes != null && options.Pedestrians == 0) || ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0 || options.Astar || options.Baked) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) || (options.Baked && options.SaveRoads) ? null : options;
+            return (options.Public && !options.Baked) || (options.PedestrianNodes != null && options.Pedestrians == 0) || ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0 || options.Astar || options.Baked) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) || (options.Baked && options.SaveRoads) ? null : options;
         }
 
         private static bool TryParsePoint(string value, out Vector3 point)

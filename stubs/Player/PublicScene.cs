@@ -23,7 +23,8 @@ namespace DotsCity.Player
         private const float JoinDistance = 0.5f;
 
         /// <summary>
-        /// Beside the baked roads under the sub-scene's content: the rail config, a bus line along the
+        /// Beside the baked roads under the sub-scene's content: no culling (every lane node counts as in view, so public
+        /// vehicles may spawn on any), a bus line along the
         /// lanes that follow each other from the first road's lane, a tram line on rails along another
         /// lane, and a traffic area at the first crossroad, its lane nodes the enter nodes and the lane
         /// nodes of the roads leading to it the queue nodes.
@@ -32,7 +33,7 @@ namespace DotsCity.Player
         {
             var config = new GameObject("Public Transport Config");
             config.transform.SetParent(content, false);
-            config.AddComponent<TrafficRailConfigAuthoring>();
+            content.GetComponentsInChildren<Rentanix.DotsCity.Core.CullSystemConfigAuthoring>(true)[0].HasCull = false;
 
             var paths = content.GetComponentsInChildren<Path>(true).Where(p => p.WayPoints.Count > 1).ToList();
             var bus = Line(content, "Bus Line", TrafficPublicType.Bus, Chain(paths, paths.First()));

@@ -11,18 +11,18 @@ namespace Rentanix.DotsCity.Simulation.Road.Authoring
 {
     [WorldSystemFilter(WorldSystemFilterFlags.BakingSystem)]
     [UpdateInGroup(typeof(BakingSystemGroup))]
-    [UpdateAfter(typeof(TrafficPathConversionSystem))]
+    [UpdateAfter(typeof(TrafficNodeConversionSystem))]
     [RequireMatchingQueriesForUpdate]
     public partial class TrafficPublicRouteConversionSystem : SystemBase
     {
         TrafficNodeConversionSystem trafficNodeConversionSystem;
-        TrafficPathConversionSystem trafficPathConversionSystem;
+        TrafficNodeConversionSystem trafficPathConversionSystem;
 
         protected override void OnCreate()
         {
             base.OnCreate();
             trafficNodeConversionSystem = World.GetExistingSystemManaged<TrafficNodeConversionSystem>();
-            trafficPathConversionSystem = World.GetExistingSystemManaged<TrafficPathConversionSystem>();
+            trafficPathConversionSystem = World.GetExistingSystemManaged<TrafficNodeConversionSystem>();
         }
 
         protected override void OnUpdate()

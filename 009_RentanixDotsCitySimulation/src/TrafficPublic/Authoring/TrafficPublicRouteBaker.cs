@@ -67,12 +67,12 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic.Authoring
                 switch (nodeType)
                 {
                     case TrafficRoute.NodeType.Default:
-                        position = path.WayPoints[0].transform.position;
+                        position = path.WayPoints[0];
                         initRotation = true;
 
                         break;
                     case TrafficRoute.NodeType.StartTransition:
-                        position = path.WayPoints[0].transform.position;
+                        position = path.WayPoints[0];
 
                         targetPoint = route.GetSourceTransitionPoint(path, true);
 

@@ -26,6 +26,35 @@ namespace Rentanix.Gameplay.Road
         public PathRoadType PathRoadType;
         public PathConnectionType PathConnectionType;
 
+        /// <summary>
+        /// The traffic node the path leaves, which holds it.
+        /// </summary>
+        public TrafficNode SourceTrafficNode => GetComponentInParent<TrafficNode>(true);
+
+        /// <summary>
+        /// The index of the waypoint a car at point heads for: the end of the path segment nearest to it.
+        /// </summary>
+        public int GetTargetWaypointIndexByPoint(Vector3 point)
+        {
+            var target = 1;
+            var nearest = float.MaxValue;
+
+            for (int i = 1; i < WayPoints.Count; i++)
+            {
+                var segment = WayPoints[i] - WayPoints[i - 1];
+                var t = Mathf.Clamp01(Vector3.Dot(point - WayPoints[i - 1], segment) / Mathf.Max(segment.sqrMagnitude, 1e-6f));
+                var distance = Vector3.Distance(point, WayPoints[i - 1] + segment * t);
+
+                if (distance < nearest)
+                {
+                    nearest = distance;
+                    target = i;
+                }
+            }
+
+            return target;
+        }
+
         public float PathLength
         {
             get

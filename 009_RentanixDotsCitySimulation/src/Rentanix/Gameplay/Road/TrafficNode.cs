@@ -229,6 +229,14 @@ namespace Rentanix.Gameplay.Road
             return node == CrosswalkNodeRight ? 0 : node == CrosswalkNodeLeft ? 1 : -1;
         }
 
+        /// <summary>
+        /// Whether the path leaves the node on its own side (Paths), not the external one.
+        /// </summary>
+        public bool HasPath(Path path)
+        {
+            return Paths.Contains(path);
+        }
+
         private bool HasPath(int laneIndex, bool external)
         {
             foreach (var path in external ? ExternalPaths : Paths)

@@ -71,7 +71,13 @@ namespace DotsCity.Player
                 AddInactive<TrafficInitializer>("Traffic Initializer", initializer => initializer.TrafficCarPoolGlobal = carPool);
             }
 
-            if (options.Pedestrians > 0) AddInactive<PedestrianInitializer>("Pedestrian Initializer", initializer => initializer.MinPedestrianCount = options.Pedestrians);
+            var skins = options.PedestrianNodes != null ? PedestrianNodesScene.AddSkins() : default;
+            if (options.Pedestrians > 0) AddInactive<PedestrianInitializer>("Pedestrian Initializer", initializer =>
+            {
+                initializer.MinPedestrianCount = options.Pedestrians;
+                if (skins.factory != null) RoadScene.SetField(initializer, "pedestrianSkinFactory", skins.factory);
+                if (skins.preset != null) RoadScene.SetField(initializer, "animatorDataPreset", skins.preset);
+            });
             AddInactive<SceneBootstrapBase>("Bootstrap", null);
             traffic = options.Traffic > 0;
             if (traffic) game = new GameTrafficRun(output, options);

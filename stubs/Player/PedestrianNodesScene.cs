@@ -4,7 +4,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using Rentanix.DotsCity.Simulation.Factory.Pedestrian;
 using Rentanix.DotsCity.Simulation.Pedestrian;
+using Rentanix.DotsCity.Simulation.Pedestrian.State;
 using Rentanix.Gameplay.Road;
 using Unity.Collections;
 using Unity.Entities;
@@ -31,6 +33,28 @@ namespace DotsCity.Player
             }
 
             return lines;
+        }
+
+        /// <summary>
+        /// The pedestrians' hybrid skin as the scene holds it: a skin factory with one pooled skin (an Animator and its
+        /// entity ref) and the animator data preset of its Animator states (idle, walk, run on layer 0, talk on layer 1).
+        /// </summary>
+        public static (PedestrianSkinFactory factory, AnimatorDataPreset preset) AddSkins()
+        {
+            var skin = new UnityEngine.GameObject("Pedestrian Skin");
+            skin.AddComponent<PedestrianEntityRef>();
+            skin.AddComponent<UnityEngine.Animator>();
+            skin.SetActive(false);
+            var factory = CityPlayer.AddInactive<PedestrianSkinFactory>("Pedestrian Skin Factory", f => RoadScene.SetField(f, "skins", new List<UnityEngine.GameObject> { skin }));
+            var preset = UnityEngine.ScriptableObject.CreateInstance<AnimatorDataPreset>();
+            preset.MovementAnimationBinding.Add(MovementState.Idle, AnimationState.Idle);
+            preset.MovementAnimationBinding.Add(MovementState.Walking, AnimationState.Walking);
+            preset.MovementAnimationBinding.Add(MovementState.Running, AnimationState.Running);
+            preset.LegacyAnimationData.Add(AnimationState.Idle, new LegacyAnimationData { StateName = "Idle" });
+            preset.LegacyAnimationData.Add(AnimationState.Walking, new LegacyAnimationData { StateName = "Walk" });
+            preset.LegacyAnimationData.Add(AnimationState.Running, new LegacyAnimationData { StateName = "Run" });
+            preset.LegacyAnimationData.Add(AnimationState.Talking, new LegacyAnimationData { StateName = "Talk", Layer = 1 });
+            return (factory, preset);
         }
 
         /// <summary>Places the nodes once the roads have their pedestrian nodes; false until then.</summary>

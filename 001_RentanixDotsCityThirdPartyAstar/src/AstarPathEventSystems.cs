@@ -107,11 +107,11 @@ namespace Rentanix.DotsCity.ThirdParty.Astar
             trafficFixedRouteComponent.RouteLength = fixedRouteNodeElements.Length;
 
             // Element 0 is the node the vehicle is already heading to, so the next target is
-            // element 1. With a single node the destination is left unchanged.
+            // element 1, over element 0's path. With a single node the destination is left unchanged.
             if (fixedRouteNodeElements.Length > 1)
             {
                 routeDestinationComponent.NextDestinationNode = fixedRouteNodeElements[1].TrafficNodeEntity;
-                routeDestinationComponent.NextGlobalPathIndex = fixedRouteNodeElements[1].PathKey;
+                routeDestinationComponent.NextGlobalPathIndex = fixedRouteNodeElements[0].PathKey;
             }
 
             // The components are read by value above, so they must be written back or the changes

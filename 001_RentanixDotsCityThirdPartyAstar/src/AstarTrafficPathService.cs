@@ -131,6 +131,8 @@ namespace Rentanix.DotsCity.ThirdParty.Astar
 
         private void Initialize()
         {
+            Simulation.Initialization.TrafficInitializer.RegisterFixedRouteSystems();
+
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficPathfindingAchieveSystem, Simulation.TrafficProcessNodeGroup>(false);
 
             DefaultWorldUtils.CreateAndAddSystemManaged<TrafficCustomPathEventInvokerSystem, BeforeDestroyGroup>(false).OnStateUpdated += RaiseStatusUpdate;

@@ -121,7 +121,9 @@ namespace DotsCity.Player
                     ? TrafficPaths.GetPathBuffer(entity).ToArray().Select(n => $"{n.TrafficNodeEntity.Index} {(Vector3)n.Position}{(n.PathKey >= 0 ? $" path {n.PathKey}" : "")}")
                     : PedestrianPaths.GetPathBuffer(entity).ToArray().Select(n => $"{n.Entity.Index} {(Vector3)world.EntityManager.GetComponentData<LocalTransform>(n.Entity).Position}");
                 output.WriteLine("  route: " + string.Join(" -> ", nodes));
-                (agent == "car" ? (EntityCustomPathServiceBase)TrafficPaths : PedestrianPaths).StartPath(entity);
+                // A car drives its route once found (its service's StartPath only reports Complete);
+                // a pedestrian walks it once started.
+                if (agent == "pedestrian") PedestrianPaths.StartPath(entity);
             }
         }
 

@@ -133,8 +133,11 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
                     trafficFixedRouteComponent.RouteNodeIndex = index = (index + 1) % length;
                 }
 
-                var hasNext = loop || index + 1 < length - 1;
-                var next = (index + 1) % length;
+                // A route that begins at the node the car heads to (A*) leaves the car's lane out:
+                // at its end the car takes the path of that first node.
+                var entering = RuntimePathDataRef.TryToGetConnectedNode(trafficPathComponent.CurrentGlobalPathIndex) == route[index].TrafficNodeEntity;
+                var hasNext = entering || loop || index + 1 < length - 1;
+                var next = entering ? index : (index + 1) % length;
 
                 var nodes = Graph.GetRouteNodes(trafficPathComponent.CurrentGlobalPathIndex);
                 var atPathEnd = trafficPathComponent.LocalPathNodeIndex >= nodes.Length - 1 && math.distancesq(localTransform.Position, trafficPathComponent.DestinationWayPoint) < 0.01f;

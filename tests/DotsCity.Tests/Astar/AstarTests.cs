@@ -147,9 +147,9 @@ namespace DotsCity.Tests.Astar
         }
     
         [Fact]
-        public void ACarIsRoutedOverTheLaneGraphFromTheNodeItHeadsToAndReportsItsStatusesToItsService()
+        public void ACarIsRoutedOverTheLaneGraphFromTheNodeItHeadsToDrivesItAndReportsItsStatusesToItsService()
         {
-            using var traffic = new Traffic.TrafficTests.TrafficCity(1, RoadGenerationTests.City(), pedestrians: true);
+            using var traffic = new Traffic.TrafficTests.TrafficCity(1, RoadGenerationTests.City(), pedestrians: true, configs: go => go.AddComponent<TrafficChangeLaneConfigAuthoring>());
             var astar = AstarScene.Build(traffic.Manager, false);
             RoadGenerationTests.FramesUntil(traffic.City, () => All<PedestrianMovementSettings>(traffic.City).Length > 0);
             var car = traffic.Cars.Single();
@@ -175,6 +175,21 @@ namespace DotsCity.Tests.Astar
             Assert.All(route.Zip(route.Skip(1)), step => Assert.Contains(new PathConnectionElement { GlobalPathIndex = step.First.PathKey, ConnectedNodeEntity = step.Second.TrafficNodeEntity }, manager.GetBuffer<PathConnectionElement>(step.First.TrafficNodeEntity).ToArray()));
             Assert.Equal(route.Length, traffic.Get<TrafficFixedRouteComponent>(car).RouteLength);
             Assert.Equal(route[1].TrafficNodeEntity, destination.NextDestinationNode);
+            Assert.Equal(route[0].PathKey, destination.NextGlobalPathIndex);
+
+            // The car then drives the route's paths node by node and stops at its last node.
+            var paths = new List<int>();
+
+            for (int frame = 0; frame < 3000 && statuses.Count < 3; frame++)
+            {
+                traffic.City.Frames(1, 1f / 30f);
+                var path = traffic.Get<TrafficPathComponent>(car).CurrentGlobalPathIndex;
+                if (paths.Count == 0 || paths[^1] != path) paths.Add(path);
+            }
+
+            Assert.Equal(new[] { PathStatus.Running, PathStatus.PathFound, PathStatus.Complete }, statuses);
+            Assert.Equal(route.SkipLast(1).Select(n => n.PathKey), paths.Skip(1));
+            Assert.True(math.distance(route[^1].Position, traffic.Get<LocalTransform>(car).Position) < 1f);
         }
     
         [Fact]

@@ -26,6 +26,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         public static void InitTalkState(ref EntityCommandBuffer commandBuffer, Entity pedestrian, float talkEndTime)
         {
             commandBuffer.AddComponent(pedestrian, new TalkComponent { StopTalkingTime = talkEndTime });
+            commandBuffer.AddComponent<CustomAnimatorStateTag>(pedestrian);
             commandBuffer.SetComponent(pedestrian, new NextStateComponent(ActionState.Idle));
             commandBuffer.SetComponentEnabled<IdleTag>(pedestrian, true);
         }

@@ -338,7 +338,7 @@ namespace DotsCity.Tests.Pedestrian
             {
                 Assert.True(math.distance(new float3(30, 0, 16), Get<LocalTransform>(city, p).Position) < 5);
                 Assert.Equal(ActionState.Idle, Get<StateComponent>(city, p).ActionState);
-                Assert.True(manager.HasComponent<TalkAreaComponent>(p));
+                Assert.True(manager.HasComponent<TalkAreaComponent>(p) && manager.HasComponent<CustomAnimatorStateTag>(p));
                 Assert.True(manager.IsComponentEnabled<UpdateCustomAnimationTag>(p));
                 Assert.Equal(AnimationState.Talking, Get<AnimationStateComponent>(city, p).NewAnimationState);
             });
@@ -351,7 +351,7 @@ namespace DotsCity.Tests.Pedestrian
             Assert.All(talkers, p =>
             {
                 Assert.False(manager.HasComponent<TalkComponent>(p));
-                Assert.False(manager.HasComponent<TalkAreaComponent>(p));
+                Assert.False(manager.HasComponent<TalkAreaComponent>(p) || manager.HasComponent<CustomAnimatorStateTag>(p));
                 Assert.Equal(ActionState.MovingToNextTargetPoint, Get<StateComponent>(city, p).ActionState);
                 Assert.Equal(roadNode, Get<DestinationComponent>(city, p).DestinationNode);
             });

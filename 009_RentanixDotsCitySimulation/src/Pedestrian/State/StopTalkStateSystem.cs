@@ -3,8 +3,8 @@ using Unity.Entities;
 namespace Rentanix.DotsCity.Simulation.Pedestrian.State
 {
     /// <summary>
-    /// Ends talking once its stop time has come: the pedestrian leaves its custom talking animation and walks on to
-    /// its destination.
+    /// Ends talking once its stop time has come: the pedestrian leaves its custom talking animation (its movement drives
+    /// its animator again) and walks on to its destination.
     /// </summary>
     [UpdateInGroup(typeof(MainThreadEventGroup))]
     [DisableAutoCreation]
@@ -29,6 +29,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.State
 
                 nextState.ValueRW.TryToSetNextState(ActionState.MovingToNextTargetPoint);
                 commandBuffer.RemoveComponent<TalkComponent>(entity);
+                commandBuffer.RemoveComponent<CustomAnimatorStateTag>(entity);
                 commandBuffer.SetComponentEnabled<ExitCustomAnimationTag>(entity, true);
             }
         }

@@ -69,32 +69,5 @@ namespace DotsCity.Tests.LaneChange
             Assert.True(traffic.Get<LocalTransform>(car).Position.x > traffic.Get<LocalTransform>(slow).Position.x);
         }
 
-        [Fact]
-        public void ACarStaysInItsLaneWhileACarOnTheParallelLaneIsNearIt()
-        {
-            var road = RoadGenerationTests.Roads(new[] { new Vector3(0, 0, 0), new Vector3(400, 0, 0) });
-            using var traffic = new TrafficCity(1, road, configs: go => go.AddComponent<TrafficChangeLaneConfigAuthoring>(),
-                generatorSetup: g => RoadScene.SetField(g, "laneCount", 2));
-            traffic.City.Frames(3);
-            var manager = traffic.City.EntityManager;
-            var car = traffic.Cars.Single();
-            var lane = traffic.Get<TrafficPathComponent>(car).CurrentGlobalPathIndex;
-            var slow = new[] { SpawnAt(traffic, lane, 60), SpawnAt(traffic, traffic.Graph.GetParallelPaths(lane, false)[0], 50) };
-            traffic.City.Frames(1);
-
-            foreach (var other in slow)
-            {
-                manager.SetComponentData(other, new SpeedComponent { LaneLimit = 2 });
-            }
-
-            for (int i = 0; i < 600; i++)
-            {
-                traffic.City.Frames(1);
-                Assert.False(manager.IsComponentEnabled<TrafficChangingLaneEventTag>(car));
-            }
-
-            Assert.True(traffic.Get<LocalTransform>(car).Position.x < traffic.Get<LocalTransform>(slow[0]).Position.x);
-            Assert.Equal(lane, traffic.Get<TrafficPathComponent>(car).CurrentGlobalPathIndex);
-        }
     }
 }

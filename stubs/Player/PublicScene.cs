@@ -107,7 +107,8 @@ namespace DotsCity.Player
                 var route = entityManager.GetComponentData<TrafficFixedRouteLinkComponent>(vehicle).RouteEntity;
                 var type = entityManager.GetComponentData<TrafficPublicRouteSettings>(route).TrafficPublicType;
                 var station = entityManager.HasComponent<TrafficPublicIdleComponent>(vehicle) ? $"at station {entityManager.GetComponentData<TrafficPublicIdleComponent>(vehicle).NodeEntity.Index}" : "driving";
-                output.WriteLine($"  {type} {vehicle.Index} route node {entityManager.GetComponentData<TrafficFixedRouteComponent>(vehicle).RouteNodeIndex} {station}");
+                var position = (Vector3)entityManager.GetComponentData<Unity.Transforms.LocalTransform>(vehicle).Position;
+                output.WriteLine($"  {type} {vehicle.Index} route node {entityManager.GetComponentData<TrafficFixedRouteComponent>(vehicle).RouteNodeIndex} at {position} {entityManager.GetComponentData<SpeedComponent>(vehicle).Value * 3.6f:0} km/h {station}");
             }
 
             foreach (var train in All<TrainParentTag>(entityManager))

@@ -138,6 +138,7 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
                 EntityManager.AddComponentData(vehicle, new TrafficFixedRouteComponent { RouteEntity = routeSettings.RouteEntity, RouteNodeIndex = routeSettings.RouteNodeIndex, RouteLength = routeLength });
                 EntityManager.AddComponent<TrafficFixedRouteTag>(vehicle);
                 EntityManager.SetComponentEnabled<TrafficFixedRouteTag>(vehicle, true);
+                EntityManager.SetComponentEnabled<TrafficDefaultTag>(vehicle, false);
 
                 if (EntityManager.GetComponentData<TrafficPublicRouteSettings>(routeSettings.RouteEntity).TrafficPublicType == TrafficPublicType.Tram)
                 {

@@ -11,18 +11,18 @@ namespace Rentanix.DotsCity.Simulation.Road.Authoring
 {
     [WorldSystemFilter(WorldSystemFilterFlags.BakingSystem)]
     [UpdateInGroup(typeof(BakingSystemGroup))]
-    [UpdateAfter(typeof(TrafficNodeConversionSystem))]
+    [UpdateAfter(typeof(TrafficPathConversionSystem))]
     [RequireMatchingQueriesForUpdate]
     public partial class TrafficPublicRouteConversionSystem : SystemBase
     {
         TrafficNodeConversionSystem trafficNodeConversionSystem;
-        TrafficNodeConversionSystem trafficPathConversionSystem;
+        TrafficPathConversionSystem trafficPathConversionSystem;
 
         protected override void OnCreate()
         {
             base.OnCreate();
             trafficNodeConversionSystem = World.GetExistingSystemManaged<TrafficNodeConversionSystem>();
-            trafficPathConversionSystem = World.GetExistingSystemManaged<TrafficNodeConversionSystem>();
+            trafficPathConversionSystem = World.GetExistingSystemManaged<TrafficPathConversionSystem>();
         }
 
         protected override void OnUpdate()

@@ -1,0 +1,93 @@
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using DotsCity.Player;
+using Rentanix.DotsCity.Simulation.Road;
+using Rentanix.DotsCity.Simulation.Traffic;
+using Rentanix.DotsCity.Simulation.TrafficArea;
+using Rentanix.DotsCity.Simulation.TrafficPublic;
+using Unity.Collections;
+using Unity.Entities;
+using Xunit;
+
+namespace DotsCity.Tests.TrafficPublic
+{
+    public class PublicTransportTests
+    {
+        /// <summary>The Player's --roads FILE --baked --public scene on two crossing roads, run for frames.</summary>
+        private static CityPlayer Run(int frames, StringWriter output)
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, "0 -90,0,10 110,0,10\n16.7 10,0,-90 10,0,110\n");
+            var player = new CityPlayer(output);
+            var options = PlayerOptions.Parse(new[] { "--frames", frames.ToString(), "--roads", file, "--baked", "--public" });
+            player.Start(options);
+            player.Run(options.Frames, options.FrameTime);
+            File.Delete(file);
+            return player;
+        }
+
+        private static Entity[] All<T>(World world) => world.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).ToEntityArray(Allocator.Temp).ToArray();
+
+        [Fact]
+        public void BusesAreSpawnedOnTheirBakedLineUpToItsCountAndFollowItNodeByNode()
+        {
+            var output = new StringWriter();
+            using var player = Run(900, output);
+            var manager = player.World.EntityManager;
+            var bus = All<TrafficPublicRouteSettings>(player.World).Single(r => manager.GetComponentData<TrafficPublicRouteSettings>(r).TrafficPublicType == TrafficPublicType.Bus);
+            var route = manager.GetBuffer<FixedRouteNodeElement>(bus).AsNativeArray().ToArray();
+
+            Assert.Equal(3, route.Length);
+            Assert.All(route, node => Assert.True(manager.HasComponent<TrafficNodeSettingsComponent>(node.TrafficNodeEntity)));
+            Assert.Equal(route.Select(node => node.PathKey).Distinct().Count(), route.Length);
+            Assert.Equal(2, manager.GetComponentData<TrafficPublicRouteCapacityComponent>(bus).CurrentVehicleCount);
+            Assert.Matches(new Regex(@"Bus \d+ route node 2 at"), output.ToString());
+        }
+
+        [Fact]
+        public void ARouteFreesThePlaceOfADestroyedVehicleAndGetsANewOne()
+        {
+            using var player = Run(60, new StringWriter());
+            var manager = player.World.EntityManager;
+            var vehicle = All<TrafficFixedRouteLinkComponent>(player.World).First();
+            var route = manager.GetComponentData<TrafficFixedRouteLinkComponent>(vehicle).RouteEntity;
+            var count = manager.GetComponentData<TrafficPublicRouteCapacityComponent>(route).CurrentVehicleCount;
+
+            manager.DestroyEntity(vehicle);
+            player.Run(1, 1f / 60f);
+            Assert.False(manager.Exists(vehicle));
+            Assert.Equal(count - 1, manager.GetComponentData<TrafficPublicRouteCapacityComponent>(route).CurrentVehicleCount);
+
+            player.Run(120, 1f / 60f);
+            Assert.Equal(count, manager.GetComponentData<TrafficPublicRouteCapacityComponent>(route).CurrentVehicleCount);
+        }
+
+        [Fact]
+        public void ATrafficAreaIsBakedAtItsCrossroadAndLocksWhileItsQueueIsFull()
+        {
+            using var player = Run(10, new StringWriter());
+            var manager = player.World.EntityManager;
+            var area = All<TrafficAreaComponent>(player.World).Single();
+            var enterNodes = All<TrafficAreaNode>(player.World);
+            Assert.Equal(4, enterNodes.Length);
+            Assert.All(enterNodes, node => Assert.Equal(area, manager.GetComponentData<TrafficAreaNode>(node).AreaEntity));
+            Assert.All(enterNodes, node => Assert.False(manager.IsComponentEnabled<TrafficAreaProcessEnteredNodeTag>(node)));
+
+            foreach (var car in All<TrafficTag>(player.World).Take(3))
+            {
+                manager.GetBuffer<TrafficAreaEnterCarQueueElement>(area).Add(new TrafficAreaEnterCarQueueElement { TrafficEntity = car });
+            }
+
+            manager.SetComponentEnabled<TrafficAreaUpdateLockStateTag>(area, true);
+            player.Run(1, 1f / 60f);
+            Assert.True(manager.GetComponentData<TrafficAreaComponent>(area).Locked);
+            Assert.False(manager.IsComponentEnabled<TrafficAreaUpdateLockStateTag>(area));
+
+            manager.GetBuffer<TrafficAreaEnterCarQueueElement>(area).RemoveAt(0);
+            manager.SetComponentEnabled<TrafficAreaUpdateLockStateTag>(area, true);
+            player.Run(1, 1f / 60f);
+            Assert.False(manager.GetComponentData<TrafficAreaComponent>(area).Locked);
+        }
+    }
+}

@@ -68,6 +68,5 @@ namespace DotsCity.Tests.LaneChange
             Assert.True(math.distance(traffic.Graph.GetClosestPoint(parallel, traffic.Get<LocalTransform>(car).Position), traffic.Get<LocalTransform>(car).Position) < 0.01f);
             Assert.True(traffic.Get<LocalTransform>(car).Position.x > traffic.Get<LocalTransform>(slow).Position.x);
         }
-
     }
 }

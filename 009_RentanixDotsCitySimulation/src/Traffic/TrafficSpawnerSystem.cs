@@ -190,6 +190,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 CurrentGlobalPathIndex = path,
                 LocalPathNodeIndex = spawnParams.TargetWaypointIndex,
                 DestinationWayPoint = target.Position,
+                PreviousDestination = graph.GetPathNodeData(path, math.max(spawnParams.TargetWaypointIndex - 1, 0)).Position,
                 PathDirection = target.ForwardNodeDirectionType,
             });
             EntityManager.SetComponentData(car, new TrafficDestinationComponent

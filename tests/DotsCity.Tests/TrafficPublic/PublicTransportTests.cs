@@ -89,5 +89,24 @@ namespace DotsCity.Tests.TrafficPublic
             player.Run(1, 1f / 60f);
             Assert.False(manager.GetComponentData<TrafficAreaComponent>(area).Locked);
         }
+            [Fact]
+        public void ATramPushedOffItsRailIsPulledBackFacingAlongTheRail()
+        {
+            using var player = Run(120, new StringWriter());
+            var manager = player.World.EntityManager;
+            var tram = All<TrafficCustomLocomotion>(player.World).First(v => manager.HasComponent<TrafficFixedRouteLinkComponent>(v));
+            var transform = manager.GetComponentData<Unity.Transforms.LocalTransform>(tram);
+            var start = transform.Position;
+            var rail = Unity.Mathematics.math.rotate(transform.Rotation, Unity.Mathematics.math.forward());
+            var side = Unity.Mathematics.math.cross(rail, Unity.Mathematics.math.up());
+            transform.Position += side * 2;
+            manager.SetComponentData(tram, transform);
+
+            player.Run(30, 1f / 60f);
+            transform = manager.GetComponentData<Unity.Transforms.LocalTransform>(tram);
+            Assert.InRange(Unity.Mathematics.math.dot(transform.Position - start, side), 1.6f, 1.85f);
+            Assert.True(Unity.Mathematics.math.dot(transform.Position - start, rail) > 1);
+            Assert.True(Unity.Mathematics.math.dot(Unity.Mathematics.math.rotate(transform.Rotation, Unity.Mathematics.math.forward()), rail) > 0.99999f);
+        }
     }
 }

@@ -72,11 +72,13 @@ namespace DotsCity.Player
             }
 
             var skins = options.PedestrianNodes != null ? PedestrianNodesScene.AddSkins() : default;
+            if (options.PedestrianSkins == "gpu") PedestrianScene.AddCrowdSkins();
             if (options.Pedestrians > 0) AddInactive<PedestrianInitializer>("Pedestrian Initializer", initializer =>
             {
                 initializer.MinPedestrianCount = options.Pedestrians;
                 if (skins.factory != null) RoadScene.SetField(initializer, "pedestrianSkinFactory", skins.factory);
                 if (skins.preset != null) RoadScene.SetField(initializer, "animatorDataPreset", skins.preset);
+                if (options.PedestrianSkins == "gpu") RoadScene.SetField(initializer, "rigType", NpcRigType.PureGPU);
             });
             AddInactive<SceneBootstrapBase>("Bootstrap", null);
             traffic = options.Traffic > 0;

@@ -31,7 +31,7 @@ namespace DotsCity.Player
 
     public sealed class PlayerOptions
     {
-        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--baked [--public] | --save-roads] [--traffic CARS [--density N] [--zone X,Y,Z,R] [--car-route X,Y,Z] [--vehicles FILE]] [--pedestrians N [--ped-nodes FILE]] [--astar] [--select traffic|pedestrians [--click FRAME:X,Y,Z|car|pedestrian]...]] [--sound] [--nordedex URL]";
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--baked [--public] | --save-roads] [--traffic CARS [--density N] [--zone X,Y,Z,R] [--car-route X,Y,Z] [--vehicles FILE]] [--pedestrians N [--ped-nodes FILE] [--ped-skins gpu]] [--astar] [--select traffic|pedestrians [--click FRAME:X,Y,Z|car|pedestrian]...]] [--sound] [--nordedex URL]";
 
         public int Frames { get; private set; } = 300;
         public float FrameTime { get; private set; } = 1f / 60f;
@@ -45,6 +45,7 @@ namespace DotsCity.Player
         public string Select { get; private set; }
         public System.Collections.Generic.SortedDictionary<int, string> Clicks { get; } = new System.Collections.Generic.SortedDictionary<int, string>();
         public string PedestrianNodes { get; private set; }
+        public string PedestrianSkins { get; private set; }
         public bool Sound { get; private set; }
         public bool Astar { get; private set; }
         public string NordeDex { get; private set; }
@@ -107,6 +108,10 @@ namespace DotsCity.Player
                         options.PedestrianNodes = value;
                         i++;
                         break;
+                    case "--ped-skins" when value == "gpu":
+                        options.PedestrianSkins = value;
+                        i++;
+                        break;
                     case "--density" when int.TryParse(value, out var density) && density >= 0:
                         options.Density = density;
                         i++;
@@ -143,7 +148,7 @@ namespace DotsCity.Player
                 return null;
             }
 
-            return (options.Public && !options.Baked) || (options.PedestrianNodes != null && options.Pedestrians == 0) || ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0 || options.Astar || options.Baked) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) || (options.Baked && options.SaveRoads) ? null : options;
+            return (options.Public && !options.Baked) || ((options.PedestrianNodes != null || options.PedestrianSkins != null) && options.Pedestrians == 0) || ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0 || options.Astar || options.Baked) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) || (options.Baked && options.SaveRoads) ? null : options;
         }
 
         private static bool TryParsePoint(string value, out Vector3 point)

@@ -245,6 +245,13 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 }
             }
 
+            if (rigType == NpcRigType.PureGPU && skinType != NpcSkinType.NoSkin)
+            {
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<LoadGPUSkinSystem, EarlyEventGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<LoadPermamentGPUSkinSystem, EarlyEventGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<UnloadGPUSkinSystem, LateEventGroup>();
+            }
+
             if (benchSystemSupport)
             {
                 DefaultWorldUtils.CreateAndAddSystemUnmanaged<ProcessEnteredSeatNodeSystem, StructuralSystemGroup>();

@@ -1,3 +1,4 @@
+using Rentanix.AnimationBaker.Entities;
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Hybrid.Core;
 using Rentanix.DotsCity.Simulation.Config;
@@ -5,6 +6,7 @@ using Rentanix.DotsCity.Simulation.Npc.Navigation;
 using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Pedestrian.State;
 using Unity.Entities;
+using Unity.Rendering;
 using Unity.Transforms;
 
 namespace Rentanix.DotsCity.Simulation.Pedestrian.Authoring
@@ -53,7 +55,9 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.Authoring
                 Disable<HasSkinTag>(ref commandBuffer, entity);
             }
 
-            if (settings.RigType == NpcRigType.HybridShapeGPU || (settings.RigType == NpcRigType.HybridLegacy && settings.SkinType != NpcSkinType.NoSkin))
+            var gpuSkin = settings.RigType == NpcRigType.PureGPU && settings.SkinType != NpcSkinType.NoSkin;
+
+            if (settings.RigType == NpcRigType.HybridShapeGPU || (settings.RigType == NpcRigType.HybridLegacy && settings.SkinType != NpcSkinType.NoSkin) || gpuSkin)
             {
                 // Shapes and skins load in view of the camera; a pedestrian starts in view until the culling says otherwise.
                 commandBuffer.AddComponent(entity, CullComponentsExtension.GetComponentSet());
@@ -69,6 +73,13 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.Authoring
             else if (settings.RigType == NpcRigType.HybridLegacy && settings.SkinType != NpcSkinType.NoSkin)
             {
                 commandBuffer.AddComponent<HybridLegacySkinTag>(entity);
+                Disable<MovementStateChangedEventTag>(ref commandBuffer, entity);
+            }
+            else if (gpuSkin)
+            {
+                // The GPU skin is on; its mesh is drawn once the skin is loaded in view (LoadGPUSkinSystem).
+                commandBuffer.AddComponent(entity, new ComponentTypeSet(typeof(GPUSkinTag), typeof(SkinAnimatorData), typeof(RenderBounds)));
+                Disable<MaterialMeshInfo>(ref commandBuffer, entity);
                 Disable<MovementStateChangedEventTag>(ref commandBuffer, entity);
             }
 

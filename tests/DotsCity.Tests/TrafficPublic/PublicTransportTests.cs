@@ -108,5 +108,45 @@ namespace DotsCity.Tests.TrafficPublic
             Assert.True(Unity.Mathematics.math.dot(transform.Position - start, rail) > 1);
             Assert.True(Unity.Mathematics.math.dot(Unity.Mathematics.math.rotate(transform.Rotation, Unity.Mathematics.math.forward()), rail) > 0.99999f);
         }
+            [Fact]
+        public void ABusStopsAtAStationWithItsQueueOpenForTheStationTimeThenLeavesIt()
+        {
+            using var player = Run(30, new StringWriter());
+            var manager = player.World.EntityManager;
+            var stations = All<TrafficNodeCapacityComponent>(player.World).Select(n => manager.GetComponentData<TrafficNodeCapacityComponent>(n).PedestrianNodeEntity).Where(p => p != Entity.Null).Distinct().ToArray();
+            Assert.NotEmpty(stations);
+
+            foreach (var station in stations)
+            {
+                var settings = manager.GetComponentData<Rentanix.DotsCity.Simulation.Pedestrian.NodeSettingsComponent>(station);
+                settings.NodeType = Rentanix.Gameplay.Road.PedestrianNodeType.PublicTraffic;
+                manager.SetComponentData(station, settings);
+                manager.AddComponentData(station, new Rentanix.DotsCity.Simulation.Pedestrian.NodeIdleComponent { MinIdleTime = 2, MaxIdleTime = 2 });
+                manager.AddComponent<Rentanix.DotsCity.Simulation.Pedestrian.NodeProcessWaitQueueTag>(station);
+                manager.SetComponentEnabled<Rentanix.DotsCity.Simulation.Pedestrian.NodeProcessWaitQueueTag>(station, false);
+            }
+
+            Entity bus = Entity.Null;
+
+            for (int i = 0; i < 1800 && bus == Entity.Null; i++)
+            {
+                player.Run(1, 1f / 60f);
+                bus = All<TrafficPublicIdleComponent>(player.World).FirstOrDefault(v => manager.HasComponent<Rentanix.DotsCity.Simulation.Car.CarCapacityComponent>(v));
+            }
+
+            var stop = manager.GetComponentData<TrafficPublicIdleComponent>(bus).NodeEntity;
+            var at = manager.GetComponentData<Unity.Transforms.LocalTransform>(bus).Position;
+            Assert.Contains(stop, stations);
+            Assert.True(manager.IsComponentEnabled<Rentanix.DotsCity.Simulation.Pedestrian.NodeProcessWaitQueueTag>(stop));
+            Assert.True(manager.IsComponentEnabled<TrafficIdleTag>(bus));
+
+            player.Run(90, 1f / 60f);
+            Assert.True(manager.HasComponent<TrafficPublicIdleComponent>(bus));
+            Assert.True(Unity.Mathematics.math.distance(at, manager.GetComponentData<Unity.Transforms.LocalTransform>(bus).Position) < 0.5f);
+
+            player.Run(60, 1f / 60f);
+            Assert.False(manager.HasComponent<TrafficPublicIdleComponent>(bus));
+            Assert.False(manager.IsComponentEnabled<Rentanix.DotsCity.Simulation.Pedestrian.NodeProcessWaitQueueTag>(stop));
+        }
     }
 }

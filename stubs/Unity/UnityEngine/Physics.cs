@@ -65,7 +65,7 @@ namespace UnityEngine
             bodies.RemoveAll(b => b.destroyed);
             foreach (var body in bodies.ToArray())
             {
-                if (body.gameObject.activeInHierarchy && !body.isKinematic)
+                if (body.gameObject.activeInHierarchy && (!body.isKinematic || body.HasMove))
                 {
                     body.Step(deltaTime);
                 }

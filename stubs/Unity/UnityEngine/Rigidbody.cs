@@ -43,6 +43,9 @@ namespace UnityEngine
         // Taken at the next physics step: the body is placed there instead of moving by its velocity that step.
         public void Move(Vector3 position, Quaternion rotation) => movePose = (position, rotation);
 
+        // A kinematic body is still placed by Move.
+        internal bool HasMove => movePose.HasValue;
+
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) => velocityChange += mode switch
         {
             ForceMode.Force => force * (Time.fixedDeltaTime / mass),

@@ -11,7 +11,7 @@ namespace DotsCity.Tests.Road
         public void PlayerBakesTheRoadFileAndRunsTrafficAndPedestriansOnIt()
         {
             var file = Path.GetTempFileName();
-            File.WriteAllText(file, "0 -90,0,10 110,0,10\n16.7 10,0,-90 10,0,110\n");
+            File.WriteAllText(file, "0 -90,0,10 110,0,10\n16.7 10,0,-90 10,0,110\n0 110,0,10 110,0,110\n");
             var output = new StringWriter();
 
             using (var player = new CityPlayer(output))
@@ -23,8 +23,8 @@ namespace DotsCity.Tests.Road
 
             File.Delete(file);
             var text = output.ToString();
-            Assert.Contains("Baked road network: 5 segments", text);
-            Assert.Contains("World: 16 traffic lane nodes, 20 graph paths, 80 pedestrian nodes (8 at crosswalks), 2 light handlers", text);
+            Assert.Contains("Baked road network: 7 segments", text);
+            Assert.Contains("World: 20 traffic lane nodes, 24 graph paths, 100 pedestrian nodes (12 at crosswalks), 2 light handlers", text);
             Assert.Matches(new Regex(@"cars: 4, driving [1-4]"), text);
             Assert.Contains("pedestrians: 4", text);
         }

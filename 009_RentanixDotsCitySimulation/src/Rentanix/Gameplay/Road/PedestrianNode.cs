@@ -58,9 +58,8 @@ namespace Rentanix.Gameplay.Road
                 }
 
                 AddComponent(entity, new NodeCapacityComponent { MaxAvailableCount = -1 });
-                AddComponent(entity, new NodeLightSettingsComponent { LightEntity = Entity.Null, CrosswalkIndex = -1 });
-
                 var crosswalk = authoring.GetCrosswalk();
+                AddComponent(entity, new NodeLightSettingsComponent { LightEntity = Entity.Null, CrosswalkIndex = -1, HasCrosswalk = crosswalk != null });
                 var segment = authoring.GetComponentInParent<RoadSegment>(true);
 
                 AddComponent(entity, new PedestrianNodeBakingData

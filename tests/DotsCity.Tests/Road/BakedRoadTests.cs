@@ -24,11 +24,12 @@ namespace DotsCity.Tests.Road
     public class BakedRoadTests
     {
         /// <summary>With cars, the sub-scene holds the Player's traffic settings and the scene the traffic initializer; culling is off.</summary>
-        internal static CityWorld BakedCross(int cars = 0, System.Action<SubScene> scene = null)
+        internal static CityWorld BakedCross(int cars = 0, System.Action<SubScene> scene = null, bool pedestrians = false)
         {
             var city = new CityWorld();
             RoadSceneRun.AddLightService(System.IO.TextWriter.Null);
             if (cars > 0) CityWorld.Add<TrafficInitializer>("Traffic Initializer");
+            if (pedestrians) CityWorld.Add<PedestrianInitializer>("Pedestrian Initializer", p => p.MinPedestrianCount = 0);
             CityWorld.Add<SceneBootstrapBase>("Bootstrap");
             CityWorld.Add<SubScene>("EntitySubScene", s =>
             {

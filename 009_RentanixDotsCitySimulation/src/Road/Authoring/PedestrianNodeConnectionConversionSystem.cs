@@ -219,10 +219,6 @@ namespace Rentanix.DotsCity.Simulation.Road.Authoring
             {
                 return nodeEntity;
             }
-            else if (pedestrianNodeBakingData.TrafficNodeScopeEntity != Entity.Null && otherMergeData.TrafficNodeScopeEntity == Entity.Null)
-            {
-                return nodeEntity;
-            }
             else if (pedestrianNodeBakingData.TrafficNodeScopeEntity != Entity.Null)
             {
                 var firstData = EntityManager.GetComponentData<TrafficNodeScopeBakingData>(pedestrianNodeBakingData.TrafficNodeScopeEntity);

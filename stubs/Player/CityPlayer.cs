@@ -71,14 +71,14 @@ namespace DotsCity.Player
                 AddInactive<TrafficInitializer>("Traffic Initializer", initializer => initializer.TrafficCarPoolGlobal = carPool);
             }
 
-            var skins = options.PedestrianNodes != null ? PedestrianNodesScene.AddSkins() : default;
-            if (options.PedestrianSkins == "gpu") PedestrianScene.AddCrowdSkins();
+            var skins = options.PedestrianNodes != null || options.PedestrianSkins == "hybrid-gpu" ? PedestrianNodesScene.AddSkins() : default;
+            if (options.PedestrianSkins != null) PedestrianScene.AddCrowdSkins();
             if (options.Pedestrians > 0) AddInactive<PedestrianInitializer>("Pedestrian Initializer", initializer =>
             {
                 initializer.MinPedestrianCount = options.Pedestrians;
                 if (skins.factory != null) RoadScene.SetField(initializer, "pedestrianSkinFactory", skins.factory);
                 if (skins.preset != null) RoadScene.SetField(initializer, "animatorDataPreset", skins.preset);
-                if (options.PedestrianSkins == "gpu") RoadScene.SetField(initializer, "rigType", NpcRigType.PureGPU);
+                if (options.PedestrianSkins != null) RoadScene.SetField(initializer, "rigType", options.PedestrianSkins == "gpu" ? NpcRigType.PureGPU : NpcRigType.HybridAndGPU);
             });
             AddInactive<SceneBootstrapBase>("Bootstrap", null);
             traffic = options.Traffic > 0;

@@ -37,7 +37,8 @@ namespace DotsCity.Player
 
         /// <summary>
         /// The pedestrians' hybrid skin as the scene holds it: a skin factory with one pooled skin (an Animator and its
-        /// entity ref) and the animator data preset of its Animator states (idle, walk, run on layer 0, talk on layer 1).
+        /// entity ref) and the animator data preset of its Animator states (idle, walk, run on layer 0, talk on layer 1) and of its GPU
+        /// animations (idle, walk, run, by the state's name).
         /// </summary>
         public static (PedestrianSkinFactory factory, AnimatorDataPreset preset) AddSkins()
         {
@@ -54,6 +55,10 @@ namespace DotsCity.Player
             preset.LegacyAnimationData.Add(AnimationState.Walking, new LegacyAnimationData { StateName = "Walk" });
             preset.LegacyAnimationData.Add(AnimationState.Running, new LegacyAnimationData { StateName = "Run" });
             preset.LegacyAnimationData.Add(AnimationState.Talking, new LegacyAnimationData { StateName = "Talk", Layer = 1 });
+            foreach (var state in new[] { AnimationState.Idle, AnimationState.Walking, AnimationState.Running })
+            {
+                preset.PureAnimationData.Add(state, new GPUAnimationData { AnimationGUID = state.ToString() });
+            }
             return (factory, preset);
         }
 

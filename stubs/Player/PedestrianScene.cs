@@ -15,11 +15,16 @@ namespace DotsCity.Player
 {
     public static class PedestrianScene
     {
-        /// <summary>The pedestrians' GPU skins as the scene holds them: a crowd skin factory with one baked skin (its bounds).</summary>
+        /// <summary>The pedestrians' GPU skins as the scene holds them: a crowd skin factory with one baked skin (its bounds and
+        /// its idle, walk and run clips, a second each).</summary>
         public static void AddCrowdSkins()
         {
             var container = ScriptableObject.CreateInstance<CharacterAnimationContainer>();
             container.Skins.Add(new CharacterAnimationContainer.Skin { Bounds = new Bounds(new Vector3(0, 0.9f, 0), new Vector3(0.6f, 1.8f, 0.4f)) });
+            foreach (var clip in new[] { "Idle", "Walking", "Running" })
+            {
+                container.Skins[0].Clips.Add(new CharacterAnimationContainer.Clip { Guid = clip, Length = 1 });
+            }
             CityPlayer.AddInactive<PedestrianCrowdSkinFactory>("Pedestrian Crowd Skin Factory", f => f.CharacterAnimationContainer = container);
         }
 

@@ -31,7 +31,7 @@ namespace DotsCity.Player
 
     public sealed class PlayerOptions
     {
-        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--baked [--public] | --save-roads] [--traffic CARS [--density N] [--zone X,Y,Z,R] [--car-route X,Y,Z] [--vehicles FILE]] [--pedestrians N [--ped-nodes FILE] [--ped-skins gpu]] [--astar] [--select traffic|pedestrians [--click FRAME:X,Y,Z|car|pedestrian]...]] [--sound] [--nordedex URL]";
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--baked [--public] | --save-roads] [--traffic CARS [--density N] [--zone X,Y,Z,R] [--car-route X,Y,Z] [--vehicles FILE]] [--pedestrians N [--ped-nodes FILE] [--ped-skins gpu|hybrid-gpu]] [--astar] [--select traffic|pedestrians [--click FRAME:X,Y,Z|car|pedestrian]...]] [--sound] [--nordedex URL]";
 
         public int Frames { get; private set; } = 300;
         public float FrameTime { get; private set; } = 1f / 60f;
@@ -108,7 +108,7 @@ namespace DotsCity.Player
                         options.PedestrianNodes = value;
                         i++;
                         break;
-                    case "--ped-skins" when value == "gpu":
+                    case "--ped-skins" when value == "gpu" || value == "hybrid-gpu":
                         options.PedestrianSkins = value;
                         i++;
                         break;

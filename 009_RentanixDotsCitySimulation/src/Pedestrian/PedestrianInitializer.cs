@@ -245,11 +245,24 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 }
             }
 
-            if (rigType == NpcRigType.PureGPU && skinType != NpcSkinType.NoSkin)
+            if ((rigType == NpcRigType.PureGPU || rigType == NpcRigType.HybridAndGPU) && skinType != NpcSkinType.NoSkin)
             {
                 DefaultWorldUtils.CreateAndAddSystemUnmanaged<LoadGPUSkinSystem, EarlyEventGroup>();
                 DefaultWorldUtils.CreateAndAddSystemUnmanaged<LoadPermamentGPUSkinSystem, EarlyEventGroup>();
                 DefaultWorldUtils.CreateAndAddSystemUnmanaged<UnloadGPUSkinSystem, LateEventGroup>();
+            }
+
+            if (rigType == NpcRigType.HybridAndGPU && skinType != NpcSkinType.NoSkin && pedestrianSkinFactory != null && animatorDataPreset != null)
+            {
+                DefaultWorldUtils.CreateAndAddSystemManaged<AnimatorDataProviderSystem, MainThreadInitGroup>().Initialize(animatorDataPreset);
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<LoadInitialHybridGPUSkinSystem, EarlyEventGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<LoadInitialHybridGPUSkinSystem2, EarlyEventGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<LoadInitialHybridGPUSkinSystem3, EarlyEventGroup>();
+                DefaultWorldUtils.CreateAndAddSystemManaged<LoadHybridGPUSkinSystem, MainThreadEventGroup>().Initialize(pedestrianSkinFactory);
+                DefaultWorldUtils.CreateAndAddSystemManaged<UnloadHybridGPUSkinSystem, MainThreadEventGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<LegacyAnimatorSystem, MainThreadInitGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<LegacyAnimatorCustomStateSystem, MainThreadInitGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<LegacyAnimatorCustomExitStateSystem, MainThreadInitGroup>();
             }
 
             if (benchSystemSupport)

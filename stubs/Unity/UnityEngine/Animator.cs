@@ -33,6 +33,9 @@ namespace UnityEngine
             lock (_names) Play(_names.TryGetValue(stateNameHash, out var name) ? name : null, layer);
         }
 
+        // Nothing is animated, so the point of the clip the state starts at is not kept.
+        public void Play(int stateNameHash, int layer, float normalizedTime) => Play(stateNameHash, layer);
+
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) =>
             new AnimatorStateInfo(_states.TryGetValue(layerIndex, out var name) ? name : null);
     }

@@ -1,5 +1,4 @@
 using System.Linq;
-using Rentanix.AnimationBaker;
 using Rentanix.AnimationBaker.Entities;
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Simulation.Pedestrian;
@@ -17,9 +16,7 @@ namespace DotsCity.Tests.Pedestrian
         {
             using var city = new CityWorld();
             var manager = city.EntityManager;
-            var container = ScriptableObject.CreateInstance<CharacterAnimationContainer>();
-            container.Skins.Add(new CharacterAnimationContainer.Skin { Bounds = new Bounds(new Vector3(0, 1, 0), new Vector3(1, 2, 1)) });
-            CityWorld.Add<PedestrianCrowdSkinFactory>("Crowd Skins", f => f.CharacterAnimationContainer = container);
+            DotsCity.Player.PedestrianScene.AddCrowdSkins();
             CityWorld.Add<PedestrianInitializer>("Pedestrians", p =>
             {
                 p.MinPedestrianCount = 1;
@@ -32,13 +29,51 @@ namespace DotsCity.Tests.Pedestrian
             var pedestrian = All<PedestrianMovementSettings>(city).Single();
             Assert.True(manager.IsComponentEnabled<HasSkinTag>(pedestrian));
             Assert.True(manager.IsComponentEnabled<MaterialMeshInfo>(pedestrian));
-            Assert.Equal(1f, Get<RenderBounds>(city, pedestrian).Value.Extents.y);
+            Assert.Equal(0.9f, Get<RenderBounds>(city, pedestrian).Value.Extents.y);
 
             manager.SetComponentEnabled<InViewOfCameraTag>(pedestrian, false);
             city.Frames(2);
             Assert.False(manager.IsComponentEnabled<HasSkinTag>(pedestrian));
             Assert.False(manager.IsComponentEnabled<MaterialMeshInfo>(pedestrian));
             Assert.True(manager.IsComponentEnabled<GPUSkinTag>(pedestrian));
+        }
+
+        [Fact]
+        public void HybridGPUPedestriansTakeAHybridSkinInViewAndGoBackToTheirGPUSkinOutOfView()
+        {
+            using var city = new CityWorld();
+            var manager = city.EntityManager;
+            var (factory, preset) = DotsCity.Player.PedestrianNodesScene.AddSkins();
+            DotsCity.Player.PedestrianScene.AddCrowdSkins();
+            CityWorld.Add<PedestrianInitializer>("Pedestrians", p =>
+            {
+                p.MinPedestrianCount = 1;
+                DotsCity.Player.RoadScene.SetField(p, "rigType", NpcRigType.HybridAndGPU);
+                DotsCity.Player.RoadScene.SetField(p, "pedestrianSkinFactory", factory);
+                DotsCity.Player.RoadScene.SetField(p, "animatorDataPreset", preset);
+            });
+            CityWorld.Add<Rentanix.DotsCity.Core.Bootstrap.SceneBootstrapBase>("Bootstrap");
+            DotsCity.Player.RoadScene.Build().generator.CreateRoads(Road.RoadGenerationTests.City());
+            city.Frames(60);
+
+            var pedestrian = All<PedestrianMovementSettings>(city).Single();
+            Assert.True(manager.IsComponentEnabled<HybridLegacySkinTag>(pedestrian));
+            Assert.False(manager.IsComponentEnabled<GPUSkinTag>(pedestrian) || manager.IsComponentEnabled<MaterialMeshInfo>(pedestrian));
+            var skin = manager.GetComponentObject<Animator>(pedestrian);
+            Assert.True(skin.GetCurrentAnimatorStateInfo(0).IsName("Walk"));
+
+            manager.SetComponentEnabled<InViewOfCameraTag>(pedestrian, false);
+            manager.SetComponentEnabled<InPermittedRangeTag>(pedestrian, true);
+            city.Frames(2);
+            Assert.False(manager.HasComponent<Animator>(pedestrian) || skin.gameObject.activeSelf);
+            Assert.False(manager.IsComponentEnabled<HybridLegacySkinTag>(pedestrian));
+            Assert.True(manager.IsComponentEnabled<GPUSkinTag>(pedestrian));
+            Assert.Equal(Animator.StringToHash("Walking"), Get<SkinAnimatorData>(city, pedestrian).CurrentAnimationHash);
+
+            manager.SetComponentEnabled<InViewOfCameraTag>(pedestrian, true);
+            city.Frames(60);
+            Assert.True(manager.IsComponentEnabled<HybridLegacySkinTag>(pedestrian));
+            Assert.True(manager.GetComponentObject<Animator>(pedestrian).GetCurrentAnimatorStateInfo(0).IsName("Walk"));
         }
     }
 }

@@ -55,7 +55,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.Authoring
                 Disable<HasSkinTag>(ref commandBuffer, entity);
             }
 
-            var gpuSkin = settings.RigType == NpcRigType.PureGPU && settings.SkinType != NpcSkinType.NoSkin;
+            var hybridGPUSkin = settings.RigType == NpcRigType.HybridAndGPU && settings.SkinType != NpcSkinType.NoSkin;
+            var gpuSkin = (settings.RigType == NpcRigType.PureGPU && settings.SkinType != NpcSkinType.NoSkin) || hybridGPUSkin;
 
             if (settings.RigType == NpcRigType.HybridShapeGPU || (settings.RigType == NpcRigType.HybridLegacy && settings.SkinType != NpcSkinType.NoSkin) || gpuSkin)
             {
@@ -81,6 +82,13 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.Authoring
                 commandBuffer.AddComponent(entity, new ComponentTypeSet(typeof(GPUSkinTag), typeof(SkinAnimatorData), typeof(RenderBounds)));
                 Disable<MaterialMeshInfo>(ref commandBuffer, entity);
                 Disable<MovementStateChangedEventTag>(ref commandBuffer, entity);
+            }
+
+            if (hybridGPUSkin)
+            {
+                // In view it swaps to a hybrid skin (LoadHybridGPUSkinSystem), out of view back to its GPU skin.
+                commandBuffer.AddComponent(entity, new ComponentTypeSet(typeof(HybridGPUSkinTag), typeof(HybridGPUSkinData), typeof(SkinUpdateComponent)));
+                Disable<HybridLegacySkinTag>(ref commandBuffer, entity);
             }
 
             if (general.TriggerSupport)

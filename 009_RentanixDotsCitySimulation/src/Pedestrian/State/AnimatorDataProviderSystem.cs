@@ -22,7 +22,30 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.State
             public NativeHashMap<int, int> MovementAnimations;
             public NativeHashMap<int, LegacyClip> LegacyClips;
             public NativeHashMap<int, int> LayerExitStates;
+            public NativeHashMap<int, int> GPUAnimations;
+            public NativeHashMap<int, int> GPUAnimationStates;
             public int MaxLayer;
+
+            /// <summary>The animation state of a GPU animation (its hash), None if the preset has none.</summary>
+            public AnimationState GetAnimationState(int gpuHash)
+            {
+                return GPUAnimationStates.TryGetValue(gpuHash, out var animationState) ? (AnimationState)animationState : AnimationState.None;
+            }
+
+            /// <summary>The hash of the GPU animation of an animation state, 0 if the preset has none.</summary>
+            public int GetGPUHash(AnimationState animationState)
+            {
+                return GPUAnimations.TryGetValue((int)animationState, out var hash) ? hash : 0;
+            }
+
+            /// <summary>Plays the animation state of a GPU animation on an Animator, at the same point of its clip.</summary>
+            public void PlayAnimationByGPUHash(Animator animator, int gpuHash, float startTime, float clipLength)
+            {
+                if (LegacyClips.TryGetValue((int)GetAnimationState(gpuHash), out var clip))
+                {
+                    animator.Play(clip.StateHash, clip.Layer, clipLength > 0 ? (startTime % clipLength) / clipLength : 0);
+                }
+            }
 
             public AnimationState GetAnimationState(MovementState movementState)
             {
@@ -59,7 +82,16 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.State
                 MovementAnimations = new NativeHashMap<int, int>(preset.MovementAnimationBinding.Count, Allocator.Persistent),
                 LegacyClips = new NativeHashMap<int, LegacyClip>(preset.LegacyAnimationData.Count, Allocator.Persistent),
                 LayerExitStates = new NativeHashMap<int, int>(preset.LegacyAnimationData.Count, Allocator.Persistent),
+                GPUAnimations = new NativeHashMap<int, int>(preset.PureAnimationData.Count, Allocator.Persistent),
+                GPUAnimationStates = new NativeHashMap<int, int>(preset.PureAnimationData.Count, Allocator.Persistent),
             };
+
+            foreach (var data in preset.PureAnimationData)
+            {
+                var hash = Animator.StringToHash(data.Value.AnimationGUID);
+                singleton.GPUAnimations[(int)data.Key] = hash;
+                singleton.GPUAnimationStates[hash] = (int)data.Key;
+            }
 
             foreach (var binding in preset.MovementAnimationBinding)
             {
@@ -84,6 +116,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.State
                 singleton.MovementAnimations.Dispose();
                 singleton.LegacyClips.Dispose();
                 singleton.LayerExitStates.Dispose();
+                singleton.GPUAnimations.Dispose();
+                singleton.GPUAnimationStates.Dispose();
             }
         }
 

@@ -10,6 +10,7 @@ using Rentanix.DotsCity.Simulation.TrafficPublic;
 using Rentanix.DotsCity.Simulation.TrafficPublic.Authoring;
 using Rentanix.DotsCity.Simulation.Traffic.Authoring;
 using Rentanix.DotsCity.Simulation.Train;
+using Rentanix.DotsCity.Simulation.Train.Authoring;
 using Rentanix.Gameplay.Road;
 using Unity.Collections;
 using Unity.Entities;
@@ -43,6 +44,14 @@ namespace DotsCity.Player
             {
                 Line(content, "Tram Line", TrafficPublicType.Tram, Chain(paths, tramStart));
             }
+
+            var trainPath = paths[^1];
+            var train = new GameObject("Train");
+            train.transform.SetParent(content, false);
+            train.transform.SetPositionAndRotation(trainPath.WayPoints[0], Quaternion.LookRotation(trainPath.WayPoints[1] - trainPath.WayPoints[0]));
+            var wagons = Enumerable.Range(1, 2).Select(i => new GameObject($"Wagon {i}")).ToList();
+            wagons.ForEach(wagon => wagon.transform.SetParent(content, false));
+            RoadScene.SetField(train.AddComponent<TrafficParentWagonAuthoring>(), "wagons", wagons);
 
             var crossroad = content.GetComponentsInChildren<RoadSegment>(true).FirstOrDefault(s => s.TrafficLightCrossroad.TrafficNodes.Count > 2);
 
@@ -113,7 +122,9 @@ namespace DotsCity.Player
 
             foreach (var train in All<TrainParentTag>(entityManager))
             {
-                output.WriteLine($"  train {train.Index} {entityManager.GetComponentData<SpeedComponent>(train).Value * 3.6f:0} km/h");
+                var speed = entityManager.HasComponent<SpeedComponent>(train) ? $"{entityManager.GetComponentData<SpeedComponent>(train).Value * 3.6f:0} km/h" : "standing";
+                var cars = new[] { train }.Concat(entityManager.GetBuffer<Rentanix.DotsCity.Simulation.Traffic.TrafficWagonElement>(train).AsNativeArray().ToArray().Select(w => w.Entity));
+                output.WriteLine($"  train {train.Index} {speed}, cars at {string.Join(", ", cars.Select(car => (Vector3)entityManager.GetComponentData<Unity.Transforms.LocalTransform>(car).Position))}");
             }
 
             foreach (var area in All<TrafficAreaComponent>(entityManager))

@@ -80,6 +80,7 @@ namespace Rentanix.DotsCity.Simulation.Initialization
                 }
             }
 
+            DefaultWorldUtils.CreateAndAddSystemManaged<TrainWagonInitSystem, MainThreadInitGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainSpeedSystem, TrafficFixedUpdateGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainMonoMovementSystem, BeforePhysXFixedStepGroup>();
 

@@ -15,7 +15,7 @@ namespace DotsCity.Tests.TrafficPublic
     public class PublicTransportTests
     {
         /// <summary>The Player's --roads FILE --baked --public scene on two crossing roads, run for frames.</summary>
-        private static CityPlayer Run(int frames, StringWriter output)
+        internal static CityPlayer Run(int frames, StringWriter output)
         {
             var file = Path.GetTempFileName();
             File.WriteAllText(file, "0 -90,0,10 110,0,10\n16.7 10,0,-90 10,0,110\n");
@@ -73,6 +73,7 @@ namespace DotsCity.Tests.TrafficPublic
             Assert.Equal(4, enterNodes.Length);
             Assert.All(enterNodes, node => Assert.Equal(area, manager.GetComponentData<TrafficAreaNode>(node).AreaEntity));
             Assert.All(enterNodes, node => Assert.False(manager.IsComponentEnabled<TrafficAreaProcessEnteredNodeTag>(node)));
+            Assert.Equal(enterNodes.OrderBy(n => n.Index), manager.GetBuffer<TrafficAreaEnterNodeElement>(area).AsNativeArray().ToArray().Select(e => e.NodeEntity).OrderBy(n => n.Index));
 
             foreach (var car in All<TrafficTag>(player.World).Take(3))
             {

@@ -6,7 +6,9 @@ using Rentanix.DotsCity.Simulation.Train;
 using Rentanix.DotsCity.Simulation.Train.Authoring;
 using Unity.Collections;
 using Unity.Entities;
+using Unity.Mathematics;
 using Unity.Scenes;
+using Unity.Transforms;
 using UnityEngine;
 using Xunit;
 
@@ -48,6 +50,24 @@ namespace DotsCity.Tests.Train
                 Assert.Equal(parent, manager.GetComponentData<TrafficWagonComponent>(wagon).OwnerEntity);
                 Assert.True(manager.IsComponentEnabled<TrafficCustomMovementTag>(wagon));
                 Assert.True(manager.HasComponent<IgnoreCullPhysicsTag>(wagon));
+            }
+        }
+
+        [Fact]
+        public void TheWagonsOfABakedTrainArePlacedInLineBehindIt()
+        {
+            using var player = TrafficPublic.PublicTransportTests.Run(2, new System.IO.StringWriter());
+            var manager = player.World.EntityManager;
+            var train = manager.CreateEntityQuery(typeof(TrainParentTag)).ToEntityArray(Allocator.Temp).Single();
+            Assert.False(manager.HasComponent<TrainWagonMonoInitTag>(train));
+            var ahead = manager.GetComponentData<LocalTransform>(train);
+
+            foreach (var wagon in manager.GetBuffer<TrafficWagonElement>(train).AsNativeArray().ToArray())
+            {
+                var transform = manager.GetComponentData<LocalTransform>(wagon.Entity);
+                Assert.True(math.distance(ahead.Position - ahead.Forward() * 0.5f, transform.Position) < 0.001f);
+                Assert.Equal(ahead.Rotation, transform.Rotation);
+                ahead = transform;
             }
         }
     }

@@ -57,9 +57,10 @@ namespace DotsCity.Player
             {
                 BuildSubScene(subScene.Content);
                 if (options.Baked) BakedRoadScene.BuildSubScene(subScene, RoadScene.Read(System.IO.File.OpenText(options.Roads), out var laneCount), laneCount);
-                if (options.Traffic > 0) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
                 if (options.Sound) SoundScene.BuildSubScene(subScene.Content);
                 if (options.Sound) triggerNodeConfig = LevelScene.BuildSubScene(subScene.Content);
+                if (options.Traffic > 0) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
+                if (options.Traffic > 0) TrafficScene.AddCarPrefab(subScene.Content);
             });
             if (options.Sound) sound = SoundScene.AddSoundService();
             if (options.Sound) LevelScene.AddToScene(triggerNodeConfig, output);
@@ -69,7 +70,8 @@ namespace DotsCity.Player
                 AddInactive<TrafficInitializer>("Traffic Initializer", initializer => initializer.TrafficCarPoolGlobal = carPool);
             }
 
-            if (options.Pedestrians > 0) AddInactive<PedestrianInitializer>("Pedestrian Initializer", initializer => initializer.MinPedestrianCount = options.Pedestrians);
+            // The car prefabs are converted with the pedestrian settings, which the pedestrian initializer holds.
+            if (options.Pedestrians > 0 || options.Traffic > 0) AddInactive<PedestrianInitializer>("Pedestrian Initializer", initializer => initializer.MinPedestrianCount = options.Pedestrians);
             AddInactive<SceneBootstrapBase>("Bootstrap", null);
             traffic = options.Traffic > 0;
             if (traffic) game = new GameTrafficRun(output, options);

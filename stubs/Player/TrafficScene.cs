@@ -21,10 +21,7 @@ namespace DotsCity.Player
     {
         private static Transform prefabs;
 
-        /// <summary>
-        /// The traffic settings of the sub-scene, with the scene's default values and this many cars,
-        /// and the car prefab: hybrid mono-physics cars converted at run time.
-        /// </summary>
+        /// <summary>The traffic settings of the sub-scene, with the scene's default values and this many cars.</summary>
         public static void BuildSubScene(Transform content, int cars)
         {
             var settings = new GameObject("Traffic Settings").AddComponent<TrafficSettings>();
@@ -42,8 +39,24 @@ namespace DotsCity.Player
             RoadScene.SetField(npc, "registerHashmap", true);
             RoadScene.SetField(settings.gameObject.AddComponent<NpcCommonConfigAuthoring>(), "npcCommonSettingsConfig", npc);
             settings.gameObject.AddComponent<TrafficRailConfigAuthoring>();
+        }
+
+        /// <summary>
+        /// The car prefab in the sub-scene's traffic settings: hybrid mono-physics cars converted at run
+        /// time, with the general settings the conversion reads (unless the sub-scene has them).
+        /// </summary>
+        public static void AddCarPrefab(Transform content)
+        {
+            var settings = content.GetComponentsInChildren<TrafficSettings>(true)[0];
+
+            if (content.GetComponentsInChildren<CommonGeneralSettingsAuthoring>(true).Length == 0)
+            {
+                settings.gameObject.AddComponent<CommonGeneralSettingsAuthoring>();
+            }
+
             settings.TrafficSettingsConfig.EntityType = Rentanix.DotsCity.Simulation.Traffic.EntityType.HybridEntityMonoPhysics;
             settings.TrafficSettingsConfig.EntityBakingType = EntityBakingType.Runtime;
+            settings.CarPrefabs.Add(CarPrefab());
         }
 
         /// <summary>A prefab asset (kept under an inactive holder, outside the scenes).</summary>

@@ -29,6 +29,7 @@ namespace Rentanix.DotsCity.Simulation.Initialization
 
         public override void Initialize()
         {
+            World.DefaultGameObjectInjectionWorld.GetExistingSystemManaged<TrafficEntityRuntimeConversionSystem>().Enabled = true;
             DefaultWorldUtils.CreateAndAddSystemManaged<TrafficSpawnerSystem, SpawnerGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficSwitchTargetNodeSystem, TrafficProcessNodeGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficBehaviorInitSystem, PreEarlyJobGroup>();

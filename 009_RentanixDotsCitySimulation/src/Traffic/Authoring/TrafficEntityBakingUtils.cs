@@ -1,0 +1,108 @@
+using Rentanix.DotsCity.Core;
+using Rentanix.DotsCity.Hybrid.Core;
+using Rentanix.DotsCity.Simulation.Car;
+using Rentanix.DotsCity.Simulation.Config;
+using Rentanix.DotsCity.Simulation.Pedestrian;
+using Unity.Entities;
+using Unity.Mathematics;
+using Unity.Physics;
+
+namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
+{
+    /// <summary>
+    /// Turns a car prefab entity into a simulation car: the driving state, tags and settings every
+    /// traffic car has, starting in view of the camera, and, by the entity type of the traffic
+    /// settings, its hull request (hybrid types), mono-physics sync data or physics collider.
+    /// </summary>
+    public static class TrafficEntityBakingUtils
+    {
+        private static readonly ComponentTypeSet CarSet = new ComponentTypeSet(
+            typeof(TrafficTag), typeof(HasDriverTag), typeof(CarEngineStartedTag), typeof(AliveTag), typeof(PooledEventTag), typeof(TrafficInitTag),
+            typeof(TrafficIdleTag), typeof(TrafficSwitchTargetNodeRequestTag), typeof(TrafficNextTrafficNodeRequestTag), typeof(TrafficBackwardMovementTag),
+            typeof(TrafficSpawnCallbackTag), typeof(VehicleInputReader), typeof(SpeedComponent), typeof(TrafficPathComponent), typeof(TrafficDestinationComponent),
+            typeof(TrafficStateComponent), typeof(TrafficMovementComponent), typeof(TrafficApproachDataComponent), typeof(TrafficObstacleComponent),
+            typeof(TrafficTargetDirectionComponent), typeof(VehicleLightComponent), typeof(VelocityComponent), typeof(TrafficRotationSpeedComponent), typeof(TrafficChangeLaneComponent), typeof(TrafficChangingLaneEventTag));
+
+        public static void Bake(
+            ref EntityCommandBuffer commandBuffer,
+            ref EntityManager entityManager,
+            Entity entity,
+            TrafficCommonSettingsConfigBlobReference trafficCommonSettingsConfigBlobReference,
+            TrafficSettingsConfigBlobReference trafficSettingsConfigBlobReference,
+            TrafficGeneralSettingsReference trafficGeneralSettingsReference,
+            TrafficRailConfigReference trafficRailConfigReference,
+            TrafficCollisionConfigReference trafficCollisionConfigReference,
+            PedestrianGeneralSettingsReference pedestrianGeneralSettingsReference,
+            PedestrianSettingsReference pedestrianSettingsReference,
+            GeneralCoreSettingsDataReference generalCoreSettingsDataReference,
+            CommonGeneralSettingsReference commonGeneralSettingsReference)
+        {
+            ref var settings = ref trafficSettingsConfigBlobReference.Reference.Value;
+            var entityType = trafficCommonSettingsConfigBlobReference.Reference.Value.EntityType;
+
+            commandBuffer.AddComponent(entity, CarSet);
+            commandBuffer.AddComponent(entity, CullComponentsExtension.GetComponentSet());
+            commandBuffer.SetComponent(entity, new CullStateComponent { State = CullState.InViewOfCamera });
+            commandBuffer.SetComponentEnabled<CulledEventTag>(entity, false);
+            commandBuffer.SetComponentEnabled<InPermittedRangeTag>(entity, false);
+
+            // Settings of the car's own controller (TrafficCustomSettingsBakingSystem) are kept;
+            // what it leaves unset comes from the traffic settings.
+            var trafficSettings = entityManager.HasComponent<TrafficSettingsComponent>(entity) ? entityManager.GetComponentData<TrafficSettingsComponent>(entity) : default;
+
+            if (trafficSettings.MaxSpeed == 0)
+            {
+                trafficSettings.MaxSpeed = settings.MaxCarSpeed;
+            }
+
+            trafficSettings.Acceleration = settings.Acceleration;
+            trafficSettings.BrakePower = settings.BrakePower;
+            commandBuffer.AddComponent(entity, trafficSettings);
+            commandBuffer.SetComponent(entity, new TrafficApproachDataComponent { ApproachSpeed = -1 });
+
+            if (!entityManager.HasComponent<TrafficNpcObstacleComponent>(entity))
+            {
+                commandBuffer.AddComponent<TrafficNpcObstacleComponent>(entity);
+            }
+
+            foreach (var tag in new[] { ComponentType.ReadWrite<PooledEventTag>(), ComponentType.ReadWrite<TrafficIdleTag>(), ComponentType.ReadWrite<TrafficSwitchTargetNodeRequestTag>(),
+                ComponentType.ReadWrite<TrafficNextTrafficNodeRequestTag>(), ComponentType.ReadWrite<TrafficBackwardMovementTag>(), ComponentType.ReadWrite<TrafficSpawnCallbackTag>(),
+                ComponentType.ReadWrite<TrafficChangingLaneEventTag>() })
+            {
+                commandBuffer.SetComponentEnabled(entity, tag, false);
+            }
+
+            if (entityManager.HasBuffer<VehicleWheel>(entity))
+            {
+                commandBuffer.AddComponent<TrafficWheelsEnabledTag>(entity);
+                commandBuffer.AddComponent<CullWheelTag>(entity);
+            }
+
+            var hybrid = entityType == EntityType.HybridEntitySimplePhysics || entityType == EntityType.HybridEntityCustomPhysics || entityType == EntityType.HybridEntityMonoPhysics;
+
+            if (hybrid)
+            {
+                commandBuffer.AddComponent(entity, new CarLoadHullTag { TrafficEntityType = entityType });
+            }
+
+            if (entityType == EntityType.HybridEntityMonoPhysics)
+            {
+                commandBuffer.AddComponent(entity, new MonoAdapterComponent { Interpolate = true });
+            }
+            else if (hybrid)
+            {
+                commandBuffer.AddComponent<CopyTransformToGameObject>(entity);
+                commandBuffer.SetComponentEnabled<CopyTransformToGameObject>(entity, false);
+            }
+
+            if (entityType != EntityType.PureEntityNoPhysics && entityType != EntityType.HybridEntityMonoPhysics && entityManager.HasComponent<BoundsComponent>(entity))
+            {
+                var bounds = entityManager.GetComponentData<BoundsComponent>(entity);
+                commandBuffer.AddComponent(entity, new PhysicsCollider
+                {
+                    Value = Unity.Physics.BoxCollider.Create(new BoxGeometry { Center = bounds.Center, Orientation = quaternion.identity, Size = bounds.Size })
+                });
+            }
+        }
+    }
+}

@@ -62,6 +62,7 @@ namespace DotsCity.Player
                 if (options.Public) PublicScene.BuildSubScene(subScene.Content);
                 if (options.Sound) SoundScene.BuildSubScene(subScene.Content);
                 if (options.Sound) triggerNodeConfig = LevelScene.BuildSubScene(subScene.Content);
+                if (options.Traffic > 0) TrafficScene.AddCarPrefab(subScene.Content);
             });
             if (options.Sound) sound = SoundScene.AddSoundService();
             if (options.Sound) LevelScene.AddToScene(triggerNodeConfig, output);
@@ -71,9 +72,10 @@ namespace DotsCity.Player
                 AddInactive<TrafficInitializer>("Traffic Initializer", initializer => initializer.TrafficCarPoolGlobal = carPool);
             }
 
+            // The car prefabs are converted with the pedestrian settings, which the pedestrian initializer holds.
             var skins = options.PedestrianNodes != null || options.PedestrianSkins == "hybrid-gpu" ? PedestrianNodesScene.AddSkins() : default;
             if (options.PedestrianSkins != null) PedestrianScene.AddCrowdSkins();
-            if (options.Pedestrians > 0) AddInactive<PedestrianInitializer>("Pedestrian Initializer", initializer =>
+            if (options.Pedestrians > 0 || options.Traffic > 0) AddInactive<PedestrianInitializer>("Pedestrian Initializer", initializer =>
             {
                 initializer.MinPedestrianCount = options.Pedestrians;
                 if (skins.factory != null) RoadScene.SetField(initializer, "pedestrianSkinFactory", skins.factory);

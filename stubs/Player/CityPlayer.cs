@@ -69,13 +69,14 @@ namespace DotsCity.Player
             if (options.Traffic > 0 || options.Public)
             {
                 var carPool = TrafficScene.CarPool();
+                if (options.Public) PublicScene.AddTrainHull(carPool);
                 AddInactive<TrafficInitializer>("Traffic Initializer", initializer => initializer.TrafficCarPoolGlobal = carPool);
             }
 
             // The car prefabs are converted with the pedestrian settings, which the pedestrian initializer holds.
             var skins = options.PedestrianNodes != null || options.PedestrianSkins == "hybrid-gpu" ? PedestrianNodesScene.AddSkins() : default;
             if (options.PedestrianSkins != null) PedestrianScene.AddCrowdSkins();
-            if (options.Pedestrians > 0 || options.Traffic > 0) AddInactive<PedestrianInitializer>("Pedestrian Initializer", initializer =>
+            if (options.Pedestrians > 0 || options.Traffic > 0 || options.Public) AddInactive<PedestrianInitializer>("Pedestrian Initializer", initializer =>
             {
                 initializer.MinPedestrianCount = options.Pedestrians;
                 if (skins.factory != null) RoadScene.SetField(initializer, "pedestrianSkinFactory", skins.factory);

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Rentanix.DotsCity.Simulation.Car;
+using Rentanix.DotsCity.Simulation.Factory.Traffic;
 using Rentanix.DotsCity.Simulation.TrafficArea;
 using Rentanix.DotsCity.Simulation.TrafficArea.Authoring;
 using Rentanix.DotsCity.Simulation.TrafficPublic;
@@ -22,6 +23,17 @@ namespace DotsCity.Player
     public static class PublicScene
     {
         private const float JoinDistance = 0.5f;
+        private const int TrainModel = 1;
+
+        /// <summary>The hull of the train's locomotive in the car pool: its rigidbody (moved by the train) and its station behaviour.</summary>
+        public static void AddTrainHull(TrafficCarPoolGlobal pool)
+        {
+            var hull = TrafficScene.Asset("Train Hull");
+            hull.AddComponent<Rigidbody>().isKinematic = true;
+            typeof(PhysicsHybridEntityAdapter).GetField("cullPhysics", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(hull.AddComponent<PhysicsHybridEntityAdapter>(), false);
+            hull.AddComponent<TrainStationBehaviour>();
+            pool.HullPrefabs.Add(new TrafficCarPoolGlobal.HullPrefab { EntityType = Rentanix.DotsCity.Simulation.Traffic.EntityType.HybridEntityMonoPhysics, CarModel = TrainModel, Prefab = hull });
+        }
 
         /// <summary>
         /// Beside the baked roads under the sub-scene's content: no culling (every lane node counts as in view, so public
@@ -45,13 +57,15 @@ namespace DotsCity.Player
                 Line(content, "Tram Line", TrafficPublicType.Tram, Chain(paths, tramStart));
             }
 
-            var trainPath = paths[^1];
-            var train = new GameObject("Train");
-            train.transform.SetParent(content, false);
-            train.transform.SetPositionAndRotation(trainPath.WayPoints[0], Quaternion.LookRotation(trainPath.WayPoints[1] - trainPath.WayPoints[0]));
+            var train = TrafficScene.Asset("Train");
+            train.AddComponent<TrafficCarEntityAuthoring>().CarModel = TrainModel;
             var wagons = Enumerable.Range(1, 2).Select(i => new GameObject($"Wagon {i}")).ToList();
-            wagons.ForEach(wagon => wagon.transform.SetParent(content, false));
+            wagons.ForEach(wagon => wagon.transform.SetParent(train.transform, false));
             RoadScene.SetField(train.AddComponent<TrafficParentWagonAuthoring>(), "wagons", wagons);
+            TrafficScene.AddCarPrefab(content, train);
+            var trainLine = Line(content, "Train Line", TrafficPublicType.Train, Chain(paths, paths[^1]));
+            trainLine.VehicleModel = TrainModel;
+            trainLine.MaxVehicleCount = 1;
 
             var crossroad = content.GetComponentsInChildren<RoadSegment>(true).FirstOrDefault(s => s.TrafficLightCrossroad.TrafficNodes.Count > 2);
 

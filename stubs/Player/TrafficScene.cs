@@ -48,10 +48,10 @@ namespace DotsCity.Player
         }
 
         /// <summary>
-        /// The car prefab in the sub-scene's traffic settings: hybrid mono-physics cars converted at run
+        /// The car prefab (model 0 unless given) in the sub-scene's traffic settings: hybrid mono-physics cars converted at run
         /// time, with the general settings the conversion reads (unless the sub-scene has them).
         /// </summary>
-        public static void AddCarPrefab(Transform content)
+        public static void AddCarPrefab(Transform content, GameObject prefab = null)
         {
             var settings = content.GetComponentsInChildren<TrafficSettings>(true)[0];
 
@@ -60,12 +60,16 @@ namespace DotsCity.Player
                 settings.gameObject.AddComponent<CommonGeneralSettingsAuthoring>();
             }
 
-            settings.gameObject.AddComponent<TrafficCollisionConfigAuthoring>();
-            settings.CarPrefabs.Add(CarPrefab());
+            if (content.GetComponentsInChildren<TrafficCollisionConfigAuthoring>(true).Length == 0)
+            {
+                settings.gameObject.AddComponent<TrafficCollisionConfigAuthoring>();
+            }
+
+            settings.CarPrefabs.Add(prefab ?? CarPrefab());
         }
 
         /// <summary>A prefab asset (kept under an inactive holder, outside the scenes).</summary>
-        private static GameObject Asset(string name)
+        internal static GameObject Asset(string name)
         {
             if (prefabs == null)
             {

@@ -35,6 +35,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 Graph = SystemAPI.GetSingleton<PathGraphSystem.Singleton>(),
                 DeltaTime = SystemAPI.Time.DeltaTime,
                 RailLookup = SystemAPI.GetComponentLookup<TrafficCustomLocomotion>(true),
+                CustomMovementLookup = SystemAPI.GetComponentLookup<TrafficCustomMovementTag>(true),
                 HasRailConfig = SystemAPI.TryGetSingleton<TrafficRailConfigReference>(out var railConfig),
                 RailConfig = railConfig,
             }.Run();
@@ -52,6 +53,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             [ReadOnly] public PathGraphSystem.Singleton Graph;
             public float DeltaTime;
             [ReadOnly] public ComponentLookup<TrafficCustomLocomotion> RailLookup;
+            [ReadOnly] public ComponentLookup<TrafficCustomMovementTag> CustomMovementLookup;
             public bool HasRailConfig;
             public TrafficRailConfigReference RailConfig;
 
@@ -68,7 +70,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 in TrafficObstacleComponent obstacle)
             {
                 var brake = math.max(input.HandbrakeInput, -input.Throttle);
-                speed.Value = brake > 0
+                // A car of its own movement (a train: TrainSpeedSystem, TrainMonoMovementSystem) keeps the speed its system gives it.
+                speed.Value = CustomMovementLookup.HasComponent(entity) && CustomMovementLookup.IsComponentEnabled(entity) ? speed.Value
+                    : brake > 0
                     ? math.max(speed.Value - settings.BrakePower * brake * DeltaTime, 0)
                     : math.min(speed.Value + settings.Acceleration * input.Throttle * DeltaTime, settings.MaxSpeed);
 

@@ -2,6 +2,7 @@ using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Simulation.Car;
 using Rentanix.DotsCity.Simulation.Level.Streaming;
 using Rentanix.DotsCity.Simulation.Road;
+using System.Linq;
 using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
@@ -143,9 +144,10 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         /// A car at the spawn point, driving toward its target waypoint: a car back in the pool
         /// (PooledEventTag enabled) when there is one, with its driving state started afresh, else
         /// a new one: an instance of the car prefabs in turn, or, in a scene without car prefabs,
-        /// a plain car. With spawnCallback set TrafficSpawnerCallbackSystem reports it.
+        /// a plain car. With spawnCallback set TrafficSpawnerCallbackSystem reports it. A car of carModel
+        /// is made from a car of that model (or a plain car); without one, from any but a train.
         /// </summary>
-        public Entity Spawn(TrafficSpawnParams spawnParams, bool spawnCallback)
+        public Entity Spawn(TrafficSpawnParams spawnParams, bool spawnCallback, int carModel = -1)
         {
             var graph = graphQuery.GetSingleton<PathGraphSystem.Singleton>();
             var resolver = resolverQuery.GetSingleton<TrafficNodeResolverSystem.RuntimePathDataRef>();
@@ -153,8 +155,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             var path = spawnParams.GlobalPathIndex;
             var target = graph.GetPathNodeData(path, spawnParams.TargetWaypointIndex);
             var toTarget = math.distance(spawnParams.Position, target.Position);
-            var pooled = pooledQuery.ToEntityArray(Unity.Collections.Allocator.Temp);
-            var prefabs = prefabQuery.ToEntityArray(Unity.Collections.Allocator.Temp);
+            var pooled = OfModel(pooledQuery, carModel);
+            var prefabs = OfModel(prefabQuery, carModel);
             var car = pooled.Length > 0 ? pooled[0] : prefabs.Length > 0 ? EntityManager.Instantiate(prefabs[spawnedCount % prefabs.Length]) : EntityManager.CreateEntity(carArchetype);
             spawnedCount++;
             // A car the game destroyed comes back without its traffic and driver tags.
@@ -223,6 +225,13 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             }
 
             return car;
+        }
+
+        private Entity[] OfModel(EntityQuery query, int carModel)
+        {
+            return query.ToEntityArray(Unity.Collections.Allocator.Temp).ToArray().Where(car => carModel < 0
+                ? !EntityManager.HasComponent<Train.TrainTag>(car)
+                : !EntityManager.HasComponent<CarModelComponent>(car) || EntityManager.GetComponentData<CarModelComponent>(car).Value == carModel).ToArray();
         }
 
         /// <summary>

@@ -128,7 +128,7 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
 
             foreach (var (spawnParams, routeSettings, forced) in spawnRequests)
             {
-                var vehicle = trafficSpawner.Spawn(spawnParams, forced);
+                var vehicle = trafficSpawner.Spawn(spawnParams, forced, EntityManager.GetComponentData<TrafficPublicRouteSettings>(routeSettings.RouteEntity).VehicleModel);
                 var routeLength = EntityManager.GetBuffer<FixedRouteNodeElement>(routeSettings.RouteEntity).Length;
                 var capacity = EntityManager.GetComponentData<TrafficPublicRouteCapacityComponent>(routeSettings.RouteEntity);
                 capacity.CurrentVehicleCount++;

@@ -11,7 +11,7 @@ namespace Rentanix.DotsCity.Simulation.Train
     /// <summary>
     /// Places the wagons of a new train (TrainWagonInitTag, TrainWagonMonoInitTag) in line behind
     /// it: each wagon behind the car ahead, WagonOffset metres between their bounds, facing the same
-    /// way; a wagon with a rigidbody has its body put there too.
+    /// way; a train car with a rigidbody has its body put there too.
     /// </summary>
     [UpdateInGroup(typeof(MainThreadInitGroup))]
     [DisableAutoCreation]
@@ -36,6 +36,11 @@ namespace Rentanix.DotsCity.Simulation.Train
                 var ahead = EntityManager.GetComponentData<LocalTransform>(train);
                 var aheadLength = HalfLength(train);
                 var wagons = EntityManager.GetBuffer<TrafficWagonElement>(train).AsNativeArray();
+
+                if (EntityManager.HasComponent<Rigidbody>(train))
+                {
+                    EntityManager.GetComponentObject<Rigidbody>(train).transform.SetPositionAndRotation(ahead.Position, ahead.Rotation);
+                }
 
                 foreach (var wagon in wagons)
                 {

@@ -18,6 +18,14 @@ namespace UnityEngine
             Physics.bodies.Add(this);
         }
 
+        // A copy (Instantiate) is a body of the physics step too.
+        internal override Object Clone()
+        {
+            var copy = base.Clone();
+            Physics.bodies.Add((Rigidbody)copy);
+            return copy;
+        }
+
         public float mass { get; set; } = 1f;
         public float linearDamping { get; set; }
         public Vector3 linearVelocity { get; set; }

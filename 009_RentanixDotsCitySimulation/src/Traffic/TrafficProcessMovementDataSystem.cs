@@ -142,6 +142,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                         movement.SteeringAngle = math.clamp(movement.SteeringAngle, -settings.MaxSteerAngle, settings.MaxSteerAngle);
                     }
 
+                    movement.DesiredSteeringAngle = movement.SteeringAngle;
+
                     transform.Rotation = quaternion.LookRotationSafe(direction, math.up());
                 }
 

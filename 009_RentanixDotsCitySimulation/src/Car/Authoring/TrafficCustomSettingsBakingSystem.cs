@@ -39,6 +39,7 @@ namespace Rentanix.DotsCity.Simulation.Car.Authoring
                 // Each copy is read before playback, so when two entries target one vehicle, the
                 // last one set wins.
                 commandBuffer.SetComponent(vehicleEntity, trafficSettingsComponent);
+                commandBuffer.AddComponent(vehicleEntity, new Custom.CustomSteeringData { MaxSteeringAngle = customSettingsBakingData.MaxSteeringAngle });
             }            
 
             commandBuffer.Playback(EntityManager);

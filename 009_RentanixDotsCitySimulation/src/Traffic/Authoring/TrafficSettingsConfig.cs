@@ -34,6 +34,15 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
         [Tooltip("How cars find obstacles: by the car hash (CalculateOnly), also by box casts toward raycast targets (Hybrid), or by box casts alone (RaycastOnly)")]
         public DetectObstacleMode DetectObstacleMode = DetectObstacleMode.Hybrid;
 
+        [Tooltip("Cars the game controls steer by the angle they have turned to rather than the desired one")]
+        public bool UseSteeringDamping;
+
+        [Tooltip("Cars the game controls use at most the steering power curve's share of full steering")]
+        public bool LimitSteeringPower;
+
+        [Tooltip("Share of full steering from standstill (first) to top speed (last)")]
+        public float[] SteeringPowerCurve = { 1f };
+
         [Tooltip("Mono cars cast their wheel rays in one batch from their manager")]
         public bool JobSystem;
     }

@@ -103,7 +103,11 @@ namespace DotsCity.Player
         {
             return CityPlayer.AddInactive<SubScene>("Level SubScene", subScene =>
             {
-                Settings(subScene.Content);
+                // Its props bake with its own general settings, which sit in a section of no place that never streams in:
+                // at run time the city's stay the one settings singleton (the car conversion reads it).
+                var bakingOnly = Add<SceneSectionComponent>(subScene.Content, "Level Settings Section", Vector3.zero);
+                bakingOnly.SectionIndex = 2;
+                Settings(bakingOnly.transform);
                 var section = Add<SceneSectionComponent>(subScene.Content, "Level Section 1", new Vector3(90, 0, 0));
                 section.SectionIndex = 1;
                 Prop(section.transform, "Bench", new Vector3(90, 0, 0));

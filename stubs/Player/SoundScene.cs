@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Core.Sound;
+using Rentanix.DotsCity.Simulation.Car;
 using Rentanix.DotsCity.Simulation.Car.Sound;
 using Rentanix.DotsCity.Simulation.Sound.Pedestrian;
 using UnityEngine;
@@ -16,13 +17,17 @@ namespace DotsCity.Player
         public const int EngineSoundId = 2;
         public const int HornSoundId = 3;
 
-        /// <summary>The sound settings of the sub-scene: the crowd ambience and the car sound distance.</summary>
+        /// <summary>The sound settings of the sub-scene: the crowd ambience, the car sound distance and the vehicle collection (car model 0, the engine sound).</summary>
         public static void BuildSubScene(Transform content)
         {
             var crowd = new GameObject("Crowd Sound");
             crowd.transform.SetParent(content, false);
             crowd.AddComponent<CrowdSoundAuthoring>().SoundId = CrowdSoundId;
             crowd.AddComponent<CarSoundCommonConfigAuthoring>();
+            var vehicles = ScriptableObject.CreateInstance<VehicleDataCollection>();
+            vehicles.VehicleDataList.Add(new VehicleData { ID = 0 });
+            vehicles.SharedCarSoundData[CarSoundType.EngineLoop] = Sound(EngineSoundId, "engine", 2f, true);
+            crowd.AddComponent<VehicleDataHolder>().SetConfig(vehicles);
         }
 
         /// <summary>The sound service with an audio source prefab and three sounds: crowd ambience and engine (looping), a horn of one second.</summary>

@@ -128,14 +128,14 @@ namespace Unity.Entities
                 manager.AddSharedComponent(entity, new SceneSection { SceneGUID = sceneGuid });
             }
 
-            // Objects under a scene section component go into that section of the scene.
-            foreach (var pair in context.Primary)
+            // Objects under a scene section component, with their additional entities, go into that section of the scene.
+            foreach (var (owner, entity) in context.Primary.Select(p => (p.Key, p.Value)).Concat(context.Additional.Select(a => (a.owner, a.entity))))
             {
-                for (var t = pair.Key.transform; t != null && t != root.transform; t = t.parent)
+                for (var t = owner.transform; t != null && t != root.transform; t = t.parent)
                 {
                     var section = t.GetComponent<SceneSectionComponent>();
                     if (section == null) continue;
-                    manager.AddSharedComponent(pair.Value, new SceneSection { SceneGUID = sceneGuid, Section = section.SectionIndex });
+                    manager.AddSharedComponent(entity, new SceneSection { SceneGUID = sceneGuid, Section = section.SectionIndex });
                     break;
                 }
             }

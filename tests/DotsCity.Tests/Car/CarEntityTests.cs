@@ -30,7 +30,7 @@ namespace DotsCity.Tests.Car
         /// (hybrid mono-physics cars converted at run time) in the sub-scene, the car pool and the
         /// traffic and pedestrian initializers.
         /// </summary>
-        private sealed class CarCity : IDisposable
+        internal sealed class CarCity : IDisposable
         {
             public readonly CityWorld City = new CityWorld();
 

@@ -1,4 +1,5 @@
 using DotsCity.Player;
+using DotsCity.Tests.Car;
 using Rentanix.DotsCity.Core.Bootstrap;
 using Rentanix.DotsCity.NavMesh;
 using Rentanix.DotsCity.Simulation.Initialization;
@@ -17,31 +18,23 @@ namespace DotsCity.Tests.NavMesh
         [Fact]
         public void ACarGetsAPooledNavMeshObstacleThatFollowsIt()
         {
-            using var city = new CityWorld();
-            CityWorld.Add<SubScene>("EntitySubScene", subScene => LevelScene.AddNavMeshConfig(subScene.Content));
+            using var city = new CarEntityTests.CarCity(1, settings => LevelScene.AddNavMeshConfig(settings.transform.parent));
             var factory = LevelScene.AddNavMeshObstacleFactory();
             CityWorld.Add<LevelInitializer>("Level Initializer", level => level.NavMeshObstacleFactory = factory);
-            CityWorld.Add<SceneBootstrapBase>("Bootstrap");
-            var manager = city.EntityManager;
-            // A traffic car as its prefab would carry an obstacle (car prefabs are not baked yet).
-            var car = manager.CreateEntity(typeof(LocalToWorld), typeof(NavMeshObstacleLoadTag));
-            manager.AddComponentData(car, LocalTransform.FromPositionRotation(new float3(10, 0, 0), quaternion.identity));
-            manager.AddComponentData(car, new NavMeshObstacleData { Size = new float3(2, 1.5f, 4), Carve = true });
+            city.FramesUntil(() => city.Cars.Length == 1);
+            var car = city.Cars[0];
 
-            // A car loads its obstacle at most every LoadFrequency (0.5 s) seconds, counted from the start.
-            city.Frames(40);
+            // The converted car loads its obstacle at most every LoadFrequency (0.5 s) seconds, counted from the start.
+            city.FramesUntil(() => city.Get<NavMeshObstacleData>(car).ObstacleEntity != Entity.Null, 60);
+            city.City.Frames(30);
 
-            var obstacle = manager.GetComponentData<NavMeshObstacleData>(car).ObstacleEntity;
-            Assert.NotEqual(Entity.Null, obstacle);
-            Assert.False(manager.IsComponentEnabled<NavMeshObstacleLoadTag>(car));
-            var navMeshObstacle = manager.GetComponentObject<Transform>(obstacle).GetComponent<NavMeshObstacle>();
-            Assert.Equal(new Vector3(2.5f, 1.5f, 4.5f), navMeshObstacle.size);
+            var obstacle = city.Get<NavMeshObstacleData>(car).ObstacleEntity;
+            Assert.False(city.EntityManager.IsComponentEnabled<NavMeshObstacleLoadTag>(car));
+            var navMeshObstacle = city.EntityManager.GetComponentObject<Transform>(obstacle).GetComponent<NavMeshObstacle>();
+            // The car's bounds (2, 1.5, 4.5) with the 0.5 margin on width and length.
+            Assert.Equal(new Vector3(2.5f, 1.5f, 5f), navMeshObstacle.size);
             Assert.True(navMeshObstacle.carving);
-
-            manager.SetComponentData(car, LocalTransform.FromPositionRotation(new float3(30, 0, 5), quaternion.identity));
-            city.Frames(2);
-
-            Assert.Equal(new float3(30, 0, 5), manager.GetComponentData<LocalTransform>(obstacle).Position);
+            Assert.True(math.distance(city.Get<LocalTransform>(obstacle).Position, city.Get<LocalTransform>(car).Position) < 0.5f);
         }
     }
 }

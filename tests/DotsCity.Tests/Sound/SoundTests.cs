@@ -1,5 +1,6 @@
 using System.Linq;
 using DotsCity.Player;
+using DotsCity.Tests.Car;
 using DotsCity.Tests.Road;
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Core.Bootstrap;
@@ -123,43 +124,33 @@ namespace DotsCity.Tests.Sound
         [Fact]
         public void CarEngineSoundsTurnOnNearTheCullPointAndOffAwayFromIt()
         {
-            using var city = new CityWorld();
-            var service = SoundScene.AddSoundService();
-            CityWorld.Add<SubScene>("EntitySubScene", subScene =>
+            using var city = new CarEntityTests.CarCity(2, settings =>
             {
-                new GameObject("Car Sound Config").AddComponent<CarSoundCommonConfigAuthoring>().transform.SetParent(subScene.Content, false);
-                new GameObject("Cull Point").AddComponent<CullPointAuthoring>().transform.SetParent(subScene.Content, false);
+                SoundScene.BuildSubScene(settings.transform.parent);
+                new GameObject("Cull Point").AddComponent<CullPointAuthoring>().transform.SetParent(settings.transform.parent, false);
             });
-            CityWorld.Add<SceneBootstrapBase>("Bootstrap");
-            city.Frames(1);
+            var service = SoundScene.AddSoundService();
+            city.FramesUntil(() => city.Cars.Length == 2);
             var manager = city.EntityManager;
+            var cullPoint = manager.CreateEntityQuery(typeof(CullPointTag)).GetSingletonEntity();
+            var car = city.Cars[0];
 
-            // Cars as their prefab would carry their engine sound (car prefabs are not baked yet).
-            Entity Car(float3 position)
-            {
-                var engine = SoundEntity(manager, SoundScene.EngineSoundId, position, 1, typeof(PooledEventTag));
-                manager.SetComponentEnabled<PooledEventTag>(engine, false);
-                var car = manager.CreateEntity(typeof(HasDriverTag), typeof(InViewOfCameraTag), typeof(HasSoundTag));
-                manager.SetComponentEnabled<HasSoundTag>(car, false);
-                manager.AddComponentData(car, LocalTransform.FromPositionRotation(position, quaternion.identity));
-                manager.AddComponentData(car, new CarSoundData { SoundEntity = engine });
-                return car;
-            }
+            // The converted car's engine comes on within the car sound distance (60 m) of the cull point.
+            manager.SetComponentData(cullPoint, LocalTransform.FromPositionRotation(city.Get<LocalTransform>(car).Position, quaternion.identity));
+            city.City.Frames(3);
 
-            var near = Car(new float3(20, 0, 0));
-            var far = Car(new float3(200, 0, 0));
-            city.Frames(2);
+            Assert.True(manager.IsComponentEnabled<HasSoundTag>(car));
+            var engine = city.Get<CarSoundData>(car).SoundEntity;
+            var source = Source(city.City, engine);
+            Assert.Equal("engine", source.AudioSource.clip.name);
+            Assert.True(source.AudioSource.isPlaying);
+            Assert.True(Vector3.Distance(source.Transform.position, city.Get<LocalTransform>(car).Position) < 1f);
 
-            Assert.True(manager.IsComponentEnabled<HasSoundTag>(near));
-            Assert.False(manager.IsComponentEnabled<HasSoundTag>(far));
+            manager.SetComponentData(cullPoint, LocalTransform.FromPositionRotation(new float3(1000, 0, 0), quaternion.identity));
+            city.City.Frames(2);
 
-            var engine = manager.GetComponentData<CarSoundData>(near).SoundEntity;
-            var source = Source(city, engine);
-            manager.SetComponentData(near, LocalTransform.FromPositionRotation(new float3(300, 0, 0), quaternion.identity));
-            city.Frames(2);
-
-            Assert.False(manager.IsComponentEnabled<HasSoundTag>(near));
-            Assert.Equal(Entity.Null, manager.GetComponentData<CarSoundData>(near).SoundEntity);
+            Assert.False(manager.IsComponentEnabled<HasSoundTag>(car));
+            Assert.Equal(Entity.Null, city.Get<CarSoundData>(car).SoundEntity);
             Assert.False(manager.Exists(engine));
             Assert.False(source.gameObject.activeSelf);
         }

@@ -57,6 +57,8 @@ namespace Rentanix.DotsCity.Core.Sound
             {
                 DefaultWorldUtils.CreateAndAddSystemUnmanaged<CarEnableSoundSystem, PreEarlyJobGroup>();
             }
+
+            DefaultWorldUtils.CreateAndAddSystemManaged<CarEngineSoundSystem, MainThreadInitGroup>();
         }
 
         public void PlayOneShot(int soundId, float3 position)

@@ -1,6 +1,8 @@
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Hybrid.Core;
+using Rentanix.DotsCity.NavMesh;
 using Rentanix.DotsCity.Simulation.Car;
+using Rentanix.DotsCity.Simulation.Car.Sound;
 using Rentanix.DotsCity.Simulation.Config;
 using Rentanix.DotsCity.Simulation.Pedestrian;
 using Unity.Entities;
@@ -21,7 +23,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
             typeof(TrafficIdleTag), typeof(TrafficSwitchTargetNodeRequestTag), typeof(TrafficNextTrafficNodeRequestTag), typeof(TrafficBackwardMovementTag),
             typeof(TrafficSpawnCallbackTag), typeof(VehicleInputReader), typeof(SpeedComponent), typeof(TrafficPathComponent), typeof(TrafficDestinationComponent),
             typeof(TrafficStateComponent), typeof(TrafficMovementComponent), typeof(TrafficApproachDataComponent), typeof(TrafficObstacleComponent),
-            typeof(TrafficTargetDirectionComponent), typeof(VehicleLightComponent), typeof(VelocityComponent), typeof(TrafficRotationSpeedComponent), typeof(TrafficChangeLaneComponent), typeof(TrafficChangingLaneEventTag));
+            typeof(TrafficTargetDirectionComponent), typeof(VehicleLightComponent), typeof(VelocityComponent), typeof(TrafficRotationSpeedComponent), typeof(TrafficChangeLaneComponent), typeof(TrafficChangingLaneEventTag),
+            typeof(CarSoundData), typeof(HasSoundTag));
 
         public static void Bake(
             ref EntityCommandBuffer commandBuffer,
@@ -67,7 +70,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
 
             foreach (var tag in new[] { ComponentType.ReadWrite<PooledEventTag>(), ComponentType.ReadWrite<TrafficIdleTag>(), ComponentType.ReadWrite<TrafficSwitchTargetNodeRequestTag>(),
                 ComponentType.ReadWrite<TrafficNextTrafficNodeRequestTag>(), ComponentType.ReadWrite<TrafficBackwardMovementTag>(), ComponentType.ReadWrite<TrafficSpawnCallbackTag>(),
-                ComponentType.ReadWrite<TrafficChangingLaneEventTag>() })
+                ComponentType.ReadWrite<TrafficChangingLaneEventTag>(), ComponentType.ReadWrite<HasSoundTag>() })
             {
                 commandBuffer.SetComponentEnabled(entity, tag, false);
             }
@@ -76,6 +79,13 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
             {
                 commandBuffer.AddComponent<TrafficWheelsEnabledTag>(entity);
                 commandBuffer.AddComponent<CullWheelTag>(entity);
+            }
+
+            if (entityManager.HasComponent<BoundsComponent>(entity))
+            {
+                var bounds = entityManager.GetComponentData<BoundsComponent>(entity);
+                commandBuffer.AddComponent(entity, new NavMeshObstacleData { Center = bounds.Center, Size = bounds.Extents * 2, Carve = true });
+                commandBuffer.AddComponent<NavMeshObstacleLoadTag>(entity);
             }
 
             var hybrid = entityType == EntityType.HybridEntitySimplePhysics || entityType == EntityType.HybridEntityCustomPhysics || entityType == EntityType.HybridEntityMonoPhysics;

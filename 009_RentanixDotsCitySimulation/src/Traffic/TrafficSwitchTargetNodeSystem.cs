@@ -38,12 +38,16 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 Graph = SystemAPI.GetSingleton<PathGraphSystem.Singleton>(),
                 Resolver = SystemAPI.GetSingleton<TrafficNodeResolverSystem.RuntimePathDataRef>(),
                 Seed = (uint)(SystemAPI.Time.ElapsedTime * 1000) + 1,
+                NodeSettingsLookup = SystemAPI.GetComponentLookup<TrafficNodeSettingsComponent>(true),
+                NodeCapacityLookup = SystemAPI.GetComponentLookup<TrafficNodeCapacityComponent>(true),
+                AreaNodeLookup = SystemAPI.GetComponentLookup<TrafficArea.TrafficAreaNode>(true),
+                ParkingConfig = SystemAPI.TryGetSingleton<TrafficParkingConfigReference>(out var parkingConfig) ? parkingConfig : default,
             }.Run();
         }
 
         [WithAll(typeof(TrafficTag), typeof(TrafficDefaultTag))]
         [WithNone(typeof(TrafficNoTargetTag), typeof(PooledEventTag))]
-        [WithPresent(typeof(TrafficSwitchTargetNodeRequestTag), typeof(TrafficIdleTag))]
+        [WithPresent(typeof(TrafficSwitchTargetNodeRequestTag), typeof(TrafficIdleTag), typeof(TrafficEnteredTriggerNodeTag), typeof(TrafficEnteringTriggerNodeTag))]
         [BurstCompile]
         private partial struct SwitchTargetNodeJob : IJobEntity
         {
@@ -53,6 +57,10 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             [ReadOnly] public PathGraphSystem.Singleton Graph;
             [ReadOnly] public TrafficNodeResolverSystem.RuntimePathDataRef Resolver;
             public uint Seed;
+            [ReadOnly] public ComponentLookup<TrafficNodeSettingsComponent> NodeSettingsLookup;
+            [ReadOnly] public ComponentLookup<TrafficNodeCapacityComponent> NodeCapacityLookup;
+            [ReadOnly] public ComponentLookup<TrafficArea.TrafficAreaNode> AreaNodeLookup;
+            public TrafficParkingConfigReference ParkingConfig;
 
             private void Execute(
                 Entity entity,
@@ -62,7 +70,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 ref SpeedComponent speed,
                 ref TrafficTargetDirectionComponent targetDirection,
                 EnabledRefRW<TrafficSwitchTargetNodeRequestTag> switchRequestRW,
-                EnabledRefRW<TrafficIdleTag> idleTagRW)
+                EnabledRefRW<TrafficIdleTag> idleTagRW,
+                EnabledRefRW<TrafficEnteredTriggerNodeTag> enteredRW,
+                EnabledRefRW<TrafficEnteringTriggerNodeTag> enteringRW)
             {
                 if (destination.NextGlobalPathIndex < 0)
                 {
@@ -89,6 +99,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 path.PathDirection = node.ForwardNodeDirectionType;
                 speed.LaneLimit = node.SpeedLimit;
                 destination.CurrentNode = destination.DestinationNode;
+                TrafficTargetUtils.ProcessAchievedTarget(ref CommandBuffer, entity, ref destination, ref trafficState, ref enteredRW, ref enteringRW, ref switchRequestRW, ref idleTagRW, in NodeSettingsLookup, in NodeCapacityLookup, in AreaNodeLookup, in ParkingConfig);
                 destination.DestinationNode = destination.NextDestinationNode;
                 destination.Destination = Graph.GetEndPosition(next);
                 destination.NextGlobalPathIndex = -1;

@@ -24,7 +24,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
             typeof(TrafficSpawnCallbackTag), typeof(VehicleInputReader), typeof(SpeedComponent), typeof(TrafficPathComponent), typeof(TrafficDestinationComponent),
             typeof(TrafficStateComponent), typeof(TrafficMovementComponent), typeof(TrafficApproachDataComponent), typeof(TrafficObstacleComponent),
             typeof(TrafficTargetDirectionComponent), typeof(VehicleLightComponent), typeof(VelocityComponent), typeof(TrafficRotationSpeedComponent), typeof(TrafficChangeLaneComponent), typeof(TrafficChangingLaneEventTag),
-            typeof(CarSoundData), typeof(HasSoundTag));
+            typeof(CarSoundData), typeof(HasSoundTag), typeof(TrafficEnteringTriggerNodeTag), typeof(TrafficEnteredTriggerNodeTag));
 
         public static void Bake(
             ref EntityCommandBuffer commandBuffer,
@@ -70,7 +70,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
 
             foreach (var tag in new[] { ComponentType.ReadWrite<PooledEventTag>(), ComponentType.ReadWrite<TrafficIdleTag>(), ComponentType.ReadWrite<TrafficSwitchTargetNodeRequestTag>(),
                 ComponentType.ReadWrite<TrafficNextTrafficNodeRequestTag>(), ComponentType.ReadWrite<TrafficBackwardMovementTag>(), ComponentType.ReadWrite<TrafficSpawnCallbackTag>(),
-                ComponentType.ReadWrite<TrafficChangingLaneEventTag>(), ComponentType.ReadWrite<HasSoundTag>() })
+                ComponentType.ReadWrite<TrafficChangingLaneEventTag>(), ComponentType.ReadWrite<HasSoundTag>(), ComponentType.ReadWrite<TrafficEnteringTriggerNodeTag>(),
+                ComponentType.ReadWrite<TrafficEnteredTriggerNodeTag>() })
             {
                 commandBuffer.SetComponentEnabled(entity, tag, false);
             }

@@ -13,12 +13,12 @@ namespace DotsCity.Tests.CarRoutes
         [Fact]
         public void ACarWhoseVehicleTheGameControlsIsSteeredByItsSteeringAngle()
         {
-            using var city = new CarEntityTests.CarCity(1, settings => settings.CarPrefabs[0].AddComponent<SimpleVehicleController>().maxWheelTurnAngle = 40);
-            float? previous = null;
+            using var city = new CarEntityTests.CarCity(6, settings => settings.CarPrefabs[0].AddComponent<SimpleVehicleController>().maxWheelTurnAngle = 40);
+            var previous = new System.Collections.Generic.Dictionary<Unity.Entities.Entity, float>();
             var turned = false;
 
-            // The input is set before the car moves in a frame (at most one fixed step in these
-            // short frames): it steers by the last frame's angle.
+            // Of six cars one soon turns at the crossroad. The input is set before a car moves in a
+            // frame (at most one fixed step in these short frames): it steers by the last frame's angle.
             for (int i = 0; i < 2400 && !turned; i++)
             {
                 city.City.Frames(1, 1f / 120);
@@ -28,9 +28,9 @@ namespace DotsCity.Tests.CarRoutes
                     var max = city.Get<CustomSteeringData>(car).MaxSteeringAngle;
                     var input = city.Get<VehicleInputReader>(car);
                     Assert.Equal(math.radians(40f), max, 4);
-                    if (previous.HasValue) Assert.Equal(previous.Value / max, input.SteeringInput, 4);
+                    if (previous.TryGetValue(car, out var angle)) Assert.Equal(angle / max, input.SteeringInput, 4);
                     turned = turned || (math.abs(input.SteeringInput) > 0.05f && input.Throttle > 0);
-                    previous = city.Get<TrafficMovementComponent>(car).SteeringAngle;
+                    previous[car] = city.Get<TrafficMovementComponent>(car).SteeringAngle;
                 }
             }
 

@@ -63,6 +63,7 @@ namespace DotsCity.Player
                 if (options.Sound) SoundScene.BuildSubScene(subScene.Content);
                 if (options.Sound) triggerNodeConfig = LevelScene.BuildSubScene(subScene.Content);
                 if (options.Traffic > 0) TrafficScene.AddCarPrefab(subScene.Content);
+                if (options.CustomPhysics) TrafficScene.UseCustomPhysics(subScene.Content);
             });
             if (options.Sound) sound = SoundScene.AddSoundService();
             if (options.Sound) LevelScene.AddToScene(triggerNodeConfig, output);

@@ -68,6 +68,17 @@ namespace DotsCity.Player
             settings.CarPrefabs.Add(prefab ?? CarPrefab());
         }
 
+        /// <summary>
+        /// The cars become pure entities of the custom physics, their wheels driven by the wheel model; the car prefab
+        /// carries the game's vehicle settings, so the car steers its wheels through its input.
+        /// </summary>
+        public static void UseCustomPhysics(Transform content)
+        {
+            var settings = content.GetComponentsInChildren<TrafficSettings>(true)[0];
+            settings.TrafficSettingsConfig.EntityType = Rentanix.DotsCity.Simulation.Traffic.EntityType.PureEntityCustomPhysics;
+            settings.CarPrefabs[0].AddComponent<SimpleVehicleController>();
+        }
+
         /// <summary>A prefab asset (kept under an inactive holder, outside the scenes).</summary>
         internal static GameObject Asset(string name)
         {

@@ -1,6 +1,8 @@
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Simulation.Car;
+using Rentanix.DotsCity.Simulation.Car.Custom;
 using Rentanix.DotsCity.Simulation.Factory.Traffic;
+using Rentanix.DotsCity.Simulation.Ground;
 using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Rentanix.DotsCity.Simulation.Traffic.Authoring;
@@ -20,7 +22,7 @@ namespace Rentanix.DotsCity.Simulation.Initialization
     /// movement and the choice of the next path; the trains' speed and their movement through their
     /// rigidbodies; public vehicles spawned on their routes, following them, at their stations, and the clean-up of public routes and stations;
     /// the run-time conversion of the car prefabs (when the traffic settings ask for it), the wheels'
-    /// spin, steering and culling, the hulls from the scene's car pool and the mono-physics sync.
+    /// spin, steering and culling (custom-physics cars through the wheel model), the hulls from the scene's car pool and the mono-physics sync.
     /// </summary>
     public class TrafficInitializer : InitializerBase
     {
@@ -101,6 +103,9 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficDisableWheelSystem, SimulationGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficCullWheelSystem, LateEventGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficEnableWheelSystem, LateSimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<VehicleInputSystem, TrafficInputGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<VehicleToWheelsSystem, PhysicsSimGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<WheelContactSystem, PhysicsSimGroup>();
             DefaultWorldUtils.CreateAndAddSystemManaged<TrafficHybridMonoSyncSystem, MonoSyncGroup>();
 
             if (trafficCarPoolGlobal != null)

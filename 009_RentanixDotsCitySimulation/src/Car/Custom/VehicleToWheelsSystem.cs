@@ -5,7 +5,6 @@ using Unity.Mathematics;
 using Unity.Physics;
 using Unity.Transforms;
 using Rentanix.DotsCity.Simulation.Ground;
-using Rentanix.DotsCity.Simulation.Lane;
 
 namespace Rentanix.DotsCity.Simulation.Car.Custom
 {

@@ -2,6 +2,7 @@ using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Hybrid.Core;
 using Rentanix.DotsCity.NavMesh;
 using Rentanix.DotsCity.Simulation.Car;
+using Rentanix.DotsCity.Simulation.Car.Custom;
 using Rentanix.DotsCity.Simulation.Car.Sound;
 using Rentanix.DotsCity.Simulation.Config;
 using Rentanix.DotsCity.Simulation.Pedestrian;
@@ -106,6 +107,11 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
                 commandBuffer.SetComponentEnabled<CopyTransformToGameObject>(entity, false);
             }
 
+            if ((entityType == EntityType.HybridEntityCustomPhysics || entityType == EntityType.PureEntityCustomPhysics) && entityManager.HasBuffer<VehicleWheel>(entity))
+            {
+                BakeCustomPhysics(ref commandBuffer, ref entityManager, entity, trafficSettings);
+            }
+
             if (entityType != EntityType.PureEntityNoPhysics && entityType != EntityType.HybridEntityMonoPhysics && entityManager.HasComponent<BoundsComponent>(entity))
             {
                 var bounds = entityManager.GetComponentData<BoundsComponent>(entity);
@@ -114,6 +120,53 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
                     Value = Unity.Physics.BoxCollider.Create(new BoxGeometry { Center = bounds.Center, Orientation = quaternion.identity, Size = bounds.Size })
                 });
             }
+        }
+
+        /// <summary>Suspension travel of a custom-physics car's wheels below their mounts, in metres.</summary>
+        private const float SuspensionLength = 0.2f;
+
+        /// <summary>
+        /// A car of the custom physics (unit mass: torques are per kilogram) drives its wheels by the
+        /// wheel model instead of the simple spin: each wheel, as tall as its height on the car, hangs
+        /// on its suspension; all wheels share the drive and brake, the steering wheels steer and the
+        /// others hold the handbrake; the engine gives the car its acceleration from standstill and
+        /// reaches its top rpm at the car's top speed.
+        /// </summary>
+        private static void BakeCustomPhysics(ref EntityCommandBuffer commandBuffer, ref EntityManager entityManager, Entity entity, TrafficSettingsComponent settings)
+        {
+            var wheels = entityManager.GetBuffer<VehicleWheel>(entity).AsNativeArray();
+            var radius = 0f;
+
+            foreach (var vehicleWheel in wheels)
+            {
+                var wheel = vehicleWheel.WheelEntity;
+                var transform = entityManager.GetComponentData<Unity.Transforms.LocalTransform>(wheel);
+                var wheelData = entityManager.GetComponentData<DefaultWheelData>(wheel);
+                radius = math.max(transform.Position.y, 0.01f);
+                var torque = settings.BrakePower * radius / wheels.Length;
+
+                commandBuffer.RemoveComponent<DefaultWheelData>(wheel);
+                commandBuffer.AddComponent(wheel, new Wheel { Radius = radius, SuspensionLength = SuspensionLength });
+                commandBuffer.AddComponent(wheel, new WheelOrigin { Value = new RigidTransform(transform.Rotation, transform.Position + math.up() * SuspensionLength), InversionValue = wheelData.InverseValue });
+                commandBuffer.AddComponent(wheel, new WheelControllable
+                {
+                    MaxSteeringAngle = wheelData.Steering ? settings.MaxSteerAngle : 0,
+                    DriveRate = 1f / wheels.Length,
+                    BrakeRate = torque,
+                    HandbrakeRate = wheelData.Steering ? 0 : torque,
+                });
+                commandBuffer.AddComponent<WheelInput>(wheel);
+                commandBuffer.AddComponent<WheelContact>(wheel);
+                commandBuffer.AddComponent<WheelOutput>(wheel);
+            }
+
+            const float maxRpm = 6000f;
+            var gearRatio = maxRpm * 2f * math.PI / 60f * radius / math.max(settings.MaxSpeed, 0.1f);
+            commandBuffer.AddComponent(entity, new VehicleEngine { MaxRpm = maxRpm, GearRatio = gearRatio, MaxTorque = settings.Acceleration * radius / gearRatio });
+            commandBuffer.AddComponent<VehicleInput>(entity);
+            commandBuffer.AddComponent<VehicleOutput>(entity);
+            commandBuffer.AddComponent(entity, new PhysicsMass { InverseMass = 1 });
+            commandBuffer.AddSharedComponent(entity, new PhysicsWorldIndex(0));
         }
     }
 }

@@ -93,6 +93,10 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         /// Agent achieved end of movement node
         /// </summary>
         Expired = 3,
+        /// <summary>
+        /// A custom destination not yet set up (the custom destination system's name for Default)
+        /// </summary>
+        Idle = Default,
     }
 
     /// <summary>
@@ -157,6 +161,10 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         WaitedForPlayer = 2,
         NextPath = 4,
         LeftAvoidance = 8,
+        // The names the advanced avoidance sets these flags under.
+        ChangeLander = ChangeFailed,
+        IsPlayer = WaitedForPlayer,
+        LeftDirection = LeftAvoidance,
     }
 
     /// <summary>

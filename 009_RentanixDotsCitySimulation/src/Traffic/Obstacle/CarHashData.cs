@@ -1,3 +1,4 @@
+using Rentanix.DotsCity.Core;
 using Unity.Entities;
 using Unity.Mathematics;
 
@@ -5,7 +6,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
 {
     /// <summary>
     /// A car as the obstacle system hashes it by its path: its place, heading and speed, how far it
-    /// is from its path end, and the obstacle it had the frame before.
+    /// is from its path end, its bounds with its front and back points, and the obstacle it had the
+    /// frame before.
     /// </summary>
     public struct CarHashData
     {
@@ -16,5 +18,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
         public float Speed;
         public float DistanceToEnd;
         public Entity ObstacleEntity;
+        public BoundsComponent Bounds;
+        public float3 ForwardPoint;
+        public float3 BackwardPoint;
     }
 }

@@ -29,18 +29,21 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
         public struct Singleton : IComponentData
         {
             public NativeParallelMultiHashMap<int, CarHashData> CarHashMap;
+            public NativeParallelHashMap<Entity, CarHashData> CarObstacleHashMap;
         }
 
         private const float NoNextNodeMinSpeed = 1f;
 
         private NativeParallelMultiHashMap<int, CarHashData> carHashMap;
+        private NativeParallelHashMap<Entity, CarHashData> carObstacleHashMap;
         private NativeParallelMultiHashMap<int, CarChangeLaneEntityComponent> carHashMapChangeLane;
 
         public void OnCreate(ref SystemState state)
         {
             carHashMap = new NativeParallelMultiHashMap<int, CarHashData>(256, Allocator.Persistent);
             carHashMapChangeLane = new NativeParallelMultiHashMap<int, CarChangeLaneEntityComponent>(64, Allocator.Persistent);
-            state.EntityManager.AddComponentData(state.SystemHandle, new Singleton { CarHashMap = carHashMap });
+            carObstacleHashMap = new NativeParallelHashMap<Entity, CarHashData>(256, Allocator.Persistent);
+            state.EntityManager.AddComponentData(state.SystemHandle, new Singleton { CarHashMap = carHashMap, CarObstacleHashMap = carObstacleHashMap });
             state.RequireForUpdate<PathGraphSystem.Singleton>();
             state.RequireForUpdate<TrafficObstacleConfigReference>();
             state.RequireForUpdate<TrafficSettingsConfigBlobReference>();
@@ -50,6 +53,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
         {
             carHashMap.Dispose();
             carHashMapChangeLane.Dispose();
+            carObstacleHashMap.Dispose();
         }
 
         [BurstCompile]
@@ -57,19 +61,26 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
         {
             carHashMap.Clear();
             carHashMapChangeLane.Clear();
+            carObstacleHashMap.Clear();
 
-            foreach (var (path, destination, transform, speed, obstacle, entity) in SystemAPI.Query<RefRO<TrafficPathComponent>, RefRO<TrafficDestinationComponent>, RefRO<LocalTransform>, RefRO<SpeedComponent>, RefRO<TrafficObstacleComponent>>().WithAll<TrafficTag, AliveTag, BoundsComponent>().WithNone<PooledEventTag>().WithEntityAccess())
+            foreach (var (path, destination, transform, speed, obstacle, bounds, entity) in SystemAPI.Query<RefRO<TrafficPathComponent>, RefRO<TrafficDestinationComponent>, RefRO<LocalTransform>, RefRO<SpeedComponent>, RefRO<TrafficObstacleComponent>, RefRO<BoundsComponent>>().WithAll<TrafficTag, AliveTag>().WithNone<PooledEventTag>().WithEntityAccess())
             {
-                carHashMap.Add(path.ValueRO.CurrentGlobalPathIndex, new CarHashData
+                var forward = transform.ValueRO.Forward();
+                var carHashData = new CarHashData
                 {
                     Entity = entity,
                     PathIndex = path.ValueRO.CurrentGlobalPathIndex,
                     Position = transform.ValueRO.Position,
-                    Forward = transform.ValueRO.Forward(),
+                    Forward = forward,
                     Speed = speed.ValueRO.Value,
                     DistanceToEnd = destination.ValueRO.DistanceToEndOfPath,
                     ObstacleEntity = obstacle.ValueRO.ObstacleEntity,
-                });
+                    Bounds = bounds.ValueRO,
+                    ForwardPoint = bounds.ValueRO.ForwardPoint(transform.ValueRO.Position, forward),
+                    BackwardPoint = bounds.ValueRO.BackwardPoint(transform.ValueRO.Position, forward),
+                };
+                carHashMap.Add(path.ValueRO.CurrentGlobalPathIndex, carHashData);
+                carObstacleHashMap[entity] = carHashData;
             }
 
             foreach (var (changeLane, path, destination, obstacle, entity) in SystemAPI.Query<RefRO<TrafficChangeLaneComponent>, RefRO<TrafficPathComponent>, RefRO<TrafficDestinationComponent>, RefRO<TrafficObstacleComponent>>().WithAll<TrafficTag, AliveTag, TrafficChangingLaneEventTag>().WithNone<PooledEventTag>().WithEntityAccess())

@@ -1,0 +1,17 @@
+using System;
+
+namespace Rentanix.Extensions
+{
+    public static class EnumFlagExtension
+    {
+        public static T AddFlag<T>(this T value, T flag) where T : struct, Enum
+        {
+            return (T)Enum.ToObject(typeof(T), Convert.ToInt64(value) | Convert.ToInt64(flag));
+        }
+
+        public static T RemoveFlag<T>(this T value, T flag) where T : struct, Enum
+        {
+            return (T)Enum.ToObject(typeof(T), Convert.ToInt64(value) & ~Convert.ToInt64(flag));
+        }
+    }
+}

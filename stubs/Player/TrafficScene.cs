@@ -113,13 +113,16 @@ namespace DotsCity.Player
         }
 
         /// <summary>
-        /// The scene's car pool, with the hull GameObject of car model 0: its lamps, shown by its light
+        /// The scene's car pool, with the hull GameObject of car model 0: its body collider, its lamps, shown by its light
         /// adapter, and the mono-physics adapter that binds it to its car (physics off: the car places it).
         /// </summary>
         public static TrafficCarPoolGlobal CarPool()
         {
             var hull = Asset("Car Hull");
             hull.AddComponent<Rigidbody>();
+            var body = hull.AddComponent<BoxCollider>();
+            body.center = new Vector3(0, 0.75f, 0);
+            body.size = new Vector3(2f, 1.5f, 4.5f);
             hull.AddComponent<PhysicsSwitcher>();
             hull.AddComponent<TrafficHybridInputControl>();
             var lights = hull.AddComponent<CarLightEntityAdapter>();
@@ -156,6 +159,8 @@ namespace DotsCity.Player
                 var obstacle = entityManager.GetComponentData<TrafficObstacleComponent>(car).ObstacleEntity;
                 var reason = obstacle == Entity.Null ? "" : entityManager.HasComponent<TrafficTag>(obstacle) ? $" behind car {obstacle.Index}" : " at a light";
                 reason += entityManager.GetComponentData<TrafficNpcObstacleComponent>(car).HasObstacle ? " for a pedestrian" : "";
+                var cast = entityManager.HasComponent<TrafficRaycastObstacleComponent>(car) ? entityManager.GetComponentData<TrafficRaycastObstacleComponent>(car) : default;
+                reason += cast.HasObstacle ? $" (cast hits {(cast.ObstacleEntity == Entity.Null ? "a collider" : $"entity {cast.ObstacleEntity.Index}")} {cast.Distance:0.0} m ahead)" : "";
                 reason += entityManager.IsComponentEnabled<TrafficChangingLaneEventTag>(car) ? $" changing to path {entityManager.GetComponentData<TrafficChangeLaneComponent>(car).TargetPathGlobalIndex}" : "";
                 output.WriteLine($"  car {car.Index} on path {entityManager.GetComponentData<TrafficPathComponent>(car).CurrentGlobalPathIndex} at {(Vector3)entityManager.GetComponentData<LocalTransform>(car).Position} {entityManager.GetComponentData<SpeedComponent>(car).Value * 3.6f:0} km/h{reason}{(entityManager.IsComponentEnabled<TrafficIdleTag>(car) ? " idle" : "")}");
                 PrintBody(output, entityManager, car);

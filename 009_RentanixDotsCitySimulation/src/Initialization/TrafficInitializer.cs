@@ -16,7 +16,7 @@ namespace Rentanix.DotsCity.Simulation.Initialization
     /// scene: the spawner, driver profiles, start-up, speed limit, rotation speed, obstacles (cars
     /// ahead, lights, pedestrians crossing), lane changes, driver input (eased by the driver profile
     /// with random behaviour on), culling of cars stuck too long (with the anti-stuck config), box
-    /// casts for obstacles (with the raycast config),
+    /// casts for obstacles (with the raycast config; through PhysX for hybrid mono-physics cars),
     /// movement and the choice of the next path; the trains' speed and their movement through their
     /// rigidbodies; public vehicles spawned on their routes, following them, at their stations, and the clean-up of public routes and stations;
     /// the run-time conversion of the car prefabs (when the traffic settings ask for it), the wheels'
@@ -66,13 +66,25 @@ namespace Rentanix.DotsCity.Simulation.Initialization
 
             // With the raycast config, cars also box-cast ahead unless the settings say CalculateOnly;
             // in Hybrid mode toward the custom raycast targets the selectors switch on and off.
-            var mode = World.DefaultGameObjectInjectionWorld.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<TrafficCommonSettingsConfigBlobReference>())
-                .TryGetSingleton<TrafficCommonSettingsConfigBlobReference>(out var common) ? common.Reference.Value.DetectObstacleMode : DetectObstacleMode.CalculateOnly;
+            // Hybrid mono-physics cars cast through PhysX, and the collider hit gives the obstacle.
+            var hasCommon = World.DefaultGameObjectInjectionWorld.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<TrafficCommonSettingsConfigBlobReference>())
+                .TryGetSingleton<TrafficCommonSettingsConfigBlobReference>(out var common);
+            var mode = hasCommon ? common.Reference.Value.DetectObstacleMode : DetectObstacleMode.CalculateOnly;
+            var mono = hasCommon && common.Reference.Value.EntityType == EntityType.HybridEntityMonoPhysics;
 
             if (Has<RaycastConfigReference>() && mode != DetectObstacleMode.CalculateOnly)
             {
                 DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficEnableRaycastSystem, RaycastGroup>();
-                DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficRaycastObstacleSystem, RaycastGroup>();
+
+                if (mono)
+                {
+                    DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficMonoRaycastObstacleSystem, RaycastGroup>();
+                    DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficMonoRaycastTargetSetterSystem, BeginSimulationGroup>();
+                }
+                else
+                {
+                    DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficRaycastObstacleSystem, RaycastGroup>();
+                }
 
                 if (mode == DetectObstacleMode.Hybrid)
                 {

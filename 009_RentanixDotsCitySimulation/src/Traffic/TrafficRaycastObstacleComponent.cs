@@ -4,7 +4,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 {
     /// <summary>
     /// What the car's cast ahead hit: the entity and its distance in metres; HasObstacle when that
-    /// is within the kept distance. IgnoreTarget: the hit does not stop the car.
+    /// is within the kept distance. IgnoreTarget: the hit does not stop the car. ColliderInstanceID: the
+    /// collider a hybrid car's PhysX cast hit (TrafficMonoRaycastObstacleSystem), whose entity
+    /// TrafficMonoRaycastTargetSetterSystem finds.
     /// </summary>
     public struct TrafficRaycastObstacleComponent : IComponentData
     {
@@ -12,5 +14,6 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         public bool IgnoreTarget;
         public Entity ObstacleEntity;
         public float Distance;
+        public int ColliderInstanceID;
     }
 }

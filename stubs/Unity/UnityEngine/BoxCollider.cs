@@ -52,6 +52,65 @@ namespace UnityEngine
             return true;
         }
 
+        // Separating axes of two boxes, the swept one moving at unit speed: along each of the 15 axes (the faces of both and the
+        // crosses of their edges) the boxes overlap over a span of travel, and they touch where all the spans meet.
+        internal override bool BoxCast(Vector3 center, Vector3 halfExtents, Quaternion orientation, Vector3 direction, out RaycastHit hit)
+        {
+            hit = default;
+            var toWorld = transform.localToWorldMatrix;
+            Vector3 offset = toWorld.MultiplyPoint3x4(this.center) - center;
+            var own = new[] { toWorld.MultiplyVector(new Vector3(size.x * 0.5f, 0f, 0f)), toWorld.MultiplyVector(new Vector3(0f, size.y * 0.5f, 0f)),
+                toWorld.MultiplyVector(new Vector3(0f, 0f, size.z * 0.5f)) };
+            var swept = new[] { orientation * new Vector3(halfExtents.x, 0f, 0f), orientation * new Vector3(0f, halfExtents.y, 0f), orientation * new Vector3(0f, 0f, halfExtents.z) };
+            var axes = new System.Collections.Generic.List<Vector3>(own);
+            axes.AddRange(swept);
+            foreach (var a in own)
+            {
+                foreach (var b in swept)
+                {
+                    axes.Add(Vector3.Cross(a, b));
+                }
+            }
+
+            float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
+            foreach (var axis in axes)
+            {
+                if (axis.sqrMagnitude < 1e-12f)
+                {
+                    continue;
+                }
+
+                float reach = 0f, gap = Vector3.Dot(offset, axis), speed = Vector3.Dot(direction, axis);
+                for (int k = 0; k < 3; k++)
+                {
+                    reach += Mathf.Abs(Vector3.Dot(own[k], axis)) + Mathf.Abs(Vector3.Dot(swept[k], axis));
+                }
+
+                if (Mathf.Abs(speed) < 1e-9f)
+                {
+                    if (Mathf.Abs(gap) > reach)
+                    {
+                        return false;
+                    }
+
+                    continue;
+                }
+
+                float t1 = (gap - reach) / speed, t2 = (gap + reach) / speed;
+                enter = System.MathF.Max(enter, System.MathF.Min(t1, t2));
+                exit = System.MathF.Min(exit, System.MathF.Max(t1, t2));
+            }
+
+            if (enter < 0f || enter > exit)
+            {
+                return false;
+            }
+
+            // The point is the swept box's centre where it touches.
+            hit = new RaycastHit { point = center + direction * enter, distance = enter, colliderInstanceID = GetInstanceID() };
+            return true;
+        }
+
         // Inside: the way out through the nearest face, and how deep the point is in world units.
         internal override bool Contains(Vector3 point, out Vector3 normal, out float depth)
         {

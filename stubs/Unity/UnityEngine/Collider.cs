@@ -32,6 +32,13 @@ namespace UnityEngine
             return false;
         }
 
+        // A box swept along the normalized direction; the hit's distance is how far it travels before it touches.
+        internal virtual bool BoxCast(Vector3 center, Vector3 halfExtents, Quaternion orientation, Vector3 direction, out RaycastHit hit)
+        {
+            hit = default;
+            return false;
+        }
+
         internal virtual bool Contains(Vector3 point, out Vector3 normal, out float depth)
         {
             normal = default;

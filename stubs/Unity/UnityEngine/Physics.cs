@@ -9,8 +9,13 @@ namespace UnityEngine
         internal static readonly List<Collider> colliders = new List<Collider>();
         internal static readonly List<Rigidbody> bodies = new List<Rigidbody>();
 
+        private delegate bool Cast(Collider collider, Vector3 direction, out RaycastHit hit);
+
         // The nearest hit within maxDistance on a collider of an active object whose layer is in layerMask.
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) =>
+            Nearest(direction, maxDistance, layerMask, (Collider c, Vector3 d, out RaycastHit hit) => c.Raycast(origin, d, out hit), out hitInfo);
+
+        private static bool Nearest(Vector3 direction, float maxDistance, int layerMask, Cast cast, out RaycastHit hitInfo)
         {
             hitInfo = default;
             float length = direction.magnitude;
@@ -23,7 +28,7 @@ namespace UnityEngine
             foreach (var collider in colliders)
             {
                 if (collider.gameObject.activeInHierarchy && (layerMask & (1 << collider.gameObject.layer)) != 0 &&
-                    collider.Raycast(origin, direction / length, out var hit) && hit.distance <= maxDistance &&
+                    cast(collider, direction / length, out var hit) && hit.distance <= maxDistance &&
                     (hitInfo.colliderInstanceID == 0 || hit.distance < hitInfo.distance))
                 {
                     hitInfo = hit;
@@ -36,6 +41,13 @@ namespace UnityEngine
         // The same along the ray; the stand-in's colliders are never triggers.
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask);
+
+        // The nearest collider that a box swept from center along direction meets within maxDistance, on an active object whose
+        // layer is in layerMask. As in Unity, colliders the box overlaps where it starts are not hit; the stand-in's colliders are
+        // never triggers.
+        public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo, Quaternion orientation, float maxDistance,
+            int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
+            Nearest(direction, maxDistance, layerMask, (Collider c, Vector3 d, out RaycastHit hit) => c.BoxCast(center, halfExtents, orientation, d, out hit), out hitInfo);
 
         // Every hit along the ray within maxDistance on a collider of an active object, in no set order.
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance)

@@ -1,6 +1,7 @@
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Hybrid.Core;
 using Rentanix.DotsCity.Simulation.Car;
+using Rentanix.DotsCity.Simulation.General;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Unity.Entities;
 using UnityEngine;

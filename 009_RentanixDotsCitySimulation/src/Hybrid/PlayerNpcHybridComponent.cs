@@ -1,5 +1,6 @@
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Hybrid.Core;
+using Rentanix.DotsCity.Simulation.General;
 using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Unity.Entities;

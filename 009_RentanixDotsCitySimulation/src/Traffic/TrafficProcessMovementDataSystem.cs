@@ -76,7 +76,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                     ? math.max(speed.Value - settings.BrakePower * brake * DeltaTime, 0)
                     : math.min(speed.Value + settings.Acceleration * input.Throttle * DeltaTime, settings.MaxSpeed);
 
-                if (Graph.GetPathData(path.CurrentGlobalPathIndex).PathIndex < 0)
+                if (path.CurrentGlobalPathIndex >= Graph.allPaths.Length || Graph.GetPathData(path.CurrentGlobalPathIndex).PathIndex < 0)
                 {
                     return;
                 }

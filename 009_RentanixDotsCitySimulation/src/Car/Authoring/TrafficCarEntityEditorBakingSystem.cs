@@ -59,7 +59,7 @@ namespace Rentanix.DotsCity.Simulation.Car.Authoring
             if (trafficBehaviorConfigQuery.HasSingleton<TrafficBehaviorConfigReference>())
             {
                 trafficBehaviorConfigReference = trafficBehaviorConfigQuery.GetSingleton<TrafficBehaviorConfigReference>();
-                trafficBehaviorOn = trafficBehaviorConfigReference.Config.Value.IsEnabled;
+                trafficBehaviorOn = trafficBehaviorConfigReference.Config.Value.CustomBehavior;
             }
 
             // Cars are visited only if they also carry a CarModelComponent.

@@ -78,6 +78,11 @@ namespace Rentanix.DotsCity.Simulation.Road
             }
 
             /// <summary>
+            /// A car of the type may take the path: it exists and belongs to the car's traffic group.
+            /// </summary>
+            public bool IsAvailable(int path, Traffic.TrafficTypeComponent trafficType) => allPaths[path].PathIndex >= 0 && links[path].Nodes[0].TrafficGroup == trafficType.TrafficGroup;
+
+            /// <summary>
             /// Paths that start where this one ends.
             /// </summary>
             public NativeArray<int>.ReadOnly GetConnectedPaths(int path) => links[path].Connected.AsArray().AsReadOnly();

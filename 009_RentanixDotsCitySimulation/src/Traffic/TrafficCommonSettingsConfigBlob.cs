@@ -8,5 +8,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         public float DefaultLaneSpeed;
         public EntityType EntityType;
         public DetectObstacleMode DetectObstacleMode;
+
+        public bool NoPhysics => EntityType == EntityType.PureEntityNoPhysics;
     }
 }

@@ -48,7 +48,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 typeof(TrafficApproachDataComponent), typeof(TrafficObstacleComponent), typeof(TrafficTargetDirectionComponent), typeof(VehicleLightComponent), typeof(TrafficRotationSpeedComponent),
                 typeof(BoundsComponent), typeof(TrafficNpcObstacleComponent), typeof(TrafficChangeLaneComponent), typeof(TrafficChangingLaneEventTag), typeof(TrafficDefaultTag),
                 typeof(TrafficEnteringTriggerNodeTag), typeof(TrafficEnteredTriggerNodeTag), typeof(TrafficLightDataComponent), typeof(TrafficStuckInfoComponent),
-                typeof(TrafficRaycastTag), typeof(TrafficRaycastObstacleComponent), typeof(TrafficCustomRaycastTargetTag));
+                typeof(TrafficRaycastTag), typeof(TrafficRaycastObstacleComponent), typeof(TrafficCustomRaycastTargetTag), typeof(TrafficAtLightNodeTag), typeof(TrafficAtLightData),
+                typeof(TrafficTypeComponent));
             graphQuery = GetEntityQuery(ComponentType.ReadOnly<PathGraphSystem.Singleton>());
             resolverQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficNodeResolverSystem.RuntimePathDataRef>());
             settingsQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficSettingsConfigBlobReference>());
@@ -173,6 +174,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             EntityManager.SetComponentData(car, new TrafficChangeLaneComponent());
             EntityManager.SetComponentData(car, new TrafficStuckInfoComponent());
             EntityManager.SetComponentData(car, new TrafficRaycastObstacleComponent());
+            EntityManager.SetComponentData(car, new TrafficAtLightData());
+            EntityManager.SetComponentEnabled<TrafficAtLightNodeTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficRaycastTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficCustomRaycastTargetTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficChangingLaneEventTag>(car, false);

@@ -12,8 +12,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic
     /// <summary>
     /// Free-driving cars (TrafficDefaultTag) choose their next path at random among the paths leaving the lane node
     /// ending their path, and the side it turns them to (TrafficTargetDirectionComponent); a car
-    /// that reached the end (TrafficSwitchTargetNodeRequestTag) takes it. At a dead end the
-    /// destination config decides (TrafficNoTargetUtils).
+    /// that reached the end (TrafficSwitchTargetNodeRequestTag) takes it, the node it leaves becoming
+    /// its PreviousNode (TrafficAtLightNodeTag on while the node it reached has a light). At a dead
+    /// end the destination config decides (TrafficNoTargetUtils).
     /// </summary>
     [UpdateInGroup(typeof(TrafficProcessNodeGroup), OrderLast = true)]
     [DisableAutoCreation]
@@ -39,6 +40,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 Resolver = SystemAPI.GetSingleton<TrafficNodeResolverSystem.RuntimePathDataRef>(),
                 Seed = (uint)(SystemAPI.Time.ElapsedTime * 1000) + 1,
                 NodeSettingsLookup = SystemAPI.GetComponentLookup<TrafficNodeSettingsComponent>(true),
+                NodeLookup = SystemAPI.GetComponentLookup<TrafficNodeComponent>(true),
+                AtLightNodeLookup = SystemAPI.GetComponentLookup<TrafficAtLightNodeTag>(),
                 NodeCapacityLookup = SystemAPI.GetComponentLookup<TrafficNodeCapacityComponent>(true),
                 AreaNodeLookup = SystemAPI.GetComponentLookup<TrafficArea.TrafficAreaNode>(true),
                 ParkingConfig = SystemAPI.TryGetSingleton<TrafficParkingConfigReference>(out var parkingConfig) ? parkingConfig : default,
@@ -58,6 +61,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             [ReadOnly] public TrafficNodeResolverSystem.RuntimePathDataRef Resolver;
             public uint Seed;
             [ReadOnly] public ComponentLookup<TrafficNodeSettingsComponent> NodeSettingsLookup;
+            [ReadOnly] public ComponentLookup<TrafficNodeComponent> NodeLookup;
+            public ComponentLookup<TrafficAtLightNodeTag> AtLightNodeLookup;
             [ReadOnly] public ComponentLookup<TrafficNodeCapacityComponent> NodeCapacityLookup;
             [ReadOnly] public ComponentLookup<TrafficArea.TrafficAreaNode> AreaNodeLookup;
             public TrafficParkingConfigReference ParkingConfig;
@@ -98,7 +103,14 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 path.DestinationWayPoint = node.Position;
                 path.PathDirection = node.ForwardNodeDirectionType;
                 speed.LaneLimit = node.SpeedLimit;
+                destination.PreviousNode = destination.CurrentNode;
                 destination.CurrentNode = destination.DestinationNode;
+
+                if (AtLightNodeLookup.HasComponent(entity))
+                {
+                    AtLightNodeLookup.SetComponentEnabled(entity, NodeLookup.TryGetComponent(destination.CurrentNode, out var reached) && reached.LightEntity != Entity.Null);
+                }
+
                 TrafficTargetUtils.ProcessAchievedTarget(ref CommandBuffer, entity, ref destination, ref trafficState, ref enteredRW, ref enteringRW, ref switchRequestRW, ref idleTagRW, in NodeSettingsLookup, in NodeCapacityLookup, in AreaNodeLookup, in ParkingConfig);
                 destination.DestinationNode = destination.NextDestinationNode;
                 destination.Destination = Graph.GetEndPosition(next);

@@ -15,6 +15,12 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
         [SerializeField, Tooltip("Distance in metres a car changing lane keeps to cars on the target lane near its change point and between change points")]
         private float maxDistanceToObstacleChangeLane = 10;
 
+        [SerializeField, Tooltip("Seconds a car held at a light node waits before it takes another path there")]
+        private float stuckTime = 30;
+
+        [SerializeField, Tooltip("A car held at a light node may take a path of any traffic group")]
+        private bool ignoreGroup;
+
         private class TrafficObstacleConfigAuthoringBaker : Baker<TrafficObstacleConfigAuthoring>
         {
             public override void Bake(TrafficObstacleConfigAuthoring authoring)
@@ -25,6 +31,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
                 config.MaxDistanceToObstacle = authoring.maxDistanceToObstacle;
                 config.CloseDistanceToChangeLanePoint = authoring.closeDistanceToChangeLanePoint;
                 config.MaxDistanceToObstacleChangeLane = authoring.maxDistanceToObstacleChangeLane;
+                config.StuckTime = authoring.stuckTime;
+                config.IgnoreGroup = authoring.ignoreGroup;
                 AddComponent(entity, new TrafficObstacleConfigReference { Config = builder.CreateBlobAssetReference<TrafficObstacleConfig>(Allocator.Persistent) });
             }
         }

@@ -1,7 +1,8 @@
 namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
 {
     /// <summary>
-    /// Why a car has its obstacle. Undefined: none, or the car ahead of it on its path.
+    /// Why a car has its obstacle. Undefined: none, or a light; DefaultPath: a car ahead of it on
+    /// its path or at the start of its next path.
     /// </summary>
     public enum ObstacleType : byte
     {

@@ -160,6 +160,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
                     }
                 }
 
+                obstacle.ObstacleType = obstacleEntity != Entity.Null && obstacleEntity != node.LightEntity ? ObstacleType.DefaultPath : ObstacleType.Undefined;
                 obstacle.ObstacleEntity = obstacleEntity;
                 approach.ApproachSpeed = destination.NextGlobalPathIndex < 0
                     ? math.max(math.sqrt(2 * settings.BrakePower * BrakingRate * ownDistance), NoNextNodeMinSpeed)

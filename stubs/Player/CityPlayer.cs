@@ -58,7 +58,7 @@ namespace DotsCity.Player
             {
                 BuildSubScene(subScene.Content);
                 if (options.Baked) BakedRoadScene.BuildSubScene(subScene, RoadScene.Read(System.IO.File.OpenText(options.Roads), out var laneCount), laneCount);
-                if (options.Traffic > 0 || options.Public) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
+                if (options.Traffic > 0 || options.Public) TrafficScene.BuildSubScene(subScene.Content, options.Traffic, options.Avoidance == "advanced");
                 if (options.Public) PublicScene.BuildSubScene(subScene.Content);
                 if (options.Sound) SoundScene.BuildSubScene(subScene.Content);
                 if (options.Sound) triggerNodeConfig = LevelScene.BuildSubScene(subScene.Content);

@@ -31,7 +31,7 @@ namespace DotsCity.Player
 
     public sealed class PlayerOptions
     {
-        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--baked [--public] | --save-roads] [--traffic CARS [--density N] [--zone X,Y,Z,R] [--car-route X,Y,Z] [--vehicles FILE]] [--pedestrians N [--ped-nodes FILE] [--ped-skins gpu|hybrid-gpu]] [--astar] [--select traffic|pedestrians [--click FRAME:X,Y,Z|car|pedestrian]...]] [--sound] [--nordedex URL]";
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--baked [--public] | --save-roads] [--traffic CARS [--avoidance simple|advanced] [--density N] [--zone X,Y,Z,R] [--car-route X,Y,Z] [--vehicles FILE]] [--pedestrians N [--ped-nodes FILE] [--ped-skins gpu|hybrid-gpu]] [--astar] [--select traffic|pedestrians [--click FRAME:X,Y,Z|car|pedestrian]...]] [--sound] [--nordedex URL]";
 
         public int Frames { get; private set; } = 300;
         public float FrameTime { get; private set; } = 1f / 60f;
@@ -51,6 +51,7 @@ namespace DotsCity.Player
         public string NordeDex { get; private set; }
         public int Density { get; private set; }
         public string Vehicles { get; private set; }
+        public string Avoidance { get; private set; } = "simple";
         public Unity.Mathematics.float4? Zone { get; private set; }
 
         public static PlayerOptions Parse(string[] args)
@@ -118,6 +119,10 @@ namespace DotsCity.Player
                         break;
                     case "--zone" when value != null && GameTrafficRun.ParseZone(value) != null:
                         options.Zone = GameTrafficRun.ParseZone(value);
+                        i++;
+                        break;
+                    case "--avoidance" when value == "simple" || value == "advanced":
+                        options.Avoidance = value;
                         i++;
                         break;
                     case "--save-roads":

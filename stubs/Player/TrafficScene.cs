@@ -10,6 +10,7 @@ using Rentanix.DotsCity.Simulation.Npc.Authoring;
 using Rentanix.DotsCity.Simulation.Pedestrian;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Rentanix.DotsCity.Simulation.Traffic.Authoring;
+using Rentanix.DotsCity.Simulation.Traffic.Obstacle;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Transforms;
@@ -23,9 +24,9 @@ namespace DotsCity.Player
 
         /// <summary>
         /// The traffic settings of the sub-scene, with the scene's default values and this many cars:
-        /// hybrid mono-physics cars converted at run time.
+        /// hybrid mono-physics cars converted at run time, that avoid each other (the simple or the advanced avoidance).
         /// </summary>
-        public static void BuildSubScene(Transform content, int cars)
+        public static void BuildSubScene(Transform content, int cars, bool advancedAvoidance = false)
         {
             var settings = new GameObject("Traffic Settings").AddComponent<TrafficSettings>();
             settings.transform.SetParent(content, false);
@@ -45,6 +46,11 @@ namespace DotsCity.Player
             settings.gameObject.AddComponent<TrafficRailConfigAuthoring>();
             settings.TrafficSettingsConfig.EntityType = Rentanix.DotsCity.Simulation.Traffic.EntityType.HybridEntityMonoPhysics;
             settings.TrafficSettingsConfig.EntityBakingType = EntityBakingType.Runtime;
+            settings.TrafficSettingsConfig.AvoidanceSupport = true;
+            RoadScene.SetField(settings.gameObject.AddComponent<TrafficCollisionConfigAuthoring>(), "avoidanceType",
+                advancedAvoidance ? TrafficCollisionConfigAuthoring.AvoidanceType.Advanced : TrafficCollisionConfigAuthoring.AvoidanceType.Simple);
+            settings.gameObject.AddComponent<TrafficAvoidanceConfigAuthoring>();
+            settings.gameObject.AddComponent<TrafficCustomDestinationConfigAuthoring>();
         }
 
         /// <summary>
@@ -154,9 +160,13 @@ namespace DotsCity.Player
             foreach (var car in cars)
             {
                 var obstacle = entityManager.GetComponentData<TrafficObstacleComponent>(car).ObstacleEntity;
-                var reason = obstacle == Entity.Null ? "" : entityManager.HasComponent<TrafficTag>(obstacle) ? $" behind car {obstacle.Index}" : " at a light";
+                var obstacleType = entityManager.GetComponentData<TrafficObstacleComponent>(car).ObstacleType;
+                var reason = obstacle == Entity.Null ? "" : !entityManager.HasComponent<TrafficTag>(obstacle) ? " at a light"
+                    : obstacleType == ObstacleType.Intersect_2_TargetCarCloseToIntersectPoint || obstacleType == ObstacleType.Intersect_3_OtherHasPriority ? $" for car {obstacle.Index} crossing ({obstacleType})" : $" behind car {obstacle.Index}";
                 reason += entityManager.GetComponentData<TrafficNpcObstacleComponent>(car).HasObstacle ? " for a pedestrian" : "";
                 reason += entityManager.IsComponentEnabled<TrafficChangingLaneEventTag>(car) ? $" changing to path {entityManager.GetComponentData<TrafficChangeLaneComponent>(car).TargetPathGlobalIndex}" : "";
+                reason += entityManager.HasComponent<TrafficAvoidanceComponent>(car) ? $", avoidance {entityManager.GetComponentData<TrafficAvoidanceComponent>(car).State}" : "";
+                reason += entityManager.HasComponent<TrafficCustomDestinationComponent>(car) ? $" to {(Vector3)entityManager.GetComponentData<TrafficCustomDestinationComponent>(car).Destination}" : "";
                 output.WriteLine($"  car {car.Index} on path {entityManager.GetComponentData<TrafficPathComponent>(car).CurrentGlobalPathIndex} at {(Vector3)entityManager.GetComponentData<LocalTransform>(car).Position} {entityManager.GetComponentData<SpeedComponent>(car).Value * 3.6f:0} km/h{reason}{(entityManager.IsComponentEnabled<TrafficIdleTag>(car) ? " idle" : "")}");
                 PrintBody(output, entityManager, car);
             }

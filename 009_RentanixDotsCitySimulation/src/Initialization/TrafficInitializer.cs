@@ -16,7 +16,8 @@ namespace Rentanix.DotsCity.Simulation.Initialization
     /// scene: the spawner, driver profiles, start-up, speed limit, rotation speed, obstacles (cars
     /// ahead, lights, pedestrians crossing), lane changes, driver input (eased by the driver profile
     /// with random behaviour on), culling of cars stuck too long (with the anti-stuck config), box
-    /// casts for obstacles (with the raycast config),
+    /// casts for obstacles (with the raycast config), custom destinations and the simple or advanced
+    /// avoidance of cars that block each other (with avoidance support),
     /// movement and the choice of the next path; the trains' speed and their movement through their
     /// rigidbodies; public vehicles spawned on their routes, following them, at their stations, and the clean-up of public routes and stations;
     /// the run-time conversion of the car prefabs (when the traffic settings ask for it), the wheels'
@@ -57,6 +58,24 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficVehicleCustomInputSystem, TrafficInputGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficProcessMovementDataSystem, TrafficFixedUpdateGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficIdleAtParkingNodeSystem, MainThreadEventGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficAvoidanceEventPlaybackSystem, MainThreadEventPlaybackGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficCustomDestinationSystem, SimulationGroup>();
+
+            // With avoidance support, cars that block each other resolve it as the collision config's avoidance type says.
+            var entityManager = World.DefaultGameObjectInjectionWorld.EntityManager;
+
+            if (entityManager.CreateEntityQuery(ComponentType.ReadOnly<TrafficGeneralSettingsReference>()).TryGetSingleton<TrafficGeneralSettingsReference>(out var general) && general.Config.Value.AvoidanceSupport)
+            {
+                if (entityManager.CreateEntityQuery(ComponentType.ReadOnly<TrafficCollisionConfigReference>()).TryGetSingleton<TrafficCollisionConfigReference>(out var collision)
+                    && collision.Config.Value.AvoidanceType == TrafficCollisionConfigAuthoring.AvoidanceType.Advanced)
+                {
+                    DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficAdvancedAvoidanceSystem, TrafficSimulationGroup>();
+                }
+                else
+                {
+                    DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficAvoidanceSystem, TrafficSimulationGroup>();
+                }
+            }
 
             // Stuck cars are culled when the sub-scene holds the anti-stuck config.
             if (Has<TrafficAntistuckConfigReference>())

@@ -3,6 +3,10 @@ using Unity.Entities;
 
 namespace Rentanix.DotsCity.Simulation.Traffic
 {
+    /// <summary>
+    /// The car's obstacle and why it has it. A car backing off (IgnoreType Avoidance or Collision)
+    /// keeps naming its obstacle but is not held by it.
+    /// </summary>
     public struct TrafficObstacleComponent : IComponentData
     {
         public Entity ObstacleEntity;
@@ -11,7 +15,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         public float ApproachSpeed;
         public IgnoreType IgnoreType;
 
-        public bool HasObstacle => ObstacleEntity != Entity.Null;
+        public bool HasObstacle => ObstacleEntity != Entity.Null && IgnoreType != IgnoreType.Avoidance && IgnoreType != IgnoreType.Collision;
 
         public static TrafficObstacleComponent GetDefault() => new TrafficObstacleComponent { ApproachSpeed = -1 };
     }

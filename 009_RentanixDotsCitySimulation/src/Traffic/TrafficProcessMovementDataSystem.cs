@@ -1,6 +1,7 @@
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Simulation.Car;
 using Rentanix.DotsCity.Simulation.Road;
+using Rentanix.Gameplay.Road;
 using Unity.Burst;
 using Unity.Collections;
 using Unity.Entities;
@@ -13,7 +14,10 @@ namespace Rentanix.DotsCity.Simulation.Traffic
     /// Drives the cars each fixed step: the speed follows the input (throttle accelerates up to
     /// MaxSpeed, a negative throttle or the handbrake brakes to a standstill), and the car moves
     /// that far along the route nodes of its path, facing its way. At the path end it stops and
-    /// asks for the next path with TrafficSwitchTargetNodeRequestTag. A rail vehicle (TrafficCustomLocomotion,
+    /// asks for the next path with TrafficSwitchTargetNodeRequestTag. On a backward path
+    /// (PathForwardType.Backward) a negative throttle drives the car backward (a negative speed, up
+    /// to its current limit), facing against its way; a car driving to a custom destination stops
+    /// at that point. A rail vehicle (TrafficCustomLocomotion,
     /// with the rail config) moves along its rail line instead (TramRailMovementUtils), taking each waypoint
     /// as it reaches it.
     /// </summary>
@@ -36,6 +40,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 DeltaTime = SystemAPI.Time.DeltaTime,
                 RailLookup = SystemAPI.GetComponentLookup<TrafficCustomLocomotion>(true),
                 CustomMovementLookup = SystemAPI.GetComponentLookup<TrafficCustomMovementTag>(true),
+                CustomDestinationLookup = SystemAPI.GetComponentLookup<TrafficCustomDestinationComponent>(true),
                 HasRailConfig = SystemAPI.TryGetSingleton<TrafficRailConfigReference>(out var railConfig),
                 RailConfig = railConfig,
             }.Run();
@@ -54,6 +59,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             public float DeltaTime;
             [ReadOnly] public ComponentLookup<TrafficCustomLocomotion> RailLookup;
             [ReadOnly] public ComponentLookup<TrafficCustomMovementTag> CustomMovementLookup;
+            [ReadOnly] public ComponentLookup<TrafficCustomDestinationComponent> CustomDestinationLookup;
             public bool HasRailConfig;
             public TrafficRailConfigReference RailConfig;
 
@@ -69,12 +75,16 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 in TrafficSettingsComponent settings,
                 in TrafficObstacleComponent obstacle)
             {
-                var brake = math.max(input.HandbrakeInput, -input.Throttle);
+                // Speed and throttle along the way the car drives: backward on a backward path.
+                var way = path.PathDirection == PathForwardType.Backward ? -1 : 1;
+                var wayThrottle = input.Throttle * way;
+                var brake = math.max(input.HandbrakeInput, -wayThrottle);
+                var maxSpeed = way < 0 && speed.CurrentLimit > 0 ? speed.CurrentLimit : settings.MaxSpeed;
                 // A car of its own movement (a train: TrainSpeedSystem, TrainMonoMovementSystem) keeps the speed its system gives it.
                 speed.Value = CustomMovementLookup.HasComponent(entity) && CustomMovementLookup.IsComponentEnabled(entity) ? speed.Value
-                    : brake > 0
-                    ? math.max(speed.Value - settings.BrakePower * brake * DeltaTime, 0)
-                    : math.min(speed.Value + settings.Acceleration * input.Throttle * DeltaTime, settings.MaxSpeed);
+                    : way * (brake > 0
+                    ? math.max(speed.Value * way - settings.BrakePower * brake * DeltaTime, 0)
+                    : math.min(speed.Value * way + settings.Acceleration * wayThrottle * DeltaTime, maxSpeed));
 
                 if (Graph.GetPathData(path.CurrentGlobalPathIndex).PathIndex < 0)
                 {
@@ -83,7 +93,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 
                 var nodes = Graph.GetRouteNodes(path.CurrentGlobalPathIndex);
                 var position = transform.Position;
-                var step = switchRequestRW.ValueRO ? 0 : speed.Value * DeltaTime;
+                var step = switchRequestRW.ValueRO ? 0 : math.abs(speed.Value) * DeltaTime;
+                var customDestination = CustomDestinationLookup.TryGetComponent(entity, out var custom) && !custom.Passed;
                 var rail = HasRailConfig && RailLookup.HasComponent(entity);
 
                 if (rail && step > 0)
@@ -120,6 +131,11 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                     position = path.DestinationWayPoint;
                     step -= toWaypoint;
 
+                    if (customDestination)
+                    {
+                        break;
+                    }
+
                     if (path.LocalPathNodeIndex + 1 >= nodes.Length)
                     {
                         switchRequestRW.ValueRW = true;
@@ -131,7 +147,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                     path.DestinationWayPoint = nodes[path.LocalPathNodeIndex].Position;
                 }
 
-                var direction = position - transform.Position;
+                // A car driving backward faces against the way it moves.
+                var direction = (position - transform.Position) * way;
 
                 if (!rail && math.lengthsq(direction) > 0)
                 {
@@ -152,7 +169,14 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 }
 
                 transform.Position = position;
-                movement.CurrentMovementDirection = speed.Value > 0 ? 1 : 0;
+                movement.CurrentMovementDirection = math.sign(speed.Value);
+
+                // The custom destination system measures the distances of a car driving to its point.
+                if (customDestination)
+                {
+                    return;
+                }
+
                 destination.DistanceToWaypoint = math.distance(position, path.DestinationWayPoint);
                 destination.DistanceToEndOfPath = destination.DistanceToWaypoint;
 

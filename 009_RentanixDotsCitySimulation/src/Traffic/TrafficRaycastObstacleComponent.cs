@@ -4,7 +4,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 {
     /// <summary>
     /// What the car's cast ahead hit: the entity and its distance in metres; HasObstacle when that
-    /// is within the kept distance. IgnoreTarget: the hit does not stop the car.
+    /// is within the kept distance. IgnoreTarget: the hit does not stop the car. RaycastDirFlags: the
+    /// side a car going round an obstacle also looks to.
     /// </summary>
     public struct TrafficRaycastObstacleComponent : IComponentData
     {
@@ -12,5 +13,6 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         public bool IgnoreTarget;
         public Entity ObstacleEntity;
         public float Distance;
+        public RaycastDirFlags RaycastDirFlags;
     }
 }

@@ -28,6 +28,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         private EntityQuery drivingQuery;
         private EntityQuery spawnerConfigQuery;
         private EntityQuery prefabQuery;
+        private EntityQuery generalSettingsQuery;
         private EntityQuery unconvertedPrefabQuery;
         private int spawnedCount;
 
@@ -53,6 +54,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             resolverQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficNodeResolverSystem.RuntimePathDataRef>());
             settingsQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficSettingsConfigBlobReference>());
             behaviorQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficBehaviorConfigReference>());
+            generalSettingsQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficGeneralSettingsReference>());
             pooledQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficSettingsComponent>(), ComponentType.ReadOnly<PooledEventTag>());
             // Car prefabs once baked (TrafficEntityBakingSystem) or converted at run time
             // (TrafficEntityRuntimeConversionSystem) into simulation cars.
@@ -165,6 +167,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             // A car made from a prefab also gets what a plain car has and its prefab lacks.
             EntityManager.AddComponent(car, new ComponentTypeSet(carArchetype.GetComponentTypes().ToArray()));
             EntityManager.RemoveComponent<TrafficNoTargetTag>(car);
+            EntityManager.RemoveComponent<TrafficCustomDestinationComponent>(car);
             EntityManager.SetComponentData(car, new TrafficStateComponent());
             EntityManager.SetComponentData(car, new VehicleInputReader());
             EntityManager.SetComponentData(car, new TrafficMovementComponent());
@@ -222,6 +225,14 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 EntityManager.AddComponent<TrafficBehaviorInitTag>(car);
                 EntityManager.AddComponent<TrafficBehaviorComponent>(car);
                 EntityManager.SetComponentEnabled<TrafficBehaviorInitTag>(car, true);
+            }
+
+            // With avoidance support a car carries its avoidance state, started afresh.
+            if (generalSettingsQuery.TryGetSingleton<TrafficGeneralSettingsReference>(out var generalSettings) && generalSettings.Config.Value.AvoidanceSupport)
+            {
+                EntityManager.AddComponent(car, new ComponentTypeSet(typeof(TrafficAvoidanceComponent), typeof(TrafficAvoidanceTag)));
+                EntityManager.SetComponentData(car, new TrafficAvoidanceComponent());
+                EntityManager.SetComponentEnabled<TrafficAvoidanceTag>(car, false);
             }
 
             return car;

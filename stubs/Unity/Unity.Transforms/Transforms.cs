@@ -33,6 +33,7 @@ namespace Unity.Transforms
         public float3 Position => World.Position;
         public quaternion Rotation => World.Rotation;
         public float3 Forward => math.mul(World.Rotation, new float3(0, 0, 1));
+        public float3 Right => math.mul(World.Rotation, new float3(1, 0, 0));
     }
 
     public struct Parent : IComponentData

@@ -16,7 +16,7 @@ namespace DotsCity.Tests.LaneChange
 {
     public class LaneChangeTests
     {
-        private static Entity SpawnAt(TrafficCity traffic, int path, float distance)
+        internal static Entity SpawnAt(TrafficCity traffic, int path, float distance)
         {
             var graph = traffic.Graph;
             var position = graph.GetPositionOnRoad(path, graph.GetStartPosition(path), distance, out var node);

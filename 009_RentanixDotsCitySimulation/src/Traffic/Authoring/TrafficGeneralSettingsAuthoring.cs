@@ -10,6 +10,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
             using var builder = new BlobBuilder(Allocator.Temp);
             ref var config = ref builder.ConstructRoot<TrafficGeneralSettingsData>();
             config.EntityBakingType = settings.TrafficSettingsConfig.EntityBakingType;
+            config.AvoidanceSupport = settings.TrafficSettingsConfig.AvoidanceSupport;
             return new TrafficGeneralSettingsReference { Config = builder.CreateBlobAssetReference<TrafficGeneralSettingsData>(Allocator.Persistent) };
         }
     }

@@ -34,6 +34,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
         [Tooltip("How cars find obstacles: by the car hash (CalculateOnly), also by box casts toward raycast targets (Hybrid), or by box casts alone (RaycastOnly)")]
         public DetectObstacleMode DetectObstacleMode = DetectObstacleMode.Hybrid;
 
+        [Tooltip("Cars that block each other resolve it (TrafficCollisionConfigAuthoring's avoidance type, with the avoidance and custom destination configs)")]
+        public bool AvoidanceSupport;
+
         [Tooltip("Cars the game controls steer by the angle they have turned to rather than the desired one")]
         public bool UseSteeringDamping;
 

@@ -19,7 +19,11 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
     /// at the speed it can brake from there at the braking rate, and at least NoNextNodeMinSpeed.
     /// A car changing lane gets its obstacle from ChangeLaneObstacleCalcJob instead: a car on the
     /// target lane near it, or another car changing to near its change point (hashed by the
-    /// target path in CarHashMapChangeLane).
+    /// target path in CarHashMapChangeLane). A car on another path that crosses the car's way is its
+    /// obstacle too: when its body is in the way ahead (Intersect_2_TargetCarCloseToIntersectPoint),
+    /// or when, moving, it is nearer the crossing of their ways (Intersect_3_OtherHasPriority; the
+    /// lower entity index goes first when they are as near). Two cars whose bodies are in each
+    /// other's way name each other, which the avoidance resolves.
     /// </summary>
     [UpdateInGroup(typeof(TrafficSimulationGroup))]
     [DisableAutoCreation]
@@ -33,6 +37,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
         }
 
         private const float NoNextNodeMinSpeed = 1f;
+
+        /// <summary>Cars heading along the car's way or against it more than this (the cosine) are on its lane, beside it or oncoming, not across it.</summary>
+        private const float CrossingDot = 0.7f;
 
         private NativeParallelMultiHashMap<int, CarHashData> carHashMap;
         private NativeParallelHashMap<Entity, CarHashData> carObstacleHashMap;
@@ -98,6 +105,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
             new ObstacleJob
             {
                 CarHashMap = carHashMap,
+                CarObstacleHashMap = carObstacleHashMap,
                 Graph = SystemAPI.GetSingleton<PathGraphSystem.Singleton>(),
                 MaxDistanceToObstacle = SystemAPI.GetSingleton<TrafficObstacleConfigReference>().Config.Value.MaxDistanceToObstacle,
                 BrakingRate = SystemAPI.GetSingleton<TrafficSettingsConfigBlobReference>().Reference.Value.BrakingRate,
@@ -119,6 +127,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
         private partial struct ObstacleJob : IJobEntity
         {
             [ReadOnly] public NativeParallelMultiHashMap<int, CarHashData> CarHashMap;
+            [ReadOnly] public NativeParallelHashMap<Entity, CarHashData> CarObstacleHashMap;
             [ReadOnly] public PathGraphSystem.Singleton Graph;
             [ReadOnly] public ComponentLookup<TrafficNodeComponent> TrafficNodeLookup;
             [ReadOnly] public ComponentLookup<LightHandlerComponent> LightHandlerLookup;
@@ -153,6 +162,23 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
                     FindNearest(destination.NextGlobalPathIndex, entity, ownDistance + nextLength, ref nearest, ref obstacleEntity);
                 }
 
+                var obstacleType = ObstacleType.Undefined;
+
+                if (obstacle.IgnoreType != IgnoreType.Obstacle && CarObstacleHashMap.TryGetValue(entity, out var self))
+                {
+                    // A car driving forward looks toward its waypoint (a custom point: the way round an obstacle).
+                    var toWaypoint = (path.DestinationWayPoint - self.Position) * new float3(1, 0, 1);
+                    self.Forward = path.PathDirection != PathForwardType.Backward && math.lengthsq(toWaypoint) > 0.01f ? math.normalize(toWaypoint) : self.Forward;
+
+                    for (int crossingPath = 0; crossingPath < Graph.allPaths.Length; crossingPath++)
+                    {
+                        if (crossingPath != path.CurrentGlobalPathIndex && crossingPath != destination.NextGlobalPathIndex)
+                        {
+                            FindCrossing(crossingPath, in self, checkDistance, ref nearest, ref obstacleEntity, ref obstacleType);
+                        }
+                    }
+                }
+
                 lightData.LightStateOfTargetNode = LightState.None;
 
                 if (TrafficNodeLookup.TryGetComponent(destination.DestinationNode, out var node) && LightHandlerLookup.TryGetComponent(node.LightEntity, out var light))
@@ -172,9 +198,62 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
                 }
 
                 obstacle.ObstacleEntity = obstacleEntity;
+                obstacle.ObstacleType = obstacleType;
                 approach.ApproachSpeed = destination.NextGlobalPathIndex < 0
                     ? math.max(math.sqrt(2 * settings.BrakePower * BrakingRate * ownDistance), NoNextNodeMinSpeed)
                     : -1;
+            }
+
+            /// <summary>
+            /// The nearest car on the path crossing the car's way (see the system's summary); ahead
+            /// distances are along the car's way (self.Forward) from its centre.
+            /// </summary>
+            private void FindCrossing(int pathIndex, in CarHashData self, float checkDistance, ref float nearest, ref Entity obstacleEntity, ref ObstacleType obstacleType)
+            {
+                if (!CarHashMap.TryGetFirstValue(pathIndex, out var car, out var iterator))
+                {
+                    return;
+                }
+
+                var right = math.normalize(new float3(self.Forward.z, 0, -self.Forward.x));
+
+                do
+                {
+                    if (car.Entity == self.Entity || math.abs(math.dot(car.Forward, self.Forward)) > CrossingDot)
+                    {
+                        continue;
+                    }
+
+                    // The point of the other car's body nearest the car's line, its side and ahead distances.
+                    var backSide = math.dot(car.BackwardPoint - self.Position, right);
+                    var frontSide = math.dot(car.ForwardPoint - self.Position, right);
+                    var t = backSide != frontSide ? math.saturate(backSide / (backSide - frontSide)) : 0;
+                    var inWay = math.lerp(car.BackwardPoint, car.ForwardPoint, t) - self.Position;
+                    var ahead = math.dot(inWay, self.Forward);
+
+                    if (math.abs(math.dot(inWay, right)) < self.Bounds.Extents.x + car.Bounds.Extents.x && ahead > 0 && ahead < nearest)
+                    {
+                        nearest = ahead;
+                        obstacleEntity = car.Entity;
+                        obstacleType = ObstacleType.Intersect_2_TargetCarCloseToIntersectPoint;
+                        continue;
+                    }
+
+                    // Where their ways cross: this car's distance to it and the other car's.
+                    var cross = self.Forward.x * car.Forward.z - self.Forward.z * car.Forward.x;
+                    var toCar = car.Position - self.Position;
+                    var own = (toCar.x * car.Forward.z - toCar.z * car.Forward.x) / cross;
+                    var other = (toCar.x * self.Forward.z - toCar.z * self.Forward.x) / cross;
+
+                    if (math.abs(car.Speed) > 0.1f && own > 0 && other > 0 && own < nearest && other < checkDistance
+                        && (own > other || own == other && self.Entity.Index > car.Entity.Index))
+                    {
+                        nearest = own;
+                        obstacleEntity = car.Entity;
+                        obstacleType = ObstacleType.Intersect_3_OtherHasPriority;
+                    }
+                }
+                while (CarHashMap.TryGetNextValue(out car, ref iterator));
             }
 
             /// <summary>

@@ -49,7 +49,15 @@ namespace DotsCity.Player
             content.GetComponentsInChildren<Rentanix.DotsCity.Core.CullSystemConfigAuthoring>(true)[0].HasCull = false;
 
             var paths = content.GetComponentsInChildren<Path>(true).Where(p => p.WayPoints.Count > 1).ToList();
-            var bus = Line(content, "Bus Line", TrafficPublicType.Bus, Chain(paths, paths.First()));
+            var first = paths.First();
+            var parallel = paths.FirstOrDefault(p => p != first && p.transform.parent == first.transform.parent && p.ConnectedTrafficNode == first.ConnectedTrafficNode);
+            var bus = Line(content, "Bus Line", TrafficPublicType.Bus, parallel == null ? Chain(paths, first) : Chain(paths, parallel).Prepend(first).ToList());
+
+            if (parallel != null)
+            {
+                // With lanes side by side the bus changes from the first lane to the one beside it, a third of the way along.
+                bus.Transitions.Add(new TrafficRoute.Transition { SourcePath = first, TargetPath = parallel, SourcePoint = Vector3.Lerp(first.WayPoints[0], first.WayPoints[^1], 0.3f), TargetPoint = Vector3.Lerp(parallel.WayPoints[0], parallel.WayPoints[^1], 0.5f) });
+            }
             var tramStart = paths.FirstOrDefault(p => !bus.Routes.Contains(p));
 
             if (tramStart != null)

@@ -120,7 +120,16 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
                     return;
                 }
 
-                if (!trafficSwitchTargetNodeRequestTag.ValueRO)
+                // A baked public route's lane change is a node of its own on the lane it leaves (its
+                // start point there): the car takes it on passing that point, and changes lane.
+                var following = route[(index + 1) % length];
+                var atChangeLanePoint = following.IsChangeLaneNode && following.PathKey == route[index].PathKey && trafficPathComponent.CurrentGlobalPathIndex == following.PathKey && Passed(in trafficPathComponent, localTransform.Position, following.Position);
+
+                if (atChangeLanePoint)
+                {
+                    trafficFixedRouteComponent.RouteNodeIndex = index = (index + 1) % length;
+                }
+                else if (!trafficSwitchTargetNodeRequestTag.ValueRO)
                 {
                     return;
                 }
@@ -152,6 +161,7 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
                     var point = Graph.GetPositionOnRoad(targetPath, localTransform.Position, distance, out var nodeIndex);
 
                     SwitchWaypoint(ref trafficPathComponent, ref trafficDestinationComponent, ref speedComponent, targetPath, nodeIndex - 1, point);
+                    speedComponent.LaneLimit = route[index].CustomSpeedLimit > 0 ? route[index].CustomSpeedLimit : speedComponent.LaneLimit;
                     trafficDestinationComponent.CurrentNode = RuntimePathDataRef.TryToGetSourceNode(targetPath);
                     trafficDestinationComponent.Destination = point;
                     var changeLane = ChangeLaneLookup[entity];
@@ -200,6 +210,15 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
                 trafficPathComponent.PathDirection = Graph.GetPathNodeData(path, 0).ForwardNodeDirectionType;
                 speedComponent.LaneLimit = Graph.GetPathNodeData(path, math.max(nodeIndex, 0)).SpeedLimit;
                 trafficDestinationComponent.DestinationNode = RuntimePathDataRef.TryToGetConnectedNode(path);
+            }
+
+            /// <summary>
+            /// Whether the car has passed point of its path: it heads for a later route node, or for the one after the point with the point not ahead.
+            /// </summary>
+            private bool Passed(in TrafficPathComponent trafficPathComponent, float3 position, float3 point)
+            {
+                Graph.GetClosestPoint(trafficPathComponent.CurrentGlobalPathIndex, point, out var pointNodeIndex);
+                return trafficPathComponent.LocalPathNodeIndex > pointNodeIndex || trafficPathComponent.LocalPathNodeIndex == pointNodeIndex && math.dot(trafficPathComponent.DestinationWayPoint - position, point - position) <= 0;
             }
 
             /// <summary>

@@ -14,11 +14,11 @@ namespace DotsCity.Tests.TrafficPublic
 {
     public class PublicTransportTests
     {
-        /// <summary>The Player's --roads FILE --baked --public scene on two crossing roads, run for frames.</summary>
-        internal static CityPlayer Run(int frames, StringWriter output)
+        /// <summary>The Player's --roads FILE --baked --public scene on two crossing roads (after the file's first lines), run for frames.</summary>
+        internal static CityPlayer Run(int frames, StringWriter output, string firstLines = "")
         {
             var file = Path.GetTempFileName();
-            File.WriteAllText(file, "0 -90,0,10 110,0,10\n16.7 10,0,-90 10,0,110\n");
+            File.WriteAllText(file, firstLines + "0 -90,0,10 110,0,10\n16.7 10,0,-90 10,0,110\n");
             var player = new CityPlayer(output);
             var options = PlayerOptions.Parse(new[] { "--frames", frames.ToString(), "--roads", file, "--baked", "--public" });
             player.Start(options);

@@ -1055,7 +1055,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 float dot = math.dot(center - currentPoint, pathNormalDirection);
                 float3 pointProj = currentPoint + pathNormalDirection * dot;
 
-                var normal = math.normalize(pointProj - center);
+                // A centre on the path line takes the path's perpendicular, so the obstacle still has two sides.
+                var normal = math.normalizesafe(pointProj - center, math.cross(pathNormalDirection, math.up()));
                 // Both vectors are flat and normal is perpendicular to the segment, so the cross
                 // product lies along the segment and dotNormal is +1 or -1. Multiplying fixes the
                 // normal to one side of the path direction, whichever side the centre lies on, so

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using DotsCity.Player;
 using DotsCity.Tests.Road;
@@ -5,7 +6,9 @@ using Rentanix.DotsCity.Simulation.Car;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Rentanix.DotsCity.Simulation.Traffic.Authoring;
 using Rentanix.DotsCity.Simulation.Traffic.Obstacle;
+using Rentanix.CityEditor.Utils;
 using Rentanix.Gameplay.Road;
+using Unity.Physics;
 using Unity.Entities;
 using Unity.Mathematics;
 using Unity.Transforms;
@@ -17,15 +20,15 @@ namespace DotsCity.Tests.LaneChange
 {
     public class AvoidanceTests
     {
-        /// <summary>A crossroad with avoidance support, the collision config of this avoidance type and no cars of its own.</summary>
-        private static TrafficCity Crossroad(TrafficCollisionConfigAuthoring.AvoidanceType type) => new TrafficCity(0, RoadGenerationTests.Roads(
-            new[] { new Vector3(-90, 0, 10), new Vector3(110, 0, 10) },
-            new[] { new Vector3(10, 0, -90), new Vector3(10, 0, 110) }), configs: go =>
+        /// <summary>A city on these roads with avoidance support, the collision config of this avoidance type and cars of its own.</summary>
+        private static TrafficCity Avoiding(TrafficCollisionConfigAuthoring.AvoidanceType type, List<RoadSceneUtils.RawPathData> roads, int cars = 0, System.Action<GameObject> configs = null) =>
+            new TrafficCity(cars, roads, configs: go =>
             {
                 go.GetComponent<TrafficSettings>().TrafficSettingsConfig.AvoidanceSupport = true;
                 RoadScene.SetField(go.AddComponent<TrafficCollisionConfigAuthoring>(), "avoidanceType", type);
                 go.AddComponent<TrafficAvoidanceConfigAuthoring>();
                 go.AddComponent<TrafficCustomDestinationConfigAuthoring>();
+                configs?.Invoke(go);
             });
 
         /// <summary>Two straight paths across the crossroad at right angles, and the point where they cross.</summary>
@@ -44,7 +47,9 @@ namespace DotsCity.Tests.LaneChange
         [Fact]
         public void OfTwoCarsThatBlockEachOtherOneBacksOffToItsPointAndBothDriveOn()
         {
-            using var traffic = Crossroad(TrafficCollisionConfigAuthoring.AvoidanceType.Simple);
+            using var traffic = Avoiding(TrafficCollisionConfigAuthoring.AvoidanceType.Simple, RoadGenerationTests.Roads(
+                new[] { new Vector3(-90, 0, 10), new Vector3(110, 0, 10) },
+                new[] { new Vector3(10, 0, -90), new Vector3(10, 0, 110) }));
             traffic.City.Frames(3);
             var graph = traffic.Graph;
             var (pathA, pathB, crossing) = CrossingPaths(traffic);
@@ -74,6 +79,51 @@ namespace DotsCity.Tests.LaneChange
             traffic.City.Frames(300);
 
             Assert.All(new[] { (a, pathA), (b, pathB) }, car => Assert.NotEqual(car.Item2, traffic.Get<TrafficPathComponent>(car.Item1).CurrentGlobalPathIndex));
+        }
+
+        [Fact]
+        public void WithAdvancedAvoidanceACarGoesRoundAnObstacleOnItsLaneAndResumesItsLane()
+        {
+            var road = RoadGenerationTests.Roads(new[] { new Vector3(0, 0, 0), new Vector3(400, 0, 0) });
+            using var traffic = Avoiding(TrafficCollisionConfigAuthoring.AvoidanceType.Advanced, road, 1, go =>
+            {
+                go.GetComponent<TrafficSettings>().TrafficSettingsConfig.DetectObstacleMode = DetectObstacleMode.RaycastOnly;
+                go.AddComponent<TrafficRaycastConfigAuthoring>();
+            });
+            traffic.City.Frames(3);
+            var car = traffic.Cars.Single();
+            var manager = traffic.City.EntityManager;
+            var graph = traffic.Graph;
+            var path = traffic.Get<TrafficPathComponent>(car).CurrentGlobalPathIndex;
+            var lane = graph.GetPositionOnRoad(path, traffic.Get<LocalTransform>(car).Position, 40, out _);
+            var way = math.normalize(graph.GetEndPosition(path) - graph.GetStartPosition(path));
+            var box = manager.CreateEntity(typeof(LocalTransform), typeof(LocalToWorld), typeof(PhysicsCollider), typeof(TrafficObstacleTag));
+            manager.SetComponentData(box, LocalTransform.FromPositionRotation(lane + new float3(0, 1, 0), quaternion.identity));
+            manager.SetComponentData(box, new PhysicsCollider { Value = Unity.Physics.BoxCollider.Create(new BoxGeometry { Orientation = quaternion.identity, Size = new float3(2, 2, 2) }) });
+            var states = new HashSet<AvoidanceState>();
+            var aside = 0f;
+
+            for (int i = 0; i < 1800 && math.dot(traffic.Get<LocalTransform>(car).Position - lane, way) < 15; i++)
+            {
+                traffic.City.Frames(1);
+                states.Add(traffic.Get<TrafficAvoidanceComponent>(car).State);
+                var position = traffic.Get<LocalTransform>(car).Position;
+                aside = math.max(aside, math.distance(position, graph.GetClosestPoint(path, position)));
+            }
+
+            traffic.City.Frames(120);
+
+            Assert.Contains(AvoidanceState.ObstacleAvoidance, states);
+            Assert.Contains(AvoidanceState.ResumeToTarget, states);
+            Assert.True(aside > 1.5f);
+            var end = traffic.Get<LocalTransform>(car).Position;
+            Assert.True(math.dot(end - lane, way) > 15);
+            // Back on its way along the lane: heading for a route node of it, less than a metre aside.
+            var back = traffic.Get<TrafficPathComponent>(car);
+            Assert.True(math.distance(back.DestinationWayPoint, graph.GetClosestPoint(back.CurrentGlobalPathIndex, back.DestinationWayPoint)) < 0.01f);
+            Assert.True(math.distance(end, graph.GetClosestPoint(back.CurrentGlobalPathIndex, end)) < 1);
+            Assert.Equal(AvoidanceState.Default, traffic.Get<TrafficAvoidanceComponent>(car).State);
+            Assert.False(manager.HasComponent<TrafficCustomDestinationComponent>(car));
         }
     }
 }

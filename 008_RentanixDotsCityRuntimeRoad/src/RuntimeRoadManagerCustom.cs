@@ -296,7 +296,7 @@ namespace Rentanix.DotsCity.RuntimeRoad
                 EntityManager.SetComponentData(entity, LocalTransform.FromPositionRotation(position, rotation));
                 EntityManager.SetComponentData(entity, new TrafficNodeComponent { CrossRoadIndex = segment.CrossroadIndex, LightEntity = Entity.Null });
                 EntityManager.SetComponentData(entity, new TrafficNodeAvailableComponent { IsAvailable = true });
-                EntityManager.SetComponentData(entity, new TrafficNodeCapacityComponent { Capacity = -1 });
+                EntityManager.SetComponentData(entity, new TrafficNodeCapacityComponent { Capacity = node.NodeType == TrafficNodeType.ParkingPoint ? 1 : -1 });
                 EntityManager.SetComponentData(entity, new TrafficNodeSettingsComponent
                 {
                     TrafficNodeType = node.NodeType,

@@ -35,10 +35,11 @@ namespace DotsCity.Player
         /// and a segment object per generated segment; the first lit crossroad gets a traffic light per
         /// light handler.
         /// </summary>
-        public static void BuildSubScene(SubScene subScene, List<RoadSceneUtils.RawPathData> roads, int laneCount = 1)
+        public static void BuildSubScene(SubScene subScene, List<RoadSceneUtils.RawPathData> roads, int laneCount = 1, List<(Rentanix.Gameplay.Road.TrafficNodeType, Vector3)> marks = null)
         {
             var content = subScene.Content;
             var segments = Generate(roads, laneCount);
+            RoadScene.Mark(segments, marks);
             var config = new GameObject("Road Scene Config");
             config.transform.SetParent(content, false);
             config.AddComponent<RoadSceneConfigAuthoring>();

@@ -57,12 +57,16 @@ namespace DotsCity.Player
             AddInactive<SubScene>("EntitySubScene", subScene =>
             {
                 BuildSubScene(subScene.Content);
-                if (options.Baked) BakedRoadScene.BuildSubScene(subScene, RoadScene.Read(System.IO.File.OpenText(options.Roads), out var laneCount), laneCount);
+                var marks = new System.Collections.Generic.List<(Rentanix.Gameplay.Road.TrafficNodeType, Vector3)>();
+                int laneCount = 1;
+                var roads = options.Roads != null ? RoadScene.Read(System.IO.File.OpenText(options.Roads), out laneCount, marks) : null;
+                if (options.Baked) BakedRoadScene.BuildSubScene(subScene, roads, laneCount, marks);
                 if (options.Traffic > 0 || options.Public) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
                 if (options.Public) PublicScene.BuildSubScene(subScene.Content);
                 if (options.Sound) SoundScene.BuildSubScene(subScene.Content);
                 if (options.Sound) triggerNodeConfig = LevelScene.BuildSubScene(subScene.Content);
                 if (options.Traffic > 0) TrafficScene.AddCarPrefab(subScene.Content);
+                if (options.Traffic > 0 && marks.Count > 0) TrafficScene.AddParking(subScene.Content);
             });
             if (options.Sound) sound = SoundScene.AddSoundService();
             if (options.Sound) LevelScene.AddToScene(triggerNodeConfig, output);

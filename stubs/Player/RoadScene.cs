@@ -12,6 +12,7 @@ using Rentanix.DotsCity.RuntimeRoad.Custom;
 using Rentanix.DotsCity.Simulation.Pedestrian;
 using Rentanix.DotsCity.Simulation.Road;
 using Rentanix.Gameplay.Config.Road;
+using Rentanix.Gameplay.Road;
 using Unity.Collections;
 using Unity.Entities;
 using UnityEngine;
@@ -54,9 +55,11 @@ namespace DotsCity.Player
         /// <summary>
         /// One polyline a line: the speed limit in m/s (0 for the default) and the waypoints as
         /// x,y,z; blank lines and lines starting with # are skipped. A line "lanes N" sets the
-        /// generator's lane count, the lanes each road has in each direction (1 when not given).
+        /// generator's lane count, the lanes each road has in each direction (1 when not given). A line
+        /// "parking X,Y,Z" or "idle X,Y,Z" marks the road node nearest the point as a parking or idle
+        /// point (added to marks when given).
         /// </summary>
-        public static List<RoadSceneUtils.RawPathData> Read(TextReader reader, out int laneCount)
+        public static List<RoadSceneUtils.RawPathData> Read(TextReader reader, out int laneCount, List<(TrafficNodeType type, Vector3 point)> marks = null)
         {
             var paths = new List<RoadSceneUtils.RawPathData>();
             string line;
@@ -77,6 +80,13 @@ namespace DotsCity.Player
                     continue;
                 }
 
+                if ((parts[0] == "parking" || parts[0] == "idle") && parts.Length == 2)
+                {
+                    var xyz = parts[1].Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                    marks?.Add((parts[0] == "parking" ? TrafficNodeType.ParkingPoint : TrafficNodeType.IdlePoint, new Vector3(xyz[0], xyz[1], xyz[2])));
+                    continue;
+                }
+
                 var path = new RoadSceneUtils.RawPathData { SpeedLimit = float.Parse(parts[0], CultureInfo.InvariantCulture) };
 
                 foreach (var point in parts.Skip(1))
@@ -94,6 +104,30 @@ namespace DotsCity.Player
             }
 
             return paths;
+        }
+
+        /// <summary>
+        /// The generator's roads, with the marked nodes given their type, handed to the road manager as
+        /// the generator does.
+        /// </summary>
+        public static List<RuntimeSegmentCustom> CreateRoads(RuntimeRawSceneManager generator, List<RoadSceneUtils.RawPathData> paths, List<(TrafficNodeType type, Vector3 point)> marks)
+        {
+            var segments = (List<RuntimeSegmentCustom>)typeof(RuntimeRawSceneManager).GetMethod("CreateRoadsInternal", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(generator, new object[] { paths });
+            Mark(segments, marks);
+            RuntimeRoadManagerCustom.Instance.AddSegments(segments);
+            return segments;
+        }
+
+        /// <summary>Gives the node nearest each mark (and the nodes of other segments at its place) the mark's type.</summary>
+        public static void Mark(List<RuntimeSegmentCustom> segments, List<(TrafficNodeType type, Vector3 point)> marks)
+        {
+            var nodes = segments.SelectMany(s => s.Nodes).ToList();
+
+            foreach (var (type, point) in marks ?? new List<(TrafficNodeType, Vector3)>())
+            {
+                var nearest = nodes.OrderBy(n => Vector3.Distance(n.Position, point)).First().Position;
+                nodes.Where(n => Vector3.Distance(n.Position, nearest) < 0.5f).ToList().ForEach(n => n.NodeType = type);
+            }
         }
 
         /// <summary>

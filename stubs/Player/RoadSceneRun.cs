@@ -30,10 +30,11 @@ namespace DotsCity.Player
             this.saveRoads = saveRoads;
 
             using var reader = File.OpenText(file);
-            var paths = RoadScene.Read(reader, out var laneCount);
+            var marks = new List<(Rentanix.Gameplay.Road.TrafficNodeType, Vector3)>();
+            var paths = RoadScene.Read(reader, out var laneCount, marks);
             var (generator, roadManager) = RoadScene.Build(g => RoadScene.SetField(g, "laneCount", laneCount));
             manager = roadManager;
-            segments = generator.CreateRoads(paths);
+            segments = RoadScene.CreateRoads(generator, paths, marks);
             AddLightService(output);
             output.WriteLine($"[frame {Time.frameCount}] {paths.Count} raw roads from {file} generated into {segments.Count} segments");
         }

@@ -68,6 +68,28 @@ namespace DotsCity.Player
             settings.CarPrefabs.Add(prefab ?? CarPrefab());
         }
 
+        /// <summary>
+        /// The parking settings beside the traffic settings: cars align with a parking point, stop their
+        /// engine and stay 3 to 6 s; the car models' shared data (unless the sub-scene has them) for the
+        /// driver starting the car again.
+        /// </summary>
+        public static void AddParking(Transform content)
+        {
+            var settings = content.GetComponentsInChildren<TrafficSettings>(true)[0].gameObject;
+            var parking = settings.AddComponent<TrafficParkingConfigAuthoring>();
+            RoadScene.SetField(parking, "aligmentAtNode", true);
+            RoadScene.SetField(parking, "idleDuration", new Vector2(3, 6));
+            settings.AddComponent<Rentanix.DotsCity.Simulation.Road.Authoring.TrafficRoadConfigAuthoring>();
+            settings.AddComponent<Rentanix.DotsCity.Simulation.Car.Authoring.CarEngineConfigAuthoring>();
+
+            if (content.GetComponentsInChildren<VehicleDataHolder>(true).Length == 0)
+            {
+                var vehicles = ScriptableObject.CreateInstance<VehicleDataCollection>();
+                vehicles.VehicleDataList.Add(new VehicleData { ID = 0 });
+                settings.AddComponent<VehicleDataHolder>().SetConfig(vehicles);
+            }
+        }
+
         /// <summary>A prefab asset (kept under an inactive holder, outside the scenes).</summary>
         internal static GameObject Asset(string name)
         {
@@ -157,6 +179,7 @@ namespace DotsCity.Player
                 var reason = obstacle == Entity.Null ? "" : entityManager.HasComponent<TrafficTag>(obstacle) ? $" behind car {obstacle.Index}" : " at a light";
                 reason += entityManager.GetComponentData<TrafficNpcObstacleComponent>(car).HasObstacle ? " for a pedestrian" : "";
                 reason += entityManager.IsComponentEnabled<TrafficChangingLaneEventTag>(car) ? $" changing to path {entityManager.GetComponentData<TrafficChangeLaneComponent>(car).TargetPathGlobalIndex}" : "";
+                reason += Parking(entityManager, car);
                 output.WriteLine($"  car {car.Index} on path {entityManager.GetComponentData<TrafficPathComponent>(car).CurrentGlobalPathIndex} at {(Vector3)entityManager.GetComponentData<LocalTransform>(car).Position} {entityManager.GetComponentData<SpeedComponent>(car).Value * 3.6f:0} km/h{reason}{(entityManager.IsComponentEnabled<TrafficIdleTag>(car) ? " idle" : "")}");
                 PrintBody(output, entityManager, car);
             }
@@ -168,6 +191,31 @@ namespace DotsCity.Player
                     output.WriteLine($"  pedestrian {pedestrian.Index} collides with the car at {(Vector3)entityManager.GetComponentData<CollisionComponent>(pedestrian).CollidablePosition}");
                 }
             }
+        }
+
+        /// <summary>What a car does at a parking point: aligning, parked (engine off, when it leaves), its driver getting in.</summary>
+        private static string Parking(EntityManager entityManager, Entity car)
+        {
+            var node = entityManager.GetComponentData<TrafficDestinationComponent>(car).CurrentNode.Index;
+            var engine = entityManager.HasComponent<CarEngineStartedTag>(car) ? "" : ", engine off";
+
+            if (entityManager.HasComponent<TrafficAccurateAligmentCustomMovementTag>(car))
+            {
+                return $" aligning at parking node {node}";
+            }
+
+            if (entityManager.HasComponent<ParkingDriverRequestTag>(car))
+            {
+                return $" leaving parking node {node}, the driver starts the car";
+            }
+
+            if (entityManager.HasComponent<TrafficIdleParkingNodeProcessComponent>(car))
+            {
+                var stay = entityManager.GetComponentData<TrafficIdleParkingNodeProcessComponent>(car);
+                return $" parked at node {node}{engine}{(stay.Activated ? $", leaves at {stay.DeactivateTimestamp:0.0} s" : "")}";
+            }
+
+            return entityManager.HasComponent<TrafficNodeLinkedComponent>(car) ? $" parked at node {node}{engine}, waiting for its driver" : "";
         }
 
         /// <summary>A car made from a car prefab: its model, its hull's place and lit lamps, and each wheel's steering and spin.</summary>

@@ -17,7 +17,8 @@ namespace Rentanix.DotsCity.Simulation.Initialization
     /// ahead, lights, pedestrians crossing), lane changes, driver input (eased by the driver profile
     /// with random behaviour on), culling of cars stuck too long (with the anti-stuck config), box
     /// casts for obstacles (with the raycast config),
-    /// movement and the choice of the next path; the trains' speed and their movement through their
+    /// movement and the choice of the next path; parking (aligning with the parking point, taking it,
+    /// the stay and the driver starting the car); the trains' speed and their movement through their
     /// rigidbodies; public vehicles spawned on their routes, following them, at their stations, and the clean-up of public routes and stations;
     /// the run-time conversion of the car prefabs (when the traffic settings ask for it), the wheels'
     /// spin, steering and culling, the hulls from the scene's car pool and the mono-physics sync.
@@ -56,7 +57,10 @@ namespace Rentanix.DotsCity.Simulation.Initialization
 
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficVehicleCustomInputSystem, TrafficInputGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficProcessMovementDataSystem, TrafficFixedUpdateGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficAlignmentAtNodeSystem, TrafficFixedUpdateGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficEnterParkingNodeSystem, MainThreadEventGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficIdleAtParkingNodeSystem, MainThreadEventGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<EnterParkingCarSystem, MainThreadEventGroup>();
 
             // Stuck cars are culled when the sub-scene holds the anti-stuck config.
             if (Has<TrafficAntistuckConfigReference>())

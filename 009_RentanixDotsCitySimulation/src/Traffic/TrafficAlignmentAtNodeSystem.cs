@@ -118,7 +118,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 
                 var trafficNodeSettings = TrafficNodeSettingsLookup[targetEntity];
 
-                var isParkingNode = trafficNodeSettings.TrafficNodeType == Gameplay.Road.TrafficNodeType.Parking;
+                var isParkingNode = trafficNodeSettings.TrafficNodeType == Gameplay.Road.TrafficNodeType.ParkingPoint;
                 // A node counts as linked when any bit of its type flag is in the configured mask.
                 var isLinkedNode = (TrafficRoadConfigReference.Config.Value.LinkedNodeFlags & trafficNodeSettings.TrafficNodeTypeFlag) != 0;
                 // Vehicles at non-linked nodes skip alignment and finish on the first pass.

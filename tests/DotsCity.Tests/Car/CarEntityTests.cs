@@ -34,7 +34,7 @@ namespace DotsCity.Tests.Car
         {
             public readonly CityWorld City = new CityWorld();
 
-            public CarCity(int cars, Action<TrafficSettings> setup = null)
+            public CarCity(int cars, Action<TrafficSettings> setup = null, System.Collections.Generic.List<(Rentanix.Gameplay.Road.TrafficNodeType, Vector3)> marks = null)
             {
                 var pool = TrafficScene.CarPool();
                 CityWorld.Add<TrafficInitializer>("Traffic Initializer", initializer => initializer.TrafficCarPoolGlobal = pool);
@@ -47,9 +47,9 @@ namespace DotsCity.Tests.Car
                     setup?.Invoke(subScene.Content.GetComponentsInChildren<TrafficSettings>(true)[0]);
                 });
                 var (generator, _) = RoadScene.Build();
-                generator.CreateRoads(RoadGenerationTests.Roads(
+                RoadScene.CreateRoads(generator, RoadGenerationTests.Roads(
                     new[] { new Vector3(-90, 0, 10), new Vector3(110, 0, 10) },
-                    new[] { new Vector3(10, 0, -90), new Vector3(10, 0, 110) }));
+                    new[] { new Vector3(10, 0, -90), new Vector3(10, 0, 110) }), marks);
             }
 
             public EntityManager EntityManager => City.EntityManager;

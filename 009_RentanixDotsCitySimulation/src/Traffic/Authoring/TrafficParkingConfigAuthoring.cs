@@ -12,6 +12,12 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
         [SerializeField, Tooltip("The min and max seconds a parked car stays")]
         private Vector2 idleDuration = new Vector2(5, 10);
 
+        [SerializeField] private float rotationSpeed = 5f;
+        [SerializeField] private bool precisePosition = true;
+        [SerializeField] private float movementSpeed = 2f;
+        [SerializeField] private float achieveDistance = 0.1f;
+        [SerializeField, Tooltip("Degrees")] private float completeAngle = 1f;
+
         private class TrafficParkingConfigAuthoringBaker : Baker<TrafficParkingConfigAuthoring>
         {
             public override void Bake(TrafficParkingConfigAuthoring authoring)
@@ -21,6 +27,11 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
                 ref var config = ref builder.ConstructRoot<TrafficParkingConfig>();
                 config.AligmentAtNode = authoring.aligmentAtNode;
                 config.IdleDuration = authoring.idleDuration;
+                config.RotationSpeed = authoring.rotationSpeed;
+                config.PrecisePosition = authoring.precisePosition;
+                config.MovementSpeed = authoring.movementSpeed;
+                config.AchieveDistanceSQ = authoring.achieveDistance * authoring.achieveDistance;
+                config.CompleteAngle = authoring.completeAngle;
                 AddComponent(entity, new TrafficParkingConfigReference { Config = builder.CreateBlobAssetReference<TrafficParkingConfig>(Allocator.Persistent) });
             }
         }

@@ -97,7 +97,7 @@ namespace Rentanix.Gameplay.Road
                         AddComponent<TriggerNodeValidationTag>(lane);
                     }
 
-                    AddComponent(lane, new TrafficNodeCapacityComponent { Capacity = -1 });
+                    AddComponent(lane, new TrafficNodeCapacityComponent { Capacity = authoring.TrafficNodeType == TrafficNodeType.ParkingPoint ? 1 : -1 });
                     AddComponent(lane, new TrafficNodeSettingsComponent
                     {
                         TrafficNodeType = authoring.TrafficNodeType,

@@ -61,7 +61,7 @@ namespace DotsCity.Player
                 int laneCount = 1;
                 var roads = options.Roads != null ? RoadScene.Read(System.IO.File.OpenText(options.Roads), out laneCount, marks) : null;
                 if (options.Baked) BakedRoadScene.BuildSubScene(subScene, roads, laneCount, marks);
-                if (options.Traffic > 0 || options.Public) TrafficScene.BuildSubScene(subScene.Content, options.Traffic);
+                if (options.Traffic > 0 || options.Public) TrafficScene.BuildSubScene(subScene.Content, options.Traffic, options.Avoidance == "advanced");
                 if (options.Public) PublicScene.BuildSubScene(subScene.Content);
                 if (options.Sound) SoundScene.BuildSubScene(subScene.Content);
                 if (options.Sound) triggerNodeConfig = LevelScene.BuildSubScene(subScene.Content);

@@ -75,6 +75,28 @@ namespace DotsCity.Player
         }
 
         /// <summary>
+        /// The parking settings beside the traffic settings: cars align with a parking point, stop their
+        /// engine and stay 3 to 6 s; the car models' shared data (unless the sub-scene has them) for the
+        /// driver starting the car again.
+        /// </summary>
+        public static void AddParking(Transform content)
+        {
+            var settings = content.GetComponentsInChildren<TrafficSettings>(true)[0].gameObject;
+            var parking = settings.AddComponent<TrafficParkingConfigAuthoring>();
+            RoadScene.SetField(parking, "aligmentAtNode", true);
+            RoadScene.SetField(parking, "idleDuration", new Vector2(3, 6));
+            settings.AddComponent<Rentanix.DotsCity.Simulation.Road.Authoring.TrafficRoadConfigAuthoring>();
+            settings.AddComponent<Rentanix.DotsCity.Simulation.Car.Authoring.CarEngineConfigAuthoring>();
+
+            if (content.GetComponentsInChildren<VehicleDataHolder>(true).Length == 0)
+            {
+                var vehicles = ScriptableObject.CreateInstance<VehicleDataCollection>();
+                vehicles.VehicleDataList.Add(new VehicleData { ID = 0 });
+                settings.AddComponent<VehicleDataHolder>().SetConfig(vehicles);
+            }
+        }
+
+        /// <summary>
         /// The cars become pure entities of the custom physics, their wheels driven by the wheel model; the car prefab
         /// carries the game's vehicle settings, so the car steers its wheels through its input.
         /// </summary>
@@ -181,6 +203,7 @@ namespace DotsCity.Player
                 var cast = entityManager.HasComponent<TrafficRaycastObstacleComponent>(car) ? entityManager.GetComponentData<TrafficRaycastObstacleComponent>(car) : default;
                 reason += cast.HasObstacle ? $" (cast hits {(cast.ObstacleEntity == Entity.Null ? "a collider" : $"entity {cast.ObstacleEntity.Index}")} {cast.Distance:0.0} m ahead)" : "";
                 reason += entityManager.IsComponentEnabled<TrafficChangingLaneEventTag>(car) ? $" changing to path {entityManager.GetComponentData<TrafficChangeLaneComponent>(car).TargetPathGlobalIndex}" : "";
+                reason += Parking(entityManager, car);
                 reason += entityManager.HasComponent<TrafficAvoidanceComponent>(car) ? $", avoidance {entityManager.GetComponentData<TrafficAvoidanceComponent>(car).State}" : "";
                 reason += entityManager.HasComponent<TrafficCustomDestinationComponent>(car) ? $" to {(Vector3)entityManager.GetComponentData<TrafficCustomDestinationComponent>(car).Destination}" : "";
                 output.WriteLine($"  car {car.Index} on path {entityManager.GetComponentData<TrafficPathComponent>(car).CurrentGlobalPathIndex} at {(Vector3)entityManager.GetComponentData<LocalTransform>(car).Position} {entityManager.GetComponentData<SpeedComponent>(car).Value * 3.6f:0} km/h{reason}{(entityManager.IsComponentEnabled<TrafficIdleTag>(car) ? " idle" : "")}");
@@ -194,6 +217,31 @@ namespace DotsCity.Player
                     output.WriteLine($"  pedestrian {pedestrian.Index} collides with the car at {(Vector3)entityManager.GetComponentData<CollisionComponent>(pedestrian).CollidablePosition}");
                 }
             }
+        }
+
+        /// <summary>What a car does at a parking point: aligning, parked (engine off, when it leaves), its driver getting in.</summary>
+        private static string Parking(EntityManager entityManager, Entity car)
+        {
+            var node = entityManager.GetComponentData<TrafficDestinationComponent>(car).CurrentNode.Index;
+            var engine = entityManager.HasComponent<CarEngineStartedTag>(car) ? "" : ", engine off";
+
+            if (entityManager.HasComponent<TrafficAccurateAligmentCustomMovementTag>(car))
+            {
+                return $" aligning at parking node {node}";
+            }
+
+            if (entityManager.HasComponent<ParkingDriverRequestTag>(car))
+            {
+                return $" leaving parking node {node}, the driver starts the car";
+            }
+
+            if (entityManager.HasComponent<TrafficIdleParkingNodeProcessComponent>(car))
+            {
+                var stay = entityManager.GetComponentData<TrafficIdleParkingNodeProcessComponent>(car);
+                return $" parked at node {node}{engine}{(stay.Activated ? $", leaves at {stay.DeactivateTimestamp:0.0} s" : "")}";
+            }
+
+            return entityManager.HasComponent<TrafficNodeLinkedComponent>(car) ? $" parked at node {node}{engine}, waiting for its driver" : "";
         }
 
         /// <summary>A car made from a car prefab: its model, its hull's place and lit lamps, and each wheel's steering and spin.</summary>

@@ -82,6 +82,32 @@ namespace DotsCity.Tests.LaneChange
         }
 
         [Fact]
+        public void OfTwoCarsComingToTheCrossingOfTheirWaysTheFartherOneGivesWay()
+        {
+            using var traffic = Avoiding(TrafficCollisionConfigAuthoring.AvoidanceType.Simple, RoadGenerationTests.Roads(
+                new[] { new Vector3(-90, 0, 10), new Vector3(110, 0, 10) },
+                new[] { new Vector3(10, 0, -90), new Vector3(10, 0, 110) }));
+            traffic.City.Frames(3);
+            var graph = traffic.Graph;
+            var (pathA, pathB, crossing) = CrossingPaths(traffic);
+            var far = LaneChangeTests.SpawnAt(traffic, pathA, math.distance(graph.GetStartPosition(pathA), crossing) - 6.5f);
+            var near = LaneChangeTests.SpawnAt(traffic, pathB, math.distance(graph.GetStartPosition(pathB), crossing) - 5);
+            var gaveWay = false;
+
+            for (int i = 0; i < 900 && traffic.Get<TrafficPathComponent>(far).CurrentGlobalPathIndex == pathA; i++)
+            {
+                traffic.City.Frames(1);
+                var obstacle = traffic.Get<TrafficObstacleComponent>(far);
+                gaveWay |= obstacle.ObstacleEntity == near && obstacle.ObstacleType == ObstacleType.Intersect_3_OtherHasPriority;
+                Assert.NotEqual(far, traffic.Get<TrafficObstacleComponent>(near).ObstacleEntity);
+            }
+
+            Assert.True(gaveWay);
+            Assert.NotEqual(pathA, traffic.Get<TrafficPathComponent>(far).CurrentGlobalPathIndex);
+            Assert.NotEqual(pathB, traffic.Get<TrafficPathComponent>(near).CurrentGlobalPathIndex);
+        }
+
+        [Fact]
         public void WithAdvancedAvoidanceACarGoesRoundAnObstacleOnItsLaneAndResumesItsLane()
         {
             var road = RoadGenerationTests.Roads(new[] { new Vector3(0, 0, 0), new Vector3(400, 0, 0) });

@@ -10,6 +10,7 @@ using Rentanix.DotsCity.Simulation.Npc.Authoring;
 using Rentanix.DotsCity.Simulation.Pedestrian;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Rentanix.DotsCity.Simulation.Traffic.Authoring;
+using Rentanix.DotsCity.Simulation.Traffic.Obstacle;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Transforms;
@@ -23,9 +24,9 @@ namespace DotsCity.Player
 
         /// <summary>
         /// The traffic settings of the sub-scene, with the scene's default values and this many cars:
-        /// hybrid mono-physics cars converted at run time.
+        /// hybrid mono-physics cars converted at run time, that avoid each other (the simple or the advanced avoidance).
         /// </summary>
-        public static void BuildSubScene(Transform content, int cars)
+        public static void BuildSubScene(Transform content, int cars, bool advancedAvoidance = false)
         {
             var settings = new GameObject("Traffic Settings").AddComponent<TrafficSettings>();
             settings.transform.SetParent(content, false);
@@ -45,6 +46,11 @@ namespace DotsCity.Player
             settings.gameObject.AddComponent<TrafficRailConfigAuthoring>();
             settings.TrafficSettingsConfig.EntityType = Rentanix.DotsCity.Simulation.Traffic.EntityType.HybridEntityMonoPhysics;
             settings.TrafficSettingsConfig.EntityBakingType = EntityBakingType.Runtime;
+            settings.TrafficSettingsConfig.AvoidanceSupport = true;
+            RoadScene.SetField(settings.gameObject.AddComponent<TrafficCollisionConfigAuthoring>(), "avoidanceType",
+                advancedAvoidance ? TrafficCollisionConfigAuthoring.AvoidanceType.Advanced : TrafficCollisionConfigAuthoring.AvoidanceType.Simple);
+            settings.gameObject.AddComponent<TrafficAvoidanceConfigAuthoring>();
+            settings.gameObject.AddComponent<TrafficCustomDestinationConfigAuthoring>();
         }
 
         /// <summary>
@@ -66,6 +72,28 @@ namespace DotsCity.Player
             }
 
             settings.CarPrefabs.Add(prefab ?? CarPrefab());
+        }
+
+        /// <summary>
+        /// The parking settings beside the traffic settings: cars align with a parking point, stop their
+        /// engine and stay 3 to 6 s; the car models' shared data (unless the sub-scene has them) for the
+        /// driver starting the car again.
+        /// </summary>
+        public static void AddParking(Transform content)
+        {
+            var settings = content.GetComponentsInChildren<TrafficSettings>(true)[0].gameObject;
+            var parking = settings.AddComponent<TrafficParkingConfigAuthoring>();
+            RoadScene.SetField(parking, "aligmentAtNode", true);
+            RoadScene.SetField(parking, "idleDuration", new Vector2(3, 6));
+            settings.AddComponent<Rentanix.DotsCity.Simulation.Road.Authoring.TrafficRoadConfigAuthoring>();
+            settings.AddComponent<Rentanix.DotsCity.Simulation.Car.Authoring.CarEngineConfigAuthoring>();
+
+            if (content.GetComponentsInChildren<VehicleDataHolder>(true).Length == 0)
+            {
+                var vehicles = ScriptableObject.CreateInstance<VehicleDataCollection>();
+                vehicles.VehicleDataList.Add(new VehicleData { ID = 0 });
+                settings.AddComponent<VehicleDataHolder>().SetConfig(vehicles);
+            }
         }
 
         /// <summary>
@@ -168,11 +196,16 @@ namespace DotsCity.Player
             foreach (var car in cars)
             {
                 var obstacle = entityManager.GetComponentData<TrafficObstacleComponent>(car).ObstacleEntity;
-                var reason = obstacle == Entity.Null ? "" : entityManager.HasComponent<TrafficTag>(obstacle) ? $" behind car {obstacle.Index}" : " at a light";
+                var obstacleType = entityManager.GetComponentData<TrafficObstacleComponent>(car).ObstacleType;
+                var reason = obstacle == Entity.Null ? "" : !entityManager.HasComponent<TrafficTag>(obstacle) ? " at a light"
+                    : obstacleType == ObstacleType.Intersect_2_TargetCarCloseToIntersectPoint || obstacleType == ObstacleType.Intersect_3_OtherHasPriority ? $" for car {obstacle.Index} crossing ({obstacleType})" : $" behind car {obstacle.Index}";
                 reason += entityManager.GetComponentData<TrafficNpcObstacleComponent>(car).HasObstacle ? " for a pedestrian" : "";
                 var cast = entityManager.HasComponent<TrafficRaycastObstacleComponent>(car) ? entityManager.GetComponentData<TrafficRaycastObstacleComponent>(car) : default;
                 reason += cast.HasObstacle ? $" (cast hits {(cast.ObstacleEntity == Entity.Null ? "a collider" : $"entity {cast.ObstacleEntity.Index}")} {cast.Distance:0.0} m ahead)" : "";
                 reason += entityManager.IsComponentEnabled<TrafficChangingLaneEventTag>(car) ? $" changing to path {entityManager.GetComponentData<TrafficChangeLaneComponent>(car).TargetPathGlobalIndex}" : "";
+                reason += Parking(entityManager, car);
+                reason += entityManager.HasComponent<TrafficAvoidanceComponent>(car) ? $", avoidance {entityManager.GetComponentData<TrafficAvoidanceComponent>(car).State}" : "";
+                reason += entityManager.HasComponent<TrafficCustomDestinationComponent>(car) ? $" to {(Vector3)entityManager.GetComponentData<TrafficCustomDestinationComponent>(car).Destination}" : "";
                 output.WriteLine($"  car {car.Index} on path {entityManager.GetComponentData<TrafficPathComponent>(car).CurrentGlobalPathIndex} at {(Vector3)entityManager.GetComponentData<LocalTransform>(car).Position} {entityManager.GetComponentData<SpeedComponent>(car).Value * 3.6f:0} km/h{reason}{(entityManager.IsComponentEnabled<TrafficIdleTag>(car) ? " idle" : "")}");
                 PrintBody(output, entityManager, car);
             }
@@ -184,6 +217,31 @@ namespace DotsCity.Player
                     output.WriteLine($"  pedestrian {pedestrian.Index} collides with the car at {(Vector3)entityManager.GetComponentData<CollisionComponent>(pedestrian).CollidablePosition}");
                 }
             }
+        }
+
+        /// <summary>What a car does at a parking point: aligning, parked (engine off, when it leaves), its driver getting in.</summary>
+        private static string Parking(EntityManager entityManager, Entity car)
+        {
+            var node = entityManager.GetComponentData<TrafficDestinationComponent>(car).CurrentNode.Index;
+            var engine = entityManager.HasComponent<CarEngineStartedTag>(car) ? "" : ", engine off";
+
+            if (entityManager.HasComponent<TrafficAccurateAligmentCustomMovementTag>(car))
+            {
+                return $" aligning at parking node {node}";
+            }
+
+            if (entityManager.HasComponent<ParkingDriverRequestTag>(car))
+            {
+                return $" leaving parking node {node}, the driver starts the car";
+            }
+
+            if (entityManager.HasComponent<TrafficIdleParkingNodeProcessComponent>(car))
+            {
+                var stay = entityManager.GetComponentData<TrafficIdleParkingNodeProcessComponent>(car);
+                return $" parked at node {node}{engine}{(stay.Activated ? $", leaves at {stay.DeactivateTimestamp:0.0} s" : "")}";
+            }
+
+            return entityManager.HasComponent<TrafficNodeLinkedComponent>(car) ? $" parked at node {node}{engine}, waiting for its driver" : "";
         }
 
         /// <summary>A car made from a car prefab: its model, its hull's place and lit lamps, and each wheel's steering and spin.</summary>

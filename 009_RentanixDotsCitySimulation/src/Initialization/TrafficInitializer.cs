@@ -18,8 +18,10 @@ namespace Rentanix.DotsCity.Simulation.Initialization
     /// scene: the spawner, driver profiles, start-up, speed limit, rotation speed, obstacles (cars
     /// ahead, lights, pedestrians crossing), lane changes, driver input (eased by the driver profile
     /// with random behaviour on), culling of cars stuck too long (with the anti-stuck config), box
-    /// casts for obstacles (with the raycast config; through PhysX for hybrid mono-physics cars),
-    /// movement and the choice of the next path; the trains' speed and their movement through their
+    /// casts for obstacles (with the raycast config; through PhysX for hybrid mono-physics cars), custom destinations and the simple or advanced
+    /// avoidance of cars that block each other (with avoidance support),
+    /// movement and the choice of the next path; parking (aligning with the parking point, taking it,
+    /// the stay and the driver starting the car); the trains' speed and their movement through their
     /// rigidbodies; public vehicles spawned on their routes, following them, at their stations, and the clean-up of public routes and stations;
     /// the run-time conversion of the car prefabs (when the traffic settings ask for it), the wheels'
     /// spin, steering and culling (custom-physics cars through the wheel model), the hulls from the scene's car pool and the mono-physics sync.
@@ -41,6 +43,7 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficObstacleSystem, TrafficSimulationGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficChangeLaneSystem, TrafficSimulationGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficChangeLaneTargetSystem, TrafficLateSimulationGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficChangeLaneReachSystem, LateEventGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<NpcHashMapSystem, HashMapGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<CarHashMapSystem, HashMapGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficNpcCalculateObstacleSystem, HashMapGroup>();
@@ -58,7 +61,28 @@ namespace Rentanix.DotsCity.Simulation.Initialization
 
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficVehicleCustomInputSystem, TrafficInputGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficProcessMovementDataSystem, TrafficFixedUpdateGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficAlignmentAtNodeSystem, TrafficFixedUpdateGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficEnterParkingNodeSystem, MainThreadEventGroup>();
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficIdleAtParkingNodeSystem, MainThreadEventGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<EnterParkingCarSystem, MainThreadEventGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficAvoidanceEventPlaybackSystem, MainThreadEventPlaybackGroup>();
+            DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficCustomDestinationSystem, SimulationGroup>();
+
+            // With avoidance support, cars that block each other resolve it as the collision config's avoidance type says.
+            var entityManager = World.DefaultGameObjectInjectionWorld.EntityManager;
+
+            if (entityManager.CreateEntityQuery(ComponentType.ReadOnly<TrafficGeneralSettingsReference>()).TryGetSingleton<TrafficGeneralSettingsReference>(out var general) && general.Config.Value.AvoidanceSupport)
+            {
+                if (entityManager.CreateEntityQuery(ComponentType.ReadOnly<TrafficCollisionConfigReference>()).TryGetSingleton<TrafficCollisionConfigReference>(out var collision)
+                    && collision.Config.Value.AvoidanceType == TrafficCollisionConfigAuthoring.AvoidanceType.Advanced)
+                {
+                    DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficAdvancedAvoidanceSystem, TrafficSimulationGroup>();
+                }
+                else
+                {
+                    DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficAvoidanceSystem, TrafficSimulationGroup>();
+                }
+            }
 
             // Stuck cars are culled when the sub-scene holds the anti-stuck config.
             if (Has<TrafficAntistuckConfigReference>())

@@ -6,7 +6,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
     /// What the car's cast ahead hit: the entity and its distance in metres; HasObstacle when that
     /// is within the kept distance. IgnoreTarget: the hit does not stop the car. ColliderInstanceID: the
     /// collider a hybrid car's PhysX cast hit (TrafficMonoRaycastObstacleSystem), whose entity
-    /// TrafficMonoRaycastTargetSetterSystem finds.
+    /// TrafficMonoRaycastTargetSetterSystem finds. RaycastDirFlags: the side a car going round an obstacle
+    /// also looks to.
     /// </summary>
     public struct TrafficRaycastObstacleComponent : IComponentData
     {
@@ -15,5 +16,6 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         public Entity ObstacleEntity;
         public float Distance;
         public int ColliderInstanceID;
+        public RaycastDirFlags RaycastDirFlags;
     }
 }

@@ -28,6 +28,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         private EntityQuery drivingQuery;
         private EntityQuery spawnerConfigQuery;
         private EntityQuery prefabQuery;
+        private EntityQuery generalSettingsQuery;
         private EntityQuery unconvertedPrefabQuery;
         private int spawnedCount;
 
@@ -48,11 +49,13 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 typeof(TrafficApproachDataComponent), typeof(TrafficObstacleComponent), typeof(TrafficTargetDirectionComponent), typeof(VehicleLightComponent), typeof(TrafficRotationSpeedComponent),
                 typeof(BoundsComponent), typeof(TrafficNpcObstacleComponent), typeof(TrafficChangeLaneComponent), typeof(TrafficChangingLaneEventTag), typeof(TrafficDefaultTag),
                 typeof(TrafficEnteringTriggerNodeTag), typeof(TrafficEnteredTriggerNodeTag), typeof(TrafficLightDataComponent), typeof(TrafficStuckInfoComponent),
-                typeof(TrafficRaycastTag), typeof(TrafficRaycastObstacleComponent), typeof(TrafficCustomRaycastTargetTag));
+                typeof(TrafficRaycastTag), typeof(TrafficRaycastObstacleComponent), typeof(TrafficCustomRaycastTargetTag), typeof(TrafficAtLightNodeTag), typeof(TrafficAtLightData),
+                typeof(TrafficTypeComponent));
             graphQuery = GetEntityQuery(ComponentType.ReadOnly<PathGraphSystem.Singleton>());
             resolverQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficNodeResolverSystem.RuntimePathDataRef>());
             settingsQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficSettingsConfigBlobReference>());
             behaviorQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficBehaviorConfigReference>());
+            generalSettingsQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficGeneralSettingsReference>());
             pooledQuery = GetEntityQuery(ComponentType.ReadOnly<TrafficSettingsComponent>(), ComponentType.ReadOnly<PooledEventTag>());
             // Car prefabs once baked (TrafficEntityBakingSystem) or converted at run time
             // (TrafficEntityRuntimeConversionSystem) into simulation cars.
@@ -165,6 +168,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             // A car made from a prefab also gets what a plain car has and its prefab lacks.
             EntityManager.AddComponent(car, new ComponentTypeSet(carArchetype.GetComponentTypes().ToArray()));
             EntityManager.RemoveComponent<TrafficNoTargetTag>(car);
+            EntityManager.RemoveComponent<TrafficCustomDestinationComponent>(car);
             EntityManager.SetComponentData(car, new TrafficStateComponent());
             EntityManager.SetComponentData(car, new VehicleInputReader());
             EntityManager.SetComponentData(car, new TrafficMovementComponent());
@@ -173,6 +177,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             EntityManager.SetComponentData(car, new TrafficChangeLaneComponent());
             EntityManager.SetComponentData(car, new TrafficStuckInfoComponent());
             EntityManager.SetComponentData(car, new TrafficRaycastObstacleComponent());
+            EntityManager.SetComponentData(car, new TrafficAtLightData());
+            EntityManager.SetComponentEnabled<TrafficAtLightNodeTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficRaycastTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficCustomRaycastTargetTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficChangingLaneEventTag>(car, false);
@@ -222,6 +228,14 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 EntityManager.AddComponent<TrafficBehaviorInitTag>(car);
                 EntityManager.AddComponent<TrafficBehaviorComponent>(car);
                 EntityManager.SetComponentEnabled<TrafficBehaviorInitTag>(car, true);
+            }
+
+            // With avoidance support a car carries its avoidance state, started afresh.
+            if (generalSettingsQuery.TryGetSingleton<TrafficGeneralSettingsReference>(out var generalSettings) && generalSettings.Config.Value.AvoidanceSupport)
+            {
+                EntityManager.AddComponent(car, new ComponentTypeSet(typeof(TrafficAvoidanceComponent), typeof(TrafficAvoidanceTag)));
+                EntityManager.SetComponentData(car, new TrafficAvoidanceComponent());
+                EntityManager.SetComponentEnabled<TrafficAvoidanceTag>(car, false);
             }
 
             return car;

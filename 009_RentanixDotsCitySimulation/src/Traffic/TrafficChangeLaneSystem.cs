@@ -1,5 +1,6 @@
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Simulation.Car;
+using Rentanix.DotsCity.Simulation.Level.Streaming;
 using Rentanix.DotsCity.Simulation.Road;
 using Rentanix.DotsCity.Simulation.Traffic.Obstacle;
 using Unity.Burst;
@@ -14,9 +15,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
     /// enough from the path end, heads for the change point ChangeLaneDistance ahead on the first
     /// parallel lane that has no car too near it (TrafficChangingLaneEventTag on; while it is on,
     /// the car yields to cars on that lane through ChangeLaneObstacleCalcJob). Once the change
-    /// point is near (TrafficChangeLaneTargetSystem), TrafficChangeLaneReachSystem puts the car on
-    /// the new lane through the change point, it chooses its next path anew, and the change is
-    /// complete.
+    /// point is near (TrafficChangeLaneTargetSystem), the car drives on the new lane through the
+    /// change point, chooses its next path anew, and the change is complete.
     /// </summary>
     [UpdateInGroup(typeof(TrafficSimulationGroup))]
     [UpdateAfter(typeof(TrafficObstacleSystem))]
@@ -28,6 +28,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         {
             state.RequireForUpdate<TrafficObstacleSystem.Singleton>();
             state.RequireForUpdate<TrafficChangeLaneConfigReference>();
+            state.RequireForUpdate<TrafficNodeResolverSystem.RuntimePathDataRef>();
         }
 
         [BurstCompile]
@@ -37,6 +38,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             {
                 CarHashMap = SystemAPI.GetSingleton<TrafficObstacleSystem.Singleton>().CarHashMap,
                 Graph = SystemAPI.GetSingleton<PathGraphSystem.Singleton>(),
+                Resolver = SystemAPI.GetSingleton<TrafficNodeResolverSystem.RuntimePathDataRef>(),
                 ChangeLaneConfig = SystemAPI.GetSingleton<TrafficChangeLaneConfigReference>(),
                 ObstacleConfig = SystemAPI.GetSingleton<TrafficObstacleConfigReference>(),
                 SpeedLookup = SystemAPI.GetComponentLookup<SpeedComponent>(true),
@@ -53,6 +55,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         {
             [ReadOnly] public NativeParallelMultiHashMap<int, CarHashData> CarHashMap;
             [ReadOnly] public PathGraphSystem.Singleton Graph;
+            [ReadOnly] public TrafficNodeResolverSystem.RuntimePathDataRef Resolver;
             [ReadOnly] public TrafficChangeLaneConfigReference ChangeLaneConfig;
             [ReadOnly] public TrafficObstacleConfigReference ObstacleConfig;
             [ReadOnly] public ComponentLookup<SpeedComponent> SpeedLookup;
@@ -70,6 +73,11 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             {
                 if (changingRW.ValueRO)
                 {
+                    if (changeLane.ReachedTarget)
+                    {
+                        Complete(ref changeLane, ref path, ref destination, ref speed, changingRW);
+                    }
+
                     return;
                 }
 
@@ -107,6 +115,27 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                     changingRW.ValueRW = true;
                     return;
                 }
+            }
+
+            private void Complete(ref TrafficChangeLaneComponent changeLane, ref TrafficPathComponent path, ref TrafficDestinationComponent destination, ref SpeedComponent speed, EnabledRefRW<TrafficChangingLaneEventTag> changingRW)
+            {
+                var target = changeLane.TargetPathGlobalIndex;
+                Graph.GetClosestPoint(target, changeLane.Destination, out var nodeIndex);
+                var node = Graph.GetPathNodeData(target, nodeIndex);
+
+                // On to the change point, then along the new lane from the route node after it.
+                path.CurrentGlobalPathIndex = target;
+                path.LocalPathNodeIndex = nodeIndex - 1;
+                path.DestinationWayPoint = changeLane.Destination;
+                path.PathDirection = node.ForwardNodeDirectionType;
+                speed.LaneLimit = node.SpeedLimit;
+                destination.CurrentNode = Resolver.TryToGetSourceNode(target);
+                destination.DestinationNode = Resolver.TryToGetConnectedNode(target);
+                destination.NextGlobalPathIndex = -1;
+                destination.NextDestinationNode = Entity.Null;
+                changeLane.ReachedTarget = false;
+                changeLane.Complete = true;
+                changingRW.ValueRW = false;
             }
         }
     }

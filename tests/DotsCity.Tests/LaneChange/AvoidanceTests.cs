@@ -21,8 +21,9 @@ namespace DotsCity.Tests.LaneChange
     public class AvoidanceTests
     {
         /// <summary>A city on these roads with avoidance support, the collision config of this avoidance type and cars of its own.</summary>
-        private static TrafficCity Avoiding(TrafficCollisionConfigAuthoring.AvoidanceType type, List<RoadSceneUtils.RawPathData> roads, int cars = 0, System.Action<GameObject> configs = null) =>
-            new TrafficCity(cars, roads, configs: go =>
+        private static TrafficCity Avoiding(TrafficCollisionConfigAuthoring.AvoidanceType type, List<RoadSceneUtils.RawPathData> roads, int cars = 0, System.Action<GameObject> configs = null,
+            System.Action<Rentanix.DotsCity.RuntimeRoad.RuntimeRawSceneManager> generatorSetup = null) =>
+            new TrafficCity(cars, roads, generatorSetup: generatorSetup, configs: go =>
             {
                 go.GetComponent<TrafficSettings>().TrafficSettingsConfig.AvoidanceSupport = true;
                 RoadScene.SetField(go.AddComponent<TrafficCollisionConfigAuthoring>(), "avoidanceType", type);
@@ -105,6 +106,38 @@ namespace DotsCity.Tests.LaneChange
             Assert.True(gaveWay);
             Assert.NotEqual(pathA, traffic.Get<TrafficPathComponent>(far).CurrentGlobalPathIndex);
             Assert.NotEqual(pathB, traffic.Get<TrafficPathComponent>(near).CurrentGlobalPathIndex);
+        }
+
+        [Fact]
+        public void WithAdvancedAvoidanceACarChangesToAFreeParallelLaneRoundAnObstacle()
+        {
+            var road = RoadGenerationTests.Roads(new[] { new Vector3(0, 0, 0), new Vector3(400, 0, 0) });
+            using var traffic = Avoiding(TrafficCollisionConfigAuthoring.AvoidanceType.Advanced, road, 1, go =>
+            {
+                go.GetComponent<TrafficSettings>().TrafficSettingsConfig.DetectObstacleMode = DetectObstacleMode.RaycastOnly;
+                go.AddComponent<TrafficRaycastConfigAuthoring>();
+                go.AddComponent<TrafficChangeLaneConfigAuthoring>();
+            }, g => RoadScene.SetField(g, "laneCount", 2));
+            traffic.City.Frames(3);
+            var car = traffic.Cars.Single();
+            var manager = traffic.City.EntityManager;
+            var graph = traffic.Graph;
+            var path = traffic.Get<TrafficPathComponent>(car).CurrentGlobalPathIndex;
+            var box = manager.CreateEntity(typeof(LocalTransform), typeof(LocalToWorld), typeof(PhysicsCollider), typeof(TrafficObstacleTag));
+            manager.SetComponentData(box, LocalTransform.FromPositionRotation(graph.GetPositionOnRoad(path, traffic.Get<LocalTransform>(car).Position, 40, out _) + new float3(0, 1, 0), quaternion.identity));
+            manager.SetComponentData(box, new PhysicsCollider { Value = Unity.Physics.BoxCollider.Create(new BoxGeometry { Orientation = quaternion.identity, Size = new float3(2, 2, 2) }) });
+            var changed = false;
+
+            for (int i = 0; i < 900 && traffic.Get<TrafficPathComponent>(car).CurrentGlobalPathIndex == path; i++)
+            {
+                traffic.City.Frames(1);
+                changed |= traffic.Get<TrafficAvoidanceComponent>(car).State == AvoidanceState.ChangeLane && manager.IsComponentEnabled<TrafficChangingLaneEventTag>(car);
+            }
+
+            Assert.True(changed);
+            Assert.Contains(traffic.Get<TrafficPathComponent>(car).CurrentGlobalPathIndex, Enumerable.Range(0, graph.GetParallelPaths(path, false).Length).Select(i => graph.GetParallelPaths(path, false)[i]));
+            traffic.City.Frames(300);
+            Assert.True(math.dot(traffic.Get<LocalTransform>(car).Position - manager.GetComponentData<LocalTransform>(box).Position, graph.GetEndPosition(path) - graph.GetStartPosition(path)) > 0);
         }
 
         [Fact]

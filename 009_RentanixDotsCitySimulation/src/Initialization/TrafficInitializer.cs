@@ -16,7 +16,8 @@ namespace Rentanix.DotsCity.Simulation.Initialization
     /// scene: the spawner, driver profiles, start-up, speed limit, rotation speed, obstacles (cars
     /// ahead, lights, pedestrians crossing), lane changes, driver input (eased by the driver profile
     /// with random behaviour on), culling of cars stuck too long (with the anti-stuck config), box
-    /// casts for obstacles (with the raycast config; through PhysX for hybrid mono-physics cars),
+    /// casts for obstacles (with the raycast config; through PhysX for hybrid mono-physics cars), the
+    /// back-off of stuck mono-physics cars (with the collision config),
     /// movement and the choice of the next path; the trains' speed and their movement through their
     /// rigidbodies; public vehicles spawned on their routes, following them, at their stations, and the clean-up of public routes and stations;
     /// the run-time conversion of the car prefabs (when the traffic settings ask for it), the wheels'
@@ -92,6 +93,13 @@ namespace Rentanix.DotsCity.Simulation.Initialization
                     DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficRaycastDisableCustomTargetSelectorSystem1, MainThreadEventGroup>();
                     DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficRaycastDisableCustomTargetSelectorSystem2, MainThreadEventGroup>();
                 }
+            }
+
+            // Hybrid mono-physics cars that stay stuck while trying to drive back off (with the collision config).
+            if (mono && Has<TrafficCollisionConfigReference>())
+            {
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficAvoidanceEventPlaybackSystem, MainThreadEventPlaybackGroup>();
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficMonoCollisionSystem, PreEarlyJobGroup>();
             }
 
             DefaultWorldUtils.CreateAndAddSystemManaged<TrainWagonInitSystem, MainThreadInitGroup>();

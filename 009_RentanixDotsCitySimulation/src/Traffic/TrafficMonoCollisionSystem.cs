@@ -142,7 +142,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 {
                     trafficMonoStuckInfoComponent.State = AvoidanceState.CollisionAvoidance;
 
-                    var reverseDirection = trafficPathComponent.PathDirection == PathForwardType.Default;
+                    var reverseDirection = trafficPathComponent.PathDirection == PathForwardType.Forward;
 
                     var multiplier = reverseDirection ? 1 : -1;
                     var position = transform.Position;
@@ -150,8 +150,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                     // Extents z 2.2 and x 1 with a reverse distance of 2 give 5.2 units.
                     var delta = (boundsComponent.Extents.z + boundsComponent.Extents.x + TrafficCollisionConfigReference.Config.Value.DefaultReverseDistance) * multiplier;
 
-                    // With the default path direction the multiplier is 1 and the target lies
-                    // behind the car. Otherwise it lies ahead along Forward.
+                    // On a forward path the multiplier is 1 and the target lies behind the car.
+                    // Otherwise it lies ahead along Forward.
                     var savedDestination = position - delta * transform.Forward();
                     var boundsPoint = reverseDirection ? VehicleBoundsPoint.BackwardPoint : VehicleBoundsPoint.ForwardPoint;
 

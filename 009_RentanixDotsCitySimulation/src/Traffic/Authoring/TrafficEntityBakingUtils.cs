@@ -14,7 +14,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
     /// <summary>
     /// Turns a car prefab entity into a simulation car: the driving state, tags and settings every
     /// traffic car has, starting in view of the camera, and, by the entity type of the traffic
-    /// settings, its hull request (hybrid types), mono-physics sync data or physics collider.
+    /// settings, its hull request (hybrid types), mono-physics sync data (and stuck check, with the collision
+    /// config's AvoidStuckedCollision) or physics collider.
     /// </summary>
     public static class TrafficEntityBakingUtils
     {
@@ -99,6 +100,11 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
             if (entityType == EntityType.HybridEntityMonoPhysics)
             {
                 commandBuffer.AddComponent(entity, new MonoAdapterComponent { Interpolate = true });
+
+                if (trafficCollisionConfigReference.Config.Value.AvoidStuckedCollision)
+                {
+                    commandBuffer.AddComponent<TrafficMonoStuckInfoComponent>(entity);
+                }
             }
             else if (hybrid)
             {

@@ -1,0 +1,48 @@
+using System.Reflection;
+using Rentanix.DotsCity.Simulation.Car;
+using Rentanix.DotsCity.Simulation.Factory.Traffic;
+using Rentanix.DotsCity.Simulation.Mono;
+using Rentanix.DotsCity.Simulation.Traffic;
+using Unity.Mathematics;
+using Unity.Transforms;
+using UnityEngine;
+using Xunit;
+using static DotsCity.Tests.Car.CarEntityTests;
+
+namespace DotsCity.Tests.LaneChange
+{
+    public class MonoCollisionTests
+    {
+        [Fact]
+        public void AHybridCarStuckAgainstAWallBacksOff()
+        {
+            using var city = new CarCity(1);
+            var hull = Object.FindObjectsOfType<TrafficCarPoolGlobal>(true)[0].HullPrefabs[0].Prefab;
+            typeof(PhysicsHybridEntityAdapter).GetField("cullPhysics", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(hull.GetComponent<CarEntityAdapter>(), true);
+            hull.GetComponent<Rigidbody>().mass = 1200f;
+            hull.AddComponent<SimpleVehicleController>().groundLayers = 1;
+            CityWorld.Add<BoxCollider>("Ground", ground =>
+            {
+                ground.size = new Vector3(500f, 1f, 500f);
+                ground.center = new Vector3(0f, -0.5f, 0f);
+            });
+            city.FramesUntil(() => city.Cars.Length == 1 && city.Hull(city.Cars[0]) != null);
+            city.City.Frames(30);
+            var car = city.Cars[0];
+            var transform = city.Get<LocalTransform>(car);
+            CityWorld.Add<BoxCollider>("Wall", wall =>
+            {
+                wall.transform.position = transform.Position + transform.Forward() * 10 + new float3(0, 1, 0);
+                wall.size = new Vector3(6f, 2f, 6f);
+            });
+
+            city.FramesUntil(() => city.Get<TrafficMonoStuckInfoComponent>(car).State == AvoidanceState.CollisionAvoidance, 1200);
+            var stuckAt = city.Get<LocalTransform>(car);
+            city.City.Frames(1);
+            var back = city.City.EntityManager.GetComponentData<TrafficCustomDestinationComponent>(car);
+            Assert.True(back.ReverseMovement);
+            Assert.True(math.dot(back.Destination - stuckAt.Position, stuckAt.Forward()) < -4);
+            Assert.Equal(IgnoreType.Collision, city.Get<TrafficObstacleComponent>(car).IgnoreType);
+        }
+    }
+}

@@ -28,7 +28,8 @@ namespace DotsCity.Tests.CarRoutes
                     var max = city.Get<CustomSteeringData>(car).MaxSteeringAngle;
                     var input = city.Get<VehicleInputReader>(car);
                     Assert.Equal(math.radians(40f), max, 4);
-                    if (previous.TryGetValue(car, out var angle)) Assert.Equal(angle / max, input.SteeringInput, 4);
+                    // An idle car (at a dead end) is left to the idle input.
+                    if (previous.TryGetValue(car, out var angle) && !city.EntityManager.IsComponentEnabled<TrafficIdleTag>(car)) Assert.Equal(angle / max, input.SteeringInput, 4);
                     turned = turned || (math.abs(input.SteeringInput) > 0.05f && input.Throttle > 0);
                     previous[car] = city.Get<TrafficMovementComponent>(car).SteeringAngle;
                 }

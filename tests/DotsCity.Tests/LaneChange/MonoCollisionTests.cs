@@ -14,7 +14,7 @@ namespace DotsCity.Tests.LaneChange
     public class MonoCollisionTests
     {
         [Fact]
-        public void AHybridCarStuckAgainstAWallBacksOff()
+        public void AHybridCarStuckAgainstAWallBacksOffAndDrivesOn()
         {
             using var city = new CarCity(1);
             var hull = Object.FindObjectsOfType<TrafficCarPoolGlobal>(true)[0].HullPrefabs[0].Prefab;
@@ -39,10 +39,19 @@ namespace DotsCity.Tests.LaneChange
             city.FramesUntil(() => city.Get<TrafficMonoStuckInfoComponent>(car).State == AvoidanceState.CollisionAvoidance, 1200);
             var stuckAt = city.Get<LocalTransform>(car);
             city.City.Frames(1);
-            var back = city.City.EntityManager.GetComponentData<TrafficCustomDestinationComponent>(car);
+            var manager = city.City.EntityManager;
+            var back = manager.GetComponentData<TrafficCustomDestinationComponent>(car);
             Assert.True(back.ReverseMovement);
             Assert.True(math.dot(back.Destination - stuckAt.Position, stuckAt.Forward()) < -4);
             Assert.Equal(IgnoreType.Collision, city.Get<TrafficObstacleComponent>(car).IgnoreType);
+
+            // It backs off to the point, then drives on.
+            city.FramesUntil(() => !manager.HasComponent<TrafficCustomDestinationComponent>(car), 1200);
+            var backedOff = city.Get<LocalTransform>(car).Position;
+            Assert.Equal(AvoidanceState.Default, city.Get<TrafficMonoStuckInfoComponent>(car).State);
+            Assert.True(math.dot(backedOff - stuckAt.Position, stuckAt.Forward()) < -2);
+            city.City.Frames(60);
+            Assert.True(math.dot(city.Get<LocalTransform>(car).Position - backedOff, stuckAt.Forward()) > 0.5f);
         }
     }
 }

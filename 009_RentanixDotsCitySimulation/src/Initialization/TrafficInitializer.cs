@@ -19,7 +19,7 @@ namespace Rentanix.DotsCity.Simulation.Initialization
     /// ahead, lights, pedestrians crossing), lane changes, driver input (eased by the driver profile
     /// with random behaviour on), culling of cars stuck too long (with the anti-stuck config), box
     /// casts for obstacles (with the raycast config; through PhysX for hybrid mono-physics cars), custom destinations and the simple or advanced
-    /// avoidance of cars that block each other (with avoidance support),
+    /// avoidance of cars that block each other (with avoidance support), the back-off of stuck mono-physics cars (with the collision config),
     /// movement and the choice of the next path; parking (aligning with the parking point, taking it,
     /// the stay and the driver starting the car); the trains' speed and their movement through their
     /// rigidbodies; public vehicles spawned on their routes, following them, at their stations, and the clean-up of public routes and stations;
@@ -117,6 +117,12 @@ namespace Rentanix.DotsCity.Simulation.Initialization
                     DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficRaycastDisableCustomTargetSelectorSystem1, MainThreadEventGroup>();
                     DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficRaycastDisableCustomTargetSelectorSystem2, MainThreadEventGroup>();
                 }
+            }
+
+            // Hybrid mono-physics cars that stay stuck while trying to drive back off (with the collision config).
+            if (mono && Has<TrafficCollisionConfigReference>())
+            {
+                DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrafficMonoCollisionSystem, PreEarlyJobGroup>();
             }
 
             DefaultWorldUtils.CreateAndAddSystemManaged<TrainWagonInitSystem, MainThreadInitGroup>();

@@ -1,8 +1,11 @@
 using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Core.Bootstrap;
 using Rentanix.DotsCity.Simulation.Binding;
+using Rentanix.DotsCity.Simulation.Car;
+using Rentanix.DotsCity.Simulation.General;
 using Rentanix.DotsCity.Simulation.Hybrid;
 using Rentanix.DotsCity.Simulation.Npc;
+using Rentanix.DotsCity.Simulation.Traffic;
 using Unity.Entities;
 using UnityEngine;
 using Xunit;
@@ -23,7 +26,18 @@ namespace DotsCity.Tests.Car
                 authoring.HybridComponents.Add(ScriptableObject.CreateInstance<AgentColliderHybridComponent>());
                 authoring.gameObject.AddComponent<EntityIDRuntimeAuthoring>().ID = 42;
             });
+            var player = CityWorld.Add<RuntimeEntityAuthoring>("Player's Car", authoring =>
+            {
+                authoring.HybridComponents.Add(ScriptableObject.CreateInstance<PlayerCarHybridComponent>());
+                authoring.HybridComponents.Add(ScriptableObject.CreateInstance<CustomRaycastTargetHybridComponent>());
+            });
             city.Frames(3);
+
+            // The player's car: a car and the player, an obstacle of type Player that raycasts may target.
+            Assert.True(city.EntityManager.HasComponent<CarTag>(player.Entity));
+            Assert.True(city.EntityManager.HasComponent<PlayerTag>(player.Entity));
+            Assert.True(city.EntityManager.HasComponent<TrafficCustomRaycastTargetTag>(player.Entity));
+            Assert.Equal(TrafficObstacleType.Player, city.EntityManager.GetComponentData<TrafficObstacleTag>(player.Entity).ObstacleType);
 
             var entity = npc.Entity;
             Assert.True(city.EntityManager.HasComponent<NpcTag>(entity));

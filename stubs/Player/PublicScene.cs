@@ -79,15 +79,16 @@ namespace DotsCity.Player
 
             if (crossroad != null)
             {
-                var enter = crossroad.TrafficLightCrossroad.TrafficNodes;
-                var queue = paths.Where(p => enter.Contains(p.ConnectedTrafficNode) && !enter.Contains(p.transform.parent.GetComponent<TrafficNode>())).Select(p => p.transform.parent.GetComponent<TrafficNode>()).Distinct().ToList();
+                // Cars queue on the lanes into the crossroad (its nodes' right lanes) and enter the area on the lanes out of it (left lanes).
+                var nodes = crossroad.TrafficLightCrossroad.TrafficNodes;
                 var area = new GameObject("Traffic Area");
                 area.transform.SetParent(content, false);
                 area.transform.position = crossroad.transform.position;
                 var authoring = area.AddComponent<TrafficAreaAuthoring>();
                 RoadScene.SetField(authoring, "relatedSegment", crossroad);
-                RoadScene.SetField(authoring, "enterNodes", enter.ToList());
-                RoadScene.SetField(authoring, "queueNodes", queue);
+                RoadScene.SetField(authoring, "enterNodes", nodes.ToList());
+                RoadScene.SetField(authoring, "queueNodes", nodes.ToList());
+                RoadScene.SetField(authoring, "placeNodeTypes", new[] { TrafficAreaAuthoring.NodePlaceType.Default, TrafficAreaAuthoring.NodePlaceType.ForceLeftLane, TrafficAreaAuthoring.NodePlaceType.ForceRightLane, TrafficAreaAuthoring.NodePlaceType.Default });
             }
         }
 
@@ -151,8 +152,9 @@ namespace DotsCity.Player
 
             foreach (var area in All<TrafficAreaComponent>(entityManager))
             {
-                var queue = entityManager.GetBuffer<TrafficAreaEnterCarQueueElement>(area).Length;
-                output.WriteLine($"  area {area.Index} queue {queue}{(entityManager.GetComponentData<TrafficAreaComponent>(area).Locked ? " locked" : "")}");
+                var queue = entityManager.GetBuffer<TrafficAreaEnterCarQueueElement>(area).AsNativeArray().ToArray().Select(car => car.TrafficEntity.Index);
+                var trafficArea = entityManager.GetComponentData<TrafficAreaComponent>(area);
+                output.WriteLine($"  area {area.Index} queue [{string.Join(", ", queue)}]{(trafficArea.Locked ? " locked" : "")}, {trafficArea.ActiveCurrentCarCount} cars let in");
             }
         }
 

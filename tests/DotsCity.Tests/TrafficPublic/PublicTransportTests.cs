@@ -15,14 +15,14 @@ namespace DotsCity.Tests.TrafficPublic
     public class PublicTransportTests
     {
         /// <summary>The Player's --roads FILE --baked --public scene on two crossing roads (after the file's first lines), run for frames.</summary>
-        internal static CityPlayer Run(int frames, StringWriter output, string firstLines = "")
+        internal static CityPlayer Run(int frames, StringWriter output, string firstLines = "", params string[] options)
         {
             var file = Path.GetTempFileName();
             File.WriteAllText(file, firstLines + "0 -90,0,10 110,0,10\n16.7 10,0,-90 10,0,110\n");
             var player = new CityPlayer(output);
-            var options = PlayerOptions.Parse(new[] { "--frames", frames.ToString(), "--roads", file, "--baked", "--public" });
-            player.Start(options);
-            player.Run(options.Frames, options.FrameTime);
+            var parsed = PlayerOptions.Parse(new[] { "--frames", frames.ToString(), "--roads", file, "--baked", "--public" }.Concat(options).ToArray());
+            player.Start(parsed);
+            player.Run(parsed.Frames, parsed.FrameTime);
             File.Delete(file);
             return player;
         }
@@ -69,7 +69,7 @@ namespace DotsCity.Tests.TrafficPublic
             using var player = Run(10, new StringWriter());
             var manager = player.World.EntityManager;
             var area = All<TrafficAreaComponent>(player.World).Single();
-            var enterNodes = All<TrafficAreaNode>(player.World);
+            var enterNodes = All<TrafficAreaNode>(player.World).Where(n => manager.GetComponentData<TrafficAreaNode>(n).TrafficAreaNodeType == TrafficAreaNodeType.Enter).ToArray();
             Assert.Equal(4, enterNodes.Length);
             Assert.All(enterNodes, node => Assert.Equal(area, manager.GetComponentData<TrafficAreaNode>(node).AreaEntity));
             Assert.All(enterNodes, node => Assert.False(manager.IsComponentEnabled<TrafficAreaProcessEnteredNodeTag>(node)));

@@ -88,6 +88,7 @@ namespace DotsCity.Player
                 RoadScene.SetField(authoring, "relatedSegment", crossroad);
                 RoadScene.SetField(authoring, "enterNodes", nodes.ToList());
                 RoadScene.SetField(authoring, "queueNodes", nodes.ToList());
+                RoadScene.SetField(authoring, "maxSkipOrderCount", 2);
                 RoadScene.SetField(authoring, "placeNodeTypes", new[] { TrafficAreaAuthoring.NodePlaceType.Default, TrafficAreaAuthoring.NodePlaceType.ForceLeftLane, TrafficAreaAuthoring.NodePlaceType.ForceRightLane, TrafficAreaAuthoring.NodePlaceType.Default });
             }
         }

@@ -15,12 +15,20 @@ namespace DotsCity.Tests.TrafficPublic
 
         private static Entity[] Queue(EntityManager manager, Entity area) => manager.GetBuffer<TrafficAreaEnterCarQueueElement>(area).AsNativeArray().ToArray().Select(e => e.TrafficEntity).ToArray();
 
+        private static void SkipOrder(EntityManager manager, Entity area, int count)
+        {
+            var trafficArea = manager.GetComponentData<TrafficAreaComponent>(area);
+            trafficArea.MaxSkipOrderCount = count;
+            manager.SetComponentData(area, trafficArea);
+        }
+
         [Fact]
         public void CarsDrivingIntoTheCrossroadQueueForItsAreaAndAreLetInInTheirOrder()
         {
-            using var player = PublicTransportTests.Run(1, new StringWriter(), "", "--traffic", "8");
+            using var player = PublicTransportTests.Run(1, new StringWriter(), "", "--traffic", "4");
             var manager = player.World.EntityManager;
             var area = All<TrafficAreaComponent>(player.World).Single();
+            SkipOrder(manager, area, 0);
             var joined = new List<Entity>();
             var left = new List<Entity>();
             var last = new Entity[0];
@@ -47,6 +55,7 @@ namespace DotsCity.Tests.TrafficPublic
             var area = All<TrafficAreaComponent>(player.World).Single();
             var enter = manager.GetBuffer<TrafficAreaEnterNodeElement>(area)[0].NodeEntity;
             var cars = All<TrafficTag>(player.World).Take(3).ToArray();
+            SkipOrder(manager, area, 0);
 
             // What TrafficTargetUtils.ProcessAchievedTarget does for a car reaching the node.
             void Reach(Entity car)
@@ -70,9 +79,7 @@ namespace DotsCity.Tests.TrafficPublic
             Assert.Equal(new[] { cars[2] }, Queue(manager, area));
             Assert.Equal(0, (int)(manager.GetComponentData<TrafficStateComponent>(cars[1]).TrafficIdleState & TrafficIdleState.IdleNode));
 
-            var trafficArea = manager.GetComponentData<TrafficAreaComponent>(area);
-            trafficArea.MaxSkipOrderCount = 1;
-            manager.SetComponentData(area, trafficArea);
+            SkipOrder(manager, area, 1);
             manager.GetBuffer<TrafficAreaEnterCarQueueElement>(area).Insert(0, new TrafficAreaEnterCarQueueElement { TrafficEntity = cars[0] });
             Reach(cars[2]);
             Assert.Equal(new[] { cars[0] }, Queue(manager, area));

@@ -162,7 +162,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Obstacle
                     FindNearest(destination.NextGlobalPathIndex, entity, ownDistance + nextLength, ref nearest, ref obstacleEntity);
                 }
 
-                var obstacleType = ObstacleType.Undefined;
+                var obstacleType = obstacleEntity != Entity.Null ? ObstacleType.DefaultPath : ObstacleType.Undefined;
 
                 if (obstacle.IgnoreType != IgnoreType.Obstacle && CarObstacleHashMap.TryGetValue(entity, out var self))
                 {

@@ -86,7 +86,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                     ? math.max(speed.Value * way - settings.BrakePower * brake * DeltaTime, 0)
                     : math.min(speed.Value * way + settings.Acceleration * wayThrottle * DeltaTime, maxSpeed));
 
-                if (Graph.GetPathData(path.CurrentGlobalPathIndex).PathIndex < 0)
+                if (path.CurrentGlobalPathIndex >= Graph.allPaths.Length || Graph.GetPathData(path.CurrentGlobalPathIndex).PathIndex < 0)
                 {
                     return;
                 }

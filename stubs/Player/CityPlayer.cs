@@ -75,6 +75,7 @@ namespace DotsCity.Player
             {
                 var carPool = TrafficScene.CarPool();
                 if (options.Public) PublicScene.AddTrainHull(carPool);
+                if (options.HullPhysics) TrafficScene.UseHullPhysics(carPool);
                 AddInactive<TrafficInitializer>("Traffic Initializer", initializer => initializer.TrafficCarPoolGlobal = carPool);
             }
 

@@ -31,7 +31,7 @@ namespace DotsCity.Player
 
     public sealed class PlayerOptions
     {
-        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--baked [--public] | --save-roads] [--traffic CARS [--avoidance simple|advanced] [--density N] [--zone X,Y,Z,R] [--car-route X,Y,Z] [--vehicles FILE] [--custom-physics]] [--pedestrians N [--ped-nodes FILE] [--ped-skins gpu|hybrid-gpu]] [--astar] [--select traffic|pedestrians [--click FRAME:X,Y,Z|car|pedestrian]...]] [--sound] [--nordedex URL]";
+        public const string Usage = "usage: Player [--frames N] [--frame-time SECONDS] [--roads FILE [--baked [--public] | --save-roads] [--traffic CARS [--avoidance simple|advanced] [--density N] [--zone X,Y,Z,R] [--car-route X,Y,Z] [--vehicles FILE] [--custom-physics | --hull-physics]] [--pedestrians N [--ped-nodes FILE] [--ped-skins gpu|hybrid-gpu]] [--astar] [--select traffic|pedestrians [--click FRAME:X,Y,Z|car|pedestrian]...]] [--sound] [--nordedex URL]";
 
         public int Frames { get; private set; } = 300;
         public float FrameTime { get; private set; } = 1f / 60f;
@@ -49,6 +49,7 @@ namespace DotsCity.Player
         public bool Sound { get; private set; }
         public bool Astar { get; private set; }
         public bool CustomPhysics { get; private set; }
+        public bool HullPhysics { get; private set; }
         public string NordeDex { get; private set; }
         public int Density { get; private set; }
         public string Vehicles { get; private set; }
@@ -141,6 +142,9 @@ namespace DotsCity.Player
                     case "--custom-physics":
                         options.CustomPhysics = true;
                         break;
+                    case "--hull-physics":
+                        options.HullPhysics = true;
+                        break;
                     case "--sound":
                         options.Sound = true;
                         break;
@@ -150,8 +154,9 @@ namespace DotsCity.Player
             }
 
             // Replacing the roads under traffic needs the next-path map, which waits for the
-            // pedestrian spawn settings that come with the pedestrians. Density, zone, vehicles, car route, car selection and custom physics need cars.
-            if ((options.Density > 0 || options.Zone != null || options.Vehicles != null || options.CarRoute != null || options.Select == "traffic" || options.CustomPhysics) && options.Traffic == 0
+            // pedestrian spawn settings that come with the pedestrians. Density, zone, vehicles, car route, car selection and custom or hull physics need cars.
+            if ((options.Density > 0 || options.Zone != null || options.Vehicles != null || options.CarRoute != null || options.Select == "traffic" || options.CustomPhysics || options.HullPhysics) && options.Traffic == 0
+                || (options.CustomPhysics && options.HullPhysics)
                 || (options.Select == "pedestrians" && options.Pedestrians == 0) || (options.Clicks.Count > 0 && options.Select == null) || (options.Select == "traffic" && options.CarRoute != null))
             {
                 return null;

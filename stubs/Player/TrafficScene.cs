@@ -183,6 +183,23 @@ namespace DotsCity.Player
             }));
         }
 
+        /// <summary>
+        /// Hulls driven by their own physics while in view (SimpleVehicleController, from the car's input), on a ground box
+        /// whose top is at y = 0.
+        /// </summary>
+        public static void UseHullPhysics(TrafficCarPoolGlobal pool)
+        {
+            var hull = pool.HullPrefabs[0].Prefab;
+            typeof(PhysicsHybridEntityAdapter).GetField("cullPhysics", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(hull.GetComponent<CarEntityAdapter>(), true);
+            hull.GetComponent<Rigidbody>().mass = 1200f;
+            hull.AddComponent<SimpleVehicleController>().groundLayers = 1;
+            CityPlayer.AddInactive<BoxCollider>("Ground", ground =>
+            {
+                ground.size = new Vector3(1000f, 1f, 1000f);
+                ground.center = new Vector3(0f, -0.5f, 0f);
+            });
+        }
+
         /// <summary>How many cars drive, wait behind an obstacle, a light or a crossing pedestrian, or idle, each car's lane, place, speed and lane change, and the pedestrians colliding with a car.</summary>
         public static void Print(TextWriter output, World world)
         {
@@ -204,6 +221,7 @@ namespace DotsCity.Player
                 reason += cast.HasObstacle ? $" (cast hits {(cast.ObstacleEntity == Entity.Null ? "a collider" : $"entity {cast.ObstacleEntity.Index}")} {cast.Distance:0.0} m ahead)" : "";
                 reason += entityManager.IsComponentEnabled<TrafficChangingLaneEventTag>(car) ? $" changing to path {entityManager.GetComponentData<TrafficChangeLaneComponent>(car).TargetPathGlobalIndex}" : "";
                 reason += Parking(entityManager, car);
+                reason += entityManager.HasComponent<TrafficMonoStuckInfoComponent>(car) && entityManager.GetComponentData<TrafficMonoStuckInfoComponent>(car).State != AvoidanceState.Default ? ", backing off a collision" : "";
                 reason += entityManager.HasComponent<TrafficAvoidanceComponent>(car) ? $", avoidance {entityManager.GetComponentData<TrafficAvoidanceComponent>(car).State}" : "";
                 reason += entityManager.HasComponent<TrafficCustomDestinationComponent>(car) ? $" to {(Vector3)entityManager.GetComponentData<TrafficCustomDestinationComponent>(car).Destination}" : "";
                 output.WriteLine($"  car {car.Index} on path {entityManager.GetComponentData<TrafficPathComponent>(car).CurrentGlobalPathIndex} at {(Vector3)entityManager.GetComponentData<LocalTransform>(car).Position} {entityManager.GetComponentData<SpeedComponent>(car).Value * 3.6f:0} km/h{reason}{(entityManager.IsComponentEnabled<TrafficIdleTag>(car) ? " idle" : "")}");

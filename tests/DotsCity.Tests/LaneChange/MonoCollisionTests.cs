@@ -1,7 +1,5 @@
-using System.Reflection;
 using Rentanix.DotsCity.Simulation.Car;
 using Rentanix.DotsCity.Simulation.Factory.Traffic;
-using Rentanix.DotsCity.Simulation.Mono;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Unity.Mathematics;
 using Unity.Transforms;
@@ -17,15 +15,7 @@ namespace DotsCity.Tests.LaneChange
         public void AHybridCarStuckAgainstAWallBacksOffAndDrivesOn()
         {
             using var city = new CarCity(1);
-            var hull = Object.FindObjectsOfType<TrafficCarPoolGlobal>(true)[0].HullPrefabs[0].Prefab;
-            typeof(PhysicsHybridEntityAdapter).GetField("cullPhysics", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(hull.GetComponent<CarEntityAdapter>(), true);
-            hull.GetComponent<Rigidbody>().mass = 1200f;
-            hull.AddComponent<SimpleVehicleController>().groundLayers = 1;
-            CityWorld.Add<BoxCollider>("Ground", ground =>
-            {
-                ground.size = new Vector3(500f, 1f, 500f);
-                ground.center = new Vector3(0f, -0.5f, 0f);
-            });
+            DotsCity.Player.TrafficScene.UseHullPhysics(Object.FindObjectsOfType<TrafficCarPoolGlobal>(true)[0]);
             city.FramesUntil(() => city.Cars.Length == 1 && city.Hull(city.Cars[0]) != null);
             city.City.Frames(30);
             var car = city.Cars[0];

@@ -46,8 +46,8 @@ namespace Rentanix.DotsCity.Simulation.Train
             var trainConfigReference = SystemAPI.GetSingleton<TrafficRailConfigReference>();
             var deltaTime = state.WorldUnmanaged.Time.DeltaTime;
 
-            foreach (var (trafficMonoRef, pathRO, speedRO, destRO, settingsRO) in SystemAPI.Query<UnityEngineComponent<Rigidbody>, RefRO<TrafficPathComponent>, RefRO<SpeedComponent>, RefRO<TrafficDestinationComponent>,
-                RefRO<TrafficSettingsComponent>>()
+            foreach (var (trafficMonoRef, pathRO, speedRO, destRO, settingsRO, transformRW) in SystemAPI.Query<UnityEngineComponent<Rigidbody>, RefRO<TrafficPathComponent>, RefRO<SpeedComponent>, RefRO<TrafficDestinationComponent>,
+                RefRO<TrafficSettingsComponent>, RefRW<LocalTransform>>()
                 .WithAll<TrafficCustomMovementTag, TrainTag, TrainComponent>()
                 .WithAll<TrafficPathComponent, TrafficMovementComponent, TrafficSettingsComponent, TrafficObstacleComponent, SpeedComponent, TrafficDestinationComponent>()
                 .WithNone<TrafficMonoMovementDisabled>())
@@ -58,6 +58,9 @@ namespace Rentanix.DotsCity.Simulation.Train
                 // The Rigidbody's GameObject transform holds the current pose, so the step starts
                 // from it rather than from the entity's transform.
                 var localTransform = LocalTransform.FromPositionRotation(transform.position, transform.rotation);
+                // The entity takes the body's pose.
+                transformRW.ValueRW.Position = localTransform.Position;
+                transformRW.ValueRW.Rotation = localTransform.Rotation;
                 var pathData = pathRO.ValueRO;
                 var speedData = speedRO.ValueRO;
                 var destData = destRO.ValueRO;

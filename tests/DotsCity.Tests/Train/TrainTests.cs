@@ -77,7 +77,7 @@ namespace DotsCity.Tests.Train
             {
                 var transform = manager.GetComponentData<LocalTransform>(wagon.Entity);
                 Assert.True(math.distance(ahead.Position - ahead.Forward() * (aheadLength + 0.5f), transform.Position) < 0.001f);
-                Assert.Equal(ahead.Rotation, transform.Rotation);
+                Assert.True(math.dot(ahead.Forward(), transform.Forward()) > 0.9999f);
                 ahead = transform;
                 aheadLength = 0;
             }

@@ -59,7 +59,7 @@ namespace Rentanix.DotsCity.Simulation.TrafficArea
                     EntityManager.GetBuffer<TrafficAreaEnterCarQueueElement>(area).RemoveAt(0);
                     EntityManager.SetComponentEnabled<TrafficAreaUpdateLockStateTag>(area, true);
                 }
-                else if ((EntityManager.GetComponentData<TrafficStateComponent>(first).TrafficIdleState & TrafficIdleState.IdleNode) != 0)
+                else if (WaitsAtEnterNode(first, area))
                 {
                     TryLetIn(area, 0);
                     EntityManager.RemoveIdleState(first, TrafficIdleState.IdleNode);
@@ -85,6 +85,13 @@ namespace Rentanix.DotsCity.Simulation.TrafficArea
             EntityManager.GetBuffer<TrafficAreaEnterCarQueueElement>(area).RemoveAt(index);
             EntityManager.SetComponentEnabled<TrafficAreaUpdateLockStateTag>(area, true);
             return true;
+        }
+
+        private bool WaitsAtEnterNode(Entity car, Entity area)
+        {
+            var node = EntityManager.GetComponentData<TrafficDestinationComponent>(car).CurrentNode;
+            return (EntityManager.GetComponentData<TrafficStateComponent>(car).TrafficIdleState & TrafficIdleState.IdleNode) != 0 && EntityManager.HasComponent<TrafficAreaNode>(node)
+                && EntityManager.GetComponentData<TrafficAreaNode>(node).TrafficAreaNodeType == TrafficAreaNodeType.Enter && EntityManager.GetComponentData<TrafficAreaNode>(node).AreaEntity == area;
         }
 
         private bool IsActive(Entity car)

@@ -57,9 +57,12 @@ namespace DotsCity.Tests.TrafficPublic
             var cars = All<TrafficTag>(player.World).Take(3).ToArray();
             SkipOrder(manager, area, 0);
 
-            // What TrafficTargetUtils.ProcessAchievedTarget does for a car reaching the node.
+            // What the switch to the next path and TrafficTargetUtils.ProcessAchievedTarget do for a car reaching the node.
             void Reach(Entity car)
             {
+                var destination = manager.GetComponentData<TrafficDestinationComponent>(car);
+                destination.CurrentNode = enter;
+                manager.SetComponentData(car, destination);
                 manager.SetComponentData(enter, new TrafficAreaEntryNodeComponent { TrafficEntity = car });
                 manager.SetComponentEnabled<TrafficAreaProcessEnteredNodeTag>(enter, true);
                 player.Run(1, 1f / 60f);

@@ -160,6 +160,12 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
                     var distance = TrafficChangeLaneConfigReference.Config.Value.ChangeLaneDistance;
                     var point = Graph.GetPositionOnRoad(targetPath, localTransform.Position, distance, out var nodeIndex);
 
+                    // A baked route's lane change heads for its target point (the next node's, with its waypoint).
+                    if (route[next].CustomLocalTargetWaypointIndex > 0)
+                    {
+                        point = Graph.GetClosestPoint(targetPath, route[next].Position, out nodeIndex);
+                    }
+
                     SwitchWaypoint(ref trafficPathComponent, ref trafficDestinationComponent, ref speedComponent, targetPath, nodeIndex - 1, point);
                     speedComponent.LaneLimit = route[index].CustomSpeedLimit > 0 ? route[index].CustomSpeedLimit : speedComponent.LaneLimit;
                     trafficDestinationComponent.CurrentNode = RuntimePathDataRef.TryToGetSourceNode(targetPath);

@@ -13,7 +13,7 @@ namespace DotsCity.Tests.TrafficPublic
     public class RouteLaneChangeTests
     {
         [Fact]
-        public void ABusChangesLaneWhereItsBakedRouteSaysAndDrivesTheNewLaneOn()
+        public void ABusChangesLaneFromAndToThePointsItsBakedRouteSaysAndDrivesTheNewLaneOn()
         {
             using var player = PublicTransportTests.Run(5, new StringWriter(), "lanes 2\n");
             var manager = player.World.EntityManager;
@@ -40,6 +40,7 @@ namespace DotsCity.Tests.TrafficPublic
             }
 
             Assert.True(math.distance(changedAt, route[1].Position) < 1.5f);
+            Assert.True(math.distance(manager.GetComponentData<LocalTransform>(bus).Position, route[2].Position) < 1.5f);
             Assert.Equal(2, manager.GetComponentData<TrafficFixedRouteComponent>(bus).RouteNodeIndex);
             Assert.Equal(route[2].PathKey, manager.GetComponentData<TrafficPathComponent>(bus).CurrentGlobalPathIndex);
         }

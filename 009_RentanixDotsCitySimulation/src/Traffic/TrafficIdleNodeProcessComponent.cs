@@ -3,7 +3,7 @@ using Unity.Entities;
 namespace Rentanix.DotsCity.Simulation.Traffic
 {
     /// <summary>
-    /// The car has reached an idle node and waits there.
+    /// Added to a car that reaches an idle point (TrafficTargetUtils); no system reads it yet.
     /// </summary>
     public struct TrafficIdleNodeProcessComponent : IComponentData
     {

@@ -30,7 +30,7 @@ namespace DotsCity.Player
         {
             var hull = TrafficScene.Asset("Train Hull");
             hull.AddComponent<Rigidbody>().isKinematic = true;
-            typeof(PhysicsHybridEntityAdapter).GetField("cullPhysics", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(hull.AddComponent<PhysicsHybridEntityAdapter>(), false);
+            RoadScene.SetField(hull.AddComponent<PhysicsHybridEntityAdapter>(), "cullPhysics", false);
             hull.AddComponent<TrainStationBehaviour>();
             pool.HullPrefabs.Add(new TrafficCarPoolGlobal.HullPrefab { EntityType = Rentanix.DotsCity.Simulation.Traffic.EntityType.HybridEntityMonoPhysics, CarModel = TrainModel, Prefab = hull });
         }

@@ -173,7 +173,7 @@ namespace DotsCity.Player
 
             var adapter = hull.AddComponent<CarEntityAdapter>();
             RoadScene.SetField(adapter, "carLightBase", lights);
-            typeof(PhysicsHybridEntityAdapter).GetField("cullPhysics", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(adapter, false);
+            RoadScene.SetField(adapter, "cullPhysics", false);
 
             return CityPlayer.AddInactive<TrafficCarPoolGlobal>("Car Pool", pool => pool.HullPrefabs.Add(new TrafficCarPoolGlobal.HullPrefab
             {
@@ -190,7 +190,7 @@ namespace DotsCity.Player
         public static void UseHullPhysics(TrafficCarPoolGlobal pool)
         {
             var hull = pool.HullPrefabs[0].Prefab;
-            typeof(PhysicsHybridEntityAdapter).GetField("cullPhysics", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(hull.GetComponent<CarEntityAdapter>(), true);
+            RoadScene.SetField(hull.GetComponent<CarEntityAdapter>(), "cullPhysics", true);
             hull.GetComponent<Rigidbody>().mass = 1200f;
             hull.AddComponent<SimpleVehicleController>().groundLayers = 1;
             CityPlayer.AddInactive<BoxCollider>("Ground", ground =>

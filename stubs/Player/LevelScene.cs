@@ -50,9 +50,9 @@ namespace DotsCity.Player
             light.gameObject.AddComponent<LightPropAuthoring>();
             var lightObject = light.gameObject.AddComponent<TrafficLightObject>();
             var frame = TrafficLightConverterUtils.CreateFrame(lightObject, 0);
-            frame.Red = Lamp(frame, "Red");
-            frame.Yellow = Lamp(frame, "Yellow");
-            frame.Green = Lamp(frame, "Green");
+            frame.Red = RoadSceneRun.Lamp(frame, "Red");
+            frame.Yellow = RoadSceneRun.Lamp(frame, "Yellow");
+            frame.Green = RoadSceneRun.Lamp(frame, "Green");
 
             streaming.RoadScene = content.parent.GetComponent<SubScene>();
 
@@ -137,13 +137,6 @@ namespace DotsCity.Player
             body.gameObject.AddComponent<BoxCollider>();
             body.gameObject.AddComponent<PropsAuthoring>();
             return body;
-        }
-
-        private static GameObject Lamp(TrafficLightFrame frame, string name)
-        {
-            var lamp = new GameObject(name);
-            lamp.transform.SetParent(frame.transform, false);
-            return lamp;
         }
 
         /// <summary>Each prop's place, physics world and damage, the light props' lit lamps, and the loaded scene sections.</summary>

@@ -4,7 +4,7 @@ using UnityEngine.Scripting;
 namespace Rentanix.DotsCity
 {
     /// <summary>
-    /// A system whose structural changes are played back by the begininitialization command buffer system.
+    /// A system whose structural changes are played back by the begin-initialization command buffer system.
     /// </summary>
     public abstract partial class BeginInitSystemBase : SystemBase
     {

@@ -32,9 +32,14 @@ namespace DotsCity.Tests.LaneChange
                 configs?.Invoke(go);
             });
 
-        /// <summary>Two straight paths across the crossroad at right angles, and the point where they cross.</summary>
-        private static (int, int, float3) CrossingPaths(TrafficCity traffic)
+        /// <summary>A city on two roads crossing at right angles with simple avoidance, and a car on each of two straight paths across
+        /// its crossroad at right angles, each the given distance before the point where the paths cross.</summary>
+        private static TrafficCity Crossing(float beforeA, float beforeB, out Entity carA, out int pathA, out Entity carB, out int pathB)
         {
+            var traffic = Avoiding(TrafficCollisionConfigAuthoring.AvoidanceType.Simple, RoadGenerationTests.Roads(
+                new[] { new Vector3(-90, 0, 10), new Vector3(110, 0, 10) },
+                new[] { new Vector3(10, 0, -90), new Vector3(10, 0, 110) }));
+            traffic.City.Frames(3);
             var graph = traffic.Graph;
             var straight = Enumerable.Range(0, graph.allPaths.Length).Where(p => math.abs(graph.GetPathData(p).PathLength - 14.1f) < 0.1f).ToArray();
             float3 Dir(int p) => math.normalize(graph.GetEndPosition(p) - graph.GetStartPosition(p));
@@ -42,20 +47,39 @@ namespace DotsCity.Tests.LaneChange
             var b = straight.First(p => math.abs(math.dot(Dir(a), Dir(p))) < 0.1f);
             var (sa, sb, da, db) = (graph.GetStartPosition(a), graph.GetStartPosition(b), Dir(a), Dir(b));
             var t = ((sb.x - sa.x) * db.z - (sb.z - sa.z) * db.x) / (da.x * db.z - da.z * db.x);
-            return (a, b, sa + da * t);
+            var crossing = sa + da * t;
+            (pathA, pathB) = (a, b);
+            carA = LaneChangeTests.SpawnAt(traffic, a, math.distance(sa, crossing) - beforeA);
+            carB = LaneChangeTests.SpawnAt(traffic, b, math.distance(sb, crossing) - beforeB);
+            return traffic;
+        }
+
+        /// <summary>A city of one car on a straight road with advanced avoidance and raycast obstacle detection, a 2 m box
+        /// standing on the car's lane 40 m ahead of it, and the point of the lane under the box.</summary>
+        private static TrafficCity BoxAhead(out Entity car, out Entity box, out float3 lane, System.Action<GameObject> configs = null,
+            System.Action<Rentanix.DotsCity.RuntimeRoad.RuntimeRawSceneManager> generatorSetup = null)
+        {
+            var road = RoadGenerationTests.Roads(new[] { new Vector3(0, 0, 0), new Vector3(400, 0, 0) });
+            var traffic = Avoiding(TrafficCollisionConfigAuthoring.AvoidanceType.Advanced, road, 1, go =>
+            {
+                go.GetComponent<TrafficSettings>().TrafficSettingsConfig.DetectObstacleMode = DetectObstacleMode.RaycastOnly;
+                go.AddComponent<TrafficRaycastConfigAuthoring>();
+                configs?.Invoke(go);
+            }, generatorSetup);
+            traffic.City.Frames(3);
+            car = traffic.Cars.Single();
+            var manager = traffic.City.EntityManager;
+            lane = traffic.Graph.GetPositionOnRoad(traffic.Get<TrafficPathComponent>(car).CurrentGlobalPathIndex, traffic.Get<LocalTransform>(car).Position, 40, out _);
+            box = manager.CreateEntity(typeof(LocalTransform), typeof(LocalToWorld), typeof(PhysicsCollider), typeof(TrafficObstacleTag));
+            manager.SetComponentData(box, LocalTransform.FromPositionRotation(lane + new float3(0, 1, 0), quaternion.identity));
+            manager.SetComponentData(box, new PhysicsCollider { Value = Unity.Physics.BoxCollider.Create(new BoxGeometry { Orientation = quaternion.identity, Size = new float3(2, 2, 2) }) });
+            return traffic;
         }
 
         [Fact]
         public void OfTwoCarsThatBlockEachOtherOneBacksOffToItsPointAndBothDriveOn()
         {
-            using var traffic = Avoiding(TrafficCollisionConfigAuthoring.AvoidanceType.Simple, RoadGenerationTests.Roads(
-                new[] { new Vector3(-90, 0, 10), new Vector3(110, 0, 10) },
-                new[] { new Vector3(10, 0, -90), new Vector3(10, 0, 110) }));
-            traffic.City.Frames(3);
-            var graph = traffic.Graph;
-            var (pathA, pathB, crossing) = CrossingPaths(traffic);
-            var a = LaneChangeTests.SpawnAt(traffic, pathA, math.distance(graph.GetStartPosition(pathA), crossing) - 3);
-            var b = LaneChangeTests.SpawnAt(traffic, pathB, math.distance(graph.GetStartPosition(pathB), crossing) - 3);
+            using var traffic = Crossing(3, 3, out var a, out var pathA, out var b, out var pathB);
             traffic.City.Frames(2);
 
             Assert.Equal(b, traffic.Get<TrafficObstacleComponent>(a).ObstacleEntity);
@@ -85,14 +109,7 @@ namespace DotsCity.Tests.LaneChange
         [Fact]
         public void OfTwoCarsComingToTheCrossingOfTheirWaysTheFartherOneGivesWay()
         {
-            using var traffic = Avoiding(TrafficCollisionConfigAuthoring.AvoidanceType.Simple, RoadGenerationTests.Roads(
-                new[] { new Vector3(-90, 0, 10), new Vector3(110, 0, 10) },
-                new[] { new Vector3(10, 0, -90), new Vector3(10, 0, 110) }));
-            traffic.City.Frames(3);
-            var graph = traffic.Graph;
-            var (pathA, pathB, crossing) = CrossingPaths(traffic);
-            var far = LaneChangeTests.SpawnAt(traffic, pathA, math.distance(graph.GetStartPosition(pathA), crossing) - 6.5f);
-            var near = LaneChangeTests.SpawnAt(traffic, pathB, math.distance(graph.GetStartPosition(pathB), crossing) - 5);
+            using var traffic = Crossing(6.5f, 5, out var far, out var pathA, out var near, out var pathB);
             var gaveWay = false;
 
             for (int i = 0; i < 900 && traffic.Get<TrafficPathComponent>(far).CurrentGlobalPathIndex == pathA; i++)
@@ -111,21 +128,10 @@ namespace DotsCity.Tests.LaneChange
         [Fact]
         public void WithAdvancedAvoidanceACarChangesToAFreeParallelLaneRoundAnObstacle()
         {
-            var road = RoadGenerationTests.Roads(new[] { new Vector3(0, 0, 0), new Vector3(400, 0, 0) });
-            using var traffic = Avoiding(TrafficCollisionConfigAuthoring.AvoidanceType.Advanced, road, 1, go =>
-            {
-                go.GetComponent<TrafficSettings>().TrafficSettingsConfig.DetectObstacleMode = DetectObstacleMode.RaycastOnly;
-                go.AddComponent<TrafficRaycastConfigAuthoring>();
-                go.AddComponent<TrafficChangeLaneConfigAuthoring>();
-            }, g => RoadScene.SetField(g, "laneCount", 2));
-            traffic.City.Frames(3);
-            var car = traffic.Cars.Single();
+            using var traffic = BoxAhead(out var car, out var box, out _, go => go.AddComponent<TrafficChangeLaneConfigAuthoring>(), g => RoadScene.SetField(g, "laneCount", 2));
             var manager = traffic.City.EntityManager;
             var graph = traffic.Graph;
             var path = traffic.Get<TrafficPathComponent>(car).CurrentGlobalPathIndex;
-            var box = manager.CreateEntity(typeof(LocalTransform), typeof(LocalToWorld), typeof(PhysicsCollider), typeof(TrafficObstacleTag));
-            manager.SetComponentData(box, LocalTransform.FromPositionRotation(graph.GetPositionOnRoad(path, traffic.Get<LocalTransform>(car).Position, 40, out _) + new float3(0, 1, 0), quaternion.identity));
-            manager.SetComponentData(box, new PhysicsCollider { Value = Unity.Physics.BoxCollider.Create(new BoxGeometry { Orientation = quaternion.identity, Size = new float3(2, 2, 2) }) });
             var changed = false;
 
             for (int i = 0; i < 900 && traffic.Get<TrafficPathComponent>(car).CurrentGlobalPathIndex == path; i++)
@@ -143,22 +149,11 @@ namespace DotsCity.Tests.LaneChange
         [Fact]
         public void WithAdvancedAvoidanceACarGoesRoundAnObstacleOnItsLaneAndResumesItsLane()
         {
-            var road = RoadGenerationTests.Roads(new[] { new Vector3(0, 0, 0), new Vector3(400, 0, 0) });
-            using var traffic = Avoiding(TrafficCollisionConfigAuthoring.AvoidanceType.Advanced, road, 1, go =>
-            {
-                go.GetComponent<TrafficSettings>().TrafficSettingsConfig.DetectObstacleMode = DetectObstacleMode.RaycastOnly;
-                go.AddComponent<TrafficRaycastConfigAuthoring>();
-            });
-            traffic.City.Frames(3);
-            var car = traffic.Cars.Single();
+            using var traffic = BoxAhead(out var car, out _, out var lane);
             var manager = traffic.City.EntityManager;
             var graph = traffic.Graph;
             var path = traffic.Get<TrafficPathComponent>(car).CurrentGlobalPathIndex;
-            var lane = graph.GetPositionOnRoad(path, traffic.Get<LocalTransform>(car).Position, 40, out _);
             var way = math.normalize(graph.GetEndPosition(path) - graph.GetStartPosition(path));
-            var box = manager.CreateEntity(typeof(LocalTransform), typeof(LocalToWorld), typeof(PhysicsCollider), typeof(TrafficObstacleTag));
-            manager.SetComponentData(box, LocalTransform.FromPositionRotation(lane + new float3(0, 1, 0), quaternion.identity));
-            manager.SetComponentData(box, new PhysicsCollider { Value = Unity.Physics.BoxCollider.Create(new BoxGeometry { Orientation = quaternion.identity, Size = new float3(2, 2, 2) }) });
             var states = new HashSet<AvoidanceState>();
             var aside = 0f;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using DotsCity.Player;
 using DotsCity.Tests.Road;
 using Rentanix.DotsCity.Core;
@@ -97,6 +96,7 @@ namespace DotsCity.Tests.Car
                 Assert.DoesNotContain(city.Wheels(car), wheel => city.EntityManager.HasComponent<Prefab>(wheel));
             }
         }
+
         [Fact]
         public void EachCarTakesAHullFromThePoolThatFollowsItAndGivesItBackWhenPooled()
         {
@@ -176,7 +176,7 @@ namespace DotsCity.Tests.Car
         {
             using var city = new CarCity(2);
             var hullPrefab = UnityEngine.Object.FindObjectsOfType<TrafficCarPoolGlobal>(true)[0].HullPrefabs[0].Prefab;
-            typeof(PhysicsHybridEntityAdapter).GetField("cullPhysics", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(hullPrefab.GetComponent<CarEntityAdapter>(), true);
+            RoadScene.SetField(hullPrefab.GetComponent<CarEntityAdapter>(), "cullPhysics", true);
             city.FramesUntil(() => city.Cars.Length == 2 && city.Cars.All(car => city.Hull(car) != null));
             city.City.Frames(2);
 

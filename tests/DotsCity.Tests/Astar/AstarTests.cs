@@ -18,18 +18,13 @@ using Unity.Mathematics;
 using Unity.Scenes;
 using Unity.Transforms;
 using Xunit;
+using static DotsCity.Tests.Pedestrian.PedestrianTests;
 
 namespace DotsCity.Tests.Astar
 {
     public class AstarTests
     {
-        private static AstarPath Pathfinder() =>
-            CityWorld.Add<AstarPath>("A*", astar => astar.graphs = new NavGraph[] { new PointGraph(), new PointGraph() });
-
         private static List<GraphNode> Nodes(AstarEntityGraphBase graph) => AstarScene.Nodes(graph);
-
-        private static Entity[] All<T>(CityWorld city) =>
-            city.EntityManager.CreateEntityQuery(typeof(T)).ToEntityArray(Allocator.Temp).ToArray();
 
         [Fact]
         public void TheStaticGraphsAreBuiltFromTheBakedRoadNodesWithALinkPerConnection()
@@ -94,8 +89,9 @@ namespace DotsCity.Tests.Astar
             Assert.Equal(LaneLinks(city), Links(trafficGraph));
         }
     
-        /// <summary>The test roads with the A* scene of the Player on their runtime segments, and the pedestrian simulation.</summary>
-        private static (CityWorld city, AstarScene astar, RuntimeRoadManagerCustom roads, List<Rentanix.DotsCity.RuntimeRoad.Custom.RuntimeSegmentCustom> segments) PedestrianCity()
+        /// <summary>The test roads with the A* scene of the Player on their runtime segments, and the pedestrian simulation
+        /// with a pedestrian spawned at the walkway node nearest (-30, 0, 10).</summary>
+        private static (CityWorld city, AstarScene astar, RuntimeRoadManagerCustom roads, List<Rentanix.DotsCity.RuntimeRoad.Custom.RuntimeSegmentCustom> segments, Entity pedestrian) PedestrianCity()
         {
             var city = new CityWorld();
             CityWorld.Add<PedestrianInitializer>("Pedestrians", p => p.MinPedestrianCount = 0);
@@ -104,15 +100,11 @@ namespace DotsCity.Tests.Astar
             var astar = AstarScene.Build(roadManager, false);
             var segments = generator.CreateRoads(RoadGenerationTests.City());
             city.Frames(3);
-            return (city, astar, roadManager, segments);
-        }
-
-        private static Entity SpawnPedestrian(CityWorld city, float3 near)
-        {
-            var node = All<NodeSettingsComponent>(city).OrderBy(n => math.distance(city.EntityManager.GetComponentData<LocalTransform>(n).Position, near)).First();
-            PedestrianSpawnService.Instance.Spawn(node);
+            CityWorld.Add<PedestrianSpawnService>("Pedestrian Spawn Service");
+            city.Frames(1);
+            PedestrianSpawnService.Instance.Spawn(NodeNear(city, new float3(-30, 0, 10)));
             city.Frames(2);
-            return All<PedestrianMovementSettings>(city).Single();
+            return (city, astar, roadManager, segments, All<PedestrianMovementSettings>(city).Single());
         }
 
         private static Entity NodeNear(CityWorld city, float3 point) =>
@@ -121,11 +113,8 @@ namespace DotsCity.Tests.Astar
         [Fact]
         public void APedestrianIsRoutedToANodeOverTheGraphAndReroutedWhenTheGraphChanges()
         {
-            var (city, astar, roads, segments) = PedestrianCity();
+            var (city, astar, roads, segments, pedestrian) = PedestrianCity();
             using var _ = city;
-            CityWorld.Add<PedestrianSpawnService>("Pedestrian Spawn Service");
-            city.Frames(1);
-            var pedestrian = SpawnPedestrian(city, new float3(-30, 0, 10));
             var target = NodeNear(city, new float3(10, 0, 70));
             var statuses = new List<PathStatus>();
             astar.PedestrianPaths.OnStatusUpdated += (entity, status) => statuses.Add(status);
@@ -195,11 +184,8 @@ namespace DotsCity.Tests.Astar
         [Fact]
         public void AnUnreachableTargetReportsItsErrorAndACancelledRequestReportsNothing()
         {
-            var (city, astar, _, _) = PedestrianCity();
+            var (city, astar, _, _, pedestrian) = PedestrianCity();
             using var _ = city;
-            CityWorld.Add<PedestrianSpawnService>("Pedestrian Spawn Service");
-            city.Frames(1);
-            var pedestrian = SpawnPedestrian(city, new float3(-30, 0, 10));
             var statuses = new List<PathStatus>();
             astar.PedestrianPaths.OnStatusUpdated += (entity, status) => statuses.Add(status);
 
@@ -234,7 +220,7 @@ namespace DotsCity.Tests.Astar
                 subScene.Content.GetComponentsInChildren<TrafficSettings>(true)[0].CarPrefabs.Add(agent);
             });
             CityWorld.Add<SceneBootstrapBase>("Bootstrap");
-            Pathfinder();
+            CityWorld.Add<AstarPath>("A*", astar => astar.graphs = new NavGraph[] { new PointGraph(), new PointGraph() });
             var graph = CityWorld.Add<AstarTrafficStaticGraph>("Traffic Graph");
             CityWorld.Add<AstarTrafficPathService>("A* Traffic Path Service", service =>
             {

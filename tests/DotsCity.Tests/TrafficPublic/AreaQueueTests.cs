@@ -3,16 +3,14 @@ using System.IO;
 using System.Linq;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Rentanix.DotsCity.Simulation.TrafficArea;
-using Unity.Collections;
 using Unity.Entities;
 using Xunit;
+using static DotsCity.Tests.TrafficPublic.PublicTransportTests;
 
 namespace DotsCity.Tests.TrafficPublic
 {
     public class AreaQueueTests
     {
-        private static Entity[] All<T>(World world) => world.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).ToEntityArray(Allocator.Temp).ToArray();
-
         private static Entity[] Queue(EntityManager manager, Entity area) => manager.GetBuffer<TrafficAreaEnterCarQueueElement>(area).AsNativeArray().ToArray().Select(e => e.TrafficEntity).ToArray();
 
         private static void SkipOrder(EntityManager manager, Entity area, int count)

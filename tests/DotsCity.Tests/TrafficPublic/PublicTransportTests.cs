@@ -27,7 +27,7 @@ namespace DotsCity.Tests.TrafficPublic
             return player;
         }
 
-        private static Entity[] All<T>(World world) => world.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).ToEntityArray(Allocator.Temp).ToArray();
+        internal static Entity[] All<T>(World world) => world.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<T>()).ToEntityArray(Allocator.Temp).ToArray();
 
         [Fact]
         public void BusesAreSpawnedOnTheirBakedLineUpToItsCountAndFollowItNodeByNode()
@@ -90,7 +90,8 @@ namespace DotsCity.Tests.TrafficPublic
             player.Run(1, 1f / 60f);
             Assert.False(manager.GetComponentData<TrafficAreaComponent>(area).Locked);
         }
-            [Fact]
+
+        [Fact]
         public void ATramPushedOffItsRailIsPulledBackFacingAlongTheRail()
         {
             using var player = Run(120, new StringWriter());
@@ -109,7 +110,8 @@ namespace DotsCity.Tests.TrafficPublic
             Assert.True(Unity.Mathematics.math.dot(transform.Position - start, rail) > 1);
             Assert.True(Unity.Mathematics.math.dot(Unity.Mathematics.math.rotate(transform.Rotation, Unity.Mathematics.math.forward()), rail) > 0.99999f);
         }
-            [Fact]
+
+        [Fact]
         public void ABusStopsAtAStationWithItsQueueOpenForTheStationTimeThenLeavesIt()
         {
             using var player = Run(30, new StringWriter());

@@ -39,7 +39,8 @@ namespace DotsCity.Player
         }
 
         /// <summary>
-        /// Sets a serialized field of a scene object (its own or a base class's), as loading the scene does.
+        /// Sets a serialized field of a scene object (its own or a base class's), as loading the scene does
+        /// (an enum given by its index).
         /// </summary>
         public static void SetField(object target, string name, object value)
         {
@@ -49,7 +50,8 @@ namespace DotsCity.Player
                 type = type.BaseType;
             }
 
-            type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
+            var field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            field.SetValue(target, field.FieldType.IsEnum && value is int ? Enum.ToObject(field.FieldType, value) : value);
         }
 
         /// <summary>

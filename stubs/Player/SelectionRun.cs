@@ -54,16 +54,16 @@ namespace DotsCity.Player
                 ? CityPlayer.AddInactive<TrafficCustomPathService>("Traffic Custom Path Service", null)
                 : CityPlayer.AddInactive<PedestrianCustomPathService>("Pedestrian Custom Path Service", null);
             service.OnStatusUpdated += (entity, status) => output.WriteLine($"[frame {Time.frameCount}] {Kind} {entity.Index} route: {status}");
-            var nodes = traffic ? null : CityPlayer.AddInactive<PedestrianNodeEntitySelectorService>("Pedestrian Node Selector", s => SetBaseField(s, "buttonPrefab", Prefab<WorldInteractView>("Select Button")));
+            var nodes = traffic ? null : CityPlayer.AddInactive<PedestrianNodeEntitySelectorService>("Pedestrian Node Selector", s => RoadScene.SetField(s, "buttonPrefab", Prefab<WorldInteractView>("Select Button")));
 
             void Setup(PathSelectorBase s)
             {
-                SetBaseField(s, "entityCustomPathService", service);
-                SetBaseField(s, "entityPathDrawerBasePrefab", line);
-                SetBaseField(s, "boundingRendererService", bounds);
-                SetBaseField(s, "selectorSettings", ScriptableObject.CreateInstance<SelectorSettings>());
-                SetBaseField(s, "entityNodeSelectorService", nodes?.gameObject);
-                SetBaseField(s, "destinationType", traffic ? 1 : 0);
+                RoadScene.SetField(s, "entityCustomPathService", service);
+                RoadScene.SetField(s, "entityPathDrawerBasePrefab", line);
+                RoadScene.SetField(s, "boundingRendererService", bounds);
+                RoadScene.SetField(s, "selectorSettings", ScriptableObject.CreateInstance<SelectorSettings>());
+                RoadScene.SetField(s, "entityNodeSelectorService", nodes?.gameObject);
+                RoadScene.SetField(s, "destinationType", traffic ? 1 : 0);
             }
 
             selector = traffic ? CityPlayer.AddInactive<TrafficPathSelector>("Traffic Path Selector", Setup) : CityPlayer.AddInactive<PedestrianPathSelector>("Pedestrian Path Selector", Setup);
@@ -83,13 +83,6 @@ namespace DotsCity.Player
             }
 
             return component;
-        }
-
-        /// <summary>A serialized field of the object's base class, as the scene sets it (an enum by its index).</summary>
-        private static void SetBaseField(object target, string name, object value)
-        {
-            var field = target.GetType().BaseType.GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            field.SetValue(target, field.FieldType.IsEnum ? System.Enum.ToObject(field.FieldType, value) : value);
         }
 
         /// <summary>Before the frame: the mouse is pressed where this frame's scripted click points.</summary>

@@ -37,9 +37,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         {
             targets = new NativeHashSet<Entity>(64, Allocator.Persistent);
             state.EntityManager.AddComponentData(state.SystemHandle, new Singleton { Targets = targets });
-            var settingsQuery = state.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<TrafficGeneralSettingsReference>(), ComponentType.ReadOnly<TrafficCommonSettingsConfigBlobReference>());
+            var generalSettingsQuery = state.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<TrafficGeneralSettingsReference>());
 
-            if (settingsQuery.TryGetSingleton<TrafficGeneralSettingsReference>(out var general))
+            if (generalSettingsQuery.TryGetSingleton<TrafficGeneralSettingsReference>(out var general))
             {
                 var mode = SystemAPI.GetSingleton<TrafficCommonSettingsConfigBlobReference>().Reference.Value.DetectObstacleMode;
                 targetQuery = TrafficRaycastObstacleTargetQueryProvider.GetTargetQuery(state.EntityManager, in general, mode, out hasCustomTargets);

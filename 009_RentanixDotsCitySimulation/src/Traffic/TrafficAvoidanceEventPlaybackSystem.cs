@@ -101,15 +101,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                                 CustomDuration = eventData.CustomDuration,
                             };
 
-                            if (entityManager.HasComponent<TrafficCustomDestinationComponent>(entity))
-                            {
-                                entityManager.SetComponentData(entity, customDestination);
-                            }
-                            else
-                            {
-                                entityManager.AddComponentData(entity, customDestination);
-                            }
-
+                            entityManager.AddComponentData(entity, customDestination);
                             break;
                         }
                     case EventType.RemoveComponent:

@@ -162,10 +162,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             var prefabs = OfModel(prefabQuery, carModel);
             var car = pooled.Length > 0 ? pooled[0] : prefabs.Length > 0 ? EntityManager.Instantiate(prefabs[spawnedCount % prefabs.Length]) : EntityManager.CreateEntity(carArchetype);
             spawnedCount++;
-            // A car the game destroyed comes back without its traffic and driver tags.
-            EntityManager.AddComponent<TrafficTag>(car);
-            EntityManager.AddComponent<HasDriverTag>(car);
-            // A car made from a prefab also gets what a plain car has and its prefab lacks.
+            // A car made from a prefab also gets what a plain car has and its prefab lacks, and a car
+            // the game destroyed gets back its traffic and driver tags.
             EntityManager.AddComponent(car, new ComponentTypeSet(carArchetype.GetComponentTypes().ToArray()));
             EntityManager.RemoveComponent<TrafficNoTargetTag>(car);
             EntityManager.RemoveComponent<TrafficCustomDestinationComponent>(car);
@@ -181,7 +179,6 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             EntityManager.SetComponentEnabled<TrafficAtLightNodeTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficRaycastTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficCustomRaycastTargetTag>(car, false);
-            EntityManager.SetComponentEnabled<TrafficChangingLaneEventTag>(car, false);
             EntityManager.SetComponentEnabled<TrafficInitTag>(car, true);
 
             EntityManager.SetComponentData(car, LocalTransform.FromPositionRotation(spawnParams.Position, spawnParams.Rotation));

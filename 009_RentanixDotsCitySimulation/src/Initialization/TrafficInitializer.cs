@@ -92,7 +92,7 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             // With the raycast config, cars also box-cast ahead unless the settings say CalculateOnly;
             // in Hybrid mode toward the custom raycast targets the selectors switch on and off.
             // Hybrid mono-physics cars cast through PhysX, and the collider hit gives the obstacle.
-            var hasCommon = World.DefaultGameObjectInjectionWorld.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<TrafficCommonSettingsConfigBlobReference>())
+            var hasCommon = entityManager.CreateEntityQuery(ComponentType.ReadOnly<TrafficCommonSettingsConfigBlobReference>())
                 .TryGetSingleton<TrafficCommonSettingsConfigBlobReference>(out var common);
             var mode = hasCommon ? common.Reference.Value.DetectObstacleMode : DetectObstacleMode.CalculateOnly;
             var mono = hasCommon && common.Reference.Value.EntityType == EntityType.HybridEntityMonoPhysics;
@@ -131,7 +131,7 @@ namespace Rentanix.DotsCity.Simulation.Initialization
             DefaultWorldUtils.CreateAndAddSystemUnmanaged<TrainMonoMovementSystem, BeforePhysXFixedStepGroup>();
 
             // Public vehicles are spawned and follow their routes when the sub-scene holds public routes.
-            if (World.DefaultGameObjectInjectionWorld.EntityManager.CreateEntityQuery(ComponentType.ReadOnly<TrafficPublicRouteSettings>()).CalculateEntityCount() > 0)
+            if (Has<TrafficPublicRouteSettings>())
             {
                 DefaultWorldUtils.CreateAndAddSystemManaged<TrafficPublicSpawnerSystem, SpawnerGroup>();
                 RegisterFixedRouteSystems();

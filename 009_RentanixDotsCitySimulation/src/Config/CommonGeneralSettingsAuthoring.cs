@@ -16,7 +16,6 @@ namespace Rentanix.DotsCity.Simulation.Config
         [SerializeField] private bool propsDamageSupport = true;
 
         public bool CullPhysics { get => cullPhysics; set => cullPhysics = value; }
-        public bool CullStaticPhysics { get => cullStaticPhysics; set => cullStaticPhysics = value; }
         public bool PropsDamageSupport { get => propsDamageSupport; set => propsDamageSupport = value; }
 
         private class CommonGeneralSettingsAuthoringBaker : Baker<CommonGeneralSettingsAuthoring>

@@ -11,8 +11,6 @@ namespace Rentanix.DotsCity.Simulation.Car.Sound
     {
         [SerializeField, Range(0, 500)] private float enableDistance = 60f;
 
-        public float EnableDistance { get => enableDistance; set => enableDistance = value; }
-
         private class CarSoundCommonConfigAuthoringBaker : Baker<CarSoundCommonConfigAuthoring>
         {
             public override void Bake(CarSoundCommonConfigAuthoring authoring)

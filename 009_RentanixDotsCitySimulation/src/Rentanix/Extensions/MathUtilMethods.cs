@@ -18,7 +18,7 @@ namespace Rentanix.Extensions
         }
 
         /// <summary>
-        /// A random point in the rectangle of this width (local x) and height (local z) centred on position and turned by rotation.
+        /// A random seed, never 0 (an invalid random seed).
         /// </summary>
         public static uint GetRandomSeed() => (uint)UnityEngine.Random.Range(1, int.MaxValue);
 
@@ -30,6 +30,9 @@ namespace Rentanix.Extensions
             return center + random.NextFloat3(-0.5f, 0.5f) * (float3)size;
         }
 
+        /// <summary>
+        /// A random point in the rectangle of this width (local x) and height (local z) centred on position and turned by rotation.
+        /// </summary>
         public static float3 GetRandomPointInRectangle(this Random random, float3 position, quaternion rotation, float width, float height)
         {
             var offset = new float3(random.NextFloat(-0.5f, 0.5f) * width, 0, random.NextFloat(-0.5f, 0.5f) * height);

@@ -56,8 +56,9 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.State
                         slot.DeactivateTimestamp = timestamp + UnityMathematicsExtension.GetRandomGen(timestamp, entity, 0).NextFloat(config.MinSittingTime, config.MaxSittingTime);
                         break;
                     case SitState.Sitting when !slot.Exited && !waitForExitRW.ValueRO && timestamp >= slot.DeactivateTimestamp:
-                        // A skinned pedestrian leaves the seat once its animator has left the sitting animation.
-                        waitForExitRW.ValueRW = state.EntityManager.IsComponentEnabled<HasSkinTag>(entity);
+                        // A skinned pedestrian leaves the seat once its animator has left the sitting animation; one of
+                        // the NoSkin type has no HasSkinTag.
+                        waitForExitRW.ValueRW = state.EntityManager.HasComponent<HasSkinTag>(entity) && state.EntityManager.IsComponentEnabled<HasSkinTag>(entity);
                         slot.Exited = !waitForExitRW.ValueRO;
 
                         if (waitForExitRW.ValueRO)

@@ -20,7 +20,12 @@ namespace Rentanix.DotsCity.Simulation.Traffic.Authoring
             using var curveBuilder = new BlobBuilder(Allocator.Temp);
             ref var curve = ref curveBuilder.ConstructRoot<TrafficSteeringPowerCurve>();
             var values = curveBuilder.Allocate(ref curve.Values, source.SteeringPowerCurve.Length);
-            for (int i = 0; i < values.Length; i++) values[i] = source.SteeringPowerCurve[i];
+
+            for (int i = 0; i < values.Length; i++)
+            {
+                values[i] = source.SteeringPowerCurve[i];
+            }
+
             curve.MaxSpeed = config.MaxCarSpeed;
             config.SteeringPowerCurve = curveBuilder.CreateBlobAssetReference<TrafficSteeringPowerCurve>(Allocator.Persistent);
             return new TrafficSettingsConfigBlobReference { Reference = builder.CreateBlobAssetReference<TrafficSettingsConfigBlob>(Allocator.Persistent) };

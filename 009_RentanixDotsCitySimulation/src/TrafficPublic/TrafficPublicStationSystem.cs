@@ -66,8 +66,8 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
                     continue;
                 }
 
-                stateComponent.ValueRW.TrafficIdleState &= ~TrafficIdleState.IdleNode;
-                idleTag.ValueRW = stateComponent.ValueRO.TrafficIdleState != TrafficIdleState.Default;
+                var idleTagRW = idleTag;
+                stateComponent.ValueRW.RemoveIdleState(ref idleTagRW, TrafficIdleState.IdleNode);
                 commandBuffer.RemoveComponent<TrafficPublicIdleComponent>(entity);
 
                 if (entityManager.HasComponent<NodeProcessWaitQueueTag>(stationIdle.ValueRO.NodeEntity))

@@ -6,6 +6,7 @@ using Rentanix.AnimationBaker.Entities;
 using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Pedestrian;
 using Rentanix.DotsCity.Simulation.Pedestrian.State;
+using Rentanix.DotsCity.Simulation.Road;
 using Unity.Collections;
 using Unity.Entities;
 using Unity.Transforms;
@@ -47,6 +48,7 @@ namespace DotsCity.Player
                 var destination = entityManager.GetComponentData<DestinationComponent>(pedestrian);
                 var talking = entityManager.HasComponent<TalkComponent>(pedestrian) ? " talking" : "";
                 if (entityManager.HasComponent<SeatSlotLinkedComponent>(pedestrian)) talking += $" {entityManager.GetComponentData<SeatSlotLinkedComponent>(pedestrian).SitState} on bench {entityManager.GetComponentData<SeatSlotLinkedComponent>(pedestrian).SeatEntity.Index}";
+                if (entityManager.HasComponent<LightHandlerID>(destination.DestinationLightEntity)) talking += $" at crosswalk light {entityManager.GetComponentData<LightHandlerID>(destination.DestinationLightEntity).Value} ({entityManager.GetComponentData<LightHandlerComponent>(destination.DestinationLightEntity).State})";
                 output.WriteLine($"  pedestrian {pedestrian.Index} at {(Vector3)entityManager.GetComponentData<LocalTransform>(pedestrian).Position} {entityManager.GetComponentData<StateComponent>(pedestrian).ActionState}{talking} " +
                     $"animation {entityManager.GetComponentData<AnimationStateComponent>(pedestrian).AnimationState} to node {destination.DestinationNode.Index} at {(Vector3)destination.Value}");
             }

@@ -71,10 +71,12 @@ namespace DotsCity.Tests.Pedestrian
             });
         }
 
-        [Fact]
-        public void APedestrianWaitsAtALitCrosswalkUntilTheCarsHaveRed()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void APedestrianWaitsAtALitCrosswalkUntilTheCrossedRoadsCarsHaveRed(bool baked)
         {
-            using var city = City(0);
+            using var city = baked ? BakedRoadTests.BakedCross(pedestrians: true) : City(0);
             var manager = city.EntityManager;
             var lit = All<NodeLightSettingsComponent>(city).Where(n => Get<NodeLightSettingsComponent>(city, n).LightEntity != Entity.Null).ToArray();
             var source = lit[0];
@@ -82,30 +84,32 @@ namespace DotsCity.Tests.Pedestrian
             var light = Get<NodeLightSettingsComponent>(city, source).LightEntity;
             var from = Get<LocalTransform>(city, source).Position;
             var to = Get<LocalTransform>(city, target).Position;
+            var crossedLane = All<TrafficNodeComponent>(city).Where(n => Get<TrafficNodeComponent>(city, n).LightEntity != Entity.Null)
+                .OrderBy(n => math.distance(Get<LocalTransform>(city, n).Position, (from + to) / 2)).First();
+            var carLight = Get<TrafficNodeComponent>(city, crossedLane).LightEntity;
+
+            while (Get<LightHandlerComponent>(city, carLight).State != LightState.Green)
+            {
+                city.Frames(1);
+            }
 
             var prefab = manager.CreateEntityQuery(typeof(PedestrianEntityPrefabContainer)).GetSingletonBuffer<PedestrianEntityPrefabContainer>()[0].PrefabEntity;
             var pedestrian = manager.Instantiate(prefab);
             manager.SetComponentData(pedestrian, LocalTransform.FromPositionRotation(from, quaternion.identity));
             manager.SetComponentData(pedestrian, new DestinationComponent { PreviuosDestinationNode = source, DestinationNode = target, PreviousDestination = from, Value = to, DestinationLightEntity = light });
             manager.SetComponentData(pedestrian, new NextStateComponent(ActionState.WaitForGreenLight));
-
-            while (Get<LightHandlerComponent>(city, light).State == LightState.Red)
-            {
-                city.Frames(1);
-            }
-
             city.Frames(30);
             Assert.Equal(ActionState.WaitForGreenLight, Get<StateComponent>(city, pedestrian).ActionState);
             Assert.True(manager.IsComponentEnabled<IdleTag>(pedestrian));
             Assert.Equal(from, Get<LocalTransform>(city, pedestrian).Position);
 
-            while (Get<LightHandlerComponent>(city, light).State != LightState.Red)
+            for (int i = 0; i < 1800 && Get<StateComponent>(city, pedestrian).ActionState != ActionState.CrossingTheRoad; i++)
             {
                 city.Frames(1);
             }
 
+            Assert.Equal(LightState.Red, Get<LightHandlerComponent>(city, carLight).State);
             city.Frames(60);
-            Assert.Equal(ActionState.CrossingTheRoad, Get<StateComponent>(city, pedestrian).ActionState);
             Assert.True(math.distance(Get<LocalTransform>(city, pedestrian).Position, to) < math.distance(from, to) - 0.5f);
         }
 

@@ -83,13 +83,13 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.State
                     {
                         var currentLightComponent = LightHandlerLookup[destinationComponent.DestinationLightEntity];
 
-                        if (currentLightComponent.State != LightState.Red)
+                        if (currentLightComponent.State != LightState.Green)
                         {
                             disableIdleState = true;
                         }
                         else
                         {
-                            // On red the flag stays false, so IdleTag is cleared below unless a
+                            // On green the flag stays false, so IdleTag is cleared below unless a
                             // later check keeps it.
                             nextStateComponent.TryToSetNextState(ActionState.CrossingTheRoad);
                         }

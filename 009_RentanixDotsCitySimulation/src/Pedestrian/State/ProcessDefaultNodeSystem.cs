@@ -69,7 +69,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.State
 
         /// <summary>
         /// Walks on from the reached node to a random connected one (not straight back unless it is the only way),
-        /// to a random point of it. Crossing a crosswalk first waits for the crossing's light, unless the cars already have red.
+        /// to a random point of it. Crossing a crosswalk first waits for the crossing's light, unless it is already green.
         /// A node with no way on turns the pedestrian back.
         /// </summary>
         public static void Process(in BufferLookup<NodeConnectionDataElement> nodeConnectionBufferLookup, in ComponentLookup<NodeSettingsComponent> nodeSettingsLookup,
@@ -113,7 +113,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.State
             if (nodeLightSettingsLookup.TryGetComponent(node, out var source) && nodeLightSettingsLookup.TryGetComponent(next, out var destination) && source.IsCrosswalk(destination))
             {
                 destinationComponent.DestinationLightEntity = source.LightEntity;
-                var carsStopped = lightHandlerLookup.TryGetComponent(source.LightEntity, out var light) && light.State == LightState.Red;
+                var carsStopped = lightHandlerLookup.TryGetComponent(source.LightEntity, out var light) && light.State == LightState.Green;
                 nextState = carsStopped ? ActionState.CrossingTheRoad : ActionState.WaitForGreenLight;
             }
 

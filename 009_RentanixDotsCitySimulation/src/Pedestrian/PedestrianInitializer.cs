@@ -263,6 +263,11 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 DefaultWorldUtils.CreateAndAddSystemUnmanaged<LegacyAnimatorSystem, MainThreadInitGroup>();
                 DefaultWorldUtils.CreateAndAddSystemUnmanaged<LegacyAnimatorCustomStateSystem, MainThreadInitGroup>();
                 DefaultWorldUtils.CreateAndAddSystemUnmanaged<LegacyAnimatorCustomExitStateSystem, MainThreadInitGroup>();
+
+                if (benchSystemSupport)
+                {
+                    DefaultWorldUtils.CreateAndAddSystemUnmanaged<BenchWaitForExitLegacySkinSystem, MainThreadInitGroup>();
+                }
             }
 
             if (benchSystemSupport)

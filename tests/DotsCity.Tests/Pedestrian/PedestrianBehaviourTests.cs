@@ -279,10 +279,22 @@ namespace DotsCity.Tests.Pedestrian
         private static void PlaceNodes(CityWorld city, params string[] lines) =>
             Assert.True(PedestrianNodesScene.Place(System.IO.TextWriter.Null, city.World, lines.Select(l => l.Split(' ')).ToList()));
 
-        [Fact]
-        public void APedestrianReachingABenchSitsOnAFreeSeatForItsTimeThenGetsUpAndWalksOnWhileOneFindingItFullTurnsBack()
+        /// <summary>The Player's hybrid–GPU rig (--ped-skins hybrid-gpu): hybrid skins with an Animator in view, GPU skins out of view.</summary>
+        private static void HybridGPU(PedestrianInitializer initializer)
         {
-            using var city = City(2);
+            var (factory, preset) = PedestrianNodesScene.AddSkins();
+            PedestrianScene.AddCrowdSkins();
+            RoadScene.SetField(initializer, "rigType", NpcRigType.HybridAndGPU);
+            RoadScene.SetField(initializer, "pedestrianSkinFactory", factory);
+            RoadScene.SetField(initializer, "animatorDataPreset", preset);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void APedestrianReachingABenchSitsOnAFreeSeatForItsTimeThenGetsUpAndWalksOnWhileOneFindingItFullTurnsBack(bool hybridGPU)
+        {
+            using var city = City(2, setup: hybridGPU ? HybridGPU : null);
             var manager = city.EntityManager;
             city.Frames(60);
             var roadNode = All<NodeSettingsComponent>(city).First(n => Get<NodeSettingsComponent>(city, n).NodeType != PedestrianNodeType.Crosswalk);
@@ -302,6 +314,7 @@ namespace DotsCity.Tests.Pedestrian
             city.Frames(120);
 
             var seat = Get<SeatSlotLinkedComponent>(city, sitter);
+            Assert.Equal(hybridGPU, manager.HasComponent<Animator>(sitter));
             Assert.Equal(SitState.Sitting, seat.SitState);
             Assert.Equal(ActionState.Sitting, Get<StateComponent>(city, sitter).ActionState);
             Assert.True(math.distance(roadPosition + new float3(3, 0, 0), Get<LocalTransform>(city, sitter).Position) < 0.2f);

@@ -24,7 +24,7 @@ namespace DotsCity.Tests.Pedestrian
     public class PedestrianTests
     {
         /// <summary>A city of the test roads whose pedestrian initializer keeps this many pedestrians.</summary>
-        internal static CityWorld City(int pedestrians, bool spawnEvents = false, bool? npcHashMap = null)
+        internal static CityWorld City(int pedestrians, bool spawnEvents = false, bool? npcHashMap = null, System.Action<PedestrianInitializer> setup = null)
         {
             var city = new CityWorld();
 
@@ -37,6 +37,7 @@ namespace DotsCity.Tests.Pedestrian
             {
                 p.MinPedestrianCount = pedestrians;
                 p.InvokeSpawnEvent = spawnEvents;
+                setup?.Invoke(p);
             });
             CityWorld.Add<SceneBootstrapBase>("Bootstrap");
             RoadScene.Build().generator.CreateRoads(RoadGenerationTests.City());

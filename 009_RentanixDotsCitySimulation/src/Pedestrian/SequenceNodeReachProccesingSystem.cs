@@ -27,14 +27,27 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         }
 
         [WithAll(typeof(ReachTargetTag), typeof(CustomReachTargetTag))]
+        [WithPresent(typeof(IdleTag))]
         private partial struct NextNodeJob : IJobEntity
         {
             public ComponentLookup<LocalToWorld> WorldTransformLookup;
             public ComponentLookup<NodeLightSettingsComponent> NodeLightSettingsLookup;
 
-            private void Execute(ref DestinationComponent destination, ref NextStateComponent nextState, DynamicBuffer<NodeSequenceElement> nodes, EnabledRefRW<ReachTargetTag> reachTargetTagRW)
+            private void Execute(ref DestinationComponent destination, ref NextStateComponent nextState, DynamicBuffer<NodeSequenceElement> nodes, EnabledRefRW<ReachTargetTag> reachTargetTagRW,
+                EnabledRefRW<IdleTag> idleTagRW)
             {
-                if (nodes.Length > 0 && nodes[0].Entity == destination.DestinationNode)
+                if (nodes.Length == 0)
+                {
+                    // The route has ended (or found nothing) and PedestrianPathfindingAchieveSystem, first in this group,
+                    // has reported it: the pedestrian stands idle at once, so it neither reaches its target again nor
+                    // is reported again.
+                    nextState.TryToSetNextState(ActionState.Idle);
+                    idleTagRW.ValueRW = true;
+                    reachTargetTagRW.ValueRW = false;
+                    return;
+                }
+
+                if (nodes[0].Entity == destination.DestinationNode)
                 {
                     nodes.RemoveAt(0);
 

@@ -193,6 +193,10 @@ namespace DotsCity.Tests.Astar
             city.Frames(4);
             Assert.Equal(new[] { PathStatus.Running, PathStatus.TargetIsNotFound }, statuses);
 
+            // With no route it walks to the node it was heading for, where it is reported Complete once.
+            city.Frames(300, 0.1f);
+            Assert.Equal(new[] { PathStatus.Running, PathStatus.TargetIsNotFound, PathStatus.Complete }, statuses);
+
             // The second request cancels the first before the pathfinder answers it.
             statuses.Clear();
             var first = NodeNear(city, new float3(10, 0, 70));

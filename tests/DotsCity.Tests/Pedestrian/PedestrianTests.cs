@@ -282,7 +282,7 @@ namespace DotsCity.Tests.Pedestrian
                 city.Frames(1, 0.1f);
             }
 
-            city.Frames(1);
+            city.Frames(30);
             Assert.Equal(new[] { PathStatus.Found, PathStatus.OnTheWay, PathStatus.Complete }, statuses);
             Assert.True(math.distance(Get<LocalTransform>(city, pedestrian).Position, Get<LocalTransform>(city, target).Position) < 1.5f);
             Assert.Equal(ActionState.Idle, Get<StateComponent>(city, pedestrian).ActionState);

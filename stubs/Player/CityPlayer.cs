@@ -71,6 +71,7 @@ namespace DotsCity.Player
             });
             if (options.Sound) sound = SoundScene.AddSoundService();
             if (options.Sound) LevelScene.AddToScene(triggerNodeConfig, output);
+            if (options.Sound) SoundScene.AddPlayer();
             if (options.Traffic > 0 || options.Public)
             {
                 var carPool = TrafficScene.CarPool();
@@ -131,13 +132,30 @@ namespace DotsCity.Player
             }
         }
 
-        /// <summary>The authoring objects of the city's sub-scene, baked into the world when it loads.</summary>
-        private static void BuildSubScene(Transform content)
+        /// <summary>The authoring objects of the city's sub-scene, baked into the world when it loads: the culling and the general settings.</summary>
+        public static void BuildSubScene(Transform content)
+        {
+            AddCulling(content);
+            LevelScene.Settings(content);
+        }
+
+        /// <summary>The culling config (in view within 60 m of the cull point, culled beyond 100 m) and the cull point at the origin.</summary>
+        public static void AddCulling(Transform content)
         {
             var cullConfig = new GameObject("Cull Config");
             cullConfig.transform.SetParent(content, false);
             cullConfig.AddComponent<CullSystemConfigAuthoring>().HasCull = true;
-            LevelScene.Settings(content);
+            SetCullRanges(cullConfig.GetComponent<CullSystemConfigAuthoring>(), 60, 80, 100, 60, 80, 100);
+            var cullPoint = new GameObject("Cull Point");
+            cullPoint.transform.SetParent(content, false);
+            cullPoint.AddComponent<CullPointAuthoring>();
+        }
+
+        /// <summary>The culling ranges of the config in metres: visible, pre-init and max distance in view of the camera, then out of it.</summary>
+        public static void SetCullRanges(CullSystemConfigAuthoring config, params float[] ranges)
+        {
+            var names = new[] { "visibleDistance", "preinitDistance", "maxDistance", "behindVisibleDistance", "behindPreinitDistance", "behindMaxDistance" };
+            for (int i = 0; i < names.Length; i++) RoadScene.SetField(config, names[i], ranges[i]);
         }
 
         /// <summary>A scene object: added inactive, given its serialized values, then activated, as loading a scene does.</summary>
@@ -219,6 +237,19 @@ namespace DotsCity.Player
             var entityManager = World.EntityManager;
             int entities = entityManager.CreateEntityQuery(new EntityQueryBuilder(Unity.Collections.Allocator.Temp).WithOptions(EntityQueryOptions.IncludePrefab)).CalculateEntityCount();
             output.WriteLine($"[frame {Time.frameCount}] t={Time.time:0.00}s entities={entities}");
+
+            string Culling<T>()
+            {
+                var all = entityManager.CreateEntityQuery(typeof(T), typeof(CullStateComponent)).ToEntityArray(Unity.Collections.Allocator.Temp).ToArray()
+                    .Where(e => !entityManager.HasComponent<PooledEventTag>(e) || !entityManager.IsComponentEnabled<PooledEventTag>(e)).ToArray();
+                return $"{all.Count(e => entityManager.IsComponentEnabled<InViewOfCameraTag>(e))} in view, {all.Count(e => entityManager.IsComponentEnabled<CulledEventTag>(e))} culled";
+            }
+
+            // Lane nodes a car stands on (TrafficNodeCalculateOverlapSystem) are unavailable for spawning.
+            var taken = entityManager.CreateEntityQuery(typeof(Rentanix.DotsCity.Simulation.Road.TrafficNodeAvailableComponent), typeof(Unity.Transforms.LocalTransform)).ToEntityArray(Unity.Collections.Allocator.Temp).ToArray()
+                .Where(n => !entityManager.GetComponentData<Rentanix.DotsCity.Simulation.Road.TrafficNodeAvailableComponent>(n).IsAvailable)
+                .Select(n => ((Vector3)entityManager.GetComponentData<Unity.Transforms.LocalTransform>(n).Position).ToString());
+            output.WriteLine($"  culling: lane nodes {Culling<Rentanix.DotsCity.Simulation.Road.TrafficNodeComponent>()} (a car on: {string.Join(" ", taken)}); cars {Culling<Rentanix.DotsCity.Simulation.Traffic.TrafficTag>()}; pedestrians {Culling<PedestrianMovementSettings>()}");
         }
 
         public void Dispose()

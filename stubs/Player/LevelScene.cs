@@ -1,5 +1,5 @@
 // Stand-in for the Unity player: the level part of the scene (general settings, streaming config,
-// the cull point, a street light prop, a pooled VFX prefab, the NavMesh loader and trigger node configs; a
+// a street light prop, a pooled VFX prefab, the NavMesh loader and trigger node configs; a
 // level sub-scene whose section 1 holds a bench; the NavMesh obstacle pool and the trigger node service) and
 // what a person sees of it.
 using System.IO;
@@ -42,8 +42,6 @@ namespace DotsCity.Player
             streaming.StreamingIsEnabled = true;
             streaming.DistanceForStreamingIn = 100;
             streaming.DistanceForStreamingOut = 120;
-
-            Add<CullPointAuthoring>(content, "Cull Point", Vector3.zero);
 
             var light = Prop(content, "Street Light", new Vector3(20, 0, 0));
             RoadScene.SetField(light.GetComponent<PropsAuthoring>(), "hasCustomPropReset", true);

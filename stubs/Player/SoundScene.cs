@@ -6,6 +6,7 @@ using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Core.Sound;
 using Rentanix.DotsCity.Simulation.Car;
 using Rentanix.DotsCity.Simulation.Car.Sound;
+using Rentanix.DotsCity.Simulation.Npc.Authoring;
 using Rentanix.DotsCity.Simulation.Sound.Pedestrian;
 using UnityEngine;
 
@@ -28,6 +29,17 @@ namespace DotsCity.Player
             vehicles.VehicleDataList.Add(new VehicleData { ID = 0 });
             vehicles.SharedCarSoundData[CarSoundType.EngineLoop] = Sound(EngineSoundId, "engine", 2f, true);
             crowd.AddComponent<VehicleDataHolder>().SetConfig(vehicles);
+
+            // The crowd follows the pedestrians of the NPC hash map, which the traffic settings register when there are cars.
+            if (content.GetComponentsInChildren<NpcCommonConfigAuthoring>(true).Length == 0) AddNpcHashMap(crowd);
+        }
+
+        /// <summary>The NPC settings with the NPC hash map registered.</summary>
+        public static void AddNpcHashMap(GameObject owner)
+        {
+            var npc = ScriptableObject.CreateInstance<NpcCommonSettingsConfig>();
+            RoadScene.SetField(npc, "registerHashmap", true);
+            RoadScene.SetField(owner.AddComponent<NpcCommonConfigAuthoring>(), "npcCommonSettingsConfig", npc);
         }
 
         /// <summary>The sound service with an audio source prefab and three sounds: crowd ambience and engine (looping), a horn of one second.</summary>
@@ -46,6 +58,10 @@ namespace DotsCity.Player
                 service.Sounds.Add(Sound(HornSoundId, "horn", 1f, false));
             });
         }
+
+        /// <summary>The player: a scene object at the cull point whose entity (RuntimeEntityAuthoring) is a player pedestrian.</summary>
+        public static RuntimeEntityAuthoring AddPlayer() =>
+            CityPlayer.AddInactive<RuntimeEntityAuthoring>("Player", player => player.HybridComponents.Add(ScriptableObject.CreateInstance<Rentanix.DotsCity.Simulation.Hybrid.PlayerNpcHybridComponent>()));
 
         private static SoundData Sound(int id, string name, float seconds, bool loop)
         {

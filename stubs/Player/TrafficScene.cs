@@ -40,9 +40,7 @@ namespace DotsCity.Player
             settings.gameObject.AddComponent<TrafficAntistuckConfigAuthoring>();
             settings.gameObject.AddComponent<TrafficRaycastConfigAuthoring>();
             settings.gameObject.AddComponent<Rentanix.DotsCity.Simulation.Road.Authoring.TrafficRoadOverlapConfigAuthoring>();
-            var npc = ScriptableObject.CreateInstance<NpcCommonSettingsConfig>();
-            RoadScene.SetField(npc, "registerHashmap", true);
-            RoadScene.SetField(settings.gameObject.AddComponent<NpcCommonConfigAuthoring>(), "npcCommonSettingsConfig", npc);
+            SoundScene.AddNpcHashMap(settings.gameObject);
             settings.gameObject.AddComponent<TrafficRailConfigAuthoring>();
             settings.TrafficSettingsConfig.EntityType = Rentanix.DotsCity.Simulation.Traffic.EntityType.HybridEntityMonoPhysics;
             settings.TrafficSettingsConfig.EntityBakingType = EntityBakingType.Runtime;

@@ -5,6 +5,7 @@ namespace Rentanix.DotsCity.Core
     public struct CullSystemConfig
     {
         public bool HasCull;
+        public CullCameraSharedConfig CameraConfig;
     }
 
     public struct CullSystemConfigReference : IComponentData

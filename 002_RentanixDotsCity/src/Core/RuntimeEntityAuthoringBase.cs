@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
 using Rentanix.DotsCity.Hybrid.Core;
+using Rentanix.DotsCity.Simulation.General;
 using Unity.Entities;
+using Unity.Transforms;
 using UnityEngine;
 
 namespace Rentanix.DotsCity.Core
@@ -44,6 +46,18 @@ namespace Rentanix.DotsCity.Core
             foreach (var initEntity in GetComponents<IRuntimeInitEntity>().Concat(hybridComponents.OfType<IRuntimeInitEntity>()))
             {
                 initEntity.Initialize(entityManager, gameObject, Entity);
+            }
+        }
+
+        /// <summary>
+        /// The player's entity carries this object's place each frame, for the systems that follow
+        /// the player (PlayerTrackerSystem, CrowdSoundSystem).
+        /// </summary>
+        private void Update()
+        {
+            if (EntityManager.Exists(Entity) && EntityManager.HasComponent<PlayerTag>(Entity))
+            {
+                EntityManager.SetComponentData(Entity, LocalTransform.FromPositionRotation(transform.position, transform.rotation));
             }
         }
     }

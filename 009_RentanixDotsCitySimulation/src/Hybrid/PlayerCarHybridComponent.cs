@@ -4,6 +4,7 @@ using Rentanix.DotsCity.Simulation.Car;
 using Rentanix.DotsCity.Simulation.General;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Unity.Entities;
+using Unity.Transforms;
 using UnityEngine;
 
 namespace Rentanix.DotsCity.Simulation.Hybrid
@@ -21,6 +22,8 @@ namespace Rentanix.DotsCity.Simulation.Hybrid
             ComponentType.ReadOnly<AliveTag>(),
             ComponentType.ReadOnly<CarTag>(),
             ComponentType.ReadOnly<PlayerTag>(),
+            ComponentType.ReadOnly<LocalTransform>(),
+            ComponentType.ReadOnly<LocalToWorld>(),
             ComponentType.ReadOnly<TrafficObstacleTag>(),
         };
         }

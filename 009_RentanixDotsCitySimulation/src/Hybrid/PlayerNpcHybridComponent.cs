@@ -4,6 +4,7 @@ using Rentanix.DotsCity.Simulation.General;
 using Rentanix.DotsCity.Simulation.Npc;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Unity.Entities;
+using Unity.Transforms;
 using UnityEngine;
 
 namespace Rentanix.DotsCity.Simulation.Hybrid
@@ -22,6 +23,8 @@ namespace Rentanix.DotsCity.Simulation.Hybrid
             ComponentType.ReadOnly<AliveTag>(),
             ComponentType.ReadOnly<NpcTypeComponent>(),
             ComponentType.ReadOnly<PlayerTag>(),
+            ComponentType.ReadOnly<LocalTransform>(),
+            ComponentType.ReadOnly<LocalToWorld>(),
             ComponentType.ReadOnly<TrafficObstacleTag>(),
         };
         }

@@ -249,6 +249,11 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             {
                 DefaultWorldUtils.CreateAndAddSystemUnmanaged<LoadGPUSkinSystem, EarlyEventGroup>();
                 DefaultWorldUtils.CreateAndAddSystemUnmanaged<LoadPermamentGPUSkinSystem, EarlyEventGroup>();
+            }
+
+            // With the hybrid rig a pedestrian out of view keeps (LoadInitialHybridGPUSkinSystem2) or gets back its GPU skin.
+            if (rigType == NpcRigType.PureGPU && skinType != NpcSkinType.NoSkin)
+            {
                 DefaultWorldUtils.CreateAndAddSystemUnmanaged<UnloadGPUSkinSystem, LateEventGroup>();
             }
 

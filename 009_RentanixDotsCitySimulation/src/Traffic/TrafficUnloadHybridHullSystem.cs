@@ -54,7 +54,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             foreach (var (entity, hull, model) in unloadList)
             {
                 var entityType = EntityManager.GetComponentData<CarLoadHullTag>(entity).TrafficEntityType;
-                EntityManager.RemoveComponent<Transform>(entity);
+                // The hull's adapters too: the mono sync would otherwise drive the hull from this car as well as from its next one.
+                EntityManager.RemoveComponent(entity, new ComponentTypeSet(typeof(Transform), typeof(CarEntityAdapter), typeof(PhysicsHybridEntityAdapter), typeof(Rigidbody)));
 
                 if (EntityManager.HasComponent<CopyTransformToGameObject>(entity))
                 {

@@ -64,7 +64,6 @@ namespace DotsCity.Tests.Baking
             manager.AddComponent(entity, CullStateList.Hide.GetComponentSet());
             manager.AddComponent<CullPhysicsTag>(entity);
             manager.AddComponentData(entity, LocalTransform.FromPositionRotation(position, quaternion.identity));
-            manager.AddSharedComponent(entity, new CullCameraSharedConfig { VisibleDistanceSQ = 400, PreinitDistanceSQ = 900, MaxDistanceSQ = 2500, BehindMaxDistanceSQ = 100 });
             manager.AddSharedComponent(entity, new PhysicsWorldIndex(world));
             return entity;
         }
@@ -75,7 +74,7 @@ namespace DotsCity.Tests.Baking
             using var city = new CityWorld();
             var manager = city.EntityManager;
             CityWorld.Add<Camera>("Main Camera", camera => camera.gameObject.tag = "MainCamera");
-            CityWorld.Add<CullSystemConfigAuthoring>("Cull Config");
+            CityWorld.Add<CullSystemConfigAuthoring>("Cull Config", config => DotsCity.Player.CityPlayer.SetCullRanges(config, 20, 30, 50, 0, 0, 10));
             CityWorld.Add<SceneBootstrapBase>("Bootstrap");
             var cullPoint = manager.CreateEntity(typeof(CullPointTag));
             manager.AddComponentData(cullPoint, LocalTransform.FromPositionRotation(float3.zero, quaternion.identity));

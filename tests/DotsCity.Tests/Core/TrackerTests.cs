@@ -62,16 +62,18 @@ namespace DotsCity.Tests.Core
         {
             using var city = new CityWorld();
             var manager = city.EntityManager;
-            var player = Moving(manager, new float3(4, 1, 2), quaternion.identity, typeof(PlayerTag));
+            // The player's object (its entity made by RuntimeEntityAuthoring) carries its place to the entity.
+            var player = DotsCity.Player.SoundScene.AddPlayer();
+            player.transform.position = new UnityEngine.Vector3(4, 1, 2);
             var tracker = Moving(manager, float3.zero, quaternion.identity, typeof(PlayerTrackerTag));
 
-            city.Frames(2);
+            city.Frames(3);
             Assert.Equal(new float3(4, 1, 2), manager.GetComponentData<LocalTransform>(tracker).Position);
 
             // With two players there is no one player to follow, so the tracker stays put.
-            Moving(manager, new float3(-9, 0, 0), quaternion.identity, typeof(PlayerTag));
-            manager.SetComponentData(player, LocalTransform.FromPositionRotation(new float3(7, 0, 0), quaternion.identity));
-            city.Frames(2);
+            DotsCity.Player.SoundScene.AddPlayer().transform.position = new UnityEngine.Vector3(-9, 0, 0);
+            player.transform.position = new UnityEngine.Vector3(7, 0, 0);
+            city.Frames(3);
             Assert.Equal(new float3(4, 1, 2), manager.GetComponentData<LocalTransform>(tracker).Position);
         }
     }

@@ -32,8 +32,7 @@ namespace DotsCity.Tests.Level
             });
             CityWorld.Add<SubScene>("EntitySubScene", subScene =>
             {
-                new GameObject("Cull Config").AddComponent<CullSystemConfigAuthoring>().transform.SetParent(subScene.Content, false);
-                LevelScene.Settings(subScene.Content);
+                CityPlayer.BuildSubScene(subScene.Content);
                 LevelScene.BuildSubScene(subScene.Content);
                 subScene.Content.GetComponentsInChildren<CommonGeneralSettingsAuthoring>(true)[0].CullPhysics = cullPhysics;
             });
@@ -46,7 +45,7 @@ namespace DotsCity.Tests.Level
         private static Entity[] All<T>(CityWorld city) =>
             city.EntityManager.CreateEntityQuery(new EntityQueryBuilder(Allocator.Temp).WithAll<T>().WithOptions(EntityQueryOptions.IncludePrefab)).ToEntityArray(Allocator.Temp).ToArray();
 
-        private static void MoveCullPoint(CityWorld city, float3 position) =>
+        internal static void MoveCullPoint(CityWorld city, float3 position) =>
             city.EntityManager.SetComponentData(All<CullPointTag>(city).Single(), LocalTransform.FromPositionRotation(position, quaternion.identity));
 
         [Fact]
@@ -69,8 +68,6 @@ namespace DotsCity.Tests.Level
             using var city = City(true);
             var manager = city.EntityManager;
             var light = All<LightPropTag>(city).Single();
-            // Nothing in the scene gives props their camera culling distances yet.
-            manager.AddSharedComponent(light, new CullCameraSharedConfig { VisibleDistanceSQ = 900, PreinitDistanceSQ = 1600, MaxDistanceSQ = 2500, BehindMaxDistanceSQ = 2500 });
             var frame = manager.GetBuffer<LightFrameEntityHolderElement>(light)[0].FrameEntity;
             var green = manager.GetComponentData<LightFrameData>(frame).GreenEntity;
 

@@ -23,8 +23,8 @@ namespace DotsCity.Tests.Road
     /// </summary>
     public class BakedRoadTests
     {
-        /// <summary>With cars, the sub-scene holds the Player's traffic settings and the scene the traffic initializer; culling is off.</summary>
-        internal static CityWorld BakedCross(int cars = 0, System.Action<SubScene> scene = null, bool pedestrians = false)
+        /// <summary>With cars, the sub-scene holds the Player's traffic settings and the scene the traffic initializer; culling is off unless asked (the Player's).</summary>
+        internal static CityWorld BakedCross(int cars = 0, System.Action<SubScene> scene = null, bool pedestrians = false, bool culling = false)
         {
             var city = new CityWorld();
             RoadSceneRun.AddLightService(System.IO.TextWriter.Null);
@@ -33,9 +33,13 @@ namespace DotsCity.Tests.Road
             CityWorld.Add<SceneBootstrapBase>("Bootstrap");
             CityWorld.Add<SubScene>("EntitySubScene", s =>
             {
-                var cull = new GameObject("Cull Config").AddComponent<CullSystemConfigAuthoring>();
-                cull.transform.SetParent(s.Content, false);
-                cull.HasCull = false;
+                if (culling) CityPlayer.AddCulling(s.Content);
+                else
+                {
+                    var cull = new GameObject("Cull Config").AddComponent<CullSystemConfigAuthoring>();
+                    cull.transform.SetParent(s.Content, false);
+                    cull.HasCull = false;
+                }
                 if (cars > 0) TrafficScene.BuildSubScene(s.Content, cars);
                 BakedRoadScene.BuildSubScene(s, RoadGenerationTests.Roads(
                     new[] { new Vector3(-90, 0, 10), new Vector3(110, 0, 10) },

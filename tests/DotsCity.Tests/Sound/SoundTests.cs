@@ -91,21 +91,13 @@ namespace DotsCity.Tests.Sound
         {
             using var city = new CityWorld();
             var service = SoundScene.AddSoundService();
-            CityWorld.Add<SubScene>("EntitySubScene", subScene =>
-            {
-                SoundScene.BuildSubScene(subScene.Content);
-                var settings = ScriptableObject.CreateInstance<NpcCommonSettingsConfig>();
-                RoadScene.SetField(settings, "registerHashmap", true);
-                var npcConfig = new GameObject("Npc Config").AddComponent<NpcCommonConfigAuthoring>();
-                npcConfig.transform.SetParent(subScene.Content, false);
-                RoadScene.SetField(npcConfig, "npcCommonSettingsConfig", settings);
-            });
+            CityWorld.Add<SubScene>("EntitySubScene", subScene => SoundScene.BuildSubScene(subScene.Content));
             CityWorld.Add<PedestrianInitializer>("Pedestrians", p => p.MinPedestrianCount = 30);
             CityWorld.Add<SceneBootstrapBase>("Bootstrap");
             RoadScene.Build().generator.CreateRoads(RoadGenerationTests.City());
             var manager = city.EntityManager;
-            var player = manager.CreateEntity(typeof(PlayerTag), typeof(LocalTransform));
-            manager.SetComponentData(player, LocalTransform.FromPositionRotation(new float3(10, 0, 10), quaternion.identity));
+            var player = SoundScene.AddPlayer();
+            player.transform.position = new Vector3(10, 0, 10);
             city.Frames(300);
 
             var crowd = manager.CreateEntityQuery(typeof(CrowdSoundVolume)).GetSingletonEntity();
@@ -114,7 +106,7 @@ namespace DotsCity.Tests.Sound
             // The source gets the volume the entity had at the start of the frame.
             Assert.Equal(near, Source(city, crowd).AudioSource.volume, 0.02f);
 
-            manager.SetComponentData(player, LocalTransform.FromPositionRotation(new float3(1000, 0, 1000), quaternion.identity));
+            player.transform.position = new Vector3(1000, 0, 1000);
             city.Frames(300);
 
             Assert.Equal(0f, manager.GetComponentData<CrowdSoundVolume>(crowd).TargetVolume);

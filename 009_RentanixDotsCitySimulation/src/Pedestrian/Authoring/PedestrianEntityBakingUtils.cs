@@ -60,10 +60,17 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.Authoring
 
             if (settings.RigType == NpcRigType.HybridShapeGPU || (settings.RigType == NpcRigType.HybridLegacy && settings.SkinType != NpcSkinType.NoSkin) || gpuSkin)
             {
-                // Shapes and skins load in view of the camera; a pedestrian starts in view until the culling says otherwise.
+                // Shapes and skins load in view of the camera. With culling on, as CullStateBakingSystem leaves a baked entity, every
+                // cull tag stays on until the culling gives the pedestrian its first state; without culling it is in view.
                 commandBuffer.AddComponent(entity, CullComponentsExtension.GetComponentSet());
-                commandBuffer.SetComponentEnabled<CulledEventTag>(entity, false);
-                commandBuffer.SetComponentEnabled<InPermittedRangeTag>(entity, false);
+
+                if (!entityManager.CreateEntityQuery(typeof(CullSystemConfigReference)).TryGetSingleton<CullSystemConfigReference>(out var cullConfig) || !cullConfig.Config.Value.HasCull)
+                {
+                    commandBuffer.SetComponent(entity, new CullStateComponent { State = CullState.InViewOfCamera });
+                    commandBuffer.SetComponentEnabled<CulledEventTag>(entity, false);
+                    commandBuffer.SetComponentEnabled<InPermittedRangeTag>(entity, false);
+                }
+
                 commandBuffer.AddSharedComponent(entity, new WorldEntitySharedType(EntityWorldType.PureEntity));
             }
 

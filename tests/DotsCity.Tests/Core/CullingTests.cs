@@ -85,8 +85,10 @@ namespace DotsCity.Tests.Core
             Assert.All(BakedRoadTests.All<TrafficNodeComponent>(manager), n => Assert.Equal(Distance(n) < 60 ? CullState.InViewOfCamera : CullState.Culled, manager.GetComponentData<CullStateComponent>(n).State));
             Assert.Equal(8, InView<TrafficNodeComponent>().Length);
             Assert.Contains(Culled<TrafficTag>(), c => Distance(c) > 300);
+            Assert.Contains(Culled<TrafficTag>(), c => Distance(c) < 300);
             // The hulls of the far road's cars, culled at once, went to the cars the density added (at 1 s), and follow them.
             Assert.All(InView<TrafficTag>(), c => Assert.True(Vector3.Distance(manager.GetComponentObject<Transform>(c).position, manager.GetComponentData<LocalTransform>(c).Position) < 5));
+            // Culled cars, the one that left the range too, gave their hulls back to the pool.
             Assert.All(Culled<TrafficTag>(), c => Assert.False(manager.HasComponent<Transform>(c)));
             Assert.Contains(Culled<PedestrianMovementSettings>(), p => Distance(p) > 300);
             Assert.All(InView<PedestrianMovementSettings>(), p => Assert.True(Distance(p) < 61));

@@ -35,6 +35,14 @@ namespace DotsCity.Tests.NavMesh
             Assert.Equal(new Vector3(2.5f, 1.5f, 5f), navMeshObstacle.size);
             Assert.True(navMeshObstacle.carving);
             Assert.True(math.distance(city.Get<LocalTransform>(obstacle).Position, city.Get<LocalTransform>(car).Position) < 0.5f);
+
+            // With every car's obstacle loaded the loader stops; a car spawned later starts it again and gets its own obstacle
+            // (the obstacles, copies of the prefab, are not taken for it).
+            CityWorld.Add<Rentanix.DotsCity.Simulation.Traffic.Authoring.TrafficSpawnerSettingsAuthoring>("Traffic Spawner Settings").ChangeDensity(2, false, null, 0);
+            city.FramesUntil(() => city.Cars.Length == 2);
+            var second = city.Cars[0] == car ? city.Cars[1] : city.Cars[0];
+            city.FramesUntil(() => city.Get<NavMeshObstacleData>(second).ObstacleEntity != Entity.Null, 60);
+            Assert.NotEqual(obstacle, city.Get<NavMeshObstacleData>(second).ObstacleEntity);
         }
     }
 }

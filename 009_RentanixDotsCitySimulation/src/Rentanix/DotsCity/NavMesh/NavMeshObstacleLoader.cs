@@ -31,7 +31,7 @@ namespace Rentanix.DotsCity.NavMesh
             base.OnCreate();
 
             prefabQuery = new EntityQueryBuilder(Unity.Collections.Allocator.Temp)
-                .WithAll<NavMeshObstaclePrefabTag>()
+                .WithAll<NavMeshObstaclePrefabTag, Prefab>()
                 .WithOptions(EntityQueryOptions.IncludePrefab)
                 .Build(EntityManager);
 

@@ -68,6 +68,7 @@ namespace DotsCity.Player
                 if (options.Traffic > 0) TrafficScene.AddCarPrefab(subScene.Content);
                 if (options.Traffic > 0 && marks.Count > 0) TrafficScene.AddParking(subScene.Content);
                 if (options.CustomPhysics) TrafficScene.UseCustomPhysics(subScene.Content);
+                if (options.CustomPhysics || options.HullPhysics) TrafficScene.AddVehicleSettings(subScene.Content);
             });
             if (options.Sound) sound = SoundScene.AddSoundService();
             if (options.Sound) LevelScene.AddToScene(triggerNodeConfig, output);

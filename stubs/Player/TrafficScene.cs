@@ -97,14 +97,21 @@ namespace DotsCity.Player
         }
 
         /// <summary>
-        /// The cars become pure entities of the custom physics, their wheels driven by the wheel model; the car prefab
-        /// carries the game's vehicle settings, so the car steers its wheels through its input.
+        /// The cars become pure entities of the custom physics, their wheels driven by the wheel model.
         /// </summary>
         public static void UseCustomPhysics(Transform content)
         {
             var settings = content.GetComponentsInChildren<TrafficSettings>(true)[0];
             settings.TrafficSettingsConfig.EntityType = Rentanix.DotsCity.Simulation.Traffic.EntityType.PureEntityCustomPhysics;
-            settings.CarPrefabs[0].AddComponent<SimpleVehicleController>();
+        }
+
+        /// <summary>
+        /// The car prefab carries the game's vehicle settings (SimpleVehicleController), as a physics-driven car's prefab
+        /// does, so the car gets its steering input.
+        /// </summary>
+        public static void AddVehicleSettings(Transform content)
+        {
+            content.GetComponentsInChildren<TrafficSettings>(true)[0].CarPrefabs[0].AddComponent<SimpleVehicleController>();
         }
 
         /// <summary>A prefab asset (kept under an inactive holder, outside the scenes).</summary>

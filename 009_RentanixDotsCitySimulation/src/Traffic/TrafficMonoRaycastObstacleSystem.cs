@@ -8,7 +8,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 {
     /// <summary>
     /// The box cast ahead of hybrid mono-physics cars, through PhysX (their hulls have no DOTS colliders): for each car that
-    /// casts this step (TrafficRaycastTag), the box of the raycast config swept toward its waypoint, as far as its speed
+    /// casts this step (TrafficRaycastTag), the box of the raycast config swept level toward its waypoint, as far as its speed
     /// allows. The nearest collider hit is kept with its distance (HasObstacle within the obstacle distance); a hit on another
     /// collider clears the obstacle entity, which TrafficMonoRaycastTargetSetterSystem then finds from the collider.
     /// </summary>
@@ -31,7 +31,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 RefRO<TrafficPathComponent>, RefRO<TrafficSettingsComponent>, RefRO<SpeedComponent>, RefRO<BoundsComponent>, RefRO<LocalToWorld>>().WithAll<TrafficTag, HasDriverTag>())
             {
                 raycastTag.ValueRW = false;
-                var dir = math.normalizesafe(path.ValueRO.DestinationWayPoint - transform.ValueRO.Position);
+                var dir = math.normalizesafe((path.ValueRO.DestinationWayPoint - transform.ValueRO.Position) * new float3(1, 0, 1));
                 var length = math.lerp(config.MinRayLength, config.MaxRayLength, speed.ValueRO.Value / settings.ValueRO.MaxSpeed);
                 var from = transform.ValueRO.Position + new float3(0, config.RayYaxisOffset, 0) + dir * (bounds.ValueRO.Center.z + bounds.ValueRO.Extents.z + config.CastOffset);
 

@@ -19,7 +19,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
     /// to its current limit), facing against its way; a car driving to a custom destination stops
     /// at that point. A rail vehicle (TrafficCustomLocomotion,
     /// with the rail config) moves along its rail line instead (TramRailMovementUtils), taking each waypoint
-    /// as it reaches it.
+    /// as its step reaches or passes it.
     /// </summary>
     [UpdateInGroup(typeof(TrafficFixedUpdateGroup))]
     [DisableAutoCreation]
@@ -41,6 +41,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 RailLookup = SystemAPI.GetComponentLookup<TrafficCustomLocomotion>(true),
                 CustomMovementLookup = SystemAPI.GetComponentLookup<TrafficCustomMovementTag>(true),
                 CustomDestinationLookup = SystemAPI.GetComponentLookup<TrafficCustomDestinationComponent>(true),
+                VelocityLookup = SystemAPI.GetComponentLookup<VelocityComponent>(true),
                 HasRailConfig = SystemAPI.TryGetSingleton<TrafficRailConfigReference>(out var railConfig),
                 RailConfig = railConfig,
             }.Run();
@@ -60,6 +61,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             [ReadOnly] public ComponentLookup<TrafficCustomLocomotion> RailLookup;
             [ReadOnly] public ComponentLookup<TrafficCustomMovementTag> CustomMovementLookup;
             [ReadOnly] public ComponentLookup<TrafficCustomDestinationComponent> CustomDestinationLookup;
+            [ReadOnly] public ComponentLookup<VelocityComponent> VelocityLookup;
             public bool HasRailConfig;
             public TrafficRailConfigReference RailConfig;
 
@@ -102,7 +104,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                     movement.CurrentCalculatedRotation = transform.Rotation;
                     TramRailMovementUtils.CalculateRailMovement(in path, in movement, in settings, in obstacle, in speed, in transform, in RailConfig, DeltaTime, false, out var velocity, out var rotation);
                     var railStep = velocity * DeltaTime;
-                    var atWaypoint = math.distance(position, path.DestinationWayPoint) <= math.length(railStep);
+                    var atWaypoint = math.dot(path.DestinationWayPoint - position, railStep) <= math.lengthsq(railStep);
                     var atPathEnd = atWaypoint && path.LocalPathNodeIndex + 1 >= nodes.Length;
                     position = atPathEnd ? path.DestinationWayPoint : position + railStep;
                     switchRequestRW.ValueRW = atPathEnd;
@@ -118,18 +120,29 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                     step = 0;
                 }
 
+                // A car its hull's physics drives (its velocity) may pass beside its waypoint: driving its way, it has reached it
+                // once its motion this step reaches the waypoint's line across that motion.
+                var motion = VelocityLookup.TryGetComponent(entity, out var hullVelocity) ? hullVelocity.Value * DeltaTime : float3.zero;
+                var passed = !customDestination && math.dot(motion, math.rotate(transform.Rotation, math.forward()) * way) > 0
+                    && math.dot(path.DestinationWayPoint - position, motion) <= math.lengthsq(motion);
+
                 while (step > 0)
                 {
                     var toWaypoint = math.distance(position, path.DestinationWayPoint);
 
-                    if (toWaypoint > step)
+                    if (toWaypoint > step && !passed)
                     {
                         position += (path.DestinationWayPoint - position) * (step / toWaypoint);
                         break;
                     }
 
-                    position = path.DestinationWayPoint;
-                    step -= toWaypoint;
+                    if (!passed)
+                    {
+                        position = path.DestinationWayPoint;
+                        step -= toWaypoint;
+                    }
+
+                    passed = false;
 
                     if (customDestination)
                     {

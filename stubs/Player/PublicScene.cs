@@ -95,9 +95,24 @@ namespace DotsCity.Player
 
         /// <summary>
         /// The lanes that follow each other from first: each next lane starts where the last ends,
-        /// not back the way it came, until the line comes round to first or has no lane to go on.
+        /// not back the way it came, until the line comes round to first or has no lane to go on; a line
+        /// that does not come round to first comes back on the opposite lanes, so it closes on the road.
         /// </summary>
         private static List<Path> Chain(List<Path> paths, Path first)
+        {
+            var route = Out(paths, first);
+
+            if (Vector3.Distance(route[^1].WayPoints[^1], first.WayPoints[0]) >= JoinDistance)
+            {
+                // The opposite lane of a lane starts by its end and ends by its start.
+                route.AddRange(Enumerable.Reverse(route).Select(path => paths.Where(p => p != path)
+                    .OrderBy(p => Vector3.Distance(p.WayPoints[0], path.WayPoints[^1]) + Vector3.Distance(p.WayPoints[^1], path.WayPoints[0])).First()).ToList());
+            }
+
+            return route;
+        }
+
+        private static List<Path> Out(List<Path> paths, Path first)
         {
             var route = new List<Path> { first };
 

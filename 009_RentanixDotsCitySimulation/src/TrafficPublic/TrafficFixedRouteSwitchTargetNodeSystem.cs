@@ -149,7 +149,7 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
                 var next = entering ? index : (index + 1) % length;
 
                 var nodes = Graph.GetRouteNodes(trafficPathComponent.CurrentGlobalPathIndex);
-                var atPathEnd = trafficPathComponent.LocalPathNodeIndex >= nodes.Length - 1 && math.distancesq(localTransform.Position, trafficPathComponent.DestinationWayPoint) < 0.01f;
+                var atPathEnd = trafficPathComponent.LocalPathNodeIndex >= nodes.Length - 1 && trafficDestinationComponent.DistanceToEndOfPath < 0.1f;
 
                 if (route[index].IsChangeLaneNode && hasNext)
                 {
@@ -182,7 +182,8 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic
                 {
                     var nextPath = route[next].PathKey;
 
-                    SwitchWaypoint(ref trafficPathComponent, ref trafficDestinationComponent, ref speedComponent, nextPath, 1, Graph.GetPathNodeData(nextPath, 1).Position);
+                    // The next route node's lane may start away from here (where the route closes): the car heads for its start.
+                    SwitchWaypoint(ref trafficPathComponent, ref trafficDestinationComponent, ref speedComponent, nextPath, 0, Graph.GetPathNodeData(nextPath, 0).Position);
                     trafficDestinationComponent.CurrentNode = route[next].TrafficNodeEntity;
                     trafficFixedRouteComponent.RouteNodeIndex = index = next;
 

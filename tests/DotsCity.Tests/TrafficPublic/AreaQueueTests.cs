@@ -23,7 +23,7 @@ namespace DotsCity.Tests.TrafficPublic
         [Fact]
         public void CarsDrivingIntoTheCrossroadQueueForItsAreaAndAreLetInInTheirOrder()
         {
-            using var player = PublicTransportTests.Run(1, new StringWriter(), "", "--traffic", "4");
+            using var player = PublicTransportTests.Run(1, new StringWriter(), "", "--traffic", "6");
             var manager = player.World.EntityManager;
             var area = All<TrafficAreaComponent>(player.World).Single();
             SkipOrder(manager, area, 0);

@@ -38,11 +38,32 @@ namespace DotsCity.Tests.TrafficPublic
             var bus = All<TrafficPublicRouteSettings>(player.World).Single(r => manager.GetComponentData<TrafficPublicRouteSettings>(r).TrafficPublicType == TrafficPublicType.Bus);
             var route = manager.GetBuffer<FixedRouteNodeElement>(bus).AsNativeArray().ToArray();
 
-            Assert.Equal(3, route.Length);
+            // Out to the dead end and back on the opposite lanes: the line closes on the road.
+            Assert.Equal(6, route.Length);
             Assert.All(route, node => Assert.True(manager.HasComponent<TrafficNodeSettingsComponent>(node.TrafficNodeEntity)));
             Assert.Equal(route.Select(node => node.PathKey).Distinct().Count(), route.Length);
             Assert.Equal(2, manager.GetComponentData<TrafficPublicRouteCapacityComponent>(bus).CurrentVehicleCount);
             Assert.Matches(new Regex(@"Bus \d+ route node 2 at"), output.ToString());
+        }
+
+        [Fact]
+        public void OnAClosedRingABusATramAndTheTrainEachGoRoundTheirLineMoreThanOnceOnTheRoad()
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllText(file, "0 -60,0,-60 60,0,-60 60,0,60\n0 60,0,60 -60,0,60 -60,0,-60\n");
+            var text = Traffic.PlayerTrafficTests.Run("--frames", "4800", "--roads", file, "--baked", "--public");
+            var seen = Regex.Matches(text, @"(Bus|Tram|Train) (\d+) route node (\d+) at \(([-\d.]+), [-\d.]+, ([-\d.]+)\)")
+                .Select(m => (type: m.Groups[1].Value, id: m.Groups[2].Value, node: int.Parse(m.Groups[3].Value), x: float.Parse(m.Groups[4].Value), z: float.Parse(m.Groups[5].Value))).ToArray();
+
+            Assert.All(seen, v => Assert.InRange(System.Math.Max(System.Math.Abs(v.x), System.Math.Abs(v.z)), 56, 64));
+
+            foreach (var type in new[] { "Bus", "Tram", "Train" })
+            {
+                // Back to route node 0 twice: round the whole line and on.
+                Assert.Contains(seen.Where(v => v.type == type).GroupBy(v => v.id).Select(g => g.Select(v => v.node).ToArray()), nodes => nodes.Skip(1).Where((node, i) => node < nodes[i]).Count() >= 2);
+            }
+
+            File.Delete(file);
         }
 
         [Fact]

@@ -115,6 +115,24 @@ namespace DotsCity.Tests.DormeLin
         }
 
         [Fact]
+        public void PlayersMoveAndResetOfAVehicleWaitingNearItsSpawnPointRerouteItFromWhereItStands()
+        {
+            var roads = System.IO.Path.GetTempFileName();
+            var orders = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllText(roads, "0 -20,0,15 100,0,15\n0 20,0,-50 20,0,90\n");
+            // Vehicle 1 waits behind vehicle 3 at the red light, 8.5 m from its spawn point, more than 5 s after the spawns.
+            System.IO.File.WriteAllText(orders, "0 spawn 3 7,0,15 100,0,15\n0 spawn 1 -3.5,0,15 100,0,15\n420 reset\n480 move 1 100,0,15\n");
+            var text = Traffic.PlayerTrafficTests.Run("--frames", "1200", "--roads", roads, "--traffic", "1", "--vehicles", orders);
+            var places = System.Text.RegularExpressions.Regex.Matches(text, @"vehicle 1: at \(([-\d.]+), [-\d.]+, ([-\d.]+)\)")
+                .Select(m => new Vector2(float.Parse(m.Groups[1].Value), float.Parse(m.Groups[2].Value))).ToArray();
+
+            Assert.Contains("[frame 480] move 1 100,0,15 -> True", text);
+            Assert.All(places, place => Assert.Equal(13, place.y, 0.5f));
+            Assert.All(places.Skip(1).Zip(places), pair => Assert.True(pair.First.x >= pair.Second.x));
+            Assert.True(places.Last().x > 20);
+        }
+
+        [Fact]
         public void AMovedVehicleTakesItsNewRoute()
         {
             using var game = new GameCity();

@@ -1540,7 +1540,7 @@ namespace Rentanix.DotsCity.ThirdParty.DormeLin {
 
             // Check distance-based blocking for any lane point on the same path
             foreach (var key in _recentlySpawnedLanePoints.Keys) {
-                if (key.GlobalPathIndex == lanePoint.GlobalPathIndex) {
+                if (key.GlobalPathIndex == lanePoint.GlobalPathIndex && (TimeManager.CurrentTime - _recentlySpawnedLanePoints[key]).TotalSeconds < LanePointSpawnBlockedSeconds * TimeManager.StandardTimeScaleFactor) {
                     float distance = math.distance(key.Position, lanePoint.Position);
                     if (distance < LanePointSpawnBlockedDistance) {
                         return true;

@@ -16,7 +16,7 @@ namespace DotsCity.Player
     {
         private readonly TextWriter output;
         private readonly MapPathfindingManager manager;
-        private readonly List<(int frame, string[] words)> orders = new List<(int, string[])>();
+        private readonly List<(int frame, string[] words, System.Func<string> run)> orders = new List<(int, string[], System.Func<string>)>();
         private readonly Dictionary<int, Transform> vehicles = new Dictionary<int, Transform>();
         private readonly Dictionary<int, Unity.Entities.Entity> cars = new Dictionary<int, Unity.Entities.Entity>();
         private bool initialized;
@@ -28,7 +28,7 @@ namespace DotsCity.Player
             foreach (var line in File.ReadAllLines(file).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")))
             {
                 var words = line.Split((char[])null, System.StringSplitOptions.RemoveEmptyEntries);
-                orders.Add((int.Parse(words[0], CultureInfo.InvariantCulture), words.Skip(1).ToArray()));
+                orders.Add(PlayerOptions.ParseLine(line, () => (int.Parse(words[0], CultureInfo.InvariantCulture), words.Skip(1).ToArray(), Order(words.Skip(1).ToArray()))));
             }
 
             CityPlayer.AddInactive<MaterialRegistry>("Material Registry", registry => registry.transparentMaterial = new Material());
@@ -62,62 +62,62 @@ namespace DotsCity.Player
             foreach (var order in orders.Where(o => o.frame <= Time.frameCount).ToList())
             {
                 orders.Remove(order);
-                Run(order.words);
+                var result = order.run();
+                output.WriteLine($"[frame {Time.frameCount}] {string.Join(" ", order.words)}{(result.Length > 0 ? " -> " + result : "")}");
             }
         }
 
-        private void Run(string[] words)
+        /// <summary>The order of a line, its points read now (a malformed line is refused before the run), run at its frame.</summary>
+        private System.Func<string> Order(string[] words)
         {
             var id = words.Length > 1 && int.TryParse(words[1], out var number) ? number : 0;
-            var points = words.Skip(2).Select(Point).ToList();
-            var result = "";
+            // exit ID X,Y,Z SPEED: one point, then the speed.
+            var points = words.Skip(words[0] == "reach" ? 1 : 2).Take(words[0] == "exit" ? 1 : words.Length).Select(word => (float3)RoadScene.Point(word)).ToList();
+            var center = new Vector3(0, 0.75f, 0);
+            var size = new Vector3(2, 1.5f, 4.5f);
 
             switch (words[0])
             {
                 case "spawn":
-                    result = $"{manager.SpawnVehicleAndDriveToPosition(points[0], points[1], id, Vehicle(id), new Vector3(0, 0.75f, 0), new Vector3(2, 1.5f, 4.5f))}";
-                    break;
+                    var (from, to) = (points[0], points[1]);
+                    return () => $"{manager.SpawnVehicleAndDriveToPosition(from, to, id, Vehicle(id), center, size)}";
                 case "spawn-to-base":
-                    result = $"{manager.SpawnVehicleAndDriveToBase(points[0], points.Skip(1).Select(p => (Vector3)p).ToList(), id, Vehicle(id), new Vector3(0, 0.75f, 0), new Vector3(2, 1.5f, 4.5f))}";
-                    break;
+                    var (start, bases) = (points[0], points.Skip(1).Select(p => (Vector3)p).ToList());
+                    return () => $"{manager.SpawnVehicleAndDriveToBase(start, bases, id, Vehicle(id), center, size)}";
                 case "early":
-                    result = $"{manager.BeginEarlySpawn(id, new List<Vector3> { points[0] }, points[1], Vehicle(id), new Vector3(0, 0.75f, 0), new Vector3(2, 1.5f, 4.5f))}";
-                    break;
+                    var (entrance, target) = (points[0], points[1]);
+                    return () => $"{manager.BeginEarlySpawn(id, new List<Vector3> { entrance }, target, Vehicle(id), center, size)}";
                 case "exit":
-                    result = $"{manager.TryActivateEarlySpawn(id, points[0], Quaternion.identity, float.Parse(words[3], CultureInfo.InvariantCulture))}";
-                    break;
+                    var (exit, speed) = (points[0], float.Parse(words[3], CultureInfo.InvariantCulture));
+                    return () => $"{manager.TryActivateEarlySpawn(id, exit, Quaternion.identity, speed)}";
                 case "move":
-                    result = $"{manager.MoveVehicle(id, points[0])}";
-                    break;
+                    var destination = points[0];
+                    return () => $"{manager.MoveVehicle(id, destination)}";
                 case "move-to-base":
-                    result = $"{manager.MoveVehicleToBase(id, points.Select(p => (Vector3)p).ToList())}";
-                    break;
+                    var baseList = points.Select(p => (Vector3)p).ToList();
+                    return () => $"{manager.MoveVehicleToBase(id, baseList)}";
                 case "destroy":
-                    manager.DestroyVehicle(id);
-                    break;
+                    return () => { manager.DestroyVehicle(id); return ""; };
                 case "rights":
-                    manager.EnableSpecialDrivingRights(id);
-                    break;
+                    return () => { manager.EnableSpecialDrivingRights(id); return ""; };
                 case "show-path":
-                    manager.ShowPath(id);
-                    break;
+                    return () => { manager.ShowPath(id); return ""; };
                 case "hide-path":
-                    manager.HidePath(id);
-                    break;
+                    return () => { manager.HidePath(id); return ""; };
                 case "reach":
-                    var from = Point(words[1]);
-                    var to = Point(words[2]);
-                    var reachability = manager.GetRoadNetworkReachability(to);
-                    manager.TryGetNearestPathIndex(to, out var path);
-                    result = $"{(Vector3)from} -> {(Vector3)to}: can be reached {manager.CanBeReached(from, to)}, road nearby {manager.HasRoadNearby(to)}, nearest path {path}, "
-                        + $"{reachability.ReachableFromHere} of {reachability.TotalNodes} paths reachable from there, {reachability.CanReachHere} reach it";
-                    break;
+                    var (here, there) = (points[0], points[1]);
+                    return () =>
+                    {
+                        var reachability = manager.GetRoadNetworkReachability(there);
+                        manager.TryGetNearestPathIndex(there, out var path);
+                        return $"{(Vector3)here} -> {(Vector3)there}: can be reached {manager.CanBeReached(here, there)}, road nearby {manager.HasRoadNearby(there)}, nearest path {path}, "
+                            + $"{reachability.ReachableFromHere} of {reachability.TotalNodes} paths reachable from there, {reachability.CanReachHere} reach it";
+                    };
                 case "reset":
-                    manager.ResetRoadNetwork(new NativeHashSet<Unity.Entities.Entity>(0, Allocator.Persistent));
-                    break;
+                    return () => { manager.ResetRoadNetwork(new NativeHashSet<Unity.Entities.Entity>(0, Allocator.Persistent)); return ""; };
+                default:
+                    throw new System.FormatException($"no order '{words[0]}'");
             }
-
-            output.WriteLine($"[frame {Time.frameCount}] {string.Join(" ", words)}{(result.Length > 0 ? " -> " + result : "")}");
         }
 
         public void Print()
@@ -140,12 +140,6 @@ namespace DotsCity.Player
             }
 
             return transform;
-        }
-
-        private static float3 Point(string value)
-        {
-            var parts = value.Split(',').Select(p => float.Parse(p, CultureInfo.InvariantCulture)).ToArray();
-            return new float3(parts[0], parts[1], parts[2]);
         }
     }
 }

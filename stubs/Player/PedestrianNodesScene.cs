@@ -17,6 +17,9 @@ namespace DotsCity.Player
 {
     public static class PedestrianNodesScene
     {
+        /// <summary>How many values each kind of node takes.</summary>
+        private static readonly Dictionary<string, int> ValueCounts = new Dictionary<string, int> { ["bench"] = 1, ["idle"] = 2, ["talk"] = 5, ["trigger"] = 1 };
+
         /// <summary>
         /// Reads one node a line: its kind, its position x,y,z and its values (see the README); blank lines and lines
         /// starting with '#' are skipped.
@@ -29,7 +32,13 @@ namespace DotsCity.Player
             while ((line = reader.ReadLine()) != null)
             {
                 var fields = line.Split((char[])null, System.StringSplitOptions.RemoveEmptyEntries);
-                if (fields.Length > 0 && !fields[0].StartsWith("#")) lines.Add(fields);
+                if (fields.Length > 0 && !fields[0].StartsWith("#")) lines.Add(PlayerOptions.ParseLine(line, () =>
+                {
+                    var count = ValueCounts[fields[0]];
+                    RoadScene.Point(fields[1]);
+                    var values = fields.Skip(2).Take(count).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                    return values.Length == count ? fields : throw new System.FormatException($"a {fields[0]} node needs {count} value{(count > 1 ? "s" : "")}");
+                }));
             }
 
             return lines;
@@ -75,7 +84,7 @@ namespace DotsCity.Player
 
             foreach (var fields in nodes)
             {
-                var position = Vector(fields[1]);
+                var position = (float3)RoadScene.Point(fields[1]);
                 var values = fields.Skip(2).Select(v => float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var value) ? value : 0).ToArray();
                 var node = entityManager.CreateEntity(typeof(LocalTransform), typeof(LocalToWorld), typeof(NodeConnectionDataElement));
                 entityManager.SetComponentData(node, LocalTransform.FromPositionRotation(position, quaternion.identity));
@@ -132,12 +141,6 @@ namespace DotsCity.Player
             entityManager.AddComponentData(node, new NodeCapacityComponent { MaxAvailableCount = -1 });
             entityManager.AddComponentData(node, new NodeLightSettingsComponent { LightEntity = Entity.Null, CrosswalkIndex = -1 });
             PedestrianNodeEntityUtils.AddConnection(entityManager, node, roadNode);
-        }
-
-        private static float3 Vector(string text)
-        {
-            var parts = text.Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-            return new float3(parts[0], parts[1], parts[2]);
         }
     }
 }

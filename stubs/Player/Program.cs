@@ -19,7 +19,18 @@ namespace DotsCity.Player
             }
 
             using var player = new CityPlayer(Console.Out);
-            player.Start(options);
+
+            try
+            {
+                player.Start(options);
+            }
+            catch (System.IO.InvalidDataException e)
+            {
+                // A malformed line of an input file is refused as a wrong option is.
+                Console.Error.WriteLine(e.Message);
+                return 2;
+            }
+
             if (options.NordeDex != null)
                 NordeDexStart.Start(options.NordeDex, Console.Out);
             player.Run(options.Frames, options.FrameTime);
@@ -163,6 +174,22 @@ namespace DotsCity.Player
             }
 
             return (options.Public && !options.Baked) || ((options.PedestrianNodes != null || options.PedestrianSkins != null) && options.Pedestrians == 0) || ((options.SaveRoads || options.Traffic > 0 || options.Pedestrians > 0 || options.Astar || options.Baked) && options.Roads == null) || (options.SaveRoads && options.Traffic > 0 && options.Pedestrians == 0) || (options.Baked && options.SaveRoads) ? null : options;
+        }
+
+        /// <summary>
+        /// Parses a line of an input file; a malformed one (a word that is not a number or a point x,y,z, a value missing,
+        /// an unknown kind) is refused with an InvalidDataException naming the line.
+        /// </summary>
+        public static T ParseLine<T>(string line, Func<T> parse)
+        {
+            try
+            {
+                return parse();
+            }
+            catch (Exception e) when (e is FormatException || e is OverflowException || e is IndexOutOfRangeException || e is ArgumentOutOfRangeException || e is System.Collections.Generic.KeyNotFoundException)
+            {
+                throw new System.IO.InvalidDataException($"malformed line '{line.Trim()}': {e.Message}", e);
+            }
         }
 
         private static bool TryParsePoint(string value, out Vector3 point)

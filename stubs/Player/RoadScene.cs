@@ -65,7 +65,7 @@ namespace DotsCity.Player
         {
             var paths = new List<RoadSceneUtils.RawPathData>();
             string line;
-            laneCount = 1;
+            var lanes = 1;
 
             while ((line = reader.ReadLine()) != null)
             {
@@ -76,36 +76,42 @@ namespace DotsCity.Player
                     continue;
                 }
 
-                if (parts[0] == "lanes" && parts.Length == 2)
+                PlayerOptions.ParseLine(line, () =>
                 {
-                    laneCount = int.Parse(parts[1], CultureInfo.InvariantCulture);
-                    continue;
-                }
+                    if (parts[0] == "lanes" && parts.Length == 2)
+                    {
+                        lanes = int.Parse(parts[1], CultureInfo.InvariantCulture);
+                        return true;
+                    }
 
-                if ((parts[0] == "parking" || parts[0] == "idle") && parts.Length == 2)
-                {
-                    var xyz = parts[1].Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-                    marks?.Add((parts[0] == "parking" ? TrafficNodeType.ParkingPoint : TrafficNodeType.IdlePoint, new Vector3(xyz[0], xyz[1], xyz[2])));
-                    continue;
-                }
+                    if ((parts[0] == "parking" || parts[0] == "idle") && parts.Length == 2)
+                    {
+                        marks?.Add((parts[0] == "parking" ? TrafficNodeType.ParkingPoint : TrafficNodeType.IdlePoint, Point(parts[1])));
+                        return true;
+                    }
 
-                var path = new RoadSceneUtils.RawPathData { SpeedLimit = float.Parse(parts[0], CultureInfo.InvariantCulture) };
+                    var path = new RoadSceneUtils.RawPathData { SpeedLimit = float.Parse(parts[0], CultureInfo.InvariantCulture) };
+                    path.Waypoints.AddRange(parts.Skip(1).Select(Point));
 
-                foreach (var point in parts.Skip(1))
-                {
-                    var xyz = point.Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-                    path.Waypoints.Add(new Vector3(xyz[0], xyz[1], xyz[2]));
-                }
+                    if (path.Waypoints.Count < 2)
+                    {
+                        throw new FormatException("a road needs a speed limit and at least two points");
+                    }
 
-                if (path.Waypoints.Count < 2)
-                {
-                    throw new FormatException($"A road needs a speed limit and at least two points: '{line}'");
-                }
-
-                paths.Add(path);
+                    paths.Add(path);
+                    return true;
+                });
             }
 
+            laneCount = lanes;
             return paths;
+        }
+
+        /// <summary>A point x,y,z of an input file.</summary>
+        public static Vector3 Point(string text)
+        {
+            var xyz = text.Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+            return xyz.Length == 3 ? new Vector3(xyz[0], xyz[1], xyz[2]) : throw new FormatException($"'{text}' is not a point x,y,z");
         }
 
         /// <summary>

@@ -36,6 +36,43 @@ namespace DotsCity.Tests.Traffic
             File.Delete(file);
         }
 
+        [Fact]
+        public void PlayersVehicleOrdersAllRunAndAMalformedLineOfAnyInputFileIsRefusedWithItsMessageAndExitCode2()
+        {
+            string File(string text)
+            {
+                var file = Path.GetTempFileName();
+                System.IO.File.WriteAllText(file, text);
+                return file;
+            }
+
+            var roads = File("0 -90,0,10 110,0,10\n16.7 10,0,-90 10,0,110\n");
+            var orders = File("0 spawn 1 -80,0,10 100,0,10\n0 spawn-to-base 2 10,0,-80 10,0,100\n0 early 3 -85,0,10 100,0,10\n20 show-path 1\n20 hide-path 1\n"
+                + "30 exit 3 -85,0,10 8.5\n30 reach -80,0,10 100,0,10\n40 move 1 10,0,100\n40 move-to-base 2 -80,0,10\n40 rights 1\n50 reset\n50 destroy 2\n");
+            var text = Run("--frames", "60", "--roads", roads, "--traffic", "2", "--vehicles", orders);
+            Assert.Contains("[frame 30] exit 3 -85,0,10 8.5 -> True", text);
+            Assert.Contains("[frame 50] destroy 2", text);
+
+            foreach (var (line, args) in new[]
+            {
+                ("parking 27,0", new[] { "--roads" }),
+                ("lanes two", new[] { "--baked", "--roads" }),
+                ("bench 2,0 2", new[] { "--roads", roads, "--pedestrians", "2", "--ped-nodes" }),
+                ("0 spawn 1 -80,0,10", new[] { "--roads", roads, "--traffic", "1", "--vehicles" }),
+            })
+            {
+                var error = new StringWriter();
+                var (stdout, stderr) = (System.Console.Out, System.Console.Error);
+                System.Console.SetOut(new StringWriter());
+                System.Console.SetError(error);
+                var code = DotsCity.Player.Program.Main(args.Append(File(line + "\n")).ToArray());
+                System.Console.SetOut(stdout);
+                System.Console.SetError(stderr);
+                Assert.Equal(2, code);
+                Assert.StartsWith($"malformed line '{line}'", error.ToString());
+            }
+        }
+
         /// <summary>What the Player prints for these options.</summary>
         public static string Run(params string[] args)
         {

@@ -239,11 +239,12 @@ namespace DotsCity.Player
             int entities = entityManager.CreateEntityQuery(new EntityQueryBuilder(Unity.Collections.Allocator.Temp).WithOptions(EntityQueryOptions.IncludePrefab)).CalculateEntityCount();
             output.WriteLine($"[frame {Time.frameCount}] t={Time.time:0.00}s entities={entities}");
 
+            // The game's vehicles (005) have no CulledEventTag: they are never culled.
             string Culling<T>()
             {
                 var all = entityManager.CreateEntityQuery(typeof(T), typeof(CullStateComponent)).ToEntityArray(Unity.Collections.Allocator.Temp).ToArray()
                     .Where(e => !entityManager.HasComponent<PooledEventTag>(e) || !entityManager.IsComponentEnabled<PooledEventTag>(e)).ToArray();
-                return $"{all.Count(e => entityManager.IsComponentEnabled<InViewOfCameraTag>(e))} in view, {all.Count(e => entityManager.IsComponentEnabled<CulledEventTag>(e))} culled";
+                return $"{all.Count(e => entityManager.IsComponentEnabled<InViewOfCameraTag>(e))} in view, {all.Count(e => entityManager.HasComponent<CulledEventTag>(e) && entityManager.IsComponentEnabled<CulledEventTag>(e))} culled";
             }
 
             // Lane nodes a car stands on (TrafficNodeCalculateOverlapSystem) are unavailable for spawning.

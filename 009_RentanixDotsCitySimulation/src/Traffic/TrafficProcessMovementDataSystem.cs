@@ -120,11 +120,12 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                     step = 0;
                 }
 
-                // A car its hull's physics drives (its velocity) may pass beside its waypoint: driving its way, it has reached it
-                // once its motion this step reaches the waypoint's line across that motion.
+                // A car its hull's physics drives (its velocity) may pass beside its waypoint: moving along its way, it has reached it
+                // once its motion this step reaches the line across the way at the waypoint.
                 var motion = VelocityLookup.TryGetComponent(entity, out var hullVelocity) ? hullVelocity.Value * DeltaTime : float3.zero;
-                var passed = !customDestination && math.dot(motion, math.rotate(transform.Rotation, math.forward()) * way) > 0
-                    && math.dot(path.DestinationWayPoint - position, motion) <= math.lengthsq(motion);
+                var wayToWaypoint = path.DestinationWayPoint - path.PreviousDestination;
+                var passed = !customDestination && math.dot(motion, wayToWaypoint) > 0
+                    && math.dot(position + motion - path.DestinationWayPoint, wayToWaypoint) >= 0;
 
                 while (step > 0)
                 {

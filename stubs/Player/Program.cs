@@ -192,7 +192,7 @@ namespace DotsCity.Player
             }
         }
 
-        private static bool TryParsePoint(string value, out Vector3 point)
+        public static bool TryParsePoint(string value, out Vector3 point)
         {
             var parts = value?.Split(',') ?? new string[0];
             var numbers = new float[3];

@@ -110,8 +110,7 @@ namespace DotsCity.Player
         /// <summary>A point x,y,z of an input file.</summary>
         public static Vector3 Point(string text)
         {
-            var xyz = text.Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-            return xyz.Length == 3 ? new Vector3(xyz[0], xyz[1], xyz[2]) : throw new FormatException($"'{text}' is not a point x,y,z");
+            return PlayerOptions.TryParsePoint(text, out var point) ? point : throw new FormatException($"'{text}' is not a point x,y,z");
         }
 
         /// <summary>

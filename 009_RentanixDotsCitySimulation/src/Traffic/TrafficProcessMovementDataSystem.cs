@@ -31,9 +31,19 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             state.RequireForUpdate<PathGraphSystem.Singleton>();
         }
 
-        [BurstCompile]
         public void OnUpdate(ref SystemState state)
         {
+            // The cars whose hull's physics drives them: TrafficHybridMonoSyncSystem gives them their hull's velocity.
+            var hullDriven = new NativeHashSet<Entity>(16, Allocator.Temp);
+
+            foreach (var (adapter, entity) in SystemAPI.Query<SystemAPI.ManagedAPI.UnityEngineComponent<CarEntityAdapter>>().WithEntityAccess())
+            {
+                if (adapter.Value.CurrentPhysicsState == PhysicsHybridEntityAdapter.PhysicsState.FullEnabled)
+                {
+                    hullDriven.Add(entity);
+                }
+            }
+
             new MovementJob
             {
                 Graph = SystemAPI.GetSingleton<PathGraphSystem.Singleton>(),
@@ -42,9 +52,12 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 CustomMovementLookup = SystemAPI.GetComponentLookup<TrafficCustomMovementTag>(true),
                 CustomDestinationLookup = SystemAPI.GetComponentLookup<TrafficCustomDestinationComponent>(true),
                 VelocityLookup = SystemAPI.GetComponentLookup<VelocityComponent>(true),
+                HullDriven = hullDriven,
                 HasRailConfig = SystemAPI.TryGetSingleton<TrafficRailConfigReference>(out var railConfig),
                 RailConfig = railConfig,
             }.Run();
+
+            hullDriven.Dispose();
         }
 
         /// <summary>Metres between the front and rear axles of a car.</summary>
@@ -62,6 +75,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             [ReadOnly] public ComponentLookup<TrafficCustomMovementTag> CustomMovementLookup;
             [ReadOnly] public ComponentLookup<TrafficCustomDestinationComponent> CustomDestinationLookup;
             [ReadOnly] public ComponentLookup<VelocityComponent> VelocityLookup;
+            [ReadOnly] public NativeHashSet<Entity> HullDriven;
             public bool HasRailConfig;
             public TrafficRailConfigReference RailConfig;
 
@@ -122,7 +136,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 
                 // A car its hull's physics drives (its velocity) may pass beside its waypoint: moving along its way, it has reached it
                 // once its motion this step reaches the line across the way at the waypoint.
-                var motion = VelocityLookup.TryGetComponent(entity, out var hullVelocity) ? hullVelocity.Value * DeltaTime : float3.zero;
+                var motion = HullDriven.Contains(entity) && VelocityLookup.TryGetComponent(entity, out var hullVelocity) ? hullVelocity.Value * DeltaTime : float3.zero;
                 var wayToWaypoint = path.DestinationWayPoint - path.PreviousDestination;
                 var passed = !customDestination && math.dot(motion, wayToWaypoint) > 0
                     && math.dot(position + motion - path.DestinationWayPoint, wayToWaypoint) >= 0;

@@ -114,15 +114,32 @@ namespace DotsCity.Tests.DormeLin
             Assert.False(game.Manager.TryActivateEarlySpawn(3, new Vector3(-60, 0, 8), Quaternion.identity, 5));
         }
 
+        /// <summary>What the Player prints for these roads and vehicle orders, with that many cars of the traffic.</summary>
+        private static string PlayerRun(string roads, string orders, int frames, int cars)
+        {
+            var (roadsFile, ordersFile) = (System.IO.Path.GetTempFileName(), System.IO.Path.GetTempFileName());
+            System.IO.File.WriteAllText(roadsFile, roads);
+            System.IO.File.WriteAllText(ordersFile, orders);
+            return Traffic.PlayerTrafficTests.Run("--frames", frames.ToString(), "--roads", roadsFile, "--traffic", cars.ToString(), "--vehicles", ordersFile);
+        }
+
+        [Fact]
+        public void PlayersVehicleHandedOverAtItsExitDrivesThroughTheCrossroadsToItsDestination()
+        {
+            // The hand-over gives the car a velocity towards its first waypoint that nothing but its hull's physics would change.
+            var text = PlayerRun("0 -70,0,15 110,0,15\n0 20,0,-60 20,0,100\n0 -40,0,-70 -40,0,50 50,0,80\n",
+                "5 early 3 -68,0,13 20,0,90\n120 exit 3 -65,0,13 8\n", 1800, 3);
+
+            Assert.Contains("[frame 120] exit 3 -65,0,13 8 -> True", text);
+            Assert.Contains("vehicle 3 reached its destination", text);
+        }
+
         [Fact]
         public void PlayersMoveAndResetOfAVehicleWaitingNearItsSpawnPointRerouteItFromWhereItStands()
         {
-            var roads = System.IO.Path.GetTempFileName();
-            var orders = System.IO.Path.GetTempFileName();
-            System.IO.File.WriteAllText(roads, "0 -20,0,15 100,0,15\n0 20,0,-50 20,0,90\n");
             // Vehicle 1 waits behind vehicle 3 at the red light, 8.5 m from its spawn point, more than 5 s after the spawns.
-            System.IO.File.WriteAllText(orders, "0 spawn 3 7,0,15 100,0,15\n0 spawn 1 -3.5,0,15 100,0,15\n420 reset\n480 move 1 100,0,15\n");
-            var text = Traffic.PlayerTrafficTests.Run("--frames", "1200", "--roads", roads, "--traffic", "1", "--vehicles", orders);
+            var text = PlayerRun("0 -20,0,15 100,0,15\n0 20,0,-50 20,0,90\n",
+                "0 spawn 3 7,0,15 100,0,15\n0 spawn 1 -3.5,0,15 100,0,15\n420 reset\n480 move 1 100,0,15\n", 1200, 1);
             var places = System.Text.RegularExpressions.Regex.Matches(text, @"vehicle 1: at \(([-\d.]+), [-\d.]+, ([-\d.]+)\)")
                 .Select(m => new Vector2(float.Parse(m.Groups[1].Value), float.Parse(m.Groups[2].Value))).ToArray();
 

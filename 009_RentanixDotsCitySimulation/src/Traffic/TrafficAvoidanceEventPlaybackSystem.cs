@@ -111,7 +111,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                                 break;
                             }
 
-                            // A car leaving its custom point before it got there drives on from its lane.
+                            // A car leaving its custom point before it got there drives on from where it stands along its lane,
+                            // to the route node ahead of its closest point and on through the rest.
                             if (!entityManager.GetComponentData<TrafficCustomDestinationComponent>(entity).Passed)
                             {
                                 var graph = SystemAPI.GetSingleton<PathGraphSystem.Singleton>();
@@ -120,8 +121,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                                 var closestPoint = graph.GetClosestPoint(path.CurrentGlobalPathIndex, position, out var nodeIndex);
                                 var node = graph.GetPathNodeData(path.CurrentGlobalPathIndex, nodeIndex);
                                 path.PathDirection = node.ForwardNodeDirectionType;
-                                path.LocalPathNodeIndex = math.clamp(nodeIndex + 1, 0, graph.GetRouteNodes(path.CurrentGlobalPathIndex).Length - 1);
-                                path.DestinationWayPoint = closestPoint;
+                                path.LocalPathNodeIndex = nodeIndex;
+                                path.PreviousDestination = closestPoint;
+                                path.DestinationWayPoint = graph.GetClosestPoint(path.CurrentGlobalPathIndex, nodeIndex);
                                 entityManager.SetComponentData(entity, path);
                             }
 

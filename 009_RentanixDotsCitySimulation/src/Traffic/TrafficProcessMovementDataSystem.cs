@@ -137,6 +137,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 // A car its hull's physics drives (its velocity) may pass beside its waypoint: moving along its way, it has reached it
                 // once its motion this step reaches the line across the way at the waypoint.
                 var motion = HullDriven.Contains(entity) && VelocityLookup.TryGetComponent(entity, out var hullVelocity) ? hullVelocity.Value * DeltaTime : float3.zero;
+                // A hull's speed has no sign: its car moves backward while its motion is against its heading.
+                var movementDirection = math.sign(HullDriven.Contains(entity) ? math.dot(motion, math.rotate(transform.Rotation, math.forward())) : speed.Value);
                 var wayToWaypoint = path.DestinationWayPoint - path.PreviousDestination;
                 var passed = !customDestination && math.dot(motion, wayToWaypoint) > 0
                     && math.dot(position + motion - path.DestinationWayPoint, wayToWaypoint) >= 0;
@@ -181,10 +183,10 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 if (!rail && math.lengthsq(direction) > 0)
                 {
                     // The steering angle that turns the heading this much over the step's distance,
-                    // for a car SteeringWheelBase long, within the car's maximum when it has one.
+                    // for a car SteeringWheelBase long, within the car's maximum when it has one; moving backward, the other way.
                     var heading = math.rotate(transform.Rotation, math.forward());
                     var turn = math.atan2(heading.z * direction.x - heading.x * direction.z, heading.x * direction.x + heading.z * direction.z);
-                    movement.SteeringAngle = math.atan(SteeringWheelBase * turn / math.length(direction));
+                    movement.SteeringAngle = math.atan(SteeringWheelBase * turn / math.length(direction)) * (movementDirection < 0 ? -1 : 1);
 
                     if (settings.MaxSteerAngle > 0)
                     {
@@ -197,7 +199,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 }
 
                 transform.Position = position;
-                movement.CurrentMovementDirection = math.sign(speed.Value);
+                movement.CurrentMovementDirection = movementDirection;
 
                 // The custom destination system measures the distances of a car driving to its point.
                 if (customDestination)

@@ -73,12 +73,15 @@ namespace UnityEngine
             }
 
             float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
-            foreach (var axis in axes)
+            foreach (var edge in axes)
             {
-                if (axis.sqrMagnitude < 1e-12f)
+                if (edge.sqrMagnitude < 1e-12f)
                 {
                     continue;
                 }
+
+                // Unit axes, so that a box moving along a face (a level cast just over the ground) counts as parallel to it.
+                var axis = edge.normalized;
 
                 float reach = 0f, gap = Vector3.Dot(offset, axis), speed = Vector3.Dot(direction, axis);
                 for (int k = 0; k < 3; k++)

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DotsCity.Player;
 using DotsCity.Tests.Road;
+using Rentanix.DotsCity.Core;
 using Rentanix.DotsCity.Simulation.Car;
 using Rentanix.DotsCity.Simulation.Traffic;
 using Rentanix.DotsCity.Simulation.Traffic.Authoring;
@@ -104,6 +105,33 @@ namespace DotsCity.Tests.LaneChange
             traffic.City.Frames(300);
 
             Assert.All(new[] { (a, pathA), (b, pathB) }, car => Assert.NotEqual(car.Item2, traffic.Get<TrafficPathComponent>(car.Item1).CurrentGlobalPathIndex));
+        }
+
+        [Fact]
+        public void ACarWhoseBackOffEndsBeforeItsPointDrivesOnToTheEndOfItsPath()
+        {
+            using var traffic = Crossing(3, 3, out var a, out var pathA, out var b, out var pathB);
+            var manager = traffic.City.EntityManager;
+            traffic.City.Frames(2);
+
+            for (int i = 0; i < 600 && !manager.HasComponent<TrafficCustomDestinationComponent>(a) && !manager.HasComponent<TrafficCustomDestinationComponent>(b); i++)
+            {
+                traffic.City.Frames(1);
+            }
+
+            // The other car goes back to the pool, so the back-off ends before its point.
+            var (backer, path, other) = manager.HasComponent<TrafficCustomDestinationComponent>(a) ? (a, pathA, b) : (b, pathB, a);
+            manager.SetComponentEnabled<PooledEventTag>(other, true);
+            var last = traffic.Get<LocalTransform>(backer).Position;
+
+            for (int i = 0; i < 600 && traffic.Get<TrafficPathComponent>(backer).CurrentGlobalPathIndex == path; i++)
+            {
+                last = traffic.Get<LocalTransform>(backer).Position;
+                traffic.City.Frames(1);
+            }
+
+            Assert.False(manager.HasComponent<TrafficCustomDestinationComponent>(backer));
+            Assert.True(math.distance(last, traffic.Graph.GetEndPosition(path)) < 1.5f, $"left its path at {last}");
         }
 
         [Fact]

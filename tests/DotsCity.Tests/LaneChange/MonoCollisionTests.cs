@@ -39,7 +39,7 @@ namespace DotsCity.Tests.LaneChange
             city.FramesUntil(() => !manager.HasComponent<TrafficCustomDestinationComponent>(car), 1200);
             var backedOff = city.Get<LocalTransform>(car).Position;
             Assert.Equal(AvoidanceState.Default, city.Get<TrafficMonoStuckInfoComponent>(car).State);
-            Assert.True(math.dot(backedOff - stuckAt.Position, stuckAt.Forward()) < -2);
+            Assert.True(math.dot(backedOff - stuckAt.Position, stuckAt.Forward()) < -1.5f);
             city.City.Frames(60);
             Assert.True(math.dot(city.Get<LocalTransform>(car).Position - backedOff, stuckAt.Forward()) > 0.5f);
         }

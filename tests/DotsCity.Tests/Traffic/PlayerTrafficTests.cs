@@ -26,13 +26,21 @@ namespace DotsCity.Tests.Traffic
         {
             var file = Path.GetTempFileName();
             File.WriteAllText(file, "0 -90,0,10 110,0,10\n16.7 10,0,-90 10,0,110\n");
-            var text = Run("--frames", "1800", "--roads", file, "--traffic", "8", "--hull-physics");
-            var places = Regex.Matches(text, @"car (\d+) on path \d+ at \(([-\d.]+), [-\d.]+, ([-\d.]+)\)")
-                .Select(m => (car: m.Groups[1].Value, x: float.Parse(m.Groups[2].Value) - 10, z: float.Parse(m.Groups[3].Value) - 10)).ToArray();
-            Assert.All(places, p => Assert.True(System.Math.Abs(p.x) < 3.5f || System.Math.Abs(p.z) < 3.5f, $"car {p.car} off the road at {p.x + 10}, {p.z + 10}"));
-            Assert.Contains(places.GroupBy(p => p.car), car => car.Any(p => System.Math.Abs(p.x) > 10) && car.Any(p => System.Math.Abs(p.z) > 10));
-            Assert.Contains(" behind car ", text);
-            Assert.DoesNotContain("cast hits a collider", text);
+
+            // Pinned generators: a hull rolling backward at a back-off's end (52), a hull reversing to its back-off point (93),
+            // a car stopped at its light turned off its way, its cast level just over the ground (71).
+            foreach (var seed in new[] { 52, 93, 71 })
+            {
+                UnityEngine.Random.InitState(seed);
+                var text = Run("--frames", "1800", "--roads", file, "--traffic", "8", "--hull-physics");
+                var places = Regex.Matches(text, @"car (\d+) on path \d+ at \(([-\d.]+), [-\d.]+, ([-\d.]+)\)")
+                    .Select(m => (car: m.Groups[1].Value, x: float.Parse(m.Groups[2].Value) - 10, z: float.Parse(m.Groups[3].Value) - 10)).ToArray();
+                Assert.All(places, p => Assert.True(System.Math.Abs(p.x) < 3.5f || System.Math.Abs(p.z) < 3.5f, $"seed {seed}: car {p.car} off the road at {p.x + 10}, {p.z + 10}"));
+                Assert.Contains(places.GroupBy(p => p.car), car => car.Any(p => System.Math.Abs(p.x) > 10) && car.Any(p => System.Math.Abs(p.z) > 10));
+                Assert.Contains(" behind car ", text);
+                Assert.DoesNotContain("cast hits a collider", text);
+            }
+
             File.Delete(file);
         }
 

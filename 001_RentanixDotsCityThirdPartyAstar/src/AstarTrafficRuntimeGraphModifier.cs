@@ -162,7 +162,7 @@ namespace Rentanix.DotsCity.ThirdParty.Astar
                                 // node are cut.
                                 if (path.ConnectedTrafficNode == sourceNode)
                                 {
-                                    var nodeA = sceneTrafficNodeBindingRight[sourceNode][path.ConnectedLaneIndex];
+                                    var nodeA = sceneTrafficNodeBindingRight[sourceNode][path.SourceLaneIndex];
                                     var nodeB = sceneTrafficNodeBindingLeft[sourceNode][path.ConnectedLaneIndex];
                                     CustomEntityNode.Disconnect(nodeA, nodeB);
                                 }

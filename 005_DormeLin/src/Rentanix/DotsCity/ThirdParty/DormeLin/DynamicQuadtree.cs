@@ -176,8 +176,8 @@ namespace Rentanix.DotsCity.ThirdParty.DormeLin
         /// </summary>
         public bool Remove(Vector2 point, T dataObject)
         {
-            // If this node doesn't even contain the point, we can stop early.
-            if (!_bounds.Contains(point))
+            // If this node doesn't contain the point and holds no entries of its own, we can stop early.
+            if (!_bounds.Contains(point) && _points.Count == 0)
             {
                 return false;
             }

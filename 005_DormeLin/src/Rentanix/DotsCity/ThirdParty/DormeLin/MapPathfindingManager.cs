@@ -244,8 +244,8 @@ namespace Rentanix.DotsCity.ThirdParty.DormeLin {
 
             spawnParams.customInitIndex = vehicleId;
 
-            // The context must exist before Spawn, because OnSpawn drops callbacks whose ID has no
-            // context.
+            // The context must exist before Spawn, because OnSpawn returns the entity of an ID
+            // with no context to the pool.
             _spawnContext.Add(vehicleId, (straightPath.StartNodeEntity, bestPath.EndNodeEntity, bestPath.Position, straightPath.Position, vehicleTransform, boundsCenter, boundsSize, straightPath));
             _trafficSpawnerSystem.Spawn(spawnParams, true);
             return true;
@@ -956,11 +956,14 @@ namespace Rentanix.DotsCity.ThirdParty.DormeLin {
             _earlySpawnHandoverData.Remove(vehicleId);
             _pendingEarlySpawnActivations.Remove(vehicleId);
             _immediateArrivalIds.Remove(vehicleId);
+            _spawnContext.Remove(vehicleId);
             // The pending early-spawn state is cleared before the lookup, so a vehicle destroyed
             // before OnSpawn leaves no handover behind.
             if (!_spawnedVehicles.TryGetValue(vehicleId, out var entity)) return;
             _earlySpawnPathReady.Remove(entity);
             _earlySpawnActivateOnPath.Remove(entity);
+            _disabledCollisionPermanently.Remove(entity);
+            _boundsComponents.Remove(entity);
             HidePath(entity);
             // The entity is removed from tracking at once. Its pooling happens later through the
             // command buffer.
@@ -1669,6 +1672,14 @@ namespace Rentanix.DotsCity.ThirdParty.DormeLin {
                     OnDestinationNearlyReached?.Invoke(vehicleId);
                     OnDestinationReached?.Invoke(vehicleId);
                 }
+            }
+            else if (_entityManager.Exists(entity)) {
+                // The vehicle was destroyed before its spawn finished: its entity goes back to the pool.
+                _entityManager.RemoveComponent<TrafficTag>(entity);
+                _entityManager.RemoveComponent<HasDriverTag>(entity);
+                _entityManager.AddComponent<CulledEventTag>(entity);
+                _entityManager.AddComponent<PooledEventTag>(entity);
+                _entityManager.SetComponentEnabled<PooledEventTag>(entity, true);
             }
         }
 

@@ -55,7 +55,7 @@ namespace Rentanix.DotsCity.ThirdParty.DormeLin.Traffic.System
             state.RequireForUpdate<DriverBehaviourState>();
         }
 
-        [BurstCompile]
+        // Not Burst-compiled: the seed comes from the managed UnityEngine.Random.
         public void OnUpdate(ref SystemState state)
         {
             var ECB = new EntityCommandBuffer(Allocator.TempJob);

@@ -8,7 +8,7 @@ using Unity.Transforms;
 namespace Rentanix.DotsCity.ThirdParty.DormeLin.Traffic.System
 {
     [UpdateInGroup(typeof(SimulationSystemGroup))]
-    public class DriverBehaviourStatsSystem : SystemBase
+    public partial class DriverBehaviourStatsSystem : SystemBase
     {
         [UnityEngine.Scripting.Preserve]
         protected override void OnCreate()

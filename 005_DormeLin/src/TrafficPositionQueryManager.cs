@@ -95,6 +95,9 @@ public class TrafficPositionQueryManager
     // from OnEnter. Flushed at a safe point in the system.
     readonly List<(ZoneWatcher Watcher, Entity Entity)> _pendingEnterCallbacks = new();
 
+    // Entities found inside the watcher currently being scanned; reused across watchers.
+    readonly HashSet<Entity> _seenInside = new();
+
     public void UpdateEntity(Entity entity, float3 pos)
     {
         int2 newCell = PositionToCell(pos);
@@ -153,6 +156,7 @@ public class TrafficPositionQueryManager
         for (int w = 0; w < _zoneWatchers.Count; w++)
         {
             var watcher = _zoneWatchers[w];
+            _seenInside.Clear();
 
             int2 zoneCell = PositionToCell(watcher.Position);
             // Example: radius 15 gives cellRange 2, a 5x5 block of cells centred on the zone's
@@ -180,6 +184,9 @@ public class TrafficPositionQueryManager
                             // distance, so height counts.
                             bool inside = math.distancesq(pos, watcher.Position) <= watcher.RadiusSqr;
 
+                            if (inside)
+                                _seenInside.Add(e);
+
                             // OnEnter is queued only on the transition into the zone; leaving
                             // drops the entity from Inside so a later re-entry fires again.
                             if (inside && !watcher.Inside.Contains(e))
@@ -196,6 +203,9 @@ public class TrafficPositionQueryManager
                     }
                 }
             }
+
+            // Entities no longer found inside this tick (moved away or despawned) leave the zone.
+            watcher.Inside.IntersectWith(_seenInside);
         }
     }
 

@@ -62,7 +62,12 @@ namespace Rentanix.DotsCity.RuntimeRoad.Custom
 
         public bool RemoveCustomConnection(PedestrianNodeData other)
         {
-            return RemoveCustomConnectionInternal(other);
+            var removed = RemoveCustomConnectionInternal(other);
+
+            if (removed)
+                other.RemoveCustomConnectionInternal(this);
+
+            return removed;
         }
 
         /// <summary>

@@ -146,6 +146,10 @@ namespace Rentanix.DotsCity.RuntimeRoad
         private readonly Dictionary<long, Vector3> _interPositions = new(1024);
         private readonly HashSet<ulong> _processedPairs = new(8192);
 
+        private readonly object _removeLock = new object();
+        private bool _generating;
+        private readonly List<RuntimeSegmentCustom> _pendingRemoved = new(256);
+
         private List<int> neighborCells = new(9);
 
         private Stack<PathData> pathPool;
@@ -308,8 +312,20 @@ namespace Rentanix.DotsCity.RuntimeRoad
             // hands the segments to the road manager on the main thread.
             _ = Task.Run(() =>
             {
-                resultSegments = CreateRoadsInternal(paths);
-                complete = true;
+                try
+                {
+                    resultSegments = CreateRoadsInternal(paths);
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                    Clear();
+                    resultSegments = new List<RuntimeSegmentCustom>();
+                }
+                finally
+                {
+                    complete = true;
+                }
             });
 
             StartCoroutine(WaitForSegmentDataGeneration(onResult, addSegmentPerIteration));
@@ -347,6 +363,11 @@ namespace Rentanix.DotsCity.RuntimeRoad
         {
             List<RuntimeSegmentCustom> resultList = new List<RuntimeSegmentCustom>(paths.Count * 2);
             intersectionPointDistanceSq = intersectionPointMergeDistance * intersectionPointMergeDistance;
+
+            lock (_removeLock)
+            {
+                _generating = true;
+            }
 
             var commonSettings = new RoadSceneUtils.BaseSettings
             {
@@ -1002,6 +1023,7 @@ namespace Rentanix.DotsCity.RuntimeRoad
             _interHeads.Clear();
             _interEntries.Clear();
             _interPositions.Clear();
+            _processedPairs.Clear();
 
             splines.Clear();
 
@@ -1027,6 +1049,17 @@ namespace Rentanix.DotsCity.RuntimeRoad
             }
 
             ClearSpatialHash();
+
+            lock (_removeLock)
+            {
+                for (int i = 0; i < _pendingRemoved.Count; i++)
+                {
+                    ClearSegment(_pendingRemoved[i]);
+                }
+
+                _pendingRemoved.Clear();
+                _generating = false;
+            }
         }
 
         private void ClearSpatialHash()
@@ -1437,10 +1470,19 @@ namespace Rentanix.DotsCity.RuntimeRoad
 
         private void RuntimeRoadManagerCustom_OnRemoved(List<RuntimeSegmentCustom> removeList)
         {
-            for (int i = 0; i < removeList.Count; i++)
+            lock (_removeLock)
             {
-                var removeData = removeList[i];
-                ClearSegment(removeData);
+                if (_generating)
+                {
+                    _pendingRemoved.AddRange(removeList);
+                    return;
+                }
+
+                for (int i = 0; i < removeList.Count; i++)
+                {
+                    var removeData = removeList[i];
+                    ClearSegment(removeData);
+                }
             }
         }
     }

@@ -157,8 +157,9 @@ namespace Rentanix.DotsCity.RuntimeRoad
                 RegisterPathHashMap = true;
             }
 
-            // WarmupComplete is still true from the first pass unless the override clears it, in
-            // which case this wait resumes at once.
+            // WarmupComplete is cleared before the second pass so this wait resumes only once
+            // the second warmup has finished.
+            WarmupComplete = false;
             Warmup();
 
             yield return new WaitWhile(() => !WarmupComplete);

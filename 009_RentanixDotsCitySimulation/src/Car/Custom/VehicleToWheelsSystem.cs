@@ -43,7 +43,7 @@ namespace Rentanix.DotsCity.Simulation.Car.Custom
         {
             [ReadOnly] public ComponentLookup<WheelOrigin> WheelOriginLookup;
             [ReadOnly] public ComponentLookup<WheelControllable> WheelControllableLookup;
-            public ComponentLookup<WheelInput> WheelInputLookup;
+            [NativeDisableParallelForRestriction] public ComponentLookup<WheelInput> WheelInputLookup;
 
             private void Execute(in DynamicBuffer<VehicleWheel> wheels,
                 in LocalTransform transform,

@@ -86,7 +86,7 @@ namespace Rentanix.DotsCity.Simulation.Level.Props.Authoring
             var generalSettings = SystemAPI.GetSingleton<GeneralCoreSettingsDataReference>();
             var commonSettings = SystemAPI.GetSingleton<Config.CommonGeneralSettingsReference>();
 
-            foreach (var (levelPropsData, entity) in SystemAPI.Query<PropsBakingData>().WithEntityAccess())
+            foreach (var (levelPropsData, entity) in SystemAPI.Query<PropsBakingData>().WithOptions(EntityQueryOptions.IncludePrefab).WithEntityAccess())
             {
                 if (commonSettings.Config.Value.PropsDamageSupport)
                 {

@@ -42,7 +42,7 @@ namespace Rentanix.DotsCity.Simulation.Level.Props
             var commandBuffer = SystemAPI.GetSingleton<BeginSimulationEntityCommandBufferSystem.Singleton>();
             var cmdBuilder = commandBuffer.CreateCommandBuffer(state.WorldUnmanaged);
 
-            new RevertPhysicsJob
+            state.Dependency = new RevertPhysicsJob
             {
                 CommandBuffer = cmdBuilder,
                 VelocityLookup = SystemAPI.GetComponentLookup<VelocityComponent>(true),

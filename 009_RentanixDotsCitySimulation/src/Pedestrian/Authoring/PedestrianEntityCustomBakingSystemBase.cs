@@ -5,7 +5,7 @@ using UnityEngine.Scripting;
 namespace Rentanix.DotsCity.Simulation.Pedestrian.Authoring
 {
     [UpdateInGroup(typeof(BakingSystemGroup))]
-    public abstract class PedestrianEntityCustomBakingSystemBase : SystemBase
+    public abstract partial class PedestrianEntityCustomBakingSystemBase : SystemBase
     {
         private EntityQuery npcBakingQuery;
 

@@ -174,6 +174,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                             {
                                 // Holds the forward-line intersection point, or zero when the
                                 // short line missed the car body.
+                                hasCollision = true;
+                                collisionComponent.CollidablePosition = obstaclePosition;
                                 collisionComponent.Position = pos;
                                 collisionComponent.Force = obstacleNormalized;
                                 collisionComponent.LastDamageDealerID = (int)car.FactionType;

@@ -12,7 +12,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
     [DisableAutoCreation]
     [DisableAutoTypeRegistration]
     [UpdateInGroup(typeof(MainThreadEventGroup))]
-    public class LoadHybridSkinSystem : BeginSimulationSystemBase
+    public partial class LoadHybridSkinSystem : BeginSimulationSystemBase
     {
         private const float LoadSkinFrequency = .4f;
         private List<PedestrianEntityRef> entities = new List<PedestrianEntityRef>(100);

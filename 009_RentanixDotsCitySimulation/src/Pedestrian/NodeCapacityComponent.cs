@@ -31,7 +31,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 return this;
             }
 
-            var next = new NodeCapacityComponent() {MaxAvailableCount = MaxAvailableCount};
+            var next = new NodeCapacityComponent() {MaxAvailableCount = MaxAvailableCount, IgnoreCapacityForDst = IgnoreCapacityForDst};
 
             next.CurrentCount = math.clamp(--CurrentCount, 0, MaxAvailableCount);
             return next;

@@ -40,7 +40,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             {
                 var pathAgentComponent = agentValue;
 
-                if (updateLookup.IsComponentEnabled(entity))
+                if (updateLookup.HasComponent(entity) && updateLookup.IsComponentEnabled(entity))
                 {
                     RaiseEvent(entity, pathAgentComponent.Status);
                     // Disabling the flag after raising the event reports each status change once.

@@ -84,7 +84,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
 
                     if (spawnArea.AreaType == PedestrianAreaShapeType.Circle)
                     {
-                        point = localTransform.Position + (randomGen.NextFloat3(0, new float3(1, 1, 1)) * spawnArea.AreaSize).Flat();
+                        var circleOffset = randomGen.NextFloat2Direction() * math.sqrt(randomGen.NextFloat()) * spawnArea.AreaSize;
+                        point = localTransform.Position + new float3(circleOffset.x, 0, circleOffset.y);
                     }
                     else
                     {

@@ -37,6 +37,13 @@ namespace Unity.Mathematics
             return new float3(x, y, NextFloat()) * (max - min) + min;
         }
 
+        /// <summary>A unit vector at a uniform angle.</summary>
+        public float2 NextFloat2Direction()
+        {
+            math.sincos(NextFloat(0f, 2f * math.PI), out float s, out float c);
+            return new float2(c, s);
+        }
+
         /// <summary>Uniform in [min, max).</summary>
         public double NextDouble(double min, double max)
         {

@@ -18,5 +18,7 @@ namespace Unity.Mathematics
         public static implicit operator float2(UnityEngine.Vector2 v) => new float2(v.x, v.y);
 
         public static float2 operator -(float2 a, float2 b) => new float2(a.x - b.x, a.y - b.y);
+
+        public static float2 operator *(float2 a, float b) => new float2(a.x * b, a.y * b);
     }
 }

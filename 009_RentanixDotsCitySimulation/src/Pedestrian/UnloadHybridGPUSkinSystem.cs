@@ -34,10 +34,10 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
 
             updateQuery = queryBuilder.Build(this);
 
-            // Also needs the animator data singleton; the crowd skin singleton read in the update
-            // is not required here.
+            // Also needs the animator data singleton and the crowd skin singleton read in the update.
             RequireForUpdate(updateQuery);
             RequireForUpdate<AnimatorDataProviderSystem.Singleton>();
+            RequireForUpdate<CrowdSkinProviderSystem.Singleton>();
         }
 
         [UnityEngine.Scripting.Preserve]

@@ -55,7 +55,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 // unloaded twice.
                 ecb.SetComponentEnabled<HasSkinTag>(entity, false);
                 ecb.SetComponentEnabled<CopyTransformToGameObject>(entity, false);
-                ecb.SetSharedComponent(entity, new WorldEntitySharedType(EntityWorldType.None));
+                ecb.SetSharedComponent(entity, new WorldEntitySharedType(EntityWorldType.PureEntity));
             }
         }
     }

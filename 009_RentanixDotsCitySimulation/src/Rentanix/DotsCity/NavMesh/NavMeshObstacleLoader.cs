@@ -15,8 +15,8 @@ namespace Rentanix.DotsCity.NavMesh
     public partial class NavMeshObstacleLoader : EndInitSystemBase
     {
         /// <summary>
-        /// Obstacle entities with their NavMeshObstacle transforms, collected in the query loops
-        /// and attached once the loops finish; emptied every update.
+        /// Vehicle entities with their NavMeshObstacle transforms, collected in the query loops;
+        /// the obstacle entities are created and attached once the loops finish; emptied every update.
         /// </summary>
         private List<(Entity, UnityEngine.Transform)> entities = new List<(Entity, UnityEngine.Transform)>();
 
@@ -95,10 +95,27 @@ namespace Rentanix.DotsCity.NavMesh
                 }
             }
 
-            // The managed transform is added after both loops rather than inside them.
+            // The obstacle entity is instantiated and the managed transform is added after both loops rather than inside them.
             for (int i = 0; i < entities.Count; i++)
             {
-                EntityManager.AddComponentObject(entities[i].Item1, entities[i].Item2);
+                var vehicleEntity = entities[i].Item1;
+                var entityObstacle = EntityManager.Instantiate(prefabEntity);
+                var vehicleTransform = EntityManager.GetComponentData<LocalTransform>(vehicleEntity);
+
+                var obstacleData = EntityManager.GetComponentData<NavMeshObstacleData>(vehicleEntity);
+                obstacleData.ObstacleEntity = entityObstacle;
+                EntityManager.SetComponentData(vehicleEntity, obstacleData);
+
+                commandBuffer.SetComponent(entityObstacle, LocalTransform.FromPositionRotation(vehicleTransform.Position, vehicleTransform.Rotation));
+
+                // Links the obstacle back to the vehicle it was built for.
+                commandBuffer.SetComponent(entityObstacle, new EntityTrackerComponent
+                {
+                    LinkedEntity = vehicleEntity,
+                    TrackOnlyInView = navMeshLoaderConfigReference.Config.Value.LoadOnlyInView
+                });
+
+                EntityManager.AddComponentObject(entityObstacle, entities[i].Item2);
             }
 
             entities.Clear();
@@ -147,22 +164,9 @@ namespace Rentanix.DotsCity.NavMesh
             navMeshObstacle.carvingTimeToStationary = navMeshObstacleData.TimeToStationary;
             navMeshObstacle.carveOnlyStationary = navMeshObstacleData.CarveOnlyStationary;
 
-            // Instantiated directly rather than through the buffer, so the real entity can be
-            // stored in ObstacleEntity and in the list.
-            var entityObstacle = EntityManager.Instantiate(prefabEntity);
-            
-            navMeshObstacleData.ObstacleEntity = entityObstacle;
-
-            commandBuffer.SetComponent(entityObstacle, LocalTransform.FromPositionRotation(transform.Position, transform.Rotation));
-
-            // Links the obstacle back to the vehicle it was built for.
-            commandBuffer.SetComponent(entityObstacle, new EntityTrackerComponent
-            {
-                LinkedEntity = entity,
-                TrackOnlyInView = navMeshLoaderConfig.Config.Value.LoadOnlyInView
-            });
-
-            entities.Add((entityObstacle, navMeshObstacle.transform));
+            // The obstacle entity is instantiated after the query loops, so the real entity can be
+            // stored in ObstacleEntity.
+            entities.Add((entity, navMeshObstacle.transform));
 
             // Disabling the tag removes the vehicle from both queries until the tag is enabled
             // again.

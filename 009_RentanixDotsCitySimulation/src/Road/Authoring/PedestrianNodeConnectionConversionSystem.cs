@@ -221,11 +221,17 @@ namespace Rentanix.DotsCity.Simulation.Road.Authoring
             }
             else if (pedestrianNodeBakingData.TrafficNodeScopeEntity != Entity.Null)
             {
+                if (otherMergeData.TrafficNodeScopeEntity == Entity.Null)
+                {
+                    return nodeEntity;
+                }
+
                 var firstData = EntityManager.GetComponentData<TrafficNodeScopeBakingData>(pedestrianNodeBakingData.TrafficNodeScopeEntity);
                 var secondData = EntityManager.GetComponentData<TrafficNodeScopeBakingData>(otherMergeData.TrafficNodeScopeEntity);
 
-                // On equal indices the partner is kept.
-                if (pedestrianNodeBakingData.TrafficNodeScopeEntity.Index >= otherMergeData.TrafficNodeScopeEntity.Index)
+                // On equal indices the node with the lower entity index is kept.
+                if (pedestrianNodeBakingData.TrafficNodeScopeEntity.Index > otherMergeData.TrafficNodeScopeEntity.Index ||
+                    (pedestrianNodeBakingData.TrafficNodeScopeEntity.Index == otherMergeData.TrafficNodeScopeEntity.Index && nodeEntity.Index > mergeData.MergeEntity.Index))
                 {
                     return mergeData.MergeEntity;
                 }

@@ -47,6 +47,7 @@ namespace Rentanix.DotsCity.Simulation.Road.Authoring
                     if (!EntityManager.HasComponent<TrafficNodeScopeBakingData>(trafficPublicRouteNodeTempData.TrafficNodeScopeEntity))
                     {
                         Debug.Log($"{nameof(TrafficPublicRouteConversionSystem)}. Converted path PathInstanceId {trafficPublicRouteNodeTempData.PathInstanceId} entity {trafficPublicRouteNodeTempData.TrafficNodeScopeEntity.Index} doesn't have TrafficNodeScope component{TrafficObjectFinderMessage.GetMessage()}");
+                        continue;
                     }
 
                     var trafficNodeConversionData = EntityManager.GetComponentData<TrafficNodeScopeBakingData>(trafficPublicRouteNodeTempData.TrafficNodeScopeEntity);

@@ -110,7 +110,7 @@ namespace Rentanix.DotsCity.Simulation.Road
                     var distance = math.distance(p1, p2);
                     totalDistance += distance;
 
-                    var originPos = p1;
+                    var originPos = p1 - (totalDistance - distance) * direction;
 
                     // The leftover distance carries across segments, so a point is emitted each
                     // time the accumulated length reaches Offset. For example, with Offset 5 and
@@ -284,6 +284,22 @@ namespace Rentanix.DotsCity.Simulation.Road
             hashMap = new(tempNodes.Length, Allocator.Persistent);
             pathToHash = new(InitialCapacity, Allocator.Persistent);
 
+            // Record the cell hashes of every sampled node per path so RemovePath can find them.
+            for (int i = 0; i < tempNodes.Length; i++)
+            {
+                var node = tempNodes[i];
+
+                if (!pathToHash.ContainsKey(node.Path))
+                {
+                    pathToHash.Add(node.Path, new NativeArrayIndexContainer()
+                    {
+                        Data = new NativeList<int>(Allocator.Persistent),
+                    });
+                }
+
+                pathToHash[node.Path].Data.Add(HashMapHelper.GetHashMapPosition(node.Position.Flat(), settings.CellSize));
+            }
+
             // The singleton carries the same containers, so queries and runtime Add/Remove see the
             // filled map.
             state.EntityManager.AddComponentData(state.SystemHandle, new Singleton()
@@ -346,7 +362,7 @@ namespace Rentanix.DotsCity.Simulation.Road
                     var distance = math.distance(p1, p2);
                     totalDistance += distance;
 
-                    var originPos = p1;
+                    var originPos = p1 - (totalDistance - distance) * direction;
 
                     while (totalDistance >= Offset)
                     {

@@ -21,6 +21,8 @@ namespace Unity.Collections.LowLevel.Unsafe
 
         public bool TryGetValue(TKey key, out TValue item) => store.TryGetValue(key, out item);
 
+        public bool ContainsKey(TKey key) => store.TryGetValue(key, out _);
+
         public bool Remove(TKey key) => store.Remove(key);
 
         public void Dispose()

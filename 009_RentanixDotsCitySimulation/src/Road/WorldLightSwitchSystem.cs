@@ -71,8 +71,12 @@ namespace Rentanix.DotsCity.Simulation.Road
             // on with yellow.
             switch (previousLightState)
             {
-                // No lamp is lit in None, so there is nothing to turn off.
+                // Only a light without a yellow lamp shows a lamp in None: its red one.
                 case LightState.None:
+                    if (light.YellowEntity == Entity.Null && light.RedEntity != Entity.Null)
+                    {
+                        materialMeshInfoLookup.SetComponentEnabled(light.RedEntity, false);
+                    }
                     break;
                 case LightState.Prepare:
                     if (light.YellowEntity != Entity.Null)

@@ -43,7 +43,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 
             // The job reads hash maps filled by the obstacle system, so it must wait for that
             // system and for the lane change system.
-            var combined = JobHandle.CombineDependencies(obstacleSystemState.Dependency, changeLaneSystemState.Dependency);
+            var combined = JobHandle.CombineDependencies(state.Dependency, obstacleSystemState.Dependency, changeLaneSystemState.Dependency);
 
             var obstacleSingleton = SystemAPI.GetSingleton<TrafficObstacleSystem.Singleton>();
 

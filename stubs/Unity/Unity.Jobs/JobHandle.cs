@@ -9,5 +9,7 @@ namespace Unity.Jobs
         }
 
         public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1) => default;
+
+        public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1, JobHandle job2) => default;
     }
 }

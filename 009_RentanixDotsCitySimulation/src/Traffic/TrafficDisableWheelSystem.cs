@@ -33,6 +33,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         {
             var job = new CullWheelJob
             {
+                commandBuffer = SystemAPI.GetSingleton<EndSimulationEntityCommandBufferSystem.Singleton>().CreateCommandBuffer(state.WorldUnmanaged),
                 WheelHandlingLookup = SystemAPI.GetComponentLookup<WheelHandlingTag>(),
                 VehicleOutputLookup = SystemAPI.GetComponentLookup<VehicleOutput>(),
             };

@@ -24,6 +24,9 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 {
                        var col = UnityEngine.Resources.EntityIdToObject(traffic.ValueRW.ColliderInstanceID) as UnityEngine.Collider;
 
+                       if (col == null)
+                           continue;
+
                        switch (config.Config.Value.CheckColliderType)
                        {
                            // Parent mode reads the reference from the hit collider's own object

@@ -31,7 +31,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 .Build();
 
             var config0 = SystemAPI.QueryBuilder()
-                .WithAll<TrafficSpawnerConfigBlobReference>()
+                .WithAll<TrafficNpcObstacleConfigReference>()
                 .Build();
 
             state.RequireForUpdate(updateQuery);

@@ -121,10 +121,10 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                         {
                             var desiredLength = math.distance(routeNodes[desiredNodeIndex].Position, routeNodes[desiredNodeIndex - 1].Position);
 
-                            // If the next segment plus the remaining distance already covers the
-                            // car's length, the target moves two nodes ahead. E.g. 2 m left, 5 m
-                            // segment, 4 m car: 7 >= 4, so the node at index +2 is used.
-                            if (distanceToWaypoint + desiredLength >= carHorizontalOffset)
+                            // If the next segment plus the remaining distance still falls short of the
+                            // car's length, the target moves two nodes ahead. E.g. 2 m left, 1 m
+                            // segment, 4 m car: 3 < 4, so the node at index +2 is used.
+                            if (distanceToWaypoint + desiredLength < carHorizontalOffset)
                             {
                                 desiredNodeIndex = math.clamp(pathComponent.LocalPathNodeIndex + 2, pathComponent.LocalPathNodeIndex, routeNodes.Length - 1);
                             }

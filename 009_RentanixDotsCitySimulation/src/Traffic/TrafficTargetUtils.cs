@@ -91,8 +91,6 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                             {
                                 if (canApproachTarget)
                                 {
-                                    trafficEnteredTriggerNodeTagRW.ValueRW = true;
-
                                     var config = parkingConfig.Config;
 
                                     // lockAligment forces the plain entered path even when the

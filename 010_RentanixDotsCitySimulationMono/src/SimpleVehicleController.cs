@@ -217,15 +217,22 @@ namespace Rentanix.DotsCity.Simulation.Mono
             MeshRenderer[] meshRenderers = GetComponentsInChildren<MeshRenderer>();
 
             // Throws if there are no child MeshRenderers.
-            Bounds bounds = meshRenderers[0].bounds;
+            Bounds bounds = new Bounds(transform.InverseTransformPoint(meshRenderers[0].bounds.center), Vector3.zero);
 
-            for (int i = 1; i < meshRenderers.Length; i++)
+            for (int i = 0; i < meshRenderers.Length; i++)
             {
-                bounds.Encapsulate(meshRenderers[i].bounds);
+                Bounds rendererBounds = meshRenderers[i].localBounds;
+                Matrix4x4 toLocal = transform.worldToLocalMatrix * meshRenderers[i].localToWorldMatrix;
+
+                for (int c = 0; c < 8; c++)
+                {
+                    Vector3 sign = new Vector3((c & 1) == 0 ? -1f : 1f, (c & 2) == 0 ? -1f : 1f, (c & 4) == 0 ? -1f : 1f);
+                    Vector3 corner = rendererBounds.center + Vector3.Scale(rendererBounds.extents, sign);
+                    bounds.Encapsulate(toLocal.MultiplyPoint3x4(corner));
+                }
             }
 
-            // Renderer bounds are in world space but the collider takes local values, so this
-            // matches only for an unrotated, unscaled car at the origin.
+            // Bounds are gathered in the car's local space, as the collider expects.
             boxCollider.size = bounds.size;
             boxCollider.center = bounds.center;
         }

@@ -24,6 +24,8 @@ namespace UnityEngine
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
 
+        public void Encapsulate(Vector3 point) => Encapsulate(new Bounds(point, Vector3.zero));
+
         public void Encapsulate(Bounds bounds)
         {
             Vector3 lo = min, hi = max, bl = bounds.min, bh = bounds.max;

@@ -10,6 +10,7 @@ namespace UnityEngine
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public Bounds localBounds { get; set; }
+        public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
 
         // The world box around localBounds placed by the object's transform.
         public Bounds bounds

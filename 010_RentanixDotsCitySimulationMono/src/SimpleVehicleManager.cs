@@ -13,7 +13,7 @@ namespace Rentanix.DotsCity.Simulation.Mono
     public class SimpleVehicleManager : MonoBehaviour
     {
         /// <summary>
-        /// Sets the raycast array size; more cars than this overrun the arrays.
+        /// Sets the initial raycast array size; the arrays grow when more cars register.
         /// </summary>
         [SerializeField] int capacity = 1000;
         [SerializeField] int raycastsPerJob = 16;
@@ -108,6 +108,14 @@ namespace Rentanix.DotsCity.Simulation.Mono
 
         void PopulateCommands()
         {
+            if (commands.Length < vehicles.Count)
+            {
+                commands.Dispose();
+                results.Dispose();
+                commands = new NativeArray<RaycastCommand>(vehicles.Count, Allocator.Persistent);
+                results = new NativeArray<RaycastHit>(vehicles.Count, Allocator.Persistent);
+            }
+
             // Populate commands
             for (int i = 0; i < vehicles.Count; i++)
             {

@@ -263,8 +263,11 @@ public class NordeDexForm : FormWithPool<NordeDexIssueItem>
         TimeManager.ContinueGame();
     }
 
+    private int _listRequestId;
+
     private void UpdateList()
     {
+        int requestId = ++_listRequestId;
         Release(_commonIssuesScrollView);
         _commonIssuesScrollView.Clear();
 
@@ -294,6 +297,9 @@ public class NordeDexForm : FormWithPool<NordeDexIssueItem>
             // on the main thread.
             UnityMainThreadDispatcher.Instance().Enqueue(() =>
             {
+                // Only the most recent fetch may fill the list.
+                if (requestId != _listRequestId)
+                    return;
                 foreach (var report in reports)
                 {
                     var item = Get(report);

@@ -90,7 +90,10 @@ public static class NordeDexManager
                 description, Version, LocaManager.GetCurrentLanguageCode(), type, systemInfo));
             // A non-positive id means the report was not created, and nothing further is sent.
             if (reportId <= 0)
+            {
+                UnityMainThreadDispatcher.Instance().Enqueue(() => onFailedToSendReport?.Invoke());
                 return;
+            }
 
             // Progress bar changes and coroutines must run on the main thread, so the work is
             // queued through the dispatcher.

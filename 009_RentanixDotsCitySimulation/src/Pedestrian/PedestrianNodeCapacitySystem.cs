@@ -49,7 +49,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             state.Dependency = new SpawnCapacityJob()
             {
                 NpcHashMapSingleton = npcHashMapSnapshots,
-            }.ScheduleParallel(npcSystemState.Dependency);
+            }.ScheduleParallel(JobHandle.CombineDependencies(state.Dependency, npcSystemState.Dependency));
         }
 
         [WithAll(typeof(SpawnCapacityTag))]

@@ -53,7 +53,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 
             // Chained to the hash map system's dependency so the map is fully filled before this
             // job reads it.
-            state.Dependency = job.ScheduleParallel(updateNpcHashMapSystem.Dependency);
+            state.Dependency = job.ScheduleParallel(JobHandle.CombineDependencies(state.Dependency, updateNpcHashMapSystem.Dependency));
         }
 
         /// <summary>

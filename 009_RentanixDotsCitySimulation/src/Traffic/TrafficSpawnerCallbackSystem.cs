@@ -11,7 +11,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
     [RequireMatchingQueriesForUpdate]
     [DisableAutoTypeRegistration]
     [DisableAutoCreation]
-    public class TrafficSpawnerCallbackSystem : SystemBase
+    public partial class TrafficSpawnerCallbackSystem : SystemBase
     {
         /// <summary>
         /// The empty default handler lets Invoke run with no listeners attached.

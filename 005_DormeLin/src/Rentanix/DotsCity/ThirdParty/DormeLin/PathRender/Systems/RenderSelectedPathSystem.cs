@@ -12,7 +12,7 @@ namespace Rentanix.DotsCity.ThirdParty.DormeLin.PathRender.Systems
     /// Renders the remaining fixed route of cars tagged with ShowPathTag
     /// using a LineRenderer for debugging
     /// </summary>
-    public class RenderSelectedPathSystem : SystemBase
+    public partial class RenderSelectedPathSystem : SystemBase
     {
         /// <summary>
         /// Per-entity cache; CurrentPathPoints holds world points already lifted 0.2 above the

@@ -33,6 +33,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
 
             // OnUpdate is skipped while no entity matches the query.
             state.RequireForUpdate(npcQuery);
+            state.RequireForUpdate<CrowdSkinProviderSystem.Singleton>();
         }
 
         [BurstCompile]

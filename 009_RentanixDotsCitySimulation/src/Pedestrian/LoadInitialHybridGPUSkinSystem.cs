@@ -34,6 +34,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             this.npcQuery = query;
             // The system skips updates while no entity matches.
             state.RequireForUpdate(npcQuery);
+            state.RequireForUpdate<CrowdSkinProviderSystem.Singleton>();
         }
 
         [BurstCompile]

@@ -32,6 +32,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
 
             // The system only updates while at least one pedestrian matches this query.
             state.RequireForUpdate(npcQuery);
+            state.RequireForUpdate<CrowdSkinProviderSystem.Singleton>();
         }
 
         [BurstCompile]

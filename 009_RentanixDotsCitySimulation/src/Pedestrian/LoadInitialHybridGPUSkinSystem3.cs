@@ -31,6 +31,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
 
             // Without a matching pedestrian the system skips its update.
             state.RequireForUpdate(npcQuery);
+            state.RequireForUpdate<CrowdSkinProviderSystem.Singleton>();
         }
 
         [BurstCompile]

@@ -29,6 +29,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             .Build(ref state);
 
             state.RequireForUpdate(npcQuery);
+            state.RequireForUpdate<CrowdSkinProviderSystem.Singleton>();
         }
 
         [BurstCompile]

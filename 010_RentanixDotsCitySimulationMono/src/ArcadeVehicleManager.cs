@@ -35,7 +35,7 @@ namespace Rentanix.DotsCity.Simulation.Mono
         {
             base.Awake();
             // Sized for Capacity cars with WheelCount wheels each, e.g. 1000 * 4 = 4000 raycasts;
-            // more registered wheels than that overrun these arrays.
+            // the arrays grow when more wheels register.
             results = new NativeArray<RaycastHit>(Capacity * WheelCount, Allocator.Persistent);
             commands = new NativeArray<RaycastCommand>(Capacity * WheelCount, Allocator.Persistent);
         }
@@ -102,6 +102,21 @@ namespace Rentanix.DotsCity.Simulation.Mono
         void PopulateCommands()
         {
             int raycastCount = 0;
+
+            for (int x = 0; x < vehicles.Count; x++)
+            {
+                raycastCount += vehicles[x].AllWheels.Count;
+            }
+
+            if (commands.Length < raycastCount)
+            {
+                commands.Dispose();
+                results.Dispose();
+                commands = new NativeArray<RaycastCommand>(raycastCount, Allocator.Persistent);
+                results = new NativeArray<RaycastHit>(raycastCount, Allocator.Persistent);
+            }
+
+            raycastCount = 0;
 
             // Populate commands
             for (int x = 0; x < vehicles.Count; x++)

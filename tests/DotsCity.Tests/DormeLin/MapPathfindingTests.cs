@@ -200,6 +200,21 @@ namespace DotsCity.Tests.DormeLin
         }
 
         [Fact]
+        public void AVehicleDestroyedWhileItsSpawnIsPendingIsNeverCreatedAndItsCarGoesBackToThePool()
+        {
+            using var game = new GameCity();
+            Assert.True(game.Manager.SpawnVehicleAndDriveToPosition(new Vector3(-80, 0, 10), new Vector3(100, 0, 10), 1, game.Vehicle(1), game.Center, game.Size));
+            var car = Assert.Single(game.Traffic.Cars);
+
+            game.Manager.DestroyVehicle(1);
+            game.Traffic.City.Frames(3);
+
+            Assert.DoesNotContain("created 1", game.Events);
+            Assert.False(game.Manager.IsVehicleOnMapOrIsSpawningOnMap(1));
+            Assert.True(game.EntityManager.IsComponentEnabled<PooledEventTag>(car));
+        }
+
+        [Fact]
         public void SpecialDrivingRightsSpeedUpAndSwitchCollisionOffUntilTakenBack()
         {
             using var game = new GameCity();

@@ -96,6 +96,21 @@ namespace DotsCity.Tests.NordeDex
             scene.Until(() => failed);
         }
 
+        [Fact]
+        public void AReportTheServerDoesNotCreateReportsFailureAndUploadsNothing()
+        {
+            using var scene = new FeedbackScene();
+            bool failed = false;
+            NordeDexManager.onFailedToSendReport += () => failed = true;
+            var progress = new ProgressBarUIToolkit();
+
+            NordeDexManager.SendReport(" ", "At the depot", progress, 0);
+            scene.Until(() => failed);
+
+            Assert.Equal(0f, progress.Value);
+            Assert.Empty(FeedbackScene.Api.GetMyReports(scene.Token, "1.0", scene.Me, "en"));
+        }
+
         private static IEnumerator WriteSave(string path)
         {
             File.WriteAllText(path, "a savegame");

@@ -45,6 +45,24 @@ namespace DotsCity.Tests.NordeDex
         }
 
         [Fact]
+        public void OfTwoTabsClickedInOneFrameOnlyTheLastOneFillsTheList()
+        {
+            using var scene = new FeedbackScene();
+            scene.NewReport("other", "Night mode", 1);
+            scene.NewReport(scene.Me, "Cars honk");
+            var list = scene.Q("common-issues-scrollview");
+            Open(scene, "Cars honk");
+
+            Click(scene.Q("feedback-type-feature"));
+            Click(scene.Q("feedback-type-my-reports"));
+            scene.Until(() => Titles(list).Contains("Cars honk"));
+            System.Threading.Thread.Sleep(300);
+            scene.City.Frames(3);
+
+            Assert.Equal(new[] { "Cars honk" }, Titles(list));
+        }
+
+        [Fact]
         public void WizardStopsOnEmptyInputListsSimilarReportsAndSubmitShowsTheThankYou()
         {
             using var scene = new FeedbackScene();

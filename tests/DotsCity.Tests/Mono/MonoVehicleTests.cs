@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Reflection;
 using Rentanix.DotsCity.Simulation.Mono;
 using Rentanix.DotsCity.Simulation.Traffic.Authoring;
@@ -50,6 +51,30 @@ namespace DotsCity.Tests.Mono
             input.Steering = 1f;
             city.Frames(30);
             Assert.True(car.transform.forward.x > 0.3f);
+        }
+
+        [Fact]
+        public void SimpleCarsBeyondTheManagersCapacityAllStillDrive()
+        {
+            using var city = new CityWorld();
+            Ground();
+            CityWorld.Add<SimpleVehicleManager>("Simple Vehicle Manager", m => typeof(SimpleVehicleManager)
+                .GetField("capacity", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(m, 1));
+            var cars = new[] { -5f, 5f }.Select(x => CityWorld.Add<SimpleVehicleController>("Car", c =>
+            {
+                c.groundLayers = 1;
+                c.transform.position = new Vector3(x, 0.2f, 0f);
+                c.GetComponent<Rigidbody>().mass = 1200f;
+                var box = c.gameObject.AddComponent<BoxCollider>();
+                box.size = new Vector3(1.8f, 1.5f, 4f);
+                box.center = new Vector3(0f, 0.75f, 0f);
+                c.gameObject.AddComponent<TrafficHybridInputControl>().Throttle = 1f;
+            })).ToList();
+
+            city.Frames(60);
+
+            // Two cars for a capacity of one: both still get their ground ray and their throttle.
+            Assert.All(cars, car => Assert.True(car.GetComponent<Rigidbody>().linearVelocity.z > 5f));
         }
 
         [Fact]

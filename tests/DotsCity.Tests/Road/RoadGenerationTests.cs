@@ -80,5 +80,23 @@ namespace DotsCity.Tests.Road
             Assert.Single(batched);
             Assert.Contains(batched[0], manager.Segments);
         }
+
+        [Fact]
+        public void AsyncGenerationStillCallsBackWhenAPathBreaksIt()
+        {
+            using var city = new CityWorld();
+            var (generator, manager) = RoadScene.Build();
+            city.Frames(1);
+            List<RuntimeSegmentCustom> result = null;
+
+            // A path without waypoints makes the generation throw on the worker thread.
+            generator.CreateRoadsAsyncTask(new List<RoadSceneUtils.RawPathData> { new RoadSceneUtils.RawPathData { Waypoints = null } }, r => result = r, 1);
+
+            FramesUntil(city, () => result != null);
+
+            Assert.NotNull(result);
+            Assert.Empty(result);
+            Assert.Empty(manager.Segments);
+        }
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using DotsCity.Player;
+using Rentanix.CityEditor.Utils;
 using Rentanix.DotsCity.RuntimeRoad.Custom;
 using Rentanix.DotsCity.Simulation.Level.Streaming;
 using Rentanix.DotsCity.Simulation.Pedestrian;
@@ -76,6 +77,42 @@ namespace DotsCity.Tests.Road
             city.Frames(1);
             Assert.All(second, s => Assert.DoesNotContain(RuntimeGenerationUtils.SegmentPool, p => ReferenceEquals(p, s)));
             Assert.Equal(second.Count, manager.Segments.Count);
+        }
+
+        [Fact]
+        public void GeneratingTheSameRoadsAgainAfterRemovingThemFindsTheSameCrossroad()
+        {
+            using var city = new CityWorld();
+            var (generator, manager) = RoadScene.Build();
+            // Two roads that each bend 5 m before they cross.
+            List<RoadSceneUtils.RawPathData> Roads() => RoadGenerationTests.Roads(
+                new[] { new Vector3(-90, 0, 10), new Vector3(5, 0, 10), new Vector3(110, 0, 30) },
+                new[] { new Vector3(10, 0, -90), new Vector3(10, 0, 5), new Vector3(30, 0, 110) });
+            var first = generator.CreateRoads(Roads());
+            city.Frames(3);
+            var shape = (first.Count, first.Count(s => s.NodeCount == 4));
+            manager.RemoveSegments(first.ToList());
+
+            var second = generator.CreateRoads(Roads());
+            city.Frames(1);
+
+            Assert.Equal((5, 1), shape);
+            Assert.Equal(shape, (second.Count, second.Count(s => s.NodeCount == 4)));
+        }
+
+        [Fact]
+        public void APointOnALaneJustPastACrossroadBelongsToThatLaneNotToTheTurnsIntoIt()
+        {
+            using var city = new CityWorld();
+            var (generator, _) = RoadScene.Build();
+            var segments = generator.CreateRoads(RoadGenerationTests.City());
+            city.Frames(3);
+
+            // The south road of the east crossroad: its southbound lane runs down x = 28 from z = 2.94.
+            var south = segments.Single(s => s.GetNode(0).Position == new Vector3(30, 0, -90));
+            var southbound = south.GetPathIndex(1);
+            // 3.4 m down that lane; the turns into it end at z = 2.94 and have no samples past their end.
+            Assert.Equal(southbound, PathHashMapSystem.GetClosestPath(new Vector3(28, 0, -0.5f)));
         }
 
         [Fact]

@@ -136,6 +136,21 @@ namespace DotsCity.Tests.Road
         }
 
         [Fact]
+        public void AFrameWithoutAYellowLampTurnsItsRedOffWhenItsLightGoesFromNoneToGo()
+        {
+            using var lit = new LitCity(false);
+            lit.City.Frames(2);
+
+            lit.Service.SetForceState(lit.Id, LightState.None);
+            lit.City.Frames(2);
+            Assert.Equal("red", lit.Lit(1));
+
+            lit.Service.SetForceState(lit.Id, LightState.Go);
+            lit.City.Frames(2);
+            Assert.Equal("green", lit.Lit(1));
+        }
+
+        [Fact]
         public void MonoBehaviourCodeForcesALightByIdReleasesItAndHearsEveryChange()
         {
             using var lit = new LitCity();

@@ -34,7 +34,7 @@ namespace Rentanix.DotsCity.Simulation.Road.Authoring
 
             var entityCommandBuffer = new EntityCommandBuffer(Unity.Collections.Allocator.Temp);
 
-            foreach (var (pedesrtianNodeBakingData, sceneSection, nodeEntity) in SystemAPI.Query<PedestrianNodeBakingData, SceneSection>().WithEntityAccess())
+            foreach (var (pedestrianNodeBakingData, sceneSection, nodeEntity) in SystemAPI.Query<PedestrianNodeBakingData, SceneSection>().WithEntityAccess())
             {
                 var buffer = EntityManager.GetBuffer<NodeConnectionDataElement>(nodeEntity, true);
 
@@ -76,9 +76,9 @@ namespace Rentanix.DotsCity.Simulation.Road.Authoring
 
                     if (!isIndependentHash)
                     {
-                        var destroyedEntity = GetPriorityNode(nodeEntity, in pedesrtianNodeBakingData, in mergeData);
+                        var keptEntity = GetPriorityNode(nodeEntity, in pedestrianNodeBakingData, in mergeData);
 
-                        if (nodeEntity != destroyedEntity)
+                        if (nodeEntity != keptEntity)
                         {
                             // Destruction is deferred through the command buffer so no structural
                             // change happens while the query is being iterated.
@@ -117,14 +117,14 @@ namespace Rentanix.DotsCity.Simulation.Road.Authoring
                     buffer = EntityManager.GetBuffer<NodeConnectionDataElement>(nodeEntity, true);
 
                     // Registers this boundary node with its crossroad.
-                    var crossroadSectionData = EntityManager.GetBuffer<SegmentPedestrianNodeData>(pedesrtianNodeBakingData.CrossroadEntity);
+                    var crossroadSectionData = EntityManager.GetBuffer<SegmentPedestrianNodeData>(pedestrianNodeBakingData.CrossroadEntity);
 
                     crossroadSectionData.Add(new SegmentPedestrianNodeData
                     {
                         Entity = nodeEntity,
                     });
 
-                    int cellHash = HashMapHelper.GetHashMapPosition(pedesrtianNodeBakingData.Position, streamingConfig.NodeCellSize);
+                    int cellHash = HashMapHelper.GetHashMapPosition(pedestrianNodeBakingData.Position, streamingConfig.NodeCellSize);
 
                     bool includeNode = true;
 
@@ -132,13 +132,13 @@ namespace Rentanix.DotsCity.Simulation.Road.Authoring
                     {
                         // Returns the node to keep, or Entity.Null when no rule decides, which
                         // counts as this node losing.
-                        var destroyedEntity = GetPriorityNode(nodeEntity, in pedesrtianNodeBakingData, in mergeData);
+                        var keptEntity = GetPriorityNode(nodeEntity, in pedestrianNodeBakingData, in mergeData);
 
                         connectedNode = EntityManager.GetEntity(mergeData.MergeEntity);
 
                         PedestrianNodeEntityUtils.AddConnection(EntityManager, nodeEntity, connectedNode, 1, 1, true);
 
-                        if (nodeEntity != destroyedEntity)
+                        if (nodeEntity != keptEntity)
                         {
                             includeNode = false;
                             // The node that loses the merge takes its cell hash plus one, so the

@@ -39,18 +39,18 @@ public partial struct CarColorPropagationDotsSystem : ISystem
                 if (!state.EntityManager.HasBuffer<Child>(child.Value))
                     continue;
 
-                var toDos = state.EntityManager.GetBuffer<Child>(child.Value);
-                for (int i = 0; i < toDos.Length; i++)
+                var grandchildren = state.EntityManager.GetBuffer<Child>(child.Value);
+                for (int i = 0; i < grandchildren.Length; i++)
                 {
-                    var toDo = toDos[i].Value;
+                    var grandchild = grandchildren[i].Value;
 
-                    if (state.EntityManager.HasComponent<CarColor>(toDo))
+                    if (state.EntityManager.HasComponent<CarColor>(grandchild))
                     {
-                        ecb.SetComponent(toDo, new CarColor { Value = c });
+                        ecb.SetComponent(grandchild, new CarColor { Value = c });
                     }
                     else
                     {
-                        ecb.AddComponent(toDo, new CarColor { Value = c });
+                        ecb.AddComponent(grandchild, new CarColor { Value = c });
                     }
                 }
             }

@@ -64,14 +64,14 @@ namespace Rentanix.DotsCity.Simulation.Car
 
                 // Every CustomSound model needs its own SoundConfigs slot. Overwrite models share
                 // another model's slot, so they are not expected to carry this flag.
-                int overlapEngineSharedCount = vehicleDataList.Count(item => item.GetSettingsFlag().HasFlag(VehicleDataCollection.SettingsType.CustomSound));
-                int overlapEngineSharedCount2 = vehicleDataList.Count(item => item.GetSettingsFlag().HasFlag(VehicleDataCollection.SettingsType.CustomEngine));
+                int customSoundCount = vehicleDataList.Count(item => item.GetSettingsFlag().HasFlag(VehicleDataCollection.SettingsType.CustomSound));
+                int customEngineCount = vehicleDataList.Count(item => item.GetSettingsFlag().HasFlag(VehicleDataCollection.SettingsType.CustomEngine));
 
                 var sharedSoundConfigs = vehicleDataCollection.SharedCarSoundData;
                 var sharedSoundDataLen = vehicleDataCollection.SharedCarSoundData.Keys.Count;
 
                 // One extra slot is reserved for the default sound set at index 0.
-                soundCount = 1 + overlapEngineSharedCount;
+                soundCount = 1 + customSoundCount;
 
                 using (BlobBuilder blobBuilder = new BlobBuilder(Allocator.Temp))
                 {
@@ -79,7 +79,7 @@ namespace Rentanix.DotsCity.Simulation.Car
 
                     var carDataConfigs = blobBuilder.Allocate(ref carSharedConfig.CarDatas, vehicleDataLen);
                     var soundDataConfigs = blobBuilder.Allocate(ref carSharedConfig.SoundConfigs, soundCount);
-                    var engineDataConfigs = blobBuilder.Allocate(ref carSharedConfig.SoundEngineConfigs, overlapEngineSharedCount2 + 1);
+                    var engineDataConfigs = blobBuilder.Allocate(ref carSharedConfig.SoundEngineConfigs, customEngineCount + 1);
                     var soundData = blobBuilder.Allocate(ref soundDataConfigs[0].Sounds, sharedSoundDataLen);
 
                     // Sound arrays are indexed by the CarSoundType value. Their length is the

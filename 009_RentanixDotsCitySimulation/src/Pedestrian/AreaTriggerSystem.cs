@@ -63,20 +63,19 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             // Triggers are re-added every frame. Clear empties the map but keeps its capacity.
             triggerHashMap.Clear();
 
-            // This counts trigger entities, which are what the map holds: each one adds exactly
-            // one entry in FillHashMapJob.
-            int pedestrianCount = triggerQuery.CalculateEntityCount();
+            // Each trigger adds exactly one entry in FillHashMapJob.
+            int triggerCount = triggerQuery.CalculateEntityCount();
 
-            if (triggerHashMap.Capacity < pedestrianCount)
+            if (triggerHashMap.Capacity < triggerCount)
             {
-                triggerHashMap.Capacity = pedestrianCount;
+                triggerHashMap.Capacity = triggerCount;
             }
 
-            if (pedestrianCount == 0)
+            if (triggerCount == 0)
                 return;
 
-            var query2 = SystemAPI.QueryBuilder().WithAll<TriggerConfigReference>().WithOptions(EntityQueryOptions.IncludeSystems).Build();
-            var triggerConfigReference = query2.GetSingleton<TriggerConfigReference>();
+            var configQuery = SystemAPI.QueryBuilder().WithAll<TriggerConfigReference>().WithOptions(EntityQueryOptions.IncludeSystems).Build();
+            var triggerConfigReference = configQuery.GetSingleton<TriggerConfigReference>();
 
             var fillHashMapJob = new FillHashMapJob
             {
@@ -86,11 +85,11 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
 
             var fillHashMapJobHandle = fillHashMapJob.ScheduleParallel(state.Dependency);
 
-            var query3 = SystemAPI.QueryBuilder().WithAll<AreaTriggerPlaybackSystem.Singleton>().WithOptions(EntityQueryOptions.IncludeSystems).Build();
+            var playbackQuery = SystemAPI.QueryBuilder().WithAll<AreaTriggerPlaybackSystem.Singleton>().WithOptions(EntityQueryOptions.IncludeSystems).Build();
 
             var calcTriggerDistanceJob = new CalcTriggerDistanceJob
             {
-                EventQueue = query3.GetSingleton<AreaTriggerPlaybackSystem.Singleton>().EventQueue.AsParallelWriter(),
+                EventQueue = playbackQuery.GetSingleton<AreaTriggerPlaybackSystem.Singleton>().EventQueue.AsParallelWriter(),
                 TriggerHashMap = triggerHashMap,
                 TriggerConfigReference = triggerConfigReference,
             };

@@ -41,7 +41,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
 
         protected override void OnUpdate()
         {
-            var ecbPBeginSimulationEntityCommandBuffer = GetCommandBuffer();
+            var commandBuffer = GetCommandBuffer();
 
             var time = (float)SystemAPI.Time.ElapsedTime;
 
@@ -111,7 +111,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                         // Without a carried-over animation, flag a movement-state change so the
                         // animation state is chosen again.
                         if (!initializedByAnimation)
-                            ecbPBeginSimulationEntityCommandBuffer.SetComponentEnabled<MovementStateChangedEventTag>(entity, true);
+                            commandBuffer.SetComponentEnabled<MovementStateChangedEventTag>(entity, true);
 
                         pedestrianEntityRef.Transform.SetPositionAndRotation(transform.Position, transform.Rotation);
                         pedestrianEntityRef.Initialize(entity, this.EntityManager);
@@ -120,12 +120,12 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                     // Added even when the component is missing; the loop below skips null entries.
                     this.entities.Add(pedestrianEntityRef);
 
-                    ecbPBeginSimulationEntityCommandBuffer.SetComponentEnabled<CopyTransformToGameObject>(entity, true);
-                    ecbPBeginSimulationEntityCommandBuffer.SetSharedComponent(entity, new WorldEntitySharedType(EntityWorldType.Hybrid));
+                    commandBuffer.SetComponentEnabled<CopyTransformToGameObject>(entity, true);
+                    commandBuffer.SetSharedComponent(entity, new WorldEntitySharedType(EntityWorldType.Hybrid));
                     // GPU skinning and its mesh are turned off together so the pedestrian is not
                     // drawn twice.
-                    ecbPBeginSimulationEntityCommandBuffer.SetComponentEnabled<GPUSkinTag>(entity, false);
-                    ecbPBeginSimulationEntityCommandBuffer.SetComponentEnabled<MaterialMeshInfo>(entity, false);
+                    commandBuffer.SetComponentEnabled<GPUSkinTag>(entity, false);
+                    commandBuffer.SetComponentEnabled<MaterialMeshInfo>(entity, false);
 
                     // Marks the swap as started; completion runs on a later frame.
                     hybridGPUSkinDataRef.InitTime = time;
@@ -138,7 +138,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                         pedestrianCommonSettingsRef.LoadSkinTimestamp = time;
                         // Culling is restored to CullCompletely once the swap is done.
                         this.EntityManager.GetComponentObject<Transform>(entity).GetComponent<Animator>().cullingMode = AnimatorCullingMode.CullCompletely;
-                        ecbPBeginSimulationEntityCommandBuffer.SetComponentEnabled<HybridLegacySkinTag>(entity, true);
+                        commandBuffer.SetComponentEnabled<HybridLegacySkinTag>(entity, true);
 
                         // Resetting to zero lets a later pass start a new swap.
                         hybridGPUSkinDataRef.InitTime = 0;

@@ -123,7 +123,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             var destinationLookup = SystemAPI.GetComponentLookup<DestinationComponent>(true);
             var pathRequestLookup = SystemAPI.GetComponentLookup<PedestrianPathfindingSystem.PathRequest>();
             var agentLookup = SystemAPI.GetComponentLookup<PathAgentComponent>();
-            var updatenStateLookup = SystemAPI.GetComponentLookup<PathAgentUpdateState>();
+            var pathAgentUpdateStateLookup = SystemAPI.GetComponentLookup<PathAgentUpdateState>();
             var arriveTargetLookup = SystemAPI.GetComponentLookup<CustomReachTargetTag>();
 
             var navMeshConfig = SystemAPI.GetSingleton<PedestrianPathAgentConfigReference>();
@@ -196,7 +196,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
 
                             // The invoker system reports OnTheWay to listeners and then disables
                             // this flag again.
-                            updatenStateLookup.SetComponentEnabled(entity, true);
+                            pathAgentUpdateStateLookup.SetComponentEnabled(entity, true);
                         }
 
                         break;

@@ -70,7 +70,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
 
             float time = (float)state.WorldUnmanaged.Time.ElapsedTime;
 
-            BufferLookup<NodeConnectionDataElement> worldPathDataLookup = SystemAPI.GetBufferLookup<NodeConnectionDataElement>(true);
+            BufferLookup<NodeConnectionDataElement> connectionLookup = SystemAPI.GetBufferLookup<NodeConnectionDataElement>(true);
             ComponentLookup<LocalToWorld> localToWorldLookup = SystemAPI.GetComponentLookup<LocalToWorld>(true);
 
             var pedestrianConfig = SystemAPI.GetSingleton<PedestrianSettingsReference>();
@@ -120,7 +120,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
 
                 // The indexer requires the node to carry a connection buffer; nodes without one
                 // cannot be spawn targets.
-                DynamicBuffer<NodeConnectionDataElement> nodeConnectionData = worldPathDataLookup[nodeEntity];
+                DynamicBuffer<NodeConnectionDataElement> nodeConnectionData = connectionLookup[nodeEntity];
 
                 ParkingSpawnHelper.ParkingSpawnData spawnData = new ParkingSpawnHelper.ParkingSpawnData
                 {

@@ -54,7 +54,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             var skinEntityBuffer = SystemAPI.GetSingletonBuffer<PedestrianEntityPrefabContainer>(true);
             var pedestrianSettingsReference = SystemAPI.GetSingleton<PedestrianSettingsReference>();
             var nodeSettingsComponentLookup = SystemAPI.GetComponentLookup<NodeSettingsComponent>(true);
-            var crosswalkSettingComponentLookup = SystemAPI.GetComponentLookup<NodeCapacityComponent>(true);
+            var nodeCapacityLookup = SystemAPI.GetComponentLookup<NodeCapacityComponent>(true);
             var seed = Extensions.MathUtilMethods.GetRandomSeed();
 
             // Enableable tags: disabling NodeAreaSpawnRequestedTag and enabling NodeAreaSpawnedTag
@@ -125,7 +125,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                         // Entity.Null and a zero target.
                         if (buffer.Length > 0)
                         {
-                            targetEntity = PedestrianNodeEntityUtils.GetRandomDestinationEntity(buffer, nodeSettingsComponentLookup, crosswalkSettingComponentLookup, seed, default);
+                            targetEntity = PedestrianNodeEntityUtils.GetRandomDestinationEntity(buffer, nodeSettingsComponentLookup, nodeCapacityLookup, seed, default);
 
                             if (targetEntity != Entity.Null)
                             {

@@ -371,11 +371,11 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                                 }
                                 else if (trafficAvoidanceComponent.PreviousState == AvoidanceState.ResumeToTarget)
                                 {
-                                    var directoon = trafficAvoidanceComponent.LeftAvoidance ? -1 : 1;
+                                    var direction = trafficAvoidanceComponent.LeftAvoidance ? -1 : 1;
                                     // The retry point is ReturnRetryDistance ahead and
                                     // LateralRetryOffset to the left when LeftAvoidance is set,
                                     // otherwise to the right.
-                                    var dest = transform.Position + transform.Forward() * TrafficCollisionConfigReference.Config.Value.ReturnRetryDistance + directoon * TrafficCollisionConfigReference.Config.Value.LateralRetryOffset * transform.Right();
+                                    var dest = transform.Position + transform.Forward() * TrafficCollisionConfigReference.Config.Value.ReturnRetryDistance + direction * TrafficCollisionConfigReference.Config.Value.LateralRetryOffset * transform.Right();
 
                                     trafficAvoidanceComponent.RetryCount++;
 
@@ -563,7 +563,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                         }
                 }
 
-                bool isInsidePlayCircle = TrafficAreaAlignedTagLookup.HasComponent(entity);
+                bool isAlignedCar = TrafficAreaAlignedTagLookup.HasComponent(entity);
 
                 bool isHornableObstacle = false;
                 var trafficObstacleType = TrafficObstacleType.Dynamic;
@@ -574,7 +574,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 // TrafficAreaAlignedTag, and when the raycast reports a hit. An enabled
                 // TrafficObstacleTag counts directly. Otherwise only a vehicle with zero throttle
                 // facing the other way counts.
-                if (!isInsidePlayCircle
+                if (!isAlignedCar
                     && trafficAvoidanceComponent.State == AvoidanceState.Default
                     && trafficRaycastObstacleComponent.HasObstacle)
                 {
@@ -713,12 +713,12 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                         }
                     }
 
-                    var vehicleBackwardPoint = boundsComponent.ForwardPoint(transform.Position, transform.Forward());
+                    var vehicleForwardPoint = boundsComponent.ForwardPoint(transform.Position, transform.Forward());
                     // This is the gap between the point returned by ForwardPoint and the
                     // obstacle's near end: distance to the obstacle centre minus its half length.
                     // Example: 4 to the centre with Extents.z 1.5 gives 2.5. A gap under
                     // MaxDistanceToObstacle makes the car reverse instead of steering.
-                    var obstacleFlatLeft = math.distance(hitPoint, vehicleBackwardPoint) - hitVehicleBounds.Extents.z;
+                    var obstacleFlatLeft = math.distance(hitPoint, vehicleForwardPoint) - hitVehicleBounds.Extents.z;
 
                     // Handling stuck
                     if (obstacleFlatLeft < TrafficCollisionConfigReference.Config.Value.MaxDistanceToObstacle)
@@ -877,13 +877,13 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                     return;
                 }
 
-                var vehicleControlPath = VehicleInputReaderLookup[entity];
+                var vehicleInputReader = VehicleInputReaderLookup[entity];
 
                 bool triggerAvoidance = false;
                 bool resetSavedTiming = true;
 
                 // Handling waiting motions. Moving in circle, out fo obstacle's sight, etc.
-                if (vehicleControlPath.Throttle != 0)
+                if (vehicleInputReader.Throttle != 0)
                 {
                     // A stuck window opens only when none is open.
                     ResetTimings(ref trafficAvoidanceComponent, in transform, CurrentTimestamp);
@@ -895,15 +895,15 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                     // Entities with TrafficAreaAlignedTag use a fixed 0.04 (0.2 units) and
                     // StuckDuration + 3 seconds. Example: StuckDistanceSQ 0.25 means that moving
                     // under 0.5 units for longer than StuckDuration counts as stuck.
-                    float distanceConfigurationSQ = !isInsidePlayCircle ? TrafficCollisionConfigReference.Config.Value.StuckDistanceSQ : 0.04f;
-                    float stuckDistnaceConfiguration = !isInsidePlayCircle ? TrafficCollisionConfigReference.Config.Value.StuckDuration : TrafficCollisionConfigReference.Config.Value.StuckDuration + 3;
+                    float stuckDistanceSQ = !isAlignedCar ? TrafficCollisionConfigReference.Config.Value.StuckDistanceSQ : 0.04f;
+                    float stuckDuration = !isAlignedCar ? TrafficCollisionConfigReference.Config.Value.StuckDuration : TrafficCollisionConfigReference.Config.Value.StuckDuration + 3;
 
-                    if (stopDistanceSQ < distanceConfigurationSQ)
+                    if (stopDistanceSQ < stuckDistanceSQ)
                     {
                         // Cars within 3 units of the path end are never flagged as stuck.
                         if (destinationComponent.DistanceToEndOfPath > 3)
                         {
-                            if (CurrentTimestamp - trafficAvoidanceComponent.SavedTimestamp > stuckDistnaceConfiguration)
+                            if (CurrentTimestamp - trafficAvoidanceComponent.SavedTimestamp > stuckDuration)
                             {
                                 triggerAvoidance = true;
                             }
@@ -978,7 +978,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             }
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
-            private void SetResumeTarget(Entity entity, ref TrafficAvoidanceComponent trafficMonoStuckInfoComponent, in TrafficPathComponent trafficPathComponent, in TrafficDestinationComponent destinationComponent, float3 obstaclePos)
+            private void SetResumeTarget(Entity entity, ref TrafficAvoidanceComponent trafficAvoidanceComponent, in TrafficPathComponent trafficPathComponent, in TrafficDestinationComponent destinationComponent, float3 obstaclePos)
             {
                 // The return point is ReturnTargetPathDistance along the current path from
                 // obstaclePos. If it lands exactly on the path end and a next path exists, it
@@ -990,7 +990,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                     if (destinationComponent.NextGlobalPathIndex != -1)
                     {
                         dest = Graph.GetClosestPoint(destinationComponent.NextGlobalPathIndex, clockwiseIndex);
-                        trafficMonoStuckInfoComponent.Flags = trafficMonoStuckInfoComponent.Flags.AddFlag(AvoidanceFlags.NextPath);
+                        trafficAvoidanceComponent.Flags = trafficAvoidanceComponent.Flags.AddFlag(AvoidanceFlags.NextPath);
                     }
                 }
 
@@ -1100,15 +1100,15 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             }
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
-            private void IgnoreCollisionAvoidance(ref TrafficAvoidanceComponent trafficMonoStuckInfoComponent)
+            private void IgnoreCollisionAvoidance(ref TrafficAvoidanceComponent trafficAvoidanceComponent)
             {
                 // While NextTime is ahead, the job returns before starting any new avoidance or
                 // stuck reverse.
-                trafficMonoStuckInfoComponent.NextTime = CurrentTimestamp + TrafficCollisionConfigReference.Config.Value.PostActivationDelay;
+                trafficAvoidanceComponent.NextTime = CurrentTimestamp + TrafficCollisionConfigReference.Config.Value.PostActivationDelay;
             }
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
-            private void SetAvoidanceCorner(Entity entity, ref TrafficAvoidanceComponent trafficMonoStuckInfoComponent, float3 dirToCorner, float3 point)
+            private void SetAvoidanceCorner(Entity entity, ref TrafficAvoidanceComponent trafficAvoidanceComponent, float3 dirToCorner, float3 point)
             {
                 EventQueue.Enqueue(new AvoidanceEventData
                 {
@@ -1120,8 +1120,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 });
 
                 // Dst and AvoidanceDir are kept so retries push the corner further the same way.
-                trafficMonoStuckInfoComponent.Dst = point;
-                trafficMonoStuckInfoComponent.AvoidanceDir = dirToCorner;
+                trafficAvoidanceComponent.Dst = point;
+                trafficAvoidanceComponent.AvoidanceDir = dirToCorner;
             }
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]

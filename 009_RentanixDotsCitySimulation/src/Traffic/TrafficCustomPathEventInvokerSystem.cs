@@ -36,19 +36,19 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         [Preserve]
         protected override void OnUpdate()
         {
-            var pathAgentLookup = GetComponentLookup<PathAgentUpdateState>();
+            var updateLookup = GetComponentLookup<PathAgentUpdateState>();
 
             foreach (var (pathAgentComponent, entity) in SystemAPI.Query<PathAgentComponent>().WithEntityAccess().WithAll<TrafficFixedRouteTag>().WithAny<PathAgentUpdateState, PooledEventTag>())
             {
-                if (pathAgentLookup.HasComponent(entity))
+                if (updateLookup.HasComponent(entity))
                 {
-                    if (pathAgentLookup.IsComponentEnabled(entity))
+                    if (updateLookup.IsComponentEnabled(entity))
                     {
                         RaiseEvent(entity, pathAgentComponent.Status);
 
                         // Disabling makes each status change report once; a later StartPath
                         // enables it again.
-                        pathAgentLookup.SetComponentEnabled(entity, false);
+                        updateLookup.SetComponentEnabled(entity, false);
                     }
                     else
                     {

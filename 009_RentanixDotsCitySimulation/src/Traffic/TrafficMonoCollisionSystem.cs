@@ -106,11 +106,11 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 
                     // Aligned cars use a fixed squared threshold of 0.04, which is 0.2 units of
                     // travel. They also get 3 extra seconds before counting as stuck.
-                    var savedValue = !isAlignedCar ? TrafficCollisionConfigReference.Config.Value.StuckDistanceSQ : 0.04f;
+                    var stuckDistanceSQ = !isAlignedCar ? TrafficCollisionConfigReference.Config.Value.StuckDistanceSQ : 0.04f;
                     var checkDuration = !isAlignedCar ? TrafficCollisionConfigReference.Config.Value.StuckDuration : TrafficCollisionConfigReference.Config.Value.StuckDuration + 3f;
 
                     // Cars within 3 units of their path end are never treated as stuck.
-                    if (delta < savedValue && destinationComponent.DistanceToEndOfPath > 3)
+                    if (delta < stuckDistanceSQ && destinationComponent.DistanceToEndOfPath > 3)
                     {
                         if (CurrentTimestamp - trafficMonoStuckInfoComponent.SavedTimestamp > checkDuration)
                         {

@@ -30,12 +30,12 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 .WithAll<TrafficNpcObstacleComponent>()
                 .Build();
 
-            var config0 = SystemAPI.QueryBuilder()
+            var configQuery = SystemAPI.QueryBuilder()
                 .WithAll<TrafficNpcObstacleConfigReference>()
                 .Build();
 
             state.RequireForUpdate(updateQuery);
-            state.RequireForUpdate(config0);
+            state.RequireForUpdate(configQuery);
             
             state.RequireForUpdate<NpcHashMapSystem.Singleton>();
         }

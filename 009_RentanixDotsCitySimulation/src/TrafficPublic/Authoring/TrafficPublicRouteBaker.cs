@@ -160,12 +160,12 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic.Authoring
                 }
             }
 
-            var componentUnitlateTempData = new TrafficPublicRouteTempBakingData()
+            var routeTempBakingData = new TrafficPublicRouteTempBakingData()
             {
                 RouteNodes = new NativeArray<TrafficPublicRouteNodeTempData>(tempRouteList.ToArray(Allocator.Temp), Allocator.Temp)
             };
 
-            AddComponent(routeEntity, componentUnitlateTempData);
+            AddComponent(routeEntity, routeTempBakingData);
         }
     }
 }

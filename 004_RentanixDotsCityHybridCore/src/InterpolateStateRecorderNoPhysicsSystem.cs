@@ -44,7 +44,7 @@ namespace Rentanix.DotsCity.Hybrid.Core
             var commandBuffer = SystemAPI.GetSingleton<BeginFixedStepSimulationEntityCommandBufferSystem.Singleton>().CreateCommandBuffer(state.WorldUnmanaged);
 
             var addMissingEntities = m_AddMissingQuery.ToEntityArray(Unity.Collections.Allocator.Temp);
-            var addMissingEntityGraphics = m_AddMissingQuery.ToComponentDataArray<LocalTransform>(Unity.Collections.Allocator.Temp);
+            var addMissingTransforms = m_AddMissingQuery.ToComponentDataArray<LocalTransform>(Unity.Collections.Allocator.Temp);
             for (var index = 0; index < addMissingEntities.Length; index++)
             {
                 // Previous and current start as the same pose, so the first blend holds still
@@ -52,14 +52,14 @@ namespace Rentanix.DotsCity.Hybrid.Core
                 // start of the next fixed step, so these entities are first saved then.
                 commandBuffer.AddComponent(addMissingEntities[index], new InterpolateTransformDataNoPhysics()
                 {
-                    PreviousPosition = addMissingEntityGraphics[index].Position,
-                    PreviousRotation = addMissingEntityGraphics[index].Rotation,
-                    CurrentPosition = addMissingEntityGraphics[index].Position,
-                    CurrentRotation = addMissingEntityGraphics[index].Rotation,
+                    PreviousPosition = addMissingTransforms[index].Position,
+                    PreviousRotation = addMissingTransforms[index].Rotation,
+                    CurrentPosition = addMissingTransforms[index].Position,
+                    CurrentRotation = addMissingTransforms[index].Rotation,
                 });
             }
             addMissingEntities.Dispose();
-            addMissingEntityGraphics.Dispose();
+            addMissingTransforms.Dispose();
 
             state.Dependency = new SaveJob().ScheduleParallel(m_SaveQuery, state.Dependency);
         }

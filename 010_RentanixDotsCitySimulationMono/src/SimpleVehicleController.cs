@@ -356,13 +356,12 @@ namespace Rentanix.DotsCity.Simulation.Mono
         /// </summary>
         private void ApplyTraction()
         {
-            // Despite its name this is the forward part of world velocity.
-            Vector3 localVelocity = transform.forward * Vector3.Dot(Velocity, transform.forward);
+            Vector3 forwardVelocity = transform.forward * Vector3.Dot(Velocity, transform.forward);
             Vector3 lateralVelocity = transform.right * Vector3.Dot(Velocity, transform.right);
 
             // Keeps only 10% of sideways slide, then an impulse below removes more of the original
             // slide.
-            Velocity = localVelocity + (lateralVelocity * 0.1f);
+            Velocity = forwardVelocity + (lateralVelocity * 0.1f);
 
             rb.AddForce(rb.mass * tractionScaled * -lateralVelocity, ForceMode.Impulse);
         }

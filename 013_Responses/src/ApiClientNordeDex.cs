@@ -75,9 +75,9 @@ public class ApiClientNordeDex
         return JsonConvert.DeserializeObject<TResponse>(response.Content.ReadAsStringAsync().Result);
     }
 
-    public AccountDtoPu Login(LoginRequestDtoPu loginRequestDtoGr)
+    public AccountDtoPu Login(LoginRequestDtoPu loginRequestDtoPu)
     {
-        return SendRequest<AccountDtoPu>("login", "POST", loginRequestDtoGr);
+        return SendRequest<AccountDtoPu>("login", "POST", loginRequestDtoPu);
     }
 
     public int NewReport(ReportDtoPu reportDtoPu)
@@ -85,9 +85,9 @@ public class ApiClientNordeDex
         return SendRequest<int>("newReport", "POST", reportDtoPu);
     }
 
-    public int NewReportData(ReportDataDtoPu reportDtoPu)
+    public int NewReportData(ReportDataDtoPu reportDataDtoPu)
     {
-        return SendRequest<int>("newReportData", "POST", reportDtoPu);
+        return SendRequest<int>("newReportData", "POST", reportDataDtoPu);
     }
 
     public List<ReportUserInfoDtoPu> GetMostCommonReports(string projectToken, string version, string userId, string language)

@@ -126,11 +126,11 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             var pathAgentUpdateStateLookup = SystemAPI.GetComponentLookup<PathAgentUpdateState>();
             var arriveTargetLookup = SystemAPI.GetComponentLookup<CustomReachTargetTag>();
 
-            var navMeshConfig = SystemAPI.GetSingleton<PedestrianPathAgentConfigReference>();
+            var pathAgentConfig = SystemAPI.GetSingleton<PedestrianPathAgentConfigReference>();
 
             // At most AgentCount events are handled per update. For example, AgentCount 3 with 5
             // queued handles 3 and leaves 2 for after the pause.
-            var remainingCount = navMeshConfig.Config.Value.AgentCount;
+            var remainingCount = pathAgentConfig.Config.Value.AgentCount;
             int counter = 0;
 
             while (eventQueue.Count > 0)

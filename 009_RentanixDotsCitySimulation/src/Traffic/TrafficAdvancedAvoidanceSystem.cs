@@ -743,8 +743,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                         // same value serves both sides. Example: starts 3.5 apart and a gap of 0.5
                         // give 3. With a left overlap of 1.2 and a half width of 1, 3 - 1.2 = 1.8
                         // > 1, so the lane fits if 1.2 ≥ MinOffsetToChangeLane.
-                        float angularDistance = math.distance(currentPathStart, parallelPathStart) - TrafficCollisionConfigReference.Config.Value.LaneGapLateral;
-                        float vehicleWidth = boundsComponent.Extents.x;
+                        float lateralSpace = math.distance(currentPathStart, parallelPathStart) - TrafficCollisionConfigReference.Config.Value.LaneGapLateral;
+                        float vehicleHalfWidth = boundsComponent.Extents.x;
 
                         int parallelPickIndex = -1;
 
@@ -759,14 +759,14 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 
                             if (nextLane)
                             {
-                                if ((angularDistance - cornerDistanceLeft) > vehicleWidth)
+                                if ((lateralSpace - cornerDistanceLeft) > vehicleHalfWidth)
                                 {
                                     valid = cornerDistanceLeft >= TrafficCollisionConfigReference.Config.Value.MinOffsetToChangeLane;
                                 }
                             }
                             else
                             {
-                                if ((angularDistance - cornerDistanceRight) > vehicleWidth)
+                                if ((lateralSpace - cornerDistanceRight) > vehicleHalfWidth)
                                 {
                                     valid = cornerDistanceRight >= TrafficCollisionConfigReference.Config.Value.MinOffsetToChangeLane;
                                 }
@@ -779,8 +779,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                         }
                         else
                         {
-                            bool canChangeLeft = (angularDistance - cornerDistanceLeft) > vehicleWidth && cornerDistanceLeft >= TrafficCollisionConfigReference.Config.Value.MinOffsetToChangeLane;
-                            bool canChangeRight = (angularDistance - cornerDistanceRight) > vehicleWidth && cornerDistanceRight >= TrafficCollisionConfigReference.Config.Value.MinOffsetToChangeLane;
+                            bool canChangeLeft = (lateralSpace - cornerDistanceLeft) > vehicleHalfWidth && cornerDistanceLeft >= TrafficCollisionConfigReference.Config.Value.MinOffsetToChangeLane;
+                            bool canChangeRight = (lateralSpace - cornerDistanceRight) > vehicleHalfWidth && cornerDistanceRight >= TrafficCollisionConfigReference.Config.Value.MinOffsetToChangeLane;
 
                             // With two parallels, index 0 goes with the left overlap and index 1
                             // with the right. When both fit, the smaller overlap wins, and ties go

@@ -56,7 +56,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.State
             private void Execute(Entity entity,
                 ref NextStateComponent nextStateComponent,
                 EnabledRefRW<CrosswalkIdleTag> crosswalkIdleTag,
-                EnabledRefRW<IdleTag> idleTagTag,
+                EnabledRefRW<IdleTag> idleTag,
                 ref DestinationComponent destinationComponent,
                 in StateComponent stateComponent,
                 in LocalTransform transform)
@@ -66,7 +66,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.State
                 if (!stateComponent.HasActionState(nextStateComponent, CrosswalkConfigReference.Config.Value.IdleAction) && !stateComponent.HasActionState(nextStateComponent, ActionState.CrossingTheRoad))
                 {
                     crosswalkIdleTag.ValueRW = false;
-                    idleTagTag.ValueRW = false;
+                    idleTag.ValueRW = false;
                     return;
                 }
 
@@ -120,9 +120,9 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.State
                     // IdleTag is only required to be present, so it may be disabled. Switching to
                     // crossing only on the idle-to-clear edge avoids requesting the state every
                     // frame.
-                    if (idleTagTag.ValueRW)
+                    if (idleTag.ValueRW)
                     {
-                        idleTagTag.ValueRW = false;
+                        idleTag.ValueRW = false;
                         nextStateComponent.TryToSetNextState(ActionState.CrossingTheRoad);
                     }
 
@@ -133,9 +133,9 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.State
                 }
                 else
                 {
-                    if (!idleTagTag.ValueRW)
+                    if (!idleTag.ValueRW)
                     {
-                        idleTagTag.ValueRW = true;
+                        idleTag.ValueRW = true;
                         nextStateComponent.TryToSetNextState(CrosswalkConfigReference.Config.Value.IdleAction);
                     }
                 }

@@ -25,7 +25,7 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic.Authoring
             var routeEntity = CreateAdditionalEntity(TransformUsageFlags.None);
 
             // The interval distance is stored squared: a preferred interval of 20 becomes 400.
-            var iSettings = new TrafficPublicRouteSettings()
+            var routeSettings = new TrafficPublicRouteSettings()
             {
                 MaxVehicleCount = route.MaxVehicleCount,
                 PreferredIntervalDistanceSQ = route.PreferredIntervalDistance * route.PreferredIntervalDistance,
@@ -34,7 +34,7 @@ namespace Rentanix.DotsCity.Simulation.TrafficPublic.Authoring
                 IgnoreCamera = route.IgnoreCamera,
             };
 
-            AddComponent(routeEntity, iSettings);
+            AddComponent(routeEntity, routeSettings);
 
             var capacityComponent = new TrafficPublicRouteCapacityComponent();
 

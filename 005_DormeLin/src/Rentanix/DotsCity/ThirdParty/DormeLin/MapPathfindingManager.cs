@@ -392,8 +392,8 @@ namespace Rentanix.DotsCity.ThirdParty.DormeLin {
             List<LanePoint> roadPoints = new List<LanePoint>();
             foreach (LanePoint lanePoint in lanePoints) {
                 if (!string.IsNullOrEmpty(lanePoint.RoadId) && _cachedLanePoints.TryGetValue(lanePoint.RoadId, out var polylines)) {
-                    LanePoint closestLanePointToBaseEntrance = null;
-                    float sqrDistanceClosest = -1;
+                    LanePoint farthestLanePoint = null;
+                    float farthestStartDistance = -1;
 
                     foreach (var polyline in polylines) {
                         if (polyline.StartNodeEntity == Entity.Null || polyline.EndNodeEntity == Entity.Null) continue;
@@ -406,17 +406,16 @@ namespace Rentanix.DotsCity.ThirdParty.DormeLin {
 
                         if (startDistanceToBaseEntrance <= endDistanceToBaseEntrance) continue;
 
-                        // Despite the variable name, this keeps the lane whose start node is the
-                        // farthest from the base among lanes heading towards it. The distance is
-                        // not squared.
-                        if (startDistanceToBaseEntrance > sqrDistanceClosest) {
-                            sqrDistanceClosest = startDistanceToBaseEntrance;
-                            closestLanePointToBaseEntrance = polyline;
+                        // Keeps the lane whose start node is the farthest from the base among
+                        // lanes heading towards it.
+                        if (startDistanceToBaseEntrance > farthestStartDistance) {
+                            farthestStartDistance = startDistanceToBaseEntrance;
+                            farthestLanePoint = polyline;
                         }
                     }
 
-                    if (closestLanePointToBaseEntrance != null && !roadPoints.Contains(closestLanePointToBaseEntrance)) {
-                        roadPoints.Add(closestLanePointToBaseEntrance);
+                    if (farthestLanePoint != null && !roadPoints.Contains(farthestLanePoint)) {
+                        roadPoints.Add(farthestLanePoint);
                     }
                 }
             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Beebyte.Obfuscator;
+using NordeDexWebservice.Enums;
 using NordeDexWebservice.Responses.Requests;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -332,7 +333,7 @@ public class NordeDexForm : FormWithPool<NordeDexIssueItem>
             {
                 List<ReportUserInfoDtoPu> reports = ApiClientNordeDex.Instance.GetSimilarReports(NordeDexManager.ProjectToken,
                     _summaryTextField.value, NordeDexManager.Version,
-                    NordeDexManager.SteamId, language, _currentTab == FeedbackFormTab.Bug ? (byte) 0 : (byte) 1);
+                    NordeDexManager.SteamId, language, _currentTab == FeedbackFormTab.Bug ? FeedbackType.Bug : (byte) 1);
                 UnityMainThreadDispatcher.Instance().Enqueue(() =>
                 {
                     foreach (var report in reports)
@@ -478,7 +479,7 @@ public class NordeDexForm : FormWithPool<NordeDexIssueItem>
         _onlyAddComment = false;
 
         NordeDexManager.SendReport(_titleTextField.value,
-            _descriptionTextField.value, _progressBar, _currentTab == FeedbackFormTab.Bug ? (byte) 0 : (byte) 1);
+            _descriptionTextField.value, _progressBar, _currentTab == FeedbackFormTab.Bug ? FeedbackType.Bug : (byte) 1);
 
         // Clearing the fields is queued instead of done at once. It runs on a later dispatcher
         // pass, after SendReport has been handed the values.

@@ -4,6 +4,7 @@ using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using NordeDexWebservice.Enums;
 using NordeDexWebservice.Responses;
 using NordeDexWebservice.Responses.Requests;
 using UnityEngine;
@@ -205,7 +206,7 @@ public static class NordeDexManager
         yield return UploadScreenshot(reportId, reportDataId, userId, progressBar);
 
         // Any other type uploads only the screenshot.
-        if (type == 0)
+        if (type == FeedbackType.Bug)
         {
             yield return UploadSavegame(reportId, reportDataId, userId, progressBar);
             yield return UploadLogfile(reportId, reportDataId, userId, false, progressBar);

@@ -75,7 +75,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 float3 pedestrianPosition = worldTransform.Position.Flat();
                 // Gathers hash keys for the pedestrian's cell and its 8 neighbours (cell size 10).
                 // This list is freed at the end of Execute.
-                NativeList<int> collisionList = HashMapHelper.GetHashMapPosition9Cells(pedestrianPosition, 10f, CustomHashCellOffset, Allocator.Temp);
+                NativeList<int> collisionList = HashMapHelper.GetHashMapPosition9Cells(pedestrianPosition, CarHashMapSystem.CellSize, CustomHashCellOffset, Allocator.Temp);
 
                 for (int i = 0; i < collisionList.Length; i++)
                 {
@@ -138,7 +138,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                                 // scaled to length 2, so a pedestrian is always pushed with at
                                 // least that force.
                                 if (math.length(obstacleNormalized) < MinimumCollisionDefaultForce || (math.isnan(obstacleNormalized.x) && math.isnan(obstacleNormalized.z)))
-                                    obstacleNormalized = math.mul(rotation, new float3(0, 0, 1) * 2);
+                                    obstacleNormalized = math.mul(rotation, new float3(0, 0, 1) * MinimumCollisionDefaultForce);
 
                                 collisionComponent.CollidablePosition = obstaclePosition;
                                 collisionComponent.Position = pedestrianPosition;

@@ -70,7 +70,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
 
                 // The 3x3 block of cells around the node, so pedestrians just across a cell border
                 // are still counted.
-                var keys = HashMapHelper.GetHashMapPosition9Cells(pos, 10f, 10f, Allocator.Temp);
+                var keys = HashMapHelper.GetHashMapPosition9Cells(pos, NpcHashMapSystem.CellSize, 10f, Allocator.Temp);
 
                 int totalCount = 0;
 

@@ -81,7 +81,7 @@ namespace Rentanix.DotsCity.Simulation.Road
                 bool available = true;
                 // Looks up the node's own cell and its eight neighbours, so cars just across a
                 // cell border are still found. The list is temporary and is disposed below.
-                var hashMapKey = HashMapHelper.GetHashMapPosition9Cells(worldTransform.Position.Flat(), 10, 10, Unity.Collections.Allocator.Temp);
+                var hashMapKey = HashMapHelper.GetHashMapPosition9Cells(worldTransform.Position.Flat(), CarHashMapSystem.CellSize, 10, Unity.Collections.Allocator.Temp);
 
                 for (int i = 0; i < hashMapKey.Length; i++)
                 {

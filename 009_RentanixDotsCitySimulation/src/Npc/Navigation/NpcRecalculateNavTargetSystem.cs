@@ -120,7 +120,7 @@ namespace Rentanix.DotsCity.Simulation.Npc.Navigation
 
                 // Gathers the nine hash cells around the agent. The Temp list must be disposed
                 // before returning.
-                var entities = HashMapHelper.GetHashMapPosition9Cells(flatCurrentPos, 10f, 10f, Allocator.Temp);
+                var entities = HashMapHelper.GetHashMapPosition9Cells(flatCurrentPos, CarHashMapSystem.CellSize, 10f, Allocator.Temp);
 
                 var nearestDistanceSQ = float.MaxValue;
                 var nearestEntity = Entity.Null;

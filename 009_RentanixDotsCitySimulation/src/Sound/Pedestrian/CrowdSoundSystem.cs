@@ -86,7 +86,7 @@ namespace Rentanix.DotsCity.Simulation.Sound.Pedestrian
                 // emptied before each fill or earlier cells would be counted again.
                 HashKeys.Clear();
                 var playerPoint = PlayerPosition.Flat();
-                HashMapHelper.GetHashMapPosition9Cells(ref HashKeys, playerPoint, 10f, crowdSoundData.InnerCellOffset);
+                HashMapHelper.GetHashMapPosition9Cells(ref HashKeys, playerPoint, NpcHashMapSystem.CellSize, crowdSoundData.InnerCellOffset);
 
                 for (int i = 0; i < HashKeys.Length; i++)
                 {
@@ -96,7 +96,7 @@ namespace Rentanix.DotsCity.Simulation.Sound.Pedestrian
                 }
 
                 HashKeys.Clear();
-                HashMapHelper.GetHashMapPosition9Cells(ref HashKeys, playerPoint, 10f, crowdSoundData.OuterCellOffset);
+                HashMapHelper.GetHashMapPosition9Cells(ref HashKeys, playerPoint, NpcHashMapSystem.CellSize, crowdSoundData.OuterCellOffset);
 
                 for (int i = 0; i < HashKeys.Length; i++)
                 {

@@ -8,8 +8,7 @@ namespace Rentanix.DotsCity.Simulation.Mono
         /// </summary>
         public static float CalculateForce(float currentLength, float restLength, float strength)
         {
-            float force = (restLength - currentLength) * strength;
-            return force;
+            return (restLength - currentLength) * strength;
         }
 
         public static float CalculateForceDamped(float currentLength, float lengthVelocity, float restLength, float strength, float damper)

@@ -38,8 +38,7 @@ namespace Rentanix.DotsCity.Core
         /// </summary>
         public GameObject Get()
         {
-            var pooledGameObject = objectPool.Pop();
-            return pooledGameObject;
+            return objectPool.Pop();
         }
     }
 }

@@ -439,8 +439,7 @@ namespace Rentanix.DotsCity.RuntimeRoad.Custom
 
         public int GetPathCount(TrafficNodeData nodeData)
         {
-            var result = nodeData.MaxLocalPathIndex - nodeData.MinLocalPathIndex;
-            return result;
+            return nodeData.MaxLocalPathIndex - nodeData.MinLocalPathIndex;
         }
 
         public bool RemoveGlobalPath(int globalPathIndex)

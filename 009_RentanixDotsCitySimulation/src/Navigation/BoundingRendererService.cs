@@ -89,8 +89,7 @@ namespace Rentanix.DotsCity.Simulation.Navigation
 
         protected virtual BoundingRendererBase CreatePrefab()
         {
-            var item = Instantiate(prefab, transform);
-            return item;
+            return Instantiate(prefab, transform);
         }
 
         protected virtual void DestroyObj(BoundingRendererBase obj)

@@ -18,8 +18,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             AddDefaultMovementState(ref commandBuffer, ref spawnRequestParams);
 
             // They spawn exactly at the source node's world position, with no random offset.
-            var spawnPosition = spawnRequestParams.WorldTransformLookup[spawnRequestParams.SourceEntity].Position;
-            return spawnPosition;
+            return spawnRequestParams.WorldTransformLookup[spawnRequestParams.SourceEntity].Position;
         }
     }
 }

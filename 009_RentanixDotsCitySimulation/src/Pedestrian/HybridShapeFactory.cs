@@ -72,12 +72,10 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
         {
             if (pools.TryGetValue(skinIndex, out var objectPool))
             {
-                var objectInstance = objectPool.Pop(null);
-                return objectInstance;
+                return objectPool.Pop(null);
             }
 
-            var pedestrian = pools[-1].Pop(null);
-            return pedestrian;
+            return pools[-1].Pop(null);
         }
 
         private ObjectPool CreatePool(GameObject prefab)

@@ -36,10 +36,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
             var arriveTargetLookup = GetComponentLookup<CustomReachTargetTag>(true);
 
             // Visits every agent that has PooledEventTag or PathAgentUpdateState.
-            foreach (var (agentValue, entity) in SystemAPI.Query<PathAgentComponent>().WithAll<CustomReachTargetTag>().WithAny<PooledEventTag, PathAgentUpdateState>().WithEntityAccess())
+            foreach (var (pathAgentComponent, entity) in SystemAPI.Query<PathAgentComponent>().WithAll<CustomReachTargetTag>().WithAny<PooledEventTag, PathAgentUpdateState>().WithEntityAccess())
             {
-                var pathAgentComponent = agentValue;
-
                 if (updateLookup.HasComponent(entity) && updateLookup.IsComponentEnabled(entity))
                 {
                     RaiseEvent(entity, pathAgentComponent.Status);

@@ -222,8 +222,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 data.AgentCount = limitAgentCount;
                 data.BufferSize = bufferSize;
 
-                BlobAssetReference<PathAgentConfig> resultReference = blobBuilder.CreateBlobAssetReference<PathAgentConfig>(Allocator.Persistent);
-                return resultReference;
+                return blobBuilder.CreateBlobAssetReference<PathAgentConfig>(Allocator.Persistent);
             }
         }
     }

@@ -53,7 +53,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 var normalizedDestinationVector = math.normalizesafe(targetDestination - currentPosition);
                 var normalizedDestinationVectorFlat = normalizedDestinationVector.Flat();
                 var identityQuaternion = quaternion.identity;
-                var targetRotation = quaternion.LookRotationSafe((float3)normalizedDestinationVectorFlat, new float3(0, 1, 0));
+                var targetRotation = quaternion.LookRotationSafe(normalizedDestinationVectorFlat, new float3(0, 1, 0));
                 var isRotationInterpolationAllowed = PedestrianSettingsReference.Config.Value.LerpRotation;
 
                 if (isRotationInterpolationAllowed && PedestrianSettingsReference.Config.Value.LerpRotationInView)

@@ -56,8 +56,7 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian
                 in DestinationComponent destinationComponent,
                 in LocalToWorld worldTransform)
             {
-                var worldTransformLocal = worldTransform;
-                var squeredLength = math.distancesq(worldTransformLocal.Position, destinationComponent.Value);
+                var squeredLength = math.distancesq(worldTransform.Position, destinationComponent.Value);
 
                 // Stored every frame, reached or not, for other systems to read.
                 destinationDistanceComponent.DestinationDistanceSQ = squeredLength;

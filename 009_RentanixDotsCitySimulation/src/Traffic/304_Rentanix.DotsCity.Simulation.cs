@@ -30,15 +30,11 @@ namespace Rentanix.DotsCity.Simulation.Traffic
         {
             var commandBuffer = GetCommandBuffer();
 
-            foreach (var (carLoadHullTag, carModelComponent, entity) in SystemAPI.Query<CarLoadHullTag, CarModelComponent>().WithAll<CarLoadHullTag>().WithNone<TrafficWagonComponent>().WithEntityAccess())
+            foreach (var (hullType, model, entity) in SystemAPI.Query<CarLoadHullTag, CarModelComponent>().WithAll<CarLoadHullTag>().WithNone<TrafficWagonComponent>().WithEntityAccess())
             {
-                var hullType = carLoadHullTag;
-                var model = carModelComponent;
-                var currentEntity = entity;
-
                 // The tag is disabled before the pool lookup, so an entity whose model is not
                 // found is logged once rather than retried on every update.
-                commandBuffer.SetComponentEnabled<CarLoadHullTag>(currentEntity, false);
+                commandBuffer.SetComponentEnabled<CarLoadHullTag>(entity, false);
 
                 var carGo = trafficPoolGlobal.GetCarGo(hullType.TrafficEntityType, model.Value);
 
@@ -48,30 +44,30 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                     continue;
                 }
 
-                initList.Add((currentEntity, carGo.transform));
+                initList.Add((entity, carGo.transform));
 
                 var vehicleEntityRef = carGo.GetComponent<IVehicleEntityRef>();
 
                 if (vehicleEntityRef != null)
                 {
-                    vehicleEntityRef.Initialize(currentEntity);
+                    vehicleEntityRef.Initialize(entity);
                 }
 
                 // Hulls other than HybridEntityMonoPhysics follow the entity through a transform
                 // copy. HybridEntityMonoPhysics hulls are linked through their adapter instead.
                 if (hullType.TrafficEntityType != EntityType.HybridEntityMonoPhysics)
                 {
-                    commandBuffer.SetComponentEnabled<CopyTransformToGameObject>(currentEntity, true);
+                    commandBuffer.SetComponentEnabled<CopyTransformToGameObject>(entity, true);
                 }
                 else if (vehicleEntityRef != null && vehicleEntityRef is CarEntityAdapter)
                 {
                     var carEntityAdapter = vehicleEntityRef as CarEntityAdapter;
-                    adapterList.Add((currentEntity, carEntityAdapter));
+                    adapterList.Add((entity, carEntityAdapter));
                 }
                 else if (vehicleEntityRef is PhysicsHybridEntityAdapter)
                 {
                     var entityAdapter = vehicleEntityRef as PhysicsHybridEntityAdapter;
-                    rbList.Add((currentEntity, entityAdapter));
+                    rbList.Add((entity, entityAdapter));
 
                     // Physics is set to visible right away only when the adapter does not cull it.
                     if (entityAdapter.CullPhysics == false)

@@ -843,7 +843,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                     // The target lies past the tangent point by the car's half width plus
                     // LateralAvoidanceOffset. Example: radius 1.41, half width 1 and offset 0.5
                     // put it 2.91 from the obstacle centre.
-                    var absoluteAvoidancePoint = (float3)(selectedAvoidanceHitRelativeCorner + avoidanceDir * (boundsComponent.Extents.x + TrafficCollisionConfigReference.Config.Value.LateralAvoidanceOffset));
+                    var absoluteAvoidancePoint = selectedAvoidanceHitRelativeCorner + avoidanceDir * (boundsComponent.Extents.x + TrafficCollisionConfigReference.Config.Value.LateralAvoidanceOffset);
 
                     SetAvoidanceCorner(entity, ref trafficAvoidanceComponent, avoidanceDir, absoluteAvoidancePoint);
 
@@ -1127,10 +1127,8 @@ namespace Rentanix.DotsCity.Simulation.Traffic
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             private void SetReverse(Entity entity, in LocalTransform transform, in BoundsComponent boundsComponent)
             {
-                var vehicleInfo = boundsComponent;
-
                 // The reverse target is ReverseOnStuckDistance behind the back bounds point.
-                var directionPos = vehicleInfo.BackwardPoint(transform.Position, transform.Forward()) - transform.Forward() * TrafficCollisionConfigReference.Config.Value.ReverseOnStuckDistance;
+                var directionPos = boundsComponent.BackwardPoint(transform.Position, transform.Forward()) - transform.Forward() * TrafficCollisionConfigReference.Config.Value.ReverseOnStuckDistance;
 
                 EventQueue.Enqueue(new AvoidanceEventData
                 {

@@ -40,7 +40,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 Graph = SystemAPI.GetSingleton<PathGraphSystem.Singleton>(),
                 TrafficCustomDestinationConfigReference = SystemAPI.GetSingleton<TrafficCustomDestinationConfigReference>(),
                 Time = (float)state.WorldUnmanaged.Time.ElapsedTime,
-                DeltaTime = (float)state.WorldUnmanaged.Time.DeltaTime,
+                DeltaTime = state.WorldUnmanaged.Time.DeltaTime,
             };
 
             state.Dependency = customDestinationJob.Schedule(state.Dependency);

@@ -50,8 +50,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                     raycastObstacle = TrafficRaycastObstacleLookup[entity].HasObstacle;
                 }
 
-                var carObstacleCompLocal = carObstacleComponent;
-                localObstacle = carObstacleCompLocal.HasObstacle;
+                localObstacle = carObstacleComponent.HasObstacle;
 
                 var hasObstacle = trafficNpcObstacle || raycastObstacle || localObstacle;
 

@@ -84,8 +84,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                     hasRaycastObstacle = TrafficRaycastObstacleLookup[entity].HasObstacle && !TrafficRaycastObstacleLookup[entity].IgnoreTarget;
                 }
 
-                var carObstacle = carObstacleComponent;
-                hasExternalForce = carObstacle.HasObstacle;
+                hasExternalForce = carObstacleComponent.HasObstacle;
 
                 var hasObstacle = hasNpcObstacle || hasRaycastObstacle || hasExternalForce;
 

@@ -150,7 +150,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
                 
                 // Adds the cell between the two far corners, so a cell in the middle of the far
                 // edge is also searched.
-                var middle = (((float3)((float3)leftEnd + right) / 2f)).Flat();
+                var middle = ((leftEnd + right) / 2f).Flat();
 
                 TryToAddKey(ref keys, middle);
                 TryToAddKey(ref keys, front);

@@ -32,8 +32,7 @@ namespace Rentanix.DotsCity.Simulation.Traffic
 
         public static TrafficSpawnerCallbackSystem RegisterSystem()
         {
-            var system = DefaultWorldUtils.CreateAndAddSystemManaged<TrafficSpawnerCallbackSystem, BeginSimulationGroup>(true);
-            return system;
+            return DefaultWorldUtils.CreateAndAddSystemManaged<TrafficSpawnerCallbackSystem, BeginSimulationGroup>(true);
         }
     }
 }

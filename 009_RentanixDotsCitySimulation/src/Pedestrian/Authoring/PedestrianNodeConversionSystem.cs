@@ -148,9 +148,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.Authoring
                     CrosswalkIndex = crossWalkIndex
                 });
 
-                var e = entity;
                 var componentSet = spawnConfig.Config.Value.PedestrianNodeStateList.GetComponentSet();
-                ecb.AddComponent(e, componentSet);
+                ecb.AddComponent(entity, componentSet);
             }
 
             // Structural changes wait until after the query loop, because the queried entities

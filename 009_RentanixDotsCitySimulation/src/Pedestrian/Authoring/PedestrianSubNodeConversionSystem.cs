@@ -56,9 +56,8 @@ namespace Rentanix.DotsCity.Simulation.Pedestrian.Authoring
                 nodeConnectionData2.ConnectedEntity = EntityManager.GetEntity(nodeConnectionData2.ConnectedEntity);
                 connectionBuffer[0] = nodeConnectionData2;
 
-                var e = entity;
                 var componentSet = spawnConfig.Config.Value.PedestrianNodeStateList.GetComponentSet();
-                ecb.AddComponent(e, componentSet);
+                ecb.AddComponent(entity, componentSet);
             }
 
             ecb.Playback(EntityManager);

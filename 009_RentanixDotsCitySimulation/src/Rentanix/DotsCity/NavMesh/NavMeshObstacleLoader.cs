@@ -72,11 +72,7 @@ namespace Rentanix.DotsCity.NavMesh
                     .WithNone<InPermittedRangeTag>()
                     .WithEntityAccess())
                 {
-                    ref var navMeshObstacleDataValue = ref navMeshObstacleData.ValueRW;
-                    var transformValue = transform;
-                    var entityValue = entity;
-
-                    LoadNavmesh(ref commandBuffer, entityValue, ref navMeshObstacleDataValue, transformValue, navMeshLoaderConfigReference, currentTime);
+                    LoadNavmesh(ref commandBuffer, entity, ref navMeshObstacleData.ValueRW, transform, navMeshLoaderConfigReference, currentTime);
                 }
             }
             else
@@ -87,11 +83,7 @@ namespace Rentanix.DotsCity.NavMesh
                     .WithAll<NavMeshObstacleLoadTag>()
                     .WithEntityAccess())
                 {
-                    ref var navMeshObstacleDataValue = ref navMeshObstacleData.ValueRW;
-                    var transformValue = transform;
-                    var entityValue = entity;
-
-                    LoadNavmesh(ref commandBuffer, entityValue, ref navMeshObstacleDataValue, transformValue, navMeshLoaderConfigReference, currentTime);
+                    LoadNavmesh(ref commandBuffer, entity, ref navMeshObstacleData.ValueRW, transform, navMeshLoaderConfigReference, currentTime);
                 }
             }
 
